@@ -1,0 +1,43 @@
+using System;
+
+namespace Cydato
+{
+	[Serializable]
+	public class Pair<T1, T2>
+	{
+		public T1 first;
+		public T2 second;
+
+		public Pair(T1 a1, T2 a2)
+		{
+			first = a1;
+			second = a2;
+		}
+
+		public Pair()
+		{
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (obj == null) return false;
+			// Types must match exactly, so a Pair never equals an instance of a class derived from
+			// it.
+			if (GetType() != obj.GetType()) return false;
+
+			var p = obj as Pair<T1, T2>;
+
+			return first.Equals(p.first) && second.Equals(p.second);
+		}
+
+		public override int GetHashCode()
+		{
+			return base.GetHashCode();
+		}
+
+		public override string ToString()
+		{
+			return "Pair " + first + " : " + second;
+		}
+	}	
+}

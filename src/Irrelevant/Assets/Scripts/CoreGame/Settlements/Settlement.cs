@@ -1,0 +1,2151 @@
+using Irrelevant.Assets.Scripts.Avatars;
+using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreGame.Serialization;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Models;
+using Irrelevant.Assets.Scripts.Multiplayer;
+using Irrelevant.Assets.Scripts.Terrain;
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
+{
+	public class Settlement
+	{
+		public readonly List<Facility> Facilities = new List<Facility>();
+
+		public readonly List<int> DamagedWallSections = new List<int>();
+
+		public readonly List<SPos> FarmImprovements = new List<SPos>();
+
+		public readonly List<SPos> RoadImprovements = new List<SPos>();
+
+		public readonly List<SPos> ClearanceImprovements = new List<SPos>();
+
+		public readonly CapabilityList Capabilities = new CapabilityList(40);
+
+		public List<EventEffectRecord> EventEffects = new List<EventEffectRecord>();
+
+		public readonly int UniqueID;
+
+		public SPos Square;
+
+		public readonly int FoundationTurn;
+
+		public int TurnOfferred;
+
+		[NonSerialized]
+		public Player CapturedBy;
+
+		public bool IsHordeSettlement;
+
+		private string _name;
+
+		[NonSerialized]
+		private Player _founder;
+
+		private int _founderIndex;
+
+		[NonSerialized]
+		private Player _owner;
+
+		private int _ownerIndex;
+
+		[NonSerialized]
+		private Player lastProperOwner;
+
+		public Facility[] SlotUsage;
+
+		public readonly BuildingQueue InternalBuildQueue;
+
+		public readonly BuildingQueue ExternalBuildQueue;
+
+		[NonSerialized]
+		private SettlementAvatar _Avatar;
+
+		[NonSerialized]
+		private EmbeddedMesh _Base;
+
+		public SettlementCaptureAction CaptureAction;
+
+		public int TurmoilTurnsLeft;
+
+		public readonly BuildingQueue FarmImprovementQueue;
+
+		public readonly BuildingQueue RoadImprovementQueue;
+
+		public readonly BuildingQueue ClearanceImprovementQueue;
+
+		public bool HasHadFarmsLooted;
+
+		public bool HadFarmsLootedLastTurn;
+
+		public readonly PopulationManager PopManager;
+
+		public readonly Territory Territory;
+
+		public readonly TradeManager TradeManager;
+
+		public readonly UnrestManager Unrest;
+
+		public TerrorTracker TerrorTracker;
+
+		[NonSerialized]
+		private UnitStack _GarrisonStack;
+
+		public static List<Settlement> Settlements = new List<Settlement>();
+
+		public static Dictionary<int, Settlement> IDToSettlement = new Dictionary<int, Settlement>();
+
+		public static SingleOccupationMap<Settlement> Map = new SingleOccupationMap<Settlement>();
+
+		public static SingleOccupationMap<Facility> ExternalBuildingMap = new SingleOccupationMap<Facility>();
+
+		public static PresenceMap OuterGates = new PresenceMap();
+
+		private static List<int> settlementCounts;
+
+		private static int totalSettlementsCreated = 0;
+
+		public string Name
+		{
+			get
+			{
+				return this._name;
+			}
+			set
+			{
+				if (value != this._name)
+				{
+					this._name = value;
+					if (this.Avatar != null)
+					{
+						this.Avatar.ChangeName(this._name);
+					}
+				}
+			}
+		}
+
+		public Vector3 WorldPos { get; private set; }
+
+		public Vector2 WorldPos2
+		{
+			get
+			{
+				return new Vector2(this.WorldPos.x, this.WorldPos.z);
+			}
+		}
+
+		public Player Founder
+		{
+			get
+			{
+				return this._founder;
+			}
+		}
+
+		public Player Owner
+		{
+			get
+			{
+				return this._owner;
+			}
+			set
+			{
+				this._owner = value;
+				this._ownerIndex = this._owner.Index;
+			}
+		}
+
+		public int PreviousOwnerIndex { get; set; }
+
+		public bool OfferedInMP
+		{
+			get
+			{
+				return GameController.IsMultiPlayer && this.TurnOfferred != 0 && GameController.CurrentTurn - this.TurnOfferred <= 1;
+			}
+		}
+
+		public SettlementDescription SettlementDescription { get; private set; }
+
+		public SettlementAvatar Avatar
+		{
+			get
+			{
+				return this._Avatar;
+			}
+			private set
+			{
+				this._Avatar = value;
+			}
+		}
+
+		public EmbeddedMesh Base
+		{
+			get
+			{
+				return this._Base;
+			}
+			private set
+			{
+				this._Base = value;
+			}
+		}
+
+		public bool HasMoat { get; private set; }
+
+		public int WallLevel { get; private set; }
+
+		public int WallHitPoints { get; private set; }
+
+		public int TowerUpgradeLevel { get; private set; }
+
+		public int WallTechLevel { get; private set; }
+
+		public CapabilityList VisualCapabilities { get; private set; }
+
+		public ArchitecturalStyle Architecture { get; private set; }
+
+		public int NumSlotBuildings { get; private set; }
+
+		public UnitStack GarrisonStack
+		{
+			get
+			{
+				return this._GarrisonStack;
+			}
+			set
+			{
+				this._GarrisonStack = value;
+			}
+		}
+
+		public AutoManageSetting AutoManagement { get; set; }
+
+		public Settlement(SettlementDescription sd, SPos pos, Player founder, ArchitecturalStyle architecture)
+		{
+			try
+			{
+				this.SettlementDescription = sd;
+				// The counter is bumped before use, so the first settlement gets suffix 1. It is
+				// shared by all players, which keeps default names and legacy IDs distinct across
+				// the whole game.
+				Settlement.totalSettlementsCreated++;
+				if (GameData.Current.SaveGameVersion >= 2)
+				{
+					this.UniqueID = founder.GetUniqueItemID();
+				}
+				else
+				{
+					// Legacy IDs before save version 2: founder index in the high bits, running
+					// creation count in the low 16. Founder 3 creating the 5th settlement gets (3
+					// << 16) + 5 = 196613.
+					this.UniqueID = (founder.Index << 16) + Settlement.totalSettlementsCreated;
+				}
+				this.Name = sd.ScreenName + " " + Settlement.totalSettlementsCreated;
+				this._founder = founder;
+				this._founderIndex = founder.Index;
+				this.Owner = founder;
+				this.lastProperOwner = founder;
+				this.PreviousOwnerIndex = founder.Index;
+				this.FoundationTurn = GameController.CurrentTurn;
+				this.VisualCapabilities = new CapabilityList(3);
+				this.Architecture = architecture;
+				this.SlotUsage = new Facility[sd.GetSlotProxies().Count];
+				this.InternalBuildQueue = new BuildingQueue(this, 8);
+				this.ExternalBuildQueue = new BuildingQueue(this, 8);
+				this.FarmImprovementQueue = new BuildingQueue(this, 0);
+				this.RoadImprovementQueue = new BuildingQueue(this, 0);
+				this.ClearanceImprovementQueue = new BuildingQueue(this, 0);
+				this.TerrorTracker = new TerrorTracker();
+				this.GarrisonStack = new UnitStack(founder, pos, this, false);
+				this.Territory = new Territory(this);
+				this.PopManager = new PopulationManager(this);
+				this.TradeManager = new TradeManager(this);
+				// PlaceOnMap must come after the trade manager exists because it calls
+				// OnRoadRemoved and OnHexBlocked on it, and before CheckNewOutgoingRoutes so
+				// routes are looked up from the registered square.
+				this.PlaceOnMap(pos);
+				this.TradeManager.CheckNewOutgoingRoutes();
+				this.Unrest = new UnrestManager(this);
+				Settlement.AddToSettlementCount(founder);
+			}
+			catch (Exception ex)
+			{
+				MyDebug.Error("Settlement", string.Concat(new object[] { "Exception throw creating settlement ", this.Name, " at ", this.Square, " ", ex }));
+			}
+		}
+
+		private Settlement()
+		{
+		}
+
+		public void CreateAvatar()
+		{
+			if (this.Avatar != null)
+			{
+				MyDebug.Error("Settlements", "Creating new avatar when previous not null " + this.Name);
+			}
+			this.Base.SetVisible(true);
+			this.Avatar = new SettlementAvatar(this);
+			if (this.GarrisonStack == null)
+			{
+				MyDebug.Error("Settlements", "Settlement has no garrison " + this.ToString());
+			}
+			else
+			{
+				if (this.GarrisonStack.Avatar == null)
+				{
+					this.GarrisonStack.CreateAvatar();
+				}
+				this.UpdateUnrestDisplay();
+			}
+		}
+
+		public void DestroyAvatar()
+		{
+			if (this.Avatar != null)
+			{
+				this.Avatar.Destroy(false);
+				this.Avatar = null;
+			}
+		}
+
+		public void Destroy()
+		{
+			foreach (Facility facility in this.Facilities)
+			{
+				if (facility.ExtBuilding != null)
+				{
+					facility.ExtBuilding.ReleaseAvatar();
+				}
+			}
+			Settlement.RemoveSettlementFromMapAndLists(this);
+			ControlMap.SetNoControl(this.Territory.hexes);
+			this.TradeManager.OnSettlementDestroyed();
+			TradeRoute.RemoveDestroyedRoutes();
+			MapResourceInstance.ReleaseAllClaims(this);
+			foreach (SPos square in this.FarmImprovements)
+			{
+				GameWorldController.RemoveTerrainImprovements(square, TerrainImprovement.Type.Farm);
+			}
+			foreach (SPos spos in this.Territory.hexes)
+			{
+				if (GameWorldController.IsUnderImprovement(spos))
+				{
+					GameWorldController.MarkHexUnderImprovement(spos, false);
+				}
+			}
+			if (this.Avatar != null)
+			{
+				this.Avatar.Destroy(false);
+				this.Avatar = null;
+			}
+			if (this.Base != null)
+			{
+				this.RemoveBase();
+			}
+			MapPatch.Invalidate(this.Territory.hexes);
+			Settlement.ReduceSettlementCount(this.Owner);
+		}
+
+		/// <summary>
+		/// Destroy reduces the owner's count, so this puts it back: a removed settlement still
+		/// counts for its owner.
+		/// </summary>
+		public void Remove()
+		{
+			this.Destroy();
+			Settlement.AddToSettlementCount(this.Owner);
+			this.Territory.ClearAll();
+		}
+
+		/// <summary>
+		/// A horde that was packed up loses this settlement from its owner's count.
+		/// </summary>
+		public void AssociatedHordeDestroyed(bool packedUp)
+		{
+			if (packedUp)
+			{
+				Settlement.ReduceSettlementCount(this.Owner);
+			}
+			this.IsHordeSettlement = false;
+		}
+
+		public void UpdateUnrestDisplay()
+		{
+			if (this.Avatar != null)
+			{
+				bool flag = false;
+				if (this.Owner == GameController.CurrentPlayer && (this.Unrest.AnyNobleEffects() || this.Unrest.AnyPeasantEffects()))
+				{
+					flag = true;
+				}
+				this.Avatar.SetTabGlow(flag);
+			}
+		}
+
+		public void SetWallLevel(int lev)
+		{
+			MyDebug.Assert(lev >= 0 && lev < 4, "Attepting to upgrade settlement to invalid wall level");
+			int wallLevel = this.WallLevel;
+			this.WallLevel = lev;
+			// Any change of wall level clears recorded damage, because the section indices belong
+			// to the old wall layout.
+			this.DamagedWallSections.Clear();
+			if (this.Base != null)
+			{
+				SettlementDescription.BaseSpec flatBase = this.SettlementDescription.GetFlatBase(this.WallLevel);
+				// The base mesh is only rebuilt when the new level uses a different flat base.
+				if (flatBase != this.SettlementDescription.GetFlatBase(wallLevel))
+				{
+					this.RemoveBase();
+					this.CreateBase();
+				}
+			}
+			if (this.Avatar != null)
+			{
+				this.Avatar.ChangeWall(lev);
+			}
+			this.SetMinWallHitPoints();
+		}
+
+		public void SetTowerUpgradeLevel(int lev)
+		{
+			MyDebug.Assert(lev >= 0 && lev < 2, "Attepting to upgrade settlement to invalid tower upgrade level");
+			this.TowerUpgradeLevel = lev;
+			if (this.Avatar != null)
+			{
+				this.Avatar.ChangeWall(this.WallLevel);
+			}
+			this.SetMinWallHitPoints();
+		}
+
+		public void SetMoat(bool hasMoat)
+		{
+			// Returns early when the value is unchanged so the base mesh is not rebuilt for no
+			// change.
+			if (this.HasMoat == hasMoat)
+			{
+				return;
+			}
+			this.HasMoat = hasMoat;
+			this.CreateBase();
+		}
+
+		public void SetWallTechLevel(int lev)
+		{
+			MyDebug.Assert(lev < 2, "Wall tech level out of range");
+			if (this.WallTechLevel == lev)
+			{
+				return;
+			}
+			this.WallTechLevel = lev;
+			if (this.Avatar != null)
+			{
+				this.Avatar.ChangeWall(this.WallLevel);
+			}
+			this.SetMinWallHitPoints();
+		}
+
+		public void SetRoofTiles(int level)
+		{
+			// Level 0 removes roof tiles; any other level adds a RoofTiles capability.
+			if (level == 0)
+			{
+				this.VisualCapabilities.RemoveAll(delegate(Capability x)
+				{
+					return x.Ability == CapabilityType.RoofTiles;
+				});
+			}
+			else
+			{
+				this.VisualCapabilities.Add(new Capability(CapabilityType.RoofTiles, level));
+			}
+			if (this.Avatar != null)
+			{
+				this.RecreateAvatar();
+			}
+		}
+
+		internal void SetWallPartDestroyed(int index, bool replaceAvatarImmediately)
+		{
+			if (!this.DamagedWallSections.Contains(index))
+			{
+				this.DamagedWallSections.Add(index);
+			}
+			if (this.Avatar != null)
+			{
+				if (replaceAvatarImmediately)
+				{
+					this.Avatar.SetWallPartDestroyed(index, true);
+				}
+				else
+				{
+					this.Avatar.ShowWallPartDestroyedEffects(index, true);
+				}
+			}
+		}
+
+		internal int GetNumWallsDamaged()
+		{
+			return this.DamagedWallSections.Count;
+		}
+
+		internal int GetNumWallsDamaged(WallProxy.WallPieceType pieceType)
+		{
+			if (this.DamagedWallSections.Count == 0)
+			{
+				return 0;
+			}
+			int num = 0;
+			// Damaged section indices refer to the level-0 wall proxy list, both here and in the
+			// repair code.
+			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
+			foreach (int index in this.DamagedWallSections)
+			{
+				WallProxy wallProxy = (WallProxy)wallProxies[index].Description;
+				if (wallProxy.PieceType == pieceType)
+				{
+					num++;
+				}
+			}
+			return num;
+		}
+
+		public bool CanConstruct(Player p)
+		{
+			if (p != this.Owner)
+			{
+				return false;
+			}
+			if (this.TurmoilTurnsLeft > 0)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		public Facility AddBuilding(BuildingType bt)
+		{
+			if (bt.IsVirtualBuilding)
+			{
+				this.AddVirtualBuilding(bt);
+				return null;
+			}
+			int num = -1;
+			if (bt.InSettlement)
+			{
+				num = this.GetSlotForBuildingType(bt);
+				// Palace and temple buildings use dedicated slots and don't count against
+				// NumSlotBuildings.
+				if (!bt.PalaceSlot && !bt.TempleSlot)
+				{
+					this.NumSlotBuildings++;
+				}
+				MyDebug.Assert(num != -1, "Game", "Attempting to add temple or palace when no available slot at " + this.Name);
+				MyDebug.Assert(this.SlotUsage[num] == null, "Game", "Slot chosen for new building " + bt.ID + " in use at " + this.Name);
+			}
+			Facility facility = new Facility(bt, this, this.Owner, num);
+			this.Facilities.Add(facility);
+			if (num != -1)
+			{
+				this.SlotUsage[num] = facility;
+			}
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+			if (this.Avatar != null && num != -1)
+			{
+				this.Avatar.ChangeSlotBuilding(facility, num);
+			}
+			return facility;
+		}
+
+		public Facility AddExternalBuilding(BuildingType bt, SPos hex)
+		{
+			Facility facility = new Facility(bt, this, this.Owner, -1);
+			this.Facilities.Add(facility);
+			ExternalBuilding extBuilding = new ExternalBuilding(facility, hex, 0f);
+			facility.ExtBuilding = extBuilding;
+			Settlement.ExternalBuildingMap.AddItem(facility, hex);
+			SettlementHelper.CreateAvatarIfVisible(extBuilding);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+			return facility;
+		}
+
+		public void DestroyBuilding(Facility fac)
+		{
+			MyDebug.Assert(fac.Settlement == this, "Game", this.Name + " Attempting to destroy facility " + fac.Type.ID + " in another settlement " + fac.Settlement.Name);
+			if (fac.Type.IsVirtualBuilding)
+			{
+				this.DestroyVirtualBuilding(fac);
+				return;
+			}
+			this.Facilities.Remove(fac);
+			if (fac.SlotIndex != -1)
+			{
+				this.SlotUsage[fac.SlotIndex] = null;
+			}
+			BuildingType type = fac.Type;
+			if (type.InSettlement && !type.PalaceSlot && !type.TempleSlot)
+			{
+				this.NumSlotBuildings--;
+			}
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(type);
+			if (this.Avatar != null && fac.SlotIndex != -1)
+			{
+				this.Avatar.ChangeSlotBuilding(null, fac.SlotIndex);
+			}
+			if (fac.ExtBuilding != null)
+			{
+				fac.ExtBuilding.ReleaseAvatar();
+				Settlement.ExternalBuildingMap.RemoveItem(fac, fac.ExtBuilding.Square);
+			}
+		}
+
+		public void DamageBuilding(Facility f)
+		{
+			f.IsDamaged = true;
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(f.Type);
+		}
+
+		public void RepairBuilding(Facility f)
+		{
+			f.IsDamaged = false;
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(f.Type);
+		}
+
+		public void UpgradeBuilding(BuildingType bt)
+		{
+			Facility facility = null;
+			foreach (Facility facility2 in this.Facilities)
+			{
+				if (bt.UpgradeTo == facility2.Type)
+				{
+					facility = facility2;
+					break;
+				}
+			}
+			MyDebug.Assert(facility != null, "Game", "No building to upgrade. Type " + bt.ID + " at " + this.Name);
+			if (bt.IsVirtualBuilding)
+			{
+				this.UpgradeVirtualBuilding(facility, bt);
+				return;
+			}
+			facility.UpgradeToType(bt);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+			if (this.Avatar != null && facility.SlotIndex != -1)
+			{
+				this.Avatar.ChangeSlotBuilding(facility, facility.SlotIndex);
+			}
+		}
+
+		public void UpgradeBuilding(BuildingType bt, SPos upgradedSquare)
+		{
+			Facility facility = null;
+			foreach (Facility facility2 in this.Facilities)
+			{
+				if (bt.UpgradeTo == facility2.Type && facility2.ExtBuilding != null && facility2.ExtBuilding.Square == upgradedSquare)
+				{
+					facility = facility2;
+					break;
+				}
+			}
+			if (facility == null)
+			{
+				MyDebug.Error("Settlements", "No building to upgrade. Type " + bt.ID + " at " + this.Name);
+				return;
+			}
+			facility.UpgradeToType(bt);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+		}
+
+		public bool HasSpaceForBuilding(BuildingType bt, bool checkBuildQueue)
+		{
+			if (bt.IsVirtualBuilding)
+			{
+				return true;
+			}
+			// The palace and temple slots are free only when empty and, if the queue is checked,
+			// when no queued item already claims them.
+			if (bt.PalaceSlot)
+			{
+				int palaceSlotIndex = this.SettlementDescription.GetPalaceSlotIndex();
+				if (palaceSlotIndex == -1)
+				{
+					return false;
+				}
+				bool flag = this.SlotUsage[palaceSlotIndex] == null;
+				if (flag && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.PalaceSlot))
+				{
+					flag = false;
+				}
+				return flag;
+			}
+			else if (bt.TempleSlot)
+			{
+				int templeSlotIndex = this.SettlementDescription.GetTempleSlotIndex();
+				if (templeSlotIndex == -1)
+				{
+					return false;
+				}
+				bool flag2 = this.SlotUsage[templeSlotIndex] == null;
+				if (flag2 && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.TempleSlot))
+				{
+					flag2 = false;
+				}
+				return flag2;
+			}
+			else
+			{
+				if (this.GetNumFreeSlots(true) <= 0)
+				{
+					return false;
+				}
+				int[] freeSlotCounts = this.GetFreeSlotCounts(checkBuildQueue);
+				int slotSize = bt.SlotSize;
+				// A building fits in any free slot of its own size or larger; slot sizes run from
+				// 0 to 2.
+				for (int i = slotSize; i < 3; i++)
+				{
+					if (freeSlotCounts[i] > 0)
+					{
+						return true;
+					}
+				}
+				return false;
+			}
+		}
+
+		public bool CanPlaceUpgrade(BuildingType bt)
+		{
+			Facility facility = null;
+			foreach (Facility facility2 in this.Facilities)
+			{
+				if (bt.UpgradeTo == facility2.Type)
+				{
+					facility = facility2;
+					break;
+				}
+			}
+			if (facility == null)
+			{
+				return false;
+			}
+			if (bt.IsVirtualBuilding)
+			{
+				return true;
+			}
+			if (bt.InSettlement)
+			{
+				ProxyRef proxyRef = this.SettlementDescription.GetSlotProxies()[facility.SlotIndex];
+				BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)proxyRef.Description;
+				if (buildingSlotProxy.Level < bt.SlotSize)
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		public int[] GetFreeSlotCounts(bool checkBuildQueue)
+		{
+			List<ProxyRef> slotProxies = this.SettlementDescription.GetSlotProxies();
+			int[] array = new int[3];
+			for (int i = 0; i < slotProxies.Count; i++)
+			{
+				if (this.SlotUsage[i] == null)
+				{
+					BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)slotProxies[i].Description;
+					if (!buildingSlotProxy.SpecialPalace && !buildingSlotProxy.SpecialTemple)
+					{
+						array[buildingSlotProxy.Level]++;
+					}
+				}
+			}
+			if (checkBuildQueue)
+			{
+				foreach (BuildingQueue.QueueItem queueItem in this.InternalBuildQueue.Items)
+				{
+					BuildingType building = queueItem.Building;
+					if (!building.PalaceSlot && !building.TempleSlot && !building.IsVirtualBuilding)
+					{
+						// Upgrades that keep or grow slot size stay in the slot they upgrade, so
+						// only new buildings and shrinking upgrades take a free slot.
+						if (building.UpgradeTo == null || building.SlotSize > building.UpgradeTo.SlotSize)
+						{
+							int slotSize = building.SlotSize;
+							for (int j = slotSize; j < 3; j++)
+							{
+								if (array[j] > 0)
+								{
+									array[j]--;
+									break;
+								}
+							}
+						}
+					}
+				}
+			}
+			return array;
+		}
+
+		public int GetNumFreeSlots(bool includeQueue)
+		{
+			int num = this.SettlementDescription.NumSlotBuildingsAllowed - this.NumSlotBuildings;
+			if (includeQueue)
+			{
+				foreach (BuildingQueue.QueueItem queueItem in this.InternalBuildQueue.Items)
+				{
+					BuildingType building = queueItem.Building;
+					if (building.UpgradeTo == null && !building.TempleSlot && !building.PalaceSlot && !building.IsVirtualBuilding)
+					{
+						num--;
+					}
+				}
+			}
+			return num;
+		}
+
+		public int GetFarmingIncome(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			// A zero agriculture tax edict yields no farming income at all.
+			float collectAgricultureTax = this.Owner.Edicts.CollectAgricultureTax;
+			if (collectAgricultureTax == 0f)
+			{
+				return 0;
+			}
+			float projectedFarmFoodProduction = this.PopManager.GetProjectedFarmFoodProduction(true);
+			int num = (int)(projectedFarmFoodProduction * collectAgricultureTax);
+			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
+			// IncreaseTax is a percentage bonus; a level of 20 gives a factor of 1.2.
+			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			if (this.Owner.GovernmentEffects != null)
+			{
+				num4 *= this.Owner.GovernmentEffects.Effects[4];
+			}
+			// Truncation happens twice, once on the base and once on the result: food 15.9 at 0.5
+			// tax gives 7, and 7 at a factor of 1.3 gives 9.
+			return (int)((float)num * num4);
+		}
+
+		public int GetTaxIncome(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			// Base tax is 2 per head: a population of 10 gives 20 before modifiers.
+			int num = (int)((float)this.PopManager.TotalPopulation * 2f);
+			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
+			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			if (this.Owner.GovernmentEffects != null)
+			{
+				num4 *= this.Owner.GovernmentEffects.Effects[4];
+			}
+			return (int)((float)num * num4);
+		}
+
+		public int GetSpecialTaxes(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			int num = (int)((float)this.PopManager.TotalPopulation * this.Owner.Edicts.SpecialPopulationTax);
+			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
+			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			if (this.Owner.GovernmentEffects != null)
+			{
+				num4 *= this.Owner.GovernmentEffects.Effects[4];
+			}
+			return (int)((float)num * num4);
+		}
+
+		public int GetMineIncome(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			int num = 0;
+			foreach (Facility facility in this.Facilities)
+			{
+				if (!facility.IsDamaged)
+				{
+					if (facility.Type.Has(CapabilityType.MineIncome))
+					{
+						num += facility.Type.Level(CapabilityType.MineIncome);
+					}
+				}
+			}
+			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
+			float num2 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			return (int)((float)num * num2 * incomeModifier);
+		}
+
+		public int GetResourceIncome(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			int num = 0;
+			foreach (MapResourceInstance mapResourceInstance in this.Territory.claimedResources)
+			{
+				if (mapResourceInstance.Resource.UseType == MapResource.Use.Money)
+				{
+					num += mapResourceInstance.Resource.Value;
+				}
+				if (mapResourceInstance.Resource.UseType == MapResource.Use.Network)
+				{
+					num += mapResourceInstance.Resource.Value;
+				}
+			}
+			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
+			float num2 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			return (int)((float)num * num2 * incomeModifier);
+		}
+
+		public int GetTotalIncome(bool ignoreUnrest = false)
+		{
+			if (!ignoreUnrest && !this.Unrest.CanCollectIncome())
+			{
+				return 0;
+			}
+			int num = this.GetTaxIncome(ignoreUnrest);
+			num += this.GetSpecialTaxes(ignoreUnrest);
+			num += this.GetFarmingIncome(ignoreUnrest);
+			num += this.GetMineIncome(ignoreUnrest);
+			num += this.GetResourceIncome(ignoreUnrest);
+			num += this.TradeManager.GetTotalExportValue();
+			return num + this.TradeManager.GetInternalTradeValue();
+		}
+
+		public int GetFacilityUpkeep()
+		{
+			int num = 0;
+			foreach (Facility facility in this.Facilities)
+			{
+				num += facility.Type.Upkeep;
+			}
+			return num;
+		}
+
+		public bool CanImproveTerrain(Player p)
+		{
+			if (p != this.Owner)
+			{
+				return false;
+			}
+			if (this.TurmoilTurnsLeft > 0)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		public void AddExternalImprovement(SPos pos, TerrainType.ImprovementPotential improvement)
+		{
+			// Pick the list that matches the improvement type; removing first keeps a hex from
+			// appearing twice when it is improved again.
+			List<SPos> list = (improvement.ImprovementType != TerrainImprovement.Type.Farm) ? ((improvement.ImprovementType != TerrainImprovement.Type.Road) ? this.ClearanceImprovements : this.RoadImprovements) : this.FarmImprovements;
+			list.Remove(pos);
+			TerrainType newType = improvement.GetNewType(SMap.Current.GetTerrain(pos));
+			GameWorldController.ImplementTerrainImprovement(this.Owner, pos, improvement.ImprovementType, newType);
+			list.Add(pos);
+			if (improvement.ImprovementType == TerrainImprovement.Type.Farm)
+			{
+				MyDebug.Assert(ControlMap.SettlementID(pos) == this.UniqueID || ControlMap.SettlementID(pos) == -1, "Settlements", "Creating improvement in another settlement's hex " + pos);
+				// A farm outside the owner's control extends this settlement's territory to that
+				// hex.
+				if (ControlMap.OwnerIndex(pos) != this.Owner.Index)
+				{
+					this.Territory.Add(pos);
+				}
+			}
+			if (improvement.ImprovementType == TerrainImprovement.Type.Road)
+			{
+				this.TradeManager.OnRoadAdded(pos);
+			}
+			else if (improvement.ImprovementType == TerrainImprovement.Type.Clearing)
+			{
+				this.TradeManager.OnHexCleared(pos);
+			}
+		}
+
+		public SPos GetInsideGateHex(SPos outsideGatePos)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (offsetPosition == outsideGatePos)
+				{
+					return this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				}
+			}
+			// (-1, -1) means the hex is not the outside of any gate.
+			return new SPos(-1, -1);
+		}
+
+		public SPos GetOutsideGateHex(SPos insideGatePos)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (offsetPosition == insideGatePos)
+				{
+					return this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				}
+			}
+			return new SPos(-1, -1);
+		}
+
+		public bool CanEnterFrom(SPos fromHex, SPos toHex)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (offsetPosition == toHex)
+				{
+					return toHex.IsAdjacent(fromHex);
+				}
+			}
+			return false;
+		}
+
+		public bool CanExitFrom(SPos fromHex, SPos toHex)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (offsetPosition == fromHex)
+				{
+					return fromHex.IsAdjacent(toHex);
+				}
+			}
+			return false;
+		}
+
+		public Vector3 GetGateWorldPos(SPos outsideGatePos)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (offsetPosition == outsideGatePos)
+				{
+					// Gate positions depend on the wall level, and the height is sampled from the
+					// terrain so gates sit on the ground.
+					Vector3 vector = gate.WorldPos[this.WallLevel] + this.WorldPos;
+					vector.y = HeightMapManager.GetTrueHeightAtPoint(vector.x, vector.z);
+					return vector;
+				}
+			}
+			return Vector3.zero;
+		}
+
+		public Vector3 GetGateWorldNormal(SPos outsideGatePos)
+		{
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (offsetPosition == outsideGatePos)
+				{
+					return gate.OutwardNormal[this.WallLevel];
+				}
+			}
+			return Vector3.forward;
+		}
+
+		public void PlaceOnMap(SPos pos)
+		{
+			// A road on the founding hex is removed and trade is told before the settlement claims
+			// the hex.
+			if (RoadNetwork.Map[pos])
+			{
+				GameWorldController.RemoveRoad(pos);
+				this.TradeManager.OnRoadRemoved(pos);
+			}
+			Settlement.Settlements.Add(this);
+			Settlement.IDToSettlement.Add(this.UniqueID, this);
+			this.Square = pos;
+			this.WorldPos = SMap.SquareCenterToWorld(pos);
+			this.CreateBase();
+			this.AddToMap();
+			ControlMap.SetControl(this, pos);
+			this.TradeManager.OnHexBlocked(pos);
+		}
+
+		public bool CanRecruit(Player p)
+		{
+			return this.TurmoilTurnsLeft <= 0;
+		}
+
+		internal List<SPos> GetCoveredHexes()
+		{
+			List<SPos> list = new List<SPos>(this.SettlementDescription.CoveredHexes.Count);
+			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			{
+				list.Add(this.Square.GetOffsetPosition(item.X, item.Y));
+			}
+			return list;
+		}
+
+		public void ChangeOwner(Player newOwner, bool isPackedHorde = false)
+		{
+			Settlement.ReduceSettlementCount(this.Owner);
+			Settlement.AddToSettlementCount(newOwner);
+			if (this.GarrisonStack != null && !isPackedHorde)
+			{
+				MyDebug.Assert(this.GarrisonStack.NumUnits == 0, "Settlement", "Changing owner while still has a garrison " + this.Name);
+				this.GarrisonStack.Destroy();
+			}
+			this.GarrisonStack = new UnitStack(newOwner, this.Square, this, false);
+			// The new owner starts with empty queues and a cleared terror tracker; nothing queued
+			// by the previous owner carries over.
+			this.InternalBuildQueue.Clear();
+			this.ExternalBuildQueue.Clear();
+			this.FarmImprovementQueue.Clear();
+			this.RoadImprovementQueue.Clear();
+			this.ClearanceImprovementQueue.Clear();
+			this.TerrorTracker.Clear();
+			// PreviousOwnerIndex comes from lastProperOwner, not Owner, because Owner may already
+			// hold a temporary capturer set by ChangeOwnerInExecutionPhase.
+			this.PreviousOwnerIndex = this.lastProperOwner.Index;
+			// Keep the outgoing owner so the pastoralism check below compares the new owner with
+			// the old one.
+			Player player = this.Owner;
+			this.Owner = newOwner;
+			this.lastProperOwner = newOwner;
+			if (this.Avatar != null)
+			{
+				this.RecreateAvatar();
+			}
+			// A packed horde keeps its old control map and trade state; only a real handover
+			// rewrites territory control and trade routes.
+			if (!isPackedHorde)
+			{
+				ControlMap.SetControl(this, this.Territory.Hexes);
+				this.TradeManager.OnOwnerChanged();
+			}
+			this.Unrest.SetNewOwner();
+			this.AutoManagement = AutoManageSetting.None;
+			if (newOwner.IsHuman && newOwner.Automation.AutomanageNewSettlements)
+			{
+				this.AutoManagement = AutoManageSetting.Defense;
+			}
+			this.TurnOfferred = 0;
+			// Flocks are only granted when the new owner has pastoralism, the old one lacked it,
+			// and the settlement has no flocks yet, so repeated captures never stack flocks.
+			if (newOwner.Capabilities.Has(CapabilityType.Pastoralism) && !player.Capabilities.Has(CapabilityType.Pastoralism) && this.PopManager.Flocks == 0)
+			{
+				this.PopManager.AddFlocks(2);
+			}
+		}
+
+		/// <summary>
+		/// Only Owner changes here; lastProperOwner stays, which is what CheckCaptured later uses
+		/// to detect the pending capture and hand the settlement over properly.
+		/// </summary>
+		public void ChangeOwnerInExecutionPhase(UnitStack capturingStack)
+		{
+			MyDebug.Assert(this.GarrisonStack == null, "City taken in execution phase without destroying garrison stack " + this.Name);
+			this.GarrisonStack = capturingStack;
+			this.Owner = capturingStack.Player;
+		}
+
+		/// <summary>
+		/// Returns true only when a capture has to be resolved: either Owner was switched during
+		/// execution, or CapturedBy names someone other than the proper owner.
+		/// </summary>
+		public bool CheckCaptured()
+		{
+			if (this.Owner == this.lastProperOwner && this.CapturedBy == null)
+			{
+				return false;
+			}
+			// A capture by the proper owner itself is not treated as a capture.
+			if (this.Owner == this.lastProperOwner && this.Owner == this.CapturedBy)
+			{
+				return false;
+			}
+			UnitStack unitStack = this.GarrisonStack;
+			// Owner unchanged means the capturer never occupied the town, so the empty owner
+			// garrison is discarded and a fresh stack for the capturer stands in for the capturing
+			// force.
+			if (this.Owner == this.lastProperOwner)
+			{
+				MyDebug.Assert(unitStack.NumUnits == 0, "Settlements", "Giving settlement to non occupying player, but owner stack still has units " + this.ToString());
+				unitStack.Destroy();
+				unitStack = new UnitStack(this.CapturedBy, this.Square, null, false);
+			}
+			this.GarrisonStack = null;
+			// Owner is reset to the proper owner before CaptureSettlement so the helper performs
+			// the full handover from the real previous owner.
+			this.Owner = this.lastProperOwner;
+			SettlementHelper.CaptureSettlement(this, unitStack);
+			return true;
+		}
+
+		public void AddEventEffect(EventEffectRecord eer)
+		{
+			if (eer.Effect == EventEffectType.NobleUnrest || eer.Effect == EventEffectType.PeasantUnrest)
+			{
+				// Only positive unrest events are capped; events that lower unrest are always
+				// added.
+				if (eer.Parameter > 0f)
+				{
+					float maxEventUnrestAllowed = Difficulty.GetMaxEventUnrestAllowed(this.Owner.IsHuman);
+					SettlementHelper.RemoveEventEffectsIfTooHigh(this, eer, maxEventUnrestAllowed);
+				}
+			}
+			this.EventEffects.Add(eer);
+			switch (eer.Effect)
+			{
+			default:
+				return;
+			case EventEffectType.GrainProduction:
+			case EventEffectType.PeasantUnrest:
+			case EventEffectType.NobleUnrest:
+				break;
+			}
+			this.Unrest.UpdateForEvents(true);
+		}
+
+		public override string ToString()
+		{
+			return this.Name + " " + this.Owner.Faction.FullName + " Pop " + this.PopManager.TotalPopulation;
+		}
+
+		/// <summary>
+		/// Sync checksum for multiplayer. It uses counts and indices rather than list contents, so
+		/// any new state that must match across clients has to be included here in the same order
+		/// on every machine.
+		/// </summary>
+		public uint GetCRC()
+		{
+			CRC32 crc = new CRC32();
+			crc.Include(this.WallLevel);
+			crc.Include(this.Facilities.Count);
+			crc.Include(this.FarmImprovements.Count);
+			crc.Include(this.RoadImprovements.Count);
+			crc.Include(this.ClearanceImprovements.Count);
+			crc.Include(this.Territory.hexes.Count);
+			crc.Include(this.Territory.claimedResources.Count);
+			crc.Include(this.Owner.Index);
+			crc.Include(this.Founder.Index);
+			crc.Include(this.Square.X);
+			crc.Include(this.Square.Y);
+			return crc.CRC;
+		}
+
+		/// <summary>
+		/// Queue order matters: the same items in a different queue order give a different
+		/// checksum.
+		/// </summary>
+		public uint GetProductionQueueCRC()
+		{
+			CRC32 crc = new CRC32();
+			for (int i = 0; i < this.InternalBuildQueue.Items.Count; i++)
+			{
+				crc.Include(this.InternalBuildQueue.Items[i].GetCRC());
+			}
+			for (int j = 0; j < this.FarmImprovementQueue.Items.Count; j++)
+			{
+				crc.Include(this.FarmImprovementQueue.Items[j].GetCRC());
+			}
+			for (int k = 0; k < this.RoadImprovementQueue.Items.Count; k++)
+			{
+				crc.Include(this.RoadImprovementQueue.Items[k].GetCRC());
+			}
+			for (int l = 0; l < this.ClearanceImprovementQueue.Items.Count; l++)
+			{
+				crc.Include(this.ClearanceImprovementQueue.Items[l].GetCRC());
+			}
+			for (int m = 0; m < this.ExternalBuildQueue.Items.Count; m++)
+			{
+				crc.Include(this.ExternalBuildQueue.Items[m].GetCRC());
+			}
+			return crc.CRC;
+		}
+
+		public static void SaveGame(SavedGame sg)
+		{
+			sg.Settlements = Settlement.Settlements;
+			sg.TotalSettlementsCreated = Settlement.totalSettlementsCreated;
+		}
+
+		public static bool LoadGame(SavedGame sg)
+		{
+			Settlement.Settlements = sg.Settlements;
+			Settlement.totalSettlementsCreated = sg.TotalSettlementsCreated;
+			// Older saves can hold a counter lower than the number of settlements; raising it to
+			// at least the list count keeps new default names and legacy IDs from repeating
+			// existing ones.
+			if (Settlement.totalSettlementsCreated < Settlement.Settlements.Count)
+			{
+				Settlement.totalSettlementsCreated = Settlement.Settlements.Count;
+			}
+			Settlement.IDToSettlement.Clear();
+			Settlement.Map.InitForNewMap();
+			Settlement.OuterGates.InitForNewMap();
+			Settlement.ExternalBuildingMap.InitForNewMap();
+			foreach (Settlement settlement in Settlement.Settlements)
+			{
+				// OnGameLoaded must run first because it restores Founder and Owner, which
+				// CreateBase, ControlMap.SetControl and the count rebuild rely on.
+				settlement.OnGameLoaded(sg);
+				settlement.CreateBase();
+				Settlement.IDToSettlement.Add(settlement.UniqueID, settlement);
+				settlement.AddToMap();
+				foreach (SPos pos in settlement.Territory.hexes)
+				{
+					ControlMap.SetControl(settlement, pos);
+				}
+				foreach (Facility facility in settlement.Facilities)
+				{
+					if (facility.ExtBuilding != null)
+					{
+						Settlement.ExternalBuildingMap.AddItem(facility, facility.ExtBuilding.Square);
+					}
+				}
+			}
+			// Counts are rebuilt from the loaded list rather than saved, so they always match
+			// current ownership after a load.
+			Settlement.InitSettlementCounts();
+			return true;
+		}
+
+		internal void OnGameLoaded(SavedGame sg)
+		{
+			this._founder = sg.Players[this._founderIndex];
+			this._owner = sg.Players[this._ownerIndex];
+			this.lastProperOwner = this._owner;
+			if (this.Architecture == null)
+			{
+				this.Architecture = this.Founder.Faction.Architecture;
+			}
+			if (this.WallHitPoints == 0)
+			{
+				this.SetMinWallHitPoints();
+			}
+			if (this.EventEffects == null)
+			{
+				this.EventEffects = new List<EventEffectRecord>();
+			}
+			if (this.TerrorTracker == null)
+			{
+				this.TerrorTracker = new TerrorTracker();
+			}
+			this.PopManager.OnGameLoaded();
+			this.Unrest.OnGameLoaded();
+			this.TradeManager.OnGameLoaded();
+		}
+
+		public void RepairAll()
+		{
+			this.RepairWallSections(999);
+		}
+
+		internal static Settlement FindFromName(string s)
+		{
+			return Settlement.Settlements.Find((Settlement x) => x.Name == s);
+		}
+
+		internal static Settlement FindFromID(int id, bool failQuietly = false)
+		{
+			Settlement result = null;
+			if (Settlement.IDToSettlement.TryGetValue(id, out result))
+			{
+				return result;
+			}
+			return null;
+		}
+
+		internal static Settlement GetSettlementAt(SPos pos)
+		{
+			return Settlement.Map.Get(pos);
+		}
+
+		internal static void StartTurnUpdateForAll()
+		{
+			// Iterates a copy because AttemptDestroySettlement can remove settlements from the
+			// static list during the loop.
+			List<Settlement> list = new List<Settlement>(Settlement.Settlements);
+			foreach (Settlement settlement in list)
+			{
+				settlement.CapturedBy = null;
+				settlement.EventEffects.RemoveAll((EventEffectRecord x) => x.IsExpired());
+				// Expired event effects are dropped first so the labor and unrest updates below
+				// ignore them.
+				if (GameController.IsMultiPlayer)
+				{
+					// In multiplayer the labor allocation is always recomputed at turn start so
+					// every client works from the same figures.
+					settlement.PopManager.MarkLaborAllocationInvalid();
+				}
+				settlement.PopManager.EnsureLaborAllocationUpToDate();
+				if (!settlement.Owner.StateFrozen)
+				{
+					short[] laborAllocation = settlement.PopManager.GetLaborAllocation();
+					settlement.Unrest.RememberLabourForTurn();
+					if (settlement.TurmoilTurnsLeft == 0)
+					{
+						// Labor allocation indices used here: 7 internal build, 6 external build,
+						// 3 farms, 5 roads, 4 clearing. Queues advance only outside turmoil.
+						settlement.InternalBuildQueue.Update((int)laborAllocation[7]);
+						settlement.ExternalBuildQueue.Update((int)laborAllocation[6]);
+						settlement.FarmImprovementQueue.Update((int)laborAllocation[3]);
+						settlement.RoadImprovementQueue.Update((int)laborAllocation[5]);
+						settlement.ClearanceImprovementQueue.Update((int)laborAllocation[4]);
+					}
+					settlement.PopManager.TurnUpdate();
+					if (settlement.TerrorTracker.Update(settlement) && settlement.GarrisonStack != null && settlement.GarrisonStack.Avatar != null)
+					{
+						settlement.GarrisonStack.Avatar.SetTerrorLevel(settlement.TerrorTracker.GetTerrorLevel());
+					}
+					if (settlement.TurmoilTurnsLeft == 0)
+					{
+						settlement.RepairWallSections(2);
+						settlement.EnsureDestroyedPartsShownInAvatar();
+						settlement.RepairDamagedBuildings();
+					}
+				}
+				// Destruction takes two turn starts: StartDestroying becomes Destroy on one turn,
+				// and the settlement is destroyed on the next.
+				if (settlement.CaptureAction == SettlementCaptureAction.Destroy)
+				{
+					SettlementHelper.AttemptDestroySettlement(settlement, settlement.GarrisonStack);
+				}
+				else if (settlement.CaptureAction == SettlementCaptureAction.StartDestroying)
+				{
+					settlement.CaptureAction = SettlementCaptureAction.Destroy;
+				}
+				else if (settlement.TurmoilTurnsLeft > 0 && settlement.CaptureAction != SettlementCaptureAction.Undecided)
+				{
+					settlement.TurmoilTurnsLeft--;
+				}
+			}
+			// Unrest is updated for all settlements after every settlement has been processed,
+			// then the tab glow is refreshed from the new state.
+			UnrestManager.UpdateAll();
+			foreach (Settlement settlement2 in Settlement.Settlements)
+			{
+				settlement2.UpdateUnrestDisplay();
+			}
+		}
+
+		public static IEnumerable<Settlement> OfPlayer(Player p)
+		{
+			foreach (Settlement set in Settlement.Settlements)
+			{
+				if (set.Owner == p)
+				{
+					yield return set;
+				}
+			}
+			yield break;
+		}
+
+		public static void ClearForNewGame()
+		{
+			foreach (Settlement settlement in Settlement.Settlements)
+			{
+				if (settlement.Avatar != null)
+				{
+					settlement.Avatar.Destroy(false);
+				}
+				foreach (Facility facility in settlement.Facilities)
+				{
+					if (facility.ExtBuilding != null && facility.ExtBuilding.HasAvatar)
+					{
+						facility.ExtBuilding.ReleaseAvatar();
+					}
+				}
+			}
+			Settlement.Settlements.Clear();
+			Settlement.Map.InitForNewMap();
+			Settlement.OuterGates.InitForNewMap();
+			Settlement.ExternalBuildingMap.InitForNewMap();
+			Settlement.IDToSettlement.Clear();
+			Settlement.totalSettlementsCreated = 0;
+			Settlement.settlementCounts = new List<int>();
+		}
+
+		public static void RemoveSettlementFromMapAndLists(Settlement set)
+		{
+			Settlement.Settlements.Remove(set);
+			Settlement.IDToSettlement.Remove(set.UniqueID);
+			List<SPos> coveredHexes = set.GetCoveredHexes();
+			foreach (SPos item in coveredHexes)
+			{
+				Settlement.Map.RemoveItem(set, item);
+			}
+			foreach (SettlementDescription.Gate gate in set.SettlementDescription.Gates)
+			{
+				SPos outsidePosition = gate.GetOutsidePosition(set.Square);
+				Settlement.OuterGates[outsidePosition] = false;
+			}
+		}
+
+		public static int NumSettlements(Player p)
+		{
+			if (p.Index >= Settlement.settlementCounts.Count)
+			{
+				return 0;
+			}
+			return Settlement.settlementCounts[p.Index];
+		}
+
+		/// <summary>
+		/// Sorts by founding turn, then UniqueID, so every multiplayer client iterates settlements
+		/// in the same order. Insertion sort suits a list that is already almost in order.
+		/// </summary>
+		public static void MakeSettlementsConsistentlyOrdered()
+		{
+			Comparison<Settlement> comparison = delegate(Settlement x, Settlement y)
+			{
+				if (x.FoundationTurn < y.FoundationTurn)
+				{
+					return -1;
+				}
+				if (x.FoundationTurn > y.FoundationTurn)
+				{
+					return 1;
+				}
+				if (x.UniqueID < y.UniqueID)
+				{
+					return -1;
+				}
+				return (x.UniqueID <= y.UniqueID) ? 0 : 1;
+			};
+			Cydato.Utils.InsertionSort<Settlement>(Settlement.Settlements, comparison);
+		}
+
+		private void CreateBase()
+		{
+			SettlementDescription.BaseSpec baseSpec = null;
+			if (this.HasMoat)
+			{
+				baseSpec = this.SettlementDescription.GetMoatBase(this.WallLevel);
+				if (baseSpec == null)
+				{
+					MyDebug.Warning("Trying to create a moat base for settlement level for which it is not allowed");
+					baseSpec = this.SettlementDescription.GetFlatBase(this.WallLevel);
+				}
+			}
+			else
+			{
+				baseSpec = this.SettlementDescription.GetFlatBase(this.WallLevel);
+			}
+			if (this.Base != null)
+			{
+				this.RemoveBase();
+			}
+			// The base is offset from the square's corner by (32, 27.712812); 27.712812 is
+			// 32·√3/2, half the height of a hex with 32-unit sides. WorldPos is then taken from
+			// the placed mesh.
+			Vector3 worldPos = SMap.SquareToWorld(this.Square);
+			worldPos.x += 32f;
+			worldPos.z += 27.712812f;
+			this.Base = new EmbeddedMesh(baseSpec, new Vector2(worldPos.x, worldPos.z));
+			GameWorldController.AddEmbeddedMesh(this.Base);
+			this.WorldPos = this.Base.WorldPos;
+			if (this.Avatar != null)
+			{
+				this.Base.SetVisible(true);
+			}
+		}
+
+		private void RemoveBase()
+		{
+			if (this.Base == null)
+			{
+				return;
+			}
+			GameWorldController.RemoveEmbeddedMesh(this.Base);
+			this.Base.Destroy();
+			this.Base = null;
+		}
+
+		private void UpgradeSettement(BuildingType bt)
+		{
+			Facility facility = this.Facilities.Find((Facility x) => x.Type.VirtualBuilding == BuildingType.VirtualBuildingType.CityLevel);
+			if (facility == null)
+			{
+				MyDebug.Error("Settlements", "No city building to upgrade when adding " + bt.ID);
+				return;
+			}
+			SettlementDescription settlementDescription = this.SettlementDescription;
+			SettlementDescription settlementDescription2 = (settlementDescription.NextLevelName != null) ? SettlementDescription.FindFromID(settlementDescription.NextLevelName) : null;
+			if (settlementDescription2 == null)
+			{
+				MyDebug.Error("Settlements", "No upgrade path for settlement " + settlementDescription.ID);
+				return;
+			}
+			BuildingType buildingType = null;
+			foreach (BuildingType buildingType2 in BuildingType.Types.Values)
+			{
+				if (buildingType2.UpgradeTo == facility.Type)
+				{
+					buildingType = buildingType2;
+					facility.UpgradeToType(buildingType2);
+					break;
+				}
+			}
+			// Gate road networks are captured before the description changes, because the new
+			// description can move gates; they are used afterwards to reconnect the new gates.
+			RoadNetwork[] array = new RoadNetwork[this.SettlementDescription.Gates.Count];
+			for (int num = 0; num < this.SettlementDescription.Gates.Count; num++)
+			{
+				array[num] = RoadNetwork.Map.Get(this.SettlementDescription.Gates[num].GetOutsidePosition(this.Square));
+			}
+			this.DamagedWallSections.Clear();
+			// The old footprint has to leave the map while the old description is still set,
+			// otherwise the wrong hexes would be removed.
+			this.RemoveFromMap();
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(buildingType);
+			this.SettlementDescription = settlementDescription2;
+			// Slots are reassigned from scratch for the new layout, so existing buildings can move
+			// to different, randomly chosen slots of enough size.
+			this.SlotUsage = new Facility[settlementDescription2.GetSlotProxies().Count];
+			foreach (Facility facility2 in this.Facilities)
+			{
+				if (facility2.SlotIndex != -1)
+				{
+					int slotForBuildingType = this.GetSlotForBuildingType(facility2.Type);
+					MyDebug.Assert(slotForBuildingType != -1, "Unable to find slot for facility after upgrading settlement " + facility2.Type.ID);
+					facility2.SlotIndex = slotForBuildingType;
+					if (slotForBuildingType != -1)
+					{
+						this.SlotUsage[slotForBuildingType] = facility2;
+					}
+				}
+			}
+			if (this.Base != null)
+			{
+				this.RemoveBase();
+				this.CreateBase();
+			}
+			if (this.Avatar != null)
+			{
+				this.RecreateAvatar();
+			}
+			// The bigger footprint is registered before stacks are moved and land is cleared, so
+			// those helpers see the new covered hexes.
+			this.AddToMap();
+			SettlementHelper.AdjustStacksAfterSettlementExpansion(this);
+			SettlementHelper.ClearLandAroundSettlement(this);
+			List<SPos> coveredHexes = this.GetCoveredHexes();
+			List<SPos> list = new List<SPos>();
+			foreach (SPos spos in coveredHexes)
+			{
+				if (RoadNetwork.Map[spos])
+				{
+					this.RoadImprovements.Remove(spos);
+					GameWorldController.RemoveRoad(spos);
+					list.Add(spos);
+				}
+				BuildingQueue.QueueItem queueItem = this.RoadImprovementQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Road && x.Pos == spos);
+				if (queueItem != null)
+				{
+					this.RoadImprovementQueue.Remove(queueItem, false);
+				}
+				BuildingQueue.QueueItem queueItem2 = this.ExternalBuildQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Building && x.Pos == spos);
+				if (queueItem2 != null)
+				{
+					this.ExternalBuildQueue.Remove(queueItem2, true);
+				}
+			}
+			for (int i = 0; i < array.Length; i++)
+			{
+				if (array[i] != null)
+				{
+					SPos outsidePosition = this.SettlementDescription.Gates[i].GetOutsidePosition(this.Square);
+					if (!RoadNetwork.Map[outsidePosition])
+					{
+						this.AttemptToConnectGateToRoadNetwork(outsidePosition, array[i]);
+					}
+				}
+			}
+			foreach (SPos hex in coveredHexes)
+			{
+				this.TradeManager.OnHexBlocked(hex);
+			}
+			// Trade is told about removed roads only after every covered hex is blocked and the
+			// gates are reconnected.
+			foreach (SPos hex2 in list)
+			{
+				this.TradeManager.OnRoadRemoved(hex2);
+			}
+		}
+
+		private void AttemptToConnectGateToRoadNetwork(SPos newGatePos, RoadNetwork roadNetwork)
+		{
+			TerrainType terrain = SMap.Current.GetTerrain(newGatePos);
+			if (!terrain.AllowRoad)
+			{
+				return;
+			}
+			if (RoadNetwork.HexAdjacentToAny(newGatePos))
+			{
+				this.AddExternalImprovement(newGatePos, TerrainType.ImprovementPotential.RoadImprovement);
+				return;
+			}
+		}
+
+		private int GetSlotForBuildingType(BuildingType bt)
+		{
+			int num = -1;
+			if (bt.PalaceSlot)
+			{
+				num = this.SettlementDescription.GetPalaceSlotIndex();
+			}
+			else if (bt.TempleSlot)
+			{
+				num = this.SettlementDescription.GetTempleSlotIndex();
+			}
+			else
+			{
+				// Counts only ordinary slots; the palace and temple slots are outside
+				// NumSlotBuildingsAllowed.
+				MyDebug.Assert(this.NumSlotBuildings < this.SettlementDescription.NumSlotBuildingsAllowed, "Game", "Adding a building " + bt.ID + " when all slots in use at " + this.Name);
+				List<ProxyRef> slotProxies = this.SettlementDescription.GetSlotProxies();
+				List<int> list = new List<int>();
+				for (int i = 0; i < slotProxies.Count; i++)
+				{
+					if (this.SlotUsage[i] == null)
+					{
+						BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)slotProxies[i].Description;
+						if (!buildingSlotProxy.SpecialPalace && !buildingSlotProxy.SpecialTemple)
+						{
+							if (buildingSlotProxy.Level >= bt.SlotSize)
+							{
+								list.Add(i);
+							}
+						}
+					}
+				}
+				if (list.Count == 0)
+				{
+					MyDebug.Error("Game", "Trying to add building type " + bt.ID + " where no available slots in " + this.Name);
+					return -1;
+				}
+				if (list.Count == 1)
+				{
+					num = list[0];
+				}
+				else
+				{
+					// The slot is picked with the shared game random, so this must run in the same
+					// order on all multiplayer clients.
+					num = list[GameController.GameRandom.RangeEx(0, list.Count - 1)];
+				}
+			}
+			return num;
+		}
+
+		/// <summary>
+		/// Rebuilt from every undamaged facility each time, so damage and repair take effect with
+		/// no separate bookkeeping.
+		/// </summary>
+		private void RebuiltCapabilityList()
+		{
+			this.Capabilities.Clear();
+			foreach (Facility facility in this.Facilities)
+			{
+				if (!facility.IsDamaged)
+				{
+					this.Capabilities.AddList(facility.Type.Capabilities);
+				}
+			}
+		}
+
+		private void NotifyChangedCapabilities(BuildingType bt)
+		{
+			bool flag = false;
+			bool flag2 = false;
+			bool flag3 = false;
+			bool flag4 = false;
+			bool flag5 = false;
+			foreach (Capability capability in bt.Capabilities)
+			{
+				CapabilityType ability = capability.Ability;
+				if (ability == CapabilityType.TradeDistance || ability == CapabilityType.WaterTradeDistance || ability == CapabilityType.TradeLevel || ability == CapabilityType.OnwardTrade)
+				{
+					flag = true;
+				}
+				if (TradeItem.ProductionCapabilities.Contains(ability))
+				{
+					flag3 = true;
+				}
+				if (ability == CapabilityType.IncreaseInternalTrade)
+				{
+					flag2 = true;
+				}
+				if (ability == CapabilityType.PeasantHappiness || ability == CapabilityType.PeasantUnrest || ability == CapabilityType.SuppressPeasants || ability == CapabilityType.SuppressNobles || ability == CapabilityType.NobleUnrest || ability == CapabilityType.NobleHappiness)
+				{
+					flag4 = true;
+				}
+				if (ability == CapabilityType.MaxPopulation)
+				{
+					flag5 = true;
+				}
+			}
+			// A change that calls CheckCapabilities skips OnItemsSuppliedChanged, but supplied
+			// goods for unrest are still updated below.
+			if (flag)
+			{
+				this.TradeManager.CheckCapabilities();
+			}
+			else if (flag3)
+			{
+				this.TradeManager.OnItemsSuppliedChanged();
+			}
+			if (flag2)
+			{
+				this.TradeManager.InvalidateInternalTrade();
+			}
+			if (flag4)
+			{
+				this.Unrest.UpdateBuildingEffects();
+			}
+			if (flag3)
+			{
+				this.Unrest.UpdateSuppliedGoods();
+			}
+			if (flag5)
+			{
+				this.PopManager.NotifyMaxPopulationChanged();
+			}
+		}
+
+		private void AddToMap()
+		{
+			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(item.X, item.Y);
+				Settlement.Map.AddItem(this, offsetPosition);
+			}
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition2 = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				Settlement.OuterGates.SetItemAt(offsetPosition2);
+			}
+		}
+
+		private void RemoveFromMap()
+		{
+			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			{
+				SPos offsetPosition = this.Square.GetOffsetPosition(item.X, item.Y);
+				Settlement.Map.RemoveItem(this, offsetPosition);
+			}
+			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
+			{
+				SPos offsetPosition2 = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				Settlement.OuterGates.AllItemsRemovedAt(offsetPosition2);
+			}
+		}
+
+		internal void RecreateAvatar()
+		{
+			if (this.Avatar != null)
+			{
+				this.Avatar.Destroy(false);
+				this.Avatar = null;
+			}
+			this.CreateAvatar();
+		}
+
+		/// <summary>
+		/// Repairs up to numToRepair sections: plain wall pieces in the first pass, any piece type
+		/// in the second. Two damaged towers and one wall with a count of 2 repairs the wall, then
+		/// one tower.
+		/// </summary>
+		private void RepairWallSections(int numToRepair = 2)
+		{
+			if (this.DamagedWallSections.Count == 0)
+			{
+				return;
+			}
+			if (numToRepair > this.DamagedWallSections.Count)
+			{
+				numToRepair = this.DamagedWallSections.Count;
+			}
+			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
+			// Indices are collected and removed after each pass because removing inside the
+			// foreach would break the enumeration.
+			for (int num = 0; num < 2 && numToRepair > 0; num++)
+			{
+				List<int> list = new List<int>();
+				foreach (int item in this.DamagedWallSections)
+				{
+					WallProxy wallProxy = (WallProxy)wallProxies[item].Description;
+					if (num != 0 || wallProxy.PieceType == WallProxy.WallPieceType.Wall)
+					{
+						list.Add(item);
+						if (this.Avatar != null)
+						{
+							this.Avatar.SetWallPartDestroyed(item, false);
+						}
+						numToRepair--;
+						if (numToRepair == 0)
+						{
+							break;
+						}
+					}
+				}
+				foreach (int item2 in list)
+				{
+					this.DamagedWallSections.Remove(item2);
+				}
+			}
+		}
+
+		private void EnsureDestroyedPartsShownInAvatar()
+		{
+			if (this.DamagedWallSections.Count == 0 || this.Avatar == null)
+			{
+				return;
+			}
+			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
+			foreach (int index in this.DamagedWallSections)
+			{
+				WallProxy wallProxy = (WallProxy)wallProxies[index].Description;
+				if (this.Avatar != null)
+				{
+					this.Avatar.SetWallPartDestroyed(index, true);
+				}
+			}
+		}
+
+		/// <summary>
+		/// At most one damaged building is repaired per turn.
+		/// </summary>
+		private void RepairDamagedBuildings()
+		{
+			int num = 1;
+			foreach (Facility facility in this.Facilities)
+			{
+				if (facility.IsDamaged)
+				{
+					this.RepairBuilding(facility);
+					num--;
+					if (num == 0)
+					{
+						break;
+					}
+				}
+			}
+		}
+
+		private void AddVirtualBuilding(BuildingType bt)
+		{
+			if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.CityUpgrade)
+			{
+				this.UpgradeSettement(bt);
+				return;
+			}
+			if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.TownToHorde)
+			{
+				HordeSettlement.ConvertToHordeSettlement(this, null);
+				return;
+			}
+			Facility facility = new Facility(bt, this, this.Owner, -1);
+			this.Facilities.Add(facility);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+			if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.Wall)
+			{
+				if (this.Owner.Capabilities.Has(CapabilityType.WallConstruction))
+				{
+					// With WallConstruction the wall tech level is raised before SetWallLevel so
+					// the hit points it computes use the better tech.
+					this.WallTechLevel = 1;
+				}
+				// BuildingLevel is zero-based while wall level 0 means no wall, so building level
+				// 0 gives wall level 1.
+				this.SetWallLevel(bt.BuildingLevel + 1);
+			}
+			else if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.Tower)
+			{
+				this.SetTowerUpgradeLevel(bt.BuildingLevel + 1);
+			}
+		}
+
+		private void UpgradeVirtualBuilding(Facility toUpgrade, BuildingType bt)
+		{
+			toUpgrade.UpgradeToType(bt);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(bt);
+			if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.Wall)
+			{
+				this.SetWallLevel(bt.BuildingLevel + 1);
+			}
+			else if (bt.VirtualBuilding == BuildingType.VirtualBuildingType.Tower)
+			{
+				this.SetTowerUpgradeLevel(bt.BuildingLevel + 1);
+			}
+		}
+
+		private void DestroyVirtualBuilding(Facility fac)
+		{
+			this.Facilities.Remove(fac);
+			this.RebuiltCapabilityList();
+			this.NotifyChangedCapabilities(fac.Type);
+			BuildingType type = fac.Type;
+			if (type.VirtualBuilding == BuildingType.VirtualBuildingType.Wall)
+			{
+				this.SetWallLevel(0);
+			}
+			else if (type.VirtualBuilding == BuildingType.VirtualBuildingType.Tower)
+			{
+				this.SetTowerUpgradeLevel(0);
+			}
+		}
+
+		/// <summary>
+		/// Hit points are the weakest plain wall piece at the current level, tech, tower level and
+		/// architecture. No wall means 0; if no piece matches, the value stays int.MaxValue.
+		/// </summary>
+		private void SetMinWallHitPoints()
+		{
+			if (this.WallLevel == 0)
+			{
+				this.WallHitPoints = 0;
+				return;
+			}
+			int num = int.MaxValue;
+			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
+			if (wallProxies != null)
+			{
+				foreach (ProxyRef proxyRef in wallProxies)
+				{
+					WallProxy wallProxy = (WallProxy)proxyRef.Description;
+					WallProxy.ReplacementInfo levelReplacement = wallProxy.GetLevelReplacement(this.WallLevel, this.WallTechLevel, this.TowerUpgradeLevel, this.Architecture);
+					if (levelReplacement != null)
+					{
+						if (levelReplacement.HitPoints < num)
+						{
+							if (levelReplacement.WallType == WallProxy.WallPieceType.Wall)
+							{
+								num = levelReplacement.HitPoints;
+							}
+						}
+					}
+				}
+			}
+			this.WallHitPoints = num;
+		}
+
+		/// <summary>
+		/// Grows the list as needed so any player index can be counted.
+		/// </summary>
+		private static void AddToSettlementCount(Player p)
+		{
+			while (p.Index >= Settlement.settlementCounts.Count)
+			{
+				Settlement.settlementCounts.Add(0);
+			}
+			Settlement.settlementCounts[p.Index]++;
+		}
+
+		/// <summary>
+		/// Never drops below zero; a reduction with nothing to reduce is logged and ignored.
+		/// </summary>
+		private static void ReduceSettlementCount(Player p)
+		{
+			if (p.Index >= Settlement.settlementCounts.Count || Settlement.settlementCounts[p.Index] <= 0)
+			{
+				MyDebug.Error("Settlements", "Reducing settlement count when it doesn't have any " + p.ToString());
+				return;
+			}
+			Settlement.settlementCounts[p.Index]--;
+		}
+
+		private static void InitSettlementCounts()
+		{
+			Settlement.settlementCounts = new List<int>(Player.Players.Count);
+			for (int i = 0; i < Player.Players.Count; i++)
+			{
+				Settlement.settlementCounts.Add(0);
+			}
+			foreach (Settlement settlement in Settlement.Settlements)
+			{
+				Settlement.settlementCounts[settlement.Owner.Index]++;
+			}
+		}
+
+		public static Settlement PlaceTestSettlement(string descriptionName, Player p, SPos square, bool tiledRoof, int wallLevel, int wallTechLevel, int towerUpgradeLevel, ArchitecturalStyle architecture)
+		{
+			SettlementDescription settlementDescription = SettlementDescription.FindFromID(descriptionName);
+			if (settlementDescription == null)
+			{
+				MyDebug.Warning("Unable to find settlement description " + descriptionName);
+				return null;
+			}
+			foreach (SPos spos in settlementDescription.CoveredHexes)
+			{
+				SPos offsetPosition = square.GetOffsetPosition(spos.X, spos.Y);
+				if (Settlement.Map[offsetPosition])
+				{
+					return null;
+				}
+			}
+			Player player = p;
+			Settlement settlement = new Settlement(settlementDescription, square, player, architecture);
+			settlement.SetWallTechLevel(wallTechLevel);
+			settlement.SetWallLevel(wallLevel);
+			settlement.SetTowerUpgradeLevel(towerUpgradeLevel);
+			settlement.SetMoat(false);
+			if (tiledRoof)
+			{
+				settlement.VisualCapabilities.Add(new Capability(CapabilityType.RoofTiles, 1));
+			}
+			// Description IDs pick the city level: Chinese Town is 0, Chinese City is 1, anything
+			// else is 2.
+			int level = (settlementDescription.ID == "Chinese Town") ? 0 : ((settlementDescription.ID == "Chinese City") ? 1 : 2);
+			BuildingType virtualType = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.CityLevel, level);
+			settlement.AddBuilding(virtualType);
+			if (wallLevel > 0)
+			{
+				BuildingType virtualType2 = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Wall, wallLevel - 1);
+				settlement.AddBuilding(virtualType2);
+				if (towerUpgradeLevel > 0)
+				{
+					BuildingType virtualType3 = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Tower, towerUpgradeLevel - 1);
+					settlement.AddBuilding(virtualType3);
+				}
+			}
+			SettlementHelper.SetInitialTerritory(settlement);
+			SettlementHelper.ClearLandAroundSettlement(settlement);
+			settlement.PopManager.UpdateFoodProductionHexes();
+			settlement.PopManager.AllocateLabour();
+			TradeManager.CheckNewIncomingLandRoutes(settlement);
+			return settlement;
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace Newtonsoft.Json
+{
+	/// <summary>
+	/// AllowNonPublicDefaultConstructor lets a non-public parameterless constructor be used.
+	/// </summary>
+	public enum ConstructorHandling
+	{
+		Default,
+		AllowNonPublicDefaultConstructor
+	}
+}
