@@ -938,17 +938,15 @@ class CreateHUD
             // No controls on these
             default:
             case Screen.None:
-            case Screen.MainMenu:
-            case Screen.ChooseMPOrSP:
-            case Screen.ChooseScenario:
+            case Screen.FE_MainMenu:
+            case Screen.FE_GameTypeSelect:
+            case Screen.FE_ScenarioEntry:
             case Screen.MapEditor:
-            case Screen.GameSettingsSetup:
-            case Screen.CompetitiveMP_CheckRoom:
-            case Screen.CompetitiveMP_CreateGame:
-            case Screen.SaveAndLoad:
-            case Screen.Credits:
-            case Screen.CoopMP_CheckRoom:
-            case Screen.CoopMP_CreateGame:
+            case Screen.FE_CustomMapSetup:
+            case Screen.FE_MPGameList:
+            case Screen.FE_MPLobbyScreen:
+            case Screen.FE_Loading:
+            case Screen.FE_Credits:
                 endTurnPanel.SetActive(false);
                 topLeftPanel.SetActive(false);
                 topLeftPanelBG.SetActive(false);

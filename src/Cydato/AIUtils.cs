@@ -32,7 +32,7 @@ namespace Cydato
             return bestItem;
         }
 
-        public static T FindBestMin<T>(IEnumerable<T> data, AIUtils.PriorityDelegate<T> func)
+        public static T FindBestMin<T>(this IEnumerable<T> data, AIUtils.PriorityDelegate<T> func)
             where T : class
         {
             T bestItem = null;

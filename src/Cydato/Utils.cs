@@ -228,7 +228,7 @@ namespace Cydato
 				// Each item is tested only against the first element of each group, so func must
 				// treat all members of a group alike for the grouping to be stable. Groups and
 				// their items keep input order.
-				Predicate<List<T>> listPred = (x => (func.Invoke(x[0], invar)));
+				System.Predicate<List<T>> listPred = (x => (func.Invoke(x[0], invar)));
 
                 List<T> l = toReturn.Find(listPred);
 

@@ -5,11 +5,19 @@ using System;
 
 namespace UnityEngine
 {
-	/// <summary>The engine's log: writes to standard output.</summary>
+	/// <summary>The engine's log: writes to standard output and hands each message to Application's log callback.</summary>
 	public static class Debug
 	{
-		public static void Log(object message) { Console.WriteLine(message); }
-		public static void LogWarning(object message) { Console.WriteLine("Warning: " + message); }
-		public static void LogError(object message) { Console.WriteLine("Error: " + message); }
+		public static void Log(object message) { Write(message, LogType.Log, ""); }
+		public static void LogWarning(object message) { Write(message, LogType.Warning, "Warning: "); }
+		public static void LogError(object message) { Write(message, LogType.Error, "Error: "); }
+		public static void LogException(Exception exception) { Write(exception, LogType.Exception, "Exception: "); }
+
+		static void Write(object message, LogType type, string prefix)
+		{
+			string text = message == null ? "Null" : message.ToString();
+			Console.WriteLine(prefix + text);
+			Application.Log(text, type == LogType.Exception ? ((Exception)message).StackTrace ?? "" : "", type);
+		}
 	}
 }

@@ -711,7 +711,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
             // reli is half the camera's forward depth to the settlement, negated and less 10,
             // floored at 0. For a forward y of -100 that gives 40.
             float reli = Mathf.Max(-flatforward.y*0.5f - 10 , 0);
-            ox.ClampMax(reli);
+            Utils.ClampMax(ref ox, reli);
 
             if (icon.Alpha == 0)
             {

@@ -2,8 +2,6 @@ using System;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Multiplayer;
-using Irrelevant.Assets.Scripts.Savegame;
-using Irrelevant.Assets.Scripts.Storage;
 using Irrelevant.Assets.Scripts.Steamwork.NET;
 using Steamworks;
 using UnityEngine;
@@ -351,10 +349,14 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
 
            /// <summary>
-           /// Body is empty, so the Cmd handlers below are not wired to any console here.
+           /// Wires the Cmd handlers below to the debug console.
            /// </summary>
            public static void RegisterCommands()
         {
+            CommandManager.AddCommand("UnlockAchievement", "Unlock an achievement\nUsage UnlockAchievement id", CmdUnlockAchievement);
+            CommandManager.AddCommand("ClearAchievement", "Clear an achievement\nUsage ClearAchievement id", CmdClearAchievement);
+            CommandManager.AddCommand("ResetStatsAndAchievements", "Reset all stats and achievements", CmdResetStatsAndAchievements);
+            CommandManager.AddCommand("SetStat", "Set a stat\nUsage SetStat statName value", CmdSetStat);
         }
 
         /// <summary>

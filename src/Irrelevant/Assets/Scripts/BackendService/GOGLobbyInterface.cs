@@ -340,6 +340,22 @@ namespace Irrelevant.Assets.Scripts.BackendService
             return id.GalaxyID.ToUint64().ToString();
         }
 
+        public bool TryParseUserID(string str, out UserID id)
+        {
+            ulong raw;
+            bool parsed = ulong.TryParse(str, out raw);
+            id = new UserID(new GalaxyID(raw));
+            return parsed;
+        }
+
+        public int GetLobbyChatEntry(LobbyID lobby, int chatID, out UserID msgSender, byte[] chatReadBuffer, uint messageLength)
+        {
+            GalaxyID sender = new GalaxyID();
+            int length = (int)GalaxyInstance.Matchmaking().GetLobbyMessage(lobby.GalaxyID, (uint)chatID, ref sender, ref chatReadBuffer, messageLength);
+            msgSender = new UserID(sender);
+            return length;
+        }
+
         /// <summary>
         /// Only clears the lobby flag. The lobby itself is left on purpose and is departed in
         /// OnQuitGame.

@@ -171,6 +171,23 @@ namespace Irrelevant.Assets.Scripts.BackendService
             return realID.m_SteamID.ToString();
         }
 
+        public bool TryParseUserID(string str, out UserID id)
+        {
+            ulong raw;
+            bool parsed = ulong.TryParse(str, out raw);
+            id = new UserID(new CSteamID(raw));
+            return parsed;
+        }
+
+        public int GetLobbyChatEntry(LobbyID lobby, int chatID, out UserID msgSender, byte[] chatReadBuffer, uint messageLength)
+        {
+            CSteamID sender;
+            EChatEntryType entryType;
+            int length = SteamMatchmaking.GetLobbyChatEntry(lobby.SteamID, chatID, out sender, chatReadBuffer, (int)messageLength, out entryType);
+            msgSender = new UserID(sender);
+            return length;
+        }
+
         /// <summary>
         /// The lobby is left as soon as the game starts. After that, play runs over P2P instead of
         /// the lobby.

@@ -66,6 +66,12 @@ namespace Irrelevant.Assets.Scripts.BackendService
             }
         }
 
+        public int MaxMessageSize()
+        {
+            // Steam's limit for one reliable packet.
+            return 1024 * 1024;
+        }
+
         public bool SendMessage(UserID receiver, byte[] msgBuffer, uint msgLength)
         {
             bool success = SteamNetworking.SendP2PPacket(receiver.SteamID, msgBuffer, msgLength, EP2PSend.k_EP2PSendReliable, 0);

@@ -310,6 +310,25 @@ namespace Irrelevant.Assets.Scripts.BackendService
         {
             return id.GenericId.ToString();
         }
+        public bool TryParseUserID(string str, out UserID id)
+        {
+            ulong raw;
+            bool parsed = ulong.TryParse(str, out raw);
+            id = new UserID(raw);
+            return parsed;
+        }
+        /// <summary>
+        /// Chat rides on member data here (see SendLobbyChatMsg), so there are no entries to read.
+        /// </summary>
+        public int GetLobbyChatEntry(LobbyID lobby, int chatID, out UserID msgSender, byte[] chatReadBuffer, uint messageLength)
+        {
+            msgSender = new UserID();
+            return 0;
+        }
+        public List<LobbyID> GetLobbiesThatContainFriends()
+        {
+            return new List<LobbyID>();
+        }
         public void OnGameBegun()
         {
 

@@ -1784,7 +1784,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             // position, the unit's own position is used as the aim point. The 1.6 raises the point
             // above the ground to body height.
             if (targetUnit.NumLiveElements == 0 || 
-                (targetUnit.UnitType.Formation == UnitType.FormationType.Individuals && !targetUnit.PositionUncertain))
+                (targetUnit.UnitType.Formation == UnitType.FormationStyle.Individuals && !targetUnit.PositionUncertain))
             {
                    
                 Vector3 pos = targetUnit.WorldPos;
@@ -1859,7 +1859,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         public Vector2 GetTargetPosition()
         {
-            if (UnitType.Formation == UnitType.FormationType.Individuals && !PositionUncertain)
+            if (UnitType.Formation == UnitType.FormationStyle.Individuals && !PositionUncertain)
                 return WorldPos2;
             foreach (ElementController ec in Elements)
             {
@@ -3705,7 +3705,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             {
                 controller = new UnitControl.ShipDrillController(this);
             }
-            else if (UnitType.Formation == UnitType.FormationType.Individuals)
+            else if (UnitType.Formation == UnitType.FormationStyle.Individuals)
             {
                 if (UnitType.Elements[0].Vehicle != null)
                     controller = new UnitControl.VehicleDrillController(this);

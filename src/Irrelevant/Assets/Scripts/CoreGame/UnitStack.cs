@@ -1019,6 +1019,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         public const int MaxPossibleUnitsPerStack = 8;
         public const int MaxPossibleNavalUnitsPerStack = 4;
+        /// <summary>
+        /// The most units that may stand in one hex, whatever the stacks (HexAccessManager).
+        /// </summary>
+        public const int maxUnitsPerHex = MaxPossibleUnitsPerStack;
 
         // Get the number of element sprites needed to display a stack.
         public int GetRequiredSpriteCount() {
@@ -1541,7 +1545,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 }
 
                 UnitBattlePlan p = gu.BattlePlan;
-                if (p == UnitBattlePlan.Default || p == UnitBattlePlan.Attack ||
+                if (p == UnitBattlePlan.Charge || p == UnitBattlePlan.Attack ||
                         p == UnitBattlePlan.Harass || p == UnitBattlePlan.Outflank) {
                     return true;
                 }

@@ -18,6 +18,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 		CivilCandidateQuality,
 		IncreaseCourtCharacters,
 		ReduceCorruption,
-		Num
+		Num,
+		ReduceRecoveryTime = RecoveryRate,
+		AuthorityForEmperor = Authority
 	}
 }

@@ -48,7 +48,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
 			foreach (IXMLNode child in xr.Children)
 			{
-				if (child.type == eXmlNodeType.TEXT) {
+				if (child.type == XMLNodeType.Text) {
 
 					char[] sep = new char[] { ',' };
 

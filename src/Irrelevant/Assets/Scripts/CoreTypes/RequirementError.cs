@@ -34,6 +34,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 		Architecture,
 		ScriptEvent,
 		SuccessionCrisis,
-		WrongAmount
+		WrongAmount,
+		NoError = None
 	}
 }

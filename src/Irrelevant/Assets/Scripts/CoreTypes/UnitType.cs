@@ -87,6 +87,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         {
             Block,
             MultiBlock,
+            Individuals,
         }
 
         public static readonly Dictionary<string, UnitType> Types = new Dictionary<string, UnitType>();

@@ -54,7 +54,7 @@ namespace Irrelevant.Assets.Scripts.Data_Management {
             ConfigDataFolder = Path.Combine(pono_app_data_path, "Config");
 
 
-            string iphone_real_path = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            string iphone_real_path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
             iphone_real_path = Path.Combine(iphone_real_path, "My Games");
             iphone_real_path = Path.Combine(iphone_real_path, gameName);
 

@@ -5,7 +5,6 @@ using System.IO;
 using Irrelevant.Assets.Scripts.DebuggingInfo;
 using UnityEngine;
 using System.Collections.Generic;
-using Pathfinding.Ionic.Zlib;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.DotManager;

@@ -9,6 +9,7 @@ namespace Irrelevant.Assets.Scripts.GraphicsHelpers
 		Chinese = 0,
 		Mongolian,
 		IslamicTurk,
-		Num
+		Num,
+		NumSets = Num
 	}
 }

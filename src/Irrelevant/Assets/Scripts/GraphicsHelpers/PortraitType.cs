@@ -10,6 +10,8 @@ namespace Irrelevant.Assets.Scripts.GraphicsHelpers
 		FemaleNoble,
 		MaleCivilian,
 		Hero,
-		Num
+		Num,
+		NumTypes = Num,
+		LeaderMale = General
 	}
 }

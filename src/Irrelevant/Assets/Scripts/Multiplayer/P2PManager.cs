@@ -12,7 +12,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
-using Irrelevant.Assets.Scripts.UI.FrontEnd.NewGame;
 
 namespace Irrelevant.Assets.Scripts.Multiplayer
 {
@@ -20,6 +19,8 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
     {
         public static List<UserID> ExpectedSenders = new List<UserID>();
         public static int CurrentGameID;
+        // game id and message type, the two ints before every message
+        public const int MESSAGE_HEADER_SIZE = 8;
 
         static bool initialized;
         static IP2PService p2pService;

@@ -13,6 +13,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 		SouthEast,
 		SouthWest,
 		West,
+		LastDir = West,
 		Num
 	}
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Visualization;
 using Cydato;
 using UnityEngine;
 using Object = UnityEngine.Object;

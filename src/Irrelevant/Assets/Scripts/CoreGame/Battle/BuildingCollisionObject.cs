@@ -2,7 +2,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Battle.Control;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Environment.Effects;
-using Irrelevant.Assets.Scripts.Models.WallProxy;
+using static Irrelevant.Assets.Scripts.Models.WallProxy;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using System.Collections;

@@ -587,7 +587,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			BeginMoveToAction(targetPos2, targetFacing, action);
 		}
 
-		public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment)
+		public void BeginActionPath(ActionPath p, int finalSeg, float finalPosParam, bool skipFirstSegment = false)
 		{
 			currentPath = p;
 			// 0xff means no segment started yet; UpdateActionPath sees it and begins segment 0,
@@ -653,7 +653,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			}
 		}
 
-		internal void StartInPlaceAction(AnimAction action, AnimMode mode, ElementAction newAction, bool countMovingLogically)
+		internal void StartInPlaceAction(AnimAction action, AnimMode mode, ElementAction newAction, bool countMovingLogically = false)
 		{
 			SetActionAndConfig(newAction);
 			SetAnimation(action, mode);
@@ -1539,7 +1539,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			{
 				// Dust needs both the player's dust setting and medium quality or better; an
 				// existing emitter is reused rather than allocated again.
-				if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityManager.QualityLevel.MediumQuality)
+				if (!PlayerSettings.Instance.Dust || QualityManager.CurrentLevel < QualityManager.QualityLevel.Good)
 				{
 					return;
 				}

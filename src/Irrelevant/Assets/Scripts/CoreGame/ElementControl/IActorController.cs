@@ -1,4 +1,4 @@
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame.Players;

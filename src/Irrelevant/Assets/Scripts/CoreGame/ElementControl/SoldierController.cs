@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Animation;
 using AnimAction = Irrelevant.Assets.Scripts.Animation.AnimSet.AnimAction;
 using SpriteAnim = Irrelevant.Assets.Scripts.Animation.AnimSet.SpriteAnim;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl.Conditions;
 using Irrelevant.Assets.Scripts.Models;

@@ -546,7 +546,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
                 List<WaitingStack> ws = kvp.Value;
                 foreach(WaitingStack stk in ws)
                 {
-                    MyDebug.Log("Waiting", "Stack at " + stk.CurrentPos + " waits on " + p);
+                    MyDebug.Info("Waiting", "Stack at " + stk.CurrentPos + " waits on " + p);
                 }
             }
         }

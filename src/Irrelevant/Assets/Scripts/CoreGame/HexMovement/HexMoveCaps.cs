@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
+using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 

@@ -569,7 +569,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
         {
             int width = sMap.Width;
             int height = sMap.Height;
-            int msBefore = Environment.TickCount;
+            int msBefore = System.Environment.TickCount;
             int nodesOpened = 1;
 
             bool allowUnexplored = ((mre & MovementRestriction.AllowUnexplored) == MovementRestriction.AllowUnexplored);
@@ -710,7 +710,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
                 ResetClosedNodes();
             }
 
-            int msElapsed = Environment.TickCount - msBefore;
+            int msElapsed = System.Environment.TickCount - msBefore;
             stats.totalAStarTime += msElapsed;
             if (msElapsed > stats.maxAStarTime) {
                 stats.maxAStarTime = msElapsed;
@@ -731,7 +731,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
         {
             int width = sMap.Width;
             int height = sMap.Height;
-            int msBefore = Environment.TickCount;
+            int msBefore = System.Environment.TickCount;
             int nodesOpened = 1;
 
             bool allowUnexplored = ((mre & MovementRestriction.AllowUnexplored) == MovementRestriction.AllowUnexplored);
@@ -869,7 +869,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
                 ResetClosedNodes();
             }
 
-            int msElapsed = Environment.TickCount - msBefore;
+            int msElapsed = System.Environment.TickCount - msBefore;
             stats.totalAStarTime += msElapsed;
             if (msElapsed > stats.maxAStarTime) {
                 stats.maxAStarTime = msElapsed;

@@ -1,4 +1,4 @@
-using Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
+using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using Irrelevant.Assets.Scripts.Terrain;
 using Cydato;
 using System;

@@ -5,7 +5,7 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UIControllers.RoyalCourt;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.Faction;
+using static Irrelevant.Assets.Scripts.CoreTypes.Faction;
 using Irrelevant.Assets.Scripts.CoreTypes.Localisation;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
@@ -21,11 +21,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
     /// Per-player court effects: holds the effect totals built from the player's offices and one
     /// corruption Budget per OfficeBudget.
     /// </summary>
-    public class OfficeEffectsManager
+    public class OfficeEffectsManager : Government.GovernmentEffects
     {
         public readonly Player Player;
         
-        public float[] Effects;
         public float[] StartOfTurnEffects;
         
         public OfficeEffectsManager(Player p)

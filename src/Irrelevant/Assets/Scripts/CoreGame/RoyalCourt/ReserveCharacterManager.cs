@@ -1,6 +1,6 @@
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
-using Irrelevant.Assets.Scripts.CoreTypes.Faction;
+using static Irrelevant.Assets.Scripts.CoreTypes.Faction;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;

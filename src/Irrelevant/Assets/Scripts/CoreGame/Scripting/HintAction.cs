@@ -1,7 +1,5 @@
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.Diplomacy.Offers;
-using Irrelevant.Assets.Scripts.GameUI.Classes;
 namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 	/// <summary>
 	/// Shows a translated hint to the player of the executing faction script.

@@ -1,30 +1,12 @@
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Map;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.TerrainImprovement;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Diplomacy;
-using Irrelevant.Assets.Scripts.Fortification;
-using Irrelevant.Assets.Scripts.Localisation;
-using Irrelevant.Assets.Scripts.Military;
-using Irrelevant.Assets.Scripts.Net;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Localisation.Text;
-using Irrelevant.Assets.Scripts.Diplomacy.Missions;
-using Irrelevant.Assets.Scripts.Diplomacy.Offers;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.CoreGame.Improvements;
-using Irrelevant.Assets.Scripts.Menus.Advice;
-using Irrelevant.Assets.Scripts.GameUI.Classes;
-using Irrelevant.Assets.Scripts.GameUI;
-using Irrelevant.Assets.Scripts.GameUI.Components;
-using Irrelevant.Assets.Scripts.GameUI.Classes.LongListScreens;
-using Irrelevant.Assets.Scripts.GameUI.Components.ListItems;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 	abstract class ScriptAction {

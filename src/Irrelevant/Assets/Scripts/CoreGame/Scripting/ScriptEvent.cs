@@ -3,7 +3,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.UnityEngineExtension;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Scripting
 {

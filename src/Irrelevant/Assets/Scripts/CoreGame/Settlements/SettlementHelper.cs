@@ -665,7 +665,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                     st.AddUnit(gu);
                 }
                 st.ArrangeUnits();
-                if (st.Avatar == null && VisibilityHelper.GetVisibilityForHex(p) >= Visibility.Discovered)
+                if (st.Avatar == null && VisibilityHelper.GetVisibilityForHex(p) >= VisibilityHelper.VisibilityLevel.PartlyVisible)
                 {
                     st.CreateAvatar();
                 }

@@ -5,7 +5,7 @@ using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 using Irrelevant.Assets.Scripts.Environment.Effects;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Models;

@@ -4,7 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Animation.Skeleton;
+using static Irrelevant.Assets.Scripts.Animation.Skeleton;
 
 using UnityEngine;
 

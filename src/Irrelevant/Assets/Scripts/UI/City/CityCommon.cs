@@ -595,7 +595,7 @@ static class CityCommon
 			ExitMode(CurrentMode);
 		}
 
-		if ( CameraController.Instance != null && CameraController.Instance.CurrentMode == CameraController.Mode.Settlement && next != UIManager.Screen.Settlement ) {
+		if ( CameraController.Instance != null && CameraController.Instance.CurrentMode == CameraController.CameraMode.Settlement && next != UIManager.Screen.Settlement ) {
 			CameraController.Instance.SetNormalMode();
 
 			if ( CurrentSettlement == SettlementFirstOpened ) {
@@ -886,15 +886,15 @@ static class CityCommon
         if (show == true) {
 			StringBuilder tt = new StringBuilder();
 			short[] labour = CurrentSettlement.PopManager.GetLaborAllocation();
-			short farmers = labour[(int)LabourType.Farmer];
-			short herders = labour[(int)LabourType.Herder];
-			short soldiers = labour[(int)LabourType.Military];
-			short unemployed = labour[(int)LabourType.Unemployed];
-			int builders = labour[(int)LabourType.Blacksmith] +
-			               labour[(int)LabourType.Carpenter] +
-			               labour[(int)LabourType.Chapel] +
-			               labour[(int)LabourType.Quary] +
-			               labour[(int)LabourType.Workshop];
+			short farmers = labour[(int)PopulationManager.LabourTask.Farming];
+			short herders = labour[(int)PopulationManager.LabourTask.Grazing];
+			short soldiers = labour[(int)PopulationManager.LabourTask.MilitaryService];
+			short unemployed = labour[(int)PopulationManager.LabourTask.None];
+			int builders = labour[(int)PopulationManager.LabourTask.FarmImprovements] +
+			               labour[(int)PopulationManager.LabourTask.Clearing] +
+			               labour[(int)PopulationManager.LabourTask.InternalConstruction] +
+			               labour[(int)PopulationManager.LabourTask.RoadConstruction] +
+			               labour[(int)PopulationManager.LabourTask.ExternalConstruction];
 
 			if ( farmers > 0 ) {
 				tt.AppendFormat(Irrelevant.Assets.Scripts.Data_Management.TextManager.Translate("TT Labor Farming"), farmers);
@@ -1133,16 +1133,16 @@ static class CityCommon
 		var ds = CurrentSettlement.PopManager;
 		float totalPop = ds.TotalPopulation;
 		var labor = ds.GetLaborAllocation();
-		iconValue[(int)LabourUse.Farming] = labor[(int)LabourType.Farmer] / totalPop;
-		iconValue[(int)LabourUse.Herding] = labor[(int)LabourType.Herder] / totalPop;
-		iconValue[(int)LabourUse.Military] = labor[(int)LabourType.Military] / totalPop;
-		int buildingLabour = labor[(int) LabourType.Workshop] +
-		                     labor[(int) LabourType.Carpenter] +
-		                     labor[(int) LabourType.Blacksmith] +
-		                     labor[(int) LabourType.Quary] +
-		                     labor[(int) LabourType.Chapel];
+		iconValue[(int)LabourUse.Farming] = labor[(int)PopulationManager.LabourTask.Farming] / totalPop;
+		iconValue[(int)LabourUse.Herding] = labor[(int)PopulationManager.LabourTask.Grazing] / totalPop;
+		iconValue[(int)LabourUse.Military] = labor[(int)PopulationManager.LabourTask.MilitaryService] / totalPop;
+		int buildingLabour = labor[(int)PopulationManager.LabourTask.ExternalConstruction] +
+		                     labor[(int)PopulationManager.LabourTask.Clearing] +
+		                     labor[(int)PopulationManager.LabourTask.FarmImprovements] +
+		                     labor[(int)PopulationManager.LabourTask.RoadConstruction] +
+		                     labor[(int)PopulationManager.LabourTask.InternalConstruction];
 		iconValue[(int)LabourUse.Building] = buildingLabour / totalPop;
-		iconValue[(int)LabourUse.Unemployed] = labor[(int)LabourType.Unemployed] / totalPop;
+		iconValue[(int)LabourUse.Unemployed] = labor[(int)PopulationManager.LabourTask.None] / totalPop;
 
 
 		int totalSprites = 0;

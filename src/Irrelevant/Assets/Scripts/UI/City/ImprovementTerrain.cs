@@ -555,19 +555,19 @@ namespace Irrelevant.Assets.Scripts.UI.City
           bq = set.FarmImprovementQueue;
           // Labour allocated to this work type is the points per turn used to estimate the turns
           // left.
-          ppt = labor[(int)Construction.Work.Terrain];
+          ppt = labor[(int)PopulationManager.LabourTask.FarmImprovements];
           break;
 
         case TerrainImprovement.Type.Clearing:
           existingHexes = set.ClearanceImprovements;
           bq = set.ClearanceImprovementQueue;
-          ppt = labor[(int)Construction.Work.Clearance];
+          ppt = labor[(int)PopulationManager.LabourTask.Clearing];
           break;
 
         case TerrainImprovement.Type.Road:
           existingHexes = set.RoadImprovements;
           bq = set.RoadImprovementQueue;
-          ppt = labor[(int)Construction.Work.Road];
+          ppt = labor[(int)PopulationManager.LabourTask.RoadConstruction];
           break;
 
         case TerrainImprovement.Type.Building:
@@ -575,7 +575,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
           // facilities below.
           existingHexes = new List<SPos>();      // Send an empty list
           bq = set.ExternalBuildQueue;
-          ppt = labor[(int)Construction.Work.Building];
+          ppt = labor[(int)PopulationManager.LabourTask.ExternalConstruction];
           break;
       }
 

@@ -1462,7 +1462,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
         {
             Settlement set = CityCommon.CurrentSettlement;
             int cost = SettlementHelper.GetRecruitmentCost(set, newUnitOwner, ut);
-            cost = RoyalCourt.OfficeEffectsManager.GetModifiedRecruitmentCost(cost, GameController.CurrentPlayer);
+            cost = CoreGame.RoyalCourt.OfficeEffectsManager.GetModifiedRecruitmentCost(cost, GameController.CurrentPlayer);
 
             labelCost.text = cost.ToString();
             labelUpkeep.text = ut.UpkeepCost.ToString();
@@ -1759,7 +1759,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
                     {
                         UnitType ut = UnitTypes[i];
                         int cost = SettlementHelper.GetRecruitmentCost(set, newUnitOwner, ut);
-                        cost = RoyalCourt.OfficeEffectsManager.GetModifiedRecruitmentCost(cost, GameController.CurrentPlayer);
+                        cost = CoreGame.RoyalCourt.OfficeEffectsManager.GetModifiedRecruitmentCost(cost, GameController.CurrentPlayer);
 
                         bool available = cost <= money; 
                         if (available && ut.PopulationCost > totalPopPoints)

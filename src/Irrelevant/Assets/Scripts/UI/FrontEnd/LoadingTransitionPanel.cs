@@ -114,7 +114,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd {
                     else {
                         // A multiplayer save opened from the single-player path is first converted
                         // to single player.
-                        if (sg.GameType != GameType.Singleplayer) {
+                        if (sg.GameType != GameController.GameType.SinglePlayer) {
                             SaveHelper.ConvertMPGameToSP(sg);
                         }
 

@@ -529,7 +529,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             {
                 // Only a positive office and advisor effect is listed; zero or a negative value
                 // adds no row.
-                int advisorMod = (int)player.GovernmentEffects.Effects[(int)GovernmentEffectType.Authority];
+                int advisorMod = (int)player.GovernmentEffects.Effects[(int)OfficeEffectType.Authority];
                 if (advisorMod > 0)
                 {
                     AddInfluenceItem(false, TextManager.Translate("UI Influence Offices and Advisors"), advisorMod);

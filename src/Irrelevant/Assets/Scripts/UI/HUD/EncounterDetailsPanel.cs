@@ -315,7 +315,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         protected void AcceptButtonHandler(UnityEngine.GameObject go)
         {
-            Players.Orders.OrderAcceptEncounter(encounterLeader.Player, encounter.Hex);
+            CoreGame.Players.Orders.OrderAcceptEncounter(encounterLeader.Player, encounter.Hex);
             InstanceClose();
             Sound2D.PlayUI("DefaultClosePanel");
             TriggerHelper.MessageClosed();

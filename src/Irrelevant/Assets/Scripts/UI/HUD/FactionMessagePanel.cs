@@ -58,12 +58,12 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             Instance = new FactionMessagePanel();
         }
 
-        public static void Open(string picName, string title, string text, Players.Player faction1, Players.Player faction2)
+        public static void Open(string picName, string title, string text, CoreGame.Players.Player faction1, CoreGame.Players.Player faction2)
         {
             Instance.InstanceOpen(picName, title, text, faction1, faction2);
         }
 
-        public static void Open(string picName, string title, string text, Players.Player faction1)
+        public static void Open(string picName, string title, string text, CoreGame.Players.Player faction1)
         {
             Instance.InstanceOpen(picName, title, text, faction1, null);
         }
@@ -84,7 +84,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// <summary>
         /// player1 must not be null. Its name and emblem are used without a check.
         /// </summary>
-        private void InstanceOpen(string picName, string title, string text, Players.Player player1, Players.Player player2)
+        private void InstanceOpen(string picName, string title, string text, CoreGame.Players.Player player1, CoreGame.Players.Player player2)
         {
             descriptionLabel.text = text;
 

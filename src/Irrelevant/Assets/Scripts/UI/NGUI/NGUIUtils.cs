@@ -176,7 +176,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
 
         }
 
-        public static void EnableObjectAndSprites(GameObject obj, bool toggle)
+        public static void EnableObjectAndSprites(this GameObject obj, bool toggle)
         {
             // Get all UISprites in a child parent structure and enable disable them.
 
@@ -263,7 +263,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
 
         }
 
-        public static void SetSpritePerfectly(UISprite sp, string newSpriteName)
+        public static void SetSpritePerfectly(this UISprite sp, string newSpriteName)
         {
             sp.spriteName = newSpriteName;
             // The sprite name has to be set first so the atlas lookup sizes the new sprite.
@@ -271,7 +271,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             sp.MakePixelPerfect();
         }
 
-        public static void SetDepths<T>(GameObject g, int depth) where T : UIWidget
+        public static void SetDepths<T>(this GameObject g, int depth) where T : UIWidget
         {
             T[] allWidgets = g.GetComponentsInChildren<T>(true);
             foreach (T w in allWidgets)
@@ -326,7 +326,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             tw.enabled = false;
         }
 
-        public static void SetButtonState(UIImageButton b, bool enabled)
+        public static void SetButtonState(this UIImageButton b, bool enabled)
         {
             b.isEnabled = enabled;
 
@@ -336,7 +336,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
                 tint.SetState(enabled);
         }
 
-        public static void SetButtonState(UIButton b, bool enabled)
+        public static void SetButtonState(this UIButton b, bool enabled)
         {
             b.isEnabled = enabled;
 

@@ -92,7 +92,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
             LastAssignedTo = AssignedTo;
             AssignedTo = null;
             ComputePreAllocationData();
-            if (Unit.CurrentAction == UnitControl.UnitAction.Still) {
+            if (Unit.CurrentAction == UnitControl.UnitAction.Idle) {
                 movingToUnfoul = false;
             }
         }
@@ -338,7 +338,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
             GameUnit.Position finalDest = Unit.GetFinalDestination();
             // Only a pending move is judged. A still unit with no queued actions goes on to check
             // its current position.
-            if (finalDest != null && (Unit.CurrentAction != UnitControl.UnitAction.Still || Unit.HasMoreActions())) {
+            if (finalDest != null && (Unit.CurrentAction != UnitControl.UnitAction.Idle || Unit.HasMoreActions())) {
                 Vector2 posToTarget = targetPos - finalDest.Pos2;
                 float futureFacingToTarget = GameUtils.Vec2ToFacing(posToTarget);
                 bool facingIssue = Mathf.Abs(Mathf.DeltaAngle(finalDest.Facing, futureFacingToTarget)) > 15.0f;
@@ -404,7 +404,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
             // If the previous assignment was this same completed breach and we are still moving or
             // fighting, the earlier orders are left running.
             if (qor != null && qor.Breach == breach && qor.breachCompleted) {	// As we have just attacked this breach
-                if (Unit.CurrentAction != UnitControl.UnitAction.Still || Unit.AnyInCombat) {
+                if (Unit.CurrentAction != UnitControl.UnitAction.Idle || Unit.AnyInCombat) {
                     if (Unit.AnyInCombat) {
                         ActionStepReached = 2;                   // am attacking defenders
                     }
@@ -577,7 +577,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
             UnitControl.UnitAction currentAction = Unit.CurrentAction;
             // A still or shooting unit is judged by where it stands; a moving unit is judged by
             // its current destination.
-            if (currentAction == UnitControl.UnitAction.Still || currentAction == UnitControl.UnitAction.Shoot) {
+            if (currentAction == UnitControl.UnitAction.Idle || currentAction == UnitControl.UnitAction.Shoot) {
                 if ((Unit.WorldPos2 - targetPos).magnitude <= deltaPos && Mathf.Abs(Mathf.DeltaAngle(Unit.Facing, targetFacing)) <= deltaFacing) {
                     atDestination = true;
                 }
@@ -925,7 +925,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
         private void MoveToAttackTarget() {
             if (movingToUnfoul) return;
             UnitControl.UnitAction currentAction = Unit.CurrentAction;
-            if (currentAction == UnitControl.UnitAction.Still) {
+            if (currentAction == UnitControl.UnitAction.Idle) {
                 if (Unit.NeedsToReform()) {
                     return;
                 }
@@ -961,13 +961,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
                     return;
                 }
 
-                if (currentAction == UnitControl.UnitAction.Still || currentAction == UnitControl.UnitAction.Advance) {
+                if (currentAction == UnitControl.UnitAction.Idle || currentAction == UnitControl.UnitAction.Advance) {
                     if (InPositionToChargeTarget()) {
                         // stop always persists until told otherwise
                         Unit.Charge(TargetUnit.Unit);
                     }
                     // If the charge started, stop here; otherwise fall through and reposition.
-                    if (Unit.CurrentAction != UnitControl.UnitAction.Still) {
+                    if (Unit.CurrentAction != UnitControl.UnitAction.Idle) {
                         return;
                     }
                 }
@@ -1030,7 +1030,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
 
             // Re-paths only when the unit is still, has no destination, or the approach point
             // moved more than 5m or 15 degrees. This avoids churning orders every tick.
-            if ((Unit.Destination == null) || (currentAction == UnitControl.UnitAction.Still) || (((approachPitch - Unit.GetFinalDestination().Pos2).magnitude > 5.0f)
+            if ((Unit.Destination == null) || (currentAction == UnitControl.UnitAction.Idle) || (((approachPitch - Unit.GetFinalDestination().Pos2).magnitude > 5.0f)
                 || Mathf.Abs(Mathf.DeltaAngle(Unit.Destination.Facing, approachFacing)) > 15.0f)) {
                 // 5m
                 GameUnit.Position gp = new GameUnit.Position(approachPitch, approachFacing);

@@ -201,7 +201,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
                 p *= 1.5f;
             }
 
-            if (u.Unit.UnitType.HasMissiles && u.CurrentPlan != UnitBattlePlan.Nothing)
+            if (u.Unit.UnitType.HasMissiles && u.CurrentPlan != UnitBattlePlan.Charge)
             {
                 p *= 0.5f;
             }
@@ -379,7 +379,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 			{
 				return false;
 			}
-			if (battlePlan == UnitBattlePlan.Nothing)
+			if (battlePlan == UnitBattlePlan.Charge)
 			{
 				return true;
 			}

@@ -133,7 +133,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 
             // must not be in this mode already
             // cannot evade if defending a breach position (must sally) or if ambushing (Foolish charge in!)
-            if ((bu.CurrentPlan == UnitBattlePlan.Nothing) || (bu.CurrentPlan == UnitBattlePlan.Defend) ||
+            if ((bu.CurrentPlan == UnitBattlePlan.Charge) || (bu.CurrentPlan == UnitBattlePlan.Defend) ||
                 bu.CurrentPlan == UnitBattlePlan.Ambush || bu.CurrentPlan == UnitBattlePlan.Withdraw)
             {
                 return false;

@@ -21,5 +21,26 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 
             bu.AssignedTo = this;
         }
+
+        /// <summary>Any unit may be left to form up; the small value lets every other play come first.</summary>
+        internal override bool CanAssignUnit(BattleUnit bu)
+        {
+            return !Cancelled;
+        }
+
+        internal override float GetValueToAssign(BattleUnit u)
+        {
+            return 1f;
+        }
+
+        internal override bool MayProceed()
+        {
+            return true;
+        }
+
+        internal override float FailAmount()
+        {
+            return 0f;
+        }
     }
 }

@@ -70,7 +70,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
                         targetFacing = waypoint.Facing;
                     }
 
-                    if (u.Unit.CurrentAction != UnitControl.UnitAction.Stationary && u.Unit.Destination != null)
+                    if (u.Unit.CurrentAction != UnitControl.UnitAction.Idle && u.Unit.Destination != null)
                     {
                         // Compares the final spot against the current destination, so a unit
                         // already heading the same way is not slowed by repeated reorders.
@@ -235,7 +235,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
             UnitBattlePlan bp = bu.CurrentPlan;
             if (bp == UnitBattlePlan.Withdraw)
                 return false;
-            if (bp == UnitBattlePlan.AttackDefault)
+            if (bp == UnitBattlePlan.Charge)
                 return true;
 
             float dist = (TargetUnit.Unit.WorldPos2 - bu.Unit.WorldPos2).magnitude;
@@ -433,7 +433,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 
         private bool CheckAlreadyMovingToTarget(BattleUnit bu, Vector2 targetPos, float targetFacing)
         {
-            if (bu.Unit.CurrentAction == UnitControl.UnitAction.Stationary)
+            if (bu.Unit.CurrentAction == UnitControl.UnitAction.Idle)
                 return false;
 
             // don't give new orders unless the current ones are different enough.

@@ -54,7 +54,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 
             float priority = 200f;
 
-            if (bu.CurrentPlan == UnitBattlePlan.AttackDefault)
+            if (bu.CurrentPlan == UnitBattlePlan.Charge)
             {
                 // Units at least as strong as the target drop to 10 so the move-to-attack play
                 // takes them, though they may still shoot.
@@ -133,7 +133,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 
             UnitType targetType = TargetUnit.Unit.UnitType;
             UnitType.UnitCategory targetCat = targetType.Category;
-            if (bu.CurrentPlan == UnitBattlePlan.AttackDefault && !utype.IsNaval && !targetType.IsNaval)
+            if (bu.CurrentPlan == UnitBattlePlan.Charge && !utype.IsNaval && !targetType.IsNaval)
             {
                 // With the default plan the 1.5x margin hands even somewhat weaker land units to
                 // melee rather than shooting.
@@ -240,7 +240,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
             UnitBattlePlan bp = bu.CurrentPlan;
             if (bp == UnitBattlePlan.Withdraw)
                 return false;
-            if (bp == UnitBattlePlan.AttackDefault)
+            if (bp == UnitBattlePlan.Charge)
                 return true;
 
             float dist = (TargetUnit.Unit.WorldPos2 - bu.Unit.WorldPos2).magnitude;

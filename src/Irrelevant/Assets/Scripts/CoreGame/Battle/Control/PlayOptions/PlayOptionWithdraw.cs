@@ -91,7 +91,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
                             continue; //only process our current married stack
                         // Units already doing something keep doing it and take no slot in the
                         // line.
-                        if (bu.Unit.CurrentAction != GameUnit.ActionType.None)
+                        if (bu.Unit.CurrentAction != UnitControl.UnitAction.Idle)
                             continue; //this guy is engaged
                         bu.OrderMoveIfNotCurrentDestination(breachEndPos, exitWorldFacing, 5f, 5);
                         breachEndPos += exitSideMove * (bu.Unit.FormationWidth + 1f);

@@ -1,0 +1,166 @@
+using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.Terrain;
+
+namespace Irrelevant.Assets.Scripts.CoreGame.Battle
+{
+    /// <summary>
+    /// Starts the battles of the execution phase when a stack moves onto enemies, runs them each
+    /// logic frame and winds them up once they are over.
+    /// </summary>
+    public static class BattleManager
+    {
+        public static readonly List<BattleInstance> CurrentBattles = new List<BattleInstance>();
+
+        /// <summary>True when an order path of this turn leads a local human's stack into enemies, or enemies into it.</summary>
+        public static bool PlayerBattleExpected { get; private set; }
+
+        /// <summary>
+        /// Clears last turn's battles, decides which stacks need their soldiers as elements (those
+        /// of humans and those whose path comes in sight of a human: their battles are fought in
+        /// full) and whether the local player can expect a battle.
+        /// </summary>
+        public static void PrepareForOrderExecution()
+        {
+            CurrentBattles.Clear();
+            PlayerBattleExpected = false;
+            foreach (UnitStack st in UnitStack.Stacks)
+            {
+                bool full = st.Player.IsHuman || HexAccessManager.HexOrAdjacentForcesFullBattle(st.LastMapPos);
+                if (st.TurnPath != null)
+                {
+                    foreach (SPos p in st.TurnPath)
+                    {
+                        full |= HexAccessManager.HexOrAdjacentForcesFullBattle(p);
+                        List<UnitStack> there = HexAccessManager.StacksInHex(p);
+                        if (there == null)
+                            continue;
+                        foreach (UnitStack other in there)
+                        {
+                            if ((st.Player.IsLocalHuman || other.Player.IsLocalHuman) && DipHelper.CanFight(st, other.Player, p))
+                                PlayerBattleExpected = true;
+                        }
+                    }
+                }
+                st.ForceUseElements = full;
+            }
+        }
+
+        public static BattleInstance GetBattleContainingHex(SPos p)
+        {
+            foreach (BattleInstance bi in CurrentBattles)
+            {
+                if (!bi.Finalized && bi.Includes(p))
+                    return bi;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The stack steps from one hex into another that holds a battle or enemies. It joins the
+        /// battle there, or starts one against the stacks it can fight: a full battle when every
+        /// stack has its elements, else a quick battle. False when it has to wait.
+        /// </summary>
+        public static bool StackEntersBattle(UnitStack st, SPos from, SPos to)
+        {
+            BattleInstance bi = GetBattleContainingHex(to);
+            if (bi != null)
+            {
+                if (!bi.CanJoinBattle(st))
+                    return false;
+                bi.IncludeHex(from);
+                bi.AddStack(st);
+                return true;
+            }
+
+            List<UnitStack> there = HexAccessManager.StacksInHex(to);
+            List<UnitStack> enemies = there == null ? new List<UnitStack>() : there.FindAll(x => x != st && DipHelper.CanFight(st, x.Player, to));
+            if (enemies.Count == 0)
+                return false;
+            bool quick = !st.ForceUseElements || enemies.Exists(x => !x.ForceUseElements);
+            bi = new BattleInstance(to, false, quick);
+            foreach (UnitStack defender in enemies)
+            {
+                if (bi.CanJoinBattle(defender))
+                    bi.AddStack(defender);
+            }
+            if (!bi.CanJoinBattle(st))
+            {
+                foreach (SPos p in bi.Hexes)
+                    HexAccessManager.FreeBattleHex(p);
+                return false;
+            }
+            bi.IncludeHex(from);
+            bi.AddStack(st);
+            bi.CheckAndIncludeSettlement();
+            bi.CreateBattleReport();
+            CurrentBattles.Add(bi);
+            return true;
+        }
+
+        /// <summary>Runs each battle a frame; one that is over is wound up and its hexes freed.</summary>
+        public static void Update(float time)
+        {
+            for (int i = 0; i < CurrentBattles.Count; i++)
+            {
+                BattleInstance bi = CurrentBattles[i];
+                if (bi.Finalized)
+                    continue;
+                bi.Update(time);
+                if (bi.Over)
+                {
+                    bi.PostBattle();
+                    foreach (SPos p in bi.Hexes)
+                        HexAccessManager.FreeBattleHex(p);
+                }
+            }
+        }
+
+        /// <summary>The settlement's own hexes and the ring of hexes around them.</summary>
+        public static List<SPos> GetHexesToIncludedInSettlementAssault(Settlement set, bool predict)
+        {
+            List<SPos> hexes = new List<SPos>(set.GetCoveredHexes());
+            if (!hexes.Contains(set.Square))
+                hexes.Add(set.Square);
+            int count = hexes.Count;
+            for (int i = 0; i < count; i++)
+            {
+                foreach (SPos n in hexes[i].Neighbours(SMap.CurWidth, SMap.CurHeight))
+                {
+                    if (!hexes.Contains(n))
+                        hexes.Add(n);
+                }
+            }
+            return hexes;
+        }
+
+        /// <summary>
+        /// The stacks standing in (or, when predicting, moving through) the given hexes that join
+        /// an assault by the attacking player: its own and its allies', and the settlement owner's
+        /// side that it can fight.
+        /// </summary>
+        public static List<UnitStack> GetStacksToIncludeInSettlementBattle(List<SPos> hexes, Settlement set, Player attacker, bool predict)
+        {
+            List<UnitStack> result = new List<UnitStack>();
+            foreach (SPos p in hexes)
+            {
+                IEnumerable<UnitStack> stacks = predict ? HexAccessManager.GetAllMovingThrough(p) : HexAccessManager.StacksInHex(p);
+                if (stacks == null)
+                    continue;
+                foreach (UnitStack st in stacks)
+                {
+                    if (result.Contains(st))
+                        continue;
+                    bool attackerSide = st.Player == attacker || DipHelper.CanFightTogether(st.Player, attacker);
+                    bool defenderSide = DipHelper.CanFight(attacker, st.Player) && !DipHelper.CanFight(st.Player, set.Owner);
+                    if (attackerSide || defenderSide)
+                        result.Add(st);
+                }
+            }
+            return result;
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+
+namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
+	/// <summary>
+	/// Tells the player of the executing faction script, as bad news, that a mission has failed.
+	/// </summary>
+	class MissionFailedMessageAction : ScriptAction {
+		string title;
+		string text;
+		string picture;
+
+		public MissionFailedMessageAction(IXMLNode node, ScriptEvent ev) : base(ev) {
+			title = XmlHelper.GetAttributeValue(node, "Title");
+			text = XmlHelper.GetAttributeValue(node, "Text");
+			picture = XmlHelper.GetAttributeValue(node, "Picture");
+		}
+
+		public override void Execute() {
+			Player player = GetScriptPlayer();
+			if (player == null) {
+				return;
+			}
+			PlayerEventMessage m = new PlayerEventMessage(Event.ID, TextManager.Translate(title), TextManager.Translate(text), picture, false);
+			m.ID = Event.ID;
+			player.AddMessage(m);
+			m.AutoShow = true;
+		}
+	}
+}

@@ -1,0 +1,54 @@
+using UnityEngine;
+
+namespace Irrelevant.Assets.Scripts.UI
+{
+    /// <summary>
+    /// Sits on the "UIObjects" object: holds the skin of the Unity GUI windows and draws the file
+    /// dialog while FileSelectionPanel is open.
+    /// </summary>
+    public class FileBrowser : MonoBehaviour
+    {
+        public GUISkin guiSkin;
+
+        private string saveName = string.Empty;
+
+        void OnGUI()
+        {
+            if (!FileSelectionPanel.IsOpen)
+            {
+                saveName = string.Empty;
+                return;
+            }
+            if (FileSelectionPanel.ForSave && saveName.Length == 0 && FileSelectionPanel.DefaultName != null)
+                saveName = FileSelectionPanel.DefaultName;
+
+            float y = 40;
+            GUI.Box(new Rect(20, 20, 400, 440), string.Empty);
+            for (int s = 0; s < FileSelectionPanel.Sections.Count; ++s)
+            {
+                var section = FileSelectionPanel.Sections[s];
+                GUI.Label(new Rect(30, y, 380, 20), section.Title);
+                y += 22;
+                foreach (string name in section.FileNames)
+                {
+                    if (GUI.Button(new Rect(30, y, 380, 20), name))
+                    {
+                        if (FileSelectionPanel.ForSave)
+                            saveName = name;
+                        else
+                            FileSelectionPanel.Select(name, s);
+                    }
+                    y += 22;
+                }
+            }
+            if (FileSelectionPanel.ForSave)
+            {
+                saveName = GUI.TextField(new Rect(30, 400, 280, 20), saveName);
+                if (GUI.Button(new Rect(320, 400, 90, 20), "OK"))
+                    FileSelectionPanel.Select(saveName);
+            }
+            if (GUI.Button(new Rect(320, 428, 90, 20), "Cancel"))
+                FileSelectionPanel.Cancel();
+        }
+    }
+}

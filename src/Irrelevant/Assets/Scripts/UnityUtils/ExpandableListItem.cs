@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Irrelevant.Assets.Scripts.UnityUtils
+{
+    /// <summary>
+    /// Adds the item's own script to a newly cloned row.
+    /// </summary>
+    public delegate ExpandableListItem CreateScriptDelegate(GameObject go);
+
+    /// <summary>
+    /// A pooled row of a UITable, cloned from a template. A header row holds child rows that are
+    /// shown while it is expanded and released with it.
+    /// </summary>
+    public class ExpandableListItem : MonoBehaviour
+    {
+        /// <summary>Released rows per template.</summary>
+        private static readonly Dictionary<GameObject, List<ExpandableListItem>> pools =
+            new Dictionary<GameObject, List<ExpandableListItem>>();
+
+        private readonly List<ExpandableListItem> children = new List<ExpandableListItem>();
+        private GameObject template;
+        private bool expanded = true;
+
+        public GameObject GameObject
+        {
+            get { return gameObject; }
+        }
+
+        public bool Expanded
+        {
+            get { return expanded; }
+            set
+            {
+                expanded = value;
+                foreach (ExpandableListItem child in children)
+                    NGUITools.SetActive(child.gameObject, value);
+            }
+        }
+
+        public static ExpandableListItem Allocate(GameObject template, UITable table)
+        {
+            return AllocateInternal(template, table, go => go.AddComponent<ExpandableListItem>());
+        }
+
+        /// <summary>
+        /// Takes a released row of the template, or clones a new one and adds its script, and
+        /// places it, active, in the table.
+        /// </summary>
+        public static ExpandableListItem AllocateInternal(GameObject template, UITable table, CreateScriptDelegate createScript)
+        {
+            ExpandableListItem item = null;
+            List<ExpandableListItem> pool;
+            if (pools.TryGetValue(template, out pool) && pool.Count > 0)
+            {
+                item = pool[pool.Count - 1];
+                pool.RemoveAt(pool.Count - 1);
+                item.transform.parent = table.transform;
+            }
+            else
+            {
+                GameObject go = NGUITools.AddChild(table.gameObject, template);
+                item = createScript(go);
+                item.template = template;
+                item.FindComponents();
+            }
+            NGUITools.SetActive(item.gameObject, true);
+            item.InitComponents();
+            return item;
+        }
+
+        /// <summary>
+        /// Releases every row directly under the parent.
+        /// </summary>
+        public static void ReleaseItems(GameObject parent)
+        {
+            foreach (GameObject child in ObjectHelper.GetListOfChildren(parent, false))
+            {
+                ExpandableListItem item = child.GetComponent<ExpandableListItem>();
+                if (item != null && child.activeSelf)
+                    item.Release();
+            }
+        }
+
+        /// <summary>
+        /// Looks up the row's widgets once, when it is cloned.
+        /// </summary>
+        protected virtual void FindComponents()
+        {
+        }
+
+        /// <summary>
+        /// Resets the row each time it is allocated.
+        /// </summary>
+        protected virtual void InitComponents()
+        {
+            children.Clear();
+            expanded = true;
+        }
+
+        public void AddItem(ExpandableListItem child)
+        {
+            children.Add(child);
+            NGUITools.SetActive(child.gameObject, expanded);
+        }
+
+        public void ReleaseChildren()
+        {
+            foreach (ExpandableListItem child in children)
+                child.Release();
+            children.Clear();
+        }
+
+        /// <summary>
+        /// Hides the row and its children and returns them to their pools.
+        /// </summary>
+        public void Release()
+        {
+            ReleaseChildren();
+            NGUITools.SetActive(gameObject, false);
+            if (template == null)
+                return;
+            List<ExpandableListItem> pool;
+            if (!pools.TryGetValue(template, out pool))
+            {
+                pool = new List<ExpandableListItem>();
+                pools.Add(template, pool);
+            }
+            if (!pool.Contains(this))
+                pool.Add(this);
+        }
+    }
+}

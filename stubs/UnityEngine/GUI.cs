@@ -1,0 +1,287 @@
+// Stand-in for the game engine's UnityEngine assembly: the immediate-mode GUI (GUI, GUILayout, styles,
+// skins, Event). Nothing is drawn; controls answer the frame's input event (a button is clicked when
+// the mouse goes up inside it, a text field pressed takes the typed keys), with groups, scroll views
+// and windows offsetting their contents.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+
+	[Flags]
+	public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
+
+	/// <summary>A GUI input event; the frame loop sends OnGUI once for each of the frame's presses and releases, then for a repaint.</summary>
+	public class Event
+	{
+		public static Event current { get; set; }
+
+		public EventType type { get; set; }
+		public Vector2 mousePosition { get; set; }
+		public int button { get; set; }
+		public KeyCode keyCode { get; set; }
+		/// <summary>The character a KeyDown types, or '\0'.</summary>
+		public char character { get; set; }
+		public EventModifiers modifiers { get; set; }
+		public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; } }
+		public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
+		public EventType GetTypeForControl(int controlID) { return type; }
+		/// <summary>Marks the event as handled: later controls ignore it.</summary>
+		public void Use() { type = EventType.Used; }
+	}
+
+	public enum FocusType { Passive, Keyboard }
+
+	public static class GUIUtility
+	{
+		static int s_lastId;
+		public static int GetControlID(int hint, FocusType focus) { return ++s_lastId; }
+	}
+
+	/// <summary>The look of one state of a control.</summary>
+	public class GUIStyleState
+	{
+		public Texture2D background { get; set; }
+		public Color textColor { get; set; } = Color.black;
+	}
+
+	/// <summary>The look of a control.</summary>
+	public class GUIStyle
+	{
+		public GUIStyle() { }
+		public GUIStyle(GUIStyle other)
+		{
+			name = other.name;
+			normal = Copy(other.normal);
+			hover = Copy(other.hover);
+			active = Copy(other.active);
+			border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
+			padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+			wordWrap = other.wordWrap;
+			fontSize = other.fontSize;
+			stretchWidth = other.stretchWidth;
+			stretchHeight = other.stretchHeight;
+		}
+
+		static GUIStyleState Copy(GUIStyleState s) { return new GUIStyleState { background = s.background, textColor = s.textColor }; }
+
+		public string name { get; set; } = "";
+		public GUIStyleState normal { get; set; } = new GUIStyleState();
+		public GUIStyleState hover { get; set; } = new GUIStyleState();
+		public GUIStyleState active { get; set; } = new GUIStyleState();
+		public RectOffset border { get; set; } = new RectOffset();
+		public RectOffset padding { get; set; } = new RectOffset();
+		public bool wordWrap { get; set; }
+		public int fontSize { get; set; }
+		public bool stretchWidth { get; set; } = true;
+		public bool stretchHeight { get; set; }
+
+		/// <summary>Height of the content at the width: one line per (fontSize or 13) * 1.5 pixels, plus padding.</summary>
+		public float CalcHeight(GUIContent content, float width)
+		{
+			float line = Mathf.Ceil((fontSize > 0 ? fontSize : 13) * 1.5f);
+			int lines = content == null || string.IsNullOrEmpty(content.text) ? 1 : content.text.Split('\n').Length;
+			return line * lines + padding.vertical;
+		}
+	}
+
+	/// <summary>A set of named styles; any name asked for exists.</summary>
+	public class GUISkin : Object
+	{
+		readonly Dictionary<string, GUIStyle> m_styles = new Dictionary<string, GUIStyle>(StringComparer.OrdinalIgnoreCase);
+
+		public GUIStyle box { get { return GetStyle("box"); } }
+		public GUIStyle button { get { return GetStyle("button"); } }
+		public GUIStyle label { get { return GetStyle("label"); } }
+		public GUIStyle textField { get { return GetStyle("textfield"); } }
+		public GUIStyle window { get { return GetStyle("window"); } }
+		public GUIStyle FindStyle(string styleName) { return GetStyle(styleName); }
+		public GUIStyle GetStyle(string styleName)
+		{
+			GUIStyle style;
+			if (!m_styles.TryGetValue(styleName, out style))
+				m_styles[styleName] = style = new GUIStyle { name = styleName };
+			return style;
+		}
+	}
+
+	/// <summary>Text, image and tooltip of a control.</summary>
+	public class GUIContent
+	{
+		public GUIContent() { }
+		public GUIContent(string text) { this.text = text; }
+		public GUIContent(Texture image) { this.image = image; }
+		public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
+
+		public static GUIContent none { get { return new GUIContent(""); } }
+		public string text { get; set; } = "";
+		public Texture image { get; set; }
+		public string tooltip { get; set; } = "";
+	}
+
+	/// <summary>Immediate-mode controls.</summary>
+	public static class GUI
+	{
+		public delegate void WindowFunction(int id);
+
+		static readonly Stack<Vector2> s_offsets = new Stack<Vector2>();
+		static Vector2 s_offset;
+		static int s_controlCount, s_keyboardFocus = -1;
+
+		public static GUISkin skin { get; set; } = new GUISkin();
+		public static Color color { get; set; } = Color.white;
+		public static Color backgroundColor { get; set; } = Color.white;
+		public static Color contentColor { get; set; } = Color.white;
+		public static bool enabled { get; set; } = true;
+
+		/// <summary>Called before each OnGUI pass: control numbering and offsets start afresh.</summary>
+		internal static void BeginPass()
+		{
+			s_controlCount = 0;
+			s_offsets.Clear();
+			s_offset = Vector2.zero;
+		}
+
+		static bool Inside(Rect position, Event e)
+		{
+			return new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height).Contains(e.mousePosition);
+		}
+
+		/// <summary>True when this frame's mouse-up lies in the rectangle; the event is then used.</summary>
+		static bool Clicked(Rect position)
+		{
+			Event e = Event.current;
+			if (e == null || e.type != EventType.MouseUp || !enabled || !Inside(position, e))
+				return false;
+			e.Use();
+			return true;
+		}
+
+		/// <summary>A press in the field gives it the keyboard; while it has it, typed characters are added and Backspace removes one.</summary>
+		static string Edit(Rect position, string text, int maxLength)
+		{
+			int id = ++s_controlCount;
+			Event e = Event.current;
+			if (e == null || !enabled)
+				return text;
+			if (e.type == EventType.MouseDown)
+			{
+				if (Inside(position, e))
+				{
+					s_keyboardFocus = id;
+					e.Use();
+				}
+				else if (s_keyboardFocus == id)
+					s_keyboardFocus = -1;
+			}
+			else if (e.type == EventType.KeyDown && s_keyboardFocus == id)
+			{
+				if (e.keyCode == KeyCode.Backspace && text.Length > 0)
+				{
+					text = text.Substring(0, text.Length - 1);
+					e.Use();
+				}
+				else if (e.character != '\0' && (maxLength <= 0 || text.Length < maxLength))
+				{
+					text += e.character;
+					e.Use();
+				}
+			}
+			return text;
+		}
+
+		static void Push(Vector2 delta)
+		{
+			s_offsets.Push(s_offset);
+			s_offset += delta;
+		}
+		static void Pop() { if (s_offsets.Count > 0) s_offset = s_offsets.Pop(); }
+
+		public static void Label(Rect position, string text) { }
+		public static void Label(Rect position, string text, GUIStyle style) { }
+		public static void Label(Rect position, GUIContent content) { }
+		public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+		public static void Label(Rect position, Texture image) { }
+		public static void Box(Rect position, string text) { }
+		public static void Box(Rect position, string text, GUIStyle style) { }
+		public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+		public static void Box(Rect position, Texture image) { }
+		public static void DrawTexture(Rect position, Texture image) { }
+		public static bool Button(Rect position, string text) { return Clicked(position); }
+		public static bool Button(Rect position, string text, GUIStyle style) { return Clicked(position); }
+		public static bool Button(Rect position, Texture image) { return Clicked(position); }
+		public static bool Button(Rect position, Texture image, GUIStyle style) { return Clicked(position); }
+		public static bool Button(Rect position, GUIContent content) { return Clicked(position); }
+		public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Clicked(position); }
+		/// <summary>Flips the value when clicked.</summary>
+		public static bool Toggle(Rect position, bool value, string text) { return Clicked(position) ? !value : value; }
+		public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { return Toggle(position, value, text); }
+		public static string TextField(Rect position, string text) { return Edit(position, text, 0); }
+		public static string TextField(Rect position, string text, int maxLength) { return Edit(position, text, maxLength); }
+		public static string TextField(Rect position, string text, GUIStyle style) { return Edit(position, text, 0); }
+		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return Edit(position, text, maxLength); }
+		public static string TextArea(Rect position, string text) { return Edit(position, text, 0); }
+		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return value; }
+		/// <summary>The clicked cell's index (cells fill rows of xCount), else the selected one.</summary>
+		public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style)
+		{
+			int rows = (contents.Length + xCount - 1) / xCount;
+			for (int i = 0; i < contents.Length; i++)
+			{
+				float w = position.width / xCount, h = rows > 0 ? position.height / rows : 0f;
+				if (Clicked(new Rect(position.x + i % xCount * w, position.y + i / xCount * h, w, h)))
+					return i;
+			}
+			return selected;
+		}
+		public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount)
+		{
+			return SelectionGrid(position, selected, Array.ConvertAll(texts, t => new GUIContent(t)), xCount, null);
+		}
+
+		public static void BeginGroup(Rect position) { Push(position.position); }
+		public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position); }
+		public static void EndGroup() { Pop(); }
+		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
+		{
+			Push(position.position - scrollPosition - viewRect.position);
+			return scrollPosition;
+		}
+		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
+		{
+			return BeginScrollView(position, scrollPosition, viewRect);
+		}
+		public static void EndScrollView() { Pop(); }
+
+		/// <summary>Runs the window's function with its contents placed in the window.</summary>
+		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
+		{
+			Push(clientRect.position);
+			try
+			{
+				func(id);
+			}
+			finally
+			{
+				Pop();
+			}
+			return clientRect;
+		}
+		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, text, null); }
+		public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, text, null); }
+		public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return Window(id, clientRect, func, text, style); }
+		public static void DragWindow() { }
+
+		internal static void BeginArea(Rect r) { Push(r.position); }
+		internal static void EndArea() { Pop(); }
+	}
+
+	/// <summary>Controls placed by layout; as nothing is laid out, a layout button is never clicked.</summary>
+	public static class GUILayout
+	{
+		public static void BeginArea(Rect screenRect) { GUI.BeginArea(screenRect); }
+		public static void EndArea() { GUI.EndArea(); }
+		public static bool Button(string text, GUIStyle style) { return false; }
+	}
+}
