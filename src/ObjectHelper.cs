@@ -132,6 +132,12 @@ public static class ObjectHelper {
 		SetLocalY(go.transform, y);
 	}
 
+	public static void SetLocalX(this GameObject go, float x) {
+		Vector3 p = go.transform.localPosition;
+		p.x = x;
+		go.transform.localPosition = p;
+	}
+
 	public static void SetLocalZ(this GameObject go, float z) {
 		Vector3 p = go.transform.localPosition;
 		p.z = z;
@@ -156,6 +162,14 @@ public static class ObjectHelper {
 
 	internal static void AddSimpleToolTipToObject(this GameObject go, string untranslatedText) {
 		OETooltip.AddSimpleToolTipToObject(go, untranslatedText);
+	}
+
+	internal static void AddHeaderToolTipToObject(this GameObject go, string untranslatedText) {
+		OETooltip.AddHeaderToolTipToObject(go, untranslatedText);
+	}
+
+	internal static void RemoveSimpleToolTipToObject(this GameObject go) {
+		OETooltip.RemoveSimpleToolTipToObject(go);
 	}
 
 	internal static void AddSimpleToolTipToObjectWithHK(this GameObject go, string untranslatedText, string untranslatedHKName) {

@@ -12,7 +12,7 @@ namespace Cydato
 
         #region Special Functions
 
-        public static T FindBestMax<T>(IEnumerable<T> data, AIUtils.PriorityDelegate<T> func)
+        public static T FindBestMax<T>(this IEnumerable<T> data, AIUtils.PriorityDelegate<T> func)
             where T : class
         {
             T bestItem = null;

@@ -60,7 +60,7 @@ namespace Cydato
             return count;
         }
 
-        public static int Clamp(int x, int min, int max)
+        public static int Clamp(this int x, int min, int max)
         {
             if (x < min)
                 return min;
@@ -80,7 +80,7 @@ namespace Cydato
                 return x;
         }
 
-        public static float Clamp(float x, float min, float max)
+        public static float Clamp(this float x, float min, float max)
         {
             if (x < min)
                 return min;
@@ -350,7 +350,7 @@ namespace Cydato
             return s;
         }
 
-        public static void AddNonExistingItems<T>(List<T> baseList, IEnumerable<T> addItems)
+        public static void AddNonExistingItems<T>(this List<T> baseList, IEnumerable<T> addItems)
         {
             foreach(T item in addItems)
             {

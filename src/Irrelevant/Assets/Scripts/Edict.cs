@@ -53,6 +53,35 @@ namespace Irrelevant.Assets.Scripts
                 }
             }
 
+            static readonly EdictEffectType[] multipliers = {
+                EdictEffectType.Trade, EdictEffectType.MilitiaAvailability, EdictEffectType.MilitiaSkill,
+                EdictEffectType.FoodProduction, EdictEffectType.TaxCollection, EdictEffectType.IncreaseBooty,
+            };
+
+            public string ScreenName { get { return TextManager.Translate("EE " + EffectType); } }
+
+            /// <summary>
+            /// The value as the edict screen shows it: multipliers as a change in percent, the
+            /// era, office or unit an effect names by its name, others as a signed number.
+            /// </summary>
+            public string GetFormattedValue(Player p, Edict ed)
+            {
+                if (Array.IndexOf(multipliers, EffectType) >= 0) {
+                    int percent = (int)Math.Round((Value - 1) * 100);
+                    return (percent >= 0 ? "+" : "") + percent + "%";
+                }
+                switch (EffectType) {
+                    case EdictEffectType.AdvanceEra: return TextManager.Translate("ERA Name " + (int)Value);
+                    case EdictEffectType.CreateOffice:
+                        CourtOffice office = CourtOffice.GetFromID(Name);
+                        return office != null ? office.ScreenName : Name;
+                    case EdictEffectType.CreateUnit:
+                        UnitType ut = UnitType.GetFromID(Name);
+                        return ut != null ? ut.ScreenName : Name;
+                }
+                return (Value >= 0 ? "+" : "") + Value;
+            }
+
             /// <summary>
             /// True when the effect already applies on the turn the edict is issued.
             /// </summary>

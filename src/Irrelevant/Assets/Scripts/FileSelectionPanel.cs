@@ -8,7 +8,8 @@ namespace Irrelevant.Assets.Scripts
     /// <summary>
     /// The file dialog: it lists the files of one or more sections (built-in, the user's own,
     /// workshop…) and hands the chosen name and its folder to the caller's delegate, or nulls on
-    /// cancel. For a save the name may be a new one; the extension is added when missing. The
+    /// cancel; a listed name with a folder ("@Maps/ChinaPro", a resource) is handed on split in
+    /// two. For a save the name may be a new one; the extension is added when missing. The
     /// FileBrowser component draws it.
     /// </summary>
     internal static class FileSelectionPanel
@@ -97,7 +98,14 @@ namespace Irrelevant.Assets.Scripts
             if (ForSave && !string.IsNullOrEmpty(Extension) && Path.GetExtension(fileName) != "." + Extension)
                 fileName += "." + Extension;
             LastSelectedFileLocation = section.Location;
-            Close(fileName, section.Folder);
+            if (section.Folder != null)
+            {
+                Close(fileName, section.Folder);
+                return;
+            }
+            // A listed name such as "@Maps/ChinaPro" carries its own folder.
+            int slash = fileName.LastIndexOf('/');
+            Close(fileName.Substring(slash + 1), slash < 0 ? string.Empty : fileName.Substring(0, slash));
         }
 
         public static void Cancel()

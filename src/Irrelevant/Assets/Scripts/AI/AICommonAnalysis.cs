@@ -6,11 +6,8 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Diplomacy.AI;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Utilities;
 
 namespace Irrelevant.Assets.Scripts.AI
 {

@@ -4,10 +4,8 @@ using Cydato;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreTypes.MapEncounter;
-using Irrelevant.Assets.Scripts.States.ExternalEvents;
+using static Irrelevant.Assets.Scripts.CoreTypes.MapEncounter;
 using Irrelevant.Assets.Scripts.Terrain;
-using AS2.Sound;
 using Settlements = Irrelevant.Assets.Scripts.CoreGame.Settlements;
 
 
@@ -260,7 +258,7 @@ public class AIPlayer {
 					AISettlementManager.BuildFarms(this, settl);
 				
 				// remove unused buildings etc
-				if (settl.AutoManagement != Settlements.Settlement.AutoManagementSetting.Off)
+				if (settl.AutoManagement != Settlements.AutoManageSetting.None)
 					AISettlementManager.DoConstruction(this, settl, consBudget, upkeepIncreaseBudget);
 			}
 		}
@@ -279,7 +277,7 @@ public class AIPlayer {
 	// should we accept the encounter - called on AI client/server -------------------------
 	internal bool WillAcceptEncounter(MapEncounterInstance enc, Leader ldr) {
 		// human-only games don't need this
-		if (GameData.Current.DifficultyLevel == GameData.DifficultyType.HumanOnly)  return false;
+		if (!Player.Players.Exists(x => x.IsAI))  return false;
 			
 		// the AI usually doesn't want to recruit a lot of units
 		if (enc.EncounterType.EffectItems.Exists(x => x.type == RewardType.UnitsJoinArmy)) {

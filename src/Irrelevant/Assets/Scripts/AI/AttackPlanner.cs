@@ -238,7 +238,7 @@ namespace Irrelevant.Assets.Scripts.AI {
 				
 					// This check also runs for plans already marked for deletion by the war check
 					// above.
-					if (plan.CurrentState == AttackPlanStates.InitialPlanning && GameController.CurrentTurn - plan.StartTurn > 5) {
+					if (plan.CurrentState == SpecificAttackPlan.State.Waiting && GameController.CurrentTurn - plan.StartTurn > 5) {
 						//Planning for 5 turns without executing, its a sign of trouble.
 						toDelete.Add(plan);
 						blockedTargets.Add(plan.TargetPos);

@@ -2,7 +2,6 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Turmoil;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;

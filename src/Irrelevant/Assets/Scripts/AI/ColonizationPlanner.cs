@@ -4,7 +4,6 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -759,7 +758,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 float maxPotentialFood = 0f;
                 foreach (var improvement in type.AllowedImprovements)
                 {
-                    if (improvement.ImprovementType != TileImprovement.Type.Farms)
+                    if (improvement.ImprovementType != TerrainImprovement.Type.Farm)
                         continue;
 
                     if (!improvement.Requirements.Met(player))

@@ -4,12 +4,10 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.BuildingQueue;
+using static Irrelevant.Assets.Scripts.CoreGame.Settlements.BuildingQueue;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using UnityEngine;
 using Cydato;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Diplomacy;
-using Irrelevant.Assets.Scripts.Gui;
 
 namespace Irrelevant.Assets.Scripts.AI {
     /// <summary>
@@ -114,6 +112,13 @@ namespace Irrelevant.Assets.Scripts.AI {
             ConsturctionBudget = (int)(ConsturctionBudget * player.Automation.AutomanageSpending);
 
             SetUpkeepIncreaseBudget();
+        }
+
+        /// <summary>
+        /// An amount saved up for over the longest time we save for an item.
+        /// </summary>
+        public int OffsetForFuture(int amount) {
+            return OffsetForFuture(amount, MaxTurnsToSaveForItem);
         }
 
         /// <summary>

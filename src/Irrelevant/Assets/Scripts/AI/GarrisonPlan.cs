@@ -3,7 +3,6 @@ using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
-using Giles;
 using Cydato;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;

@@ -11,7 +11,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Cydato;
-using Giles;
 
 namespace Irrelevant.Assets.Scripts.AI
 {

@@ -9,7 +9,6 @@ using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Wonders;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
@@ -719,7 +718,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 // Normally the count must exceed authority by 2. A human vassal on Beginner
                 // difficulty accepts with any surplus of at least 0.
                 bool vassalNeedsAuthority = authPenalty > 1;
-                if (other.IsHuman && GameData.Current.DifficultyLevel == DifficultyLevel.Beginner)
+                if (other.IsHuman && GameData.Current.DifficultyLevel == DifficultyLevel.Easy)
                     vassalNeedsAuthority = authPenalty > -1; // not quite so fussy.
                 if (vassalNeedsAuthority)
                 {
@@ -832,7 +831,7 @@ namespace Irrelevant.Assets.Scripts.AI
                     continue;
                 if (Settlement.NumSettlements(p) < 4 && !player.Relations.AtWar(p) && GameController.CurrentTurn < 30)
                     continue;
-                if (p.IsHuman && other.IsAI && GameData.Current.DifficultyLevel == DifficultyLevel.Beginner)
+                if (p.IsHuman && other.IsAI && GameData.Current.DifficultyLevel == DifficultyLevel.Easy)
                     continue; // Don't work against humans
                 if (p.IsHuman && other.IsAI && GameData.Current.DifficultyLevel == DifficultyLevel.Normal &&
                     GameController.CurrentTurn < 100)

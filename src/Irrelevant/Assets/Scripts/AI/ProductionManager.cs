@@ -1,6 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;

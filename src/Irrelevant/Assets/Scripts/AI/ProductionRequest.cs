@@ -1,7 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.Collections;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;

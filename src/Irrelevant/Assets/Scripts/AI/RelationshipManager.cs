@@ -54,6 +54,12 @@ namespace Irrelevant.Assets.Scripts.AI
         List<float> liking = new List<float>();
         List<float> trust = new List<float>();
         List<DiplomaticStance> stances = new List<DiplomaticStance>();
+        [NonSerialized]
+        Negotiator negotiator;
+        /// <summary>
+        /// Makes this player's proposals to the others at the end of each turn.
+        /// </summary>
+        OfferInitiator offerInitiator;
 
         public List<Player> AttackThisTurn = new List<Player>();
         public List<Player> PrepareToAttack = new List<Player>();
@@ -68,6 +74,8 @@ namespace Irrelevant.Assets.Scripts.AI
         {
             aiPlayer = ap;
             playerIdx = ap.Player.Index;
+            negotiator = new Negotiator();
+            offerInitiator = new OfferInitiator(ap, this, negotiator);
             OnNumPlayersChanged();
         }
 
@@ -76,6 +84,9 @@ namespace Irrelevant.Assets.Scripts.AI
         public void OnDeserialized(AIPlayer ap)
         {
             aiPlayer = ap;
+            negotiator = new Negotiator();
+            if (offerInitiator == null) offerInitiator = new OfferInitiator(ap, this, negotiator);
+            else offerInitiator.OnDeserialized(ap, negotiator);
             OnNumPlayersChanged();
         }
 
@@ -128,6 +139,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 // feelings drift back toward indifference
                 liking[p.Index] *= 0.98f;
             }
+            offerInitiator.MakeOffers();
         }
 
         DiplomaticStance DecideStance(Player me, Player p, int ours, int theirs)
@@ -146,6 +158,18 @@ namespace Irrelevant.Assets.Scripts.AI
             if (like < -0.2f || (CareAboutOtherWinning(p) && ours > theirs)) return DiplomaticStance.Weaken;
             if (like > 0.3f) return DiplomaticStance.ImproveRelations;
             return DiplomaticStance.Neutral;
+        }
+
+        /// <summary>
+        /// The players at war with this one, those it means to attack, and those it expects to
+        /// attack it.
+        /// </summary>
+        public List<Player> RealAndPotentialEnemies()
+        {
+            List<Player> res = Player.Relations.GetEnemyList();
+            foreach (Player p in PrepareToAttack) if (!res.Contains(p)) res.Add(p);
+            foreach (Player p in ExpectedToAttack) if (!res.Contains(p)) res.Add(p);
+            return res;
         }
 
         /// <summary>

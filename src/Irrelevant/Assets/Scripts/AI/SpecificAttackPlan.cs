@@ -5,14 +5,11 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
+using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Factories;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Models.Players;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Test;
 using UnityEngine;
 
 

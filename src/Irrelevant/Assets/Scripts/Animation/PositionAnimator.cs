@@ -62,18 +62,30 @@ namespace Irrelevant.Assets.Scripts.Animation
             }
         }
 
+        /// <summary>A straight move keeping the present facing; a BeginTurn straight after it turns on the way.</summary>
         public void BeginMove(Vector2 start, Vector2 destination, float time)
         {
             kind = Kind.Straight;
             StartPos = start;
             Destination = destination;
             moveTime = time;
+            startFacing = TargetFacing = LogicalFacing;
+            turnTime = 0f;
             Restart();
         }
 
-        /// <summary>Turns by the shorter way from one facing to the other.</summary>
+        /// <summary>
+        /// Turns by the shorter way from one facing to the other: on the move just begun, or on
+        /// the spot when the last move is under way or over.
+        /// </summary>
         public void BeginTurn(float fromFacing, float toFacing, float time)
         {
+            if (DoneLogical || logicalTime > 0f)
+            {
+                kind = Kind.Straight;
+                StartPos = Destination = LogicalPos;
+                moveTime = 0f;
+            }
             startFacing = fromFacing;
             TargetFacing = toFacing;
             turnTime = time;

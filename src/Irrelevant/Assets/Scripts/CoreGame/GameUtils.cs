@@ -72,17 +72,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             return new Vector2(pos.x, pos.z);
         }
 
-        /// <summary>True when a coordinate is not a number or infinite.</summary>
-        public static bool IsInvalid(this Vector2 v)
-        {
-            return float.IsNaN(v.x) || float.IsNaN(v.y) || float.IsInfinity(v.x) || float.IsInfinity(v.y);
-        }
-
-        public static bool IsInvalid(this Vector3 v)
-        {
-            return IsInvalid(new Vector2(v.x, v.y)) || float.IsNaN(v.z) || float.IsInfinity(v.z);
-        }
-
         /// <summary>Nearest of the six hex to hex directions, 30, 90 ... 330.</summary>
         public static float GetNearestHex2HexFacing(float facing)
         {

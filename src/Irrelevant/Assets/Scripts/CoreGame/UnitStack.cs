@@ -966,6 +966,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             }
         }
 
+        // Units can be recruited straight into a land stack standing on ground that one of its
+        // own settlements controls, while that settlement may recruit.
+        public bool CanRecruitAtCurrentLocation() {
+            Settlement set = ControlMap.ControllingSettlement(LastMapPos);
+            return !IsNaval && set != null && set.Owner == Player && set.CanRecruit(Player);
+        }
+
         public bool CanAddUnit(GameUnit gu) {
             return CanAddUnit(gu.UnitType);
         }

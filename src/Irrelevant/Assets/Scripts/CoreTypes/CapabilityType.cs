@@ -20,6 +20,10 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 			Any					= int.MaxValue,
 		};
 
+		/// <summary>
+		/// No capability: a null that readers test for.
+		/// </summary>
+		public static readonly CapabilityType None = null;
 		public static CapabilityType RoofTiles;
 		public static CapabilityType WallConstruction;
 		public static CapabilityType RoadBuilding;

@@ -93,11 +93,15 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         {
             SetSerializtionData(typeof(CourtOffice), "CourtOffice", GetFromID);
             offices.Clear();
+            OfficeBudget.Budgets.Clear();
+            // The budgets that offices manage are read from the same file.
             XmlHelper.ReadXmlResource("XML/CourtOffices", node => {
-                if (node.value != "Office") return false;
-                offices.Add(new CourtOffice(node));
+                if (node.value == "Budget") new OfficeBudget(node);
+                else if (node.value == "Office") offices.Add(new CourtOffice(node));
+                else return false;
                 return true;
             });
+            OfficeBudget.CreateIndexTable();
         }
 
         public static CourtOffice GetFromID(string id)

@@ -807,9 +807,22 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             public bool FactionLeader;
             public bool Heir;
 
+            /// <summary>
+            /// With the royal court the leader is also a member of his court.
+            /// </summary>
             public Leader Create(GameUnit bodyGuard)
             {
-                return CoreGame.Leader.CreateLeader(bodyGuard, FirstName, LastName, PortraitIndex, FactionLeader, Heir, CoreGame.Leader.NewLeaderAbilities.General);
+                Leader l = CoreGame.Leader.CreateLeader(bodyGuard, FirstName, LastName, PortraitIndex, FactionLeader, Heir, CoreGame.Leader.NewLeaderAbilities.General);
+                if (GameData.Current.UseRoyalCourt) {
+                    CourtCharacter cc = CourtCharacter.Create(l.Player, l.FirstName, l.LastName, CourtCharacter.CharacterGender.Male,
+                        FactionLeader ? CourtCharacter.CharacterRole.FactionLeader : Heir ? CourtCharacter.CharacterRole.FactionHeir : CourtCharacter.CharacterRole.Courtier,
+                        l.GetAgeInYears(), l.PortraitType, PortraitIndex);
+                    cc.Energy = l.Energy;
+                    cc.Virtue = l.Virtue;
+                    cc.Authority = l.Authority;
+                    l.SetCourtCharacter(cc);
+                }
+                return l;
             }
 
             public void Update(Leader l)

@@ -54,6 +54,11 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
 		private static bool ReadTopLevelElement(IXMLNode node)
 		{
+			// The personal names of court characters are kept in the same file.
+			if (node.value == "PersonalNames")
+			{
+				return PersonalNameSet.ReadPersonalNameSets(node);
+			}
 			if (node.value != "Set")
 			{
 				return false;

@@ -4,7 +4,6 @@ using System.Threading;
 using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.CoreGame.Player;
 
 namespace Irrelevant.Assets.Scripts.Data_Management {
     /// <summary>

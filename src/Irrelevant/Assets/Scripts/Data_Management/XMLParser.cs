@@ -16,7 +16,7 @@ namespace Irrelevant.Assets.Scripts.Data_Management
 
 		public XMLParser(string xml)
 		{
-			text = xml ?? string.Empty;
+			text = (xml ?? string.Empty).TrimStart('\uFEFF');
 		}
 
 		public IXMLNode XMLRootElement

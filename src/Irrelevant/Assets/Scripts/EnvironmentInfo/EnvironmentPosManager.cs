@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 
@@ -23,6 +24,27 @@ namespace Irrelevant.Assets.Scripts.EnvironmentInfo
                     continue;
                 maps[name] = Resources.Load("Terrain/PlacementMaps/" + name, typeof(Texture2D)) as Texture2D;
             }
+        }
+
+        /// <summary>
+        /// Adds the console command that reads the placement maps again, after they are edited.
+        /// </summary>
+        public static void RegisterCommands()
+        {
+            CommandManager.AddCommand("ReloadPlacementMaps", "Read the terrain placement maps again\nUsage ReloadPlacementMaps", CmdReload);
+        }
+
+        private static bool CmdReload(string args, out string msg)
+        {
+            Load();
+            int found = 0;
+            foreach (Texture2D t in maps.Values)
+            {
+                if (t != null)
+                    ++found;
+            }
+            msg = found + " of " + maps.Count + " placement maps found";
+            return true;
         }
 
         /// <summary>

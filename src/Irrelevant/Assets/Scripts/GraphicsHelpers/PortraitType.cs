@@ -12,6 +12,11 @@ namespace Irrelevant.Assets.Scripts.GraphicsHelpers
 		Hero,
 		Num,
 		NumTypes = Num,
-		LeaderMale = General
+		LeaderMale = General,
+		Common = General,
+		/// <summary>
+		/// A character's own portrait rather than one of the generated types counted by Num.
+		/// </summary>
+		Original = Num + 1
 	}
 }

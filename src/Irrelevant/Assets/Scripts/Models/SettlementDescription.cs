@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Terrain.EnvironmentSet;
@@ -139,7 +140,12 @@ namespace Irrelevant.Assets.Scripts.Models
         {
             SetSerializtionData(typeof(SettlementDescription), "SettlementDescription", FindFromID);
             Models.Clear();
+            // The architectural styles that settlements and buildings are drawn in are read here too.
             XmlHelper.ReadXmlResource("XML/SettlementDescriptions", node => {
+                if (node.value == "ArchitecturalStyle") {
+                    new ArchitecturalStyle(node);
+                    return true;
+                }
                 if (node.value != "Settlement") return false;
                 SettlementDescription sd = new SettlementDescription(node);
                 Models[sd.ID] = sd;

@@ -89,6 +89,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             IsHost = false;
             CurrentLobbyID = new LobbyID();
             LobbyHostID = new UserID();
+            HostDLC = null;
             JoinedPlayers.Clear();
             ChatLog.Clear();
         }

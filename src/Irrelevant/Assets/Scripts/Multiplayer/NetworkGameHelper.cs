@@ -635,7 +635,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         static void ShowOrQueueQuitDroppedKickedMessage(string msgName, string tt, string msgText) {
             MPPlayerStatisMessage msgObj = new MPPlayerStatisMessage(msgName, tt, msgText);
             if (GameController.CurrentPhase == GameController.GamePhase.PlayerTurn &&
-                UIManager.CurrentScreen == UIScreen.Game) {
+                UIManager.CurrentScreen == UIManager.Screen.Game) {
                 msgObj.Display();
             } else {
                 GameController.CurrentPlayer.AddMessage(msgObj);

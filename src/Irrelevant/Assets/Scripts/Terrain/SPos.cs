@@ -30,6 +30,19 @@ namespace Irrelevant.Assets.Scripts.Terrain
 			return a.X != b.X || a.Y != b.Y;
 		}
 
+		/// <summary>
+		/// Componentwise, for sums of positions and their centre (a sum divided by a count).
+		/// </summary>
+		public static SPos operator +(SPos a, SPos b)
+		{
+			return new SPos(a.X + b.X, a.Y + b.Y);
+		}
+
+		public static SPos operator /(SPos a, int n)
+		{
+			return new SPos(a.X / n, a.Y / n);
+		}
+
 		public bool Equals(SPos other)
 		{
 			return this == other;

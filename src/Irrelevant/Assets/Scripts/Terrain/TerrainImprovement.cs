@@ -61,8 +61,10 @@ namespace Irrelevant.Assets.Scripts.Terrain
         }
 
         /// <summary>
-        /// The hexes of the settlement's territory within range of centre where an improvement of
-        /// this type is allowed, leaving out disallowedHexes and hexes already being improved.
+        /// The hexes within range of centre where the settlement may make an improvement of this
+        /// type: its own land, and free hexes next to it that touch no other settlement's land (a
+        /// farm there extends the territory), leaving out disallowedHexes and hexes already being
+        /// improved.
         /// </summary>
         public static List<Pair<SPos, TerrainType.ImprovementPotential>> GetImprovableHexes(Type type, Player player,
             Settlement set, SPos centre, int range, List<SPos> disallowedHexes)
@@ -70,7 +72,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
             List<Pair<SPos, TerrainType.ImprovementPotential>> result = new List<Pair<SPos, TerrainType.ImprovementPotential>>();
             foreach (SPos pos in centre.GetHexesWithin(range, SMap.CurWidth, SMap.CurHeight))
             {
-                if (ControlMap.SettlementID(pos) != set.UniqueID)
+                int owner = ControlMap.SettlementID(pos);
+                if (owner != set.UniqueID && !(owner == -1 && set.Territory.adjacentHexes.Contains(pos) && set.Territory.CanUseAdjacentHex(pos)))
                     continue;
                 if (disallowedHexes != null && disallowedHexes.Contains(pos))
                     continue;

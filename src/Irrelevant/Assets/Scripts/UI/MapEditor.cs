@@ -699,7 +699,7 @@ namespace Irrelevant.Assets.Scripts.UI
         /// Undoes OpenCommon. When the editor returns to the scenario editor, the display mode and
         /// editor state are left for that editor to handle.
         /// </summary>
-        private static void CloseImmediate()
+        internal static void CloseImmediate()
         {
             instance.CloseCurrentDialog();
 

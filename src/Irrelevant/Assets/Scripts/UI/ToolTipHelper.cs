@@ -633,7 +633,7 @@ namespace Irrelevant.Assets.Scripts.UI
 
             // Can we delete the improvement in this hex?
             if (UIManager.CurrentScreen == UIManager.Screen.Settlement &&
-                CityCommon.CurrentMode == CityCommon.Mode.Improve &&
+                CityCommon.CurrentMode == CityCommon.Mode.MapModification &&
                 ImprovementTerrain.AttemptToDeleteImprovementAtCursor(true))
             {
                 if (s != string.Empty)

@@ -330,7 +330,7 @@ namespace Irrelevant.Assets.Scripts.UI
 			www.Dispose();
 		}
 
-		static public bool LoadTextureInBackground(string path, UITexture target, bool destroyPreviousWhenDone)
+		static public bool LoadTextureInBackground(string path, UITexture target, bool destroyPreviousWhenDone = true)
 		{
 			System.Collections.IEnumerator enumerator = BeginLoadingTexture(path, target, destroyPreviousWhenDone);
 			if(enumerator == null)
@@ -383,7 +383,7 @@ namespace Irrelevant.Assets.Scripts.UI
 			return CameraController.CameraTransform.GetComponent<Camera>();
 		}
 
-		public static void LookAt(Vector3 pos, float defaultDistance)
+		public static void LookAt(Vector3 pos, float defaultDistance = 300)
 		{
 			// When keeping height is on, the camera keeps its height and direction and ignores the
 			// distance.

@@ -44,6 +44,23 @@ namespace Irrelevant.Assets.Scripts.UI
         public Color colorUCard_Armour2 = new Color(0.7f, 0.7f, 0.75f);
         public Color colorUCard_Armour3 = new Color(0.95f, 0.8f, 0.3f);
 
+        // Unit card classes
+        public Color colorUCard_Regular = new Color(0.55f, 0.6f, 0.7f);
+        public Color colorUCard_Levy = new Color(0.6f, 0.55f, 0.45f);
+        public Color colorUCard_Tribal = new Color(0.55f, 0.45f, 0.3f);
+        public Color colorUCard_Mercenary = new Color(0.7f, 0.6f, 0.3f);
+        public Color colorUCard_Noble = new Color(0.6f, 0.4f, 0.7f);
+        public Color colorUCard_Guard = new Color(0.7f, 0.3f, 0.3f);
+        public Color colorUCard_Leader = new Color(0.9f, 0.75f, 0.3f);
+        public Color colorUCard_Special = new Color(0.3f, 0.65f, 0.65f);
+
+        // Settlement labour uses
+        public Color LabourUseColour_Farming = new Color(0.45f, 0.7f, 0.3f);
+        public Color LabourUseColour_Herding = new Color(0.75f, 0.65f, 0.35f);
+        public Color LabourUseColour_Building = new Color(0.6f, 0.45f, 0.3f);
+        public Color LabourUseColour_Military = new Color(0.75f, 0.25f, 0.25f);
+        public Color LabourUseColour_Unemployed = new Color(0.5f, 0.5f, 0.5f);
+
         /// <summary>Width of a drawn road in world units.</summary>
         public float RoadWidth = 2.0f;
 

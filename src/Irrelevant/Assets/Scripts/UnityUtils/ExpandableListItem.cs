@@ -18,6 +18,9 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         private static readonly Dictionary<GameObject, List<ExpandableListItem>> pools =
             new Dictionary<GameObject, List<ExpandableListItem>>();
 
+        /// <summary>The height of a header row, measured when it is allocated.</summary>
+        public int headerHeight;
+
         private readonly List<ExpandableListItem> children = new List<ExpandableListItem>();
         private GameObject template;
         private bool expanded = true;

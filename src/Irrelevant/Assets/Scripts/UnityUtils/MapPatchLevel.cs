@@ -22,6 +22,25 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
                     triangles.Add(new int[0]);
                 triangles[submesh] = tris;
             }
+
+            /// <summary>
+            /// A mesh of this data, the triangle lists in material order one after another.
+            /// markDynamic tells the renderer the mesh is rebuilt often; the engine stand-in keeps
+            /// no buffers, so it changes nothing there.
+            /// </summary>
+            public Mesh CreateMesh(bool markDynamic)
+            {
+                Mesh mesh = new Mesh();
+                mesh.vertices = vertices;
+                mesh.uv = uv;
+                mesh.normals = normals;
+                List<int> all = new List<int>();
+                foreach (int[] t in triangles)
+                    all.AddRange(t);
+                mesh.triangles = all.ToArray();
+                mesh.RecalculateBounds();
+                return mesh;
+            }
         }
     }
 }

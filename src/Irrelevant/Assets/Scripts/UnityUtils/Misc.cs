@@ -10,12 +10,12 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         /// <summary>
         /// True when any component is NaN or infinite.
         /// </summary>
-        public static bool IsInvalid(Vector3 v)
+        public static bool IsInvalid(this Vector3 v)
         {
             return IsInvalid(v.x) || IsInvalid(v.y) || IsInvalid(v.z);
         }
 
-        public static bool IsInvalid(Vector2 v)
+        public static bool IsInvalid(this Vector2 v)
         {
             return IsInvalid(v.x) || IsInvalid(v.y);
         }

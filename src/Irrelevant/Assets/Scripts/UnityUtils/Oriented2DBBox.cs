@@ -20,7 +20,13 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             EdgeB = edgeB;
         }
 
-        public bool Intersects(Oriented2DBBox other)
+        /// <summary>Overlap with an upright rectangle.</summary>
+        public bool Intersects(Rect r)
+        {
+            return Intersects(new Oriented2DBBox(new Vector2(r.xMin, r.yMin), new Vector2(r.width, 0f), new Vector2(0f, r.height)));
+        }
+
+        bool Intersects(Oriented2DBBox other)
         {
             return !Separates(EdgeA, other) && !Separates(EdgeB, other)
                 && !Separates(other.EdgeA, other) && !Separates(other.EdgeB, other);

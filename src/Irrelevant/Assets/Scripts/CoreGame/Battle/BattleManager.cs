@@ -4,6 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI.BattleHUD;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 {
@@ -81,16 +82,19 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             if (enemies.Count == 0)
                 return false;
             bool quick = !st.ForceUseElements || enemies.Exists(x => !x.ForceUseElements);
+            // Quick battles are fought by AI players alone.
+            if (!st.CanBeAttacked() || (quick && st.Player.IsHuman))
+                return false;
             bi = new BattleInstance(to, false, quick);
+            bi.Indicator = new BattleIndicator(bi);
             foreach (UnitStack defender in enemies)
             {
                 if (bi.CanJoinBattle(defender))
                     bi.AddStack(defender);
             }
-            if (!bi.CanJoinBattle(st))
+            if (bi.Stacks.Count == 0)
             {
-                foreach (SPos p in bi.Hexes)
-                    HexAccessManager.FreeBattleHex(p);
+                HexAccessManager.FreeBattleHex(to);
                 return false;
             }
             bi.IncludeHex(from);
@@ -101,7 +105,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             return true;
         }
 
-        /// <summary>Runs each battle a frame; one that is over is wound up and its hexes freed.</summary>
+        /// <summary>Runs each battle a frame; one that is over is wound up, its hexes freed and its report sent to those who fought.</summary>
         public static void Update(float time)
         {
             for (int i = 0; i < CurrentBattles.Count; i++)
@@ -115,6 +119,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                     bi.PostBattle();
                     foreach (SPos p in bi.Hexes)
                         HexAccessManager.FreeBattleHex(p);
+                    // Every player who fought gets the report in the news.
+                    if (bi.BattleReport != null)
+                    {
+                        foreach (Player p in bi.Players)
+                            p.AddMessage(new BattleReportMessage(bi.BattleReport));
+                    }
                 }
             }
         }

@@ -232,7 +232,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         /// <summary>How far along a-b (0 to 1) the segment first touches the item, -1 when it misses.</summary>
         static float FirstTouch(Proxy p, Vector2 a, Vector2 b)
         {
-            const int steps = 8;
+            if (!p.IsRect)
+            {
+                // Where the segment first enters the circle: |a + t(b - a) - centre| = radius.
+                Vector2 d = b - a, f = a - p.Pos;
+                float qa = Vector2.Dot(d, d), qb = 2f * Vector2.Dot(f, d), qc = Vector2.Dot(f, f) - p.Radius * p.Radius;
+                if (qc <= 0f)
+                    return 0f;
+                float disc = qb * qb - 4f * qa * qc;
+                if (qa == 0f || disc < 0f)
+                    return -1f;
+                float t = (-qb - Mathf.Sqrt(disc)) / (2f * qa);
+                return t >= 0f && t <= 1f ? t : -1f;
+            }
+            const int steps = 16;
             for (int i = 0; i <= steps; i++)
             {
                 float t = i / (float)steps;

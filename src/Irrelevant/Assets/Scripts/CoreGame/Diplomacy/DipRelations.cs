@@ -15,6 +15,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		EverContacted = 0x80,
 		TradeEmbargo = 0x100,
 		MilitarySupport = 0x200,
+		MarriageAlliance = 0x400,
 		Mask = 65535
 	}
 }

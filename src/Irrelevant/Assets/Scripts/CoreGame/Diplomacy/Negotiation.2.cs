@@ -841,6 +841,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		protected NegotiationUltimatum()
 		{ }
 
+		public override string Text { get { return TextManager.Translate("NEG Ultimatum"); } }
+
+		// Only a message: giving in or not is all, nothing changes hands.
+		public override void Execute(Negotiation neg)
+		{ }
+
 		public override Comparison  Compare( NegotiationItem other)
 		{
 			if (other is NegotiationUltimatum)
@@ -860,6 +866,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 		{ }
 
 		protected NegotiationAskFavor()
+		{ }
+
+		public override string Text { get { return TextManager.Translate("NEG Ask Favor"); } }
+
+		// Only a message: giving in or not is all, nothing changes hands.
+		public override void Execute(Negotiation neg)
 		{ }
 
 		public override Comparison  Compare( NegotiationItem other)

@@ -104,7 +104,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
                 NegotiationGiveSettlement ngs = oi as NegotiationGiveSettlement;
                 if (ngs != null)
                 {
-                    Settlement set = Settlement.FindFromID(ngs.SettlementID, expectNull: false);
+                    Settlement set = Settlement.FindFromID(ngs.SettlementID, failQuietly: false);
                     set.TurnOfferred = GameController.CurrentTurn;
                 }
             }

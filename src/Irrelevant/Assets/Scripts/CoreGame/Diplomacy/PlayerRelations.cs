@@ -442,7 +442,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
                 war.TurnFinished = GameController.CurrentTurn;
                 // Removes every active record against this opponent, not just the one that was
                 // found and archived.
-                activeWarRecords.RemoveAll(new Predicate<WarRecord>(x => x.OpponentIndex == other.Index));
+                activeWarRecords.RemoveAll(new System.Predicate<WarRecord>(x => x.OpponentIndex == other.Index));
                 previousWarRecords.Add(war);
             }
             else
@@ -454,7 +454,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
             if (otherWar != null)
             {
                 otherWar.TurnFinished = GameController.CurrentTurn;
-                other.Relations.activeWarRecords.RemoveAll(new Predicate<WarRecord>(x => x.OpponentIndex == this.PlayerIndex));
+                other.Relations.activeWarRecords.RemoveAll(new System.Predicate<WarRecord>(x => x.OpponentIndex == this.PlayerIndex));
                 other.Relations.previousWarRecords.Add(otherWar);
             }
             else

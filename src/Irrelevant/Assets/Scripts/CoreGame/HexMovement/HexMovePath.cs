@@ -268,7 +268,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
             return reversePath;
         }
 
-        public static HexMovePath GetPath(SPos start, SPos end, Player p, HexMoveCaps caps, MovementRestriction mre, int maxTime)
+        public static HexMovePath GetPath(SPos start, SPos end, Player p, HexMoveCaps caps, MovementRestriction mre, int maxTime = int.MaxValue)
         {
             HexMovePath ret = null;
             // Short moves that neither start nor end in a settlement first try the straight-line

@@ -113,7 +113,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             ListDisplay.SelectMessage(this);
 	        Sound2D.PlayUI("DefaultButton");
 
-            if (UIManager.CurrentScreen == UIManager.Screen.Main &&	SMap.Current.OnMap(Position))
+            if (UIManager.CurrentScreen == UIManager.Screen.Game &&	SMap.Current.OnMap(Position))
 		    {
                 Vector3 center = SMap.SquareCenterToWorld(Position);
                 // Camera target uses the drawn ground height at the hex center.
@@ -124,7 +124,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         }
         public override void OnDoubleClick()
         { 
-            if (UIManager.CurrentScreen == UIManager.Screen.Main)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
                 this.Display();
         }
     }

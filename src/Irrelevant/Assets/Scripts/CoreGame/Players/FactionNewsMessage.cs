@@ -69,7 +69,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		/// nothing.
 		/// </summary>
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -135,7 +135,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected TechnologyMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -167,7 +167,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected StackMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -205,7 +205,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		/// settlement.
 		/// </summary>
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game)
 				Display();
 		}
 
@@ -238,7 +238,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected EdictMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -281,7 +281,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected PlayerEventMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -319,7 +319,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected PlayerLocationEventMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -360,7 +360,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected OtherFactionEventMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -400,7 +400,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected PositiveEventMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -442,7 +442,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 
 		public override void OnDoubleClick()
 		{
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -490,7 +490,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected HintMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -499,7 +499,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		/// once here.
 		/// </summary>
 		public override void OnClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement) {
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement) {
 				Display();
 				TriggerHelper.MessageOpened(this);
 			}
@@ -533,7 +533,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected PlayerMissionReminderMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 
@@ -563,7 +563,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
 		protected CourtNewsMessage() { }
 
 		public override void OnDoubleClick() {
-			if (UIManager.CurrentScreen == UIManager.Screen.MainView || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
 				Display();
 		}
 

@@ -160,7 +160,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         /// </summary>
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -194,7 +194,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -226,7 +226,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -257,7 +257,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -290,7 +290,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -318,7 +318,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -356,7 +356,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
                 Display();
         }
 
@@ -428,7 +428,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
                 Display();
         }
 
@@ -486,7 +486,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -534,7 +534,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -583,7 +583,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -624,7 +624,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -663,7 +663,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 
@@ -775,7 +775,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
         public override void OnDoubleClick()
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.LocalMap || UIManager.CurrentScreen == UIManager.Screen.Settlement)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game || UIManager.CurrentScreen == UIManager.Screen.Settlement)
                 Display();
         }
 

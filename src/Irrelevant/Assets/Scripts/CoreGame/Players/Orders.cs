@@ -315,7 +315,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
         /// <param name="p">Player</param>
         /// <param name="stackPos">Position of the stack where founding is to occur</param>
         /// <param name="split">If we should split the stack (should be used based on player input)</param>
-        internal static void FoundSettlement(Player p, SPos stackPos, int split)
+        internal static void FoundSettlement(Player p, SPos stackPos, int split = -1)
         {
             // Find calling unit
             UnitStack st = UnitStack.GetStackAt(stackPos);
@@ -1810,7 +1810,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                 throw new ArgumentOutOfRangeException();
             }
 
-            if (set.HasSpaceForBuilding( bt )) {
+            if (set.HasSpaceForBuilding( bt, false )) {
                 set.AddBuilding( bt );
                 set.Unrest.UpdateBuildingEffects();
             }

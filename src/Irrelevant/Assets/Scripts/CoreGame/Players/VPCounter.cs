@@ -345,7 +345,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 			Conquest,
 			SonOfHeaven,
 			Culture,
-			Points
+			Points,
+			Domination = Conquest
 		}
 	}
 }

@@ -168,6 +168,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
             CourtCharacter leader = CourtCharacter.GetFactionLeader(cc.Player);
             if (pay) cc.Player.SpendMoney(ExpenseSummary.Category.Court, GeneralRules.ConcubineCost);
             cc.Role = CourtCharacter.CharacterRole.Concubine;
+            cc.wasConcubine = true;
             if (leader != null) AddMutualRelationship(leader, cc, CourtCharacter.Relation.Concubine, 0.5f);
             Forget(cc);
         }

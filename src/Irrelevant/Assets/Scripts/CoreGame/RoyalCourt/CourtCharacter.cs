@@ -57,6 +57,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
         public int PreviousPlayerIdx = -1;
         public List<Relationship> Relationships = new List<Relationship>();
         int playerIdx;
+        internal bool wasConcubine;
 
         /// <summary>
         /// The living characters of every player.
@@ -139,6 +140,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
                 if (c != null && (includeDead || c.IsAlive)) return c;
             }
             return null;
+        }
+
+        /// <summary>
+        /// Set once the character is made a concubine, and kept.
+        /// </summary>
+        public bool WasConcubine()
+        {
+            return wasConcubine;
         }
 
         public bool IsMarried()

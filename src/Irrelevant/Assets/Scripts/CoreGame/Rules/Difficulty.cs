@@ -6,6 +6,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules
     public static class Difficulty
     {
         /// <summary>
+        /// The lowest level under the names the settlement and rebellion rules use.
+        /// </summary>
+        public static class Level
+        {
+            public const DifficultyLevel VeryEasy = DifficultyLevel.Easy;
+            public const DifficultyLevel Beginner = DifficultyLevel.Easy;
+        }
+
+        /// <summary>
         /// Indexed by the integer value of DifficultyLevel, so each table needs one entry per level
         /// in enum order.
         /// </summary>

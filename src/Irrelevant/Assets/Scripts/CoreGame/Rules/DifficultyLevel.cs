@@ -9,6 +9,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules
 		Normal,
 		Hard,
 		VeryHard,
-		Num
+		Num,
+		Beginner = Easy
 	}
 }

@@ -3,11 +3,12 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Models;
+using System.Linq;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 	/// <summary>
-	/// Founds a settlement of description Type (the first description when absent) for FactionID, or
+	/// Founds a settlement of description Type (the first description when absent or unknown) for FactionID, or
 	/// the executing script's faction, at X/Y, with an optional Name and Population.
 	/// </summary>
 	class CreateSettlementAction : ScriptAction {
@@ -30,7 +31,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			if (player == null) {
 				return;
 			}
-			SettlementDescription sd = SettlementDescription.FindFromID(descriptionID) ?? SettlementDescription.Models[0];
+			SettlementDescription sd = SettlementDescription.FindFromID(descriptionID) ?? SettlementDescription.Models.Values.First();
 			Settlement s = SettlementHelper.PlaceSettlementAt(sd, hex, player);
 			if (!string.IsNullOrEmpty(name)) {
 				s.Name = name;

@@ -107,13 +107,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
             try {
                 // Read the magic at the beginning
                 string magicLine = sr.ReadLine ();
-                string rawMagic = magicLine.Substring (0, SavedGame.MAGIC.Length);
-                if (rawMagic != SavedGame.MAGIC) {
+                string rawMagic = magicLine.Substring (0, SavedGame.MAGIC_STRING.Length);
+                if (rawMagic != SavedGame.MAGIC_STRING) {
                     throw new Exception ("Save game file does not start with magic");
                 }
 
-                int version = int.Parse (magicLine.Substring (SavedGame.MAGIC.Length + 1));
-                if (version > SavedGame.CURRENTVERSION) {
+                int version = int.Parse (magicLine.Substring (SavedGame.MAGIC_STRING.Length + 1));
+                if (version > SavedGame.LATEST_VERSION) {
                     throw new Exception ("Save game version is later than current");
                 }
 
@@ -287,7 +287,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
 
                 var serialiser = GetSavedGameSerializer();
 
-                JsonWriter writer = new JsonTextWriter(sw);
+                JsonTextWriter writer = new JsonTextWriter(sw);
                 ((JsonTextWriter)writer).Formatting = Formatting.Indented;
 
                 success = MyDebug.WriteToJsonStream(serialiser, writer);

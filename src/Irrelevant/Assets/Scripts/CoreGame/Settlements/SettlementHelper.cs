@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
@@ -309,7 +310,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                     if (ti != null)
                     {
                         set.AddExternalImprovement(p, ti);
-                        GameWorldController.MarkHexUnderImprovement(p);
+                        GameWorldController.MarkHexUnderImprovement(p, true);
                     }
                 }
             }
@@ -657,7 +658,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 UnitStack st = UnitStack.GetStackAt(p);
                 if (st == null)
                 {
-                    st = new UnitStack(oldOwner, p);
+                    st = new UnitStack(oldOwner, p, null, false);
                 }
                 for (int i = 0; i < numSettlers; i++)
                 {
@@ -1847,7 +1848,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
             return false;
         }
 
-        internal static bool CanBreachWalls(Settlement set, GameUnit gu, bool includeBurningGate)
+        internal static bool CanBreachWalls(Settlement set, GameUnit gu, bool includeBurningGate = false)
         {
             return CanBreachWalls(set, gu.UnitType, gu.ControllingPlayer, includeBurningGate);
         }

@@ -1,5 +1,6 @@
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using static Irrelevant.Assets.Scripts.CoreGame.Rules.MovementRules;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;

@@ -25,8 +25,8 @@ namespace Irrelevant.Assets.Scripts.Terrain.EnvironmentSet
         public GameObject Create(Player owner, Vector3 pos)
         {
             GameObject prefab = Resources.Load(Prefab, typeof(GameObject)) as GameObject;
-            GameObject go = prefab != null ? (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity) : new GameObject(Name);
-            go.name = Name + " " + owner.Faction.ID;
+            GameObject go = prefab != null ? (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity) : new GameObject(PrefabName);
+            go.name = PrefabName + " " + owner.Faction.ID;
             go.transform.position = pos;
             return go;
         }

@@ -32,7 +32,7 @@ namespace Irrelevant.Assets.Scripts.Terrain.EnvironmentSet
         public GameObject Create(Vector3 pos)
         {
             GameObject prefab = Prefab != null ? Resources.Load(Prefab, typeof(GameObject)) as GameObject : null;
-            GameObject go = prefab != null ? (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity) : new GameObject(Name);
+            GameObject go = prefab != null ? (GameObject)Object.Instantiate(prefab, pos, Quaternion.identity) : new GameObject(PrefabName);
             go.transform.position = pos;
             return go;
         }

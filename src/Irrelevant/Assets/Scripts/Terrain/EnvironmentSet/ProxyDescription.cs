@@ -7,13 +7,16 @@ namespace Irrelevant.Assets.Scripts.Terrain.EnvironmentSet
     /// What a placeholder object in a building or settlement model stands for: a banner, smoke, a
     /// bridge, trees, creatures, a building slot or a choice of models. Placeholders are found by
     /// their object name; the descriptions are read from XML/Proxies, one element per kind, with
-    /// the placeholder's Name.
+    /// the placeholder's name in Name.
     /// </summary>
     public abstract class ProxyDescription
     {
         private static Dictionary<string, ProxyDescription> descriptions;
 
-        public string Name;
+        /// <summary>
+        /// The name of the placeholder objects that this describes.
+        /// </summary>
+        public string PrefabName;
 
         /// <summary>
         /// The description of the placeholder with this name, or null for an ordinary object.
@@ -43,16 +46,17 @@ namespace Irrelevant.Assets.Scripts.Terrain.EnvironmentSet
                 case "Ambient": pd = new AmbientProxy(); break;
                 case "General": pd = new GeneralProxy(); break;
                 case "BuildingSlot": pd = new BuildingSlotProxy(); break;
+                case "Wall": pd = new Models.WallProxy(); break;
                 default: return false;
             }
             foreach (XMLAttribute a in node.Attributes)
             {
                 if (a.name == "Name")
-                    pd.Name = a.value;
+                    pd.PrefabName = a.value;
                 else if (!pd.ReadAttribute(a))
                     XmlErrorHelper.UnexpectedAttribute(a, "Proxies/" + node.value);
             }
-            descriptions[pd.Name] = pd;
+            descriptions[pd.PrefabName] = pd;
             return true;
         }
 

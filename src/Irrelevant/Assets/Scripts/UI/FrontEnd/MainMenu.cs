@@ -227,7 +227,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         {
             Sound2D.PlayUI("DefaultButton");
             UIHelper.StopCoroutine(creditsCoroutine);
-            GameTypeSelectionScreen.Open();
+            GameTypeSelectionScreen.Open(false);
         }
 
         private static void QuitButtonHandler(GameObject go)

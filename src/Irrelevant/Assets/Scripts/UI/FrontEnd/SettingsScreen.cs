@@ -329,12 +329,12 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 
 			graphicsQualityList.Clear();
 
-			// Item positions follow the enum from Fastest to Ultra. QualityChangedHandler casts
+			// Item positions follow the enum from Fastest to Fantastic. QualityChangedHandler casts
 			// the selected index back to QualityLevel, so both rely on that order starting at
 			// zero.
 			int selected = 0;
 			for (QualityManager.QualityLevel curLevel = QualityManager.QualityLevel.Fastest;
-				curLevel <= QualityManager.QualityLevel.Ultra; curLevel++)
+				curLevel <= QualityManager.QualityLevel.Fantastic; curLevel++)
 			{
 				if (curLevel == QualityManager.CurrentLevel)
 				{

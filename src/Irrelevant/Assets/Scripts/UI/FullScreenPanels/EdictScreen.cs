@@ -813,7 +813,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     continue;
                 }
 
-                if (effect.EffectType == Edict.EffectType.NONE)
+                if (effect.EffectType == EdictEffectType.Num)
                 {
                     continue;
                 }
@@ -874,7 +874,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     continue;
                 }
 
-                if (effect.EffectType == Edict.EffectType.NONE)
+                if (effect.EffectType == EdictEffectType.Num)
                 {
                     continue;
                 }

@@ -402,7 +402,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             {
                 EnablePanels(false);
                 // The map view comes back only for screens that use it.
-                if (next == UIManager.Screen.Global || next == UIManager.Screen.Settlement)
+                if (next == UIManager.Screen.Game || next == UIManager.Screen.Settlement)
                 {
                     UIManager.MapDisplayEnabled = true;
                 }

@@ -363,7 +363,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 			
 			// The camera only moves on the world screen and when a real map square is known. The
 			// (-1,-1) position set in Open means there is none.
-			if (UIManager.CurrentScreen == UIManager.Screen.World && LeaderPosition.X != -1)
+			if (UIManager.CurrentScreen == UIManager.Screen.Game && LeaderPosition.X != -1)
 			{
 				Vector3 targetPosition = SMap.SquareCenterToWorld(LeaderPosition);
 				

@@ -152,7 +152,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
             // The camera only moves on the map screen; on other screens the panel still closes and
             // the next message is still shown.
-            if (UIManager.CurrentScreen == UIManager.Screen.Map)
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
             {
                 Vector3 center = SMap.SquareCenterToWorld((SPos)location); // location can't be null because of the test above
                 // The height is taken from the terrain at that point so the camera aims at the

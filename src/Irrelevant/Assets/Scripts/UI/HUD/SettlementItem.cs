@@ -466,7 +466,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         private void ClickHandler(GameObject go)
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.World ||
+            if (UIManager.CurrentScreen == UIManager.Screen.Game ||
                 UIManager.CurrentScreen == UIManager.Screen.ScenarioEditor )
             {
                 // The mouse state is polled inside the click callback to tell which button raised
@@ -495,7 +495,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         /// </summary>
         private void DoubleClickHandler(GameObject go)
         {
-            if (UIManager.CurrentScreen == UIManager.Screen.World ||
+            if (UIManager.CurrentScreen == UIManager.Screen.Game ||
                 UIManager.CurrentScreen == UIManager.Screen.ScenarioEditor)
             {
                 CityCommon.OpenForSettlement(Settlement);

@@ -2476,7 +2476,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                     }
                     // Both the current and the next screen must be the map, so keys are ignored
                     // during a screen change.
-                    if (UIManager.CurrentScreen != UIManager.Screen.Map || UIManager.NextScreen != UIManager.Screen.Map)
+                    if (UIManager.CurrentScreen != UIManager.Screen.Game || UIManager.NextScreen != UIManager.Screen.Game)
                     {
                         return false;
                     }

@@ -7,7 +7,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
+using static Irrelevant.Assets.Scripts.CoreGame.Players.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;

@@ -188,12 +188,12 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 			}
 		}
 
-		internal static void AddCardSprites(GameObject dummyObj, bool smallCard)
+		internal static void AddCardSprites(this GameObject dummyObj, bool smallCard)
 		{
 			AddCardSprites(dummyObj, -1, smallCard);
 		}
 
-		internal static void AddCardSprites(GameObject dummyObj, int depth, bool smallCard)
+		internal static void AddCardSprites(this GameObject dummyObj, int depth, bool smallCard)
 		{
 			var uc = dummyObj.GetComponent<UnitCard>();
 			// do layering from top to bottom
@@ -305,7 +305,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 			ddh.Target = card;
 		}
 
-		internal static void CustomizeCard(GameObject card, GameUnit gu)
+		internal static void CustomizeCard(this GameObject card, GameUnit gu)
 		{
 			CustomizeCard(card, gu.UnitType);
 
@@ -423,7 +423,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 		/// Sets only what the unit type alone determines; experience and embarkation are hidden
 		/// here since a bare type has neither, and the GameUnit overload fills them in afterwards.
 		/// </summary>
-		internal static void CustomizeCard(GameObject card, UnitType ut)
+		internal static void CustomizeCard(this GameObject card, UnitType ut)
 		{
 			// Type
 			var tp = ObjectHelper.GetComponentInChild<UISprite>(card, "Type", false);
@@ -474,7 +474,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 		/// Status 0 hides the indicator, 1 shows it greyed out as requested, and any other value
 		/// shows it in the colour captured from the template.
 		/// </summary>
-		internal static void SetReplenishmentIndicator(GameObject card, int status)
+		internal static void SetReplenishmentIndicator(this GameObject card, int status)
 		{
 			var repSprite = ObjectHelper.GetComponentInChild<UISprite>(card, "ReplenishIndicator", false);
 			if (repSprite != null)

@@ -446,14 +446,33 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             }
         }
 
-        public static void MakeDragPanel(GameObject obj, GameObject panelObj)
+        /// <summary>
+        /// Fills the empty slots after the labels already set with copies of the last one, each
+        /// placed one step further on than the spacing of the first two.
+        /// </summary>
+        public static void FillLabelArray(this UILabel[] labels)
+        {
+            int first = Array.IndexOf(labels, null);
+            if (first < 2)
+                return;
+            Vector3 step = labels[1].transform.localPosition - labels[0].transform.localPosition;
+            for (int i = first; i < labels.Length; i++)
+            {
+                UILabel prev = labels[i - 1];
+                GameObject copy = NGUITools.AddChild(prev.transform.parent.gameObject, prev.gameObject);
+                copy.transform.localPosition = prev.transform.localPosition + step;
+                labels[i] = copy.GetComponent<UILabel>();
+            }
+        }
+
+        public static void MakeDragPanel(this GameObject obj, GameObject panelObj)
         {
             UIScrollView sv = panelObj.GetComponent<UIScrollView>();
             if (sv != null)
                 MakeDragPanel(obj, sv);
         }
 
-        public static void MakeDragPanel(GameObject obj, UIScrollView sv)
+        public static void MakeDragPanel(this GameObject obj, UIScrollView sv)
         {
             // An existing UIDragScrollView is reused, so repeated calls only retarget it.
             UIDragScrollView dragView = obj.GetComponent<UIDragScrollView>();
@@ -465,7 +484,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
             dragView.scrollView = sv;
         }
 
-        public static void AddCollider(GameObject go, bool twoD = false)
+        public static void AddCollider(this GameObject go, bool twoD = false)
         {
             if (!twoD)
             {

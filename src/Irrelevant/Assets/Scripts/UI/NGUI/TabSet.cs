@@ -26,6 +26,11 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
 
         public UITabBase ActiveTab { get; private set; }
 
+        public void AddTab(UITabBase tabController)
+        {
+            AddTab(tabController, null);
+        }
+
         public void AddTab(UITabBase tabController, GameObject panel)
         {
             tabs.Add(tabController);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
@@ -90,7 +91,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
 
         /// <summary>
         /// Regroups the side, lists the plays (attack, move to attack or shoot at each enemy,
-        /// outflank enemy groups, storm or hold breaches, evade, withdraw, form up), gives units
+        /// outflank enemy groups, storm or hold breaches, shoot at walls, sally out, evade, withdraw, form up), gives units
         /// out greedily to the highest value, and orders the plays that may go ahead.
         /// </summary>
         public void RareUpdate()
@@ -132,6 +133,22 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
                     else
                         plays.Add(new PlayOptionDefendBreach(breach));
                 }
+                // Attackers' missiles may batter the standing walls and gates.
+                if (IsAttacker)
+                {
+                    foreach (BuildingCollisionObject piece in Battle.Defences.Pieces)
+                    {
+                        if (!piece.IsDestroyed && piece.IsDestroyable && !piece.IsTower)
+                            plays.Add(new PlayOptionShootStructure(new BattleStructureTarget(piece)));
+                    }
+                }
+            }
+            // The side holding a walled settlement may sally out of each of its gates.
+            Settlement set = Battle.Settlement;
+            if (set != null && set.WallLevel > 0 && OwnSide != null && OwnSide.Players.Contains(set.Owner) && set.SettlementDescription != null)
+            {
+                foreach (SettlementDescription.Gate gate in set.SettlementDescription.Gates)
+                    plays.Add(new PlayOptionSallyOut(gate, gate.GetOutsidePosition(set.Square), Battle, this));
             }
             foreach (BattleUnit bu in OwnUnits)
             {

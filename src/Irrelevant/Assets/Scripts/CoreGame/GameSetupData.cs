@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Multiplayer;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
+
+namespace Irrelevant.Assets.Scripts.CoreGame
+{
+    /// <summary>
+    /// Everything needed to start a new game, chosen on the faction select screen (and in
+    /// multiplayer sent from the host to every player, who all build the same game from it): a
+    /// scenario, or a custom game on a generated map (size, climate set, style and seed) or on the
+    /// map already loaded ("Custom"), with the factions included, the player's own faction, the
+    /// difficulty and the turn limit.
+    /// </summary>
+    [Serializable]
+    public class GameSetupData
+    {
+        public const string CustomMap = "Custom";
+
+        public string ScenarioName;
+        public DifficultyLevel Difficulty;
+        public int TurnLimit;
+        public int StartingEra { get; set; }
+        public string PlayerFactionID { get; set; }
+        public List<string> IncludedFactionIDs { get; set; }
+        public string MapSizeID;
+        public string ClimateSetID;
+        public string MapStyleID;
+        public int Seed;
+        /// <summary>The human players of a multiplayer game and the faction each plays.</summary>
+        public List<PlayerContactInfo> ContactDetails = new List<PlayerContactInfo>();
+        public List<string> ContactFactionIDs = new List<string>();
+
+        private GameSetupData(DifficultyLevel difficulty, int turns)
+        {
+            Difficulty = difficulty;
+            TurnLimit = turns;
+            IncludedFactionIDs = new List<string>();
+        }
+
+        public static GameSetupData CreateForScenario(string scenarioName, DifficultyLevel difficulty, int turns)
+        {
+            return new GameSetupData(difficulty, turns) { ScenarioName = scenarioName };
+        }
+
+        public static GameSetupData CreateForCustomGame(DifficultyLevel difficulty, int turns)
+        {
+            return new GameSetupData(difficulty, turns);
+        }
+
+        public void SetMapConstructionData(string mapSize, string climateSet, string mapStyle, int seed)
+        {
+            MapSizeID = mapSize;
+            ClimateSetID = climateSet;
+            MapStyleID = mapStyle;
+            Seed = seed;
+        }
+
+        /// <summary>
+        /// Builds the world and its players from this setup; the game is then ready to begin.
+        /// </summary>
+        public void SetupGame()
+        {
+            if (ScenarioName != null)
+                SetupScenario();
+            else
+                SetupCustom();
+
+            GameData.Current.DifficultyLevel = Difficulty;
+            if (TurnLimit > 0)
+                GameData.Current.TurnLimit = TurnLimit;
+
+            for (int i = 0; i < ContactDetails.Count && i < ContactFactionIDs.Count; ++i)
+            {
+                Player p = Player.Players.Find(x => x.Faction.ID == ContactFactionIDs[i]);
+                if (p == null)
+                    continue;
+                p.IsHuman = true;
+                p.ContactDetails = ContactDetails[i];
+                ContactDetails[i].PlayerIndex = p.Index;
+            }
+        }
+
+        private void SetupScenario()
+        {
+            Scenario scen = Scenario.Current;
+            if (scen == null || scen.ID != ScenarioName)
+                scen = Scenario.LoadFromSimpleName(ScenarioName);
+            scen.LoadMap();
+            GameWorldController.InitOnScenarioAndMapLoaded(SeasonType.Spring, PlayerFactionID, Difficulty);
+        }
+
+        private void SetupCustom()
+        {
+            if (MapSizeID != CustomMap)
+            {
+                MapGenerationData.MapSize size = MapGenerationData.StandardMapSizes.Find(x => x.ID == MapSizeID);
+                MapGenerationData.ClimateSet climates = MapGenerationData.ClimateSets.Find(x => x.ID == ClimateSetID);
+                MapGenerationData.MapType style = MapGenerationData.MapTypes.Find(x => x.ID == MapStyleID);
+                SMap map = MapGenerator.GenerateMap(size.Width, size.Height, climates, style, Seed, false).Map;
+                if (SMap.Current != null)
+                    SMap.Current.Dispose();
+                SMap.SetCurrent(map);
+            }
+
+            GameController.ResetForNewGame();
+            GameWorldController.InitForNewMap(SeasonType.Spring);
+            GameData.CreateForCustom();
+            GameData.Current.StartingEra = StartingEra;
+            GameWorldController.ClearForNewGame();
+
+            foreach (string id in IncludedFactionIDs)
+            {
+                Faction baseFaction = Faction.GetFromID(id);
+                if (baseFaction == null)
+                {
+                    MyDebug.Error("Setup", "Unknown faction " + id);
+                    continue;
+                }
+                Faction f = new Faction(baseFaction, id);
+                f.StartingEra = StartingEra;
+                Scenario.CreatePlayerForFaction(f).SetActive();
+            }
+            Scenario.EnsurePeasantRebelAndBanditFactions(StartingEra);
+            foreach (Player p in Player.Players)
+                p.InitAferAllPlayersCreated();
+
+            Player human = Player.Players.Find(x => x.Faction.ID == PlayerFactionID) ?? Player.Players[0];
+            human.IsHuman = true;
+
+            GameWorldController.InitForNewGame();
+            MapEncounterInstance.GenerateRandom();
+            GameWorldController.PointCameraAtHomePositionForPlayer(human, true);
+        }
+    }
+}

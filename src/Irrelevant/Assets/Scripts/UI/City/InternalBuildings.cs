@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Sound;
+using UnityEngine;
+
+namespace Irrelevant.Assets.Scripts.UI.City
+{
+    /// <summary>
+    /// The building mode of the settlement screen: the buildings the settlement may put in its
+    /// construction queue, each with its cost, and the queue itself. Choosing a building queues
+    /// it (when it can be built now) and refreshes the lists.
+    /// </summary>
+    internal static class InternalBuildings
+    {
+        private static GameObject panel;
+        private static GameObject buttonHolder;
+        private static UILabel queueLabel;
+        private static readonly List<BuildingType> shown = new List<BuildingType>();
+
+        public static IList<BuildingType> Shown
+        {
+            get { return shown; }
+        }
+
+        public static void Start()
+        {
+            panel = CityPanelParts.CreatePanel("Internal Buildings Panel", CreateHUD.anchor_CC);
+            buttonHolder = NGUITools.AddChild(panel);
+            buttonHolder.name = "Buildings";
+            queueLabel = CityPanelParts.AddLabel(panel, "Label (Queue)");
+        }
+
+        public static void Open(bool freshOpen)
+        {
+            Refresh();
+            NGUITools.SetActive(panel, true);
+        }
+
+        public static void Close()
+        {
+            if (panel != null)
+                NGUITools.SetActive(panel, false);
+        }
+
+        public static void Refresh()
+        {
+            Settlement set = CityCommon.CurrentSettlement;
+            ObjectHelper.DestroyAllChildren(buttonHolder);
+            shown.Clear();
+            foreach (BuildingType bt in ConstructionHelper.GetTypesToDisplayForConstruction(set, set.InternalBuildQueue))
+            {
+                int index = shown.Count;
+                shown.Add(bt);
+                CityPanelParts.AddButton(buttonHolder, "Building " + bt.ID, bt.ScreenName + " (" + bt.ConstructionCost + ")", go => Build(index));
+            }
+            List<string> queued = new List<string>();
+            foreach (BuildingQueue.QueueItem item in set.InternalBuildQueue.Items)
+                queued.Add(item.ToString());
+            queueLabel.text = string.Join("\n", queued.ToArray());
+        }
+
+        /// <summary>
+        /// Queues the shown building at the index, when the settlement can build it now.
+        /// </summary>
+        public static void Build(int index)
+        {
+            Settlement set = CityCommon.CurrentSettlement;
+            BuildingType bt = shown[index];
+            if (!ConstructionHelper.CanBeConstructed(bt, set, true))
+            {
+                Sound2D.PlayUI("DefaultButtonFail");
+                return;
+            }
+            Sound2D.PlayUI("DefaultButton");
+            Orders.QueueBuilding(GameController.CurrentPlayer, set, bt);
+            Refresh();
+        }
+    }
+}
