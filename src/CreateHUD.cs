@@ -1,13 +1,9 @@
 using System;
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.GameCommands;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Unit;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Simulation.FileIO;
 using Irrelevant.Assets.Scripts.Sound;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Debugging;

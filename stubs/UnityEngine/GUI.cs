@@ -33,6 +33,9 @@ namespace UnityEngine
 
 	public enum FocusType { Passive, Keyboard }
 
+	/// <summary>Style of a font: read and copied by UI labels.</summary>
+	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
 	public static class GUIUtility
 	{
 		static int s_lastId;
@@ -207,6 +210,7 @@ namespace UnityEngine
 		public static void Box(Rect position, string text, GUIStyle style) { }
 		public static void Box(Rect position, GUIContent content, GUIStyle style) { }
 		public static void Box(Rect position, Texture image) { }
+		public static void Box(Rect position, Texture image, GUIStyle style) { }
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static bool Button(Rect position, string text) { return Clicked(position); }
 		public static bool Button(Rect position, string text, GUIStyle style) { return Clicked(position); }

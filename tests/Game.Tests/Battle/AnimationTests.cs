@@ -17,9 +17,17 @@ namespace Game.Tests.Battle
 			string dir = AppContext.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
 				dir = Path.GetDirectoryName(dir);
+			string previous = Application.dataPath;
 			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			AnimationManager.ReadData();
-			AnimSet.LoadData();
+			try
+			{
+				AnimationManager.ReadData();
+				AnimSet.LoadData();
+			}
+			finally
+			{
+				EngineLoop.SetDataPath(previous);
+			}
 		}
 
 		static float DegreesFromRest(Irrelevant.Assets.Scripts.Animation.Skeleton skel, int bone)

@@ -93,14 +93,14 @@ namespace Irrelevant.Assets.Scripts
         /// The tech's turns, shortened 10% per level of the player's boost to its branch and area
         /// and lengthened 10% per level of reduction; never below one turn.
         /// </summary>
-        public float GetCurrentTurnsNeeded(Technology t)
+        public int GetCurrentTurnsNeeded(Technology t)
         {
             CapabilityList caps = Player.Capabilities;
             int boost = caps.Level(Technology.GetCapabilityToBoostBranch(t.TechBranch)) - caps.Level(Technology.GetCapabilityToReduceBranch(t.TechBranch));
             CapabilityType areaBoost = Technology.GetCapabilityToBoostArea(t.Area);
             if (areaBoost != null)
                 boost += caps.Level(areaBoost) - caps.Level(Technology.GetCapabilityToReduceArea(t.Area));
-            return Math.Max(1f, t.TurnsNeeded * (1 - 0.1f * boost));
+            return Math.Max(1, (int)Math.Ceiling(t.TurnsNeeded * (1 - 0.1f * boost)));
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace Irrelevant.Assets.Scripts
             if (HasTechnology(t)) return 1;
             ResearchInstance ri = Research[(int)t.TechBranch].Find(x => x.Item == t);
             if (ri == null) return 0;
-            return Math.Min(1f, ri.TurnsDone / GetCurrentTurnsNeeded(t));
+            return Math.Min(1f, ri.TurnsDone / (float)GetCurrentTurnsNeeded(t));
         }
 
         /// <summary>

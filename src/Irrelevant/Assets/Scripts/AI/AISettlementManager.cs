@@ -61,7 +61,8 @@ namespace Irrelevant.Assets.Scripts.AI
 			BuildingType best = null;
 			float bestPriority = 0;
 			foreach (BuildingType bt in ConstructionHelper.GetTypesBuildable(set, set.InternalBuildQueue)) {
-				if (bt.Upkeep > upkeepBudget) continue;
+				// what the budget can't pay, even saving up for it, is not asked for
+				if (bt.Upkeep > upkeepBudget || ConstructionHelper.GetConstructionCostAt(bt, set) > consBudget * aiPlayer.FinanceManager.MaxTurnsToSaveForItem) continue;
 				float priority = GetPriority(bt, focus);
 				if (priority > bestPriority) {
 					bestPriority = priority;

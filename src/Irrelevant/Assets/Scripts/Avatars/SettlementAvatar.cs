@@ -1,17 +1,13 @@
 using Cydato;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.Controls;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Environment.AmbientCreatures;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.Resources;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.Terrain.EnvironmentSet;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Environment;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.Settlements;
-using GalaxyCSharp;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using System.Collections.Generic;

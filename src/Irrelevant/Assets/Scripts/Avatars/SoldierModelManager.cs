@@ -34,7 +34,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
         public static void Update()
         {
-            Transform cam = CameraController.CameraTransform;
+            Transform cam = CameraController.Instance != null ? CameraController.CameraTransform : null;
             foreach (AvatarBase[] set in sets.Values)
             {
                 foreach (AvatarBase av in set)

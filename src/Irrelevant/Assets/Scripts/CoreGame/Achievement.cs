@@ -12,7 +12,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Settlements.AI;
 using Irrelevant.Assets.Scripts.CoreTypes;
 
 

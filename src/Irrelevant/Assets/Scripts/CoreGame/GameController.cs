@@ -24,7 +24,6 @@ using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using Irrelevant.Assets.Scripts.AI;
-using matcheck;
 using Cydato;
 using UnityEngine;
 

@@ -9,7 +9,6 @@ using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.DatabaseHelpers;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.Terrain;

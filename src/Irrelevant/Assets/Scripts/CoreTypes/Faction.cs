@@ -124,8 +124,10 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             AIHints = other.AIHints;
             Rules = other.Rules.Copy();
             Selection = other.Selection;
-            Settlements = new List<FacSettlement>(other.Settlements);
-            Forces = new List<Force>(other.Forces);
+            // the scenario editor updates these from the game, so the copy gets its own
+            Settlements = other.Settlements.ConvertAll(x => (FacSettlement)x.Clone());
+            Forces = other.Forces.ConvertAll(x => new Force { Hex = x.Hex, Units = x.Units.ConvertAll(u => new Unit {
+                TypeName = u.TypeName, Leader = u.Leader == null ? null : (LeaderData)u.Leader.Clone() }) });
             CourtCharacters = new List<FacCourtCharacter>(other.CourtCharacters);
             Relations = other.Relations.ConvertAll(x => x.Copy());
             StartTechs = new List<string>(other.StartTechs);
@@ -154,12 +156,12 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         }
 
         /// <summary>
-        /// Base factions that start in the era (or any era, when era is -1) and that need no DLC
-        /// or one named in dlcString.
+        /// Base factions that exist by the era (any, when era is -1) and that need no DLC or one
+        /// named in dlcString.
         /// </summary>
         public static List<Faction> GetBaseFactionsAvailableFoEra(int era, string dlcString)
         {
-            return BaseFactions.FindAll(f => (era == -1 || f.StartingEra == era) &&
+            return BaseFactions.FindAll(f => (era == -1 || f.StartingEra <= era) &&
                 (string.IsNullOrEmpty(f.DLC) || (dlcString != null && dlcString.Contains(f.DLC))));
         }
 
@@ -520,6 +522,21 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 XmlHelper.WriteAttribute(sw, "Value", t.Value);
                 XmlHelper.CloseElement(sw);
             }
+            foreach (string id in AIStrategies) {
+                XmlHelper.OpenElement(sw, "AIStrategy");
+                XmlHelper.WriteAttribute(sw, "ID", id);
+                XmlHelper.CloseElement(sw);
+            }
+            XmlHelper.OpenElement(sw, "Rules");
+            foreach (var field in typeof(RuleSet).GetFields())
+                XmlHelper.WriteAttribute(sw, field.Name, (bool)field.GetValue(Rules));
+            XmlHelper.CloseElement(sw);
+            foreach (ExploredArea a in Explored) {
+                XmlHelper.OpenElement(sw, "Explored");
+                WritePos(sw, a.Center);
+                XmlHelper.WriteAttribute(sw, "Radius", a.Radius);
+                XmlHelper.CloseElement(sw);
+            }
             WriteItems(sw, "StartTech", StartTechs);
             WriteItems(sw, "LackingTech", LackingTechs);
             WriteItems(sw, "StartingEdict", StartingEdicts);
@@ -556,6 +573,32 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                     XmlHelper.CloseElement(sw);
                 }
                 XmlHelper.CloseElement(sw, "Force");
+            }
+            foreach (FacCourtCharacter fc in CourtCharacters) {
+                XmlHelper.OpenElement(sw, "CourtCharacter");
+                XmlHelper.WriteAttribute(sw, "FirstName", fc.FirstName ?? string.Empty);
+                XmlHelper.WriteAttribute(sw, "LastName", fc.LastName ?? string.Empty);
+                XmlHelper.WriteAttribute(sw, "Portrait", fc.PortraitType.ToString());
+                XmlHelper.WriteAttribute(sw, "PortraitIndex", fc.PortraitIndex);
+                XmlHelper.WriteAttribute(sw, "Age", fc.AgeInYears);
+                XmlHelper.WriteAttribute(sw, "Role", fc.Role.ToString());
+                if (fc.Office != null) XmlHelper.WriteAttribute(sw, "Office", fc.Office);
+                XmlHelper.WriteAttribute(sw, "Reserve", fc.ReserveCharacter);
+                XmlHelper.WriteAttribute(sw, "Transferable", fc.Transferable);
+                XmlHelper.WriteAttribute(sw, "AvailableTurn", fc.AvailableTurn);
+                XmlHelper.WriteAttribute(sw, "EventOnlyUntilTurn", fc.EventOnlyUntilTurn);
+                WritePos(sw, fc.RecruitmentLocation);
+                XmlHelper.EndOpenElement(sw);
+                foreach (FacRelationship r in fc.Relationships) {
+                    XmlHelper.OpenElement(sw, "Relationship");
+                    XmlHelper.WriteAttribute(sw, "FirstName", r.TargetFirstName ?? string.Empty);
+                    XmlHelper.WriteAttribute(sw, "LastName", r.TargetLastName ?? string.Empty);
+                    XmlHelper.WriteAttribute(sw, "Type", r.Type.ToString());
+                    XmlHelper.WriteAttribute(sw, "Value", r.Value);
+                    XmlHelper.WriteAttribute(sw, "Reciprical", r.Reciprical);
+                    XmlHelper.CloseElement(sw);
+                }
+                XmlHelper.CloseElement(sw, "CourtCharacter");
             }
             XmlHelper.CloseElement(sw, elementName);
         }
@@ -681,7 +724,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         /// A settlement the faction starts with.
         /// </summary>
         [Serializable]
-        public class FacSettlement
+        public class FacSettlement : ICloneable
         {
             public string Name;
             public SPos Hex;
@@ -706,6 +749,11 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 if (!string.IsNullOrEmpty(Name)) set.Name = Name;
                 if (Population > 0) set.PopManager.SetPopulation(Population);
                 return set;
+            }
+
+            public object Clone()
+            {
+                return MemberwiseClone();
             }
 
             public void UpdateFromGame(Settlement set)
@@ -799,7 +847,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         /// A general that leads one of the starting units.
         /// </summary>
         [Serializable]
-        public class LeaderData
+        public class LeaderData : ICloneable
         {
             public string FirstName;
             public string LastName;
@@ -823,6 +871,11 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                     l.SetCourtCharacter(cc);
                 }
                 return l;
+            }
+
+            public object Clone()
+            {
+                return MemberwiseClone();
             }
 
             public void Update(Leader l)

@@ -2,10 +2,8 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Scripting;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.GUI;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 namespace Irrelevant.Assets.Scripts.CoreTypes

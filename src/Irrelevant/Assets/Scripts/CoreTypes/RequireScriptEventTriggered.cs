@@ -1,12 +1,10 @@
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.GUI;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Scripting;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes
 {

@@ -22,7 +22,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         protected Requirement(bool requireTrue)
         {
             RequireTrue = requireTrue;
-            all.Add(this);
+            lock (all) all.Add(this);
         }
 
         public bool RequireTrue { get; protected set; }
@@ -44,7 +44,9 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         /// </summary>
         public static void FindDataReferences()
         {
-            foreach (Requirement r in all.ToArray())
+            Requirement[] loaded;
+            lock (all) loaded = all.ToArray();
+            foreach (Requirement r in loaded)
                 r.OnAllDataLoaded();
         }
     }

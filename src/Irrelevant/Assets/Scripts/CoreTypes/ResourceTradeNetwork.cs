@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.GUI;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.Local;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes

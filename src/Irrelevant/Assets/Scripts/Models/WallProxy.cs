@@ -11,8 +11,9 @@ namespace Irrelevant.Assets.Scripts.Models
     /// A placeholder in a settlement model for one piece of its wall (a stretch of wall, a gate or
     /// a tower). What stands there depends on the settlement's wall level: the attributes
     /// Prefabs, DestroyedPrefabs, HitPoints, FireHitPoints and Burnable are lists with one entry
-    /// per wall level from 1; level 0 has no wall. Architecture, when given, limits the piece to
-    /// that style. Each tower upgrade adds a quarter of a tower's hit points.
+    /// per wall level from 1, the last entry serving the levels above; level 0 has no wall.
+    /// Architecture, when given, limits the piece to that style. Each tower upgrade adds a
+    /// quarter of a tower's hit points.
     /// </summary>
     public class WallProxy : ProxyDescription
     {
@@ -82,11 +83,11 @@ namespace Irrelevant.Assets.Scripts.Models
         /// <summary>The piece at this wall level, or null where the level has none or the style does not match.</summary>
         public ReplacementInfo GetLevelReplacement(int wallLevel, int wallTechLevel, int towerUpgradeLevel, ArchitecturalStyle architecture)
         {
-            if (wallLevel < 1 || wallLevel > prefabs.Count)
+            if (wallLevel < 1 || prefabs.Count == 0)
                 return null;
             if (Architecture != null && (architecture == null || architecture.ID != Architecture))
                 return null;
-            int i = wallLevel - 1;
+            int i = Math.Min(wallLevel, prefabs.Count) - 1;
             ReplacementInfo info = new ReplacementInfo();
             info.WallType = PieceType;
             info.PrefabName = prefabs[i];

@@ -18,7 +18,7 @@ namespace Irrelevant.Assets.Scripts.Sound
         /// <summary>Loudness falls off linearly with distance from the camera, to nothing at MaxAudibleDistance.</summary>
         public static void UpdateDynamicSounds()
         {
-            Transform cam = CameraController.CameraTransform;
+            Transform cam = CameraController.Instance != null ? CameraController.CameraTransform : null;
             foreach (DynamicSoundSource s in DynamicSoundSource.Active)
             {
                 float dist = cam == null ? 0f : (s.Pos - cam.position).magnitude;

@@ -817,7 +817,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 return null;
 
             // create the unit
-            GameUnit u = new GameUnit(us.Player, ut, square);
+            GameUnit u = new GameUnit(us.Player, ut, square, -1);
             us.AddUnit(u);
             us.ArrangeUnits();
 

@@ -18,7 +18,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Battle.Control;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
 using Irrelevant.Assets.Scripts.Data_Management;
 
 

@@ -1,6 +1,5 @@
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Control;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
-using Irrelevant.Assets.Scripts.Interface.Components;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using System.Collections.Generic;

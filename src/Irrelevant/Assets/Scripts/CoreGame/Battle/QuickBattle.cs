@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Cydato;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Control;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
-using Irrelevant.Assets.Scripts.Models.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreTypes;

@@ -50,9 +50,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                 bool damaged = set.DamagedWallSections.Contains(i);
                 if (bi.IsQuickBattle)
                 {
+                    // The quick battle numbers its walls in the order they are added.
                     bi.QuickBattle.AddWall(info, pos, set.Capabilities);
                     if (damaged)
-                        bi.QuickBattle.ConvertWallToBreach(i);
+                        bi.QuickBattle.ConvertWallToBreach(numPieces - 1);
                     continue;
                 }
                 Bounds b = new Bounds(new Vector3(0f, DefaultPieceSize.y / 2f, 0f), DefaultPieceSize);

@@ -5,7 +5,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Menu.Map;
 using Irrelevant.Assets.Scripts.Terrain;
 using System.Collections.Generic;
 using UnityEngine;

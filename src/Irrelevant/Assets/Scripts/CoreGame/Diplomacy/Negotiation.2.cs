@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using System.Linq;
-using Irrelevant.Assets.Scripts.Resources;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.Graphics;
-using Irrelevant.Assets.Scripts.CoreGame.SpecialLocations;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreTypes;
 

@@ -8,7 +8,6 @@ using System;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using UnityEngine;
-using Irrelevant.Assets.Scripts.Civilopedia;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 {

@@ -1,12 +1,9 @@
 using System;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Relations;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.CoreGame.SpecialLocations;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
-using Irrelevant.Assets.Scripts.CoreGame.ExplorationMovementSearch;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 {

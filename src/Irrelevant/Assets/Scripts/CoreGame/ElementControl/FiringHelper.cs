@@ -87,7 +87,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 
 		/// <summary>
 		/// Launch velocity for a missile from firingPoint to land on target. The two random values
-		/// in [0, 1) spread the shot: the range by up to AccuracyRange either way, the direction by
+		/// in [0, 1) spread the shot: the range by up to AccuracyRange percent either way, the direction by
 		/// up to (90 - AccuracyAngle) degrees either way. False when the target is out of reach.
 		/// </summary>
 		public static bool CalculateLaunchVelocity(Vector3 firingPoint, Vector3 target, ProjectileType ammo, float rangeRandom, float angleRandom, out Vector3 velocity)
@@ -95,7 +95,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			Vector3 flat = new Vector3(target.x - firingPoint.x, 0f, target.z - firingPoint.z);
 			float spreadAngle = (90f - ammo.AccuracyAngle) * (angleRandom * 2f - 1f);
 			flat = Quaternion.Euler(0f, spreadAngle, 0f) * flat;
-			float dist = flat.magnitude + ammo.AccuracyRange * (rangeRandom * 2f - 1f);
+			float dist = flat.magnitude * (1f + ammo.AccuracyRange / 100f * (rangeRandom * 2f - 1f));
 			Vector3 aim = firingPoint + flat.normalized * Mathf.Max(0f, dist);
 			aim.y = target.y;
 			float angle = Projectile.GetFiringAngleRadians(firingPoint, aim, ammo, 1f);

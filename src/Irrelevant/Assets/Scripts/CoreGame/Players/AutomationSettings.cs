@@ -1,17 +1,8 @@
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
-using Irrelevant.Assets.Scripts.CoreGame.Giving;
-using Irrelevant.Assets.Scripts.CoreGame.Handlers;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.UI.Actions;
-using Irrelevant.Assets.Scripts.UI.PopUps;
 using Irrelevant.Assets.Scripts.UI.City;
-using Irrelevant.Assets.Scripts.CoreGame.Build;
-using Irrelevant.Assets.Scripts.Bonus;
-using Irrelevant.Assets.Scripts.CoreGame.Production;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.Assets.Scripts.Diplomacy;
-using Irrelevant.Assets.Scripts.UI.Diplomacy;
 
 using UnityEngine;
 

@@ -1,25 +1,11 @@
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.Sound;
-using Irrelevant.Assets.Scripts.Exploration;
-using Irrelevant.Assets.Scripts.Bonus;
-using Irrelevant.Assets.Scripts.Diplomacy.events;
-using Irrelevant.Assets.Scripts.Localization;
-using Irrelevant.Assets.Scripts.Diplomacy;
 using Irrelevant.Assets.Scripts.Debugging;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.Actions;
 using Irrelevant.Assets.Scripts.UI.City;
 
-using Irrelevant.Assets.Scripts.CoreGame.Actions.Types.Military.Attack;
-using Irrelevant.Assets.Scripts.CoreGame.Actions.Types.BuildActions.Orders;
-using Irrelevant.Assets.Scripts.CoreGame.Actions.Types.Military;
-using Irrelevant.Assets.Scripts.CoreGame.Actions.Types.Military.Defend;
-using Irrelevant.Assets.Scripts.CoreGame.Actions.Types.Development;
-using Irrelevant.Assets.Scripts.UI.HUD.Selection;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.Audio;
-using Irrelevant.Assets.Scripts.Graphics;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.CoreTypes;

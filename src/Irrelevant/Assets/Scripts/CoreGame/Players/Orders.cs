@@ -13,7 +13,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.Strategy_Table.Cards;
 using Irrelevant.Assets.Scripts.Terrain;
 
 #endregion

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.Characters;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Data_Management;

@@ -4,7 +4,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using Irrelevant.Assets.Scripts.UI.HUD;
-using Irrelevant.Assets.Scripts.UI.HUD.CivManagement;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Players
 {

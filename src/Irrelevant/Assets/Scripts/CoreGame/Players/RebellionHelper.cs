@@ -3,12 +3,10 @@
 using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.GameEvents.Messages;
 using Irrelevant.Assets.Scripts.CoreGame.HexMovement;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
-using Irrelevant.Assets.Scripts.CoreGame.WorldFacts;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;

@@ -165,13 +165,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
         }
 
         /// <summary>
-        /// Moves the character (e.g. a bride or a captive) to another court, remembering the old one.
+        /// Moves the character (e.g. a bride, a captive or a rebel) to another court, remembering
+        /// the old one; the army he leads goes with him.
         /// </summary>
         public void ChangePlayer(Player p)
         {
             if (Office != null) CharacterHelper.RemoveFromOffice(this, Office, false);
             PreviousPlayerIdx = playerIdx;
             playerIdx = p.Index;
+            Leader ml = MapLeader;
+            if (ml != null && ml.Player != p) ml.ChangePlayer(p);
         }
 
         public void ReturnToPreviousPlayer()

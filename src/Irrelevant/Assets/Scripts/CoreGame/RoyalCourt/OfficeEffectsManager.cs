@@ -2,18 +2,13 @@ using System;
 using UnityEngine;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.UIControllers.RoyalCourt;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using static Irrelevant.Assets.Scripts.CoreTypes.Faction;
-using Irrelevant.Assets.Scripts.CoreTypes.Localisation;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
-using Irrelevant.Assets.Scripts.CoreGame.GameEvents;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Armies;
-using Irrelevant.Assets.Scripts.CoreGame.Controllers;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
 {

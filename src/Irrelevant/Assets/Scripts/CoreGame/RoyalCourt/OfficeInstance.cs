@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Debugging;
-using Irrelevant.Assets.Scripts.CoreTypes.Localisation;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.CoreGame.Orders;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
-using Irrelevant.Assets.Scripts.CoreGame.TerrainImprovement;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 

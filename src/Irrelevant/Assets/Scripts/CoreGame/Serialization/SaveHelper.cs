@@ -4,7 +4,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.Panels;
 
-using GalaxyCSharp;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;

@@ -801,7 +801,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			return array;
 		}
 
-		public int GetNumFreeSlots(bool includeQueue)
+		public int GetNumFreeSlots(bool includeQueue = true)
 		{
 			int num = this.SettlementDescription.NumSlotBuildingsAllowed - this.NumSlotBuildings;
 			if (includeQueue)

@@ -4,7 +4,6 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.HUD;
-using Irrelevant.Assets.Scripts.UI.HUD.GalaxyMap.Map;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Settlements {
     /// <summary>

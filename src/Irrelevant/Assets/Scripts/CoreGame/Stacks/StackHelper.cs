@@ -306,9 +306,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
             gu.ControllingPlayer = newOwner;
             if (gu.HasLeader) {
                 Leader l = Leader.GetLeader(gu);
-                if (l != null) {
+                if (l != null && l.Player != newOwner) {
                     if (l.CourtCharacter != null) l.CourtCharacter.ChangePlayer(newOwner);
-                    l.ChangePlayer(newOwner);
+                    else l.ChangePlayer(newOwner);
                 }
             }
         }

@@ -3,6 +3,7 @@ using System.Text;
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
@@ -49,7 +50,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
             GameUnit.Position[] positions = GetElementPositionsAt(new GameUnit.Position(gameUnit.WorldPos, gameUnit.Facing));
             foreach (int i in gameUnit.LiveElementIndices())
             {
-                Elements[i].SetPosition(positions[i].Pos3);
+                Vector3 pos = positions[i].Pos3;
+                pos.y = HeightMapManager.GetTrueWadingHeightAtPoint(pos.x, pos.z);
+                Elements[i].SetPosition(pos);
                 Elements[i].SetFacing(positions[i].Facing);
                 Elements[i].TargetPos = positions[i].Pos2;
                 Elements[i].TargetFacing = positions[i].Facing;
@@ -162,9 +165,21 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
             OrderElementsToPosition(target, AnimSet.AnimAction.Jog);
         }
 
+        /// <summary>Each soldier swings round the pivot on a curve to its place at the target.</summary>
         public virtual void Wheel(GameUnit.Position target, Vector2 pivot)
         {
-            OrderElementsToPosition(target, AnimSet.AnimAction.Walk);
+            if (Elements == null)
+                return;
+            GameUnit.Position[] positions = GetElementPositionsAt(target);
+            foreach (int i in gameUnit.LiveElementIndices())
+            {
+                ActionPath path = new ActionPath(1);
+                path.AddCurveSegment(positions[i].Pos2, pivot, positions[i].Facing, AnimSet.AnimAction.Jog);
+                Elements[i].TargetPos = positions[i].Pos2;
+                Elements[i].TargetFacing = positions[i].Facing;
+                Elements[i].BeginActionPath(path, 0, 1f);
+            }
+            SetMarkerElementOffsets();
         }
 
         /// <summary>Takes up a new formation style and width at the target.</summary>

@@ -9,12 +9,10 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.UI.LayoutTable;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Cydato;
-using Cydato.Core;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.UI.City

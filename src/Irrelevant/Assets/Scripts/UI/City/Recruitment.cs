@@ -18,7 +18,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.Models.SettlementDescription;
+using static Irrelevant.Assets.Scripts.Models.SettlementDescription;
 using Irrelevant.Assets.Scripts.Sound;
 
 namespace Irrelevant.Assets.Scripts.UI.City

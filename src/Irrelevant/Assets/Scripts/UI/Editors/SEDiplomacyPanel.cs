@@ -1,15 +1,9 @@
 using UnityEngine;
 using System;
-using Irrelevant.Assets.Scripts.Editor;
-using Irrelevant.Assets.Scripts.CoreGame.SaveLoad;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Lua.Scripting;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreGame.Territory;
-using Irrelevant.Assets.Scripts.CoreTypes.TimeTypes;
-using Irrelevant.Assets.Scripts.Filters;
 
 namespace Irrelevant.Assets.Scripts.UI.Editors
 {

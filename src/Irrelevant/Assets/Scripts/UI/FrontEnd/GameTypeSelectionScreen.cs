@@ -1,15 +1,12 @@
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.BackendService;
-using Irrelevant.Assets.Scripts.CoreGame.LogicLoops;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.MapGeneration;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.Sound;
-using Irrelevant.Assets.Scripts.UI.Common;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using Irrelevant.Assets.Scripts.UnityUtils;

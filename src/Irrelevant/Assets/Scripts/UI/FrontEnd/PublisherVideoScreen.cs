@@ -2,8 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Irrelevant.Assets.Scripts.ApplicationFramework.Quest;
-using Irrelevant.Assets.Scripts.Model.Common;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;

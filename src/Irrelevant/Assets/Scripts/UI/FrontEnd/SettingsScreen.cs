@@ -2,7 +2,6 @@ using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Localization;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;

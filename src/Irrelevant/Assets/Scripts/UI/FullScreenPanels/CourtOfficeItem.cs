@@ -1,12 +1,7 @@
 using Irrelevant.Assets.Scripts;
-using Irrelevant.Assets.Scripts.CoreGame.GameLoading;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.BasicTypes;
 using OfficeEffect = Irrelevant.Assets.Scripts.CoreTypes.CourtOffice.OfficeEffect;
-using Irrelevant.Assets.Scripts.CoreTypes.DisplayTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.EnumTypes;
-using Irrelevant.Assets.Scripts.CoreTypes.ProvinceTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.CoreGame;

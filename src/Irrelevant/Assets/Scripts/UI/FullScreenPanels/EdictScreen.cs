@@ -5,17 +5,13 @@ using System;
 using Cydato;
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.Achievements;
-using Irrelevant.Assets.Scripts.CoreGame.Menu_Managers;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.UI;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.UI.Tooltips;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 

@@ -5,8 +5,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Map;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Display;
-using Irrelevant.Assets.Scripts.Messages;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.NGUI;

@@ -4,7 +4,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
-using Irrelevant.Assets.Scripts.UI.MiniDialogs;
 using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 using Custom.NGUI;

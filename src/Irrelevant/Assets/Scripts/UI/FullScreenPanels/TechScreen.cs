@@ -13,7 +13,6 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
     using Sound2D = Assets.Scripts.Sound.Sound2D;
     using Tech = Assets.Scripts.CoreTypes.Technology;
     using CapabilityType = Assets.Scripts.CoreTypes.CapabilityType;
-    using UnityUtils.SpatialArrangement;
     using Assets.Scripts.CoreGame.Rules;
     using Link = UI.FullScreenPanels.TechDisplayFormatter.Link;
     using Custom.NGUI;

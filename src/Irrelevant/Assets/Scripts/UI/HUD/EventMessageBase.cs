@@ -3,18 +3,14 @@ using System;
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 
-using Irrelevant.Assets.Scripts.Connection;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using System.IO;
-using Irrelevant.Assets.Scripts.Helpers;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
-using Irrelevant.Assets.Scripts.DataExport;
 using Irrelevant.Assets.Scripts.Settings;
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.Assets.Scripts.Notifications;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 
 namespace Irrelevant.Assets.Scripts.UI.HUD

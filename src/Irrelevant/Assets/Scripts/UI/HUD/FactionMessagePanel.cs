@@ -2,7 +2,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreGame;
 
-using Irrelevant.Assets.Scripts.Connection;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
 using System.IO;

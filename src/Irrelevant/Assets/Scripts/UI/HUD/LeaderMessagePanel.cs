@@ -1,13 +1,10 @@
 using Custom.NGUI;
-using DevUtils.Debugging;
-using EG3D;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.Sound;
-using Irrelevant.Assets.Scripts.Sound.Managers;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;

@@ -8,10 +8,8 @@ using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using UnityEngine;
-using UsefulWidgetsLibrary;
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts.Models;
-using Irrelevant.Assets.Scripts.JSON;
 
 namespace Irrelevant.Assets.Scripts.UI.HUD
 {

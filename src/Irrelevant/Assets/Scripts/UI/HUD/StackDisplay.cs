@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Players.City;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
@@ -16,10 +15,8 @@ using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.Markers;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
-using Irrelevant.Assets.Scripts.UI.Prompts;
 using Irrelevant.Assets.Scripts.UnityUtils;
 using Cydato;
-using Cydato.Core;
 using UnityEngine;
 using Custom.NGUI;
 using Irrelevant.Assets.Scripts.UI;
@@ -2132,7 +2129,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                 if (uSt.NumUnits > 0 || uSt.InGarrison)
                 {
                     uSt.ArrangeUnits();
-                    uSt.UpdateAvatar(false);
+                    uSt.UpdateAvatar();
                 }
 
                 ScenarioEditor.NoteDataChanged();

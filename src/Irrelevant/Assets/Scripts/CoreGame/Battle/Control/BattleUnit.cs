@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Util;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;

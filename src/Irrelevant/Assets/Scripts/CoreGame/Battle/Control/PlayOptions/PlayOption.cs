@@ -6,15 +6,7 @@ using Cydato;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UnityUtils;
-using Irrelevant.Assets.Scripts.CoreGame.Encounters;
-using Irrelevant.Assets.Scripts.CoreGame.People;
-using Irrelevant.Assets.Scripts.CoreGame.Politics;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Units;
-using Irrelevant.Assets.Scripts.Graphics;
-using Irrelevant.Assets.Scripts.Graphics.Rendering.ParticleEffects;
-using Irrelevant.Assets.Scripts.Graphics.Rendering.UnitView;
-using Irrelevant.Assets.Scripts.Graphics.Shaders.Settlement;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions

@@ -7,7 +7,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Cydato;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.Model;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions
 {

@@ -4,7 +4,6 @@ using Irrelevant.Assets.Scripts.UnityUtils;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using UnityEngine;
 using Irrelevant.Assets.Scripts.Terrain;
-using Irrelevant.Assets.Scripts.CoreGame.Model;
 using Irrelevant.Assets.Scripts.Debugging;
 
 namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control.PlayOptions

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Avatars;
-using Irrelevant.Assets.Scripts.CoreGame.Strategic;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
-using Irrelevant.Assets.Scripts.CoreGame.ElementControl.HoldControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.Avatars;
-using Irrelevant.Assets.Scripts.CoreGame.Strategic;
 using Irrelevant.Assets.Scripts.Terrain;
 using UnityEngine;
 
