@@ -24,16 +24,18 @@ static class Program
 		GameObject camera = new GameObject("Main Camera");
 		camera.tag = "MainCamera";
 		camera.AddComponent<Camera>();
+		Add(camera, "Irrelevant.Assets.Scripts.CoreGame.CameraController");
 		new GameObject("Directional light").AddComponent<Light>();
 		GameObject uiRoot = new GameObject("UI Root (2D)");
-		uiRoot.AddComponent<UIRoot>();
 		GameObject uiCamera = new GameObject("UICamera");
 		uiCamera.transform.parent = uiRoot.transform;
 		uiCamera.AddComponent<Camera>();
 		uiCamera.AddComponent<UICamera>();
 		new GameObject("Test Scripts");
 		GameObject uiObjects = new GameObject("UIObjects");
-		uiObjects.AddComponent<AppController>();
+		Add(uiObjects, "PlayerSettings");
+		Add(uiObjects, "GUIManager");
+		Add(uiObjects, "AppController");
 
 		var lines = args.Length > 0 ? string.Join(" ", args).Split(';') : ReadLines(Console.In);
 		foreach (string raw in lines)
@@ -90,6 +92,12 @@ static class Program
 		string line;
 		while ((line = reader.ReadLine()) != null)
 			yield return line;
+	}
+
+	/// <summary>Adds a scene component by its type name, as the engine does when it loads a scene.</summary>
+	static void Add(GameObject go, string typeName)
+	{
+		go.AddComponent(typeof(AppController).Assembly.GetType(typeName, true));
 	}
 
 	static KeyCode Parse(string name) { return (KeyCode)Enum.Parse(typeof(KeyCode), name, true); }
