@@ -144,7 +144,7 @@ public class UILabel : UIWidget
 	/// <summary>The label's font (a font or a UI-kit font); fonts are placeholders here.</summary>
 	public Object ambigiousFont;
 	public int fontSize = 16;
-	public FontStyle fontStyle = FontStyle.Normal;
+	public FontStyle fontStyle;
 	public Effect effectStyle;
 	public Color effectColor = Color.black;
 	public Vector2 effectDistance = Vector2.one;

@@ -1,6 +1,6 @@
 using System.IO;
 using System.Linq;
-using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Xunit;
@@ -9,43 +9,33 @@ namespace Game.Tests.Data
 {
 	/// <summary>
 	/// Data files are read through XmlHelper, which hands each top-level element to the reader of
-	/// the data's class, as GeneralRules does for the rules file.
+	/// the data's class, as NameSet.LoadData does for the court names.
 	/// </summary>
+	[Collection("Name sets")]
 	public class XmlDataTests
 	{
-		static bool ReadRulesElement(IXMLNode node)
-		{
-			switch (node.value)
-			{
-				case "TerrainClass":
-					return MovementRules.ReadTerrainClass(node);
-				case "MovementClass":
-					return MovementRules.ReadMovementClass(node);
-			}
-			return false;
-		}
-
 		static bool Logged(string fragment)
 		{
 			return MyDebug.m_EffList.ToArray().SelectMany(l => l.ToArray()).Any(i => i.m_msg.Contains(fragment));
 		}
 
 		[Fact]
-		public void RulesReadThroughXmlHelperSetMoveCosts()
+		public void CourtNamesReadThroughXmlHelperKeepTheirOrder()
 		{
-			MovementRules.TerrainClasses.Clear();
-			MovementRules.MoveClasses.Clear();
-			string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Rules>\n"
-			             + "\t<!-- terrain first -->\n"
-			             + "\t<TerrainClass Name=\"Plain\"/>\n\t<TerrainClass Name='River' Water=\"true\" />\n"
-			             + "\t<MovementClass Name=\"Foot\" MovePoints=\"4\">\n\t\t<Terrain Class=\"Plain\" Points=\"2\"/>\n\t</MovementClass>\n"
-			             + "</Rules>";
+			string xml = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<NameSets>\n"
+			             + "\t<!-- names of court characters -->\n\t<PersonalNames>\n"
+			             + "\t\t<Set Culture=\"DataTest\" Use='Family'>Wang, Li,\n\t\t\tZhang</Set>\n"
+			             + "\t</PersonalNames>\n</NameSets>";
+			try
+			{
+				Assert.True(XmlHelper.ReadXmlString(xml, n => n.value == "PersonalNames" && PersonalNameSet.ReadPersonalNameSets(n)));
 
-			Assert.True(XmlHelper.ReadXmlString(xml, ReadRulesElement));
-
-			MovementRules.MovementClass foot = MovementRules.GetMoveClass("Foot");
-			Assert.Equal(2, foot.TerrainCosts[MovementRules.GetTerrainClass("Plain").Index]);
-			Assert.Equal(int.MaxValue, foot.TerrainCosts[MovementRules.GetTerrainClass("River").Index]);
+				Assert.Equal(new[] { "Wang", "Li", "Zhang" }, PersonalNameSet.GetFromID("DataTest#Family").names);
+			}
+			finally
+			{
+				PersonalNameSet.Sets.RemoveAll(x => x.Culture == "DataTest");
+			}
 		}
 
 		[Fact]

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Irrelevant.Assets.Scripts.CoreGame.Serialization;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Data
+{
+	/// <summary>
+	/// New settlements take their names from the faction's name set (Resources/XML/NameSets), each
+	/// name once per game; scenario settlements mark theirs used, and a save keeps the marks.
+	/// </summary>
+	[Collection("Name sets")]
+	public class NameSetTests
+	{
+		static void Load()
+		{
+			string dir = AppContext.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
+				dir = Path.GetDirectoryName(dir);
+			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
+			NameSet.LoadData();
+			NameSet.ClearAll();
+		}
+
+		[Fact]
+		public void EachNameIsGivenOnceUntilTheSetRunsOut()
+		{
+			Load();
+			HashSet<string> given = new HashSet<string>();
+			int count = NameSet.Sets.Find(x => x.Name == "Steppe").GetNames().Count;
+
+			for (int i = 0; i < count; i++)
+				Assert.True(given.Add(NameSet.GetName("Steppe")));
+
+			Assert.Null(NameSet.GetName("Steppe"));
+			Assert.Null(NameSet.GetName("NoSuchSet"));
+		}
+
+		[Fact]
+		public void NamesMarkedUsedStayUsedThroughASave()
+		{
+			Load();
+			Assert.True(NameSet.MarkUsedIfName("Ordos"));
+			Assert.False(NameSet.MarkUsedIfName("Atlantis"));
+			SavedGame sg = new SavedGame();
+			NameSet.SaveGame(sg);
+			NameSet.ClearAll();
+
+			NameSet.LoadGame(sg);
+
+			List<string> given = new List<string> { NameSet.GetName("Steppe"), NameSet.GetName("Steppe") };
+			Assert.DoesNotContain("Ordos", given);
+			Assert.Null(NameSet.GetName("Steppe"));
+		}
+	}
+}
