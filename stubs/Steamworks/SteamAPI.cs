@@ -1,4 +1,5 @@
-// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: start-up and the callback queue.
+// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: start-up, the callback queue, the
+// signed-in user, friends (none) and app ownership (no DLC).
 // Results are queued when an API call is made and handed to the registered Callback<T> objects, and to
 // the CallResult<T> bound to the call, when SteamAPI.RunCallbacks runs.
 using System;

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Irrelevant.Assets.Scripts.Animation;
 using UnityEngine;
 using Xunit;
@@ -14,20 +12,11 @@ namespace Game.Tests.Battle
 	{
 		static void LoadGameAnimations()
 		{
-			string dir = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-				dir = Path.GetDirectoryName(dir);
-			string previous = Application.dataPath;
-			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			try
+			BattleTestData.WithGameAssets(() =>
 			{
 				AnimationManager.ReadData();
 				AnimSet.LoadData();
-			}
-			finally
-			{
-				EngineLoop.SetDataPath(previous);
-			}
+			});
 		}
 
 		static float DegreesFromRest(Irrelevant.Assets.Scripts.Animation.Skeleton skel, int bone)

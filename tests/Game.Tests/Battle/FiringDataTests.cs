@@ -1,10 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
 using Irrelevant.Assets.Scripts.CoreGame.Battle.Projectiles;
 using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 using Xunit;
 
@@ -19,21 +15,7 @@ namespace Game.Tests.Battle
 		[Fact]
 		public void ALaunchedMissileComesDownOnItsTargetAndAnOutOfReachTargetIsNotShotAt()
 		{
-			string dir = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-				dir = Path.GetDirectoryName(dir);
-			string previous = Application.dataPath;
-			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			try
-			{
-				ProjectileType.Types.Clear();
-				ResourceManager.Init(new List<string>());
-				ProjectileType.LoadData();
-			}
-			finally
-			{
-				EngineLoop.SetDataPath(previous);
-			}
+			BattleTestData.LoadGameData();
 			ProjectileType arrow = ProjectileType.GetFromID("Infantry Arrow");
 			Vector3 from = new Vector3(0f, 1.5f, 0f);
 			Vector3 target = new Vector3(30f, 0f, 40f);

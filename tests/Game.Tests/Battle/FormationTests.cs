@@ -1,12 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using Irrelevant.Assets.Scripts.Animation;
-using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.UnitControl;
 using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Data_Management;
-using Irrelevant.Assets.Scripts.Models;
 using UnityEngine;
 using Xunit;
 
@@ -21,31 +14,7 @@ namespace Game.Tests.Battle
 	{
 		static UnitType LoadSpearmen()
 		{
-			if (UnitType.GetFromID("Spearmen") == null)
-			{
-				string dir = AppContext.BaseDirectory;
-				while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-					dir = Path.GetDirectoryName(dir);
-				string previous = Application.dataPath;
-				EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-				try
-				{
-					// In DataHelper's order: rules, animations, projectiles, models, units.
-					GeneralRules.ReadData();
-					AnimationManager.ReadData();
-					AnimSet.LoadData();
-					ResourceManager.Init(new List<string>());
-					ProjectileType.LoadData();
-					SoldierModel.ReadData();
-					if (PlayerSettings.Instance == null)
-						PlayerSettings.Instance = new GameObject("Settings").AddComponent<PlayerSettings>();
-					UnitType.ReadData();
-				}
-				finally
-				{
-					EngineLoop.SetDataPath(previous);
-				}
-			}
+			BattleTestData.LoadGameData();
 			return UnitType.GetFromID("Spearmen");
 		}
 

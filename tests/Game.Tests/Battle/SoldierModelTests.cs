@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Irrelevant.Assets.Scripts.Animation;
 using Irrelevant.Assets.Scripts.Models;
 using UnityEngine;
@@ -15,22 +13,13 @@ namespace Game.Tests.Battle
 	{
 		static void LoadModels()
 		{
-			string dir = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-				dir = Path.GetDirectoryName(dir);
-			string previous = Application.dataPath;
-			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			try
+			BattleTestData.WithGameAssets(() =>
 			{
 				AnimationManager.ReadData();
 				AnimSet.LoadData();
 				SoldierModel.ReadData();
 				SoldierModel.CalculateModelData();
-			}
-			finally
-			{
-				EngineLoop.SetDataPath(previous);
-			}
+			});
 		}
 
 		[Fact]

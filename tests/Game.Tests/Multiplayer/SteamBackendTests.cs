@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Irrelevant.Assets.Scripts.BackendService;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Steamworks;
@@ -38,12 +39,15 @@ namespace Game.Tests.Multiplayer
 			StartSteam();
 			bool? created = null;
 			GameLobby.AttemptToCreateLobby(4, "Lobby Test", ok => created = ok);
+			// Set before the lobby exists, as the faction screen does: it reaches the lobby once created.
+			GameLobby.SetCommonGameParameters(DifficultyLevel.Hard, 120, true, 1.5f);
 			Frame();
 			Assert.True(created);
 			Assert.True(GameLobby.InLobby && GameLobby.IsHost);
 
 			ILobbyInterface lobbies = BackEndManager.GetLobbyInterface();
 			LobbyID hosted = GameLobby.CurrentLobbyID;
+			Assert.Equal("120", lobbies.GetLobbyData(hosted, "Turns"));
 			lobbies.AddEqualStringFiliter("Name", "Lobby Test");
 			lobbies.RequestLobbyList();
 			Frame();
