@@ -23,8 +23,10 @@ namespace Game.Tests.Battle
 		[Fact]
 		public void TwoHorsemenUnitsSteppingOntoArchersWinTheQuickBattleThatFollows()
 		{
-			if (AppController.Instance == null)
-				new GameObject("UIObjects").AddComponent<AppController>();
+			// The app object that the players' banners consult, left inactive so that it does not start.
+			var app = new GameObject("UIObjects");
+			app.SetActive(false);
+			AppController.Instance = app.AddComponent<AppController>();
 			BattleTestData.LoadGameData();
 			GameData.CreateForCustom();
 			SMap.SetCurrent(new SMap(20, 20));
