@@ -10,15 +10,6 @@ namespace Game.Tests.Battle
 	/// </summary>
 	public class AnimationTests
 	{
-		static void LoadGameAnimations()
-		{
-			BattleTestData.WithGameAssets(() =>
-			{
-				AnimationManager.ReadData();
-				AnimSet.LoadData();
-			});
-		}
-
 		static float DegreesFromRest(Irrelevant.Assets.Scripts.Animation.Skeleton skel, int bone)
 		{
 			return Quaternion.Angle(skel.LocalBoneRotations[bone], Quaternion.identity);
@@ -27,7 +18,7 @@ namespace Game.Tests.Battle
 		[Fact]
 		public void AFiringSoldiersWeaponFollowsItsKeysOncePinnedAtTheEndAndWrapsWhenLooped()
 		{
-			LoadGameAnimations();
+			ShippedData.Load();
 			AnimSet missile = AnimSet.GetSet("Missile");
 			CoreAnimation fire = missile.Animations[(int)AnimSet.AnimAction.Fire];
 			CoreSkeleton human = CoreSkeleton.GetSkeleton("Human");
@@ -51,7 +42,7 @@ namespace Game.Tests.Battle
 		[Fact]
 		public void SpeedsEventsAndPosesComeFromTheAnimationData()
 		{
-			LoadGameAnimations();
+			ShippedData.Load();
 			AnimSet infantry = AnimSet.GetSet("Infantry");
 			CoreAnimation walk = infantry.Animations[(int)AnimSet.AnimAction.Walk];
 			CoreAnimation attack = infantry.Animations[(int)AnimSet.AnimAction.AttackCenter];

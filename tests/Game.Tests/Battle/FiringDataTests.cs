@@ -15,7 +15,7 @@ namespace Game.Tests.Battle
 		[Fact]
 		public void ALaunchedMissileComesDownOnItsTargetAndAnOutOfReachTargetIsNotShotAt()
 		{
-			BattleTestData.LoadGameData();
+			ShippedData.Load();
 			ProjectileType arrow = ProjectileType.GetFromID("Infantry Arrow");
 			Vector3 from = new Vector3(0f, 1.5f, 0f);
 			Vector3 target = new Vector3(30f, 0f, 40f);

@@ -14,7 +14,7 @@ namespace Game.Tests.Battle
 	{
 		static UnitType LoadSpearmen()
 		{
-			BattleTestData.LoadGameData();
+			ShippedData.Load();
 			return UnitType.GetFromID("Spearmen");
 		}
 

@@ -11,21 +11,10 @@ namespace Game.Tests.Battle
 	/// </summary>
 	public class SoldierModelTests
 	{
-		static void LoadModels()
-		{
-			BattleTestData.WithGameAssets(() =>
-			{
-				AnimationManager.ReadData();
-				AnimSet.LoadData();
-				SoldierModel.ReadData();
-				SoldierModel.CalculateModelData();
-			});
-		}
-
 		[Fact]
 		public void AnArcherShootsFromItsWeaponBoneAndPicksItsAnimSetByWhatItHolds()
 		{
-			LoadModels();
+			ShippedData.Load();
 			SoldierModel archer = SoldierModel.FindFromIDExact("Archer");
 			SoldierModel spearman = SoldierModel.FindFromIDExact("Spearman");
 

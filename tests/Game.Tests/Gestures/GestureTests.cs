@@ -51,6 +51,9 @@ namespace Game.Tests.Gestures
 		[Fact]
 		public void AnObjectFollowsTheFingerAtItsDistanceFromTheCameraUntilDisabled()
 		{
+			// The scene has one main camera: this one.
+			foreach (GameObject other in GameObject.FindGameObjectsWithTag("MainCamera"))
+				Object.DestroyImmediate(other);
 			var camObject = new GameObject("Gesture camera");
 			camObject.tag = "MainCamera";
 			camObject.transform.position = new Vector3(500f, 0f, 0f);

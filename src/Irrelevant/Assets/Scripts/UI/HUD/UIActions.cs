@@ -36,7 +36,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD {
 		public static void ForceQuitToMainMenu(bool doAutoSave) {
 			StackUIManager.SelectStack(null);
 			LeaderDisplay.Close();
-			UIManager.ChangeScreen(UIManager.Screen.FE_MainMenu);
+			FrontEnd.MainMenu.Open();
 			// The autosave runs only during a player turn of a live game, and only after the menu
 			// screen has been requested.
 			if(doAutoSave && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && GameController.InGame) {

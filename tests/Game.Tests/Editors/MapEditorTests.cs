@@ -1,0 +1,54 @@
+using System.IO;
+using Irrelevant.Assets.Scripts;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Editors
+{
+	/// <summary>
+	/// The map editor as the options menu opens it: a blank map, a palette to pick a terrain, taps
+	/// that paint it, and the file menu that saves the map for SMap to load.
+	/// </summary>
+	[Collection("Game world")]
+	public class MapEditorTests
+	{
+		[Fact]
+		public void APaintedTerrainIsSavedAndLoadsBack()
+		{
+			EditorApp.Start();
+			MapEditor.OpenFromFrontEnd();
+			EditorApp.FrameUntil(UIManager.Screen.MapEditor);
+			Assert.Equal(UIManager.Screen.MapEditor, UIManager.CurrentScreen);
+			Assert.True(MapEditor.Active);
+			string path = null;
+			try
+			{
+				// the first terrain of the palette, at the left of the bottom strip
+				EditorApp.ClickGUI(264 + 5 + 60, Screen.height - 100 + 10 + 17);
+				SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+				Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
+				Assert.True(InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y)));
+				TerrainType painted = SMap.Current.GetTerrain(centre);
+				Assert.NotEqual(TerrainType.OffMapTT, painted);
+
+				// File Actions: Save Map, then the name in the file panel
+				EditorApp.ClickGUI(10 + 5 + 80, 10 + 30 + 12);
+				Assert.True(FileSelectionPanel.IsOpen);
+				FileSelectionPanel.Select("EditorTest");
+				path = Path.Combine(PathConfigManager.DefaultMapFolder, "EditorTest.bytes");
+				SMap loaded = new SMap(path);
+				Assert.Equal(painted, loaded.GetTerrain(centre));
+				Assert.Equal(TerrainType.OffMapTT, loaded.GetTerrain(new SPos(0, 0)));
+			}
+			finally
+			{
+				MapEditor.CloseImmediate();
+				if (path != null)
+					File.Delete(path);
+			}
+		}
+	}
+}

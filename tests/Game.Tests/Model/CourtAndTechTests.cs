@@ -1,0 +1,171 @@
+using System;
+using System.IO;
+using Irrelevant.Assets.Scripts;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.GraphicsHelpers;
+using Irrelevant.Assets.Scripts.Models;
+using Irrelevant.Assets.Scripts.Terrain;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Model
+{
+	/// <summary>
+	/// Players made from the game data on a small empty map, as a new game makes them, running the
+	/// court, research and war through their own code.
+	/// </summary>
+	[Collection("Model")]
+	public class CourtAndTechTests
+	{
+		/// <summary>
+		/// Players of the factions, set up as a new game sets them up once all exist.
+		/// </summary>
+		static Player[] NewPlayers(params string[] factionIDs)
+		{
+			Player[] players = Array.ConvertAll(factionIDs, id => new Player(Faction.GetFromID(id), 7));
+			foreach (Player p in players)
+				p.InitAferAllPlayersCreated();
+			return players;
+		}
+
+		static Player NewPlayer(string factionID)
+		{
+			return NewPlayers(factionID)[0];
+		}
+
+		static void NewWorld()
+		{
+			ModelDataTests.LoadGameData();
+			Player.ClearForNewGame();
+			CourtCharacter.ClearForNewGame();
+			GameData.CreateForCustom();
+			SMap.SetCurrent(new SMap(40, 40));
+			Settlement.ClearForNewGame();
+		}
+
+		[Fact]
+		public void AnOfficeFilledByAVirtuousCharacterGivesItsFullEffect()
+		{
+			NewWorld();
+			Player p = NewPlayer("Qin");
+			OfficeInstance chancellor = OfficeInstance.Create("Chancellor", p);
+			CourtCharacter cc = CourtCharacter.Create(p, "Wang", "Wei", CourtCharacter.CharacterGender.Male,
+				CourtCharacter.CharacterRole.Courtier, 30, PortraitType.General, 0);
+			cc.Virtue = 5;
+			Assert.Equal(0f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
+
+			CharacterHelper.AssignToOffice(cc, chancellor.Office, true);
+
+			Assert.Same(cc, chancellor.OfficeHolder);
+			Assert.Equal(2f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
+			CharacterHelper.RemoveFromOffice(cc, chancellor.Office, true);
+			Assert.Equal(0f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
+		}
+
+		[Fact]
+		public void ALeaderCannotHoldAnOfficeNorAChildNorAPrisoner()
+		{
+			NewWorld();
+			Player p = NewPlayer("Qin");
+			CourtOffice office = OfficeInstance.Create("Treasurer", p).Office;
+			string why;
+			CourtCharacter leader = CourtCharacter.Create(p, "Li", "Bo", CourtCharacter.CharacterGender.Male,
+				CourtCharacter.CharacterRole.FactionLeader, 40, PortraitType.General, 0);
+			CourtCharacter child = CourtCharacter.Create(p, "Li", "Tao", CourtCharacter.CharacterGender.Male,
+				CourtCharacter.CharacterRole.Family, 10, PortraitType.General, 1);
+			Assert.False(CharacterHelper.CanBeAssignedToOffice(office, leader, out why));
+			Assert.False(CharacterHelper.CanBeAssignedToOffice(office, child, out why));
+			child.AgeInTurns = Leader.AgeInYearsToAgeInTurns(20);
+			Assert.True(CharacterHelper.CanBeAssignedToOffice(office, child, out why));
+			child.IsPrisoner = true;
+			Assert.False(CharacterHelper.CanBeAssignedToOffice(office, child, out why));
+		}
+
+		[Fact]
+		public void ResearchedTechIsKnownAfterItsTurnsAndGivesItsCapability()
+		{
+			NewWorld();
+			Player p = NewPlayer("Qin");
+			Technology writing = Technology.GetItem("Writing");
+			Assert.True(TechManager.CanBeginResearch(writing, p));
+			p.TechManager.MakeActiveResearchItem(writing);
+
+			for (int turn = 1; turn < writing.TurnsNeeded; turn++)
+				p.TechManager.Update();
+			Assert.False(p.TechManager.HasTechnology(writing));
+			Assert.True(p.TechManager.GetAmountCompleted(writing) > 0.5f);
+			p.TechManager.Update();
+
+			Assert.True(p.TechManager.HasTechnology(writing));
+			Assert.Equal(1, p.Capabilities.Level(CapabilityType.Culture));
+			Assert.Null(p.TechManager.GetCurrentItem(Technology.Branch.Thought));
+			Assert.True(TechManager.CanBeginResearch(Technology.GetItem("Philosophy"), p));
+			Assert.False(TechManager.CanBeginResearch(Technology.GetItem("Masonry"), p));
+		}
+
+		[Fact]
+		public void MarriedCharactersCannotMarryAgainAndTheBrideJoinsHerHusbandsCourt()
+		{
+			NewWorld();
+			Player[] both = NewPlayers("Qin", "Zhao");
+			Player qin = both[0], zhao = both[1];
+			CourtCharacter groom = CourtCharacter.Create(qin, "Wang", "Hao", CourtCharacter.CharacterGender.Male,
+				CourtCharacter.CharacterRole.FactionHeir, 20, PortraitType.General, 0);
+			CourtCharacter bride = CourtCharacter.Create(zhao, "Chen", "Mei", CourtCharacter.CharacterGender.Female,
+				CourtCharacter.CharacterRole.Family, 18, PortraitType.FemaleNoble, 0);
+			Assert.True(CharacterHelper.CanMarry(groom, bride));
+
+			CharacterHelper.Marry(bride, groom, false);
+
+			Assert.Same(qin, bride.Player);
+			Assert.Same(bride, groom.GetSpouse(false));
+			Assert.False(CharacterHelper.CanMarry(groom, CourtCharacter.Create(zhao, "Li", "Lan",
+				CourtCharacter.CharacterGender.Female, CourtCharacter.CharacterRole.Family, 18, PortraitType.FemaleNoble, 1)));
+		}
+
+		[Fact]
+		public void APrisonerGoesHomeWhenReleased()
+		{
+			NewWorld();
+			Player[] both = NewPlayers("Qin", "Zhao");
+			Player qin = both[0], zhao = both[1];
+			CourtCharacter general = CourtCharacter.Create(zhao, "Zhao", "Lei", CourtCharacter.CharacterGender.Male,
+				CourtCharacter.CharacterRole.Courtier, 35, PortraitType.General, 0);
+			CharacterHelper.CapturePrisonersWhenTakingCapital(qin, zhao);
+			Assert.Equal(1, CharacterHelper.GetNumPrisonersHeld(qin, zhao));
+
+			CharacterHelper.ReleasePrisoner(general);
+
+			Assert.Same(zhao, general.Player);
+			Assert.False(general.IsPrisoner);
+			Assert.Empty(CharacterHelper.GetPrisonersHeld(qin, zhao));
+		}
+
+		[Fact]
+		public void AWarIsRecordedOnBothSidesAndTheAttackedSideTurnsDownOffersUntilPeace()
+		{
+			NewWorld();
+			Player[] both = NewPlayers("Qin", "Zhao");
+			Player qin = both[0], zhao = both[1];
+			qin.Relations.MakeAllPlayersKnown();
+			zhao.Relations.MakeAllPlayersKnown();
+
+			qin.Relations.DeclareWar(zhao, null, WarRecord.Reason.Attack);
+
+			Assert.True(zhao.Relations.AtWar(qin));
+			Assert.True(qin.Relations.GetWarRecord(zhao).WasAttacker);
+			Assert.False(zhao.Relations.GetWarRecord(qin).WasAttacker);
+			Assert.True(zhao.AIPlayer.AIRelations.GetLiking(qin) < 0);
+			Assert.Equal(Response.ResponseType.Decline, zhao.AIPlayer.AIRelations.RespondToOffer(new Negotiation(qin, zhao)).Answer);
+
+			qin.Relations.SetAtPeace(zhao, true);
+			Assert.False(qin.Relations.AtWar(zhao));
+			Assert.Null(qin.Relations.GetWarRecord(zhao));
+		}
+	}
+}

@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.HelpAndAdvice;
+using Irrelevant.Assets.Scripts.Sound;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.FrontEnd;
+using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
+using Irrelevant.Assets.Scripts.UI.HUD;
+using Irrelevant.Assets.Scripts.UI.Panels;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Ui
+{
+	/// <summary>
+	/// The screens as the game joins them: the HUD built by CreateHUD from the views, a screen
+	/// opened through UIManager, its buttons clicked through the UI kit.
+	/// </summary>
+	[Collection("Scene")]
+	public class UiJobTests
+	{
+		static bool built;
+
+		/// <summary>
+		/// The scene objects the code finds by name, and the HUD, built once.
+		/// </summary>
+		static void BuildHud()
+		{
+			if (built)
+				return;
+			string dir = AppContext.BaseDirectory;
+			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
+				dir = Path.GetDirectoryName(dir);
+			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
+			// The scene objects that the code finds by name, as the host example builds them.
+			GameObject camera = new GameObject("Main Camera");
+			camera.tag = "MainCamera";
+			camera.AddComponent<Camera>();
+			GameObject uiRoot = new GameObject("UI Root (2D)");
+			GameObject uiCamera = new GameObject("UICamera");
+			uiCamera.transform.parent = uiRoot.transform;
+			uiCamera.AddComponent<Camera>();
+			uiCamera.AddComponent<UICamera>();
+			new GameObject("Test Scripts");
+			GameObject uiObjects = new GameObject("UIObjects");
+			uiObjects.AddComponent<PlayerSettings>();
+			uiObjects.AddComponent<FileBrowser>();
+			// Its Awake makes it the instance; the test runs its start-up steps itself below.
+			uiObjects.AddComponent<AppController>().enabled = false;
+			EngineLoop.RunFrame(1f / 60);
+			// AppController's start: the data, then the HUD.
+			Irrelevant.Assets.Scripts.Data_Management.ResourceManager.Init(new System.Collections.Generic.List<string>());
+			Irrelevant.Assets.Scripts.Data_Management.DataHelper.LoadDataPreGameStart();
+			CreateHUD.Init();
+			built = true;
+		}
+
+		static void RunUntil(Func<bool> done)
+		{
+			for (int i = 0; i < 300 && !done(); ++i)
+				EngineLoop.RunFrame(1f / 60);
+		}
+
+		[Fact]
+		public void TheMainMenuOpensAndItsSinglePlayerButtonLeadsToTheGameTypeScreen()
+		{
+			BuildHud();
+			MainMenu.Open();
+			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_MainMenu);
+			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
+
+			UICamera.Click(GameObject.Find("Image Button Single Player"));
+			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_GameTypeSelect);
+			Assert.Equal(UIManager.Screen.FE_GameTypeSelect, UIManager.CurrentScreen);
+			Assert.Equal("DefaultButton", Sound2D.LastPlayed);
+		}
+
+		[Fact]
+		public void MovingTheMasterVolumeSliderSavesTheSettingAndSetsTheMusicVolume()
+		{
+			BuildHud();
+			SettingsScreen.OpenFromFrontEnd();
+			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_Settings);
+
+			UICamera.Click(GameObject.Find("Tab Audio"));
+			UISlider slider = GameObject.Find("Slider MasterVolume").GetComponent<UISlider>();
+			slider.value = 0.5f;
+
+			Assert.Equal(0.5f, PlayerPrefs.GetFloat("SoundMasterVolume"));
+			Assert.Equal(0.5f * PlayerSettings.Instance.MusicVolume, SoundManager.MusicVolume);
+		}
+		[Fact]
+		public void TheHelpKeyOpensTheHelpAndEscapeClosesIt()
+		{
+			BuildHud();
+			EngineLoop.RunFrame(1f / 60);
+
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.ShowHelp, true));
+			Assert.True(HelpScreen.IsOpen);
+			Assert.True(GameObject.Find("Label Title") != null);
+
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.PauseMenu, true));
+			Assert.False(HelpScreen.IsOpen);
+			Assert.Null(GameObject.Find("Panel_CenterHelp(Clone)") ?? GameObject.Find("Panel_CenterHelp"));
+		}
+
+		[Fact]
+		public void AnEliminatedPlayerGetsTheDefeatScreenWithoutTheWayToPlayOn()
+		{
+			BuildHud();
+			VictoryDefeatScreen.PlayerEliminated();
+			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat);
+
+			Assert.True(VictoryDefeatScreen.Active);
+			Assert.False(VictoryDefeatScreen.PlayerWon);
+			Assert.NotNull(GameObject.Find("Image Button MainMenu"));
+			Assert.Null(GameObject.Find("Image Button Continue"));
+		}
+	}
+
+	/// <summary>
+	/// Rules of the input routing, the HUD list and the advice that the turns rest on.
+	/// </summary>
+	[Collection("Scene")]
+	public class ListAndAdviceTests
+	{
+		class Consumer : InputManager.IHotKeyConsumer, InputManager.ITapEventConsumer
+		{
+			public string Name;
+			public bool Takes;
+			public System.Collections.Generic.List<string> Log;
+			public bool OnKey(HotKey.HotKeyCommand command, bool down) { Log.Add(Name); return Takes; }
+			public bool OnTap(int numDown, int button, Vector2 pos) { Log.Add(Name); return Takes; }
+		}
+
+		[Fact]
+		public void KeysGoToTheModalHandlerFirstThenByPriorityAndBlockingStopsThem()
+		{
+			var log = new System.Collections.Generic.List<string>();
+			var low = new Consumer { Name = "low", Takes = true, Log = log };
+			var high = new Consumer { Name = "high", Takes = false, Log = log };
+			var modal = new Consumer { Name = "modal", Takes = false, Log = log };
+			// Above the priorities the game's screens register with.
+			InputManager.RegisterForHotKeyEvents(low, 1000);
+			InputManager.RegisterForHotKeyEvents(high, 1001);
+			InputManager.RegisterForTapEvents(low, 1000);
+
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.Equal(new[] { "high", "low" }, log);
+
+			log.Clear();
+			InputManager.AddModalKeyHandler(modal);
+			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.Equal(new[] { "modal" }, log);
+			InputManager.PopModalKeyHandler();
+
+			log.Clear();
+			InputManager.BlockAllInput(true);
+			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.False(InputManager.SendTap(1, 0, Vector2.zero));
+			Assert.Empty(log);
+			InputManager.BlockAllInput(false);
+
+			InputManager.RegisterUnityGUIArea(high, new Rect(0, 0, 100, 100));
+			Assert.False(InputManager.SendTap(1, 0, new Vector2(10, Screen.height - 10)));
+			Assert.True(InputManager.SendTap(1, 0, new Vector2(500, Screen.height - 500)));
+			InputManager.UnregisterAll(high);
+			InputManager.UnregisterAll(low);
+		}
+
+		class News : EventMessage
+		{
+			public int Shown;
+			public News(int priority, bool autoShow) { Priority = priority; AutoShow = autoShow; }
+			public override void Display() { base.Display(); Shown++; }
+		}
+
+		[Fact]
+		public void MessagesAreSteppedThroughInPriorityOrderAndEachAutoShowsOnce()
+		{
+			ListDisplay.ClearMessages();
+			var low = new News(1, true);
+			var high = new News(9, false);
+			var mid = new News(5, true);
+			ListDisplay.AddMessage(low);
+			ListDisplay.AddMessage(high);
+			ListDisplay.AddMessage(mid);
+
+			Assert.Equal(new EventMessage[] { high, mid, low }, ListDisplay.Messages);
+			Assert.True(ListDisplay.ShowNextAutoShowMessage());
+			Assert.Same(mid, ListDisplay.SelectedMessage);
+			Assert.True(ListDisplay.ShowNextAutoShowMessage());
+			Assert.False(ListDisplay.ShowNextAutoShowMessage());
+			Assert.Equal(1, mid.Shown);
+			Assert.False(ListDisplay.IsNextMessageAvailable());
+
+			ListDisplay.ShowPreviousMessage();
+			Assert.Same(mid, ListDisplay.SelectedMessage);
+			ListDisplay.RemoveMessage(mid);
+			Assert.Null(ListDisplay.SelectedMessage);
+		}
+
+		[Fact]
+		public void TriggerNamesFromDataAreReadAndUnknownOnesNeverFire()
+		{
+			Assert.Equal(Triggers.StartTurn, TriggerHelper.StringToTrigger("StartTurn"));
+			Assert.Equal(default(Triggers), TriggerHelper.StringToTrigger(null));
+			Assert.Equal(Triggers.Never, TriggerHelper.StringToTrigger("Sometimes"));
+			Assert.Equal(Triggers.Never, TriggerHelper.StringToTrigger("Num"));
+		}
+	}
+}
