@@ -1,6 +1,8 @@
 // The host example: does the engine's part for the game's scripts. It builds the scene objects the
 // code finds by name, adds AppController, runs frames, feeds input and prints the screen.
 // Commands, one a line, from standard input (or the command line, separated by ';'):
+//   frontend        open the front end (publisher video, main menu) instead of the map that
+//                   AppController loads as shipped; give it before the first frames
 //   frames N        run N frames of 1/60 s
 //   click NAME      click the active object of that name (the UI kit's handlers run)
 //   key NAME        press and release a key (UnityEngine.KeyCode name) over one frame
@@ -47,6 +49,10 @@ static class Program
 			string arg = parts.Length > 1 ? parts[1].Trim() : "";
 			switch (parts[0])
 			{
+				case "frontend":
+					AppController.SkipFrontEnd = false;
+					AppController.UseDemoFrontEnd = false;
+					break;
 				case "frames":
 					Frames(int.Parse(arg));
 					break;
@@ -74,8 +80,7 @@ static class Program
 					PrintScreen();
 					break;
 				case "quit":
-					EngineLoop.Quit();
-					return 0;
+					return Quit();
 				default:
 					Console.WriteLine("host: unknown command " + parts[0]);
 					break;
@@ -83,7 +88,14 @@ static class Program
 			if (EngineLoop.quitRequested)
 				break;
 		}
+		return Quit();
+	}
+
+	/// <summary>Quits as the engine does: the game's worker threads end with the process.</summary>
+	static int Quit()
+	{
 		EngineLoop.Quit();
+		Environment.Exit(0);
 		return 0;
 	}
 
