@@ -37,6 +37,7 @@ static class Program
 		GameObject uiObjects = new GameObject("UIObjects");
 		Add(uiObjects, "PlayerSettings");
 		Add(uiObjects, "GUIManager");
+		Add(uiObjects, "Irrelevant.Assets.Scripts.UI.FileBrowser");
 		Add(uiObjects, "AppController");
 
 		var lines = args.Length > 0 ? string.Join(" ", args).Split(';') : ReadLines(Console.In);

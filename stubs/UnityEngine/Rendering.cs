@@ -132,6 +132,8 @@ namespace UnityEngine
 	{
 		Dictionary<string, object> m_values = new Dictionary<string, object>();
 
+		/// <summary>For a material written inline in a view (no shader).</summary>
+		Material() : this((Shader)null) { }
 		public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
 		public Material(Material source) { shader = source.shader; name = source.name; m_values = new Dictionary<string, object>(source.m_values); renderQueue = source.renderQueue; }
 		internal override Object CloneObject() { return new Material(this); }

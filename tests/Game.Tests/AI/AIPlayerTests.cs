@@ -3,8 +3,8 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.AI;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
-using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreGame.Stacks;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -18,25 +18,19 @@ namespace Game.Tests.AI
 	/// A custom game of Qin (human) and Zhao (computer), set up as the new-game screen does, in
 	/// which the computer plays its turn and answers offers.
 	/// </summary>
-	public class AIPlayerTests
+	public class AIPlayerTests : IDisposable
 	{
-		static Player StartCustomGame()
+		UnityEngine.GameObject camera;
+
+		Player StartCustomGame()
 		{
 			ShippedData.Load();
 			Game.Tests.Editors.EditorApp.Start();
-			// a test that made its own AppController may have left no camera
+			// a test that made its own AppController may have left no camera for the new map
 			if (CameraController.Instance == null) {
-				UnityEngine.GameObject camera = new UnityEngine.GameObject("Main Camera");
+				camera = new UnityEngine.GameObject("Main Camera");
 				camera.AddComponent<UnityEngine.Camera>();
 				camera.AddComponent<CameraController>();
-			}
-			// where other tests have left rule tables of their own, the game's are read again
-			if (MovementRules.GetMoveClass("Land Trade") == null ||
-				MovementRules.MoveClasses.Exists(m => m.TerrainCosts.Length != MovementRules.TerrainClasses.Count)) {
-				MovementRules.TerrainClasses.Clear();
-				MovementRules.MoveClasses.Clear();
-				GeneralRules.ReadData();
-				TerrainType.ReadData();
 			}
 			GameSetupData setup = GameSetupData.CreateForCustomGame(DifficultyLevel.Normal, 0);
 			setup.SetMapConstructionData("Tiny", "China", "Continent", 7);
@@ -45,6 +39,16 @@ namespace Game.Tests.AI
 			setup.IncludedFactionIDs.Add("Zhao");
 			setup.SetupGame();
 			return Player.Players.First(p => p.Faction.ID == "Zhao");
+		}
+
+		public void Dispose()
+		{
+			// the game's players, stacks and settlements are cleared for the tests that follow
+			GameController.ResetForNewGame();
+			if (camera != null) {
+				UnityEngine.Object.DestroyImmediate(camera);
+				CameraController.Instance = null;
+			}
 		}
 
 		static SPos FindLand(SMap map)
@@ -73,7 +77,8 @@ namespace Game.Tests.AI
 			zhao.DoAITurn();
 			Orders.ExecuteAll();
 
-			Assert.Equal(1, zhao.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
+			// the unit of Zhao's start and the one made here
+			Assert.Equal(2, zhao.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
 			Assert.Equal(AutoManageSetting.Growth, town.AutoManagement);
 			Assert.NotEmpty(town.InternalBuildQueue.Items);
 

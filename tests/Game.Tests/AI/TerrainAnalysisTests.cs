@@ -13,8 +13,7 @@ namespace Game.Tests.AI
 		[Fact]
 		public void SeasSplitByLandAreSeparateAreasAndAHarbourUsesTheSeaBesideIt()
 		{
-			Game.Tests.Map.MapTestData.Load();
-			TerrainAnalysis.AnalysizeTerrainTypes();
+			ShippedData.Load();
 
 			// columns 0-1 and 8-9 are sea, the rest grassland
 			int land = TerrainType.GetTerrainTypeFromID("Grassland").Index;
@@ -23,9 +22,22 @@ namespace Game.Tests.AI
 			for (int y = 0; y < 6; y++)
 				for (int x = 0; x < 10; x++)
 					map.SetTerrain(x, y, x < 2 || x > 7 ? sea : land);
+			SMap previous = SMap.Current;
 			SMap.SetCurrent(map);
-			TerrainAnalysis.AnalysizeMap();
+			try {
+				TerrainAnalysis.AnalysizeMap();
+				CheckAreas(map);
+			}
+			finally {
+				// the map of other tests is left as it was, its seas numbered again when asked
+				if (previous != null)
+					SMap.SetCurrent(previous);
+				TerrainAnalysis.WaterAreaMap = null;
+			}
+		}
 
+		static void CheckAreas(SMap map)
+		{
 			var west = TerrainAnalysis.GetWaterArea(new SPos(0, 3));
 			var east = TerrainAnalysis.GetWaterArea(new SPos(9, 3));
 			Assert.NotEqual(west.ID, east.ID);

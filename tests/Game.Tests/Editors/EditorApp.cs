@@ -13,25 +13,42 @@ namespace Game.Tests.Editors
 	/// </summary>
 	static class EditorApp
 	{
+		static bool started;
+
+		/// <summary>
+		/// Other tests may have built parts of the scene, or an app that was never started: what is
+		/// missing is added, and a new app is started in place of theirs.
+		/// </summary>
 		public static void Start()
 		{
-			if (AppController.Instance != null)
+			if (started)
 				return;
+			started = true;
 			string dir = AppContext.BaseDirectory;
 			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
 				dir = Path.GetDirectoryName(dir);
 			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			GameObject camera = new GameObject("Main Camera");
-			camera.tag = "MainCamera";
-			camera.AddComponent<Camera>();
-			camera.AddComponent<CameraController>();
-			new GameObject("Directional light").AddComponent<Light>();
-			GameObject uiRoot = new GameObject("UI Root (2D)");
-			GameObject uiCamera = new GameObject("UICamera");
-			uiCamera.transform.parent = uiRoot.transform;
-			uiCamera.AddComponent<Camera>();
-			uiCamera.AddComponent<UICamera>();
-			new GameObject("Test Scripts");
+			if (Camera.main == null)
+			{
+				GameObject camera = new GameObject("Main Camera");
+				camera.tag = "MainCamera";
+				camera.AddComponent<Camera>();
+			}
+			if (Camera.main.GetComponent<CameraController>() == null)
+				Camera.main.gameObject.AddComponent<CameraController>();
+			if (GameObject.Find("Directional light") == null)
+				new GameObject("Directional light").AddComponent<Light>();
+			if (GameObject.Find("UI Root (2D)") == null)
+			{
+				GameObject uiRoot = new GameObject("UI Root (2D)");
+				GameObject uiCamera = new GameObject("UICamera");
+				uiCamera.transform.parent = uiRoot.transform;
+				uiCamera.AddComponent<Camera>();
+				uiCamera.AddComponent<UICamera>();
+			}
+			if (GameObject.Find("Test Scripts") == null)
+				new GameObject("Test Scripts");
+			AppController.Instance = null;
 			GameObject uiObjects = new GameObject("UIObjects");
 			uiObjects.AddComponent<PlayerSettings>();
 			uiObjects.AddComponent<GUIManager>();

@@ -62,5 +62,14 @@ namespace Game.Tests.Editors
 				File.Delete(path);
 			}
 		}
+
+		[Fact]
+		public void AScenarioThatCannotBeReadDoesNotOpenTheEditor()
+		{
+			EditorApp.Start();
+			ScenarioEditor.OpenForExisting("EditorMissing.xml", PathConfigManager.DefaultScenarioFolder);
+			Assert.False(ScenarioEditor.Active);
+			Assert.NotEqual(UIManager.Screen.ScenarioEditor, UIManager.NextScreen);
+		}
 	}
 }

@@ -25,7 +25,7 @@ namespace Game.Tests.Ui
 		/// <summary>
 		/// The scene objects the code finds by name, and the HUD, built once.
 		/// </summary>
-		static void BuildHud()
+		internal static void BuildHud()
 		{
 			if (built)
 				return;

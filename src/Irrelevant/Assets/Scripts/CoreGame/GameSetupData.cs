@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Multiplayer;
@@ -129,6 +130,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             Scenario.EnsurePeasantRebelAndBanditFactions(StartingEra);
             foreach (Player p in Player.Players)
                 p.InitAferAllPlayersCreated();
+            PlaceStarts();
 
             Player human = Player.Players.Find(x => x.Faction.ID == PlayerFactionID) ?? Player.Players[0];
             human.IsHuman = true;
@@ -136,6 +138,59 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             GameWorldController.InitForNewGame();
             MapEncounterInstance.GenerateRandom();
             GameWorldController.PointCameraAtHomePositionForPlayer(human, true);
+        }
+
+        /// <summary>
+        /// The generated map holds no starts: each included faction gets a settlement of the
+        /// lowest type on a site it may found on, as far as can be from the others already placed
+        /// (the first drawn from the seed), with one combat unit in it.
+        /// </summary>
+        private void PlaceStarts()
+        {
+            Random rand = new Random(Seed);
+            SMap map = SMap.Current;
+            foreach (Player p in Player.Players.FindAll(x => IncludedFactionIDs.Contains(x.Faction.ID)))
+            {
+                List<SPos> sites = new List<SPos>();
+                for (int y = 0; y < map.Height; ++y)
+                    for (int x = 0; x < map.Width; ++x)
+                        if (SettlementHelper.CanFoundSettlement(p, new SPos(x, y)))
+                            sites.Add(new SPos(x, y));
+                if (sites.Count == 0)
+                {
+                    MyDebug.Error("Setup", "No site for " + p.Faction.ID);
+                    continue;
+                }
+                SPos home = sites[rand.Next(sites.Count)];
+                int best = -1;
+                foreach (SPos s in sites)
+                {
+                    int d = int.MaxValue;
+                    foreach (Settlement set in Settlement.Settlements)
+                        d = Math.Min(d, s.Distance(set.Square));
+                    if (Settlement.Settlements.Count > 0 && d > best)
+                    {
+                        best = d;
+                        home = s;
+                    }
+                }
+                p.Faction.Settlements.Add(new Faction.FacSettlement { Hex = home });
+                foreach (UnitType ut in UnitType.Types.Values)
+                    if (!ut.NonCombat && !ut.IsNaval && GameHelper.EraAndUnitSetSuitable(ut, p))
+                    {
+                        Faction.Force force = new Faction.Force { Hex = home };
+                        force.Units.Add(new Faction.Unit { TypeName = ut.ID });
+                        p.Faction.Forces.Add(force);
+                        break;
+                    }
+                Scenario.CreateItemsForPlayer(p);
+            }
+            foreach (Settlement set in Settlement.Settlements)
+            {
+                set.PopManager.UpdateFoodProductionHexes();
+                set.TradeManager.CheckNewOutgoingRoutes();
+            }
+            UnrestManager.UpdateAll();
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 	[Serializable]
 	public class CapabilityList : List< Capability >
 	{
+		private CapabilityList() { }
 		public CapabilityList( int reserve ) : base( reserve ) {}
 
 		/// <summary>

@@ -8,6 +8,8 @@ using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.FrontEnd;
 
 namespace Irrelevant.Assets.Scripts.Multiplayer
 {
@@ -220,6 +222,16 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                     FactionID = string.IsNullOrEmpty(faction) ? null : faction
                 });
             }
+            UpdateLobbyScreen();
+        }
+
+        /// <summary>
+        /// The lobby screen, while it is the screen shown or coming, lists the members and chat.
+        /// </summary>
+        static void UpdateLobbyScreen()
+        {
+            if (UIManager.NextScreen == UIManager.Screen.FE_MPLobbyScreen)
+                MPLobbyScreen.UpdatePlayers();
         }
 
         #region Backend callbacks
@@ -273,6 +285,8 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
         public static void ServiceCallbackNewLobbyListReceived(List<LobbyID> lobbies)
         {
             FoundLobbies = new List<LobbyID>(lobbies);
+            if (UIManager.NextScreen == UIManager.Screen.FE_MPGameList)
+                MPGameListScreen.ShowGames();
         }
 
         public static void ServiceCallbackLobbyDataUpdated()
@@ -288,6 +302,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             LobbyPlayer player = JoinedPlayers.Find(x => x.ID == sender);
             string name = player != null ? player.Name : Lobbies.UserIDToString(sender);
             ChatLog.Add(name + ": " + BackEndManager.GetCensoredText(msg));
+            UpdateLobbyScreen();
         }
 
         public static void ServiceCallbackPlayerJoinedLobby(UserID player)

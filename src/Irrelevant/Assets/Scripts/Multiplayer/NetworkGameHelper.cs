@@ -535,6 +535,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
 
         #region Initializing
         static void InitForPlayers(List<Player> players) {
+            IsHost = GameLobby.IsHost;
             RemotePlayers = new List<PlayerContactInfo>();
             for (int i = 0; i < players.Count; i++) {
                 Player p = players[i];

@@ -32,6 +32,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
         protected override JsonContract CreateContract(Type objectType)
         {
             var res = base.CreateContract(objectType);
+            // Newtonsoft cannot restore a reference id on an array, so arrays are written by value.
+            if (objectType.IsArray)
+                res.IsReference = false;
             return res;
         }
     }

@@ -59,6 +59,14 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             ILobbyInterface lobbies = BackEndManager.GetLobbyInterface();
             if (lobbies != null)
                 lobbies.RequestLobbyList();
+            ShowGames();
+        }
+
+        /// <summary>
+        /// Shows the games the backend last reported; the list asked for arrives in a later frame.
+        /// </summary>
+        public static void ShowGames()
+        {
             listLabel.text = GameLobby.FoundLobbies.Count == 0
                 ? TextManager.Translate("MP No Games Found")
                 : string.Join("\n", GameLobby.FoundLobbies.ConvertAll(x => x.ToString()).ToArray());

@@ -125,7 +125,14 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             GameSetupData gsd = custom
                 ? GameSetupData.CreateForCustomGame(CoreGame.Rules.DifficultyLevel.Normal, 0)
                 : GameSetupData.CreateForScenario(GameLobby.ScenarioName, CoreGame.Rules.DifficultyLevel.Normal, 0);
-            if (custom)
+            // A random map is made from the size, climates, style and seed the host set in the
+            // lobby; without them the host's current map is played.
+            ILobbyInterface lobbies = BackEndManager.GetLobbyInterface();
+            string mapSize = lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapSize");
+            if (custom && !string.IsNullOrEmpty(mapSize))
+                gsd.SetMapConstructionData(mapSize, lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "ClimateSet"),
+                    lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapStyle"), int.Parse(lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapSeed")));
+            else if (custom)
                 gsd.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
             foreach (GameLobby.LobbyPlayer p in GameLobby.JoinedPlayers)
             {
@@ -150,6 +157,8 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         private static void Begin(GameSetupData gsd)
         {
             gsd.SetupGame();
+            // Setting up a game resets it to single player.
+            GameController.MultiplayerType = GameController.GameType.LAN;
             NetworkGameHelper.InitForGame();
             GameController.BeginGame();
             UIManager.MapDisplayEnabled = true;

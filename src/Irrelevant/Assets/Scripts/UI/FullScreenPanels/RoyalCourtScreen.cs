@@ -112,6 +112,20 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 SelectedOffice.IsSelected = false;
             SelectedOffice = item;
             item.IsSelected = true;
+            // The picker offers up to three characters who may hold the office; the one picked is
+            // appointed by order, as the computer players appoint theirs.
+            Player player = GameController.CurrentPlayer;
+            string reason;
+            List<CourtCharacter> chars = CourtCharacter.OfPlayer(player).FindAll(cc => CharacterHelper.CanBeAssignedToOffice(item.OfficeInstance.Office, cc, out reason));
+            if (chars.Count > 3)
+                chars.RemoveRange(3, chars.Count - 3);
+            Irrelevant.Assets.Scripts.UI.Panels.CharacterSelectionPanel.Open(chars, new List<CourtCharacter>(), item.OfficeInstance.Office.ScreenName, string.Empty, i =>
+            {
+                if (i < 0)
+                    return;
+                Orders.AppointToOffice(player, chars[i], item.OfficeInstance.Office);
+                FillItems(player);
+            });
         }
 
         public static void OnWarningItemSelected(OfficeWarningItem item)

@@ -1,0 +1,63 @@
+using Irrelevant.Assets.Scripts.BackendService;
+using Irrelevant.Assets.Scripts.Multiplayer;
+using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.FrontEnd;
+using Game.Tests.Editors;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Lobby
+{
+	/// <summary>
+	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a hosted game
+	/// opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
+	/// follows its members and chat as the backend reports them.
+	/// </summary>
+	[Collection("Game world")]
+	public class MPLobbyScreenTests
+	{
+		static string Label(string name)
+		{
+			return GameObject.Find(name).GetComponent<UILabel>().text;
+		}
+
+		[Fact]
+		public void AHostedGameIsListedAndJoinedThroughTheScreens()
+		{
+			EditorApp.Start();
+			// as the faction screen's start button does for a multiplayer game
+			GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { if (ok) MPLobbyScreen.Open(true); });
+			EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+			try
+			{
+				Assert.True(GameLobby.IsHost);
+				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
+
+				UICamera.Click(GameObject.Find("Image Button Back"));
+				EditorApp.FrameUntil(UIManager.Screen.FE_MPGameList);
+				Assert.False(GameLobby.InLobby);
+				GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { });
+				EditorApp.Frame();
+				LobbyID hosted = GameLobby.CurrentLobbyID;
+
+				UICamera.Click(GameObject.Find("Image Button Refresh"));
+				EditorApp.Frame();
+				Assert.Contains(hosted.ToString(), Label("Label (Games)"));
+
+				MPGameListScreen.SelectedIndex = GameLobby.FoundLobbies.IndexOf(hosted);
+				UICamera.Click(GameObject.Find("Image Button Join"));
+				EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+				Assert.Equal(hosted, GameLobby.CurrentLobbyID);
+				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
+
+				BackEndManager.GetLobbyInterface().SendLobbyChatMsg(hosted, "hello");
+				EditorApp.Frame();
+				Assert.Contains(BackEndManager.GetPersonalName() + ": hello", Label("Label (Players)"));
+			}
+			finally
+			{
+				GameLobby.LeaveLobby();
+			}
+		}
+	}
+}
