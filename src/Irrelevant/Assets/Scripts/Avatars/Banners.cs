@@ -43,6 +43,11 @@ namespace Irrelevant.Assets.Scripts.Avatars
         public static GameObject CreateStackBanner(Player player, bool inGarrison, bool isHorde, bool isNaval)
         {
             GameObject go = new GameObject("Stack Banner");
+            // Slot 0 is the pole and slot 1 the flag, as StackAvatar reads them; the glow shows selection.
+            go.AddComponent<MeshRenderer>().sharedMaterials = new[] { new Material((Shader)null) { name = "Banner Pole" }, new Material((Shader)null) { name = "Banner Flag" } };
+            GameObject glow = new GameObject("OE_Banner_Glow");
+            glow.transform.parent = go.transform;
+            glow.SetActive(false);
             SetDataForNewStack(go, player, inGarrison, false, isHorde);
             Get(go).IsNaval = isNaval;
             return go;

@@ -36,10 +36,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                     foreach (SPos p in st.TurnPath)
                     {
                         full |= HexAccessManager.HexOrAdjacentForcesFullBattle(p);
-                        List<UnitStack> there = HexAccessManager.StacksInHex(p);
-                        if (there == null)
-                            continue;
-                        foreach (UnitStack other in there)
+                        // Hex occupancy is rebuilt only after this (GameController.PrepareForOrderExecution).
+                        foreach (UnitStack other in UnitStack.Stacks.FindAll(x => x.LastMapPos == p))
                         {
                             if ((st.Player.IsLocalHuman || other.Player.IsLocalHuman) && DipHelper.CanFight(st, other.Player, p))
                                 PlayerBattleExpected = true;
