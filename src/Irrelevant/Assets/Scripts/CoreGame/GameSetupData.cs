@@ -90,7 +90,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         private void SetupScenario()
         {
             Scenario scen = Scenario.Current;
-            if (scen == null || scen.ID != ScenarioName)
+            // The faction select screen names the scenario by its display name, as GameData does.
+            if (scen == null || scen.Name != ScenarioName)
                 scen = Scenario.LoadFromSimpleName(ScenarioName);
             scen.LoadMap();
             GameWorldController.InitOnScenarioAndMapLoaded(SeasonType.Spring, PlayerFactionID, Difficulty);
@@ -143,7 +144,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// <summary>
         /// The generated map holds no starts: each included faction gets a settlement of the
         /// lowest type on a site it may found on, as far as can be from the others already placed
-        /// (the first drawn from the seed), with one combat unit in it.
+        /// (the first drawn from the seed), with 20 people (as a town placed in the editor) and one
+        /// combat unit in it.
         /// </summary>
         private void PlaceStarts()
         {
@@ -174,7 +176,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         home = s;
                     }
                 }
-                p.Faction.Settlements.Add(new Faction.FacSettlement { Hex = home });
+                p.Faction.Settlements.Add(new Faction.FacSettlement { Hex = home, Population = 20 });
                 foreach (UnitType ut in UnitType.Types.Values)
                     if (!ut.NonCombat && !ut.IsNaval && GameHelper.EraAndUnitSetSuitable(ut, p))
                     {
