@@ -468,16 +468,16 @@ public class AppController : MonoBehaviour
 
 				GameWorldController.InitForNewMap(StartSeason);
 
-				if (scenarioTest != null && scenarioTest.enabled)
-				{
-					scenarioTest.Setup();
-				}
-
 				GameWorldController.ClearForNewGame();
 				GameWorldController.InitForNewGame();
 
 				GameData.CreateForCustom();
-				
+
+				// The test factions' starts are placed in the cleared world, so the test runs last.
+				if (scenarioTest != null && scenarioTest.enabled)
+				{
+					scenarioTest.Setup();
+				}
 			}
 
 			// A game is only started when players were created.

@@ -13,7 +13,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 	/// Put in the scene to start straight into a test game when the front end is skipped: with
 	/// LoadScenario set, the game starts from the scenario named by scenario (a simple name, as the
 	/// scenario screens use) with PlayerFaction as the human; otherwise Setup gives the bare map one
-	/// player for each faction in FactionIDs, the first of them human.
+	/// player for each faction in FactionIDs, the first of them human, with a start as in a custom
+	/// game.
 	/// </summary>
 	public class ScenarioTest : MonoBehaviour
 	{
@@ -39,29 +40,21 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			GameWorldController.InitOnScenarioAndMapLoaded(startSeason, PlayerFaction, Difficulty);
 		}
 
+		/// <summary>
+		/// Runs once the world is cleared for the new game: the factions start as in a custom game
+		/// on the map already loaded, each with a town and a unit.
+		/// </summary>
 		public void Setup()
 		{
-			foreach (string id in FactionIDs)
-			{
-				Faction baseFaction = Faction.GetFromID(id);
-				if (baseFaction == null)
-				{
-					MyDebug.Error("Scenario", "Unknown test faction " + id);
-					continue;
-				}
-				Player p = Scenario.CreatePlayerForFaction(new Faction(baseFaction, id));
-				p.SetActive();
-			}
-			if (Player.Players.Count == 0)
+			if (FactionIDs.Count == 0)
 			{
 				return;
 			}
-			Player.Players[0].IsHuman = true;
-			Scenario.EnsurePeasantRebelAndBanditFactions(0);
-			foreach (Player p in Player.Players)
-			{
-				p.InitAferAllPlayersCreated();
-			}
+			GameSetupData setup = GameSetupData.CreateForCustomGame(Difficulty, 0);
+			setup.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
+			setup.IncludedFactionIDs = new List<string>(FactionIDs);
+			setup.PlayerFactionID = FactionIDs[0];
+			setup.SetupGame();
 		}
 	}
 }

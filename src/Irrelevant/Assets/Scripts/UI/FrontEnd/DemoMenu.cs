@@ -57,11 +57,11 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             {
                 SMap.SetCurrent(new SMap(m.mapPath));
                 GameWorldController.InitForNewMap(m.startSeason);
-                if (m.scenarioTest != null && m.scenarioTest.enabled)
-                    m.scenarioTest.Setup();
                 GameWorldController.ClearForNewGame();
                 GameWorldController.InitForNewGame();
                 GameData.CreateForCustom();
+                if (m.scenarioTest != null && m.scenarioTest.enabled)
+                    m.scenarioTest.Setup();
             }
             if (Player.Players != null && Player.Players.Count > 0)
                 GameController.BeginGame();
