@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Turns
+{
+	/// <summary>
+	/// A new game as a player begins it: through the front end to the faction select screen's Play,
+	/// then one End Turn, after which turn 2 comes and the computer's stacks have moved.
+	/// </summary>
+	[Collection("Game world")]
+	public class GameStartTests
+	{
+		[Fact]
+		public void ACustomGameOnTheSeedChosenBeginsAndTheComputerMovesInTheFirstTurn()
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button3");
+				scene.Frames(60);
+				scene.Click("Sprite (Increase)");
+				scene.Click("Sprite (Increase)");
+				Assert.Equal("2", Label("NumberField_Misc"));
+				scene.Click("Image Button PlayGame");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+
+				// the generator names its map after the seed it was given
+				Assert.Equal("Random Continent China 2", SMap.Current.Name);
+				AssertHomeOnTheHud("20");
+				EndTurnUntilTurnTwo(scene, 1);
+			}
+		}
+
+		[Fact]
+		public void TheGrandCampaignLoadsItsMapAndFactionsAndTheComputerMovesInTheFirstTurn()
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button1");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+
+				Assert.Equal("Grand Campaign", Scenario.Current.ID);
+				Assert.Equal("ChinaPro", SMap.Current.Name);
+				Assert.Equal(new[] { "Qin", "Zhao" }, Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit).Select(p => p.Faction.ID));
+				Assert.Equal("Xianyang", AssertHomeOnTheHud("30"));
+				// the tech warning, then the warning of stacks left without orders
+				EndTurnUntilTurnTwo(scene, 2);
+			}
+		}
+
+		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
+		static void WaitForTurn(GameScene scene, int turn)
+		{
+			for (int i = 0; i < 200 && !(GameController.CurrentTurn == turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+				scene.Frames(30);
+			scene.Frames(30);
+		}
+
+		static string Label(string name)
+		{
+			return GameObject.Find(name).GetComponent<UILabel>().text;
+		}
+
+		/// <summary>The player's town and its people are shown, and a force stands in it.</summary>
+		static string AssertHomeOnTheHud(string population)
+		{
+			Player human = GameController.CurrentPlayer;
+			Settlement home = Settlement.Settlements.Single(s => s.Owner == human && s.Name == Label("Label (Settlement Name)"));
+			Assert.Equal(population, Label("Label (Population)"));
+			Assert.Contains(UnitStack.Stacks, st => st.Player == human && st.LastMapPos == home.Square && st.NumUnits > 0);
+			Assert.Equal("1", Label("Label TurnNumber"));
+			return home.Name;
+		}
+
+		static void EndTurnUntilTurnTwo(GameScene scene, int warnings)
+		{
+			Dictionary<UnitStack, SPos> computer = UnitStack.Stacks.Where(st => !st.Player.IsHuman).ToDictionary(st => st, st => st.LastMapPos);
+			scene.Click("Image Button EndTurn");
+			for (int i = 0; i < warnings; i++)
+			{
+				scene.Frames(5);
+				scene.Click("Image Button PaperTick");
+			}
+			WaitForTurn(scene, 2);
+
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Equal(GameController.GamePhase.PlayerTurn, GameController.CurrentPhase);
+			Assert.Equal("2", Label("Label TurnNumber"));
+			Assert.Contains(computer, c => c.Key.LastMapPos != c.Value);
+		}
+	}
+}
