@@ -1,17 +1,13 @@
 // The host example: does the engine's part for the game's scripts. It builds the scene objects the
-// code finds by name, adds AppController, runs frames, feeds input and prints the screen.
-// Commands, one a line, from standard input (or the command line, separated by ';'):
-//   frontend        open the front end (publisher video, main menu) instead of the map that
-//                   AppController loads as shipped; give it before the first frames
-//   frames N        run N frames of 1/60 s
-//   click NAME      click the active object of that name (the UI kit's handlers run)
-//   key NAME        press and release a key (UnityEngine.KeyCode name) over one frame
-//   hold NAME       hold a key down from the next frame (release with: release NAME)
-//   print           print the labels of the screen
-//   quit            quit the game (also at the end of the input)
+// code finds by name, adds AppController, runs frames, feeds the player's mouse, keys and fingers,
+// and prints the screen. Commands, one a line, from standard input (or the command line, separated
+// by ';'); the README lists them all. An OBJECT is NAME, PARENT/NAME (a NAME whose parent is PARENT),
+// either with #N for the N-th such active object; 'print' shows them so.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Irrelevant.Assets.Scripts.Debugging;
 using UnityEngine;
 
 static class Program
@@ -33,12 +29,12 @@ static class Program
 		uiCamera.transform.parent = uiRoot.transform;
 		uiCamera.AddComponent<Camera>();
 		uiCamera.AddComponent<UICamera>();
-		new GameObject("Test Scripts");
+		GameObject testScripts = new GameObject("Test Scripts");
 		GameObject uiObjects = new GameObject("UIObjects");
 		Add(uiObjects, "PlayerSettings");
 		Add(uiObjects, "GUIManager");
 		Add(uiObjects, "Irrelevant.Assets.Scripts.UI.FileBrowser");
-		Add(uiObjects, "AppController");
+		AppController app = (AppController)Add(uiObjects, "AppController");
 
 		var lines = args.Length > 0 ? string.Join(" ", args).Split(';') : ReadLines(Console.In);
 		foreach (string raw in lines)
@@ -48,34 +44,113 @@ static class Program
 				continue;
 			string[] parts = line.Split(new[] { ' ' }, 2);
 			string arg = parts.Length > 1 ? parts[1].Trim() : "";
+			string[] words = arg.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			GameObject target = null;
 			switch (parts[0])
 			{
+				// The scene's values, given before the first frames.
 				case "frontend":
 					AppController.SkipFrontEnd = false;
-					AppController.UseDemoFrontEnd = false;
+					break;
+				case "demofrontend":
+					AppController.UseDemoFrontEnd = arg == "on";
+					break;
+				case "wegame":
+					app.UseWeGame = arg == "on";
+					break;
+				case "testfactions":
+					ScenarioTest test = testScripts.GetComponent<ScenarioTest>() ?? testScripts.AddComponent<ScenarioTest>();
+					test.FactionIDs = words.ToList();
+					break;
+				case "modes":
+					EngineLoop.SetDisplayModes(words.Select(w => w.Split('x')).Select(m => new Resolution { width = int.Parse(m[0]), height = int.Parse(m[1]), refreshRate = 60 }).ToArray());
 					break;
 				case "frames":
 					Frames(int.Parse(arg));
 					break;
-				case "click":
-					GameObject target = GameObject.Find(arg);
-					if (target == null)
-						Console.WriteLine("host: no active object named " + arg);
-					else
-						UICamera.Click(target);
-					Frames(1);
-					break;
+				// The keyboard.
 				case "key":
-					EngineLoop.SetKey(Parse(arg), true);
-					Frames(1);
-					EngineLoop.SetKey(Parse(arg), false);
-					Frames(1);
+					Press(Parse(arg), false);
 					break;
 				case "hold":
 					EngineLoop.SetKey(Parse(arg), true);
 					break;
 				case "release":
 					EngineLoop.SetKey(Parse(arg), false);
+					break;
+				case "type":
+					foreach (char c in arg)
+					{
+						KeyCode key = EngineLoop.KeyFor(c, out bool shift);
+						if (key == KeyCode.None)
+							Console.WriteLine("host: no key types " + c);
+						else
+							Press(key, shift);
+					}
+					break;
+				// The mouse: a screen point (origin top left, as 'print' shows the GUI) lies on no UI-kit object.
+				case "mouse":
+					EngineLoop.SetMousePosition(new Vector3(float.Parse(words[0]), Screen.height - float.Parse(words[1])));
+					UICamera.Hover(null);
+					break;
+				case "click":
+					if (words.Length == 2 && words.All(w => w.All(char.IsDigit)))
+					{
+						EngineLoop.SetMousePosition(new Vector3(float.Parse(words[0]), Screen.height - float.Parse(words[1])));
+						UICamera.Hover(null);
+						Press(KeyCode.Mouse0, false);
+					}
+					else if ((target = Find(arg)) != null)
+					{
+						UICamera.Click(target);
+						Frames(1);
+					}
+					break;
+				case "hover":
+					if (arg == "" || (target = Find(arg)) != null)
+					{
+						UICamera.Hover(arg == "" ? null : target);
+						Frames(1);
+					}
+					break;
+				case "choose":
+					int to = arg.IndexOf(" = ");
+					UIPopupList popup = to < 0 ? null : Find(arg.Substring(0, to))?.GetComponent<UIPopupList>();
+					if (popup == null || !popup.items.Contains(arg.Substring(to + 3)))
+						Console.WriteLine("host: no drop-down with that item: " + arg);
+					else
+					{
+						popup.value = arg.Substring(to + 3);
+						Frames(1);
+					}
+					break;
+				case "slide":
+					int at = arg.LastIndexOf(' ');
+					UISlider slider = at < 0 ? null : Find(arg.Substring(0, at))?.GetComponent<UISlider>();
+					if (slider == null)
+						Console.WriteLine("host: no slider: " + arg);
+					else
+					{
+						slider.value = float.Parse(arg.Substring(at + 1), System.Globalization.CultureInfo.InvariantCulture);
+						Frames(1);
+					}
+					break;
+				// Fingers (finger 0, at the mouse position): on an object, or on nothing with no OBJECT.
+				case "fingerdown":
+				case "fingerup":
+				case "tap":
+				case "longpress":
+					target = arg == "" ? null : Find(arg);
+					Vector2 finger = Input.mousePosition;
+					if (parts[0] == "fingerdown")
+						FingerGestures.ReportFingerDown(target, 0, finger);
+					else if (parts[0] == "fingerup")
+						FingerGestures.ReportFingerUp(target, 0, finger, 0.1f);
+					else if (parts[0] == "tap")
+						FingerGestures.ReportTap(target, 0, finger);
+					else
+						FingerGestures.ReportLongPress(target, 0, finger);
+					Frames(1);
 					break;
 				case "print":
 					PrintScreen();
@@ -100,7 +175,7 @@ static class Program
 		return 0;
 	}
 
-	static System.Collections.Generic.IEnumerable<string> ReadLines(TextReader reader)
+	static IEnumerable<string> ReadLines(TextReader reader)
 	{
 		string line;
 		while ((line = reader.ReadLine()) != null)
@@ -108,12 +183,24 @@ static class Program
 	}
 
 	/// <summary>Adds a scene component by its type name, as the engine does when it loads a scene.</summary>
-	static void Add(GameObject go, string typeName)
+	static Component Add(GameObject go, string typeName)
 	{
-		go.AddComponent(typeof(AppController).Assembly.GetType(typeName, true));
+		return go.AddComponent(typeof(AppController).Assembly.GetType(typeName, true));
 	}
 
 	static KeyCode Parse(string name) { return (KeyCode)Enum.Parse(typeof(KeyCode), name, true); }
+
+	/// <summary>Presses a key (with Shift held if asked) for a frame, then releases it for a frame.</summary>
+	static void Press(KeyCode key, bool shift)
+	{
+		if (shift)
+			EngineLoop.SetKey(KeyCode.LeftShift, true);
+		EngineLoop.SetKey(key, true);
+		Frames(1);
+		EngineLoop.SetKey(key, false);
+		EngineLoop.SetKey(KeyCode.LeftShift, false);
+		Frames(1);
+	}
 
 	static void Frames(int count)
 	{
@@ -121,15 +208,60 @@ static class Program
 			EngineLoop.RunFrame(1f / 60f);
 	}
 
-	/// <summary>The screen as text: each active label, under the name of the object that holds it.</summary>
+	/// <summary>The active objects, in scene order.</summary>
+	static List<GameObject> Active()
+	{
+		return UnityEngine.Object.FindObjectsOfType(typeof(Transform)).Select(t => ((Transform)t).gameObject).ToList();
+	}
+
+	static string ParentName(GameObject go) { return go.transform.parent == null ? null : go.transform.parent.name; }
+
+	/// <summary>The object that [PARENT/]NAME[#N] names, or null (said).</summary>
+	static GameObject Find(string spec)
+	{
+		int n = 1, hash = spec.LastIndexOf('#');
+		if (hash > 0 && int.TryParse(spec.Substring(hash + 1), out n))
+			spec = spec.Substring(0, hash);
+		int slash = spec.LastIndexOf('/');
+		string parent = slash < 0 ? null : spec.Substring(0, slash), name = spec.Substring(slash + 1);
+		GameObject go = Active().Where(o => o.name == name && (parent == null || ParentName(o) == parent)).Skip(n - 1).FirstOrDefault();
+		if (go == null)
+			Console.WriteLine("host: no active object " + spec + (n > 1 ? " #" + n : ""));
+		return go;
+	}
+
+	/// <summary>
+	/// The screen as text: each active label that is not faded out, under the name of its object; the objects that take
+	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; the GUI drawn last frame.
+	/// </summary>
 	static void PrintScreen()
 	{
 		Console.WriteLine("--- screen ---");
 		foreach (UILabel label in UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>())
 		{
-			if (label.gameObject.activeInHierarchy && !string.IsNullOrEmpty(label.text))
+			if (!string.IsNullOrEmpty(label.text) && label.alpha > 0f)
 				Console.WriteLine(label.gameObject.name + ": " + label.text);
 		}
+		Console.WriteLine("--- clickable ---");
+		List<GameObject> active = Active();
+		foreach (GameObject go in active.Where(o => (o.GetComponent<Collider>() != null && o.GetComponent<Collider>().enabled) || o.GetComponent<UIPopupList>() != null || o.GetComponent<UISlider>() != null))
+		{
+			List<GameObject> same = active.FindAll(o => o.name == go.name && ParentName(o) == ParentName(go));
+			string text = (ParentName(go) == null ? "" : ParentName(go) + "/") + go.name + (same.Count > 1 ? "#" + (same.IndexOf(go) + 1) : "");
+			UIToggle toggle = go.GetComponent<UIToggle>();
+			UIPopupList popup = go.GetComponent<UIPopupList>();
+			UISlider slider = go.GetComponent<UISlider>();
+			if (toggle != null)
+				text += toggle.value ? " = on" : " = off";
+			if (popup != null)
+				text += " = " + popup.value + " [" + string.Join(", ", popup.items) + "]";
+			if (slider != null)
+				text += " = " + slider.value;
+			Console.WriteLine(text);
+		}
+		Console.WriteLine("--- GUI ---");
+		foreach (DrawnControl control in GUI.drawn)
+			Console.WriteLine(control);
 		Console.WriteLine("--------------");
 	}
 }

@@ -1,7 +1,7 @@
 // Stand-in for the game engine's UnityEngine assembly: the immediate-mode GUI (GUI, GUILayout, styles,
 // skins, Event). Nothing is drawn; controls answer the frame's input event (a button is clicked when
 // the mouse goes up inside it, a text field pressed takes the typed keys), with groups, scroll views
-// and windows offsetting their contents.
+// and windows offsetting and clipping their contents. The repaint pass lists what it would draw (GUI.drawn).
 using System;
 using System.Collections.Generic;
 
@@ -123,13 +123,28 @@ namespace UnityEngine
 		public string tooltip { get; set; } = "";
 	}
 
+	/// <summary>A control drawn in the last repaint pass: its kind, text and place on the screen (origin top left).</summary>
+	public struct DrawnControl
+	{
+		public string kind, text;
+		public Rect position;
+		public override string ToString() { return kind + " \"" + text + "\" at " + position.x + "," + position.y + " " + position.width + "x" + position.height; }
+	}
+
 	/// <summary>Immediate-mode controls.</summary>
 	public static class GUI
 	{
 		public delegate void WindowFunction(int id);
 
-		static readonly Stack<Vector2> s_offsets = new Stack<Vector2>();
+		static List<DrawnControl> s_drawing = new List<DrawnControl>();
+		/// <summary>The controls of the last frame's repaint pass, in drawing order.</summary>
+		public static List<DrawnControl> drawn { get; private set; } = new List<DrawnControl>();
+
+		static readonly Stack<KeyValuePair<Vector2, Rect>> s_offsets = new Stack<KeyValuePair<Vector2, Rect>>();
+		static readonly Rect s_screen = new Rect(-1e6f, -1e6f, 2e6f, 2e6f);
 		static Vector2 s_offset;
+		/// <summary>The visible part (screen coordinates) of the current group, scroll view or window.</summary>
+		static Rect s_clip = s_screen;
 		static int s_controlCount, s_keyboardFocus = -1;
 
 		public static GUISkin skin { get; set; } = new GUISkin();
@@ -141,14 +156,33 @@ namespace UnityEngine
 		/// <summary>Called before each OnGUI pass: control numbering and offsets start afresh.</summary>
 		internal static void BeginPass()
 		{
+			if (Event.current.type == EventType.Repaint)
+				s_drawing.Clear();
 			s_controlCount = 0;
 			s_offsets.Clear();
 			s_offset = Vector2.zero;
+			s_clip = s_screen;
+		}
+
+		/// <summary>Called after the frame's last pass: its repaint list becomes <see cref="drawn"/>.</summary>
+		internal static void EndFrame()
+		{
+			drawn = s_drawing;
+			s_drawing = new List<DrawnControl>();
+		}
+
+		/// <summary>Lists a control in the repaint pass; passes through value.</summary>
+		static T Draw<T>(string kind, Rect position, string text, T value)
+		{
+			Rect onScreen = new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height);
+			if (Event.current != null && Event.current.type == EventType.Repaint && onScreen.Overlaps(s_clip))
+				s_drawing.Add(new DrawnControl { kind = kind, text = text ?? "", position = onScreen });
+			return value;
 		}
 
 		static bool Inside(Rect position, Event e)
 		{
-			return new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height).Contains(e.mousePosition);
+			return s_clip.Contains(e.mousePosition) && new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height).Contains(e.mousePosition);
 		}
 
 		/// <summary>True when this frame's mouse-up lies in the rectangle; the event is then used.</summary>
@@ -194,39 +228,49 @@ namespace UnityEngine
 			return text;
 		}
 
-		static void Push(Vector2 delta)
+		/// <summary>Enters a group, scroll view or window: its contents show only in area (current coordinates) and are moved by delta.</summary>
+		static void Push(Rect area, Vector2 delta)
 		{
-			s_offsets.Push(s_offset);
+			s_offsets.Push(new KeyValuePair<Vector2, Rect>(s_offset, s_clip));
+			float x = Mathf.Max(s_clip.x, area.x + s_offset.x), y = Mathf.Max(s_clip.y, area.y + s_offset.y);
+			s_clip = new Rect(x, y, Mathf.Max(0f, Mathf.Min(s_clip.xMax, area.xMax + s_offset.x) - x), Mathf.Max(0f, Mathf.Min(s_clip.yMax, area.yMax + s_offset.y) - y));
 			s_offset += delta;
 		}
-		static void Pop() { if (s_offsets.Count > 0) s_offset = s_offsets.Pop(); }
+		static void Pop()
+		{
+			if (s_offsets.Count > 0)
+			{
+				s_offset = s_offsets.Peek().Key;
+				s_clip = s_offsets.Pop().Value;
+			}
+		}
 
-		public static void Label(Rect position, string text) { }
-		public static void Label(Rect position, string text, GUIStyle style) { }
-		public static void Label(Rect position, GUIContent content) { }
-		public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+		public static void Label(Rect position, string text) { Draw("Label", position, text, 0); }
+		public static void Label(Rect position, string text, GUIStyle style) { Label(position, text); }
+		public static void Label(Rect position, GUIContent content) { Label(position, content.text); }
+		public static void Label(Rect position, GUIContent content, GUIStyle style) { Label(position, content.text); }
 		public static void Label(Rect position, Texture image) { }
-		public static void Box(Rect position, string text) { }
-		public static void Box(Rect position, string text, GUIStyle style) { }
-		public static void Box(Rect position, GUIContent content, GUIStyle style) { }
+		public static void Box(Rect position, string text) { Draw("Box", position, text, 0); }
+		public static void Box(Rect position, string text, GUIStyle style) { Box(position, text); }
+		public static void Box(Rect position, GUIContent content, GUIStyle style) { Box(position, content.text); }
 		public static void Box(Rect position, Texture image) { }
 		public static void Box(Rect position, Texture image, GUIStyle style) { }
 		public static void DrawTexture(Rect position, Texture image) { }
-		public static bool Button(Rect position, string text) { return Clicked(position); }
-		public static bool Button(Rect position, string text, GUIStyle style) { return Clicked(position); }
-		public static bool Button(Rect position, Texture image) { return Clicked(position); }
-		public static bool Button(Rect position, Texture image, GUIStyle style) { return Clicked(position); }
-		public static bool Button(Rect position, GUIContent content) { return Clicked(position); }
-		public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Clicked(position); }
+		public static bool Button(Rect position, string text) { return Draw("Button", position, text, Clicked(position)); }
+		public static bool Button(Rect position, string text, GUIStyle style) { return Button(position, text); }
+		public static bool Button(Rect position, Texture image) { return Button(position, ""); }
+		public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, ""); }
+		public static bool Button(Rect position, GUIContent content) { return Button(position, content.text); }
+		public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Button(position, content.text); }
 		/// <summary>Flips the value when clicked.</summary>
-		public static bool Toggle(Rect position, bool value, string text) { return Clicked(position) ? !value : value; }
+		public static bool Toggle(Rect position, bool value, string text) { return Draw(value ? "Toggle on" : "Toggle off", position, text, Clicked(position) ? !value : value); }
 		public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { return Toggle(position, value, text); }
-		public static string TextField(Rect position, string text) { return Edit(position, text, 0); }
-		public static string TextField(Rect position, string text, int maxLength) { return Edit(position, text, maxLength); }
-		public static string TextField(Rect position, string text, GUIStyle style) { return Edit(position, text, 0); }
-		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return Edit(position, text, maxLength); }
-		public static string TextArea(Rect position, string text) { return Edit(position, text, 0); }
-		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return value; }
+		public static string TextField(Rect position, string text) { return Draw("TextField", position, text, Edit(position, text, 0)); }
+		public static string TextField(Rect position, string text, int maxLength) { return Draw("TextField", position, text, Edit(position, text, maxLength)); }
+		public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text); }
+		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return TextField(position, text, maxLength); }
+		public static string TextArea(Rect position, string text) { return Draw("TextArea", position, text, Edit(position, text, 0)); }
+		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return Draw("VerticalSlider", position, value.ToString(), value); }
 		/// <summary>The clicked cell's index (cells fill rows of xCount), else the selected one.</summary>
 		public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style)
 		{
@@ -234,7 +278,7 @@ namespace UnityEngine
 			for (int i = 0; i < contents.Length; i++)
 			{
 				float w = position.width / xCount, h = rows > 0 ? position.height / rows : 0f;
-				if (Clicked(new Rect(position.x + i % xCount * w, position.y + i / xCount * h, w, h)))
+				if (Button(new Rect(position.x + i % xCount * w, position.y + i / xCount * h, w, h), contents[i].text))
 					return i;
 			}
 			return selected;
@@ -244,12 +288,12 @@ namespace UnityEngine
 			return SelectionGrid(position, selected, Array.ConvertAll(texts, t => new GUIContent(t)), xCount, null);
 		}
 
-		public static void BeginGroup(Rect position) { Push(position.position); }
+		public static void BeginGroup(Rect position) { Push(position, position.position); }
 		public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position); }
 		public static void EndGroup() { Pop(); }
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
 		{
-			Push(position.position - scrollPosition - viewRect.position);
+			Push(position, position.position - scrollPosition - viewRect.position);
 			return scrollPosition;
 		}
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
@@ -261,7 +305,8 @@ namespace UnityEngine
 		/// <summary>Runs the window's function with its contents placed in the window.</summary>
 		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
 		{
-			Push(clientRect.position);
+			Draw("Window", clientRect, text, 0);
+			Push(clientRect, clientRect.position);
 			try
 			{
 				func(id);
@@ -277,15 +322,27 @@ namespace UnityEngine
 		public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return Window(id, clientRect, func, text, style); }
 		public static void DragWindow() { }
 
-		internal static void BeginArea(Rect r) { Push(r.position); }
+		internal static void BeginArea(Rect r) { Push(r, r.position); }
 		internal static void EndArea() { Pop(); }
 	}
 
-	/// <summary>Controls placed by layout; as nothing is laid out, a layout button is never clicked.</summary>
+	/// <summary>Controls placed by layout: in an area, each button takes the area's width and the next line of the button's height.</summary>
 	public static class GUILayout
 	{
-		public static void BeginArea(Rect screenRect) { GUI.BeginArea(screenRect); }
+		static float s_width, s_y;
+
+		public static void BeginArea(Rect screenRect)
+		{
+			GUI.BeginArea(screenRect);
+			s_width = screenRect.width;
+			s_y = 0f;
+		}
 		public static void EndArea() { GUI.EndArea(); }
-		public static bool Button(string text, GUIStyle style) { return false; }
+		public static bool Button(string text, GUIStyle style)
+		{
+			float height = (style ?? GUI.skin.button).CalcHeight(new GUIContent(text), s_width);
+			s_y += height;
+			return GUI.Button(new Rect(0f, s_y - height, s_width, height), text);
+		}
 	}
 }

@@ -77,6 +77,7 @@ namespace UnityEngine
 				GUI.BeginPass();
 				CallAll(scripts, "OnGUI");
 			}
+			GUI.EndFrame();
 			ResumeCoroutines(true);
 			RunDestroys();
 			Input.EndFrame();
@@ -103,6 +104,10 @@ namespace UnityEngine
 		public static void SetMousePosition(Vector3 position) { Input.mousePosition = position; }
 		/// <summary>Sets the screen size in pixels.</summary>
 		public static void SetScreenSize(int width, int height) { Screen.SetResolution(width, height, Screen.fullScreen); }
+		/// <summary>Sets the display's modes (Screen.resolutions); with none set, the current size is the only one.</summary>
+		public static void SetDisplayModes(Resolution[] modes) { Screen.s_modes = modes; }
+		/// <summary>The key that types a character on a US keyboard, and whether Shift is needed; None when no key does.</summary>
+		public static KeyCode KeyFor(char c, out bool shift) { return Input.KeyFor(c, out shift); }
 		/// <summary>Sets Application.dataPath: the folder that holds Resources/ and StreamingAssets/.</summary>
 		public static void SetDataPath(string path) { Application.s_dataPath = path; }
 
@@ -406,9 +411,9 @@ namespace UnityEngine
 	/// <summary>Keys and buttons; KeyCode.Mouse0..6 are the mouse buttons.</summary>
 	public enum KeyCode
 	{
-		None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Comma = 44, Minus = 45, Period = 46, Slash = 47,
-		Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-		BackQuote = 96, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+		None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Quote = 39, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+		Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9, Semicolon = 59, Equals = 61,
+		LeftBracket = 91, Backslash = 92, RightBracket = 93, BackQuote = 96, A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
 		Delete = 127, KeypadEnter = 271, UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
 		F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
 		RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
@@ -448,14 +453,33 @@ namespace UnityEngine
 			s_up.Clear();
 		}
 
-		/// <summary>The character a key types: letters (capitals with Shift), digits, space and a few signs.</summary>
+		// The signs of a US keyboard: the keys, what each types, and what it types with Shift.
+		static readonly KeyCode[] s_signKeys =
+		{
+			KeyCode.BackQuote, KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4, KeyCode.Alpha5, KeyCode.Alpha6, KeyCode.Alpha7,
+			KeyCode.Alpha8, KeyCode.Alpha9, KeyCode.Alpha0, KeyCode.Minus, KeyCode.Equals, KeyCode.LeftBracket, KeyCode.RightBracket,
+			KeyCode.Backslash, KeyCode.Semicolon, KeyCode.Quote, KeyCode.Comma, KeyCode.Period, KeyCode.Slash, KeyCode.Space
+		};
+		const string SignsPlain = "`1234567890-=[]\\;',./ ";
+		const string SignsShifted = "~!@#$%^&*()_+{}|:\"<>? ";
+
+		/// <summary>The character a key types: letters (capitals with Shift), digits and signs (shifted with Shift), space.</summary>
 		static char Character(KeyCode k, EventModifiers mods)
 		{
+			bool shift = (mods & EventModifiers.Shift) != 0;
 			if (k >= KeyCode.A && k <= KeyCode.Z)
-				return (char)((mods & EventModifiers.Shift) != 0 ? 'A' + (k - KeyCode.A) : 'a' + (k - KeyCode.A));
-			if (k == KeyCode.Space || (k >= KeyCode.Comma && k <= KeyCode.Alpha9))
-				return (char)k;
-			return '\0';
+				return (char)(shift ? 'A' + (k - KeyCode.A) : 'a' + (k - KeyCode.A));
+			int i = Array.IndexOf(s_signKeys, k);
+			return i < 0 ? '\0' : shift ? SignsShifted[i] : SignsPlain[i];
+		}
+
+		internal static KeyCode KeyFor(char c, out bool shift)
+		{
+			shift = char.IsUpper(c) || SignsShifted.IndexOf(c) >= 0 && SignsPlain.IndexOf(c) < 0;
+			if (char.ToLowerInvariant(c) >= 'a' && char.ToLowerInvariant(c) <= 'z')
+				return KeyCode.A + (char.ToLowerInvariant(c) - 'a');
+			int i = shift ? SignsShifted.IndexOf(c) : SignsPlain.IndexOf(c);
+			return i < 0 ? KeyCode.None : s_signKeys[i];
 		}
 
 		/// <summary>The GUI events of this frame: one for each key or button press and release, then a repaint.</summary>
@@ -500,7 +524,9 @@ namespace UnityEngine
 		public static float dpi { get { return 96f; } }
 		public static bool fullScreen { get; set; }
 		public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
-		public static Resolution[] resolutions { get { return new Resolution[] { currentResolution }; } }
+		internal static Resolution[] s_modes;
+		/// <summary>The display's modes, as the host set them, else the current size alone.</summary>
+		public static Resolution[] resolutions { get { return s_modes != null && s_modes.Length > 0 ? (Resolution[])s_modes.Clone() : new Resolution[] { currentResolution }; } }
 
 		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate = 0)
 		{
