@@ -36,6 +36,8 @@ static class Program
 		new GameObject("Test Scripts");
 		GameObject uiObjects = new GameObject("UIObjects");
 		Add(uiObjects, "PlayerSettings");
+		Component playerSettings = uiObjects.GetComponent("PlayerSettings"); // the scene's value: empty, so the stored (or the system's) language applies
+		playerSettings.GetType().GetField("LanguageCode").SetValue(playerSettings, "");
 		Add(uiObjects, "GUIManager");
 		Add(uiObjects, "Irrelevant.Assets.Scripts.UI.FileBrowser");
 		Add(uiObjects, "AppController");

@@ -605,13 +605,13 @@ namespace UnityEngine
 		public static void Save() { File.WriteAllText(FilePath, JsonSerializer.Serialize(Prefs)); }
 	}
 
-	/// <summary>Graphics quality levels: names and the current one; nothing is rendered.</summary>
+	/// <summary>Graphics quality levels: names and the current one, kept with the player's settings as the engine keeps it; nothing is rendered.</summary>
 	public static class QualitySettings
 	{
 		public static string[] names { get { return new string[] { "Fastest", "Fast", "Simple", "Good", "Beautiful", "Fantastic" }; } }
-		static int s_level = 3;
-		public static int GetQualityLevel() { return s_level; }
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { s_level = Mathf.Clamp(index, 0, names.Length - 1); }
+		const string LevelKey = "UnityGraphicsQuality";
+		public static int GetQualityLevel() { return Mathf.Clamp(PlayerPrefs.GetInt(LevelKey, 3), 0, names.Length - 1); }
+		public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) { PlayerPrefs.SetInt(LevelKey, Mathf.Clamp(index, 0, names.Length - 1)); }
 		public static float shadowDistance { get; set; } = 150f;
 	}
 

@@ -27,6 +27,18 @@ namespace Irrelevant.Assets.Scripts.UI
             textLabel = ObjectHelper.GetComponentInChild<UILabel>(panel, "Label Text");
             GameObject close = ObjectHelper.GetChildByName(panel, "Image Button Close");
             EventListenerEx.Get(close).onClick += go => Close();
+
+            // The page list: one entry a page, showing its title; a click goes to that page.
+            GameObject pageList = ObjectHelper.GetChildByName(panel, "Grid Pages");
+            foreach (HelpPage page in HelpPage.Pages)
+            {
+                string pageID = page.ID;
+                UILabel entry = NGUITools.AddChild<UILabel>(pageList);
+                entry.gameObject.name = "Page " + pageID;
+                entry.text = TextManager.Translate(page.Title);
+                entry.gameObject.AddComponent<BoxCollider>();
+                EventListenerEx.Get(entry.gameObject).onClick += go => Open(pageID);
+            }
         }
 
         public static void Open()
