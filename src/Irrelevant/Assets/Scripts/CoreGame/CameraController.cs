@@ -1,4 +1,5 @@
 using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.CoreGame
@@ -9,7 +10,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
     /// direction the camera faces and how far back it stands. A move that is not instant glides
     /// there over MoveTime seconds.
     /// </summary>
-    public class CameraController : MonoBehaviour
+    public class CameraController : MonoBehaviour, InputManager.IHotKeyConsumer
     {
         public enum CameraMode
         {
@@ -28,6 +29,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         private const float Pitch = 50f;
         private const float MoveTime = 0.5f;
         private const float SettlementHeight = 250f;
+        /// <summary>A held camera key's move a repeat, as a share of the height, at key scroll rate 1.</summary>
+        private const float KeyStep = 0.05f;
 
         public CameraMode CurrentMode { get; private set; }
 
@@ -43,6 +46,38 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         private void Awake()
         {
             Instance = this;
+        }
+
+        private void Start()
+        {
+            InputManager.RegisterForHotKeyEvents(this, 0);
+        }
+
+        /// <summary>
+        /// The camera keys (arrows and their letter alternates, Page Up and Page Down) move the
+        /// view over the ground or nearer and further; each repeat of a held key moves it by a
+        /// step that grows with the height and the player's key scroll rate.
+        /// </summary>
+        public bool OnKey(HotKey.HotKeyCommand command, bool down)
+        {
+            if (!down)
+                return false;
+            Vector3 forward = new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
+            Vector3 right = new Vector3(forward.z, 0f, -forward.x);
+            float step = KeyStep * PlayerSettings.Instance.KeyScrollRate * Mathf.Max(transform.position.y, 1f);
+            Vector3 move;
+            switch (command)
+            {
+                case HotKey.HotKeyCommand.CameraLeft: move = -right * step; break;
+                case HotKey.HotKeyCommand.CameraRight: move = right * step; break;
+                case HotKey.HotKeyCommand.CameraForward: move = forward * step; break;
+                case HotKey.HotKeyCommand.CameraBack: move = -forward * step; break;
+                case HotKey.HotKeyCommand.CameraZoomIn: move = transform.forward * step; break;
+                case HotKey.HotKeyCommand.CameraZoomOut: move = -transform.forward * step; break;
+                default: return false;
+            }
+            Move(transform.position + move, transform.rotation, true);
+            return true;
         }
 
         private void Update()
