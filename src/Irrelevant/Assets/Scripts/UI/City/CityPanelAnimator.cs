@@ -5,7 +5,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
 {
     /// <summary>
     /// Slides a settlement panel open by a height over a time, and closed again. While it moves
-    /// it reports the current offset; when it has closed it says so.
+    /// it reports the current offset, the part of the height still hidden (the height when closed,
+    /// 0 when fully open); when it has closed it says so.
     /// </summary>
     internal class CityPanelAnimator : MonoBehaviour
     {
@@ -29,13 +30,14 @@ namespace Irrelevant.Assets.Scripts.UI.City
         public void Open(float height, float time)
         {
             IsOpen = true;
-            Move(height, time);
+            Offset = height;
+            Move(0f, time);
         }
 
         public void Close(float height)
         {
             IsOpen = false;
-            Move(0f, 0.25f);
+            Move(height, 0.25f);
         }
 
         private void Move(float target, float time)
