@@ -64,8 +64,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Stacks
 
         public static void CreateStacksFromSplits()
         {
-            foreach (UnitStack st in UnitStack.Stacks.ToArray())
+            foreach (UnitStack st in UnitStack.Stacks.ToArray()) {
                 if (st.Splits.Count > 0) st.MakeStacksFromSplits();
+                // A garrison ordered out as a whole leaves as a field stack; the garrison stays, empty.
+                if (st.IsLeavingGarrison()) st.MakeStackToLeaveGarrison();
+            }
         }
 
         public static void CreateAvatarIfVisible(UnitStack st)

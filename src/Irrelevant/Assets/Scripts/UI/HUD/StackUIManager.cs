@@ -49,6 +49,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
            
                 // No selection
                 selectedStack = null;
+
+                // Taps on the map select stacks and order them
+                InputManager.RegisterForTapEvents(MapTapHandler.Instance, 10);
         }
         
         /// <summary>
