@@ -27,8 +27,9 @@ namespace UnityEngine
 		public static bool operator !=(Object a, Object b) { return !(a == b); }
 		public static implicit operator bool(Object o) { return !IsNull(o); }
 
-		/// <summary>Destroys the object at the end of the current frame (or after <paramref name="t"/> seconds).</summary>
-		public static void Destroy(Object obj, float t) { EngineLoop.ScheduleDestroy(obj, t); }
+		/// <summary>Destroys the object at the end of the current frame (or after <paramref name="t"/> seconds); an asset that
+		/// Resources loaded is not destroyed, as the engine refuses to.</summary>
+		public static void Destroy(Object obj, float t) { if (obj is GameObject || obj is Component || !Resources.IsAsset(obj)) EngineLoop.ScheduleDestroy(obj, t); }
 		public static void Destroy(Object obj) { Destroy(obj, 0f); }
 		/// <summary>Destroys the object at once.</summary>
 		public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }

@@ -18,20 +18,14 @@ namespace Game.Tests.AI
 	/// A custom game of Qin (human) and Zhao (computer), set up as the new-game screen does, in
 	/// which the computer plays its turn and answers offers.
 	/// </summary>
+	[Collection("Game world")]
 	public class AIPlayerTests : IDisposable
 	{
-		UnityEngine.GameObject camera;
+		GameScene scene;
 
 		Player StartCustomGame()
 		{
-			ShippedData.Load();
-			Game.Tests.Editors.EditorApp.Start();
-			// a test that made its own AppController may have left no camera for the new map
-			if (CameraController.Instance == null) {
-				camera = new UnityEngine.GameObject("Main Camera");
-				camera.AddComponent<UnityEngine.Camera>();
-				camera.AddComponent<CameraController>();
-			}
+			scene = GameScene.Start(frontEnd: true);
 			GameSetupData setup = GameSetupData.CreateForCustomGame(DifficultyLevel.Normal, 0);
 			setup.SetMapConstructionData("Tiny", "China", "Continent", 7);
 			setup.PlayerFactionID = "Qin";
@@ -43,12 +37,7 @@ namespace Game.Tests.AI
 
 		public void Dispose()
 		{
-			// the game's players, stacks and settlements are cleared for the tests that follow
-			GameController.ResetForNewGame();
-			if (camera != null) {
-				UnityEngine.Object.DestroyImmediate(camera);
-				CameraController.Instance = null;
-			}
+			scene?.Dispose();
 		}
 
 		static SPos FindLand(SMap map)

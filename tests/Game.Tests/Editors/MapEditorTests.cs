@@ -3,7 +3,6 @@ using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using UnityEngine;
 using Xunit;
 
@@ -16,22 +15,22 @@ namespace Game.Tests.Editors
 	[Collection("Game world")]
 	public class MapEditorTests
 	{
-		[Fact(Skip = "Fails in some orders of the full suite (the terrain is still OffMap after the tap); cause not found yet")]
+		[Fact]
 		public void APaintedTerrainIsSavedAndLoadsBack()
 		{
-			EditorApp.Start();
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			// Options on the main menu: Settings, Map Editor, Scenario Editor
-			OptionMenuScreen.Open();
-			EditorApp.FrameUntil(UIManager.Screen.FE_Options);
-			UICamera.Click(GameObject.Find("Image Button2"));
-			EditorApp.FrameUntil(UIManager.Screen.MapEditor);
+			scene.Click("Image Button Options");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+			scene.Click("Image Button2");
+			EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
 			Assert.Equal(UIManager.Screen.MapEditor, UIManager.CurrentScreen);
 			Assert.True(MapEditor.Active);
 			string path = null;
 			try
 			{
 				// the first terrain of the palette, at the left of the bottom strip
-				EditorApp.ClickGUI(264 + 5 + 60, Screen.height - 100 + 10 + 17);
+				EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
 				SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
 				Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
 				Assert.True(InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y)));
@@ -39,7 +38,7 @@ namespace Game.Tests.Editors
 				Assert.NotEqual(TerrainType.OffMapTT, painted);
 
 				// File Actions: Save Map, then the name in the file panel
-				EditorApp.ClickGUI(10 + 5 + 80, 10 + 30 + 12);
+				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 30 + 12);
 				Assert.True(FileSelectionPanel.IsOpen);
 				FileSelectionPanel.Select("EditorTest");
 				path = Path.Combine(PathConfigManager.DefaultMapFolder, "EditorTest.bytes");
@@ -49,7 +48,6 @@ namespace Game.Tests.Editors
 			}
 			finally
 			{
-				MapEditor.CloseImmediate();
 				if (path != null)
 					File.Delete(path);
 			}
@@ -58,28 +56,21 @@ namespace Game.Tests.Editors
 		[Fact]
 		public void UndoTakesBackAPaintAndRedoPutsItAgain()
 		{
-			EditorApp.Start();
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			MapEditor.OpenFromFrontEnd();
-			EditorApp.FrameUntil(UIManager.Screen.MapEditor);
-			try
-			{
-				EditorApp.ClickGUI(264 + 5 + 60, Screen.height - 100 + 10 + 17);
-				SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
-				Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
-				InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y));
-				TerrainType painted = SMap.Current.GetTerrain(centre);
+			EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
+			EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+			Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
+			InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y));
+			TerrainType painted = SMap.Current.GetTerrain(centre);
 
-				// Undo and Redo stand right of the palette, which ends 240 px before the screen edge
-				float x = Screen.width - 240 - 10 + 7 + 60, y = Screen.height - 100 + 7.5f + 12;
-				EditorApp.ClickGUI(x, y);
-				Assert.Equal(TerrainType.OffMapTT, SMap.Current.GetTerrain(centre));
-				EditorApp.ClickGUI(x, y + 30);
-				Assert.Equal(painted, SMap.Current.GetTerrain(centre));
-			}
-			finally
-			{
-				MapEditor.CloseImmediate();
-			}
+			// Undo and Redo stand right of the palette, which ends 240 px before the screen edge
+			float x = Screen.width - 240 - 10 + 7 + 60, y = Screen.height - 100 + 7.5f + 12;
+			EditorApp.ClickGUI(scene, x, y);
+			Assert.Equal(TerrainType.OffMapTT, SMap.Current.GetTerrain(centre));
+			EditorApp.ClickGUI(scene, x, y + 30);
+			Assert.Equal(painted, SMap.Current.GetTerrain(centre));
 		}
 	}
 }

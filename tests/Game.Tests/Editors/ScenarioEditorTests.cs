@@ -21,28 +21,28 @@ namespace Game.Tests.Editors
 		[Fact]
 		public void RelationsSetInTheDiplomacyDialogAreSavedAndLoadBack()
 		{
-			EditorApp.Start();
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			ScenarioEditor.OpenForNew("China", "@Maps");
-			EditorApp.FrameUntil(UIManager.Screen.ScenarioEditor);
+			EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
 			string path = Path.Combine(PathConfigManager.DefaultScenarioFolder, "EditorTest.xml");
 			try
 			{
-				UICamera.Click(GameObject.Find("Image Button Add Player"));
-				UICamera.Click(GameObject.Find("Image Button Add Player"));
+				scene.Click("Image Button Add Player");
+				scene.Click("Image Button Add Player");
 				Assert.Equal(2, Player.Players.Count);
 				Player first = Player.Players[0], second = Player.Players[1];
 				ScenarioEditor.OnSelectedFactionChanged(first);
 
 				// the diplomacy button of the HUD, then Change Relations on the one row, then War
-				UICamera.Click(GameObject.Find("Image Button Diplomacy"));
-				EditorApp.ClickGUI(340 + 4 + 384 + 50, 110 + 32 + 26 + 10);
-				EditorApp.ClickGUI((Screen.width - 240) / 2 + 100, (Screen.height - 175) / 2 + 60);
+				scene.Click("Image Button Diplomacy");
+				EditorApp.ClickGUI(scene, 340 + 4 + 384 + 50, 110 + 32 + 26 + 10);
+				EditorApp.ClickGUI(scene, (Screen.width - 240) / 2 + 100, (Screen.height - 175) / 2 + 60);
 				Assert.Equal(Relationship.AtWar, first.Faction.GetRelations(second.Faction).Relations);
 				Assert.True(ScenarioEditor.DataChanged);
 
 				// the object editor's Save Objects, then the name in the file panel
 				Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.ObjectEditor, true));
-				EditorApp.ClickGUI(10 + 5 + 60, 10 + 60 + 12);
+				EditorApp.ClickGUI(scene, 10 + 5 + 60, 10 + 60 + 12);
 				Assert.True(FileSelectionPanel.IsOpen);
 				FileSelectionPanel.Select("EditorTest");
 				ObjectEditor.Close();
@@ -56,9 +56,6 @@ namespace Game.Tests.Editors
 			}
 			finally
 			{
-				if (ObjectEditor.Active)
-					ObjectEditor.Close();
-				ScenarioEditor.Close();
 				File.Delete(path);
 			}
 		}
@@ -66,7 +63,7 @@ namespace Game.Tests.Editors
 		[Fact]
 		public void AScenarioThatCannotBeReadDoesNotOpenTheEditor()
 		{
-			EditorApp.Start();
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			ScenarioEditor.OpenForExisting("EditorMissing.xml", PathConfigManager.DefaultScenarioFolder);
 			Assert.False(ScenarioEditor.Active);
 			Assert.NotEqual(UIManager.Screen.ScenarioEditor, UIManager.NextScreen);

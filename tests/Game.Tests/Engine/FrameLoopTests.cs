@@ -2,9 +2,6 @@ using Cydato;
 using UnityEngine;
 using Xunit;
 
-// The engine stand-in's scene and clock are process-wide: tests that run frames must not run at once.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Game.Tests.Engine
 {
 	/// <summary>

@@ -24,34 +24,34 @@ namespace Game.Tests.Lobby
 		[Fact]
 		public void AHostedGameIsListedAndJoinedThroughTheScreens()
 		{
-			EditorApp.Start();
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			// as the faction screen's start button does for a multiplayer game
 			GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { if (ok) MPLobbyScreen.Open(true); });
-			EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 			try
 			{
 				Assert.True(GameLobby.IsHost);
 				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
 
 				UICamera.Click(GameObject.Find("Image Button Back"));
-				EditorApp.FrameUntil(UIManager.Screen.FE_MPGameList);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
 				Assert.False(GameLobby.InLobby);
 				GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { });
-				EditorApp.Frame();
+				scene.Frames(1);
 				LobbyID hosted = GameLobby.CurrentLobbyID;
 
 				UICamera.Click(GameObject.Find("Image Button Refresh"));
-				EditorApp.Frame();
+				scene.Frames(1);
 				Assert.Contains(hosted.ToString(), Label("Label (Games)"));
 
 				MPGameListScreen.SelectedIndex = GameLobby.FoundLobbies.IndexOf(hosted);
 				UICamera.Click(GameObject.Find("Image Button Join"));
-				EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 				Assert.Equal(hosted, GameLobby.CurrentLobbyID);
 				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
 
 				BackEndManager.GetLobbyInterface().SendLobbyChatMsg(hosted, "hello");
-				EditorApp.Frame();
+				scene.Frames(1);
 				Assert.Contains(BackEndManager.GetPersonalName() + ": hello", Label("Label (Players)"));
 			}
 			finally

@@ -19,7 +19,7 @@ namespace Game.Tests.Model
 	/// Players made from the game data on a small empty map, as a new game makes them, running the
 	/// court, research and war through their own code.
 	/// </summary>
-	[Collection("Model")]
+	[Collection("Game world")]
 	public class CourtAndTechTests
 	{
 		/// <summary>
@@ -38,20 +38,22 @@ namespace Game.Tests.Model
 			return NewPlayers(factionID)[0];
 		}
 
-		static void NewWorld()
+		/// <summary>The game started to its front end, then an empty world of the game data on a small map.</summary>
+		static GameScene NewWorld()
 		{
-			ModelDataTests.LoadGameData();
+			GameScene scene = GameScene.Start(frontEnd: true);
 			Player.ClearForNewGame();
 			CourtCharacter.ClearForNewGame();
 			GameData.CreateForCustom();
 			SMap.SetCurrent(new SMap(40, 40));
 			Settlement.ClearForNewGame();
+			return scene;
 		}
 
 		[Fact]
 		public void AnOfficeFilledByAVirtuousCharacterGivesItsFullEffect()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player p = NewPlayer("Qin");
 			OfficeInstance chancellor = OfficeInstance.Create("Chancellor", p);
 			CourtCharacter cc = CourtCharacter.Create(p, "Wang", "Wei", CourtCharacter.CharacterGender.Male,
@@ -70,7 +72,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void ALeaderCannotHoldAnOfficeNorAChildNorAPrisoner()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player p = NewPlayer("Qin");
 			CourtOffice office = OfficeInstance.Create("Treasurer", p).Office;
 			string why;
@@ -89,7 +91,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void ResearchedTechIsKnownAfterItsTurnsAndGivesItsCapability()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player p = NewPlayer("Qin");
 			Technology writing = Technology.GetItem("Writing");
 			Assert.True(TechManager.CanBeginResearch(writing, p));
@@ -111,7 +113,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void MarriedCharactersCannotMarryAgainAndTheBrideJoinsHerHusbandsCourt()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player[] both = NewPlayers("Qin", "Zhao");
 			Player qin = both[0], zhao = both[1];
 			CourtCharacter groom = CourtCharacter.Create(qin, "Wang", "Hao", CourtCharacter.CharacterGender.Male,
@@ -131,7 +133,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void APrisonerGoesHomeWhenReleased()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player[] both = NewPlayers("Qin", "Zhao");
 			Player qin = both[0], zhao = both[1];
 			CourtCharacter general = CourtCharacter.Create(zhao, "Zhao", "Lei", CourtCharacter.CharacterGender.Male,
@@ -149,7 +151,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void AWarIsRecordedOnBothSidesAndTheAttackedSideTurnsDownOffersUntilPeace()
 		{
-			NewWorld();
+			using GameScene scene = NewWorld();
 			Player[] both = NewPlayers("Qin", "Zhao");
 			Player qin = both[0], zhao = both[1];
 			qin.Relations.MakeAllPlayersKnown();

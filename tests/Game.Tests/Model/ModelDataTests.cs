@@ -18,11 +18,10 @@ namespace Game.Tests.Model
 	public class ModelDataTests
 	{
 		/// <summary>
-		/// The game started as the other tests start it, and its data read once as it reads it.
+		/// The game's data read as it reads it.
 		/// </summary>
-		internal static void LoadGameData()
+		static void LoadGameData()
 		{
-			Game.Tests.Editors.EditorApp.Start();
 			ShippedData.Load();
 		}
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.Sound;
@@ -17,61 +16,24 @@ namespace Game.Tests.Ui
 	/// The screens as the game joins them: the HUD built by CreateHUD from the views, a screen
 	/// opened through UIManager, its buttons clicked through the UI kit.
 	/// </summary>
-	[Collection("Scene")]
+	[Collection("Game world")]
 	public class UiJobTests
 	{
-		static bool built;
-
-		/// <summary>
-		/// The scene objects the code finds by name, and the HUD, built once.
-		/// </summary>
-		internal static void BuildHud()
-		{
-			if (built)
-				return;
-			string dir = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-				dir = Path.GetDirectoryName(dir);
-			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
-			// The scene objects that the code finds by name, as the host example builds them.
-			GameObject camera = new GameObject("Main Camera");
-			camera.tag = "MainCamera";
-			camera.AddComponent<Camera>();
-			GameObject uiRoot = new GameObject("UI Root (2D)");
-			GameObject uiCamera = new GameObject("UICamera");
-			uiCamera.transform.parent = uiRoot.transform;
-			uiCamera.AddComponent<Camera>();
-			uiCamera.AddComponent<UICamera>();
-			new GameObject("Test Scripts");
-			GameObject uiObjects = new GameObject("UIObjects");
-			uiObjects.AddComponent<PlayerSettings>();
-			uiObjects.AddComponent<FileBrowser>();
-			// Its Awake makes it the instance; the test runs its start-up steps itself below.
-			uiObjects.AddComponent<AppController>().enabled = false;
-			EngineLoop.RunFrame(1f / 60);
-			// AppController's start: the data, then the HUD.
-			Irrelevant.Assets.Scripts.Data_Management.ResourceManager.Init(new System.Collections.Generic.List<string>());
-			Irrelevant.Assets.Scripts.Data_Management.DataHelper.LoadDataPreGameStart();
-			CreateHUD.Init();
-			built = true;
-		}
-
-		static void RunUntil(Func<bool> done)
+		static void RunUntil(GameScene scene, Func<bool> done)
 		{
 			for (int i = 0; i < 300 && !done(); ++i)
-				EngineLoop.RunFrame(1f / 60);
+				scene.Frames(1);
 		}
 
 		[Fact]
-		public void TheMainMenuOpensAndItsSinglePlayerButtonLeadsToTheGameTypeScreen()
+		public void ThePublisherVideoHandsOnToTheMainMenuWhoseSinglePlayerButtonLeadsToTheGameTypeScreen()
 		{
-			BuildHud();
-			MainMenu.Open();
-			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_MainMenu);
+			// the front end starts with the publisher video, which hands on to the main menu
+			using GameScene scene = GameScene.Start(frontEnd: true);
 			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
 
-			UICamera.Click(GameObject.Find("Image Button Single Player"));
-			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_GameTypeSelect);
+			scene.Click("Image Button Single Player");
+			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_GameTypeSelect);
 			Assert.Equal(UIManager.Screen.FE_GameTypeSelect, UIManager.CurrentScreen);
 			Assert.Equal("DefaultButton", Sound2D.LastPlayed);
 		}
@@ -79,28 +41,31 @@ namespace Game.Tests.Ui
 		[Fact]
 		public void MovingTheMasterVolumeSliderSavesTheSettingAndSetsTheMusicVolume()
 		{
-			BuildHud();
-			SettingsScreen.OpenFromFrontEnd();
-			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.FE_Settings);
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			// Options on the main menu: Settings, Map Editor, Scenario Editor
+			scene.Click("Image Button Options");
+			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_Options);
+			scene.Click("Image Button1");
+			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_Settings);
 
-			UICamera.Click(GameObject.Find("Tab Audio"));
+			scene.Click("Tab Audio");
 			UISlider slider = GameObject.Find("Slider MasterVolume").GetComponent<UISlider>();
 			slider.value = 0.5f;
 
 			Assert.Equal(0.5f, PlayerPrefs.GetFloat("SoundMasterVolume"));
 			Assert.Equal(0.5f * PlayerSettings.Instance.MusicVolume, SoundManager.MusicVolume);
 		}
+
 		[Fact]
 		public void TheHelpKeyOpensTheHelpAndEscapeClosesIt()
 		{
-			BuildHud();
-			EngineLoop.RunFrame(1f / 60);
+			using GameScene scene = GameScene.Start(frontEnd: true);
 
-			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.ShowHelp, true));
+			scene.Key(KeyCode.F1);
 			Assert.True(HelpScreen.IsOpen);
 			Assert.True(GameObject.Find("Label Title") != null);
 
-			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.PauseMenu, true));
+			scene.Key(KeyCode.Escape);
 			Assert.False(HelpScreen.IsOpen);
 			Assert.Null(GameObject.Find("Panel_CenterHelp(Clone)") ?? GameObject.Find("Panel_CenterHelp"));
 		}
@@ -108,9 +73,9 @@ namespace Game.Tests.Ui
 		[Fact]
 		public void AnEliminatedPlayerGetsTheDefeatScreenWithoutTheWayToPlayOn()
 		{
-			BuildHud();
+			using GameScene scene = GameScene.Start();
 			VictoryDefeatScreen.PlayerEliminated();
-			RunUntil(() => UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat);
+			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat);
 
 			Assert.True(VictoryDefeatScreen.Active);
 			Assert.False(VictoryDefeatScreen.PlayerWon);
@@ -122,7 +87,6 @@ namespace Game.Tests.Ui
 	/// <summary>
 	/// Rules of the input routing, the HUD list and the advice that the turns rest on.
 	/// </summary>
-	[Collection("Scene")]
 	public class ListAndAdviceTests
 	{
 		class Consumer : InputManager.IHotKeyConsumer, InputManager.ITapEventConsumer

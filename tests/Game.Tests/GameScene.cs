@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+using Xunit.Sdk;
+
+// The engine stand-in's scene and clock are process-wide: tests that run frames must not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: Game.Tests.GameScene.RestoreStatics]
+
+namespace Game.Tests
+{
+	/// <summary>
+	/// The scene the host example builds, started by frames as the engine starts it, for a test to play
+	/// through as a player does; Dispose leaves the engine stand-in's scene and the game's statics as
+	/// they were found.
+	/// <code>using (GameScene scene = GameScene.Start(frontEnd: true)) { scene.Click("Image Button Single Player"); ... }</code>
+	/// </summary>
+	public sealed class GameScene : IDisposable
+	{
+		/// <summary>A static field of the game as it was found, with the items of the collection it held.</summary>
+		sealed class SavedStatic
+		{
+			public FieldInfo Field;
+			public object Value;
+			public Array Elements;
+			public List<object> Items;
+		}
+
+		/// <summary>The engine stand-in's scene, and the assets it has loaded (which the game changes in place, as a material's texture).</summary>
+		static readonly List<GameObject> live = (List<GameObject>)typeof(GameObject).GetField("s_live", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+		static readonly Dictionary<string, UnityEngine.Object> assets = (Dictionary<string, UnityEngine.Object>)typeof(Resources).GetField("s_loaded", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+
+		readonly HashSet<GameObject> found = new HashSet<GameObject>(live);
+		readonly Dictionary<string, UnityEngine.Object> foundAssets = new Dictionary<string, UnityEngine.Object>(assets);
+		readonly List<SavedStatic> statics = SaveStatics(false);
+		readonly int captureFramerate = Time.captureFramerate, width = Screen.width, height = Screen.height;
+		readonly bool quitRequested = EngineLoop.quitRequested;
+
+		GameScene() { }
+
+		/// <summary>Puts back after each test the statics of the game's classes without a static constructor of their own as it found them.</summary>
+		[AttributeUsage(AttributeTargets.Assembly)]
+		public sealed class RestoreStaticsAttribute : BeforeAfterTestAttribute
+		{
+			List<SavedStatic> statics;
+
+			public override void Before(MethodInfo methodUnderTest) { statics = SaveStatics(false); }
+			public override void After(MethodInfo methodUnderTest) { Restore(statics); }
+		}
+
+		/// <summary>
+		/// Builds the host's scene and runs frames until the front end's main menu is up (<paramref name="frontEnd"/>)
+		/// or the default start, the shipped map, is running.
+		/// </summary>
+		public static GameScene Start(bool frontEnd = false)
+		{
+			EngineLoop.SetDataPath(ShippedData.AssetsPath);
+			GameScene scene = new GameScene();
+			try
+			{
+				EngineLoop.SetScreenSize(1280, 720);
+				Time.captureFramerate = 60;
+				AppController.SkipFrontEnd = !frontEnd;
+				AppController.UseDemoFrontEnd = false;
+				AppController.Instance = null;
+
+				// The scene: objects that the game's code looks up by name, with their inspector values.
+				GameObject camera = new GameObject("Main Camera");
+				camera.tag = "MainCamera";
+				camera.AddComponent<Camera>();
+				camera.AddComponent<CameraController>();
+				new GameObject("Directional light").AddComponent<Light>();
+				GameObject uiRoot = new GameObject("UI Root (2D)");
+				GameObject uiCamera = new GameObject("UICamera");
+				uiCamera.transform.parent = uiRoot.transform;
+				uiCamera.AddComponent<Camera>();
+				uiCamera.AddComponent<UICamera>();
+				new GameObject("Test Scripts");
+				GameObject uiObjects = new GameObject("UIObjects");
+				uiObjects.AddComponent<PlayerSettings>().LanguageCode = "";
+				uiObjects.AddComponent<GUIManager>();
+				uiObjects.AddComponent<FileBrowser>();
+				uiObjects.AddComponent<AppController>();
+
+				UIManager.Screen screen = frontEnd ? UIManager.Screen.FE_MainMenu : UIManager.Screen.Game;
+				scene.Frames(1);
+				scene.statics.AddRange(SaveStatics(true));
+				for (int i = 0; i < 600 && (UIManager.CurrentScreen != screen || UIManager.NextScreen != screen || UIManager.FadeActive); i++)
+					scene.Frames(1);
+				if (UIManager.CurrentScreen != screen)
+					throw new InvalidOperationException("the game did not reach " + screen + " but " + UIManager.CurrentScreen);
+				return scene;
+			}
+			catch
+			{
+				scene.Dispose();
+				throw;
+			}
+		}
+
+		/// <summary>Runs that many frames of 1/60 s.</summary>
+		public void Frames(int count)
+		{
+			for (int i = 0; i < count; i++)
+				EngineLoop.RunFrame(1f / 60f);
+		}
+
+		/// <summary>Clicks the active object of that name as the UI kit does, then runs a frame.</summary>
+		public void Click(string name)
+		{
+			Click(name, 1);
+		}
+
+		/// <summary>Clicks the n-th (from 1, in scene order, as the host's NAME#N) active object of that name, then runs a frame.</summary>
+		public void Click(string name, int n)
+		{
+			GameObject target = live.Where(go => go.name == name && go.activeInHierarchy).Skip(n - 1).FirstOrDefault();
+			if (target == null)
+				throw new InvalidOperationException("no active object " + name + " #" + n);
+			UICamera.Click(target);
+			Frames(1);
+		}
+
+		/// <summary>Presses the key for one frame and releases it over the next.</summary>
+		public void Key(KeyCode key)
+		{
+			EngineLoop.SetKey(key, true);
+			Frames(1);
+			EngineLoop.SetKey(key, false);
+			Frames(1);
+		}
+
+		/// <summary>
+		/// Destroys what the test made (scripts get OnDisable and OnDestroy, as when the engine unloads a scene, but
+		/// nothing is quit or saved), then puts back the game's statics and the engine's settings as found.
+		/// </summary>
+		public void Dispose()
+		{
+			foreach (GameObject go in live.ToArray())
+				if (!found.Contains(go) && go != null && (go.transform.parent == null || found.Contains(go.transform.parent.gameObject)))
+					UnityEngine.Object.DestroyImmediate(go);
+			Restore(statics);
+			assets.Clear();
+			foreach (KeyValuePair<string, UnityEngine.Object> asset in foundAssets)
+				assets.Add(asset.Key, asset.Value);
+			Time.captureFramerate = captureFramerate;
+			EngineLoop.SetScreenSize(width, height);
+			typeof(EngineLoop).GetProperty("quitRequested").SetValue(null, quitRequested);
+		}
+
+		static void Restore(List<SavedStatic> statics)
+		{
+			foreach (SavedStatic saved in statics)
+			{
+				if (!saved.Field.IsInitOnly)
+					saved.Field.SetValue(null, WithHandlersOfPreciseClasses(saved));
+				if (saved.Elements != null)
+					Array.Copy(saved.Elements, (Array)saved.Value, saved.Elements.Length);
+				if (saved.Items != null)
+					Refill(saved.Value, saved.Items);
+			}
+		}
+
+		/// <summary>
+		/// The static fields of the game's classes that have (<paramref name="precise"/>) or have not a static
+		/// constructor of their own. Those run when first used, as they read what the game has set up by then: they
+		/// are saved after the first frame, once AppController has started. The others may run at any time, and run here.
+		/// </summary>
+		static List<SavedStatic> SaveStatics(bool precise)
+		{
+			List<SavedStatic> saved = new List<SavedStatic>();
+			foreach (Type type in typeof(AppController).Assembly.GetTypes())
+			{
+				if (type.ContainsGenericParameters || Precise(type) != precise)
+					continue;
+				try
+				{
+					RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+				}
+				catch (TypeInitializationException)
+				{
+					continue;
+				}
+				foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (field.IsLiteral || field.IsDefined(typeof(ThreadStaticAttribute), false))
+						continue;
+					object value = field.GetValue(null);
+					SavedStatic s = new SavedStatic { Field = field, Value = value };
+					if (value is Array array)
+						s.Elements = (Array)array.Clone();
+					else if (Collection(value) != null)
+						s.Items = ((System.Collections.IEnumerable)value).Cast<object>().ToList();
+					saved.Add(s);
+				}
+			}
+			return saved;
+		}
+
+		/// <summary>Whether the class has a static constructor of its own.</summary>
+		static bool Precise(Type type)
+		{
+			return type.TypeInitializer != null && (type.Attributes & TypeAttributes.BeforeFieldInit) == 0;
+		}
+
+		/// <summary>
+		/// The value found, with the handlers that a class with a static constructor has added since: it adds
+		/// them in its static constructor, once a process.
+		/// </summary>
+		static object WithHandlersOfPreciseClasses(SavedStatic saved)
+		{
+			Delegate value = saved.Value as Delegate;
+			if (saved.Field.GetValue(null) is Delegate now)
+				foreach (Delegate handler in now.GetInvocationList())
+					for (Type type = handler.Method.DeclaringType; type != null; type = type.DeclaringType)
+						if (Precise(type))
+						{
+							if (value == null || !value.GetInvocationList().Contains(handler))
+								value = Delegate.Combine(value, handler);
+							break;
+						}
+			return value ?? saved.Value;
+		}
+
+		/// <summary>The ICollection&lt;T&gt; that a value is, where its items can be changed, or null.</summary>
+		static Type Collection(object value)
+		{
+			Type type = value?.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ICollection<>));
+			return type != null && !(bool)type.GetProperty("IsReadOnly").GetValue(value) ? type : null;
+		}
+
+		static void Refill(object collection, List<object> items)
+		{
+			Type type = Collection(collection);
+			type.GetMethod("Clear").Invoke(collection, null);
+			MethodInfo add = type.GetMethod("Add");
+			foreach (object item in items)
+				add.Invoke(collection, new[] { item });
+		}
+	}
+
+	/// <summary>The tests that play in the engine stand-in's one scene.</summary>
+	[CollectionDefinition("Game world", DisableParallelization = true)]
+	public class GameWorldCollection
+	{
+	}
+}
