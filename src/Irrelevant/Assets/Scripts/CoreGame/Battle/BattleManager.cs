@@ -28,6 +28,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         {
             CurrentBattles.Clear();
             PlayerBattleExpected = false;
+            // What humans can see along this turn's paths decides which battles are fought in full.
+            VisibilityHelper.PrepVisibilityMapForBattlePrediction();
             foreach (UnitStack st in UnitStack.Stacks)
             {
                 bool full = st.Player.IsHuman || HexAccessManager.HexOrAdjacentForcesFullBattle(st.LastMapPos);
@@ -77,6 +79,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
             List<UnitStack> there = HexAccessManager.StacksInHex(to);
             List<UnitStack> enemies = there == null ? new List<UnitStack>() : there.FindAll(x => x != st && DipHelper.CanFight(st, x.Player, to));
+            // CanEnterHex also answers Fight for enemies standing next to the hex entered: those are fought.
+            if (enemies.Count == 0)
+            {
+                foreach (SPos n in to.Neighbours(SMap.CurWidth, SMap.CurHeight))
+                {
+                    List<UnitStack> near = n == from ? null : HexAccessManager.StacksInHex(n);
+                    if (near != null)
+                        enemies.AddRange(near.FindAll(x => x.LastMapPos == n && !x.IsConcealedInAmbush() && DipHelper.CanFight(st, x.Player, n)));
+                }
+            }
             if (enemies.Count == 0)
                 return false;
             bool quick = !st.ForceUseElements || enemies.Exists(x => !x.ForceUseElements);
@@ -88,7 +100,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             foreach (UnitStack defender in enemies)
             {
                 if (bi.CanJoinBattle(defender))
+                {
+                    bi.IncludeHex(defender.LastMapPos);
                     bi.AddStack(defender);
+                }
             }
             if (bi.Stacks.Count == 0)
             {
