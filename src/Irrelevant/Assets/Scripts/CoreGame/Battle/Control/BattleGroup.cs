@@ -14,6 +14,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
         /// <summary>Units closer than this to a group's edge are counted part of it.</summary>
         const float JoinDistance = 60f;
 
+        /// <summary>An enemy this close to the group's edge releases it to attack, lined up or not.</summary>
+        const float ReleaseDistance = 50f;
+
+        /// <summary>Space left between neighbours in the line.</summary>
+        const float LineGap = 4f;
+
         static int nextID;
 
         public readonly int UniqueID;
@@ -30,8 +36,71 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
             Units = new List<BattleUnit>(units);
             Battle = battle;
             foreach (BattleUnit bu in Units)
+            {
+                // A unit new to the battle: the plans that hold a line line up first, a charge goes at once.
+                if (bu.BattleGroup == null)
+                {
+                    UnitBattlePlan plan = bu.CurrentPlan;
+                    bu.NeedToLineUp = (plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Defend || plan == UnitBattlePlan.Reserve)
+                        && !bu.Unit.UnitType.IsStaticInBattle && !bu.Unit.UnitType.IsNaval;
+                    bu.ReleasedToAttack = plan == UnitBattlePlan.Charge;
+                }
                 bu.BattleGroup = this;
+            }
             UpdateShape();
+        }
+
+        /// <summary>
+        /// The units that must line up form one line across the group's centre, side by side and
+        /// facing the nearest enemy. Once they stand in line (or can't get there), an enemy comes
+        /// within reach or a tenth of the battle has gone, the whole group is released to attack.
+        /// </summary>
+        public void LineUp(List<BattleUnit> enemies)
+        {
+            if (Units.TrueForAll(x => x.ReleasedToAttack))
+                return;
+            BattleUnit nearest = null;
+            float nearestDist = float.MaxValue;
+            foreach (BattleUnit e in enemies)
+            {
+                float d = (e.Unit.WorldPos2 - Center).magnitude;
+                if (!e.Unit.Hidden && e.Unit.NumLiveElements > 0 && d < nearestDist)
+                {
+                    nearest = e;
+                    nearestDist = d;
+                }
+            }
+            if (nearest == null)
+                return;
+
+            List<BattleUnit> lining = Units.FindAll(x => x.NeedToLineUp);
+            bool inLine = lining.TrueForAll(x => x.PositionInLine != null && (x.IsInLinePosition() || !x.IsMovingToLineUpPosition()));
+            if (inLine || nearestDist - Radius < ReleaseDistance || Battle.ProportionOver > 0.1f)
+            {
+                foreach (BattleUnit bu in Units)
+                {
+                    bu.NeedToLineUp = false;
+                    bu.ReleasedToAttack = true;
+                }
+                return;
+            }
+            if (lining.Exists(x => x.PositionInLine != null))
+                return;
+
+            Vector2 forward = (nearest.Unit.WorldPos2 - Center).normalized;
+            Vector2 right = new Vector2(forward.y, -forward.x);
+            float facing = GameUtils.Vec2ToFacing(forward);
+            lining.Sort((a, b) => Vector2.Dot(a.Unit.WorldPos2 - Center, right).CompareTo(Vector2.Dot(b.Unit.WorldPos2 - Center, right)));
+            float offset = 0f;
+            foreach (BattleUnit bu in lining)
+                offset -= (bu.Unit.FormationWidth + LineGap) / 2f;
+            foreach (BattleUnit bu in lining)
+            {
+                float width = bu.Unit.FormationWidth + LineGap;
+                bu.PositionInLine = new GameUnit.Position(Center + right * (offset + width / 2f), facing);
+                offset += width;
+                bu.OrderMoveIfNotCurrentDestination(bu.PositionInLine.Pos2, facing, 1f, 1);
+            }
         }
 
         /// <summary>Distance from the group's edge to the unit, 0 when it is inside.</summary>
@@ -114,7 +183,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
                     fleeing++;
                 else if (bu.Unit.CurrentAction == UnitControl.UnitAction.Shoot)
                     shooting++;
-                else if (bu.IsMovingToLineUpPosition())
+                else if (bu.NeedToLineUp && bu.IsMovingToLineUpPosition())
                     liningUp++;
                 else if (bu.Unit.CurrentAction != UnitControl.UnitAction.Idle)
                     moving++;

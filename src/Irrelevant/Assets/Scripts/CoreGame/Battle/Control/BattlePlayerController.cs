@@ -97,7 +97,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
         public void RareUpdate()
         {
             if (OwnSide != null)
+            {
                 BattleGroup.UpdateGroups(OwnSide.Battlegroups);
+                foreach (BattleGroup g in OwnSide.Battlegroups)
+                    g.LineUp(EnemyUnits);
+            }
             foreach (BattleUnit bu in OwnUnits)
                 bu.PrepareForOrderAssignment();
 
@@ -106,7 +110,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
             {
                 if (enemy.Unit.Hidden || enemy.Unit.NumLiveElements == 0)
                     continue;
-                PlayOptionAttackUnit attack = new PlayOptionAttackUnit(enemy, ClosestFriendsOf(enemy, 3));
+                // Our unit nearest each side of the enemy takes that side.
+                PlayOptionAttackUnit attack = new PlayOptionAttackUnit(enemy, BattleUtils.GetClosestUnitInEachDirection(OwnUnits, enemy, 20f));
                 plays.Add(attack);
                 plays.Add(new PlayOptionMoveToAttack(attack, this));
                 plays.Add(new PlayOptionShoot(enemy));
@@ -204,16 +209,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
                 bestPlay.AssignUnit(bestUnit);
                 free.Remove(bestUnit);
             }
-        }
-
-        /// <summary>The units of the target's own side nearest to it.</summary>
-        BattleUnit[] ClosestFriendsOf(BattleUnit target, int count)
-        {
-            List<BattleUnit> friends = EnemyUnits.FindAll(x => x != target && x.Unit.NumLiveElements > 0);
-            friends.Sort((a, b) => (a.Unit.WorldPos2 - target.Unit.WorldPos2).sqrMagnitude.CompareTo((b.Unit.WorldPos2 - target.Unit.WorldPos2).sqrMagnitude));
-            if (friends.Count > count)
-                friends.RemoveRange(count, friends.Count - count);
-            return friends.ToArray();
         }
     }
 }
