@@ -113,6 +113,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             bi.IncludeHex(from);
             bi.AddStack(st);
             bi.CheckAndIncludeSettlement();
+            // Named after the nearest settlement the attacker knows, else the ground it is fought on.
+            Settlement nearest = SettlementHelper.GetNearestKnownSettlement(st.Player, to);
+            bi.Name = nearest != null ? nearest.Name : SMap.Current.GetTerrain(to).ScreenName;
             bi.CreateBattleReport();
             CurrentBattles.Add(bi);
             return true;
