@@ -48,6 +48,10 @@ namespace Irrelevant.Assets.Scripts.Avatars
             GameObject glow = new GameObject("OE_Banner_Glow");
             glow.transform.parent = go.transform;
             glow.SetActive(false);
+            // The pole takes clicks and hovers on the map (StackAvatar.GetStackWithCollider).
+            BoxCollider pole = go.AddComponent<BoxCollider>();
+            pole.size = new Vector3(3f, 20f, 3f);
+            pole.center = new Vector3(0f, 10f, 0f);
             SetDataForNewStack(go, player, inGarrison, false, isHorde);
             Get(go).IsNaval = isNaval;
             return go;
