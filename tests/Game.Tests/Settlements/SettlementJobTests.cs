@@ -1,0 +1,275 @@
+using System;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.UI;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Settlements
+{
+	/// <summary>
+	/// Settlements, research, edicts and finance as a player runs them: a custom game from the
+	/// front end, the town opened by a right click on its HUD row, the screens' own buttons, and
+	/// End Turn.
+	/// </summary>
+	[Collection("Game world")]
+	public class SettlementJobTests
+	{
+		[Fact]
+		public void TownWithFarmsGrowsOverTurns()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Farms");
+				scene.Frames(10);
+				for (int i = 0; i < 4; i++)
+				{
+					scene.Click("Improvement Card", i + 1);
+					scene.Frames(5);
+				}
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				int lowest = town.PopManager.TotalPopulation;
+				bool grew = false;
+				for (int turn = 0; turn < 10 && !grew; turn++)
+				{
+					EndTurn(scene);
+					grew = town.PopManager.TotalPopulation > lowest;
+					lowest = Math.Min(lowest, town.PopManager.TotalPopulation);
+				}
+				Assert.True(grew);
+			}
+		}
+
+		[Fact]
+		public void TwoBuildingsAreBuiltAndAThirdIsRefusedForWantOfMoney()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				Player player = town.Owner;
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				int money = player.Money;
+				scene.Click("Building Market");
+				Assert.Equal(money - 100, player.Money);
+				scene.Click("Building Palace");
+				Assert.True(player.Money < 200);
+				Assert.DoesNotContain(town.InternalBuildQueue.Items, x => x.Building.ID == "Palace");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
+				OpenTown(scene);
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Granary");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Granary"));
+			}
+		}
+
+		[Fact]
+		public void TwoKindsOfUnitAreRecruitedIntoTheTownsStack()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				for (int card = 0; card < 2; card++)
+				{
+					scene.Click("Recruitable Type Card " + card);
+					scene.Frames(30);
+					scene.Click("Image Button BuildUnit");
+					scene.Frames(30);
+				}
+				// The recruits stand together in one stack of the town's owner.
+				var recruited = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).ToList();
+				Assert.Equal(new[] { "Spearmen", "Archers" }, recruited.Select(x => x.UnitType.ID));
+				Assert.Single(recruited.Select(x => x.Stack).Distinct());
+				Assert.Equal(town.Owner, recruited[0].Stack.Player);
+			}
+		}
+
+		[Fact]
+		public void AFarmIsPlaced()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Farms");
+				scene.Frames(10);
+				scene.Click("Improvement Card");
+				scene.Frames(10);
+				Assert.Single(town.FarmImprovementQueue.Items);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => town.FarmImprovements.Count == 1);
+				Assert.Empty(town.FarmImprovementQueue.Items);
+			}
+		}
+
+		[Fact]
+		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				scene.Key(KeyCode.F6);
+				scene.Frames(90);
+				foreach (string[] choice in new[] { new[] { "Tab Power", "Bronze Working" }, new[] { "Tab Thought", "Writing" }, new[] { "Tab Knowledge", "Philosophy" } })
+				{
+					scene.Click(choice[0]);
+					scene.Frames(10);
+					UICamera.Click(TechCard(choice[1]));
+					scene.Frames(10);
+					scene.Click("Image Button Select tech");
+				}
+				Assert.Equal(new[] { "Bronze Working", "Writing" }, player.TechManager.Research.SelectMany(x => x).Select(x => x.Item.ID).OrderBy(x => x));
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => Has(player, "Bronze Working") && Has(player, "Writing"));
+				Assert.False(Has(player, "Philosophy"));
+			}
+		}
+
+		[Fact]
+		public void AnEdictIsIssuedASecondRefusedAndItsEffectSeenNextTurn()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				int culture = player.GetCulture();
+				scene.Key(KeyCode.F7);
+				scene.Frames(90);
+				ClickEdict(scene, "Festival");
+				scene.Click("Image Button IssueEdict");
+				scene.Frames(10);
+				scene.Click("Image Button PaperTick");
+				scene.Frames(10);
+				ClickEdict(scene, "Conscription");
+				scene.Click("Image Button IssueEdict");
+				scene.Frames(10);
+				Assert.Equal(new[] { "Tax Collection", "Festival" }, player.Edicts.IssuedEdicts.Select(x => x.ID));
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurn(scene);
+				Assert.True(player.GetCulture() > culture);
+			}
+		}
+
+		[Fact]
+		public void FinanceIncomeLessExpensesIsTheMoneyChange()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				int before = int.Parse(Label("Label Money").text);
+				EndTurn(scene);
+				int after = int.Parse(Label("Label Money").text);
+				scene.Key(KeyCode.F8);
+				scene.Frames(90);
+				scene.Click("Tab CurrentTurn");
+				scene.Frames(10);
+				Assert.Equal(after - before, Amount("UI Finance Income") - Amount("UI Finance Expenses"));
+			}
+		}
+
+		static GameScene StartCustomGame()
+		{
+			GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button3");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(120);
+			return scene;
+		}
+
+		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>
+		static Settlement OpenTown(GameScene scene)
+		{
+			EngineLoop.SetMouseButton(1, true);
+			EngineLoop.SetMouseButton(1, false);
+			scene.Click("ButtonBG");
+			scene.Frames(60);
+			// A new player is shown the settlement's help page the first time.
+			if (GameObject.Find("Image Button Close") != null)
+				scene.Click("Image Button Close");
+			Assert.Equal(UIManager.Screen.Settlement, UIManager.CurrentScreen);
+			return Settlement.OfPlayer(GameController.CurrentPlayer).First();
+		}
+
+		/// <summary>
+		/// End Turn, then the next turn's start: the player answers each paper that asks (end the
+		/// turn with nothing researched, the turn's event messages) with its tick.
+		/// </summary>
+		static void EndTurn(GameScene scene)
+		{
+			int turn = GameController.CurrentTurn;
+			scene.Click("Image Button EndTurn");
+			for (int i = 0; i < 30000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+			{
+				if (GameObject.Find("Image Button PaperTick") != null)
+					scene.Click("Image Button PaperTick");
+				scene.Frames(1);
+			}
+			Assert.Equal(turn + 1, GameController.CurrentTurn);
+			for (int i = 0; i < 60; i++)
+			{
+				if (GameObject.Find("Image Button PaperTick") != null)
+					scene.Click("Image Button PaperTick");
+				scene.Frames(1);
+			}
+		}
+
+		static void EndTurnsUntil(GameScene scene, Func<bool> done)
+		{
+			for (int turn = 0; turn < 12 && !done(); turn++)
+				EndTurn(scene);
+			Assert.True(done());
+		}
+
+		static bool HasBuilding(Settlement town, string id)
+		{
+			return town.Facilities.Exists(x => x.Type.ID == id);
+		}
+
+		static bool Has(Player player, string tech)
+		{
+			return player.TechManager.Tech.Exists(x => x.Item.ID == tech);
+		}
+
+		static UILabel Label(string name)
+		{
+			return UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == name && x.gameObject.activeInHierarchy);
+		}
+
+		static GameObject TechCard(string tech)
+		{
+			UILabel name = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label (Name)" && x.text == tech && x.gameObject.activeInHierarchy);
+			return name.transform.parent.Find("Sprite (Background)").gameObject;
+		}
+
+		static void ClickEdict(GameScene scene, string edict)
+		{
+			UILabel item = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Edict Item Template" && x.text == edict && x.gameObject.activeInHierarchy);
+			UICamera.Click(item.gameObject);
+			scene.Frames(10);
+		}
+
+		/// <summary>The amount beside a finance row's label.</summary>
+		static int Amount(string row)
+		{
+			UILabel text = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label Text" && x.text == row && x.gameObject.activeInHierarchy);
+			return int.Parse(text.transform.parent.Find("Label Financial").GetComponent<UILabel>().text);
+		}
+	}
+}
