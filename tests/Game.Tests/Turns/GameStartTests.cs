@@ -89,7 +89,7 @@ namespace Game.Tests.Turns
 
 		static void EndTurnUntilTurnTwo(GameScene scene, int warnings)
 		{
-			Dictionary<UnitStack, SPos> computer = UnitStack.Stacks.Where(st => !st.Player.IsHuman).ToDictionary(st => st, st => st.LastMapPos);
+			Dictionary<GameUnit, SPos> computer = UnitStack.Stacks.Where(st => !st.Player.IsHuman).SelectMany(st => st.Units).ToDictionary(gu => gu, gu => gu.Stack.LastMapPos);
 			scene.Click("Image Button EndTurn");
 			for (int i = 0; i < warnings; i++)
 			{
@@ -101,7 +101,7 @@ namespace Game.Tests.Turns
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Equal(GameController.GamePhase.PlayerTurn, GameController.CurrentPhase);
 			Assert.Equal("2", Label("Label TurnNumber"));
-			Assert.Contains(computer, c => c.Key.LastMapPos != c.Value);
+			Assert.Contains(computer, c => c.Key.Stack.LastMapPos != c.Value);
 		}
 	}
 }
