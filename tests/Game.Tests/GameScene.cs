@@ -11,7 +11,7 @@ using Xunit.Sdk;
 
 // The engine stand-in's scene and clock are process-wide: tests that run frames must not run at once.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: Game.Tests.GameScene.RestoreStatics]
+[assembly: Game.Tests.GameScene.LeavesWhatItFound]
 
 namespace Game.Tests
 {
@@ -32,26 +32,60 @@ namespace Game.Tests
 			public List<object> Items;
 		}
 
-		/// <summary>The engine stand-in's scene, and the assets it has loaded (which the game changes in place, as a material's texture).</summary>
 		static readonly List<GameObject> live = (List<GameObject>)typeof(GameObject).GetField("s_live", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 		static readonly Dictionary<string, UnityEngine.Object> assets = (Dictionary<string, UnityEngine.Object>)typeof(Resources).GetField("s_loaded", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
-		readonly HashSet<GameObject> found = new HashSet<GameObject>(live);
-		readonly Dictionary<string, UnityEngine.Object> foundAssets = new Dictionary<string, UnityEngine.Object>(assets);
-		readonly List<SavedStatic> statics = SaveStatics(false);
-		readonly int captureFramerate = Time.captureFramerate, width = Screen.width, height = Screen.height;
-		readonly bool quitRequested = EngineLoop.quitRequested;
+		/// <summary>
+		/// What a test finds: the engine stand-in's scene, the assets it has loaded (which the game changes in place, as
+		/// a material's texture), its settings, and the statics of the game's classes.
+		/// </summary>
+		sealed class Found
+		{
+			readonly HashSet<GameObject> objects = new HashSet<GameObject>(live);
+			readonly Dictionary<string, UnityEngine.Object> loaded = new Dictionary<string, UnityEngine.Object>(assets);
+			public readonly List<SavedStatic> Statics = SaveStatics(false);
+			readonly int captureFramerate = Time.captureFramerate, width = Screen.width, height = Screen.height;
+			readonly bool quitRequested = EngineLoop.quitRequested;
+
+			/// <summary>
+			/// Destroys what was made since (scripts get OnDisable and OnDestroy, as when the engine unloads a scene, but
+			/// nothing is quit or saved), then puts back the statics, the assets and the settings.
+			/// </summary>
+			public void Restore()
+			{
+				foreach (GameObject go in live.ToArray())
+					if (!objects.Contains(go) && go != null && (go.transform.parent == null || objects.Contains(go.transform.parent.gameObject)))
+						UnityEngine.Object.DestroyImmediate(go);
+				foreach (SavedStatic saved in Statics)
+				{
+					if (!saved.Field.IsInitOnly)
+						saved.Field.SetValue(null, WithHandlersOfPreciseClasses(saved));
+					if (saved.Elements != null)
+						Array.Copy(saved.Elements, (Array)saved.Value, saved.Elements.Length);
+					if (saved.Items != null)
+						Refill(saved.Value, saved.Items);
+				}
+				assets.Clear();
+				foreach (KeyValuePair<string, UnityEngine.Object> asset in loaded)
+					assets.Add(asset.Key, asset.Value);
+				Time.captureFramerate = captureFramerate;
+				EngineLoop.SetScreenSize(width, height);
+				typeof(EngineLoop).GetProperty("quitRequested").SetValue(null, quitRequested);
+			}
+		}
+
+		readonly Found found = new Found();
 
 		GameScene() { }
 
-		/// <summary>Puts back after each test the statics of the game's classes without a static constructor of their own as it found them.</summary>
+		/// <summary>Leaves after each test what it found, but the statics of classes with a static constructor (GameScene puts those back too).</summary>
 		[AttributeUsage(AttributeTargets.Assembly)]
-		public sealed class RestoreStaticsAttribute : BeforeAfterTestAttribute
+		public sealed class LeavesWhatItFoundAttribute : BeforeAfterTestAttribute
 		{
-			List<SavedStatic> statics;
+			Found found;
 
-			public override void Before(MethodInfo methodUnderTest) { statics = SaveStatics(false); }
-			public override void After(MethodInfo methodUnderTest) { Restore(statics); }
+			public override void Before(MethodInfo methodUnderTest) { found = new Found(); }
+			public override void After(MethodInfo methodUnderTest) { found.Restore(); }
 		}
 
 		/// <summary>
@@ -90,7 +124,7 @@ namespace Game.Tests
 
 				UIManager.Screen screen = frontEnd ? UIManager.Screen.FE_MainMenu : UIManager.Screen.Game;
 				scene.Frames(1);
-				scene.statics.AddRange(SaveStatics(true));
+				scene.found.Statics.AddRange(SaveStatics(true));
 				for (int i = 0; i < 600 && (UIManager.CurrentScreen != screen || UIManager.NextScreen != screen || UIManager.FadeActive); i++)
 					scene.Frames(1);
 				if (UIManager.CurrentScreen != screen)
@@ -136,35 +170,10 @@ namespace Game.Tests
 			Frames(1);
 		}
 
-		/// <summary>
-		/// Destroys what the test made (scripts get OnDisable and OnDestroy, as when the engine unloads a scene, but
-		/// nothing is quit or saved), then puts back the game's statics and the engine's settings as found.
-		/// </summary>
+		/// <summary>Destroys what the test made and puts back the game's statics, the loaded assets and the engine's settings as found.</summary>
 		public void Dispose()
 		{
-			foreach (GameObject go in live.ToArray())
-				if (!found.Contains(go) && go != null && (go.transform.parent == null || found.Contains(go.transform.parent.gameObject)))
-					UnityEngine.Object.DestroyImmediate(go);
-			Restore(statics);
-			assets.Clear();
-			foreach (KeyValuePair<string, UnityEngine.Object> asset in foundAssets)
-				assets.Add(asset.Key, asset.Value);
-			Time.captureFramerate = captureFramerate;
-			EngineLoop.SetScreenSize(width, height);
-			typeof(EngineLoop).GetProperty("quitRequested").SetValue(null, quitRequested);
-		}
-
-		static void Restore(List<SavedStatic> statics)
-		{
-			foreach (SavedStatic saved in statics)
-			{
-				if (!saved.Field.IsInitOnly)
-					saved.Field.SetValue(null, WithHandlersOfPreciseClasses(saved));
-				if (saved.Elements != null)
-					Array.Copy(saved.Elements, (Array)saved.Value, saved.Elements.Length);
-				if (saved.Items != null)
-					Refill(saved.Value, saved.Items);
-			}
+			found.Restore();
 		}
 
 		/// <summary>
@@ -195,7 +204,7 @@ namespace Game.Tests
 					SavedStatic s = new SavedStatic { Field = field, Value = value };
 					if (value is Array array)
 						s.Elements = (Array)array.Clone();
-					else if (Collection(value) != null)
+					else if (Adder(value) != null)
 						s.Items = ((System.Collections.IEnumerable)value).Cast<object>().ToList();
 					saved.Add(s);
 				}
@@ -228,19 +237,25 @@ namespace Game.Tests
 			return value ?? saved.Value;
 		}
 
-		/// <summary>The ICollection&lt;T&gt; that a value is, where its items can be changed, or null.</summary>
-		static Type Collection(object value)
+		/// <summary>
+		/// How items are put into a collection whose items can be changed (its Add, or a queue's Enqueue, or a stack's
+		/// Push), or null for any other value.
+		/// </summary>
+		static MethodInfo Adder(object value)
 		{
 			Type type = value?.GetType().GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ICollection<>));
-			return type != null && !(bool)type.GetProperty("IsReadOnly").GetValue(value) ? type : null;
+			if (type != null)
+				return (bool)type.GetProperty("IsReadOnly").GetValue(value) ? null : type.GetMethod("Add");
+			Type generic = value != null && value.GetType().IsGenericType ? value.GetType().GetGenericTypeDefinition() : null;
+			return generic == typeof(Queue<>) ? value.GetType().GetMethod("Enqueue") : generic == typeof(Stack<>) ? value.GetType().GetMethod("Push") : null;
 		}
 
 		static void Refill(object collection, List<object> items)
 		{
-			Type type = Collection(collection);
-			type.GetMethod("Clear").Invoke(collection, null);
-			MethodInfo add = type.GetMethod("Add");
-			foreach (object item in items)
+			MethodInfo add = Adder(collection);
+			collection.GetType().GetMethod("Clear", Type.EmptyTypes).Invoke(collection, null);
+			// a stack lists its items from the top
+			foreach (object item in add.Name == "Push" ? Enumerable.Reverse(items) : items)
 				add.Invoke(collection, new[] { item });
 		}
 	}

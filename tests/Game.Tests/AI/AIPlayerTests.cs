@@ -15,24 +15,46 @@ using Xunit;
 namespace Game.Tests.AI
 {
 	/// <summary>
-	/// A custom game of Qin (human) and Zhao (computer), set up as the new-game screen does, in
-	/// which the computer plays its turn and answers offers.
+	/// A custom game begun through the screens, in which a computer player plays its turn and
+	/// answers offers.
 	/// </summary>
 	[Collection("Game world")]
 	public class AIPlayerTests : IDisposable
 	{
 		GameScene scene;
 
+		/// <summary>
+		/// A custom game begun as a player begins it: Single Player, Custom Game, Play on the map screen,
+		/// Play on the faction screen (GameController.BeginGame).
+		/// </summary>
+		internal static GameScene BeginCustomGame()
+		{
+			GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(90);
+				scene.Click("Image Button3");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				Assert.Equal(1, GameController.CurrentTurn);
+				return scene;
+			}
+			catch
+			{
+				scene.Dispose();
+				throw;
+			}
+		}
+
+		/// <summary>A computer player of a custom game.</summary>
 		Player StartCustomGame()
 		{
-			scene = GameScene.Start(frontEnd: true);
-			GameSetupData setup = GameSetupData.CreateForCustomGame(DifficultyLevel.Normal, 0);
-			setup.SetMapConstructionData("Tiny", "China", "Continent", 7);
-			setup.PlayerFactionID = "Qin";
-			setup.IncludedFactionIDs.Add("Qin");
-			setup.IncludedFactionIDs.Add("Zhao");
-			setup.SetupGame();
-			return Player.Players.First(p => p.Faction.ID == "Zhao");
+			scene = BeginCustomGame();
+			return Player.Players.First(p => p.IsAI && p.Faction.ID != "Barbarians");
 		}
 
 		public void Dispose()
@@ -52,81 +74,82 @@ namespace Game.Tests.AI
 		[Fact]
 		public void AComputerPlayerPicksAStrategyAndResearchForItsTurn()
 		{
-			Player zhao = StartCustomGame();
-			Assert.True(zhao.IsAI);
+			Player computer = StartCustomGame();
+			Assert.True(computer.IsAI);
 			SPos home = FindLand(SMap.Current);
-			Settlement town = SettlementHelper.PlaceSettlementAt(SettlementDescription.FindFromID("Chinese Town"), home, zhao);
-			UnitType ut = UnitType.Types.Values.First(x => !x.NonCombat && !x.IsNaval && GameHelper.EraAndUnitSetSuitable(x, zhao));
-			StackHelper.CreateUnit(zhao, home, ut);
+			Settlement town = SettlementHelper.PlaceSettlementAt(SettlementDescription.FindFromID("Chinese Town"), home, computer);
+			UnitType ut = UnitType.Types.Values.First(x => !x.NonCombat && !x.IsNaval && GameHelper.EraAndUnitSetSuitable(x, computer));
+			int units = UnitStack.Stacks.Where(st => st.Player == computer).Sum(st => st.NumUnits);
+			StackHelper.CreateUnit(computer, home, ut);
 
 			// the standings are counted at the start of each turn, before the computers play
 			VPCounter.Update();
 			// and the regional statistics as the computers' phase begins (AIManager.BeginAIPhase)
 			AICommonAnalysis.GatherStatsForTurn();
-			zhao.DoAITurn();
+			computer.DoAITurn();
 			Orders.ExecuteAll();
 
-			// the unit of Zhao's start and the one made here
-			Assert.Equal(2, zhao.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
+			// the units of its start and the one made here
+			Assert.Equal(units + 1, computer.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
 			Assert.Equal(AutoManageSetting.Growth, town.AutoManagement);
 			Assert.NotEmpty(town.InternalBuildQueue.Items);
 
-			GlobalDirector gd = zhao.AIPlayer.GlobalDirector;
+			GlobalDirector gd = computer.AIPlayer.GlobalDirector;
 			Assert.Equal(GlobalDirector.StrategyMode.Opening, gd.StrategicMode);
 			Assert.Contains(gd.Strategy, AIStrategy.Strategies);
 			Assert.Equal(0.5f, gd.MaxArmyUpkeepProportion);
 			for (Technology.Branch b = Technology.Branch.First; b < Technology.Branch.Num; b++)
-				if (Technology.Items.Exists(t => t.TechBranch == b && Irrelevant.Assets.Scripts.TechManager.CanBeginResearch(t, zhao)))
-					Assert.NotNull(zhao.TechManager.GetCurrentItem(b));
+				if (Technology.Items.Exists(t => t.TechBranch == b && Irrelevant.Assets.Scripts.TechManager.CanBeginResearch(t, computer)))
+					Assert.NotNull(computer.TechManager.GetCurrentItem(b));
 		}
 
 		[Fact]
 		public void ASettlementIsWorthTwiceAsTheCapitalAndItsGarrisonAddsToItsDefence()
 		{
-			Player zhao = StartCustomGame();
+			Player computer = StartCustomGame();
 			SettlementDescription sd = SettlementDescription.FindFromID("Chinese Town");
-			Settlement first = SettlementHelper.PlaceSettlementAt(sd, FindLand(SMap.Current), zhao);
-			Settlement second = SettlementHelper.PlaceSettlementAt(sd, FindLand(SMap.Current), zhao);
+			Settlement first = SettlementHelper.PlaceSettlementAt(sd, FindLand(SMap.Current), computer);
+			Settlement second = SettlementHelper.PlaceSettlementAt(sd, FindLand(SMap.Current), computer);
 
-			zhao.ChangeCapital(first);
+			computer.ChangeCapital(first);
 			float asCapital = AIValuer.ValueOfSettlement(first);
-			zhao.ChangeCapital(second);
+			computer.ChangeCapital(second);
 			Assert.Equal(asCapital / 2, AIValuer.ValueOfSettlement(first), 3);
 
 			float walls = AIValuer.GetDefenseValueGarrisonAndWalls(first);
-			StackHelper.CreateUnit(zhao, first.Square, UnitType.GetFromID("Spearmen"));
+			StackHelper.CreateUnit(computer, first.Square, UnitType.GetFromID("Spearmen"));
 			Assert.True(AIValuer.GetDefenseValueGarrisonAndWalls(first) > walls);
 		}
 
 		[Fact]
 		public void AComputerPlayerTakesAGiftAndRefusesToPayForNothing()
 		{
-			Player zhao = StartCustomGame();
-			Player qin = Player.Players.First(p => p.Faction.ID == "Qin");
+			Player computer = StartCustomGame();
+			Player human = Player.Players.First(p => p.IsHuman);
 
-			Negotiation gift = new Negotiation(qin, zhao);
-			gift.AddOfferItem(new NegotiationSinglePayment(100, qin, zhao));
-			Assert.Equal(Response.ResponseType.Accept, zhao.AIPlayer.AIRelations.RespondToOffer(gift).Answer);
+			Negotiation gift = new Negotiation(human, computer);
+			gift.AddOfferItem(new NegotiationSinglePayment(100, human, computer));
+			Assert.Equal(Response.ResponseType.Accept, computer.AIPlayer.AIRelations.RespondToOffer(gift).Answer);
 
-			Negotiation demand = new Negotiation(qin, zhao);
-			demand.AddDemandItem(new NegotiationSinglePayment(100, zhao, qin));
-			Assert.Equal(Response.ResponseType.Decline, zhao.AIPlayer.AIRelations.RespondToOffer(demand).Answer);
+			Negotiation demand = new Negotiation(human, computer);
+			demand.AddDemandItem(new NegotiationSinglePayment(100, computer, human));
+			Assert.Equal(Response.ResponseType.Decline, computer.AIPlayer.AIRelations.RespondToOffer(demand).Answer);
 		}
 
 		[Fact]
 		public void AnOfferThatCostsTheOtherSideIsMadeUpWithARoundSumForAHuman()
 		{
-			Player zhao = StartCustomGame();
-			Player qin = Player.Players.First(p => p.Faction.ID == "Qin");
+			Player computer = StartCustomGame();
+			Player human = Player.Players.First(p => p.IsHuman);
 
-			// Zhao asks Qin for money and gives nothing: Qin would lose by it
-			Negotiation neg = new Negotiation(zhao, qin);
-			neg.AddDemandItem(new NegotiationSinglePayment(37, qin, zhao));
+			// the computer asks the human for money and gives nothing: the human would lose by it
+			Negotiation neg = new Negotiation(computer, human);
+			neg.AddDemandItem(new NegotiationSinglePayment(37, human, computer));
 			new Negotiator().BalanceOffer(neg);
 
 			NegotiationSinglePayment made = neg.ItemsOffered.OfType<NegotiationSinglePayment>().Single();
 			Assert.Equal(0, made.EditableAmount % 10);
-			Assert.Equal(zhao, made.Giver);
+			Assert.Equal(computer, made.Giver);
 		}
 	}
 }
