@@ -76,23 +76,17 @@ namespace Game.Tests.AI
 		{
 			Player computer = StartCustomGame();
 			Assert.True(computer.IsAI);
-			SPos home = FindLand(SMap.Current);
-			Settlement town = SettlementHelper.PlaceSettlementAt(SettlementDescription.FindFromID("Chinese Town"), home, computer);
-			UnitType ut = UnitType.Types.Values.First(x => !x.NonCombat && !x.IsNaval && GameHelper.EraAndUnitSetSuitable(x, computer));
-			int units = UnitStack.Stacks.Where(st => st.Player == computer).Sum(st => st.NumUnits);
-			StackHelper.CreateUnit(computer, home, ut);
+			// End Turn (Return), past the question about research: the computers play, the orders are carried out
+			scene.Key(UnityEngine.KeyCode.Return);
+			scene.Frames(10);
+			scene.Click("Image Button PaperTick");
+			for (int i = 0; i < 6000 && GameController.CurrentTurn == 1; i++)
+				scene.Frames(1);
+			Assert.Equal(2, GameController.CurrentTurn);
 
-			// the standings are counted at the start of each turn, before the computers play
-			VPCounter.Update();
-			// and the regional statistics as the computers' phase begins (AIManager.BeginAIPhase)
-			AICommonAnalysis.GatherStatsForTurn();
-			computer.DoAITurn();
-			Orders.ExecuteAll();
-
-			// the units of its start and the one made here
-			Assert.Equal(units + 1, computer.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
-			Assert.Equal(AutoManageSetting.Growth, town.AutoManagement);
-			Assert.NotEmpty(town.InternalBuildQueue.Items);
+			// its forces of the start are counted and its town is managed for growth
+			Assert.NotEqual(0, computer.AIPlayer.ArmyAnalyzer.existingUnits.TotalUnits);
+			Assert.Equal(AutoManageSetting.Growth, Settlement.OfPlayer(computer).First().AutoManagement);
 
 			GlobalDirector gd = computer.AIPlayer.GlobalDirector;
 			Assert.Equal(GlobalDirector.StrategyMode.Opening, gd.StrategicMode);

@@ -9,8 +9,8 @@ using Xunit;
 namespace Game.Tests.Lobby
 {
 	/// <summary>
-	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a hosted game
-	/// opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
+	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a game hosted
+	/// through the screens opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
 	/// follows its members and chat as the backend reports them.
 	/// </summary>
 	[Collection("Game world")]
@@ -25,8 +25,16 @@ namespace Game.Tests.Lobby
 		public void AHostedGameIsListedAndJoinedThroughTheScreens()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
-			// as the faction screen's start button does for a multiplayer game
-			GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { if (ok) MPLobbyScreen.Open(true); });
+			// Multiplayer, Host, Custom Game, Play on the map screen, Play on the faction screen
+			scene.Click("Image Button Muliplayer");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+			scene.Click("Image Button Host");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 			try
 			{
