@@ -13,14 +13,10 @@ namespace Game.Tests.Map
 	[Collection("Map")]
 	public class MapTests
 	{
-		public MapTests()
-		{
-			MapTestData.Load();
-		}
-
 		[Fact]
 		public void TheDefaultMapLoadsFromResources()
 		{
+			MapTestData.Load();
 			var map = new SMap("Maps/China");
 			Assert.Equal("China", map.Name);
 			Assert.True(map.Width > 0 && map.Width % 4 == 0 && map.Height % 4 == 0);
@@ -30,6 +26,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void TheCameraOverANewMapPicksTheHexAtTheScreenCentre()
 		{
+			MapTestData.Load();
 			if (PlayerSettings.Instance == null)
 				PlayerSettings.Instance = new UnityEngine.GameObject("Map test settings").AddComponent<PlayerSettings>();
 			var map = new SMap("Maps/China");
@@ -47,6 +44,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void AGeneratedMapIsSavedAndLoadedHexForHex()
 		{
+			MapTestData.Load();
 			SMap made = MapGenerator.GenerateMap(16, 12, MapGenerationData.ClimateSets[0], MapGenerationData.MapTypes[0], 3, false).Map;
 			string file = Path.Combine(Path.GetTempPath(), "maptest" + System.Guid.NewGuid() + ".bytes");
 			made.SaveMap(file);
@@ -65,6 +63,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void ClimatesRunInBandsFromNorthToSouthAndTakeTheirOwnVariants()
 		{
+			MapTestData.Load();
 			MapGenerationData.ClimateSet set = MapGenerationData.ClimateSets[0];
 			SMap map = MapGenerator.GenerateMap(16, 12, set, MapGenerationData.MapTypes[0], 5, false).Map;
 			Assert.Same(set.Climates[0], map.GetClimate(0, 11));
@@ -80,6 +79,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void SeaNextToLandIsCoastAndAMapWithoutSeaHasNone()
 		{
+			MapTestData.Load();
 			MapGenerationData.MapType type = MapGenerationData.MapTypes[0];
 			SMap map = MapGenerator.GenerateMap(24, 20, MapGenerationData.ClimateSets[0], type, 7, false).Map;
 			for (int y = 0; y < 20; ++y)
@@ -101,6 +101,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void ASavedMapWithTerrainsInAnotherOrderIsTranslatedByID()
 		{
+			MapTestData.Load();
 			// A map saved when the terrain table was ordered differently is remapped through the
 			// IDs its save holds.
 			var ids = new System.Collections.Generic.List<string>();
