@@ -3,6 +3,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 using Xunit;
@@ -115,6 +116,42 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void ATradeRouteFormsBetweenTwoTowns()
+		{
+			using (GameScene scene = StartCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				Player player = town.Owner;
+				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				// The second pool is the settlers'.
+				scene.Click("Recruitable Type Card 0", 2);
+				scene.Frames(30);
+				scene.Click("Image Button BuildUnit");
+				scene.Frames(30);
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Market");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				UnitStack settlers = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
+				SPos site = Enumerable.Range(0, SMap.Current.Width * SMap.Current.Height).Select(i => new SPos(i % SMap.Current.Width, i / SMap.Current.Width))
+					.Where(x => x.Distance(town.Square) >= 5 && x.Distance(town.Square) <= 6 && SettlementHelper.CanFoundSettlement(player, x))
+					.OrderBy(x => x.Distance(settlers.LastMapPos)).First();
+				ClickMap(scene, settlers.LastMapPos);
+				ClickMap(scene, site);
+				EndTurnsUntil(scene, () => settlers.LastMapPos == site);
+				ClickMap(scene, site);
+				scene.Click("Image Button Settlement");
+				scene.Frames(30);
+				Settlement second = Settlement.GetSettlementAt(site);
+				Assert.Equal(player, second.Owner);
+				EndTurnsUntil(scene, () => town.TradeManager.OutgoingRoutes.Exists(x => x.Destination.Settlement == second));
+			}
+		}
+
+		[Fact]
 		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
 		{
 			using (GameScene scene = StartCustomGame())
@@ -214,7 +251,7 @@ namespace Game.Tests.Settlements
 		static void EndTurn(GameScene scene)
 		{
 			int turn = GameController.CurrentTurn;
-			scene.Click("Image Button EndTurn");
+			if (GameObject.Find("Image Button EndTurn") == null) { 			scene.Click("Image Button EndTurn");
 			for (int i = 0; i < 30000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
 			{
 				if (GameObject.Find("Image Button PaperTick") != null)
@@ -235,6 +272,16 @@ namespace Game.Tests.Settlements
 			for (int turn = 0; turn < 12 && !done(); turn++)
 				EndTurn(scene);
 			Assert.True(done());
+		}
+
+		/// <summary>A left click on the map at the square (the mouse down one frame, up the next).</summary>
+		static void ClickMap(GameScene scene, SPos square)
+		{
+			EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(square)));
+			EngineLoop.SetMouseButton(0, true);
+			scene.Frames(1);
+			EngineLoop.SetMouseButton(0, false);
+			scene.Frames(2);
 		}
 
 		static bool HasBuilding(Settlement town, string id)
