@@ -251,7 +251,7 @@ namespace Game.Tests.Settlements
 		static void EndTurn(GameScene scene)
 		{
 			int turn = GameController.CurrentTurn;
-			if (GameObject.Find("Image Button EndTurn") == null) { 			scene.Click("Image Button EndTurn");
+			scene.Click("Image Button EndTurn");
 			for (int i = 0; i < 30000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
 			{
 				if (GameObject.Find("Image Button PaperTick") != null)
