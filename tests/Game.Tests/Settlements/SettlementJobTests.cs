@@ -130,9 +130,6 @@ namespace Game.Tests.Settlements
 				scene.Frames(30);
 				scene.Click("Image Button BuildUnit");
 				scene.Frames(30);
-				scene.Key(KeyCode.B);
-				scene.Frames(10);
-				scene.Click("Building Market");
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				UnitStack settlers = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
@@ -147,6 +144,13 @@ namespace Game.Tests.Settlements
 				scene.Frames(30);
 				Settlement second = Settlement.GetSettlementAt(site);
 				Assert.Equal(player, second.Owner);
+				// A market gives the first town its trade distance.
+				OpenTown(scene);
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Market");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
 				EndTurnsUntil(scene, () => town.TradeManager.OutgoingRoutes.Exists(x => x.Destination.Settlement == second));
 			}
 		}
