@@ -11,7 +11,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
     /// <summary>
     /// The building mode of the settlement screen: the buildings the settlement may put in its
     /// construction queue, each with its cost, and the queue itself. Choosing a building queues
-    /// it (when it can be built now) and refreshes the lists.
+    /// it (when it can be built now) and refreshes the lists and the settlement's details (the
+    /// HUD's money among them).
     /// </summary>
     internal static class InternalBuildings
     {
@@ -77,6 +78,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
             Sound2D.PlayUI("DefaultButton");
             Orders.QueueBuilding(GameController.CurrentPlayer, set, bt);
             Refresh();
+            CityCommon.UpdateDetails();
         }
     }
 }
