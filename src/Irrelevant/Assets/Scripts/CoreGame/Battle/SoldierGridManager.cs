@@ -160,7 +160,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
         /// <summary>
         /// The nearest item the circle at pos touches that stops the element: a building, an enemy
-        /// soldier, a friendly soldier that blocks, or with includeFriends any friendly soldier.
+        /// soldier, or with includeFriends a friendly soldier that blocks (one whose proxy is enabled).
         /// </summary>
         public CollidableItem GetCollidingEnemyOrBlocker(ElementController el, Vector2 pos, float radius, bool includeFriends)
         {
@@ -179,7 +179,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
                         if (other != null && other.Inactive)
                             continue;
                         bool friend = (p.Info & 0xff) == (uint)el.Unit.BattleAlliance;
-                        if (friend && !includeFriends && (p.Info & 0x100) == 0)
+                        if (friend && (!includeFriends || (p.Info & 0x100) == 0))
                             continue;
                     }
                     float d = (p.Pos - pos).sqrMagnitude;
