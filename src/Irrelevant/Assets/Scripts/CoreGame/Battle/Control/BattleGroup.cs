@@ -17,9 +17,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
         /// <summary>An enemy this close to the group's edge releases it to attack, lined up or not.</summary>
         const float ReleaseDistance = 50f;
 
-        /// <summary>Space left between neighbours in the line.</summary>
-        const float LineGap = 4f;
-
         static int nextID;
 
         public readonly int UniqueID;
@@ -51,30 +48,28 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
         }
 
         /// <summary>
-        /// The units that must line up form one line across the group's centre, side by side and
-        /// facing the nearest enemy. Once they stand in line (or can't get there), an enemy comes
-        /// within reach or a tenth of the battle has gone, the whole group is released to attack.
+        /// The units that must line up take as their place in the line where their last move ends
+        /// (where they stand when they have none). Once all stand there (or are no longer heading
+        /// there), an enemy comes within reach or a tenth of the battle has gone, the whole group
+        /// is released to attack.
         /// </summary>
         public void LineUp(List<BattleUnit> enemies)
         {
             if (Units.TrueForAll(x => x.ReleasedToAttack))
                 return;
-            BattleUnit nearest = null;
             float nearestDist = float.MaxValue;
             foreach (BattleUnit e in enemies)
             {
-                float d = (e.Unit.WorldPos2 - Center).magnitude;
-                if (!e.Unit.Hidden && e.Unit.NumLiveElements > 0 && d < nearestDist)
-                {
-                    nearest = e;
-                    nearestDist = d;
-                }
+                if (!e.Unit.Hidden && e.Unit.NumLiveElements > 0)
+                    nearestDist = Mathf.Min(nearestDist, (e.Unit.WorldPos2 - Center).magnitude);
             }
-            if (nearest == null)
-                return;
-
             List<BattleUnit> lining = Units.FindAll(x => x.NeedToLineUp);
-            bool inLine = lining.TrueForAll(x => x.PositionInLine != null && (x.IsInLinePosition() || !x.IsMovingToLineUpPosition()));
+            foreach (BattleUnit bu in lining)
+            {
+                if (bu.PositionInLine == null)
+                    bu.PositionInLine = bu.Unit.GetFinalDestination() ?? new GameUnit.Position(bu.Unit.WorldPos2, bu.Unit.Facing);
+            }
+            bool inLine = lining.TrueForAll(x => x.IsInLinePosition() || !x.IsMovingToLineUpPosition());
             if (inLine || nearestDist - Radius < ReleaseDistance || Battle.ProportionOver > 0.1f)
             {
                 foreach (BattleUnit bu in Units)
@@ -82,24 +77,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
                     bu.NeedToLineUp = false;
                     bu.ReleasedToAttack = true;
                 }
-                return;
-            }
-            if (lining.Exists(x => x.PositionInLine != null))
-                return;
-
-            Vector2 forward = (nearest.Unit.WorldPos2 - Center).normalized;
-            Vector2 right = new Vector2(forward.y, -forward.x);
-            float facing = GameUtils.Vec2ToFacing(forward);
-            lining.Sort((a, b) => Vector2.Dot(a.Unit.WorldPos2 - Center, right).CompareTo(Vector2.Dot(b.Unit.WorldPos2 - Center, right)));
-            float offset = 0f;
-            foreach (BattleUnit bu in lining)
-                offset -= (bu.Unit.FormationWidth + LineGap) / 2f;
-            foreach (BattleUnit bu in lining)
-            {
-                float width = bu.Unit.FormationWidth + LineGap;
-                bu.PositionInLine = new GameUnit.Position(Center + right * (offset + width / 2f), facing);
-                offset += width;
-                bu.OrderMoveIfNotCurrentDestination(bu.PositionInLine.Pos2, facing, 1f, 1);
             }
         }
 
