@@ -14,9 +14,10 @@ namespace Game.Tests.Battle
 {
 	/// <summary>
 	/// A custom game played with the mouse: a click on the town's banner selects its garrison, the
-	/// console's CreateBandits puts bandits near, a right click on them orders the attack (after the
-	/// declaration of war), and the end of the turn moves the army out of town into a battle that is
-	/// fought to a result, reported to the player in the next turn.
+	/// stack buttons' battle plans give it Charge, the console's CreateBandits puts bandits near, a
+	/// right click on them orders the attack (after the declaration of war), and the end of the turn
+	/// moves the army out of town into a battle that is fought to a result, reported to the player
+	/// in the next turn.
 	/// </summary>
 	[Collection("Game world")]
 	public class OrdersAndBattleTests : IDisposable
@@ -40,7 +41,7 @@ namespace Game.Tests.Battle
 		}
 
 		[Fact]
-		public void AnAttackOrderedByClicksIsFoughtToAWinnerWithLossesOnBothSides()
+		public void AChargeOrderedByClicksIsFoughtToAWinnerWithLossesOnBothSides()
 		{
 			GameController.GameRandom = new FastRandom(1); // the starts, the bandits and the fight come out the same each run
 			scene = GameScene.Start(frontEnd: true);
@@ -56,6 +57,10 @@ namespace Game.Tests.Battle
 			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
 			ClickAt(garrison.Avatar.GetBannerWorldPos(), 0);
 			Assert.Same(garrison, StackUIManager.SelectedStack);
+			scene.Click("Image Button Battle Plan");
+			scene.Frames(20);
+			scene.Click("Charge Button");
+			Assert.Equal(UnitBattlePlan.Charge, garrison.Units[0].BattlePlan);
 
 			Assert.True(CommandManager.ProcessCommand("CreateBandits"));
 			UnitStack bandits = UnitStack.Stacks.Single(x => x.Player.Faction.IsBandit);
