@@ -30,6 +30,7 @@ namespace Game.Tests
 			public object Value;
 			public Array Elements;
 			public List<object> Items;
+			public object Copy;
 		}
 
 		static readonly List<GameObject> live = (List<GameObject>)typeof(GameObject).GetField("s_live", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
@@ -64,6 +65,9 @@ namespace Game.Tests
 						Array.Copy(saved.Elements, (Array)saved.Value, saved.Elements.Length);
 					if (saved.Items != null)
 						Refill(saved.Value, saved.Items);
+					if (saved.Copy != null)
+						foreach (FieldInfo field in Fields(saved.Value.GetType()))
+							field.SetValue(saved.Value, field.GetValue(saved.Copy));
 				}
 				assets.Clear();
 				foreach (KeyValuePair<string, UnityEngine.Object> asset in loaded)
@@ -206,10 +210,30 @@ namespace Game.Tests
 						s.Elements = (Array)array.Clone();
 					else if (Adder(value) != null)
 						s.Items = ((System.Collections.IEnumerable)value).Cast<object>().ToList();
+					else if (Plain(value))
+						s.Copy = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
 					saved.Add(s);
 				}
 			}
 			return saved;
+		}
+
+		/// <summary>
+		/// Whether the value is an object of the game that holds only plain values, as a random number generator
+		/// does: its values are put back too.
+		/// </summary>
+		static bool Plain(object value)
+		{
+			Type type = value?.GetType();
+			return type != null && type.IsClass && type.Assembly == typeof(AppController).Assembly && !(value is Delegate)
+				&& Fields(type).All(f => f.FieldType.IsPrimitive || f.FieldType.IsEnum);
+		}
+
+		static IEnumerable<FieldInfo> Fields(Type type)
+		{
+			for (; type != null && type != typeof(object); type = type.BaseType)
+				foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					yield return field;
 		}
 
 		/// <summary>Whether the class has a static constructor of its own.</summary>
