@@ -65,7 +65,11 @@ namespace Game.Tests.Ui
 					Assert.False(GameData.Current.CanWinByCulturalVictory);
 					Assert.Equal(0.5f * 0.4f, SoundManager.MusicVolume, 3);
 
-					// A camera key moves the view by a step the kept scroll rate sets.
+					// A camera key moves the view by a step the kept scroll rate sets (once the player
+					// has closed the messages the turn may have opened with, which take the keys).
+					for (int i = 0; i < 5 && GameObject.Find("Image Button PaperTick") != null; i++)
+						scene.Click("Image Button PaperTick");
+					scene.Frames(60);
 					Vector3 before = Camera.main.transform.position;
 					scene.Key(KeyCode.RightArrow);
 					float moved = (Camera.main.transform.position - before).magnitude;

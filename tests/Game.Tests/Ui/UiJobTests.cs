@@ -101,6 +101,7 @@ namespace Game.Tests.Ui
 		[Fact]
 		public void KeysGoToTheModalHandlerFirstThenByPriorityAndBlockingStopsThem()
 		{
+			UnityEngine.Object[] inputManagers = UnityEngine.Object.FindObjectsOfType(typeof(InputManager));
 			var log = new System.Collections.Generic.List<string>();
 			var low = new Consumer { Name = "low", Takes = true, Log = log };
 			var high = new Consumer { Name = "high", Takes = false, Log = log };
@@ -131,6 +132,10 @@ namespace Game.Tests.Ui
 			Assert.True(InputManager.SendTap(1, 0, new Vector2(500, Screen.height - 500)));
 			InputManager.UnregisterAll(high);
 			InputManager.UnregisterAll(low);
+			// The scene is left as found: without the InputManager the registrations made.
+			foreach (InputManager made in UnityEngine.Object.FindObjectsOfType(typeof(InputManager)))
+				if (System.Array.IndexOf(inputManagers, made) < 0)
+					UnityEngine.Object.DestroyImmediate(made.gameObject);
 		}
 
 		class News : EventMessage
