@@ -5,6 +5,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.City;
 using UnityEngine;
 using Xunit;
 
@@ -26,7 +27,9 @@ namespace Game.Tests.Settlements
 				Settlement town = OpenTown(scene);
 				scene.Click("Image Button Farms");
 				scene.Frames(10);
-				for (int i = 0; i < 4; i++)
+				// Up to four farms, on the sites the map's terrain offers.
+				int sites = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Count(x => x.gameObject.activeInHierarchy);
+				for (int i = 0; i < Math.Min(4, sites); i++)
 				{
 					scene.Click("Improvement Card", i + 1);
 					scene.Frames(5);
@@ -250,7 +253,8 @@ namespace Game.Tests.Settlements
 
 		/// <summary>
 		/// End Turn, then the next turn's start: the player answers each paper that asks (end the
-		/// turn with nothing researched, the turn's event messages) with its tick.
+		/// turn with nothing researched, the turn's event messages) with its tick, and continues
+		/// after a victory.
 		/// </summary>
 		static void EndTurn(GameScene scene)
 		{
@@ -260,6 +264,9 @@ namespace Game.Tests.Settlements
 			{
 				if (GameObject.Find("Image Button PaperTick") != null)
 					scene.Click("Image Button PaperTick");
+				// Two small realms: one may win by conquest early; the player plays on.
+				if (GameObject.Find("Image Button Continue") != null)
+					scene.Click("Image Button Continue");
 				scene.Frames(1);
 			}
 			Assert.Equal(turn + 1, GameController.CurrentTurn);
