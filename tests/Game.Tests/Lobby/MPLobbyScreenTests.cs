@@ -9,8 +9,8 @@ using Xunit;
 namespace Game.Tests.Lobby
 {
 	/// <summary>
-	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a hosted game
-	/// opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
+	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a game hosted
+	/// through the screens opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
 	/// follows its members and chat as the backend reports them.
 	/// </summary>
 	[Collection("Game world")]
@@ -24,34 +24,42 @@ namespace Game.Tests.Lobby
 		[Fact]
 		public void AHostedGameIsListedAndJoinedThroughTheScreens()
 		{
-			EditorApp.Start();
-			// as the faction screen's start button does for a multiplayer game
-			GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { if (ok) MPLobbyScreen.Open(true); });
-			EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			// Multiplayer, Host, Custom Game, Play on the map screen, Play on the faction screen
+			scene.Click("Image Button Muliplayer");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+			scene.Click("Image Button Host");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 			try
 			{
 				Assert.True(GameLobby.IsHost);
 				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
 
 				UICamera.Click(GameObject.Find("Image Button Back"));
-				EditorApp.FrameUntil(UIManager.Screen.FE_MPGameList);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
 				Assert.False(GameLobby.InLobby);
 				GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { });
-				EditorApp.Frame();
+				scene.Frames(1);
 				LobbyID hosted = GameLobby.CurrentLobbyID;
 
 				UICamera.Click(GameObject.Find("Image Button Refresh"));
-				EditorApp.Frame();
+				scene.Frames(1);
 				Assert.Contains(hosted.ToString(), Label("Label (Games)"));
 
 				MPGameListScreen.SelectedIndex = GameLobby.FoundLobbies.IndexOf(hosted);
 				UICamera.Click(GameObject.Find("Image Button Join"));
-				EditorApp.FrameUntil(UIManager.Screen.FE_MPLobbyScreen);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 				Assert.Equal(hosted, GameLobby.CurrentLobbyID);
 				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
 
 				BackEndManager.GetLobbyInterface().SendLobbyChatMsg(hosted, "hello");
-				EditorApp.Frame();
+				scene.Frames(1);
 				Assert.Contains(BackEndManager.GetPersonalName() + ": hello", Label("Label (Players)"));
 			}
 			finally

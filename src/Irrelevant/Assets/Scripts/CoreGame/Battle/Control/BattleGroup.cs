@@ -14,6 +14,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
         /// <summary>Units closer than this to a group's edge are counted part of it.</summary>
         const float JoinDistance = 60f;
 
+        /// <summary>An enemy this close to the group's edge releases it to attack, lined up or not.</summary>
+        const float ReleaseDistance = 50f;
+
         static int nextID;
 
         public readonly int UniqueID;
@@ -30,8 +33,51 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
             Units = new List<BattleUnit>(units);
             Battle = battle;
             foreach (BattleUnit bu in Units)
+            {
+                // A unit new to the battle: the plans that hold a line line up first, a charge goes at once.
+                if (bu.BattleGroup == null)
+                {
+                    UnitBattlePlan plan = bu.CurrentPlan;
+                    bu.NeedToLineUp = (plan == UnitBattlePlan.Attack || plan == UnitBattlePlan.Defend || plan == UnitBattlePlan.Reserve)
+                        && !bu.Unit.UnitType.IsStaticInBattle && !bu.Unit.UnitType.IsNaval;
+                    bu.ReleasedToAttack = plan == UnitBattlePlan.Charge;
+                }
                 bu.BattleGroup = this;
+            }
             UpdateShape();
+        }
+
+        /// <summary>
+        /// The units that must line up take as their place in the line where their last move ends
+        /// (where they stand when they have none). Once all stand there (or are no longer heading
+        /// there), an enemy comes within reach or a tenth of the battle has gone, the whole group
+        /// is released to attack.
+        /// </summary>
+        public void LineUp(List<BattleUnit> enemies)
+        {
+            if (Units.TrueForAll(x => x.ReleasedToAttack))
+                return;
+            float nearestDist = float.MaxValue;
+            foreach (BattleUnit e in enemies)
+            {
+                if (!e.Unit.Hidden && e.Unit.NumLiveElements > 0)
+                    nearestDist = Mathf.Min(nearestDist, (e.Unit.WorldPos2 - Center).magnitude);
+            }
+            List<BattleUnit> lining = Units.FindAll(x => x.NeedToLineUp);
+            foreach (BattleUnit bu in lining)
+            {
+                if (bu.PositionInLine == null)
+                    bu.PositionInLine = bu.Unit.GetFinalDestination() ?? new GameUnit.Position(bu.Unit.WorldPos2, bu.Unit.Facing);
+            }
+            bool inLine = lining.TrueForAll(x => x.IsInLinePosition() || !x.IsMovingToLineUpPosition());
+            if (inLine || nearestDist - Radius < ReleaseDistance || Battle.ProportionOver > 0.1f)
+            {
+                foreach (BattleUnit bu in Units)
+                {
+                    bu.NeedToLineUp = false;
+                    bu.ReleasedToAttack = true;
+                }
+            }
         }
 
         /// <summary>Distance from the group's edge to the unit, 0 when it is inside.</summary>
@@ -114,7 +160,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control
                     fleeing++;
                 else if (bu.Unit.CurrentAction == UnitControl.UnitAction.Shoot)
                     shooting++;
-                else if (bu.IsMovingToLineUpPosition())
+                else if (bu.NeedToLineUp && bu.IsMovingToLineUpPosition())
                     liningUp++;
                 else if (bu.Unit.CurrentAction != UnitControl.UnitAction.Idle)
                     moving++;
