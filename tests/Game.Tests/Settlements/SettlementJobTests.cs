@@ -25,15 +25,7 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = StartCustomGame())
 			{
 				Settlement town = OpenTown(scene);
-				scene.Click("Image Button Farms");
-				scene.Frames(10);
-				// Up to four farms, on the sites the map's terrain offers.
-				int sites = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Count(x => x.gameObject.activeInHierarchy);
-				for (int i = 0; i < Math.Min(4, sites); i++)
-				{
-					scene.Click("Improvement Card", i + 1);
-					scene.Frames(5);
-				}
+				PlaceFarms(scene);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				int lowest = town.PopManager.TotalPopulation;
@@ -55,6 +47,8 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
+				// Fed, the town outlasts the turns that the buildings take.
+				PlaceFarms(scene);
 				scene.Key(KeyCode.B);
 				scene.Frames(10);
 				int money = player.Money;
@@ -283,6 +277,19 @@ namespace Game.Tests.Settlements
 			for (int turn = 0; turn < 12 && !done(); turn++)
 				EndTurn(scene);
 			Assert.True(done());
+		}
+
+		/// <summary>Farms on up to four of the sites that the map's terrain offers around the open town.</summary>
+		static void PlaceFarms(GameScene scene)
+		{
+			scene.Click("Image Button Farms");
+			scene.Frames(10);
+			int sites = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Count(x => x.gameObject.activeInHierarchy);
+			for (int i = 0; i < Math.Min(4, sites); i++)
+			{
+				scene.Click("Improvement Card", i + 1);
+				scene.Frames(5);
+			}
 		}
 
 		/// <summary>A left click on the map at the square (the mouse down one frame, up the next).</summary>
