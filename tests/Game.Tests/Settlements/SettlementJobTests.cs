@@ -5,6 +5,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.City;
 using UnityEngine;
 using Xunit;
 
@@ -24,13 +25,7 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = StartCustomGame())
 			{
 				Settlement town = OpenTown(scene);
-				scene.Click("Image Button Farms");
-				scene.Frames(10);
-				for (int i = 0; i < 4; i++)
-				{
-					scene.Click("Improvement Card", i + 1);
-					scene.Frames(5);
-				}
+				PlaceFarms(scene);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				int lowest = town.PopManager.TotalPopulation;
@@ -52,6 +47,8 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
+				// Fed, the town outlasts the turns that the buildings take.
+				PlaceFarms(scene);
 				scene.Key(KeyCode.B);
 				scene.Frames(10);
 				int money = player.Money;
@@ -250,7 +247,8 @@ namespace Game.Tests.Settlements
 
 		/// <summary>
 		/// End Turn, then the next turn's start: the player answers each paper that asks (end the
-		/// turn with nothing researched, the turn's event messages) with its tick.
+		/// turn with nothing researched, the turn's event messages) with its tick, and continues
+		/// after a victory.
 		/// </summary>
 		static void EndTurn(GameScene scene)
 		{
@@ -260,6 +258,9 @@ namespace Game.Tests.Settlements
 			{
 				if (GameObject.Find("Image Button PaperTick") != null)
 					scene.Click("Image Button PaperTick");
+				// Two small realms: one may win by conquest early; the player plays on.
+				if (GameObject.Find("Image Button Continue") != null)
+					scene.Click("Image Button Continue");
 				scene.Frames(1);
 			}
 			Assert.Equal(turn + 1, GameController.CurrentTurn);
@@ -276,6 +277,19 @@ namespace Game.Tests.Settlements
 			for (int turn = 0; turn < 12 && !done(); turn++)
 				EndTurn(scene);
 			Assert.True(done());
+		}
+
+		/// <summary>Farms on up to four of the sites that the map's terrain offers around the open town.</summary>
+		static void PlaceFarms(GameScene scene)
+		{
+			scene.Click("Image Button Farms");
+			scene.Frames(10);
+			int sites = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Count(x => x.gameObject.activeInHierarchy);
+			for (int i = 0; i < Math.Min(4, sites); i++)
+			{
+				scene.Click("Improvement Card", i + 1);
+				scene.Frames(5);
+			}
 		}
 
 		/// <summary>A left click on the map at the square (the mouse down one frame, up the next).</summary>
