@@ -107,6 +107,10 @@ namespace Game.Tests
 				AppController.SkipFrontEnd = !frontEnd;
 				AppController.UseDemoFrontEnd = false;
 				AppController.Instance = null;
+				// The same draws each time, whatever ran before, so that a custom game's starts are those of the last run.
+				UnityEngine.Random.seed = 3;
+				GameController.GameRandom = new Cydato.FastRandom(3);
+				GameController.LocalRandom = new Cydato.FastRandom(3);
 
 				// The scene: objects that the game's code looks up by name, with their inspector values.
 				GameObject camera = new GameObject("Main Camera");
