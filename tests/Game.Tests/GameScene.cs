@@ -107,7 +107,7 @@ namespace Game.Tests
 				AppController.SkipFrontEnd = !frontEnd;
 				AppController.UseDemoFrontEnd = false;
 				AppController.Instance = null;
-				// The same draws each time, whatever ran before, so that a custom game's starts are those of the last run.
+				// The same draws each time, whatever ran before, so that a custom game's map and starts are the same in every run.
 				UnityEngine.Random.seed = 3;
 				GameController.GameRandom = new Cydato.FastRandom(3);
 				GameController.LocalRandom = new Cydato.FastRandom(3);
