@@ -146,6 +146,33 @@ namespace Game.Tests
 			}
 		}
 
+		/// <summary>
+		/// A custom game begun as a player begins it: Single Player, Custom Game, Play on the map screen,
+		/// Play on the faction screen (GameController.BeginGame).
+		/// </summary>
+		public static GameScene BeginCustomGame()
+		{
+			GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(90);
+				scene.Click("Image Button3");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				Assert.Equal(1, GameController.CurrentTurn);
+				return scene;
+			}
+			catch
+			{
+				scene.Dispose();
+				throw;
+			}
+		}
+
 		/// <summary>Runs that many frames of 1/60 s.</summary>
 		public void Frames(int count)
 		{

@@ -23,37 +23,10 @@ namespace Game.Tests.AI
 	{
 		GameScene scene;
 
-		/// <summary>
-		/// A custom game begun as a player begins it: Single Player, Custom Game, Play on the map screen,
-		/// Play on the faction screen (GameController.BeginGame).
-		/// </summary>
-		internal static GameScene BeginCustomGame()
-		{
-			GameScene scene = GameScene.Start(frontEnd: true);
-			try
-			{
-				scene.Click("Image Button Single Player");
-				scene.Frames(90);
-				scene.Click("Image Button3");
-				scene.Frames(90);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(90);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
-				Assert.Equal(1, GameController.CurrentTurn);
-				return scene;
-			}
-			catch
-			{
-				scene.Dispose();
-				throw;
-			}
-		}
-
 		/// <summary>A computer player of a custom game.</summary>
 		Player StartCustomGame()
 		{
-			scene = BeginCustomGame();
+			scene = GameScene.BeginCustomGame();
 			return Player.Players.First(p => p.IsAI && p.Faction.ID != "Barbarians");
 		}
 

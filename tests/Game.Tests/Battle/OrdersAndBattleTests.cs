@@ -44,15 +44,7 @@ namespace Game.Tests.Battle
 		public void AChargeOrderedByClicksIsFoughtToAWinnerWithLossesOnBothSides()
 		{
 			GameController.GameRandom = new FastRandom(1); // the starts, the bandits and the fight come out the same each run
-			scene = GameScene.Start(frontEnd: true);
-			scene.Click("Image Button Single Player");
-			scene.Frames(60);
-			scene.Click("Image Button3");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(120);
+			scene = GameScene.BeginCustomGame();
 
 			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
 			ClickAt(garrison.Avatar.GetBannerWorldPos(), 0);

@@ -22,7 +22,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void TownWithFarmsGrowsOverTurns()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				PlaceFarms(scene);
@@ -43,7 +43,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void TwoBuildingsAreBuiltAndAThirdIsRefusedForWantOfMoney()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
@@ -73,7 +73,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void TwoKindsOfUnitAreRecruitedIntoTheTownsStack()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
@@ -97,7 +97,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void AFarmIsPlaced()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				scene.Click("Image Button Farms");
@@ -115,7 +115,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void ATradeRouteFormsBetweenTwoTowns()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
@@ -155,7 +155,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Player player = GameController.CurrentPlayer;
 				scene.Key(KeyCode.F6);
@@ -179,7 +179,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void AnEdictIsIssuedASecondRefusedAndItsEffectSeenNextTurn()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Player player = GameController.CurrentPlayer;
 				int culture = player.GetCulture();
@@ -204,7 +204,7 @@ namespace Game.Tests.Settlements
 		[Fact]
 		public void FinanceIncomeLessExpensesIsTheMoneyChange()
 		{
-			using (GameScene scene = StartCustomGame())
+			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				int before = int.Parse(Label("Label Money").text);
 				EndTurn(scene);
@@ -215,20 +215,6 @@ namespace Game.Tests.Settlements
 				scene.Frames(10);
 				Assert.Equal(after - before, Amount("UI Finance Income") - Amount("UI Finance Expenses"));
 			}
-		}
-
-		static GameScene StartCustomGame()
-		{
-			GameScene scene = GameScene.Start(frontEnd: true);
-			scene.Click("Image Button Single Player");
-			scene.Frames(60);
-			scene.Click("Image Button3");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(120);
-			return scene;
 		}
 
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>

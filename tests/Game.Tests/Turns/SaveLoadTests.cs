@@ -31,7 +31,7 @@ namespace Game.Tests.Turns
 		[Fact]
 		public void ASavedGameLoadsBackToTheSameTurnAndPlayers()
 		{
-			scene = Game.Tests.AI.AIPlayerTests.BeginCustomGame();
+			scene = GameScene.BeginCustomGame();
 
 			Directory.CreateDirectory(folder);
 			string file = Path.Combine(folder, "test.oesave");
