@@ -23,6 +23,10 @@ static class Program
 		camera.tag = "MainCamera";
 		camera.AddComponent<Camera>();
 		Add(camera, "Irrelevant.Assets.Scripts.CoreGame.CameraController");
+		GameObject terrainCamera = new GameObject("Terrain Camera"); // shows the main camera's picture through its render texture
+		terrainCamera.transform.parent = camera.transform;
+		Add(terrainCamera, "TerrainCamera");
+		terrainCamera.AddComponent<Camera>();
 		new GameObject("Directional light").AddComponent<Light>();
 		GameObject uiRoot = new GameObject("UI Root (2D)");
 		GameObject uiCamera = new GameObject("UICamera");
@@ -234,7 +238,7 @@ static class Program
 
 	/// <summary>
 	/// The screen as text: each active label that is not faded out, under the name of its object; the objects that take
-	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; the GUI drawn last frame.
+	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; where the main camera stands; the GUI drawn last frame.
 	/// </summary>
 	static void PrintScreen()
 	{
@@ -261,6 +265,8 @@ static class Program
 				text += " = " + slider.value;
 			Console.WriteLine(text);
 		}
+		if (Camera.main != null)
+			Console.WriteLine("--- view ---\ncamera at " + Camera.main.transform.position + " facing " + Camera.main.transform.eulerAngles);
 		Console.WriteLine("--- GUI ---");
 		foreach (DrawnControl control in GUI.drawn)
 			Console.WriteLine(control);

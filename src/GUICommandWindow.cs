@@ -6,12 +6,16 @@ using UnityEngine;
 /// Command page of the debug console. The left column lists every registered command; clicking
 /// one puts its name in the command line. Return or the Run button sends the line to
 /// CommandManager.ProcessCommand, and the reply (or the failure, marked as such) is shown below.
+/// The DebugMode button asks the manager for the log page (GUIDebugWindow).
 /// </summary>
 public class GUICommandWindow : GUIWindowBase
 {
 	private string m_command = string.Empty;
 	private string m_reply = string.Empty;
 	private Vector2 m_listScroll = Vector2.zero;
+
+	/// <summary>Set by GUIManager: shows the log page.</summary>
+	public System.Action DebugModeRequested;
 
 	public GUICommandWindow() {
 	}
@@ -28,6 +32,8 @@ public class GUICommandWindow : GUIWindowBase
 		if (e != null && e.type == EventType.KeyDown && e.keyCode == KeyCode.Return)
 		{
 			RunCommand();
+			// the key is the console's: it does not reach the game's hot keys (End Turn)
+			e.Use();
 		}
 
 		int count = CommandManager.comList.Count;
@@ -47,6 +53,11 @@ public class GUICommandWindow : GUIWindowBase
 			RunCommand();
 		}
 		GUI.Label(new Rect(225, 75, m_guixsize - 240, m_guiysize - 90), m_reply);
+
+		if (GUI.Button(new Rect(255, 8, 80, 25), "DebugMode") && DebugModeRequested != null)
+		{
+			DebugModeRequested();
+		}
 	}
 
 	private void RunCommand()

@@ -68,6 +68,7 @@ public class GUIManager : MonoBehaviour {
 	void RegisterGUIPages()
 	{//This part require manual adding ex: Register title page as a title.
 		GUIWindowBase winbase = new GUICommandWindow();
+		((GUICommandWindow)winbase).DebugModeRequested = () => SetMode(guiMode.DebugM);
 		winbase.m_winname = "CommandMode";
 		winbase.Init();
 		m_winList.Add(winbase);

@@ -156,16 +156,19 @@ public class InputManager : MonoBehaviour {
 		if (Input.touchCount > 0)
 			IsTouchControlled = true;
 
-		// Held keys (camera moves) repeat at their own rate.
+		// Held keys (camera moves) repeat at their own rate, in frame time; keys typed into a GUI text field are its own.
 		foreach (HotKey hk in HotKey.HotKeys) {
 			if (!hk.NotifyOnKeyDown)
 				continue;
-			if (hk.TestKeyDown()) {
-				float next;
-				if (!repeatTimes.TryGetValue(hk, out next) || Time.realtimeSinceStartup >= next) {
-					repeatTimes[hk] = Time.realtimeSinceStartup + hk.RepeatTime;
+			if (hk.TestKeyDown() && GUIUtility.keyboardControl == 0) {
+				float left;
+				if (repeatTimes.TryGetValue(hk, out left))
+					left -= Time.unscaledDeltaTime;
+				if (left <= 0.001f) {
+					left = hk.RepeatTime;
 					SendHotKey(hk.Command, true);
 				}
+				repeatTimes[hk] = left;
 			}
 			else if (repeatTimes.Remove(hk)) {
 				SendHotKey(hk.Command, false);
@@ -180,7 +183,7 @@ public class InputManager : MonoBehaviour {
 
 	void OnGUI() {
 		Event e = Event.current;
-		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None)
+		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None || GUIUtility.keyboardControl != 0)
 			return;
 		EventModifiers mods = e.modifiers & (EventModifiers.Control | EventModifiers.Alt | EventModifiers.Shift);
 		HotKey hk = HotKey.HotKeys.Find(h => !h.NotifyOnKeyDown && h.TestMatches(e.keyCode, mods));

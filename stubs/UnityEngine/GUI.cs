@@ -1,7 +1,8 @@
 // Stand-in for the game engine's UnityEngine assembly: the immediate-mode GUI (GUI, GUILayout, styles,
 // skins, Event). Nothing is drawn; controls answer the frame's input event (a button is clicked when
-// the mouse goes up inside it, a text field pressed takes the typed keys), with groups, scroll views
-// and windows offsetting and clipping their contents. The repaint pass lists what it would draw (GUI.drawn).
+// the mouse goes up inside it, a text field pressed takes the typed keys, a slider pressed takes the
+// value at that point), with groups, scroll views and windows offsetting and clipping their contents
+// and making the event's mouse position local to them. The repaint pass lists what it would draw (GUI.drawn).
 using System;
 using System.Collections.Generic;
 
@@ -40,6 +41,8 @@ namespace UnityEngine
 	{
 		static int s_lastId;
 		public static int GetControlID(int hint, FocusType focus) { return ++s_lastId; }
+		/// <summary>The text field that takes the typed keys (0: none); a field that is no longer drawn loses them.</summary>
+		public static int keyboardControl { get { return GUI.s_keyboardFocus < 0 ? 0 : GUI.s_keyboardFocus; } }
 	}
 
 	/// <summary>The look of one state of a control.</summary>
@@ -145,7 +148,11 @@ namespace UnityEngine
 		static Vector2 s_offset;
 		/// <summary>The visible part (screen coordinates) of the current group, scroll view or window.</summary>
 		static Rect s_clip = s_screen;
-		static int s_controlCount, s_keyboardFocus = -1;
+		/// <summary>The event's mouse position on the screen; inside a group, scroll view or window, Event.mousePosition is local to it.</summary>
+		static Vector2 s_mouse;
+		static int s_controlCount;
+		internal static int s_keyboardFocus = -1;
+		static bool s_focusDrawn;
 
 		public static GUISkin skin { get; set; } = new GUISkin();
 		public static Color color { get; set; } = Color.white;
@@ -162,11 +169,15 @@ namespace UnityEngine
 			s_offsets.Clear();
 			s_offset = Vector2.zero;
 			s_clip = s_screen;
+			s_mouse = Event.current.mousePosition;
 		}
 
 		/// <summary>Called after the frame's last pass: its repaint list becomes <see cref="drawn"/>.</summary>
 		internal static void EndFrame()
 		{
+			if (!s_focusDrawn)
+				s_keyboardFocus = -1;
+			s_focusDrawn = false;
 			drawn = s_drawing;
 			s_drawing = new List<DrawnControl>();
 		}
@@ -182,7 +193,7 @@ namespace UnityEngine
 
 		static bool Inside(Rect position, Event e)
 		{
-			return s_clip.Contains(e.mousePosition) && new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height).Contains(e.mousePosition);
+			return s_clip.Contains(s_mouse) && position.Contains(e.mousePosition);
 		}
 
 		/// <summary>True when this frame's mouse-up lies in the rectangle; the event is then used.</summary>
@@ -202,6 +213,8 @@ namespace UnityEngine
 			Event e = Event.current;
 			if (e == null || !enabled)
 				return text;
+			if (e.type == EventType.Repaint && s_keyboardFocus == id)
+				s_focusDrawn = true;
 			if (e.type == EventType.MouseDown)
 			{
 				if (Inside(position, e))
@@ -235,6 +248,7 @@ namespace UnityEngine
 			float x = Mathf.Max(s_clip.x, area.x + s_offset.x), y = Mathf.Max(s_clip.y, area.y + s_offset.y);
 			s_clip = new Rect(x, y, Mathf.Max(0f, Mathf.Min(s_clip.xMax, area.xMax + s_offset.x) - x), Mathf.Max(0f, Mathf.Min(s_clip.yMax, area.yMax + s_offset.y) - y));
 			s_offset += delta;
+			Event.current.mousePosition = s_mouse - s_offset;
 		}
 		static void Pop()
 		{
@@ -242,6 +256,7 @@ namespace UnityEngine
 			{
 				s_offset = s_offsets.Peek().Key;
 				s_clip = s_offsets.Pop().Value;
+				Event.current.mousePosition = s_mouse - s_offset;
 			}
 		}
 
@@ -270,7 +285,17 @@ namespace UnityEngine
 		public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text); }
 		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return TextField(position, text, maxLength); }
 		public static string TextArea(Rect position, string text) { return Draw("TextArea", position, text, Edit(position, text, 0)); }
-		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return Draw("VerticalSlider", position, value.ToString(), value); }
+		/// <summary>A press on the slider sets the value at that height: topValue at the top, bottomValue at the bottom.</summary>
+		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
+		{
+			Event e = Event.current;
+			if (e != null && e.type == EventType.MouseDown && enabled && Inside(position, e))
+			{
+				value = Mathf.Lerp(topValue, bottomValue, (e.mousePosition.y - position.y) / position.height);
+				e.Use();
+			}
+			return Draw("VerticalSlider", position, value.ToString(), value);
+		}
 		/// <summary>The clicked cell's index (cells fill rows of xCount), else the selected one.</summary>
 		public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style)
 		{
