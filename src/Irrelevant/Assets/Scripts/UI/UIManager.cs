@@ -91,6 +91,14 @@ namespace Irrelevant.Assets.Scripts.UI
                     SoundManager.Mute(!SoundManager.Muted);
                     return true;
 
+                case HotKey.HotKeyCommand.Pause:
+                    // A multiplayer game runs in step on every machine: only one that is played alone pauses.
+                    if (GameController.InGame && !GameController.IsMultiPlayer)
+                    {
+                        GameController.SetPaused(!GameController.IsPaused);
+                    }
+                    return true;
+
                 case HotKey.HotKeyCommand.ShowHelp:
                     HelpScreen.Open();
                     return true;
