@@ -42,6 +42,7 @@ static class Program
 		Add(uiObjects, "Irrelevant.Assets.Scripts.UI.FileBrowser");
 		AppController app = (AppController)Add(uiObjects, "AppController");
 
+		int fingerIndex = 0;
 		var lines = args.Length > 0 ? string.Join(" ", args).Split(';') : ReadLines(Console.In);
 		foreach (string raw in lines)
 		{
@@ -141,7 +142,10 @@ static class Program
 						Frames(1);
 					}
 					break;
-				// Fingers (finger 0, at the mouse position): on an object, or on nothing with no OBJECT.
+				// Fingers (finger 0, or the one 'finger N' names, at the mouse position): on an object, or on nothing with no OBJECT.
+				case "finger":
+					fingerIndex = int.Parse(arg);
+					break;
 				case "fingerdown":
 				case "fingerup":
 				case "tap":
@@ -149,13 +153,13 @@ static class Program
 					target = arg == "" ? null : Find(arg);
 					Vector2 finger = Input.mousePosition;
 					if (parts[0] == "fingerdown")
-						FingerGestures.ReportFingerDown(target, 0, finger);
+						FingerGestures.ReportFingerDown(target, fingerIndex, finger);
 					else if (parts[0] == "fingerup")
-						FingerGestures.ReportFingerUp(target, 0, finger, 0.1f);
+						FingerGestures.ReportFingerUp(target, fingerIndex, finger, 0.1f);
 					else if (parts[0] == "tap")
-						FingerGestures.ReportTap(target, 0, finger);
+						FingerGestures.ReportTap(target, fingerIndex, finger);
 					else
-						FingerGestures.ReportLongPress(target, 0, finger);
+						FingerGestures.ReportLongPress(target, fingerIndex, finger);
 					Frames(1);
 					break;
 				case "print":

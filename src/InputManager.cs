@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 
@@ -9,6 +10,8 @@ using UnityEngine;
 /// hot-key consumers are asked in priority order (highest first, the latest of equal priority
 /// first) until one consumes the key. Taps on a registered Unity GUI area, or while input is
 /// blocked, reach no tap consumer. The component is added to a scene object on first use.
+/// Fingers come from the gesture kit's global events: a finger tap is a tap of button -1; when the
+/// last finger lifts, one finger that moved drags the view, and two pinch it.
 /// </summary>
 public class InputManager : MonoBehaviour {
 	public interface IHotKeyConsumer {
@@ -29,6 +32,8 @@ public class InputManager : MonoBehaviour {
 	static readonly List<IHotKeyConsumer> modalKeyHandlers = new List<IHotKeyConsumer>();
 	static readonly List<KeyValuePair<object, Rect>> guiAreas = new List<KeyValuePair<object, Rect>>();
 	static readonly Dictionary<HotKey, float> repeatTimes = new Dictionary<HotKey, float>();
+	static readonly Dictionary<int, Vector2> fingerStarts = new Dictionary<int, Vector2>();
+	static readonly Dictionary<int, Vector2> fingerEnds = new Dictionary<int, Vector2>();
 	static InputManager instance;
 
 	public static bool InputBlocked { get; private set; }
@@ -150,6 +155,51 @@ public class InputManager : MonoBehaviour {
 				return true;
 		}
 		return false;
+	}
+
+	void OnEnable() {
+		FingerGestures.OnFingerDown += FingerDown;
+		FingerGestures.OnFingerUp += FingerUp;
+		FingerGestures.OnFingerTap += FingerTap;
+	}
+
+	void OnDisable() {
+		FingerGestures.OnFingerDown -= FingerDown;
+		FingerGestures.OnFingerUp -= FingerUp;
+		FingerGestures.OnFingerTap -= FingerTap;
+	}
+
+	void FingerTap(int fingerIndex, Vector2 fingerPos) {
+		IsTouchControlled = true;
+		SendTap(1, -1, fingerPos);
+	}
+
+	void FingerDown(int fingerIndex, Vector2 fingerPos) {
+		IsTouchControlled = true;
+		fingerStarts[fingerIndex] = fingerPos;
+	}
+
+	/// <summary>
+	/// Once every finger that went down has lifted: one that moved drags the ground under it along,
+	/// two zoom the view by the change of their distance (apart: nearer).
+	/// </summary>
+	void FingerUp(int fingerIndex, Vector2 fingerPos, float timeHeldDown) {
+		if (!fingerStarts.ContainsKey(fingerIndex))
+			return;
+		fingerEnds[fingerIndex] = fingerPos;
+		if (fingerEnds.Count < fingerStarts.Count)
+			return;
+		List<Vector2> starts = new List<Vector2>(fingerStarts.Values), ends = new List<Vector2>(fingerStarts.Keys.Count);
+		foreach (int finger in fingerStarts.Keys)
+			ends.Add(fingerEnds[finger]);
+		fingerStarts.Clear();
+		fingerEnds.Clear();
+		if (InputBlocked || CameraController.Instance == null || IsOverUnityGUI(starts[0]))
+			return;
+		if (starts.Count == 1 && ends[0] != starts[0])
+			CameraController.Instance.Drag(starts[0], ends[0]);
+		else if (starts.Count == 2 && starts[0] != starts[1])
+			CameraController.Instance.Pinch((starts[0] + starts[1]) / 2f, Vector2.Distance(ends[0], ends[1]) / Vector2.Distance(starts[0], starts[1]));
 	}
 
 	void Update() {

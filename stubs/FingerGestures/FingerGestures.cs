@@ -1,6 +1,7 @@
 // Stand-in for the FingerGestures touch-gesture kit: the toolbox base class (TBComponent) and the
-// global finger events, with host calls that report a finger down, up, tap or long press. No
-// gesture is recognised from raw input here: the host says which gesture happened on which object.
+// global finger events (down, up, tap), with host calls that report a finger down, up, tap or long
+// press. No gesture is recognised from raw input here: the host says which gesture happened on which
+// object.
 using System.Reflection;
 using UnityEngine;
 
@@ -45,9 +46,17 @@ public abstract class TBComponent : MonoBehaviour
 public static class FingerGestures
 {
 	public delegate void FingerDownEventHandler(int fingerIndex, Vector2 fingerPos);
+	public delegate void FingerUpEventHandler(int fingerIndex, Vector2 fingerPos, float timeHeldDown);
+	public delegate void FingerTapEventHandler(int fingerIndex, Vector2 fingerPos);
 
 	/// <summary>Fired on every finger (or mouse button) press, wherever it lands.</summary>
 	public static event FingerDownEventHandler OnFingerDown;
+
+	/// <summary>Fired on every finger release, wherever it is.</summary>
+	public static event FingerUpEventHandler OnFingerUp;
+
+	/// <summary>Fired on every tap, wherever it lands.</summary>
+	public static event FingerTapEventHandler OnFingerTap;
 
 	/// <summary>Host call: a finger went down at fingerPos, over target (null when over nothing).</summary>
 	public static void ReportFingerDown(GameObject target, int fingerIndex, Vector2 fingerPos)
@@ -60,12 +69,16 @@ public static class FingerGestures
 	/// <summary>Host call: a finger that was held down for timeHeldDown seconds went up over target.</summary>
 	public static void ReportFingerUp(GameObject target, int fingerIndex, Vector2 fingerPos, float timeHeldDown)
 	{
+		if (OnFingerUp != null)
+			OnFingerUp(fingerIndex, fingerPos, timeHeldDown);
 		Raise(target, "RaiseFingerUp", fingerIndex, fingerPos, timeHeldDown);
 	}
 
 	/// <summary>Host call: a tap on target.</summary>
 	public static void ReportTap(GameObject target, int fingerIndex, Vector2 fingerPos)
 	{
+		if (OnFingerTap != null)
+			OnFingerTap(fingerIndex, fingerPos);
 		Raise(target, "RaiseTap", fingerIndex, fingerPos);
 	}
 

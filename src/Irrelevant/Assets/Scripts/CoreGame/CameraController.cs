@@ -8,7 +8,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
     /// Moves the main camera over the map. It sits on the main camera's object and looks down at
     /// a point of the map from a fixed pitch; LookAt and its kin choose the point, the compass
     /// direction the camera faces and how far back it stands. A move that is not instant glides
-    /// there over MoveTime seconds.
+    /// there over MoveTime seconds. The camera keys move it step by step; a finger drag pans it and
+    /// a pinch zooms it (InputManager hands them on).
     /// </summary>
     public class CameraController : MonoBehaviour, InputManager.IHotKeyConsumer
     {
@@ -78,6 +79,38 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             }
             Move(transform.position + move, transform.rotation, true);
             return true;
+        }
+
+        /// <summary>
+        /// A finger dragged from one screen point to another: the ground under the first comes
+        /// under the second.
+        /// </summary>
+        public void Drag(Vector2 from, Vector2 to)
+        {
+            Vector3 a, b;
+            if (Ground(from, out a) && Ground(to, out b))
+                Move(transform.position + a - b, transform.rotation, true);
+        }
+
+        /// <summary>
+        /// Two fingers around a screen point moved factor times as far apart: the view nears the
+        /// ground there by as much (a factor below 1 backs away).
+        /// </summary>
+        public void Pinch(Vector2 centre, float factor)
+        {
+            Vector3 point;
+            if (factor > 0f && Ground(centre, out point))
+                Move(point + (transform.position - point) / factor, transform.rotation, true);
+        }
+
+        /// <summary>The point at sea level under a screen point, if the view reaches it.</summary>
+        private bool Ground(Vector2 screenPos, out Vector3 point)
+        {
+            Ray ray = camera.ScreenPointToRay(screenPos);
+            float enter;
+            bool hit = new Plane(Vector3.up, new Vector3(0f, HeightMapManager.SeaLevel, 0f)).Raycast(ray, out enter);
+            point = ray.GetPoint(enter);
+            return hit;
         }
 
         private void Update()
