@@ -170,12 +170,10 @@ public class InputManager : MonoBehaviour {
 	}
 
 	void FingerTap(int fingerIndex, Vector2 fingerPos) {
-		IsTouchControlled = true;
 		SendTap(1, -1, fingerPos);
 	}
 
 	void FingerDown(int fingerIndex, Vector2 fingerPos) {
-		IsTouchControlled = true;
 		fingerStarts[fingerIndex] = fingerPos;
 	}
 

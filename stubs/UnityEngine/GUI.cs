@@ -126,12 +126,13 @@ namespace UnityEngine
 		public string tooltip { get; set; } = "";
 	}
 
-	/// <summary>A control drawn in the last repaint pass: its kind, text and place on the screen (origin top left).</summary>
+	/// <summary>A control drawn in the last repaint pass: its kind, text, place on the screen (origin top left) and colour (GUI.color, or its style's text colour where that is not black).</summary>
 	public struct DrawnControl
 	{
 		public string kind, text;
 		public Rect position;
-		public override string ToString() { return kind + " \"" + text + "\" at " + position.x + "," + position.y + " " + position.width + "x" + position.height; }
+		public Color color;
+		public override string ToString() { return kind + " \"" + text + "\" at " + position.x + "," + position.y + " " + position.width + "x" + position.height + (color == Color.white ? "" : " in " + color); }
 	}
 
 	/// <summary>Immediate-mode controls.</summary>
@@ -183,11 +184,12 @@ namespace UnityEngine
 		}
 
 		/// <summary>Lists a control in the repaint pass; passes through value.</summary>
-		static T Draw<T>(string kind, Rect position, string text, T value)
+		static T Draw<T>(string kind, Rect position, string text, T value, GUIStyle style = null)
 		{
 			Rect onScreen = new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height);
+			Color shown = style != null && style.normal.textColor != Color.black ? style.normal.textColor : color;
 			if (Event.current != null && Event.current.type == EventType.Repaint && onScreen.Overlaps(s_clip))
-				s_drawing.Add(new DrawnControl { kind = kind, text = text ?? "", position = onScreen });
+				s_drawing.Add(new DrawnControl { kind = kind, text = text ?? "", position = onScreen, color = shown });
 			return value;
 		}
 
@@ -272,7 +274,7 @@ namespace UnityEngine
 		public static void Box(Rect position, Texture image, GUIStyle style) { }
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static bool Button(Rect position, string text) { return Draw("Button", position, text, Clicked(position)); }
-		public static bool Button(Rect position, string text, GUIStyle style) { return Button(position, text); }
+		public static bool Button(Rect position, string text, GUIStyle style) { return Draw("Button", position, text, Clicked(position), style); }
 		public static bool Button(Rect position, Texture image) { return Button(position, ""); }
 		public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, ""); }
 		public static bool Button(Rect position, GUIContent content) { return Button(position, content.text); }
@@ -367,7 +369,7 @@ namespace UnityEngine
 		{
 			float height = (style ?? GUI.skin.button).CalcHeight(new GUIContent(text), s_width);
 			s_y += height;
-			return GUI.Button(new Rect(0f, s_y - height, s_width, height), text);
+			return GUI.Button(new Rect(0f, s_y - height, s_width, height), text, style);
 		}
 	}
 }
