@@ -24,7 +24,6 @@ static class Program
 		camera.AddComponent<Camera>();
 		Add(camera, "Irrelevant.Assets.Scripts.CoreGame.CameraController");
 		GameObject terrainCamera = new GameObject("Terrain Camera"); // shows the main camera's picture through its render texture
-		terrainCamera.transform.parent = camera.transform;
 		Add(terrainCamera, "TerrainCamera");
 		terrainCamera.AddComponent<Camera>();
 		new GameObject("Directional light").AddComponent<Light>();

@@ -58,10 +58,8 @@ public class TerrainCamera : MonoBehaviour
 	
 	private void EnableRenderToTexture(bool _enable)
 	{
-		// set the target texture for the main camera to render to (none while it is off with the
-		// map display, whose switch turns this child of it off too)
-		if (Camera.main != null)
-			Camera.main.targetTexture = (_enable ? m_targetTexture : null);
+		// set the target texture for the main camera to render to
+		Camera.main.targetTexture = (_enable ? m_targetTexture : null);
 		
 		// disable this camera unless it is actively rendering into a texture
 		camera.enabled = _enable;

@@ -83,14 +83,15 @@ namespace UnityEngine
 			Input.EndFrame();
 		}
 
-		/// <summary>Sends OnApplicationQuit to every script, saves PlayerPrefs, then destroys every object (OnDisable, OnDestroy).</summary>
+		/// <summary>Sends OnApplicationQuit to every script, saves PlayerPrefs, then destroys every object, the newest first (OnDisable, OnDestroy).</summary>
 		public static void Quit()
 		{
 			CallAll(Scripts(), "OnApplicationQuit");
 			PlayerPrefs.Save();
-			foreach (GameObject go in GameObject.s_live.ToArray())
-				if (go.transform.parent == null)
-					go.DestroyNow();
+			GameObject[] live = GameObject.s_live.ToArray();
+			for (int i = live.Length - 1; i >= 0; i--)
+				if (live[i].transform.parent == null)
+					live[i].DestroyNow();
 			s_coroutines.Clear();
 			s_invokes.Clear();
 			s_destroys.Clear();

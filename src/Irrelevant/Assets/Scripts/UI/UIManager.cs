@@ -92,11 +92,7 @@ namespace Irrelevant.Assets.Scripts.UI
                     return true;
 
                 case HotKey.HotKeyCommand.Pause:
-                    // A multiplayer game runs in step on every machine: only one that is played alone pauses.
-                    if (GameController.InGame && !GameController.IsMultiPlayer)
-                    {
-                        GameController.SetPaused(!GameController.IsPaused);
-                    }
+                    GameController.SetPaused(!GameController.IsPaused);
                     return true;
 
                 case HotKey.HotKeyCommand.ShowHelp:
