@@ -10,17 +10,18 @@ namespace Irrelevant.Assets.Scripts.UI
     {
         public GUISkin guiSkin;
 
-        private string saveName = string.Empty;
+        // null until the open dialog has been drawn once: then the caller's default name fills the field, and only then
+        private string saveName;
 
         void OnGUI()
         {
             if (!FileSelectionPanel.IsOpen)
             {
-                saveName = string.Empty;
+                saveName = null;
                 return;
             }
-            if (FileSelectionPanel.ForSave && saveName.Length == 0 && FileSelectionPanel.DefaultName != null)
-                saveName = FileSelectionPanel.DefaultName;
+            if (saveName == null)
+                saveName = FileSelectionPanel.DefaultName ?? string.Empty;
 
             float y = 40;
             GUI.Box(new Rect(20, 20, 400, 440), string.Empty);

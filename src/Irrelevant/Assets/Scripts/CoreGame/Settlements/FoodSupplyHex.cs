@@ -22,6 +22,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		public int LabourAllocated { get; private set; }
 		public int FlocksAllocated { get; set; }
 
+		/// <summary>For a saved game: its fields are read back, and the map may not be loaded yet.</summary>
+		private FoodSupplyHex()
+		{
+		}
+
 		public FoodSupplyHex(SPos pos)
 		{
 			Pos = pos;

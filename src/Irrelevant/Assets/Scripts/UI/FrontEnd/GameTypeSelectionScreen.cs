@@ -405,7 +405,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd {
                 return;
             }
 
-            string filePath = Path.Combine(PathConfigManager.SaveGameFolder, fileName);
+            string filePath = Path.Combine(PathConfigManager.LANSaveGameFolder, fileName);
 
             LoadingTransitionPanel.LoadGame(filePath, true);
         }
