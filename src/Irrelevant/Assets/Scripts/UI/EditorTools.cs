@@ -6,7 +6,7 @@ namespace Irrelevant.Assets.Scripts.UI
 {
     /// <summary>
     /// The map editor's brushes: set the climate or the terrain of every square within a radius
-    /// of a centre (a square of side 2 * radius + 1). Each edit returns the action that undoes
+    /// of a centre (a square of side 2 * radius - 1, as the editor's brush preview shows it). Each edit returns the action that undoes
     /// it; undoing returns the action that redoes it.
     /// </summary>
     internal class EditorTools
@@ -58,8 +58,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private IEnumerable<SPos> Area(SPos center, int radius)
         {
-            for (int y = center.Y - radius; y <= center.Y + radius; ++y)
-                for (int x = center.X - radius; x <= center.X + radius; ++x)
+            for (int y = center.Y - radius + 1; y < center.Y + radius; ++y)
+                for (int x = center.X - radius + 1; x < center.X + radius; ++x)
                     if (map.OnMap(x, y))
                         yield return new SPos(x, y);
         }
