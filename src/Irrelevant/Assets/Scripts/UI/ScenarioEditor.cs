@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Irrelevant.Assets.Scripts.BackendService;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
@@ -11,7 +13,9 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.Editors;
+using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using UnityEngine;
+using Cydato;
 
 namespace Irrelevant.Assets.Scripts.UI
 {
@@ -19,9 +23,10 @@ namespace Irrelevant.Assets.Scripts.UI
     /// The scenario editor: a scenario opened on a map (new) or loaded (existing), whose
     /// factions, settlements, armies and resources are placed on the map. The faction chosen in
     /// the selector is the current player; the diplomacy and faction-details dialogs are drawn
-    /// over the map while open. Changes are noted until the scenario is saved.
+    /// over the map while open. A tap on the map places for that faction what the mode tab places.
+    /// Changes are noted until the scenario is saved; exiting with changes unsaved asks first.
     /// </summary>
-    internal class ScenarioEditor : EditorBase
+    internal class ScenarioEditor : EditorBase, InputManager.ITapEventConsumer
     {
         public enum EditMode
         {
@@ -41,6 +46,7 @@ namespace Irrelevant.Assets.Scripts.UI
         private static Dialog openDialog;
         private static GUIStyle styleOutlinedBox;
         private static GUIStyle styleNoBackgroundIcon;
+        private List<Pair<string, Action>> fileMenuItems;
 
         public static EditMode Mode { get; private set; }
         public static bool DataChanged { get; private set; }
@@ -98,7 +104,8 @@ namespace Irrelevant.Assets.Scripts.UI
             SMap.SetCurrent(map);
 
             Scenario scen = new Scenario(Path.GetFileNameWithoutExtension(mapFileName));
-            scen.MapFileName = Path.GetFileNameWithoutExtension(mapFileName);
+            // a built-in map is named as a resource, a user's map by its file (beside the scenario)
+            scen.MapFileName = mapFolder.StartsWith("@") ? Path.GetFileNameWithoutExtension(mapFileName) : mapFileName;
             Scenario.MakeCurrent(scen, null);
 
             GameController.ResetForEditor();
@@ -126,17 +133,26 @@ namespace Irrelevant.Assets.Scripts.UI
         private static void Open()
         {
             if (instance == null)
+            {
                 instance = GetEditorObject().AddComponent<ScenarioEditor>();
+                instance.fileMenuItems = new List<Pair<string, Action>> {
+                    new Pair<string, Action>(TextManager.Translate("Save Scenario"), instance.Save),
+                    new Pair<string, Action>(TextManager.Translate("Exit Editor"), instance.CloseWithSavedCheck),
+                };
+                instance.uiAreas.Add(new Rect(10, 10, menuButtonWidth + 10, 30 * instance.fileMenuItems.Count + 27));
+            }
             instance.enabled = true;
+            instance.Reset();
+            InputManager.RegisterUnityGUIArea(instance, instance.uiAreas[0]);
+            InputManager.RegisterForTapEvents(instance, 30);
             EnterEditor();
             CentreCameraToMap();
             Active = true;
             DataChanged = false;
             openDialog = Dialog.None;
             Mode = EditMode.Settlement;
+            // showing it gives each player an icon
             SEFactionSelector.Show(true);
-            foreach (Player p in Player.Players)
-                SEFactionSelector.AddFaction(p);
             if (Player.Players.Count > 0)
                 OnSelectedFactionChanged(Player.Players[0]);
             UIManager.MapDisplayEnabled = true;
@@ -150,7 +166,78 @@ namespace Irrelevant.Assets.Scripts.UI
             SEFactionSelector.Show(false);
             if (instance != null)
                 instance.enabled = false;
+            InputManager.UnregisterAll(instance);
             ExitEditor();
+            MainMenu.Open();
+        }
+
+        private void CloseWithSavedCheck()
+        {
+            if (DataChanged)
+                GUIHelper.YesNoConfirmationBox(TextManager.Translate("UI ME Unsaved Warning"), ok => { if (ok) Close(); });
+            else
+                Close();
+        }
+
+        private void Save()
+        {
+            dialogOpen = true;
+            FileSelectionPanel.OpenForSave(PathConfigManager.DefaultScenarioFolder, "xml", SaveCallback, Scenario.Current.ID);
+        }
+
+        private void SaveCallback(string fileName, string folderName)
+        {
+            dialogOpen = false;
+            skipNextInput = true;
+            if (fileName != null && Scenario.Current.Save(Path.Combine(folderName, fileName)))
+                DataChanged = false;
+        }
+
+        /// <summary>
+        /// For the selected faction: a town where it may found one, a unit of its first combat land type (joining
+        /// its army there), or the first resource that the square's terrain may hold.
+        /// </summary>
+        bool InputManager.ITapEventConsumer.OnTap(int numDown, int button, Vector2 fingerPos)
+        {
+            if (numDown != 1 || (button != 0 && button != -1) || dialogOpen || openDialog != Dialog.None)
+                return false;
+            if (skipNextInput)
+            {
+                skipNextInput = false;
+                return true;
+            }
+            Player owner = GameController.CurrentPlayer;
+            SPos square = UIHelper.FindSelectedSquare(fingerPos);
+            if (owner == null || !SMap.Current.OnMap(square))
+                return false;
+            if (Mode == EditMode.Settlement && SettlementHelper.CanFoundSettlement(owner, square))
+            {
+                Settlement set = new Faction.FacSettlement { Hex = square, Population = 20 }.Create(owner);
+                if (owner.Capital == null)
+                    owner.ChangeCapital(set);
+                SettlementHelper.CreateAvatarIfVisible(set);
+                Scenario.Current.AddSettlement(owner, square, set);
+                NoteDataChanged();
+            }
+            else if (Mode == EditMode.Army)
+            {
+                UnitType ut = UnitType.Types.Values.FirstOrDefault(t => !t.NonCombat && !t.IsNaval && GameHelper.EraAndUnitSetSuitable(t, owner));
+                if (ut != null)
+                    AddUnit(owner, null, ut, square);
+            }
+            else if (Mode == EditMode.Resource && MapResourceInstance.GetResourceInHex(square) == null)
+            {
+                string terrain = SMap.Current.GetBaseTerrain(square).ID;
+                MapResource mr = MapResource.Resources.Find(r => r.Placements.Exists(pd => pd.TerrainName == terrain));
+                if (mr != null)
+                {
+                    MapResourceInstance.Add(square, mr);
+                    Scenario.Current.AddMapResource(mr, square);
+                    UIHelper.ShowSpriteMarkersForResources();
+                    NoteDataChanged();
+                }
+            }
+            return true;
         }
 
         public static void NoteDataChanged()
@@ -276,8 +363,15 @@ namespace Irrelevant.Assets.Scripts.UI
 
         void OnGUI()
         {
-            if (!Active || openDialog == Dialog.None)
+            if (!Active || UIManager.CurrentScreen != UIManager.Screen.ScenarioEditor)
                 return;
+            GUIHelper.OnGUI();
+            if (openDialog == Dialog.None)
+            {
+                if (!dialogOpen)
+                    DoMenu(0, TextManager.Translate("File Actions"), fileMenuItems);
+                return;
+            }
             Rect area = new Rect(Screen.width / 2 - 300, Screen.height / 2 - 250, 600, 500);
             bool done = openDialog == Dialog.Diplomacy ? SEDiplomacyPanel.Display(area) : CharacterEditorPanel.Display(area);
             if (done)
