@@ -269,6 +269,8 @@ namespace Irrelevant.Assets.Scripts.UI
             Player player = Scenario.CreatePlayerForFaction(new Faction(baseFaction, baseFaction.ID));
             player.SetActive();
             player.InitAferAllPlayersCreated();
+            // the players before it size their relations to the new count
+            GameWorldController.OnNumberOFPlayersChanged();
             Scenario.Current.AddFaction(player);
             SEFactionSelector.AddFaction(player);
             OnSelectedFactionChanged(player);
