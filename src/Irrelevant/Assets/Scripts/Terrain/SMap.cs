@@ -340,6 +340,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
 				WrapH = WrapV = false;
 	            Name = helper.Name;
+	            WorkshopID = helper.WorkshopID;
 	            terrainData = helper.terrainData;
 	            RemapTerrain(helper);
 
@@ -988,10 +989,14 @@ namespace Irrelevant.Assets.Scripts.Terrain
 		    public List<string> TerrainBaseTypesIDs=new List<string>(TerrainType.AllTypes.Count);
 		    public List<string> ClimateTypes=new List<string>(ClimateType.Types.Count);
 		    public ushort[,] terrainData;
+			// maps saved before it was kept have none
+			[System.Runtime.Serialization.OptionalField]
+			public ulong WorkshopID;
 
             public MapSaveHelper(SMap m)
             {
                 terrainData = m.terrainData;
+                WorkshopID = m.WorkshopID;
                 Width = m.Width;
                 Height = m.Height;
                 Name = m.Name;
