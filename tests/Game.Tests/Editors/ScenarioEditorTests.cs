@@ -92,7 +92,7 @@ namespace Game.Tests.Editors
 
 				// End Turn, and yes to what it asks (no research, armies without orders)
 				scene.Click("Image Button EndTurn");
-				for (int i = 0; i < 6000 && GameController.CurrentTurn == 1; i++)
+				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn); i++)
 				{
 					if (GameObject.Find("Image Button PaperTick") != null)
 						scene.Click("Image Button PaperTick");

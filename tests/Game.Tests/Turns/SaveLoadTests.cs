@@ -1,48 +1,102 @@
 using System;
 using System.IO;
 using System.Linq;
+using Game.Tests.Editors;
+using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
-using Irrelevant.Assets.Scripts.CoreGame.Players;
-using Irrelevant.Assets.Scripts.CoreGame.Rules;
-using Irrelevant.Assets.Scripts.CoreGame.Serialization;
-using Irrelevant.Assets.Scripts.CoreTypes;
-using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests.Turns
 {
 	/// <summary>
-	/// A custom game begun through the screens, saved to a file by the game's own save code and read back.
+	/// A custom game begun through the screens, saved from the pause menu, and loaded after a restart from the main
+	/// menu's Load Game and Continue; a file that is not a save is refused.
 	/// </summary>
 	[Collection("Game world")]
-	public class SaveLoadTests : IDisposable
+	public class SaveLoadTests
 	{
-		GameScene scene;
-		readonly string folder = Path.Combine(Path.GetTempPath(), "saveload-" + Guid.NewGuid().ToString("N"));
-
-		public void Dispose()
+		/// <summary>The turn, the money and where every army stands.</summary>
+		static string GameState()
 		{
-			scene?.Dispose();
-			if (Directory.Exists(folder))
-				Directory.Delete(folder, true);
+			return GameController.CurrentTurn + " " + GameController.CurrentPlayer.Money + " "
+				+ string.Join(",", UnitStack.Stacks.Select(st => st.Player.Faction.ID + st.LastMapPos));
+		}
+
+		/// <summary>Restarts in the main menu, opens the file panel with Load Game and clicks the file's row.</summary>
+		static GameScene LoadAfterRestart(string fileName)
+		{
+			GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Load");
+			int row = FileSelectionPanel.Sections[0].FileNames.IndexOf(fileName);
+			Assert.True(row >= 0);
+			EditorApp.ClickGUI(scene, 100, 62 + 22 * row + 10);
+			scene.Frames(120);
+			return scene;
 		}
 
 		[Fact]
-		public void ASavedGameLoadsBackToTheSameTurnAndPlayers()
+		public void AGameSavedOnTurnTwoLoadsAfterARestartAndContinueLoadsTheAutosave()
 		{
-			scene = GameScene.BeginCustomGame();
+			string saved, file;
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Click("Image Button EndTurn");
+				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn); i++)
+				{
+					if (GameObject.Find("Image Button PaperTick") != null)
+						scene.Click("Image Button PaperTick");
+					scene.Frames(1);
+				}
+				scene.Frames(60);
+				saved = GameState();
 
-			Directory.CreateDirectory(folder);
-			string file = Path.Combine(folder, "test.oesave");
-			string[] factions = Player.Players.Select(p => p.Faction.ID).ToArray();
-			Assert.True(SaveHelper.SaveGame(file));
-			SavedGame loaded = SaveHelper.LoadGame(file);
+				// Escape, Save, OK on the name the file panel offers
+				scene.Key(KeyCode.Escape);
+				scene.Click("Image Button Save");
+				file = FileSelectionPanel.DefaultName + ".oesave";
+				EditorApp.ClickGUI(scene, 365, 410);
+			}
+			string path = Path.Combine(PathConfigManager.SaveGameFolder, file);
+			try
+			{
+				using (GameScene scene = LoadAfterRestart(file))
+				{
+					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+					Assert.Equal(saved, GameState());
+				}
+				using (GameScene scene = GameScene.Start(frontEnd: true))
+				{
+					scene.Click("Image Button Continue");
+					scene.Frames(120);
+					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+					Assert.Equal(saved, GameState());
+				}
+			}
+			finally
+			{
+				File.Delete(path);
+			}
+		}
 
-			Assert.NotNull(loaded);
-			Assert.Equal(GameController.CurrentTurn, loaded.CurrentTurn);
-			Assert.True(loaded.LoadGameState());
-			Assert.Equal(factions, Player.Players.Select(p => p.Faction.ID));
+		[Fact]
+		public void AFileThatIsNotASaveIsRefused()
+		{
+			using (GameScene.Start(frontEnd: true)) { }
+			string path = Path.Combine(PathConfigManager.SaveGameFolder, "Notes.oesave");
+			File.WriteAllText(path, "notes");
+			try
+			{
+				using GameScene scene = LoadAfterRestart("Notes.oesave");
+				Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
+				Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.NextScreen);
+			}
+			finally
+			{
+				File.Delete(path);
+			}
 		}
 	}
 }

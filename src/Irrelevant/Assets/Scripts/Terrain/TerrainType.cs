@@ -23,9 +23,9 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
         /// <summary>
         /// One way that a settlement can change a terrain (a farm, a clearing, a road), read from
-        /// an Improvement element of the terrain.
+        /// an Improvement element of the terrain. A save refers to it by its ID.
         /// </summary>
-        public class ImprovementPotential
+        public class ImprovementPotential : SerializeByID
         {
             /// <summary>
             /// Every improvement that was read; Index is the place in this list, which orders send.
@@ -37,7 +37,6 @@ namespace Irrelevant.Assets.Scripts.Terrain
             /// </summary>
             public static ImprovementPotential RoadImprovement;
 
-            public string ID;
             public int Index;
             public TerrainImprovement.Type ImprovementType;
             public float Labour = 4;
@@ -50,6 +49,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 ImprovementType = type;
                 Index = ImprovementsList.Count;
                 ImprovementsList.Add(this);
+                SetSerializtionData(typeof(ImprovementPotential), "ImprovementPotential", x => ImprovementsList.Find(ip => ip.ID == x));
             }
 
             /// <summary>
