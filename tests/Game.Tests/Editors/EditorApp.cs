@@ -1,3 +1,4 @@
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 
@@ -5,7 +6,7 @@ namespace Game.Tests.Editors
 {
 	/// <summary>
 	/// What the editors' immediate-mode GUI needs beside the scene (GameScene): clicks as the engine sends
-	/// them, mouse down and up over frames, and frames until a screen change is through.
+	/// them, mouse down and up over frames (on the map, a tap), and frames until a screen change is through.
 	/// </summary>
 	static class EditorApp
 	{
@@ -24,6 +25,13 @@ namespace Game.Tests.Editors
 			scene.Frames(1);
 			EngineLoop.SetMouseButton(0, false);
 			scene.Frames(1);
+		}
+
+		/// <summary>Clicks the map at the centre of the square.</summary>
+		public static void ClickSquare(GameScene scene, SPos square)
+		{
+			Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(square));
+			ClickGUI(scene, screen.x, Screen.height - screen.y);
 		}
 	}
 }

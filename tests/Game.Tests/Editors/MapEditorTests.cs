@@ -18,33 +18,44 @@ namespace Game.Tests.Editors
 		[Fact]
 		public void APaintedTerrainIsSavedAndLoadsBack()
 		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			// Options on the main menu: Settings, Map Editor, Scenario Editor
-			scene.Click("Image Button Options");
-			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
-			scene.Click("Image Button2");
-			EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
-			Assert.Equal(UIManager.Screen.MapEditor, UIManager.CurrentScreen);
-			Assert.True(MapEditor.Active);
 			string path = null;
 			try
 			{
-				// the first terrain of the palette, at the left of the bottom strip
-				EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
-				SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
-				Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
-				Assert.True(InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y)));
-				TerrainType painted = SMap.Current.GetTerrain(centre);
-				Assert.NotEqual(TerrainType.OffMapTT, painted);
+				SPos centre, beside;
+				TerrainType painted;
+				using (GameScene scene = OpenFromTheOptions())
+				{
+					// the first terrain of the palette, at the left of the bottom strip; a brush of radius 1
+					EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+					centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+					beside = new SPos(centre.X + 1, centre.Y);
+					EditorApp.ClickSquare(scene, centre);
+					painted = SMap.Current.GetTerrain(centre);
+					Assert.NotEqual(TerrainType.OffMapTT, painted);
+					Assert.Equal(TerrainType.OffMapTT, SMap.Current.GetTerrain(beside));
 
-				// File Actions: Save Map, then the name in the file panel
-				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 30 + 12);
-				Assert.True(FileSelectionPanel.IsOpen);
-				FileSelectionPanel.Select("EditorTest");
-				path = Path.Combine(PathConfigManager.DefaultMapFolder, "EditorTest.bytes");
-				SMap loaded = new SMap(path);
-				Assert.Equal(painted, loaded.GetTerrain(centre));
-				Assert.Equal(TerrainType.OffMapTT, loaded.GetTerrain(new SPos(0, 0)));
+					// File Actions: Save Map, then a name typed in the file panel's emptied field, and OK
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 30 + 12);
+					Assert.True(FileSelectionPanel.IsOpen);
+					EditorApp.ClickGUI(scene, 100, 410);
+					foreach (char c in FileSelectionPanel.DefaultName)
+						scene.Key(KeyCode.Backspace);
+					foreach (char c in "editortest")
+						scene.Key((KeyCode)c);
+					path = Path.Combine(PathConfigManager.DefaultMapFolder, "editortest.bytes");
+					EditorApp.ClickGUI(scene, 365, 410);
+					Assert.True(File.Exists(path));
+				}
+
+				// after a restart: File Actions, Load Map, the map's row among the user's files
+				using (GameScene scene = OpenFromTheOptions())
+				{
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 60 + 12);
+					int rows = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("editortest.bytes");
+					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 2) + 10);
+					Assert.Equal(painted.ID, SMap.Current.GetTerrain(centre).ID);
+					Assert.Equal(TerrainType.OffMapTT, SMap.Current.GetTerrain(beside));
+				}
 			}
 			finally
 			{
@@ -53,16 +64,25 @@ namespace Game.Tests.Editors
 			}
 		}
 
+		/// <summary>Options on the main menu (Settings, Map Editor, Scenario Editor), then Map Editor.</summary>
+		static GameScene OpenFromTheOptions()
+		{
+			GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Options");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+			scene.Click("Image Button2");
+			EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
+			Assert.True(MapEditor.Active);
+			return scene;
+		}
+
 		[Fact]
 		public void UndoTakesBackAPaintAndRedoPutsItAgain()
 		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			MapEditor.OpenFromFrontEnd();
-			EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
+			using GameScene scene = OpenFromTheOptions();
 			EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
 			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
-			Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(centre));
-			InputManager.SendTap(1, 0, new Vector2(screen.x, screen.y));
+			EditorApp.ClickSquare(scene, centre);
 			TerrainType painted = SMap.Current.GetTerrain(centre);
 
 			// Undo and Redo stand right of the palette, which ends 240 px before the screen edge

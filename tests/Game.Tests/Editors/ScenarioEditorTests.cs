@@ -49,12 +49,6 @@ namespace Game.Tests.Editors
 			Assert.False(ScenarioEditor.DataChanged);
 		}
 
-		static void ClickSquare(GameScene scene, SPos square)
-		{
-			Vector3 screen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(square));
-			EditorApp.ClickGUI(scene, screen.x, Screen.height - screen.y);
-		}
-
 		[Fact]
 		public void TownsAndArmiesPlacedByClicksAreSavedAndTheScenarioIsPlayed()
 		{
@@ -67,9 +61,9 @@ namespace Game.Tests.Editors
 				{
 					scene.Click("Dummy FactionSymbol_MP", i + 1);
 					scene.Click("Tab_Cities");
-					ClickSquare(scene, towns[i]);
+					EditorApp.ClickSquare(scene, towns[i]);
 					scene.Click("Tab_Units");
-					ClickSquare(scene, armies[i]);
+					EditorApp.ClickSquare(scene, armies[i]);
 					Assert.Equal(Player.Players[i], Settlement.GetSettlementAt(towns[i]).Owner);
 					Assert.Equal(Player.Players[i], UnitStack.GetStackAt(armies[i]).Player);
 				}
