@@ -3,6 +3,7 @@ using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Steamworks;
 using UnityEngine;
 using Xunit;
 
@@ -10,7 +11,7 @@ namespace Game.Tests.Editors
 {
 	/// <summary>
 	/// The map editor as the options menu of the main menu opens it: a blank map, a palette to pick a terrain, taps
-	/// that paint it, and the file menu that saves the map for SMap to load.
+	/// that paint it, and the file menu that saves the map, loads it back and uploads it to the workshop.
 	/// </summary>
 	[Collection("Game world")]
 	public class MapEditorTests
@@ -61,6 +62,47 @@ namespace Game.Tests.Editors
 			{
 				if (path != null)
 					File.Delete(path);
+			}
+		}
+
+		[Fact]
+		public void AMapUploadedToTheWorkshopIsListedAndLoadsAfterARestart()
+		{
+			string items = SteamUGC.ContentFolder;
+			SteamUGC.ContentFolder = Path.Combine(Path.GetTempPath(), "workshop-" + Path.GetRandomFileName());
+			try
+			{
+				SPos centre;
+				string painted;
+				using (GameScene scene = OpenFromTheOptions())
+				{
+					EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+					centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+					EditorApp.ClickSquare(scene, centre);
+					painted = SMap.Current.GetTerrain(centre).ID;
+
+					// File Actions: Upload to Workshop, then Upload in its dialog, under the map's name
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 150 + 12);
+					EditorApp.ClickGUI(scene, (Screen.width - 420) / 2 + 15 + 65, (Screen.height - 480) / 2 + 480 - 27 + 12);
+					scene.Frames(5);
+				}
+
+				// after a restart: Load Map lists the item among the workshop's, and it loads
+				using (GameScene scene = OpenFromTheOptions())
+				{
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 60 + 12);
+					Assert.Single(FileSelectionPanel.Sections[2].FileNames);
+					int rows = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.Count;
+					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 3) + 10);
+					Assert.Equal(painted, SMap.Current.GetTerrain(centre).ID);
+					Assert.NotEqual(0ul, SMap.Current.WorkshopID);
+				}
+			}
+			finally
+			{
+				if (Directory.Exists(SteamUGC.ContentFolder))
+					Directory.Delete(SteamUGC.ContentFolder, true);
+				SteamUGC.ContentFolder = items;
 			}
 		}
 
