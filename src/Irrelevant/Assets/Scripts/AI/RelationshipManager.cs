@@ -251,7 +251,9 @@ namespace Irrelevant.Assets.Scripts.AI
         }
 
         /// <summary>
-        /// Accepts a proposal that gains this player more than it costs.
+        /// Accepts a proposal that gains this player more than it costs. One that gains something,
+        /// but less than it costs, is countered with the same terms and a single payment from the
+        /// other side that makes up the difference, when the other can pay it; else declined.
         /// </summary>
         public Response RespondToOffer(Negotiation neg)
         {
@@ -261,6 +263,13 @@ namespace Irrelevant.Assets.Scripts.AI
             float cost = ValueOfItemSet(weGive ? neg.ItemsDemanded : neg.ItemsOffered, true, true);
             if (gain > cost || (gain == cost && GetLiking(other) > 0))
                 return new Response(Response.ResponseType.Accept, DipSpeech.AcceptOffer(Player, neg));
+            int shortfall = (int)Math.Ceiling(cost - gain) + 1;
+            if (gain > 0 && neg.Listener == Player && shortfall <= other.Money)
+            {
+                Negotiation counter = new Negotiation(neg);
+                counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
+                return new Response(Response.ResponseType.Counter, DipSpeech.CounterOffer(Player, counter)) { CounterOffer = counter };
+            }
             return new Response(Response.ResponseType.Decline, DipSpeech.DeclineOffer(Player, neg));
         }
 

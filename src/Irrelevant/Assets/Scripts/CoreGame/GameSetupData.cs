@@ -131,6 +131,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             Scenario.EnsurePeasantRebelAndBanditFactions(StartingEra);
             foreach (Player p in Player.Players)
                 p.InitAferAllPlayersCreated();
+            // As in a scenario: with fog of war off, every player knows every other from the start.
+            if (!PlayerSettings.Instance.fogOfWar)
+                foreach (Player p in Player.Players)
+                    p.Relations.MakeAllPlayersKnown();
             PlaceStarts();
 
             Player human = Player.Players.Find(x => x.Faction.ID == PlayerFactionID) ?? Player.Players[0];
