@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -189,6 +190,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         p.Faction.Forces.Add(force);
                         break;
                     }
+                // As in a scenario's starts: the faction leader leads the first unit and, with the
+                // royal court, two courtiers wait at court for an office.
+                string family, given;
+                if (p.Faction.Forces.Count > 0)
+                {
+                    CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
+                    p.Faction.Forces[0].Units[0].Leader = new Faction.LeaderData { FirstName = given, LastName = family, FactionLeader = true };
+                }
+                for (int i = 0; i < 2 && GameData.Current.UseRoyalCourt; i++)
+                {
+                    CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
+                    p.Faction.CourtCharacters.Add(new Faction.FacCourtCharacter { FirstName = family, LastName = given, Role = CourtCharacter.CharacterRole.Courtier,
+                        AgeInYears = 30 + 5 * i, PortraitType = GraphicsHelpers.PortraitType.General, PortraitIndex = i });
+                }
                 Scenario.CreateItemsForPlayer(p);
             }
             foreach (Settlement set in Settlement.Settlements)

@@ -861,6 +861,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             public Leader Create(GameUnit bodyGuard)
             {
                 Leader l = CoreGame.Leader.CreateLeader(bodyGuard, FirstName, LastName, PortraitIndex, FactionLeader, Heir, CoreGame.Leader.NewLeaderAbilities.General);
+                bodyGuard.HasLeader = true;
                 if (GameData.Current.UseRoyalCourt) {
                     CourtCharacter cc = CourtCharacter.Create(l.Player, l.FirstName, l.LastName, CourtCharacter.CharacterGender.Male,
                         FactionLeader ? CourtCharacter.CharacterRole.FactionLeader : Heir ? CourtCharacter.CharacterRole.FactionHeir : CourtCharacter.CharacterRole.Courtier,

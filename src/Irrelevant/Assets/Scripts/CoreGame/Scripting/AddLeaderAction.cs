@@ -45,6 +45,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			GameUnit bodyGuard = StackHelper.CreateUnit(player, hex, ut, -1, 1);
 			if (bodyGuard != null) {
 				Leader.CreateLeader(bodyGuard, firstName, lastName, portrait, factionLeader, heir, Leader.NewLeaderAbilities.General);
+				bodyGuard.HasLeader = true;
 			}
 		}
 	}

@@ -94,8 +94,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             {
                 CourtOfficeItem item = CourtOfficeItem.Create(officeHolder, new Vector3(OfficeItems.Count * ItemSpacing, 0, 0));
                 item.SetOffice(office);
-                if (office.OfficeHolder != null)
-                    item.SetCharacter(office.OfficeHolder);
+                item.SetCharacter(office.OfficeHolder);
                 OfficeItems.Add(item);
             }
             foreach (OfficeEffectsManager.Budget budget in player.GovernmentEffects.Budgets)
