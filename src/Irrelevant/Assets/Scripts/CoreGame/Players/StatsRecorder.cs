@@ -75,6 +75,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
             return history[history.Count - 1][(int)s];
         }
 
+        /// <summary>
+        /// The values stored at the start of each turn, oldest first.
+        /// </summary>
+        public List<int> GetHistory(Stat s)
+        {
+            return history.ConvertAll(row => row[(int)s]);
+        }
+
         public void AddToValue(Stat s, int amount)
         {
             counters[(int)s] += amount;

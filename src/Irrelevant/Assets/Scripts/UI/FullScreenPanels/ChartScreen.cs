@@ -67,7 +67,8 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         }
 
         /// <summary>
-        /// One line per player still in the game: the name, then each statistic.
+        /// One line per player still in the game: the name, then each statistic as stored at the
+        /// start of each turn, oldest first.
         /// </summary>
         public static string GetChartText()
         {
@@ -80,7 +81,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 for (int s = 0; s < (int)StatsRecorder.Stat.Num; ++s)
                 {
                     StatsRecorder.Stat stat = (StatsRecorder.Stat)s;
-                    sb.Append("  ").Append(TextManager.Translate("UI Stat " + stat)).Append(' ').Append(p.Stats.GetValue(stat));
+                    sb.Append("  ").Append(TextManager.Translate("UI Stat " + stat)).Append(' ').Append(string.Join(" ", p.Stats.GetHistory(stat)));
                 }
                 sb.AppendLine();
             }
