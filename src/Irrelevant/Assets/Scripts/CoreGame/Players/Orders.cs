@@ -1248,6 +1248,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                 }
 
                 enc.AcceptOffer(l);
+                if (st.Player == GameController.CurrentPlayer)
+                    CreateHUD.UpdateMoneyDisplay(st.Player);
             }
         }
 

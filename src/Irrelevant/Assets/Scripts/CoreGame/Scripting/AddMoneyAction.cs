@@ -19,6 +19,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			Player player = GetPlayer(factionID);
 			if (player != null) {
 				player.AddMoney(IncomeSummary.Source.Unknown, amount);
+				if (player == GameController.CurrentPlayer)
+					CreateHUD.UpdateMoneyDisplay(player);
 			}
 		}
 	}
