@@ -85,6 +85,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
             oi.OfficeHolder = cc;
             cc.Office = office;
             UpdateOfficeEffects(cc.Player);
+            if (cc.Player.IsLocalHuman)
+                Achievement.OnOfficeHolderAppointed(office);
         }
 
         public static void RemoveFromOffice(CourtCharacter cc, CourtOffice office, bool notify)

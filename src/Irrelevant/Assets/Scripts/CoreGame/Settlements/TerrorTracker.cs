@@ -35,11 +35,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
         }
 
         /// <summary>
-        /// The terror lasts at least the given turns.
+        /// The terror lasts at least the given turns; a settlement that comes to feel every kind
+        /// (level 4) counts for the achievement.
         /// </summary>
         public void StartTerrorEffect(Settlement set, TerrorEffects e, int turns)
         {
+            int before = GetTerrorLevel();
             turnsLeft[(int)e] = Math.Max(turnsLeft[(int)e], turns);
+            if (before < 4 && GetTerrorLevel() >= 4)
+                Achievement.OnTerrorLevel4(set);
         }
 
         public int GetTerrorLevel()
