@@ -148,13 +148,15 @@ namespace Game.Tests
 
 		/// <summary>
 		/// A custom game begun as a player begins it: Single Player, Custom Game, Play on the map screen,
-		/// Play on the faction screen (GameController.BeginGame).
+		/// Play on the faction screen (GameController.BeginGame); with the fog of war set off (as the
+		/// console's FogOfWar Off does) every faction knows every other from the start.
 		/// </summary>
-		public static GameScene BeginCustomGame()
+		public static GameScene BeginCustomGame(bool fogOfWar = true)
 		{
 			GameScene scene = GameScene.Start(frontEnd: true);
 			try
 			{
+				PlayerSettings.Instance.fogOfWar = fogOfWar;
 				scene.Click("Image Button Single Player");
 				scene.Frames(90);
 				scene.Click("Image Button3");
