@@ -47,8 +47,6 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
-				// Fed, the town outlasts the turns that the buildings take.
-				PlaceFarms(scene);
 				scene.Key(KeyCode.B);
 				scene.Frames(10);
 				int money = player.Money;
@@ -100,6 +98,7 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
+				int farms = town.FarmImprovements.Count;
 				scene.Click("Image Button Farms");
 				scene.Frames(10);
 				scene.Click("Improvement Card");
@@ -107,7 +106,7 @@ namespace Game.Tests.Settlements
 				Assert.Single(town.FarmImprovementQueue.Items);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
-				EndTurnsUntil(scene, () => town.FarmImprovements.Count == 1);
+				EndTurnsUntil(scene, () => town.FarmImprovements.Count == farms + 1);
 				Assert.Empty(town.FarmImprovementQueue.Items);
 			}
 		}
@@ -119,6 +118,14 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
+				// A market gives the town its trade distance; the town is fed while it goes up.
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Market");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
+				OpenTown(scene);
 				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
@@ -141,14 +148,8 @@ namespace Game.Tests.Settlements
 				scene.Frames(30);
 				Settlement second = Settlement.GetSettlementAt(site);
 				Assert.Equal(player, second.Owner);
-				// A market gives the first town its trade distance.
-				OpenTown(scene);
-				scene.Key(KeyCode.B);
-				scene.Frames(10);
-				scene.Click("Building Market");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => town.TradeManager.OutgoingRoutes.Exists(x => x.Destination.Settlement == second));
+				EndTurn(scene);
+				Assert.Contains(town.TradeManager.OutgoingRoutes, x => x.Destination.Settlement == second);
 			}
 		}
 
@@ -233,8 +234,7 @@ namespace Game.Tests.Settlements
 
 		/// <summary>
 		/// End Turn, then the next turn's start: the player answers each paper that asks (end the
-		/// turn with nothing researched, the turn's event messages) with its tick, and continues
-		/// after a victory.
+		/// turn with nothing researched, the turn's event messages) with its tick.
 		/// </summary>
 		static void EndTurn(GameScene scene)
 		{
@@ -244,9 +244,6 @@ namespace Game.Tests.Settlements
 			{
 				if (GameObject.Find("Image Button PaperTick") != null)
 					scene.Click("Image Button PaperTick");
-				// Two small realms: one may win by conquest early; the player plays on.
-				if (GameObject.Find("Image Button Continue") != null)
-					scene.Click("Image Button Continue");
 				scene.Frames(1);
 			}
 			Assert.Equal(turn + 1, GameController.CurrentTurn);

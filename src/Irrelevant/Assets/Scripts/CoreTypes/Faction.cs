@@ -748,7 +748,32 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Settlement set = SettlementHelper.PlaceSettlementAt(sd, Hex, p);
                 if (!string.IsNullOrEmpty(Name)) set.Name = Name;
                 if (Population > 0) set.PopManager.SetPopulation(Population);
+                FeedPeople(set);
                 return set;
+            }
+
+            /// <summary>
+            /// A town begins fed, as a town placed in the editor: a herding owner's people bring
+            /// their flocks, as settlers do, and a farming owner's fields stand on the nearest
+            /// sites, as the editor's finished farms, until they grow more than the people eat.
+            /// </summary>
+            static void FeedPeople(Settlement set)
+            {
+                PopulationManager pop = set.PopManager;
+                pop.AddFlocks(SettlementHelper.FlocksPerSettlerPop(set.Owner, pop.TotalPopulation));
+                pop.ExpandTerritoryToAccomodateAllFlocks();
+                pop.UpdateFoodProductionHexes();
+                if (!set.Owner.Capabilities.Has(CapabilityType.Agriculture))
+                    return;
+                var sites = TerrainImprovement.GetImprovableHexes(TerrainImprovement.Type.Farm, set.Owner, set, set.Square, set.Capabilities.Level(CapabilityType.CityMinRange), set.FarmImprovements);
+                sites.Sort((a, b) => a.first.Distance(set.Square).CompareTo(b.first.Distance(set.Square)));
+                foreach (var site in sites)
+                {
+                    if (pop.GetProjectedFoodProduction() > pop.FoodNeeded || set.FarmImprovements.Count >= pop.TotalPopulation)
+                        break;
+                    set.AddExternalImprovement(site.first, site.second);
+                    pop.UpdateFoodProductionHexes();
+                }
             }
 
             public object Clone()
