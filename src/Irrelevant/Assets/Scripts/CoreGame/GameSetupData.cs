@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
@@ -143,21 +144,23 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         /// <summary>
         /// The generated map holds no starts: each included faction gets a settlement of the
-        /// lowest type on a site it may found on, as far as can be from the others already placed
-        /// (the first drawn from the seed), with 20 people (as a town placed in the editor) and one
-        /// combat unit in it.
+        /// lowest type on the best site of a block of the map for farmers, or for herders (as the
+        /// custom map screen counts the map's places for players), a good one where there is one,
+        /// as far as can be from the others already placed (the first drawn from the seed), with
+        /// 20 people (as a town placed in the editor) and one combat unit in it.
         /// </summary>
         private void PlaceStarts()
         {
             Random rand = new Random(Seed);
             SMap map = SMap.Current;
+            BitArray allowed = SettlementMapHelper.GetLocationsAllowedByTerrain(map);
             foreach (Player p in Player.Players.FindAll(x => IncludedFactionIDs.Contains(x.Faction.ID)))
             {
-                List<SPos> sites = new List<SPos>();
-                for (int y = 0; y < map.Height; ++y)
-                    for (int x = 0; x < map.Width; ++x)
-                        if (SettlementHelper.CanFoundSettlement(p, new SPos(x, y)))
-                            sites.Add(new SPos(x, y));
+                bool herders = !p.Capabilities.Has(CapabilityType.Agriculture) && p.Capabilities.Has(CapabilityType.Pastoralism);
+                List<SPos> sites = SettlementMapHelper.GetBestLocationInEachBlock(allowed, map, 4, herders).FindAll(s => SettlementHelper.CanFoundSettlement(p, s));
+                List<SPos> good = sites.FindAll(s => SettlementMapHelper.ScoreLocation(s, map, herders) >= 10);
+                if (good.Count > 0)
+                    sites = good;
                 if (sites.Count == 0)
                 {
                     MyDebug.Error("Setup", "No site for " + p.Faction.ID);
@@ -176,6 +179,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         home = s;
                     }
                 }
+                SettlementMapHelper.RemoveLocationsCloseToExisting(allowed, map, new List<SPos> { home });
                 p.Faction.Settlements.Add(new Faction.FacSettlement { Hex = home, Population = 20 });
                 foreach (UnitType ut in UnitType.Types.Values)
                     if (!ut.NonCombat && !ut.IsNaval && GameHelper.EraAndUnitSetSuitable(ut, p))
