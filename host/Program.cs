@@ -64,6 +64,11 @@ static class Program
 					ScenarioTest test = testScripts.GetComponent<ScenarioTest>() ?? testScripts.AddComponent<ScenarioTest>();
 					test.FactionIDs = words.ToList();
 					break;
+				case "user": // the store's user; it plays in its own run folder NAME/ under this one, whose Steam/ the users share
+					Steamworks.SteamAPI.SharedFolder = Path.GetFullPath("Steam");
+					Steamworks.SteamAPI.UserName = arg;
+					Environment.CurrentDirectory = Directory.CreateDirectory(arg).FullName;
+					break;
 				case "modes":
 					EngineLoop.SetDisplayModes(words.Select(w => w.Split('x')).Select(m => new Resolution { width = int.Parse(m[0]), height = int.Parse(m[1]), refreshRate = 60 }).ToArray());
 					break;

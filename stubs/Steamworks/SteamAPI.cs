@@ -1,38 +1,62 @@
 // Stand-in for the Steam store SDK (see SteamTypes.cs). This file: start-up, the callback queue, the
 // signed-in user, friends (none) and app ownership (no DLC).
 // Results are queued when an API call is made and handed to the registered Callback<T> objects, and to
-// the CallResult<T> bound to the call, when SteamAPI.RunCallbacks runs.
+// the CallResult<T> bound to the call, when SteamAPI.RunCallbacks runs; that is also when a process
+// notices what others on this machine did to its lobbies and sent it (SharedFolder).
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace Steamworks
 {
 	public static class SteamAPI
 	{
-		/// <summary>The signed-in local user.</summary>
-		internal static readonly CSteamID LocalUser = new CSteamID(76561197960265729ul);
+		/// <summary>The name the local user signs in with (the host's option); the user's id follows from it.</summary>
+		public static string UserName = Environment.UserName;
+
+		/// <summary>Lobbies and P2P packets, shared by every process on this machine that points here; a test may point it elsewhere.</summary>
+		public static string SharedFolder = Path.Combine(Environment.CurrentDirectory, "Steam");
+
+		/// <summary>The signed-in local user: an individual account whose number is a hash (FNV-1a) of the name.</summary>
+		internal static CSteamID LocalUser
+		{
+			get
+			{
+				uint account = 2166136261;
+				foreach (char c in UserName)
+				{
+					account = (account ^ c) * 16777619;
+				}
+				return new CSteamID(0x0110000100000000ul | account);
+			}
+		}
 		internal static readonly AppId_t AppID = new AppId_t(100000);
 
 		internal static bool Running;
 		static ulong lastCall;
 		static readonly List<Action> queue = new List<Action>();
 
-		/// <summary>Signs the fixed local user in; no client or network is needed.</summary>
+		/// <summary>Signs the local user in; no client or network is needed. Packets sent to the user before are dropped.</summary>
 		public static bool Init()
 		{
 			Running = true;
+			SteamNetworking.ClearInbox();
 			return true;
 		}
 
+		/// <summary>Signs out: the user leaves the lobbies it is in.</summary>
 		public static void Shutdown()
 		{
 			Running = false;
+			SteamMatchmaking.LeaveAll();
 			lock (queue) queue.Clear();
 		}
 
-		/// <summary>Delivers every result queued so far, in the order queued.</summary>
+		/// <summary>Delivers every result queued so far, in the order queued, after what other processes did since the last run.</summary>
 		public static void RunCallbacks()
 		{
+			SteamMatchmaking.Poll();
+			SteamNetworking.Poll();
 			List<Action> due;
 			lock (queue)
 			{
@@ -138,7 +162,7 @@ namespace Steamworks
 	/// <summary>The local user has no friends list here and no overlay is shown.</summary>
 	public static class SteamFriends
 	{
-		public static string GetPersonaName() { return Environment.UserName; }
+		public static string GetPersonaName() { return SteamAPI.UserName; }
 
 		public static int GetFriendCount(EFriendFlags iFriendFlags) { return 0; }
 

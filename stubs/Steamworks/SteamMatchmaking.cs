@@ -1,102 +1,299 @@
-// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: lobbies and P2P packets, kept in
-// this process so that a lobby one call creates can be listed, joined and messaged by the next.
+// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: lobbies and P2P packets, kept as files
+// in SteamAPI.SharedFolder so that every process on this machine that points there, each signed in as its
+// own user, lists, joins and messages the same lobbies and receives the packets sent to its user:
+// lobbies/<id>.json holds a lobby, p2p/<user>/ the packets waiting for a user. A process hears of what the
+// others did when it runs its callbacks: members who entered or left its lobbies, their data and chat, and
+// packets from new senders. A member whose process has ended is gone from its lobbies, as a dropped client.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
 
 namespace Steamworks
 {
 	public static class SteamMatchmaking
 	{
-		class Lobby
+		class ChatEntry
 		{
-			public CSteamID ID;
-			public CSteamID Owner;
-			public ELobbyType Type;
-			public int MaxMembers;
-			public readonly List<CSteamID> Members = new List<CSteamID>();
-			public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
-			public readonly Dictionary<ulong, Dictionary<string, string>> MemberData = new Dictionary<ulong, Dictionary<string, string>>();
-			public readonly List<KeyValuePair<CSteamID, byte[]>> Chat = new List<KeyValuePair<CSteamID, byte[]>>();
+			public ulong From { get; set; }
+			public byte[] Body { get; set; }
 		}
 
-		static readonly Dictionary<ulong, Lobby> lobbies = new Dictionary<ulong, Lobby>();
-		static ulong nextLobbyID = 109775240917172225ul;
+		class Lobby
+		{
+			public ulong Owner { get; set; }
+			public ELobbyType Type { get; set; }
+			public int MaxMembers { get; set; }
+			public List<ulong> Members { get; set; } = new List<ulong>();
+			/// <summary>The process each member runs in.</summary>
+			public Dictionary<ulong, int> Processes { get; set; } = new Dictionary<ulong, int>();
+			public Dictionary<string, string> Data { get; set; } = new Dictionary<string, string>();
+			public Dictionary<ulong, Dictionary<string, string>> MemberData { get; set; } = new Dictionary<ulong, Dictionary<string, string>>();
+			public List<ChatEntry> Chat { get; set; } = new List<ChatEntry>();
+		}
+
+		const ulong FirstLobbyID = 109775240917172225ul;
+		/// <summary>The lobbies the local user is in, as this process last saw them.</summary>
+		static readonly Dictionary<ulong, Lobby> seen = new Dictionary<ulong, Lobby>();
 		static readonly List<KeyValuePair<string, string>> stringFilters = new List<KeyValuePair<string, string>>();
 		static int resultCountFilter = 50;
 		static readonly List<CSteamID> lastList = new List<CSteamID>();
 
-		static Lobby Find(CSteamID id)
+		static ulong Me { get { return SteamAPI.LocalUser.m_SteamID; } }
+
+		static string LobbyFolder { get { return Path.Combine(SteamAPI.SharedFolder, "lobbies"); } }
+
+		static string LobbyPath(ulong id) { return Path.Combine(LobbyFolder, id + ".json"); }
+
+		/// <summary>Runs a change of the shared folder while no other process changes it.</summary>
+		internal static T Locked<T>(Func<T> change)
 		{
-			Lobby lobby;
-			lobbies.TryGetValue(id.m_SteamID, out lobby);
-			return lobby;
+			Directory.CreateDirectory(SteamAPI.SharedFolder);
+			FileStream held = null;
+			while (held == null)
+			{
+				try
+				{
+					held = new FileStream(Path.Combine(SteamAPI.SharedFolder, "lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+				}
+				catch (IOException)
+				{
+					Thread.Sleep(1);
+				}
+			}
+			using (held)
+			{
+				return change();
+			}
 		}
 
-		static bool IsLocalMember(Lobby lobby) { return lobby != null && lobby.Members.Contains(SteamAPI.LocalUser); }
+		/// <summary>Writes a file whole, so that a reader sees it before or after, never half written.</summary>
+		internal static void WriteWhole(string path, byte[] data)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			string part = path + "." + Environment.ProcessId + ".part";
+			File.WriteAllBytes(part, data);
+			File.Move(part, path, true);
+		}
+
+		static Lobby Read(ulong id)
+		{
+			try
+			{
+				return JsonSerializer.Deserialize<Lobby>(File.ReadAllBytes(LobbyPath(id)));
+			}
+			catch (IOException)
+			{
+				return null;
+			}
+		}
+
+		static void Write(ulong id, Lobby lobby)
+		{
+			if (lobby.Members.Count == 0)
+			{
+				File.Delete(LobbyPath(id));
+			}
+			else
+			{
+				WriteWhole(LobbyPath(id), JsonSerializer.SerializeToUtf8Bytes(lobby));
+			}
+		}
+
+		static bool Alive(int process)
+		{
+			try
+			{
+				using (Process p = Process.GetProcessById(process))
+				{
+					return !p.HasExited;
+				}
+			}
+			catch (ArgumentException)
+			{
+				return false;
+			}
+		}
+
+		/// <summary>Under the lock: reads the lobby, drops the members whose process has ended, and saves it if changed.</summary>
+		static Lobby Load(ulong id)
+		{
+			Lobby lobby = Read(id);
+			if (lobby != null && lobby.Members.RemoveAll(m => !lobby.Processes.ContainsKey(m) || !Alive(lobby.Processes[m])) > 0)
+			{
+				Leave(id, lobby, lobby.Members);
+			}
+			return lobby != null && lobby.Members.Count > 0 ? lobby : null;
+		}
+
+		/// <summary>Keeps only the given members (their data too) and passes on a departed owner's lobby.</summary>
+		static void Leave(ulong id, Lobby lobby, List<ulong> staying)
+		{
+			lobby.Members = new List<ulong>(staying);
+			foreach (ulong member in new List<ulong>(lobby.Processes.Keys))
+			{
+				if (!staying.Contains(member))
+				{
+					lobby.Processes.Remove(member);
+					lobby.MemberData.Remove(member);
+				}
+			}
+			if (staying.Count > 0 && !staying.Contains(lobby.Owner))
+			{
+				lobby.Owner = staying[0];
+			}
+			Write(id, lobby);
+		}
+
+		/// <summary>Changes a lobby the local user is in; false when it isn't.</summary>
+		static bool Change(CSteamID steamIDLobby, Func<Lobby, bool> change)
+		{
+			return Locked(() =>
+			{
+				Lobby lobby = Load(steamIDLobby.m_SteamID);
+				if (lobby == null || !lobby.Members.Contains(Me) || !change(lobby))
+				{
+					return false;
+				}
+				Write(steamIDLobby.m_SteamID, lobby);
+				return true;
+			});
+		}
+
+		/// <summary>The lobby as it now stands (for reading).</summary>
+		static Lobby Find(CSteamID id)
+		{
+			return Read(id.m_SteamID);
+		}
 
 		/// <summary>The local user creates the lobby, owns it and enters it.</summary>
 		public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
 		{
-			Lobby lobby = new Lobby { ID = new CSteamID(nextLobbyID++), Owner = SteamAPI.LocalUser, Type = eLobbyType, MaxMembers = cMaxMembers };
-			lobby.Members.Add(SteamAPI.LocalUser);
-			lobbies.Add(lobby.ID.m_SteamID, lobby);
-			SteamAPICall_t call = SteamAPI.Post(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = lobby.ID.m_SteamID });
-			SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = lobby.ID.m_SteamID, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
+			Lobby lobby = new Lobby { Owner = Me, Type = eLobbyType, MaxMembers = cMaxMembers };
+			lobby.Members.Add(Me);
+			lobby.Processes[Me] = Environment.ProcessId;
+			ulong id = Locked(() =>
+			{
+				ulong free = FirstLobbyID;
+				while (File.Exists(LobbyPath(free)))
+				{
+					free++;
+				}
+				Write(free, lobby);
+				return free;
+			});
+			seen[id] = lobby;
+			SteamAPICall_t call = SteamAPI.Post(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
+			SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = id, m_EChatRoomEnterResponse = (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess });
 			return call;
 		}
 
 		public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			EChatRoomEnterResponse response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-			if (lobby == null)
+			EChatRoomEnterResponse response = Locked(() =>
 			{
-				response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
-			}
-			else if (!lobby.Members.Contains(SteamAPI.LocalUser))
-			{
-				if (lobby.Members.Count >= lobby.MaxMembers)
+				Lobby lobby = Load(steamIDLobby.m_SteamID);
+				if (lobby == null)
 				{
-					response = EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
+					return EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
 				}
-				else
+				if (!lobby.Members.Contains(Me))
 				{
-					lobby.Members.Add(SteamAPI.LocalUser);
+					if (lobby.Members.Count >= lobby.MaxMembers)
+					{
+						return EChatRoomEnterResponse.k_EChatRoomEnterResponseFull;
+					}
+					lobby.Members.Add(Me);
+					lobby.Processes[Me] = Environment.ProcessId;
+					Write(steamIDLobby.m_SteamID, lobby);
 				}
-			}
+				seen[steamIDLobby.m_SteamID] = lobby;
+				return EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
+			});
 			return SteamAPI.Post(new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
 		}
 
 		/// <summary>Ownership passes to the next member; an empty lobby is gone.</summary>
 		public static void LeaveLobby(CSteamID steamIDLobby)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			if (lobby == null || !lobby.Members.Remove(SteamAPI.LocalUser))
+			seen.Remove(steamIDLobby.m_SteamID);
+			Change(steamIDLobby, lobby =>
 			{
-				return;
+				Leave(steamIDLobby.m_SteamID, lobby, lobby.Members.FindAll(m => m != Me));
+				return false;
+			});
+		}
+
+		/// <summary>Leaves every lobby the local user is in (on sign-out).</summary>
+		internal static void LeaveAll()
+		{
+			foreach (ulong id in new List<ulong>(seen.Keys))
+			{
+				LeaveLobby(new CSteamID(id));
 			}
-			lobby.MemberData.Remove(SteamAPI.LocalUser.m_SteamID);
-			if (lobby.Members.Count == 0)
+		}
+
+		/// <summary>
+		/// Raises for each lobby the local user is in what changed since it was last seen: members entered or
+		/// left (LobbyChatUpdate_t), lobby or member data (LobbyDataUpdate_t) and chat (LobbyChatMsg_t).
+		/// </summary>
+		internal static void Poll()
+		{
+			foreach (KeyValuePair<ulong, Lobby> pair in new List<KeyValuePair<ulong, Lobby>>(seen))
 			{
-				lobbies.Remove(steamIDLobby.m_SteamID);
-			}
-			else if (lobby.Owner == SteamAPI.LocalUser)
-			{
-				lobby.Owner = lobby.Members[0];
+				ulong id = pair.Key;
+				Lobby before = pair.Value, now = Locked(() => Load(id));
+				if (now == null || !now.Members.Contains(Me))
+				{
+					seen.Remove(id);
+					continue;
+				}
+				seen[id] = now;
+				foreach (ulong member in before.Members)
+				{
+					if (!now.Members.Contains(member))
+					{
+						SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDUserChanged = member, m_ulSteamIDMakingChange = member, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeLeft });
+					}
+				}
+				foreach (ulong member in now.Members)
+				{
+					if (!before.Members.Contains(member))
+					{
+						SteamAPI.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDUserChanged = member, m_ulSteamIDMakingChange = member, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered });
+					}
+				}
+				if (JsonSerializer.Serialize(before.Data) != JsonSerializer.Serialize(now.Data))
+				{
+					SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDMember = id, m_bSuccess = 1 });
+				}
+				foreach (ulong member in now.Members)
+				{
+					Dictionary<string, string> was, data;
+					before.MemberData.TryGetValue(member, out was);
+					now.MemberData.TryGetValue(member, out data);
+					if (JsonSerializer.Serialize(was) != JsonSerializer.Serialize(data))
+					{
+						SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = id, m_ulSteamIDMember = member, m_bSuccess = 1 });
+					}
+				}
+				for (int i = before.Chat.Count; i < now.Chat.Count; i++)
+				{
+					SteamAPI.Post(new LobbyChatMsg_t { m_ulSteamIDLobby = id, m_ulSteamIDUser = now.Chat[i].From, m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)i });
+				}
 			}
 		}
 
 		/// <summary>Only the owner may set lobby data.</summary>
 		public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			if (lobby == null || lobby.Owner != SteamAPI.LocalUser)
+			return Change(steamIDLobby, lobby =>
 			{
-				return false;
-			}
-			lobby.Data[pchKey] = pchValue;
-			SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = lobby.ID.m_SteamID, m_ulSteamIDMember = lobby.ID.m_SteamID, m_bSuccess = 1 });
-			return true;
+				lobby.Data[pchKey] = pchValue;
+				return lobby.Owner == Me;
+			});
 		}
 
 		/// <summary>Empty when the lobby or key is unknown.</summary>
@@ -114,19 +311,17 @@ namespace Steamworks
 		/// <summary>Sets the local user's own data in a lobby it is in.</summary>
 		public static void SetLobbyMemberData(CSteamID steamIDLobby, string pchKey, string pchValue)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			if (!IsLocalMember(lobby))
+			Change(steamIDLobby, lobby =>
 			{
-				return;
-			}
-			Dictionary<string, string> data;
-			if (!lobby.MemberData.TryGetValue(SteamAPI.LocalUser.m_SteamID, out data))
-			{
-				data = new Dictionary<string, string>();
-				lobby.MemberData.Add(SteamAPI.LocalUser.m_SteamID, data);
-			}
-			data[pchKey] = pchValue;
-			SteamAPI.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = lobby.ID.m_SteamID, m_ulSteamIDMember = SteamAPI.LocalUser.m_SteamID, m_bSuccess = 1 });
+				Dictionary<string, string> data;
+				if (!lobby.MemberData.TryGetValue(Me, out data))
+				{
+					data = new Dictionary<string, string>();
+					lobby.MemberData.Add(Me, data);
+				}
+				data[pchKey] = pchValue;
+				return true;
+			});
 		}
 
 		public static string GetLobbyMemberData(CSteamID steamIDLobby, CSteamID steamIDUser, string pchKey)
@@ -143,13 +338,11 @@ namespace Steamworks
 
 		public static bool SetLobbyMemberLimit(CSteamID steamIDLobby, int cMaxMembers)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			if (lobby == null || lobby.Owner != SteamAPI.LocalUser)
+			return Change(steamIDLobby, lobby =>
 			{
-				return false;
-			}
-			lobby.MaxMembers = cMaxMembers;
-			return true;
+				lobby.MaxMembers = cMaxMembers;
+				return lobby.Owner == Me;
+			});
 		}
 
 		public static int GetLobbyMemberLimit(CSteamID steamIDLobby)
@@ -171,7 +364,7 @@ namespace Steamworks
 			{
 				return new CSteamID(0);
 			}
-			return lobby.Members[iMember];
+			return new CSteamID(lobby.Members[iMember]);
 		}
 
 		public static void AddRequestLobbyListResultCountFilter(int cMaxResults) { resultCountFilter = cMaxResults; }
@@ -188,21 +381,29 @@ namespace Steamworks
 		public static SteamAPICall_t RequestLobbyList()
 		{
 			lastList.Clear();
-			foreach (Lobby lobby in lobbies.Values)
+			Locked(() =>
 			{
-				if (lastList.Count >= resultCountFilter)
+				string[] files = Directory.Exists(LobbyFolder) ? Directory.GetFiles(LobbyFolder, "*.json") : new string[0];
+				Array.Sort(files, StringComparer.Ordinal);
+				foreach (string file in files)
 				{
-					break;
+					ulong id = ulong.Parse(Path.GetFileNameWithoutExtension(file));
+					Lobby lobby = Load(id);
+					if (lastList.Count >= resultCountFilter)
+					{
+						break;
+					}
+					if (lobby == null || lobby.Type != ELobbyType.k_ELobbyTypePublic || lobby.Members.Count >= lobby.MaxMembers)
+					{
+						continue;
+					}
+					if (stringFilters.TrueForAll(f => lobby.Data.TryGetValue(f.Key, out string value) && value == f.Value))
+					{
+						lastList.Add(new CSteamID(id));
+					}
 				}
-				if (lobby.Type != ELobbyType.k_ELobbyTypePublic || lobby.Members.Count >= lobby.MaxMembers)
-				{
-					continue;
-				}
-				if (stringFilters.TrueForAll(f => GetLobbyData(lobby.ID, f.Key) == f.Value))
-				{
-					lastList.Add(lobby.ID);
-				}
-			}
+				return true;
+			});
 			stringFilters.Clear();
 			resultCountFilter = 50;
 			return SteamAPI.Post(new LobbyMatchList_t { m_nLobbiesMatching = (uint)lastList.Count });
@@ -216,16 +417,13 @@ namespace Steamworks
 		/// <summary>Every member of the lobby, the sender too, is told of the message.</summary>
 		public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody)
 		{
-			Lobby lobby = Find(steamIDLobby);
-			if (!IsLocalMember(lobby))
-			{
-				return false;
-			}
 			byte[] body = new byte[cubMsgBody];
 			Array.Copy(pvMsgBody, body, cubMsgBody);
-			lobby.Chat.Add(new KeyValuePair<CSteamID, byte[]>(SteamAPI.LocalUser, body));
-			SteamAPI.Post(new LobbyChatMsg_t { m_ulSteamIDLobby = lobby.ID.m_SteamID, m_ulSteamIDUser = SteamAPI.LocalUser.m_SteamID, m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)(lobby.Chat.Count - 1) });
-			return true;
+			return Change(steamIDLobby, lobby =>
+			{
+				lobby.Chat.Add(new ChatEntry { From = Me, Body = body });
+				return true;
+			});
 		}
 
 		/// <summary>Copies at most cubData bytes of the entry; 0 when there is no such entry.</summary>
@@ -238,26 +436,74 @@ namespace Steamworks
 			{
 				return 0;
 			}
-			KeyValuePair<CSteamID, byte[]> entry = lobby.Chat[iChatID];
-			int length = Math.Min(cubData, entry.Value.Length);
-			Array.Copy(entry.Value, pvData, length);
-			pSteamIDUser = entry.Key;
+			ChatEntry entry = lobby.Chat[iChatID];
+			int length = Math.Min(cubData, entry.Body.Length);
+			Array.Copy(entry.Body, pvData, length);
+			pSteamIDUser = new CSteamID(entry.From);
 			peChatEntryType = EChatEntryType.k_EChatEntryTypeChatMsg;
 			return length;
 		}
 	}
 
 	/// <summary>
-	/// Packets go to the receiver's queue in this process; only the local user reads one. Each packet
-	/// from a sender whose session was not accepted raises P2PSessionRequest_t, and its packets are read
-	/// only once the session is accepted.
+	/// A packet is a file in the receiver's folder, p2p/&lt;receiver&gt;/&lt;time&gt;-&lt;sender&gt;-&lt;channel&gt;, read in the
+	/// order sent. The first packets from a sender whose session was not accepted raise P2PSessionRequest_t
+	/// (once), and its packets are read only once the session is accepted.
 	/// </summary>
 	public static class SteamNetworking
 	{
-		class Packet { public CSteamID From; public CSteamID To; public byte[] Data; public int Channel; }
-
-		static readonly List<Packet> packets = new List<Packet>();
 		static readonly List<CSteamID> accepted = new List<CSteamID>();
+		static readonly List<CSteamID> requested = new List<CSteamID>();
+		static long lastStamp;
+
+		static string Inbox(CSteamID user) { return Path.Combine(SteamAPI.SharedFolder, "p2p", user.ToString()); }
+
+		/// <summary>The packets waiting for the local user, oldest first: the file, its sender and channel.</summary>
+		static List<string[]> Waiting()
+		{
+			List<string[]> waiting = new List<string[]>();
+			string inbox = Inbox(SteamAPI.LocalUser);
+			if (!Directory.Exists(inbox))
+			{
+				return waiting;
+			}
+			string[] files = Directory.GetFiles(inbox, "*.bin");
+			Array.Sort(files, StringComparer.Ordinal);
+			foreach (string file in files)
+			{
+				string[] name = Path.GetFileNameWithoutExtension(file).Split('-');
+				waiting.Add(new[] { file, name[1], name[2] });
+			}
+			return waiting;
+		}
+
+		internal static void ClearInbox()
+		{
+			foreach (string[] packet in Waiting())
+			{
+				File.Delete(packet[0]);
+			}
+		}
+
+		/// <summary>Asks the local user, once while its packets wait, to accept a session with each new sender.</summary>
+		internal static void Poll()
+		{
+			List<CSteamID> asking = new List<CSteamID>();
+			foreach (string[] packet in Waiting())
+			{
+				CSteamID from = new CSteamID(ulong.Parse(packet[1]));
+				if (!accepted.Contains(from) && !asking.Contains(from))
+				{
+					asking.Add(from);
+					if (!requested.Contains(from))
+					{
+						SteamAPI.Post(new P2PSessionRequest_t { m_steamIDRemote = from });
+					}
+				}
+			}
+			requested.Clear();
+			requested.AddRange(asking);
+		}
 
 		public static bool SendP2PPacket(CSteamID steamIDRemote, byte[] pubData, uint cubData, EP2PSend eP2PSendType, int nChannel = 0)
 		{
@@ -267,40 +513,38 @@ namespace Steamworks
 			}
 			byte[] data = new byte[cubData];
 			Array.Copy(pubData, data, cubData);
-			packets.Add(new Packet { From = SteamAPI.LocalUser, To = steamIDRemote, Data = data, Channel = nChannel });
-			if (steamIDRemote == SteamAPI.LocalUser && !accepted.Contains(SteamAPI.LocalUser))
-			{
-				SteamAPI.Post(new P2PSessionRequest_t { m_steamIDRemote = SteamAPI.LocalUser });
-			}
+			lastStamp = Math.Max(lastStamp + 1, DateTime.UtcNow.Ticks);
+			SteamMatchmaking.WriteWhole(Path.Combine(Inbox(steamIDRemote), lastStamp.ToString("D19") + "-" + SteamAPI.LocalUser + "-" + nChannel + ".bin"), data);
 			return true;
 		}
 
-		static Packet Next(int nChannel)
+		static string[] Next(int nChannel)
 		{
-			return packets.Find(p => p.To == SteamAPI.LocalUser && p.Channel == nChannel && accepted.Contains(p.From));
+			return Waiting().Find(p => p[2] == nChannel.ToString() && accepted.Contains(new CSteamID(ulong.Parse(p[1]))));
 		}
 
 		public static bool IsP2PPacketAvailable(out uint pcubMsgSize, int nChannel = 0)
 		{
-			Packet p = Next(nChannel);
-			pcubMsgSize = p == null ? 0u : (uint)p.Data.Length;
+			string[] p = Next(nChannel);
+			pcubMsgSize = p == null ? 0u : (uint)new FileInfo(p[0]).Length;
 			return p != null;
 		}
 
 		/// <summary>Takes the next packet; a packet larger than the buffer fails and stays queued.</summary>
 		public static bool ReadP2PPacket(byte[] pubDest, uint cubDest, out uint pcubMsgSize, out CSteamID psteamIDRemote, int nChannel = 0)
 		{
-			Packet p = Next(nChannel);
+			string[] p = Next(nChannel);
 			pcubMsgSize = 0;
 			psteamIDRemote = new CSteamID(0);
-			if (p == null || p.Data.Length > cubDest)
+			byte[] data = p == null ? null : File.ReadAllBytes(p[0]);
+			if (data == null || data.Length > cubDest)
 			{
 				return false;
 			}
-			packets.Remove(p);
-			Array.Copy(p.Data, pubDest, p.Data.Length);
-			pcubMsgSize = (uint)p.Data.Length;
-			psteamIDRemote = p.From;
+			File.Delete(p[0]);
+			Array.Copy(data, pubDest, data.Length);
+			pcubMsgSize = (uint)data.Length;
+			psteamIDRemote = new CSteamID(ulong.Parse(p[1]));
 			return true;
 		}
 
@@ -310,17 +554,20 @@ namespace Steamworks
 			return true;
 		}
 
+		/// <summary>Known once a session is accepted or a packet waits for the remote user; the bytes queued are those waiting.</summary>
 		public static bool GetP2PSessionState(CSteamID steamIDRemote, out P2PSessionState_t pConnectionState)
 		{
 			pConnectionState = new P2PSessionState_t();
-			bool known = accepted.Contains(steamIDRemote) || packets.Exists(p => p.To == steamIDRemote);
+			string inbox = Inbox(steamIDRemote);
+			string[] queued = Directory.Exists(inbox) ? Directory.GetFiles(inbox, "*-" + SteamAPI.LocalUser + "-*.bin") : new string[0];
+			bool known = accepted.Contains(steamIDRemote) || queued.Length > 0;
 			if (known)
 			{
 				pConnectionState.m_bConnectionActive = (byte)(accepted.Contains(steamIDRemote) ? 1 : 0);
 				pConnectionState.m_bConnecting = (byte)(1 - pConnectionState.m_bConnectionActive);
-				foreach (Packet p in packets.FindAll(p => p.To == steamIDRemote))
+				foreach (string file in queued)
 				{
-					pConnectionState.m_nBytesQueuedForSend += p.Data.Length;
+					pConnectionState.m_nBytesQueuedForSend += (int)new FileInfo(file).Length;
 				}
 			}
 			return known;

@@ -1,7 +1,8 @@
 // Stand-in for the Steam store SDK's C# wrapper (assembly Steamworks.NET): only the types and members
-// the game calls. No network and no Steam client: one user is signed in with a fixed local id, and
-// lobbies, P2P packets, stats, achievements and workshop items live in this process (workshop items
-// in a local folder). Nothing is owned: DLC answers not installed unless a test says otherwise.
+// the game calls. No network and no Steam client: one user is signed in, named by the host, and
+// lobbies and P2P packets are kept in a folder that the processes on this machine share, workshop
+// items in a local folder, stats and achievements in this process. Nothing is owned: DLC answers
+// not installed unless a test says otherwise.
 // This file: ids, enums and the callback data structs.
 using System;
 
