@@ -171,10 +171,26 @@ public class UIInput : MonoBehaviour
 			label.text = mValue.Length > 0 ? mValue : defaultText;
 	}
 
-	/// <summary>Host call: the player pressed Enter in this field.</summary>
+	/// <summary>The player pressed Enter in this field.</summary>
 	public void Submit()
 	{
 		EventDelegate.Execute(onSubmit);
+	}
+
+	/// <summary>While the field has the selection, it takes what is typed: Enter submits, Backspace deletes a character.</summary>
+	void Update()
+	{
+		if (UICamera.selectedObject != gameObject)
+			return;
+		foreach (char c in Input.inputString)
+		{
+			if (c == '\n')
+				Submit();
+			else if (c == '\b')
+				value = value.Substring(0, System.Math.Max(0, value.Length - 1));
+			else
+				value += c;
+		}
 	}
 }
 

@@ -55,8 +55,8 @@ namespace Steamworks
 		/// <summary>Delivers every result queued so far, in the order queued, after what other processes did since the last run.</summary>
 		public static void RunCallbacks()
 		{
-			SteamMatchmaking.Poll();
 			SteamNetworking.Poll();
+			SteamMatchmaking.Poll();
 			List<Action> due;
 			lock (queue)
 			{

@@ -36,6 +36,8 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
         public static UserID LobbyHostID;
         public static int MaxTotalPlayers;
         public static string ScenarioName;
+        /// <summary>The era a custom game starts in, as the host set it.</summary>
+        public static int Era;
         /// <summary>The host's DLC string; null until a lobby's data has been read.</summary>
         public static string HostDLC;
         public static List<Faction> BaseFactionSet = new List<Faction>();
@@ -52,6 +54,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
         const string FactionKey = "Faction";
 
         static Action<bool> lobbyCreatedCallback;
+        static Action<bool> lobbyJoinedCallback;
         /// <summary>Lobby data the host has set, written again whenever a lobby is created.</summary>
         static readonly Dictionary<string, string> hostData = new Dictionary<string, string>();
 
@@ -81,6 +84,16 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             Lobbies.CreateLobby(maxPlayers);
         }
 
+        /// <summary>
+        /// Asks the backend to let the local player into a lobby; callback gets the outcome.
+        /// </summary>
+        public static void AttemptToJoinLobby(LobbyID lobby, Action<bool> callback)
+        {
+            LeaveLobby();
+            lobbyJoinedCallback = callback;
+            Lobbies.JoinLobby(lobby);
+        }
+
         public static void LeaveLobby()
         {
             if (InLobby && Lobbies != null)
@@ -106,13 +119,32 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
 
         /// <summary>
         /// For a custom game the factions on offer are the base factions of the era that the host's
-        /// DLC allows.
+        /// DLC allows; those the host marked present on the faction screen take part, played by
+        /// the computer where no player claims them.
         /// </summary>
         public static void SetFactionSelectionData(int era, bool randomFactions)
         {
+            Era = era;
             SetData("Era", era.ToString(CultureInfo.InvariantCulture));
             SetData("RandomFactions", randomFactions.ToString());
+            SetData("Factions", string.Join(",", FactionSelectScreen.GetFactionIDsSelectedToBePresent().ToArray()));
             BaseFactionSet = Faction.GetBaseFactionsAvailableFoEra(era, HostDLC);
+        }
+
+        /// <summary>
+        /// The game has begun: the lobby is no longer listed, and the backend is told.
+        /// </summary>
+        public static void OnGameBegun()
+        {
+            SetData(GameStartedKey, "true");
+            if (Lobbies != null)
+                Lobbies.OnGameBegun();
+        }
+
+        public static void SendChatMessage(string msg)
+        {
+            if (InLobby && msg.Length > 0)
+                Lobbies.SendLobbyChatMsg(CurrentLobbyID, msg);
         }
 
         public static void SetHostSuppliedMapData(string mapName, int width, int height)
@@ -208,6 +240,12 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             MaxTotalPlayers = lobbies.GetLobbyMemberLimit(CurrentLobbyID);
             ScenarioName = lobbies.GetLobbyData(CurrentLobbyID, NameKey);
             HostDLC = lobbies.GetLobbyData(CurrentLobbyID, DLCKey);
+            int era;
+            if (!IsHost && int.TryParse(lobbies.GetLobbyData(CurrentLobbyID, "Era"), NumberStyles.Integer, CultureInfo.InvariantCulture, out era))
+            {
+                Era = era;
+                BaseFactionSet = FactionsOffered();
+            }
 
             JoinedPlayers.Clear();
             int count = lobbies.GetNumLobbyMembers(CurrentLobbyID);
@@ -223,6 +261,23 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                 });
             }
             UpdateLobbyScreen();
+        }
+
+        /// <summary>
+        /// A joiner's factions to choose from: those of the lobby's scenario (made current, as the
+        /// faction screen shows it), or for a custom game the base factions of the host's era and DLC.
+        /// </summary>
+        static List<Faction> FactionsOffered()
+        {
+            if (string.IsNullOrEmpty(ScenarioName) || ScenarioName == GameSetupData.CustomMap)
+            {
+                return Faction.GetBaseFactionsAvailableFoEra(Era, HostDLC);
+            }
+            if (Scenario.Current == null || Scenario.Current.ID != ScenarioName)
+            {
+                Scenario.Current = Scenario.LoadFromSimpleName(ScenarioName);
+            }
+            return Scenario.Current == null ? new List<Faction>() : new List<Faction>(Scenario.Current.Factions);
         }
 
         /// <summary>
@@ -273,6 +328,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             InLobby = true;
             Lobbies.SetLobbyMemberData(id, NameKey, BackEndManager.GetPersonalName());
             Refresh();
+            JoinFinished(true);
         }
 
         public static void ServiceCallbackEnterLobbyFailed()
@@ -280,6 +336,17 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
             MyDebug.Error("MP", "Failed to enter lobby");
             InLobby = false;
             CurrentLobbyID = new LobbyID();
+            JoinFinished(false);
+        }
+
+        static void JoinFinished(bool joined)
+        {
+            Action<bool> callback = lobbyJoinedCallback;
+            lobbyJoinedCallback = null;
+            if (callback != null)
+            {
+                callback(joined);
+            }
         }
 
         public static void ServiceCallbackNewLobbyListReceived(List<LobbyID> lobbies)
@@ -331,12 +398,14 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
         }
 
         /// <summary>
-        /// A lobby whose host has gone is left.
+        /// A lobby whose host has gone is left, unless the host went because the game began: the
+        /// joiner then waits there for the host's start.
         /// </summary>
         static void PlayerGone(UserID player)
         {
             JoinedPlayers.RemoveAll(x => x.ID == player);
-            if (!IsHost && player == LobbyHostID)
+            UpdateLobbyScreen();
+            if (!IsHost && player == LobbyHostID && Lobbies.GetLobbyData(CurrentLobbyID, GameStartedKey) != "true")
             {
                 LeaveLobby();
             }

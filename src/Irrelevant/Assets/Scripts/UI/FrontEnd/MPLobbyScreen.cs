@@ -1,7 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Irrelevant.Assets.Scripts.BackendService;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
@@ -12,7 +15,8 @@ using UnityEngine;
 namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 {
     /// <summary>
-    /// The lobby of a multiplayer game: its players with the factions they chose, and the chat.
+    /// The lobby of a multiplayer game: the host's settings, its players with the factions they
+    /// chose, and the chat, with a field to type in.
     /// A player picks a faction on the faction screen and comes back; the host starts the game,
     /// sending the setup to the others, who then build the same game (or load the same save): the
     /// lobby's scenario, or a custom game on the map loaded, with the factions chosen.
@@ -23,6 +27,8 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         private static bool open;
         private static GameObject panel;
         private static UILabel playersLabel;
+        private static UILabel settingsLabel;
+        private static UIInput chatInput;
         private static GameObject startButton;
 
         public static bool IsHost { get; private set; }
@@ -58,6 +64,9 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         {
             panel = CreateHUD.LoadAndAttachPanel("UI/Panels/UI_FrontEndMP/Panel_CenterMPLobby", CreateHUD.anchor_CC);
             playersLabel = ObjectHelper.GetComponentInChild<UILabel>(panel, "Label (Players)");
+            settingsLabel = ObjectHelper.GetComponentInChild<UILabel>(panel, "Label (Settings)");
+            chatInput = ObjectHelper.GetComponentInChild<UIInput>(panel, "Input Chat");
+            chatInput.onSubmit.Add(new EventDelegate(SendChat));
             startButton = ObjectHelper.GetChildByName(panel, "Image Button Start");
             EventListenerEx.Get(startButton).onClick += go => HostStartGame();
             EventListenerEx.Get(ObjectHelper.GetChildByName(panel, "Image Button Faction")).onClick += go => ChooseFaction();
@@ -75,16 +84,56 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         }
 
         /// <summary>
-        /// One line per player in the lobby, with the faction chosen, then the chat.
+        /// The settings the host chose, one line per player in the lobby with the faction chosen,
+        /// then the chat.
         /// </summary>
         public static void UpdatePlayers()
         {
+            settingsLabel.text = SettingsText();
             StringBuilder sb = new StringBuilder();
             foreach (GameLobby.LobbyPlayer p in GameLobby.JoinedPlayers)
                 sb.AppendLine(p.Name + ": " + (p.FactionID ?? TextManager.Translate("MP No Faction")));
             foreach (string line in GameLobby.ChatLog)
                 sb.AppendLine(line);
             playersLabel.text = sb.ToString();
+        }
+
+        /// <summary>
+        /// The game, its era (for a custom game), difficulty and length, as the lobby holds them.
+        /// </summary>
+        private static string SettingsText()
+        {
+            if (!GameLobby.InLobby)
+                return string.Empty;
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine(GameLobby.ScenarioName);
+            if (GameLobby.ScenarioName == GameSetupData.CustomMap)
+                sb.AppendLine(TextManager.Translate("UI FE Era") + ": " + TextManager.Translate("ERA Name " + GameLobby.Era));
+            string[] difficulties = { "AI Difficulty Easy", "AI Difficulty Normal", "AI Difficulty Hard", "AI Difficulty Very Hard" };
+            sb.AppendLine(TextManager.Translate("UI Game Difficulty") + ": " + TextManager.Translate(difficulties[(int)LobbyDifficulty()]));
+            sb.AppendLine(TextManager.Translate("UI Game Length") + ": " + LobbyTurns());
+            return sb.ToString();
+        }
+
+        private static DifficultyLevel LobbyDifficulty()
+        {
+            DifficultyLevel difficulty;
+            return Enum.TryParse(BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Difficulty"), out difficulty) ? difficulty : DifficultyLevel.Normal;
+        }
+
+        private static int LobbyTurns()
+        {
+            int turns;
+            return int.TryParse(BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Turns"), NumberStyles.Integer, CultureInfo.InvariantCulture, out turns) ? turns : 0;
+        }
+
+        /// <summary>
+        /// Enter in the chat field sends the line to the lobby and empties the field.
+        /// </summary>
+        private static void SendChat()
+        {
+            GameLobby.SendChatMessage(chatInput.value);
+            chatInput.value = string.Empty;
         }
 
         private static void ChooseFaction()
@@ -97,7 +146,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
                     taken.Add(p.FactionID);
             }
             FactionSelectScreen.OpenForMPFactionSelect(GameLobby.ScenarioName != GameSetupData.CustomMap,
-                GameLobby.BaseFactionSet, taken, GameData.Current != null ? GameData.Current.StartingEra : 0);
+                GameLobby.BaseFactionSet, taken, GameLobby.Era);
         }
 
         public static void ReturnWithFactionSelected(string factionID)
@@ -123,8 +172,9 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             }
             bool custom = string.IsNullOrEmpty(GameLobby.ScenarioName) || GameLobby.ScenarioName == GameSetupData.CustomMap;
             GameSetupData gsd = custom
-                ? GameSetupData.CreateForCustomGame(CoreGame.Rules.DifficultyLevel.Normal, 0)
-                : GameSetupData.CreateForScenario(GameLobby.ScenarioName, CoreGame.Rules.DifficultyLevel.Normal, 0);
+                ? GameSetupData.CreateForCustomGame(LobbyDifficulty(), LobbyTurns())
+                : GameSetupData.CreateForScenario(GameLobby.ScenarioName, LobbyDifficulty(), LobbyTurns());
+            gsd.StartingEra = GameLobby.Era;
             // A random map is made from the size, climates, style and seed the host set in the
             // lobby; without them the host's current map is played.
             ILobbyInterface lobbies = BackEndManager.GetLobbyInterface();
@@ -134,13 +184,17 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
                     lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapStyle"), int.Parse(lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapSeed")));
             else if (custom)
                 gsd.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
+            // The factions the host marked present take part, the computer playing those unclaimed.
+            foreach (string id in lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "Factions").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                gsd.IncludedFactionIDs.Add(id);
             foreach (GameLobby.LobbyPlayer p in GameLobby.JoinedPlayers)
             {
                 if (p.FactionID == null)
                     continue;
                 gsd.ContactDetails.Add(new PlayerContactInfo(p.Name, p.ID));
                 gsd.ContactFactionIDs.Add(p.FactionID);
-                gsd.IncludedFactionIDs.Add(p.FactionID);
+                if (!gsd.IncludedFactionIDs.Contains(p.FactionID))
+                    gsd.IncludedFactionIDs.Add(p.FactionID);
                 if (BackEndManager.IsLocalPlayer(p.ID))
                     gsd.PlayerFactionID = p.FactionID;
             }
@@ -160,6 +214,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             // Setting up a game resets it to single player.
             GameController.MultiplayerType = GameController.GameType.LAN;
             NetworkGameHelper.InitForGame();
+            GameLobby.OnGameBegun();
             GameController.BeginGame();
             UIManager.MapDisplayEnabled = true;
             UIManager.ChangeScreen(UIManager.Screen.Game);
