@@ -36,6 +36,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// <summary>The human players of a multiplayer game and the faction each plays.</summary>
         public List<PlayerContactInfo> ContactDetails = new List<PlayerContactInfo>();
         public List<string> ContactFactionIDs = new List<string>();
+        /// <summary>The seed of GameController.GameRandom in a multiplayer game, drawn by the host, so every player draws the same.</summary>
+        public int GameRandomSeed;
 
         private GameSetupData(DifficultyLevel difficulty, int turns)
         {
@@ -67,6 +69,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// </summary>
         public void SetupGame()
         {
+            if (ContactDetails.Count > 0)
+                GameController.GameRandom = new Cydato.FastRandom(GameRandomSeed);
             if (ScenarioName != null)
                 SetupScenario();
             else
@@ -82,6 +86,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 if (p == null)
                     continue;
                 p.IsHuman = true;
+                p.IsLocal = ContactDetails[i].IsLocalPlayer();
                 p.ContactDetails = ContactDetails[i];
                 ContactDetails[i].PlayerIndex = p.Index;
             }

@@ -131,6 +131,8 @@ internal static class MyDebug
             m_numError++;
         }
 
+        if (area == "MP")
+            Irrelevant.Assets.Scripts.UI.HUD.MPHUD.ShowError(msg);
         string errorMsg = area + "::\n" + msg;
         // Written to the file even when AddInfoToList did not store the entry.
         SendMessageToErrorLogFile(errorMsg);

@@ -222,6 +222,9 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                     FactionID = string.IsNullOrEmpty(faction) ? null : faction
                 });
             }
+            // The members may message each other from now on (-1: a game that is pending).
+            P2PManager.Init();
+            P2PManager.InitForGame(-1, JoinedPlayers.ConvertAll(x => x.ID));
             UpdateLobbyScreen();
         }
 

@@ -68,6 +68,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         public static void HostSendStartGame(GameSetupData gsd) {
             int localPlayerIdx = PlayerContactInfo.FindLocalPlayerIdx(gsd.ContactDetails);
             PlayerContactInfo localHost = gsd.ContactDetails[localPlayerIdx];
+            gsd.GameRandomSeed = (int)GameController.GameRandom.Next();
 
             foreach (PlayerContactInfo pci in gsd.ContactDetails) {
                 if (pci !=
@@ -552,11 +553,13 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
             if (!IsHost) {
                 HostContactDetails = PlayerContactInfo.FindHost(RemotePlayers);
             }
+            P2PManager.InitForGame(P2PManager.CurrentGameID, RemotePlayers.ConvertAll(x => x.ServiceID));
             ordersReceived = new bool[RemotePlayers.Count];
             playerOrders = new List<Orders>[RemotePlayers.Count];
             if (!IsHost) {
                 HostContactDetails.SendMessage(MsgType.PlayerJoinedGame);
             }
+            MPHUD.Show(true);
         }
         #endregion
         #region Errors / Quit
