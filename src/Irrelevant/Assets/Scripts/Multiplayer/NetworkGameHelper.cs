@@ -559,7 +559,6 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
             if (!IsHost) {
                 HostContactDetails.SendMessage(MsgType.PlayerJoinedGame);
             }
-            MPHUD.Show(true);
         }
         #endregion
         #region Errors / Quit

@@ -118,7 +118,18 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             GameController.MultiplayerType = GameController.GameType.LAN;
             if (LoadedGame != null)
             {
+                // A saved faction chosen in the lobby is that member's; the others are the computer's.
+                foreach (CoreGame.Players.Player p in LoadedGame.Players)
+                {
+                    string id = CoreGame.Players.Player.GetFactionFromSavedGame(LoadedGame, p).ID;
+                    GameLobby.LobbyPlayer member = GameLobby.JoinedPlayers.Find(x => x.FactionID == id);
+                    p.IsHuman = member != null;
+                    p.IsLocal = member == null || BackEndManager.IsLocalPlayer(member.ID);
+                    p.ContactDetails = member != null ? new PlayerContactInfo(member.Name, member.ID) : null;
+                }
+                NetworkGameHelper.InitForGame(LoadedGame);
                 NetworkGameHelper.HostSendLoadGame(LoadedGame);
+                JoinerCloseAndBegin(LoadedGame);
                 return;
             }
             bool custom = string.IsNullOrEmpty(GameLobby.ScenarioName) || GameLobby.ScenarioName == GameSetupData.CustomMap;
@@ -170,6 +181,9 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         /// </summary>
         public static void JoinerCloseAndBegin(SavedGame sg)
         {
+            GameWorldController.LoadGame(sg);
+            GameController.ResumeGame();
+            GameWorldController.PointCameraAtHomePositionForPlayer(GameController.CurrentPlayer, true);
             GameController.MultiplayerType = GameController.GameType.LAN;
             UIManager.MapDisplayEnabled = true;
             NetworkGameHelper.PlayerReadyToBeginLoadedGame();

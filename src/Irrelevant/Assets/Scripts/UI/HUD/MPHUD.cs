@@ -87,6 +87,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         public static void StartTurn()
         {
+            if (Visible != GameController.IsMultiPlayer)
+                Show(GameController.IsMultiPlayer);
             finishedPlayers.Clear();
             TurnTimeLeft = GameData.Current != null ? GameData.Current.MPTurnTime : 0;
             Refresh();
