@@ -1,70 +1,120 @@
-using Irrelevant.Assets.Scripts.BackendService;
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using Game.Tests.Editors;
+using Steamworks;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests.Lobby
 {
 	/// <summary>
-	/// The multiplayer lobby as the player goes through it with the Steam stand-in: a game hosted
-	/// through the screens opens the lobby screen, is listed on the game list and is joined from it; the lobby screen
-	/// follows its members and chat as the backend reports them.
+	/// The multiplayer lobby as two players go through it: this test's scene is the host, and a second player is a
+	/// host process (the game's state is one player's a process) signed in as another user; the Steam stand-in's
+	/// shared folder, a fresh one each test, joins them.
 	/// </summary>
 	[Collection("Game world")]
 	public class MPLobbyScreenTests
 	{
+		const string FrontEnd = "frontend; demofrontend off; hold Space; frames 5; release Space; frames 60";
+
 		static string Label(string name)
 		{
 			return GameObject.Find(name).GetComponent<UILabel>().text;
 		}
 
-		[Fact]
-		public void AHostedGameIsListedAndJoinedThroughTheScreens()
+		/// <summary>A player on this machine: the host example in the folder, reading commands as they come.</summary>
+		sealed class OtherPlayer : IDisposable
 		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			// Multiplayer, Host, Custom Game, Play on the map screen, Play on the faction screen
-			scene.Click("Image Button Muliplayer");
-			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
-			scene.Click("Image Button Host");
-			scene.Frames(90);
-			scene.Click("Image Button3");
-			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
-			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+			readonly Process process;
+			readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+
+			public OtherPlayer(string folder)
+			{
+				string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
+				ProcessStartInfo start = new ProcessStartInfo(dotnet, "\"" + Path.Combine(AppContext.BaseDirectory, "Host.dll") + "\"")
+				{
+					WorkingDirectory = folder,
+					RedirectStandardInput = true,
+					RedirectStandardOutput = true,
+					UseShellExecute = false
+				};
+				process = Process.Start(start);
+				process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+				process.BeginOutputReadLine();
+			}
+
+			/// <summary>Runs the commands, then prints the screen and returns it.</summary>
+			public string Do(string commands)
+			{
+				foreach (string command in (commands + "; print").Split(';'))
+					process.StandardInput.WriteLine(command.Trim());
+				string screen = "", line;
+				while (lines.TryTake(out line, TimeSpan.FromSeconds(120)) && line != "--------------")
+					screen += line + "\n";
+				return screen;
+			}
+
+			public void Dispose()
+			{
+				process.StandardInput.WriteLine("quit");
+				if (!process.WaitForExit(10000))
+					process.Kill(true);
+				process.Dispose();
+			}
+		}
+
+		[Fact]
+		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGame()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "MPLobbyTest" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			string shared = SteamAPI.SharedFolder;
+			SteamAPI.SharedFolder = Path.Combine(folder, "Steam");
 			try
 			{
-				Assert.True(GameLobby.IsHost);
-				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
-
-				UICamera.Click(GameObject.Find("Image Button Back"));
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				// Multiplayer, Host, Custom Game, Play on the map screen, Hard on the faction screen, Play
+				scene.Click("Image Button Muliplayer");
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
-				Assert.False(GameLobby.InLobby);
-				GameLobby.AttemptToCreateLobby(2, "Screens Test", ok => { });
-				scene.Frames(1);
-				LobbyID hosted = GameLobby.CurrentLobbyID;
-
-				UICamera.Click(GameObject.Find("Image Button Refresh"));
-				scene.Frames(1);
-				Assert.Contains(hosted.ToString(), Label("Label (Games)"));
-
-				MPGameListScreen.SelectedIndex = GameLobby.FoundLobbies.IndexOf(hosted);
-				UICamera.Click(GameObject.Find("Image Button Join"));
+				scene.Click("Image Button Host");
+				scene.Frames(90);
+				scene.Click("Image Button3");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(90);
+				GameObject.Find("Drop Down Difficulty").GetComponent<UIPopupList>().value = "Hard";
+				scene.Click("Image Button PlayGame");
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
-				Assert.Equal(hosted, GameLobby.CurrentLobbyID);
-				Assert.Contains(BackEndManager.GetPersonalName(), Label("Label (Players)"));
 
-				BackEndManager.GetLobbyInterface().SendLobbyChatMsg(hosted, "hello");
-				scene.Frames(1);
-				Assert.Contains(BackEndManager.GetPersonalName() + ": hello", Label("Label (Players)"));
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					string list = bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5");
+					Assert.Contains("Label (Game): Custom (1/2)", list);
+					string lobby = bob.Do("click Grid Games/Button Game; click Image Button Join; frames 60; click Input Chat; type Hello; key Return; "
+						+ "click Image Button Faction; frames 90; click Image Button PlayGame; frames 90");
+					Assert.Contains("Difficulty: Hard", lobby);
+					scene.Frames(2);
+					Assert.Contains("Bob: Zhao", Label("Label (Players)"));
+					Assert.Contains("Bob: Hello", Label("Label (Players)"));
+
+					scene.Click("Image Button Start");
+					string game = bob.Do("frames 300");
+					Assert.Contains("Label (Settlement Name): Town 2", game);
+					scene.Frames(60);
+					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+					Assert.Equal("Bob", Assert.Single(NetworkGameHelper.RemotePlayers).ScreenName);
+					Assert.Empty(Directory.GetFiles(Path.Combine(folder, "Steam", "lobbies"), "*.json"));
+				}
 			}
 			finally
 			{
-				GameLobby.LeaveLobby();
+				SteamAPI.SharedFolder = shared;
+				Directory.Delete(folder, true);
 			}
 		}
 	}

@@ -260,9 +260,15 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                     FactionID = string.IsNullOrEmpty(faction) ? null : faction
                 });
             }
-            // The members may message each other from now on (-1: a game that is pending).
+            // The members may message each other from now on (-1: a game that is pending); the host
+            // too once it has left, as it does when the game begins, before its start arrives.
+            List<UserID> senders = JoinedPlayers.ConvertAll(x => x.ID);
+            if (!senders.Contains(LobbyHostID))
+            {
+                senders.Add(LobbyHostID);
+            }
             P2PManager.Init();
-            P2PManager.InitForGame(-1, JoinedPlayers.ConvertAll(x => x.ID));
+            P2PManager.InitForGame(-1, senders);
             UpdateLobbyScreen();
         }
 
