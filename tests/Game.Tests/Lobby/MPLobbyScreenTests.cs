@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.UI;
 using Game.Tests.Editors;
@@ -68,14 +69,28 @@ namespace Game.Tests.Lobby
 			}
 		}
 
-		[Fact]
-		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGame()
+		/// <summary>Runs the test in a fresh folder that holds the Steam stand-in's shared folder, then removes it.</summary>
+		static void InSharedFolder(Action<string> test)
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "MPLobbyTest" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			string shared = SteamAPI.SharedFolder;
 			SteamAPI.SharedFolder = Path.Combine(folder, "Steam");
 			try
+			{
+				test(folder);
+			}
+			finally
+			{
+				SteamAPI.SharedFolder = shared;
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGame()
+		{
+			InSharedFolder(folder =>
 			{
 				using GameScene scene = GameScene.Start(frontEnd: true);
 				// Multiplayer, Host, Custom Game, Play on the map screen, Hard on the faction screen, Play
@@ -107,15 +122,33 @@ namespace Game.Tests.Lobby
 					Assert.Contains("Label (Settlement Name): Town 2", game);
 					scene.Frames(60);
 					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+					Assert.Equal(DifficultyLevel.Hard, GameData.Current.DifficultyLevel);
 					Assert.Equal("Bob", Assert.Single(NetworkGameHelper.RemotePlayers).ScreenName);
 					Assert.Empty(Directory.GetFiles(Path.Combine(folder, "Steam", "lobbies"), "*.json"));
 				}
-			}
-			finally
+			});
+		}
+
+		[Fact]
+		public void AGameGoneBeforeTheJoinIsToldAndTheListStays()
+		{
+			InSharedFolder(folder =>
 			{
-				SteamAPI.SharedFolder = shared;
-				Directory.Delete(folder, true);
-			}
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				using OtherPlayer bob = new OtherPlayer(folder);
+				bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Host; frames 90; click Image Button3; frames 90; "
+					+ "click Image Button PlayGame; frames 90; click Image Button PlayGame; frames 90");
+				scene.Click("Image Button Muliplayer");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+				Assert.Equal("Custom (1/2)", Label("Label (Game)"));
+
+				bob.Do("click Image Button Back; frames 30");
+				scene.Click("Button Game");
+				scene.Click("Image Button Join");
+				scene.Frames(30);
+				Assert.Equal("The game could not be joined.", Label("Label ConfirmationHeader"));
+				Assert.Equal(UIManager.Screen.FE_MPGameList, UIManager.CurrentScreen);
+			});
 		}
 	}
 }
