@@ -242,6 +242,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             GameController.MultiplayerType = GameController.GameType.LAN;
             UIManager.MapDisplayEnabled = true;
             NetworkGameHelper.PlayerReadyToBeginLoadedGame();
+            GameLobby.OnGameBegun();
             UIManager.ChangeScreen(UIManager.Screen.Game);
         }
 
