@@ -180,7 +180,7 @@ public class InputManager : MonoBehaviour {
 
 	void OnGUI() {
 		Event e = Event.current;
-		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None)
+		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None || UICamera.inputHasFocus)
 			return;
 		EventModifiers mods = e.modifiers & (EventModifiers.Control | EventModifiers.Alt | EventModifiers.Shift);
 		HotKey hk = HotKey.HotKeys.Find(h => !h.NotifyOnKeyDown && h.TestMatches(e.keyCode, mods));

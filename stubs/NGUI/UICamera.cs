@@ -31,7 +31,9 @@ public class UICamera : MonoBehaviour
 	/// <summary>Where the last event happened, in screen pixels; the host sets it before an event where the position matters.</summary>
 	public static Vector2 lastTouchPosition;
 	/// <summary>The object that has the selection (keyboard focus), or null.</summary>
-	static GameObject selectedObject;
+	public static GameObject selectedObject { get; private set; }
+	/// <summary>Whether the selection is a text field, which takes the keys typed.</summary>
+	public static bool inputHasFocus { get { return selectedObject != null && selectedObject.GetComponent<UIInput>() != null; } }
 
 	/// <summary>Whether the pointer is over a UI object.</summary>
 	public static bool isOverUI { get { return hoveredObject != null; } }

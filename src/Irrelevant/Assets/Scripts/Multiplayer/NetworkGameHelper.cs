@@ -388,6 +388,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
             return false;
         }
         public static void OnPlayerEndsTurn() {
+            MPHUD.OnPlayerTurnFinished(LocalPlayerIndex);
             if (IsHost) {
                 hostReady = true;
                 HostSendsPlayerFinishedTurn(LocalPlayerIndex);
