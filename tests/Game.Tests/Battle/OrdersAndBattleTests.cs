@@ -6,6 +6,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
 using Xunit;
@@ -13,11 +14,12 @@ using Xunit;
 namespace Game.Tests.Battle
 {
 	/// <summary>
-	/// A custom game played with the mouse: a click on the town's banner selects its garrison, the
-	/// stack buttons' battle plans give it Charge, the console's CreateBandits puts bandits near, a
-	/// right click on them orders the attack (after the declaration of war), and the end of the turn
-	/// moves the army out of town into a battle that is fought to a result, reported to the player
-	/// in the next turn.
+	/// A custom game played with the mouse: a click on the town's banner selects its garrison, a
+	/// click on open ground orders it there, the console's CreateBandits puts bandits near, a right
+	/// click on them orders the attack (after the declaration of war), and the end of the turn moves
+	/// the army out of town into a battle that is fought to a result, reported in the next turn.
+	/// A human's battle is fought in full; one of a faction handed to the computer with the
+	/// console's AIControl, out of any human's sight, is a quick battle.
 	/// </summary>
 	[Collection("Game world")]
 	public class OrdersAndBattleTests : IDisposable
@@ -40,33 +42,56 @@ namespace Game.Tests.Battle
 			scene.Frames(1);
 		}
 
-		[Fact]
-		public void AChargeOrderedByClicksIsFoughtToAWinnerWithLossesOnBothSides()
+		/// <summary>Begins a custom game and selects the player's garrison with a click on its town's banner.</summary>
+		UnitStack SelectGarrison()
 		{
 			GameController.GameRandom = new FastRandom(1); // the starts, the bandits and the fight come out the same each run
 			scene = GameScene.BeginCustomGame();
-
 			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
 			ClickAt(garrison.Avatar.GetBannerWorldPos(), 0);
 			Assert.Same(garrison, StackUIManager.SelectedStack);
-			scene.Click("Image Button Battle Plan");
-			scene.Frames(20);
-			scene.Click("Charge Button");
-			Assert.Equal(UnitBattlePlan.Charge, garrison.Units[0].BattlePlan);
+			return garrison;
+		}
 
+		/// <summary>Bandits made by the console; a right click on them orders the selected stack's attack, war declared.</summary>
+		UnitStack OrderAttackOnBandits(UnitStack attacker)
+		{
 			Assert.True(CommandManager.ProcessCommand("CreateBandits"));
 			UnitStack bandits = UnitStack.Stacks.Single(x => x.Player.Faction.IsBandit);
 			ClickAt(bandits.WorldPos, 1);
 			scene.Click("Image Button PaperTick"); // war on the bandits
-			Assert.Equal(UnitStack.StackOrder.Attack, garrison.Order);
+			Assert.Equal(UnitStack.StackOrder.Attack, attacker.Order);
+			return bandits;
+		}
 
+		/// <summary>End Turn, with no research set; runs frames until the condition holds.</summary>
+		void EndTurnUntil(Func<bool> done)
+		{
 			scene.Click("Image Button EndTurn");
 			scene.Frames(5);
-			scene.Click("Image Button PaperTick"); // no research set
-			for (int i = 0; i < 12000 && GameController.CurrentTurn == 1; i++)
+			scene.Click("Image Button PaperTick");
+			for (int i = 0; i < 12000 && !done(); i++)
 				scene.Frames(1);
+		}
+
+		[Fact]
+		public void AMoveAndAChargeOrderedByClicksAreFoughtToAWinnerWithLossesOnBothSides()
+		{
+			UnitStack garrison = SelectGarrison();
+			SPos ground = garrison.LastMapPos.Neighbours(SMap.CurWidth, SMap.CurHeight).First(n => !Settlement.Map[n]);
+			ClickAt(UnitStack.GetWorldPos(ground), 0);
+			Assert.Equal(UnitStack.StackOrder.Move, garrison.Order);
+			Assert.Equal(ground, garrison.DestinationSquare);
+			scene.Click("Image Button Battle Plan");
+			scene.Frames(20);
+			scene.Click("Charge Button");
+			Assert.Equal(UnitBattlePlan.Charge, garrison.Units[0].BattlePlan);
+			UnitStack bandits = OrderAttackOnBandits(garrison);
+
+			EndTurnUntil(() => GameController.CurrentTurn > 1);
 
 			BattleInstance battle = BattleManager.CurrentBattles.Single();
+			Assert.False(battle.IsQuickBattle); // a human's battle is fought in full
 			Assert.True(battle.Over);
 			Assert.True(battle.AttackerWon || battle.DefenderWon);
 			Assert.Equal(Settlement.Map.Get(garrison.LastMapPos).Name, battle.Name); // named after the town
@@ -74,6 +99,29 @@ namespace Game.Tests.Battle
 			Assert.True(battle.BattleReport.AttackerStacks.Sum(s => s.Units.Sum(u => u.Losses)) > 0);
 			Assert.True(battle.BattleReport.DefenderStacks.Sum(s => s.Units.Sum(u => u.Losses)) > 0);
 			Assert.Contains(GameController.CurrentPlayer.Messages, m => m is BattleReportMessage);
+			Assert.Contains(bandits.Player.Messages, m => m is BattleReportMessage);
+		}
+
+		[Fact]
+		public void AnAttackOfAFactionHandedToTheComputerIsAQuickBattleReportedWhenControlComesBack()
+		{
+			UnitStack garrison = SelectGarrison();
+			Player player = garrison.Player;
+			OrderAttackOnBandits(garrison);
+			Assert.True(CommandManager.ProcessCommand("AIControl " + player.Faction.ShortName));
+
+			EndTurnUntil(() => BattleManager.CurrentBattles.Exists(x => x.Finalized));
+			BattleInstance battle = BattleManager.CurrentBattles.Single();
+			Assert.True(battle.IsQuickBattle);
+			Assert.True(battle.AttackerWon || battle.DefenderWon);
+			Assert.Contains(battle.Stacks, x => x.Player == player);
+			Assert.True(battle.BattleReport.AttackerStacks.Sum(s => s.Units.Sum(u => u.Losses)) + battle.BattleReport.DefenderStacks.Sum(s => s.Units.Sum(u => u.Losses)) > 0);
+
+			Assert.True(CommandManager.ProcessCommand("Control " + player.Faction.ShortName));
+			for (int i = 0; i < 12000 && GameController.CurrentPhase != GameController.GamePhase.PlayerTurn; i++)
+				scene.Frames(1);
+			Assert.Equal(2, GameController.CurrentTurn);
+			Assert.Contains(player.Messages, m => m is BattleReportMessage);
 		}
 	}
 }
