@@ -1,6 +1,9 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
+using Irrelevant.Assets.Scripts.UI;
+using Steamworks;
 using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 using Xunit;
@@ -72,6 +75,96 @@ namespace Game.Tests.Ui
 			scene.Click("Image Button Accept");
 			Assert.True(me.Money < mine - 20 && me.Money >= 0 && zhao.Money > theirs + 20, "the counter-offer's payment was made");
 
+		}
+
+		static void Click(GameScene scene, string panel, string text)
+		{
+			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UILabel>().First(l => l.text == text).gameObject);
+			scene.Frames(1);
+		}
+
+		static void EndTurn(GameScene scene)
+		{
+			int turn = GameController.CurrentTurn;
+			scene.Click("Image Button EndTurn");
+			scene.Frames(5);
+			// the questions asked first (no research set, armies without orders…) are answered yes
+			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+			{
+				scene.Click("Image Button PaperTick");
+				scene.Frames(5);
+			}
+			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+				scene.Frames(1);
+			scene.Frames(30);
+		}
+
+		[Fact]
+		public void AnOfficeCreatedByEdictIsFilledByAppointment()
+		{
+			SteamUserStats.ClearAchievement("ACH_Advisor");
+			using GameScene scene = GameScene.BeginCustomGame();
+			Player me = GameController.CurrentPlayer;
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Click(scene, "Available Scroll Panel", "Chancellery");
+			scene.Click("Image Button IssueEdict");
+			scene.Click("Image Button Tick");
+			scene.Frames(30);
+			scene.Click("Image Button Royal Court");
+			scene.Frames(30);
+			OfficeInstance chancellor = me.Offices.Single();
+			Assert.Null(chancellor.OfficeHolder);
+
+			scene.Click("Selection Trigger");
+			scene.Frames(5);
+			scene.Click("Image Button PaperTick1");
+			scene.Frames(60);
+
+			Assert.NotNull(chancellor.OfficeHolder);
+			Assert.Equal(chancellor.OfficeHolder.Player, me);
+			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
+			Assert.True(advisor);
+		}
+
+		[Fact]
+		public void WithoutTheDlcAScenarioHasNoCourtButton()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button1");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(300);
+
+			Assert.False(GameData.Current.UseRoyalCourt);
+			Assert.NotNull(GameObject.Find("Image Button Diplomacy"));
+			Assert.Null(GameObject.Find("Image Button Royal Court"));
+		}
+
+		[Fact]
+		public void TheSummaryTabsShowAndTheStatisticsKeepEachTurn()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			EndTurn(scene);
+			EndTurn(scene);
+			scene.Click("Image Button Stats");
+			scene.Frames(30);
+			string chart = GameObject.Find("Label (Chart)").GetComponent<UILabel>().text;
+			string settlements = TextManager.Translate("UI Stat Settlements");
+			Assert.Contains(GameController.CurrentPlayer.Faction.FullName + "  " + settlements + " 1 1 1 ", chart);
+			scene.Click("Image Button Tick");
+			scene.Frames(30);
+
+			scene.Click("Image Button Summary");
+			scene.Frames(30);
+			scene.Click("Tab Victory");
+			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
+			scene.Click("Tab Influence");
+			Assert.NotNull(GameObject.Find("Label (AuthorityFactor01)"));
+			scene.Click("Tab Automation");
+			Assert.NotNull(GameObject.Find("Toggle Tech"));
 		}
 	}
 }

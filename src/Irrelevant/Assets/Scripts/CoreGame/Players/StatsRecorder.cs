@@ -92,6 +92,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
         {
             int[] row = new int[(int)Stat.Num];
             for (int i = 0; i < row.Length; i++) row[i] = GetValue((Stat)i);
+            if (history.Count == 0)
+                firstTurn = GameController.CurrentTurn;
             // a turn stored twice keeps the later values
             if (history.Count > 0 && firstTurn + history.Count - 1 >= GameController.CurrentTurn)
                 history[history.Count - 1] = row;

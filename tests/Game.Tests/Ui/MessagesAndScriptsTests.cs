@@ -1,0 +1,104 @@
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.UI;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Ui
+{
+	/// <summary>
+	/// What the player is told in a game begun through the screens: an encounter of a leader's stack,
+	/// a scenario script's messages and gifts, and the achievements the store is told of.
+	/// </summary>
+	[Collection("Game world")]
+	public class MessagesAndScriptsTests
+	{
+		static string Label(string name)
+		{
+			return GameObject.Find(name).GetComponent<UILabel>().text;
+		}
+
+		/// <summary>The tick of the message panel shown.</summary>
+		static void ClickPaperTick(string panel)
+		{
+			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UIButton>().First(b => b.name == "Image Button PaperTick").gameObject);
+		}
+
+		/// <summary>End Turn, yes to the questions asked first, and frames until the next turn is the player's.</summary>
+		static void EndTurn(GameScene scene)
+		{
+			int turn = GameController.CurrentTurn;
+			scene.Click("Image Button EndTurn");
+			scene.Frames(5);
+			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+			{
+				scene.Click("Image Button PaperTick");
+				scene.Frames(5);
+			}
+			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+				scene.Frames(1);
+			scene.Frames(60);
+		}
+
+		[Fact]
+		public void ALeadersStackOnAnEncounterIsToldOfItAndAcceptingPays()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Player me = GameController.CurrentPlayer;
+			Assert.True(Leader.GetFactionLeader(me).BodyguardUnit.HasLeader);
+			Assert.True(CommandManager.ProcessCommand("AddEncounter Ruins " + me.Capital.Square.X + " " + me.Capital.Square.Y));
+			EndTurn(scene);
+			// the turn's news of the leader comes first; Next steps on to the encounter
+			Assert.Equal(Leader.GetFactionLeader(me).Name, Label("Label NotificationHeader"));
+			UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
+			scene.Frames(5);
+
+			Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));
+			int money = me.Money;
+			ClickPaperTick("Panel_CenterNotificationEncounter");
+			scene.Frames(5);
+			Assert.Equal(money + 100, me.Money);
+			Assert.Equal(me.Money.ToString(), Label("Label Money"));
+		}
+
+		[Fact]
+		public void TheGrandCampaignsScriptWelcomesAndPaysOnTurnThreeOnce()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button1");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(300);
+			Assert.Equal(TextManager.Translate("Script Welcome Text"), Label("Label Notification"));
+			scene.Click("Image Button PaperTick");
+			Player qin = GameController.CurrentPlayer;
+
+			EndTurn(scene);
+			Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+			EndTurn(scene);
+			Assert.Equal(3, GameController.CurrentTurn);
+			Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
+			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+			Assert.Equal(qin.Money.ToString(), Label("Label Money"));
+			scene.Click("Image Button PaperTick");
+			EndTurn(scene);
+			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+		}
+
+		[Fact]
+		public void TheStoreIsToldOfTheExplorerAchievementOnTheFirstTurnOfACustomGame()
+		{
+			SteamUserStats.ClearAchievement("ACH_Explorer");
+			using GameScene scene = GameScene.BeginCustomGame();
+
+			SteamUserStats.GetAchievement("ACH_Explorer", out bool explorer);
+			Assert.True(explorer);
+		}
+	}
+}
