@@ -58,6 +58,7 @@ namespace Game.Tests.Turns
 				Assert.Equal("ChinaPro", SMap.Current.Name);
 				Assert.Equal(new[] { "Qin", "Zhao" }, Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit).Select(p => p.Faction.ID));
 				Assert.Equal("Xianyang", AssertHomeOnTheHud("30"));
+				scene.Click("Image Button PaperTick"); // the script's welcome
 				// the tech warning, then the warning of stacks left without orders
 				EndTurnUntilTurnTwo(scene, 2);
 			}
