@@ -1,6 +1,7 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.UI;
 using Steamworks;
@@ -125,6 +126,15 @@ namespace Game.Tests.Ui
 			Assert.Equal(chancellor.OfficeHolder.Player, me);
 			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
 			Assert.True(advisor);
+
+			// a computer player whose edict has made an office fills it in its next turn (this turn's is planned already)
+			Player computer = Player.Players.First(p => p.Faction.ID == "Zhao");
+			computer.Edicts.IssueEdict(Edict.GetFromID("Treasury"));
+			UICamera.Click(GameObject.Find("Panel_RightBacktoGame").GetComponentInChildren<UIButton>().gameObject);
+			scene.Frames(120);
+			EndTurn(scene);
+			EndTurn(scene);
+			Assert.Same(computer, computer.Offices.Single().OfficeHolder.Player);
 		}
 
 		[Fact]
