@@ -157,6 +157,14 @@ namespace Game.Tests.Ui
 		public void TheSummaryTabsShowAndTheStatisticsKeepEachTurn()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Click(scene, "Available Scroll Panel", "Festival");
+			scene.Click("Image Button IssueEdict");
+			scene.Frames(30);
+			scene.Click("Image Button PaperTick"); // it takes effect next turn
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
 			EndTurn(scene);
 			EndTurn(scene);
 			scene.Click("Image Button Stats");
@@ -173,6 +181,9 @@ namespace Game.Tests.Ui
 			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
 			scene.Click("Tab Influence");
 			Assert.NotNull(GameObject.Find("Label (AuthorityFactor01)"));
+			// the festival's culture is listed among the culture factors
+			scene.Click("Toggle Culture");
+			Assert.Contains(GameObject.Find("Culture Factors Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text.EndsWith(Edict.GetFromID("Festival").ScreenName));
 			scene.Click("Tab Automation");
 			Assert.NotNull(GameObject.Find("Toggle Tech"));
 		}
