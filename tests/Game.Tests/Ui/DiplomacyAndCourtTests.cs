@@ -1,6 +1,10 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
+using Irrelevant.Assets.Scripts.UI;
+using Steamworks;
 using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 using Xunit;
@@ -72,6 +76,116 @@ namespace Game.Tests.Ui
 			scene.Click("Image Button Accept");
 			Assert.True(me.Money < mine - 20 && me.Money >= 0 && zhao.Money > theirs + 20, "the counter-offer's payment was made");
 
+		}
+
+		static void Click(GameScene scene, string panel, string text)
+		{
+			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UILabel>().First(l => l.text == text).gameObject);
+			scene.Frames(1);
+		}
+
+		static void EndTurn(GameScene scene)
+		{
+			int turn = GameController.CurrentTurn;
+			scene.Click("Image Button EndTurn");
+			scene.Frames(5);
+			// the questions asked first (no research set, armies without orders…) are answered yes
+			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+			{
+				scene.Click("Image Button PaperTick");
+				scene.Frames(5);
+			}
+			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+				scene.Frames(1);
+			scene.Frames(30);
+		}
+
+		[Fact]
+		public void AnOfficeCreatedByEdictIsFilledByAppointment()
+		{
+			SteamUserStats.ClearAchievement("ACH_Advisor");
+			using GameScene scene = GameScene.BeginCustomGame();
+			Player me = GameController.CurrentPlayer;
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Click(scene, "Available Scroll Panel", "Chancellery");
+			scene.Click("Image Button IssueEdict");
+			scene.Click("Image Button Tick");
+			scene.Frames(30);
+			scene.Click("Image Button Royal Court");
+			scene.Frames(30);
+			OfficeInstance chancellor = me.Offices.Single();
+			Assert.Null(chancellor.OfficeHolder);
+
+			scene.Click("Selection Trigger");
+			scene.Frames(5);
+			scene.Click("Image Button PaperTick1");
+			scene.Frames(60);
+
+			Assert.NotNull(chancellor.OfficeHolder);
+			Assert.Equal(chancellor.OfficeHolder.Player, me);
+			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
+			Assert.True(advisor);
+
+			// a computer player whose edict has made an office fills it in its next turn (this turn's is planned already)
+			Player computer = Player.Players.First(p => p.Faction.ID == "Zhao");
+			computer.Edicts.IssueEdict(Edict.GetFromID("Treasury"));
+			UICamera.Click(GameObject.Find("Panel_RightBacktoGame").GetComponentInChildren<UIButton>().gameObject);
+			scene.Frames(120);
+			EndTurn(scene);
+			EndTurn(scene);
+			Assert.Same(computer, computer.Offices.Single().OfficeHolder.Player);
+		}
+
+		[Fact]
+		public void WithoutTheDlcAScenarioHasNoCourtButton()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button1");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(300);
+
+			Assert.False(GameData.Current.UseRoyalCourt);
+			Assert.NotNull(GameObject.Find("Image Button Diplomacy"));
+			Assert.Null(GameObject.Find("Image Button Royal Court"));
+		}
+
+		[Fact]
+		public void TheSummaryTabsShowAndTheStatisticsKeepEachTurn()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Click(scene, "Available Scroll Panel", "Festival");
+			scene.Click("Image Button IssueEdict");
+			scene.Frames(30);
+			scene.Click("Image Button PaperTick"); // it takes effect next turn
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			EndTurn(scene);
+			EndTurn(scene);
+			scene.Click("Image Button Stats");
+			scene.Frames(30);
+			string chart = GameObject.Find("Label (Chart)").GetComponent<UILabel>().text;
+			string settlements = TextManager.Translate("UI Stat Settlements");
+			Assert.Contains(GameController.CurrentPlayer.Faction.FullName + "  " + settlements + " 1 1 1 ", chart);
+			scene.Click("Image Button Tick");
+			scene.Frames(30);
+
+			scene.Click("Image Button Summary");
+			scene.Frames(30);
+			scene.Click("Tab Victory");
+			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
+			scene.Click("Tab Influence");
+			Assert.NotNull(GameObject.Find("Label (AuthorityFactor01)"));
+			// the festival's culture is listed among the culture factors
+			scene.Click("Toggle Culture");
+			Assert.Contains(GameObject.Find("Culture Factors Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text.EndsWith(Edict.GetFromID("Festival").ScreenName));
+			scene.Click("Tab Automation");
+			Assert.NotNull(GameObject.Find("Toggle Tech"));
 		}
 	}
 }
