@@ -23,6 +23,10 @@ static class Program
 		camera.tag = "MainCamera";
 		camera.AddComponent<Camera>();
 		Add(camera, "Irrelevant.Assets.Scripts.CoreGame.CameraController");
+		GameObject terrainCamera = new GameObject("Terrain Camera"); // shows the main camera's picture through its render texture
+		terrainCamera.transform.parent = camera.transform;
+		Add(terrainCamera, "TerrainCamera");
+		terrainCamera.AddComponent<Camera>();
 		new GameObject("Directional light").AddComponent<Light>();
 		GameObject uiRoot = new GameObject("UI Root (2D)");
 		GameObject uiCamera = new GameObject("UICamera");
@@ -38,6 +42,7 @@ static class Program
 		Add(uiObjects, "Irrelevant.Assets.Scripts.UI.FileBrowser");
 		AppController app = (AppController)Add(uiObjects, "AppController");
 
+		int fingerIndex = 0;
 		var lines = args.Length > 0 ? string.Join(" ", args).Split(';') : ReadLines(Console.In);
 		foreach (string raw in lines)
 		{
@@ -137,7 +142,10 @@ static class Program
 						Frames(1);
 					}
 					break;
-				// Fingers (finger 0, at the mouse position): on an object, or on nothing with no OBJECT.
+				// Fingers (finger 0, or the one 'finger N' names, at the mouse position): on an object, or on nothing with no OBJECT.
+				case "finger":
+					fingerIndex = int.Parse(arg);
+					break;
 				case "fingerdown":
 				case "fingerup":
 				case "tap":
@@ -145,13 +153,13 @@ static class Program
 					target = arg == "" ? null : Find(arg);
 					Vector2 finger = Input.mousePosition;
 					if (parts[0] == "fingerdown")
-						FingerGestures.ReportFingerDown(target, 0, finger);
+						FingerGestures.ReportFingerDown(target, fingerIndex, finger);
 					else if (parts[0] == "fingerup")
-						FingerGestures.ReportFingerUp(target, 0, finger, 0.1f);
+						FingerGestures.ReportFingerUp(target, fingerIndex, finger, 0.1f);
 					else if (parts[0] == "tap")
-						FingerGestures.ReportTap(target, 0, finger);
+						FingerGestures.ReportTap(target, fingerIndex, finger);
 					else
-						FingerGestures.ReportLongPress(target, 0, finger);
+						FingerGestures.ReportLongPress(target, fingerIndex, finger);
 					Frames(1);
 					break;
 				case "print":
@@ -234,7 +242,7 @@ static class Program
 
 	/// <summary>
 	/// The screen as text: each active label that is not faded out, under the name of its object; the objects that take
-	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; the GUI drawn last frame.
+	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; where the main camera stands; the GUI drawn last frame.
 	/// </summary>
 	static void PrintScreen()
 	{
@@ -261,6 +269,8 @@ static class Program
 				text += " = " + slider.value;
 			Console.WriteLine(text);
 		}
+		if (Camera.main != null)
+			Console.WriteLine("--- view ---\ncamera at " + Camera.main.transform.position + " facing " + Camera.main.transform.eulerAngles);
 		Console.WriteLine("--- GUI ---");
 		foreach (DrawnControl control in GUI.drawn)
 			Console.WriteLine(control);
