@@ -10,21 +10,28 @@ namespace Irrelevant.Assets.Scripts.UI
     {
         public GUISkin guiSkin;
 
-        // null until the open dialog has been drawn once: then the caller's default name fills the field, and only then
+        // null until the open dialog has been drawn once: then the caller's default name fills the field, and only then;
+        // while it is open, a click on it is no tap on the map
         private string saveName;
+        private static readonly Rect area = new Rect(20, 20, 400, 440);
 
         void OnGUI()
         {
             if (!FileSelectionPanel.IsOpen)
             {
+                if (saveName != null)
+                    InputManager.ReleaseAllUnityGUIAreas(this);
                 saveName = null;
                 return;
             }
             if (saveName == null)
+            {
                 saveName = FileSelectionPanel.DefaultName ?? string.Empty;
+                InputManager.RegisterUnityGUIArea(this, area);
+            }
 
             float y = 40;
-            GUI.Box(new Rect(20, 20, 400, 440), string.Empty);
+            GUI.Box(area, string.Empty);
             for (int s = 0; s < FileSelectionPanel.Sections.Count; ++s)
             {
                 var section = FileSelectionPanel.Sections[s];

@@ -173,10 +173,13 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void CloseWithSavedCheck()
         {
-            if (DataChanged)
-                GUIHelper.YesNoConfirmationBox(TextManager.Translate("UI ME Unsaved Warning"), ok => { if (ok) Close(); });
-            else
+            if (!DataChanged)
+            {
                 Close();
+                return;
+            }
+            dialogOpen = true;
+            GUIHelper.YesNoConfirmationBox(TextManager.Translate("UI ME Unsaved Warning"), ok => { dialogOpen = false; if (ok) Close(); });
         }
 
         private void Save()
@@ -188,7 +191,6 @@ namespace Irrelevant.Assets.Scripts.UI
         private void SaveCallback(string fileName, string folderName)
         {
             dialogOpen = false;
-            skipNextInput = true;
             if (fileName != null && Scenario.Current.Save(Path.Combine(folderName, fileName)))
                 DataChanged = false;
         }
@@ -201,11 +203,6 @@ namespace Irrelevant.Assets.Scripts.UI
         {
             if (numDown != 1 || (button != 0 && button != -1) || dialogOpen || openDialog != Dialog.None)
                 return false;
-            if (skipNextInput)
-            {
-                skipNextInput = false;
-                return true;
-            }
             Player owner = GameController.CurrentPlayer;
             SPos square = UIHelper.FindSelectedSquare(fingerPos);
             if (owner == null || !SMap.Current.OnMap(square))
