@@ -37,6 +37,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         [NonSerialized]
         private HexMoveCaps moveCaps;
 
+        // For a saved game: its fields are read back.
+        private StackSplit()
+        {
+        }
+
         // A split of some of the parent's own units.
         public StackSplit(UnitStack parent, int splitID, List<GameUnit> units)
         {
