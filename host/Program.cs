@@ -24,7 +24,6 @@ static class Program
 		camera.AddComponent<Camera>();
 		Add(camera, "Irrelevant.Assets.Scripts.CoreGame.CameraController");
 		GameObject terrainCamera = new GameObject("Terrain Camera"); // shows the main camera's picture through its render texture
-		terrainCamera.transform.parent = camera.transform;
 		Add(terrainCamera, "TerrainCamera");
 		terrainCamera.AddComponent<Camera>();
 		new GameObject("Directional light").AddComponent<Light>();
@@ -68,6 +67,11 @@ static class Program
 				case "testfactions":
 					ScenarioTest test = testScripts.GetComponent<ScenarioTest>() ?? testScripts.AddComponent<ScenarioTest>();
 					test.FactionIDs = words.ToList();
+					break;
+				case "user": // the store's user; it plays in its own run folder NAME/ under this one, whose Steam/ the users share
+					Steamworks.SteamAPI.SharedFolder = Path.GetFullPath("Steam");
+					Steamworks.SteamAPI.UserName = arg;
+					Environment.CurrentDirectory = Directory.CreateDirectory(arg).FullName;
 					break;
 				case "modes":
 					EngineLoop.SetDisplayModes(words.Select(w => w.Split('x')).Select(m => new Resolution { width = int.Parse(m[0]), height = int.Parse(m[1]), refreshRate = 60 }).ToArray());
