@@ -86,7 +86,8 @@ namespace Game.Tests.Editors
 
 				// End Turn, and yes to what it asks (no research, armies without orders)
 				scene.Click("Image Button EndTurn");
-				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn); i++)
+				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn
+					|| GameObject.Find("Image Button PaperTick") != null); i++)
 				{
 					if (GameObject.Find("Image Button PaperTick") != null)
 						scene.Click("Image Button PaperTick");

@@ -44,7 +44,8 @@ namespace Game.Tests.Turns
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				scene.Click("Image Button EndTurn");
-				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn); i++)
+				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn
+					|| GameObject.Find("Image Button PaperTick") != null); i++)
 				{
 					if (GameObject.Find("Image Button PaperTick") != null)
 						scene.Click("Image Button PaperTick");

@@ -1001,8 +1001,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 		}
 
 		/// <summary>
-		/// Player and bodyguard are not serialized, so they are rebuilt from the stored index and
-		/// ID. Any leader whose bodyguard cannot be found is dropped from Leaders.
+		/// Player, bodyguard and court character are not serialized, so they are rebuilt from the
+		/// stored index and IDs. Any leader whose bodyguard cannot be found is dropped from Leaders.
 		/// </summary>
 		public static bool LoadGame(SavedGame sg)
 		{
@@ -1021,6 +1021,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				{
 					l.BodyguardUnit = gu;
 				}
+				// and so is the court character, from its saved ID
+				if (l.courtCharacterID > 0 && sg.CourtCharacters != null)
+					l._courtCharacter = sg.CourtCharacters.Find(x => x.UniqueID == l.courtCharacterID);
 
 			}
 
