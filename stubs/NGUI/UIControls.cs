@@ -140,7 +140,7 @@ public class UISlider : MonoBehaviour
 	}
 }
 
-/// <summary>A text field shown in its label; a change runs onChange, Enter runs onSubmit.</summary>
+/// <summary>A text field shown in its label, typed into while it has the selection; a change runs onChange, Enter runs onSubmit.</summary>
 public class UIInput : MonoBehaviour
 {
 	public UILabel label;
@@ -171,26 +171,20 @@ public class UIInput : MonoBehaviour
 			label.text = mValue.Length > 0 ? mValue : defaultText;
 	}
 
-	/// <summary>The player pressed Enter in this field.</summary>
+	/// <summary>Host call: the player pressed Enter in this field.</summary>
 	public void Submit()
 	{
 		EventDelegate.Execute(onSubmit);
 	}
 
-	/// <summary>While the field has the selection, it takes what is typed: Enter submits, Backspace deletes a character.</summary>
-	void Update()
+	/// <summary>While the field has the selection, a typed character is added, Backspace takes the last off and Return submits.</summary>
+	void OnGUI()
 	{
-		if (UICamera.selectedObject != gameObject)
-			return;
-		foreach (char c in Input.inputString)
-		{
-			if (c == '\n')
-				Submit();
-			else if (c == '\b')
-				value = value.Substring(0, System.Math.Max(0, value.Length - 1));
-			else
-				value += c;
-		}
+		Event e = Event.current;
+		if (UICamera.selectedObject != gameObject || e.type != EventType.KeyDown) return;
+		if (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter) Submit();
+		else if (e.keyCode == KeyCode.Backspace) value = mValue.Length > 0 ? mValue.Substring(0, mValue.Length - 1) : mValue;
+		else if (e.character != '\0') value = mValue + e.character;
 	}
 }
 

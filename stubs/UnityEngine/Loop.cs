@@ -432,19 +432,6 @@ namespace UnityEngine
 		public static bool anyKey { get { return s_held.Count > 0; } }
 		public static bool anyKeyDown { get { return s_down.Count > 0; } }
 
-		/// <summary>The characters typed this frame; Enter gives '\n' and Backspace '\b'.</summary>
-		public static string inputString
-		{
-			get
-			{
-				EventModifiers mods = GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : EventModifiers.None;
-				string typed = "";
-				foreach (KeyCode k in s_down)
-					typed += k == KeyCode.Return || k == KeyCode.KeypadEnter ? "\n" : k == KeyCode.Backspace ? "\b" : Character(k, mods) == '\0' ? "" : Character(k, mods).ToString();
-				return typed;
-			}
-		}
-
 		public static bool GetKey(KeyCode key) { return s_held.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_down.Contains(key); }
 		public static bool GetKeyUp(KeyCode key) { return s_up.Contains(key); }
