@@ -32,8 +32,8 @@ public class UICamera : MonoBehaviour
 	public static Vector2 lastTouchPosition;
 	/// <summary>The object that has the selection (keyboard focus), or null.</summary>
 	public static GameObject selectedObject { get; private set; }
-	/// <summary>Whether the selection is a text field, which takes the keys typed.</summary>
-	public static bool inputHasFocus { get { return selectedObject != null && selectedObject.GetComponent<UIInput>() != null; } }
+	/// <summary>Whether the selection is a text field still shown, which takes the keys typed.</summary>
+	public static bool inputHasFocus { get { return selectedObject != null && selectedObject.activeInHierarchy && selectedObject.GetComponent<UIInput>() != null; } }
 
 	/// <summary>Whether the pointer is over a UI object.</summary>
 	public static bool isOverUI { get { return hoveredObject != null; } }
