@@ -1,7 +1,8 @@
 // Stand-in for the game engine's UnityEngine assembly: the immediate-mode GUI (GUI, GUILayout, styles,
 // skins, Event). Nothing is drawn; controls answer the frame's input event (a button is clicked when
-// the mouse goes up inside it, a text field pressed takes the typed keys), with groups, scroll views
-// and windows offsetting and clipping their contents. The repaint pass lists what it would draw (GUI.drawn).
+// the mouse goes up inside it, a text field pressed takes the typed keys, a slider pressed takes the
+// value at that point), with groups, scroll views and windows offsetting and clipping their contents
+// and making the event's mouse position local to them. The repaint pass lists what it would draw (GUI.drawn).
 using System;
 using System.Collections.Generic;
 
@@ -40,6 +41,8 @@ namespace UnityEngine
 	{
 		static int s_lastId;
 		public static int GetControlID(int hint, FocusType focus) { return ++s_lastId; }
+		/// <summary>The text field that takes the typed keys (0: none); a field that is no longer drawn loses them.</summary>
+		public static int keyboardControl { get { return GUI.s_keyboardFocus < 0 ? 0 : GUI.s_keyboardFocus; } }
 	}
 
 	/// <summary>The look of one state of a control.</summary>
@@ -123,12 +126,13 @@ namespace UnityEngine
 		public string tooltip { get; set; } = "";
 	}
 
-	/// <summary>A control drawn in the last repaint pass: its kind, text and place on the screen (origin top left).</summary>
+	/// <summary>A control drawn in the last repaint pass: its kind, text, place on the screen (origin top left) and colour (GUI.color, or its style's text colour where that is not black).</summary>
 	public struct DrawnControl
 	{
 		public string kind, text;
 		public Rect position;
-		public override string ToString() { return kind + " \"" + text + "\" at " + position.x + "," + position.y + " " + position.width + "x" + position.height; }
+		public Color color;
+		public override string ToString() { return kind + " \"" + text + "\" at " + position.x + "," + position.y + " " + position.width + "x" + position.height + (color == Color.white ? "" : " in " + color); }
 	}
 
 	/// <summary>Immediate-mode controls.</summary>
@@ -145,7 +149,11 @@ namespace UnityEngine
 		static Vector2 s_offset;
 		/// <summary>The visible part (screen coordinates) of the current group, scroll view or window.</summary>
 		static Rect s_clip = s_screen;
-		static int s_controlCount, s_keyboardFocus = -1;
+		/// <summary>The event's mouse position on the screen; inside a group, scroll view or window, Event.mousePosition is local to it.</summary>
+		static Vector2 s_mouse;
+		static int s_controlCount;
+		internal static int s_keyboardFocus = -1;
+		static bool s_focusDrawn;
 
 		public static GUISkin skin { get; set; } = new GUISkin();
 		public static Color color { get; set; } = Color.white;
@@ -162,27 +170,32 @@ namespace UnityEngine
 			s_offsets.Clear();
 			s_offset = Vector2.zero;
 			s_clip = s_screen;
+			s_mouse = Event.current.mousePosition;
 		}
 
 		/// <summary>Called after the frame's last pass: its repaint list becomes <see cref="drawn"/>.</summary>
 		internal static void EndFrame()
 		{
+			if (!s_focusDrawn)
+				s_keyboardFocus = -1;
+			s_focusDrawn = false;
 			drawn = s_drawing;
 			s_drawing = new List<DrawnControl>();
 		}
 
 		/// <summary>Lists a control in the repaint pass; passes through value.</summary>
-		static T Draw<T>(string kind, Rect position, string text, T value)
+		static T Draw<T>(string kind, Rect position, string text, T value, GUIStyle style = null)
 		{
 			Rect onScreen = new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height);
+			Color shown = style != null && style.normal.textColor != Color.black ? style.normal.textColor : color;
 			if (Event.current != null && Event.current.type == EventType.Repaint && onScreen.Overlaps(s_clip))
-				s_drawing.Add(new DrawnControl { kind = kind, text = text ?? "", position = onScreen });
+				s_drawing.Add(new DrawnControl { kind = kind, text = text ?? "", position = onScreen, color = shown });
 			return value;
 		}
 
 		static bool Inside(Rect position, Event e)
 		{
-			return s_clip.Contains(e.mousePosition) && new Rect(position.x + s_offset.x, position.y + s_offset.y, position.width, position.height).Contains(e.mousePosition);
+			return s_clip.Contains(s_mouse) && position.Contains(e.mousePosition);
 		}
 
 		/// <summary>True when this frame's mouse-up lies in the rectangle; the event is then used.</summary>
@@ -202,6 +215,8 @@ namespace UnityEngine
 			Event e = Event.current;
 			if (e == null || !enabled)
 				return text;
+			if (e.type == EventType.Repaint && s_keyboardFocus == id)
+				s_focusDrawn = true;
 			if (e.type == EventType.MouseDown)
 			{
 				if (Inside(position, e))
@@ -235,6 +250,7 @@ namespace UnityEngine
 			float x = Mathf.Max(s_clip.x, area.x + s_offset.x), y = Mathf.Max(s_clip.y, area.y + s_offset.y);
 			s_clip = new Rect(x, y, Mathf.Max(0f, Mathf.Min(s_clip.xMax, area.xMax + s_offset.x) - x), Mathf.Max(0f, Mathf.Min(s_clip.yMax, area.yMax + s_offset.y) - y));
 			s_offset += delta;
+			Event.current.mousePosition = s_mouse - s_offset;
 		}
 		static void Pop()
 		{
@@ -242,6 +258,7 @@ namespace UnityEngine
 			{
 				s_offset = s_offsets.Peek().Key;
 				s_clip = s_offsets.Pop().Value;
+				Event.current.mousePosition = s_mouse - s_offset;
 			}
 		}
 
@@ -257,7 +274,7 @@ namespace UnityEngine
 		public static void Box(Rect position, Texture image, GUIStyle style) { }
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static bool Button(Rect position, string text) { return Draw("Button", position, text, Clicked(position)); }
-		public static bool Button(Rect position, string text, GUIStyle style) { return Button(position, text); }
+		public static bool Button(Rect position, string text, GUIStyle style) { return Draw("Button", position, text, Clicked(position), style); }
 		public static bool Button(Rect position, Texture image) { return Button(position, ""); }
 		public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, ""); }
 		public static bool Button(Rect position, GUIContent content) { return Button(position, content.text); }
@@ -270,7 +287,17 @@ namespace UnityEngine
 		public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text); }
 		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return TextField(position, text, maxLength); }
 		public static string TextArea(Rect position, string text) { return Draw("TextArea", position, text, Edit(position, text, 0)); }
-		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) { return Draw("VerticalSlider", position, value.ToString(), value); }
+		/// <summary>A press on the slider sets the value at that height: topValue at the top, bottomValue at the bottom.</summary>
+		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
+		{
+			Event e = Event.current;
+			if (e != null && e.type == EventType.MouseDown && enabled && Inside(position, e))
+			{
+				value = Mathf.Lerp(topValue, bottomValue, (e.mousePosition.y - position.y) / position.height);
+				e.Use();
+			}
+			return Draw("VerticalSlider", position, value.ToString(), value);
+		}
 		/// <summary>The clicked cell's index (cells fill rows of xCount), else the selected one.</summary>
 		public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style)
 		{
@@ -342,7 +369,7 @@ namespace UnityEngine
 		{
 			float height = (style ?? GUI.skin.button).CalcHeight(new GUIContent(text), s_width);
 			s_y += height;
-			return GUI.Button(new Rect(0f, s_y - height, s_width, height), text);
+			return GUI.Button(new Rect(0f, s_y - height, s_width, height), text, style);
 		}
 	}
 }

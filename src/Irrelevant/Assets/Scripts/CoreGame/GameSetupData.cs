@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -136,6 +138,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             Scenario.EnsurePeasantRebelAndBanditFactions(StartingEra);
             foreach (Player p in Player.Players)
                 p.InitAferAllPlayersCreated();
+            // As in a scenario: with fog of war off, every player knows every other from the start.
+            if (!PlayerSettings.Instance.fogOfWar)
+                foreach (Player p in Player.Players)
+                    p.Relations.MakeAllPlayersKnown();
             PlaceStarts();
 
             Player human = Player.Players.Find(x => x.Faction.ID == PlayerFactionID) ?? Player.Players[0];
@@ -148,21 +154,23 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         /// <summary>
         /// The generated map holds no starts: each included faction gets a settlement of the
-        /// lowest type on a site it may found on, as far as can be from the others already placed
-        /// (the first drawn from the seed), with 20 people (as a town placed in the editor) and one
-        /// combat unit in it.
+        /// lowest type on the best site of a block of the map for farmers, or for herders (as the
+        /// custom map screen counts the map's places for players), a good one where there is one,
+        /// as far as can be from the others already placed (the first drawn from the seed), with
+        /// 20 people (as a town placed in the editor) and one combat unit in it.
         /// </summary>
         private void PlaceStarts()
         {
             Random rand = new Random(Seed);
             SMap map = SMap.Current;
+            BitArray allowed = SettlementMapHelper.GetLocationsAllowedByTerrain(map);
             foreach (Player p in Player.Players.FindAll(x => IncludedFactionIDs.Contains(x.Faction.ID)))
             {
-                List<SPos> sites = new List<SPos>();
-                for (int y = 0; y < map.Height; ++y)
-                    for (int x = 0; x < map.Width; ++x)
-                        if (SettlementHelper.CanFoundSettlement(p, new SPos(x, y)))
-                            sites.Add(new SPos(x, y));
+                bool herders = !p.Capabilities.Has(CapabilityType.Agriculture) && p.Capabilities.Has(CapabilityType.Pastoralism);
+                List<SPos> sites = SettlementMapHelper.GetBestLocationInEachBlock(allowed, map, 4, herders).FindAll(s => SettlementHelper.CanFoundSettlement(p, s));
+                List<SPos> good = sites.FindAll(s => SettlementMapHelper.ScoreLocation(s, map, herders) >= 10);
+                if (good.Count > 0)
+                    sites = good;
                 if (sites.Count == 0)
                 {
                     MyDebug.Error("Setup", "No site for " + p.Faction.ID);
@@ -181,6 +189,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         home = s;
                     }
                 }
+                SettlementMapHelper.RemoveLocationsCloseToExisting(allowed, map, new List<SPos> { home });
                 p.Faction.Settlements.Add(new Faction.FacSettlement { Hex = home, Population = 20 });
                 foreach (UnitType ut in UnitType.Types.Values)
                     if (!ut.NonCombat && !ut.IsNaval && GameHelper.EraAndUnitSetSuitable(ut, p))
@@ -190,6 +199,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         p.Faction.Forces.Add(force);
                         break;
                     }
+                // As in a scenario's starts: the faction leader leads the first unit and, with the
+                // royal court, two courtiers wait at court for an office.
+                string family, given;
+                if (p.Faction.Forces.Count > 0)
+                {
+                    CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
+                    p.Faction.Forces[0].Units[0].Leader = new Faction.LeaderData { FirstName = given, LastName = family, FactionLeader = true };
+                }
+                for (int i = 0; i < 2 && GameData.Current.UseRoyalCourt; i++)
+                {
+                    CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
+                    p.Faction.CourtCharacters.Add(new Faction.FacCourtCharacter { FirstName = family, LastName = given, Role = CourtCharacter.CharacterRole.Courtier,
+                        AgeInYears = 30 + 5 * i, PortraitType = GraphicsHelpers.PortraitType.General, PortraitIndex = i });
+                }
                 Scenario.CreateItemsForPlayer(p);
             }
             foreach (Settlement set in Settlement.Settlements)

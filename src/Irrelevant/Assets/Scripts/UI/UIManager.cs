@@ -91,6 +91,10 @@ namespace Irrelevant.Assets.Scripts.UI
                     SoundManager.Mute(!SoundManager.Muted);
                     return true;
 
+                case HotKey.HotKeyCommand.Pause:
+                    GameController.SetPaused(!GameController.IsPaused);
+                    return true;
+
                 case HotKey.HotKeyCommand.ShowHelp:
                     HelpScreen.Open();
                     return true;
