@@ -5,6 +5,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Multiplayer;
+using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using Steamworks;
 using Xunit;
@@ -25,7 +26,7 @@ namespace Game.Tests.Multiplayer
 			UserID host = new UserID(new CSteamID(76561197960265730ul));
 			GameLobby.LobbyHostID = host;
 			GameSetupData gsd = GameSetupData.CreateForCustomGame(DifficultyLevel.Normal, 0);
-			gsd.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
+			gsd.SetMapConstructionData(MapGenerationData.StandardMapSizes[0].ID, MapGenerationData.ClimateSets[0].ID, MapGenerationData.MapTypes[0].ID, 7);
 			gsd.IncludedFactionIDs.AddRange(new[] { "Qin", "Zhao" });
 			gsd.PlayerFactionID = "Qin";
 			gsd.ContactDetails.Add(new PlayerContactInfo("Host", host));
@@ -41,6 +42,7 @@ namespace Game.Tests.Multiplayer
 			hostCheck.InitFromGame();
 			GameController.GameRandom = new Cydato.FastRandom(12345); // another machine, another clock
 			sent.Position = 0;
+			GameLobby.LobbyHostID = host; // the lobby, left as the first game began, as the joiner had it
 			MPLobbyScreen.JoinerCloseAndBegin((GameSetupData)new BinaryFormatter().Deserialize(sent));
 
 			Assert.True(hostCheck.CheckWithGame());

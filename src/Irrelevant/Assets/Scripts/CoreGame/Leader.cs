@@ -1016,6 +1016,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				// _playerIndex.
 				l._Player = sg.Players[l._playerIndex];
 
+				if (sg.CourtCharacters != null)
+					l._courtCharacter = sg.CourtCharacters.Find(x => x.UniqueID == l.courtCharacterID);
 				GameUnit gu = StackHelper.FindUnitByID(l.Player, l._bgUnitID, true);
 				if (gu != null)
 				{
