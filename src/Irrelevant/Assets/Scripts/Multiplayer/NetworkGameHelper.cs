@@ -822,6 +822,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
             }
             SetLocalPlayerInSaveGame(sg);
             GameWorldController.LoadGame(sg);
+            MPHUD.ShowError(TextManager.Translate("MP Resynced"));
             Player localPlayer = Player.Players.Find(x => x.IsLocalHuman);
             GameController.SetUIPlayer(localPlayer);
 
