@@ -169,6 +169,11 @@ static class Program
 				case "print":
 					PrintScreen();
 					break;
+				case "achievements":
+					foreach (var achievement in Irrelevant.Assets.Scripts.CoreGame.Achievement.Achievements)
+						if (Steamworks.SteamUserStats.GetAchievement(achievement.ID, out bool unlocked) && unlocked)
+							Console.WriteLine("store: " + achievement.ID + " unlocked");
+					break;
 				case "quit":
 					return Quit();
 				default:
