@@ -118,7 +118,7 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
-				// A market gives the town its trade distance; the town is fed while it goes up.
+				// A market first gives the town its trade distance.
 				scene.Key(KeyCode.B);
 				scene.Frames(10);
 				scene.Click("Building Market");
