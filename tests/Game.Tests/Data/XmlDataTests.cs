@@ -84,7 +84,7 @@ namespace Game.Tests.Data
 		public void WrittenElementsReadBackWithTheirValues()
 		{
 			StringWriter sw = new StringWriter();
-			XmlHelper.WriteHeader(sw, "Scenario", "OrientalEmpires", "OrientalEmpires Scenario.xsd");
+			XmlHelper.WriteHeader(sw, "Scenario", "Game", "Game Scenario.xsd");
 			XmlHelper.OpenElement(sw, "Game");
 			XmlHelper.WriteAttribute(sw, "ID", "Say \"<hi>\" & go");
 			XmlHelper.WriteAttribute(sw, "Rate", 1.5f);

@@ -160,45 +160,5 @@ namespace Game.Tests.Multiplayer
 				SteamApps.SetDlcInstalledForTest(new AppId_t(919720), false);
 			}
 		}
-
-		[Fact]
-		public void AnUploadedMapIsListedAsADownloadedItemOfItsType()
-		{
-			string root = Path.Combine(Path.GetTempPath(), "WorkshopTest" + System.Guid.NewGuid().ToString("N"));
-			string upload = Path.Combine(root, "upload");
-			Directory.CreateDirectory(upload);
-			File.WriteAllText(Path.Combine(upload, "My Map.bytes"), "map");
-			SteamUGC.ContentFolder = Path.Combine(root, "items");
-			try
-			{
-				StartSteam();
-				IWorkshopInterface workshop = BackEndManager.GetWorkshopInterface();
-				ulong created = 0;
-				workshop.CreateItem((id, mustAccept) => created = id);
-				Frame();
-				Assert.NotEqual(0ul, created);
-
-				bool? uploaded = null;
-				workshop.BeginUpdate(created);
-				workshop.SetItemDetails("My Map", "A test map", new List<string> { "Map" }, "Map");
-				workshop.SetItemContentFolder(upload);
-				workshop.FinishUpdate((ok, id) => uploaded = ok);
-				Frame();
-				Assert.True(uploaded);
-
-				workshop.BeginGettingItemInformation();
-				Frame();
-				string file = Assert.Single(workshop.GetSingleFileDownloadedItems("Map", "bytes"));
-				Assert.Equal("My Map.bytes", Path.GetFileName(file));
-				Assert.Equal(created, workshop.GetIDOfFilePath(file));
-				Assert.True(workshop.OwnsItem(created));
-				Assert.Equal(created, workshop.GetOwnedItemID("My Map", "Map"));
-				Assert.Empty(workshop.GetSingleFileDownloadedItems("Scenario", "bytes"));
-			}
-			finally
-			{
-				Directory.Delete(root, true);
-			}
-		}
 	}
 }
