@@ -11,7 +11,7 @@ using Xunit;
 namespace Game.Tests.Ui
 {
 	/// <summary>
-	/// What the player is told in a game begun through the screens: an encounter of a leader's stack,
+	/// What the player is told in a game begun through the screens: an event, an encounter of a leader's stack,
 	/// a scenario script's messages and gifts, and the achievements the store is told of.
 	/// </summary>
 	[Collection("Game world")]
@@ -51,6 +51,10 @@ namespace Game.Tests.Ui
 			Player me = GameController.CurrentPlayer;
 			Assert.True(Leader.GetFactionLeader(me).BodyguardUnit.HasLeader);
 			Assert.True(CommandManager.ProcessCommand("AddEncounter Ruins " + me.Capital.Square.X + " " + me.Capital.Square.Y));
+			// an event made from the console is shown at once: the turn's messages are gone when it ends
+			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + me.Capital.Name));
+			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
+			ClickPaperTick("Panel_CenterNotificationEvent");
 			EndTurn(scene);
 			// the turn's news of the leader comes first; Next steps on to the encounter
 			Assert.Equal(Leader.GetFactionLeader(me).Name, Label("Label NotificationHeader"));
