@@ -214,7 +214,7 @@ namespace Game.Tests.Settlements
 				scene.Frames(90);
 				scene.Click("Tab CurrentTurn");
 				scene.Frames(10);
-				Assert.Equal(after - before, Amount("UI Finance Income") - Amount("UI Finance Expenses"));
+				Assert.Equal(after - before, Amount("Income") - Amount("Expenses"));
 			}
 		}
 
