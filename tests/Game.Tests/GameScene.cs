@@ -198,6 +198,22 @@ namespace Game.Tests
 			Frames(1);
 		}
 
+		/// <summary>End Turn, yes to the questions asked first (no research set, armies without orders…), and frames until the next turn is the player's.</summary>
+		public void EndTurn()
+		{
+			int turn = GameController.CurrentTurn;
+			Click("Image Button EndTurn");
+			Frames(5);
+			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+			{
+				Click("Image Button PaperTick");
+				Frames(5);
+			}
+			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
+				Frames(1);
+			Frames(60);
+		}
+
 		/// <summary>Presses the key for one frame and releases it over the next.</summary>
 		public void Key(KeyCode key)
 		{

@@ -84,22 +84,6 @@ namespace Game.Tests.Ui
 			scene.Frames(1);
 		}
 
-		static void EndTurn(GameScene scene)
-		{
-			int turn = GameController.CurrentTurn;
-			scene.Click("Image Button EndTurn");
-			scene.Frames(5);
-			// the questions asked first (no research set, armies without orders…) are answered yes
-			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
-			{
-				scene.Click("Image Button PaperTick");
-				scene.Frames(5);
-			}
-			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
-				scene.Frames(1);
-			scene.Frames(30);
-		}
-
 		[Fact]
 		public void AnOfficeCreatedByEdictIsFilledByAppointment()
 		{
@@ -132,8 +116,8 @@ namespace Game.Tests.Ui
 			computer.Edicts.IssueEdict(Edict.GetFromID("Treasury"));
 			UICamera.Click(GameObject.Find("Panel_RightBacktoGame").GetComponentInChildren<UIButton>().gameObject);
 			scene.Frames(120);
-			EndTurn(scene);
-			EndTurn(scene);
+			scene.EndTurn();
+			scene.EndTurn();
 			Assert.Same(computer, computer.Offices.Single().OfficeHolder.Player);
 		}
 
@@ -165,8 +149,8 @@ namespace Game.Tests.Ui
 			scene.Click("Image Button PaperTick"); // it takes effect next turn
 			scene.Click("Image Button Tick");
 			scene.Frames(60);
-			EndTurn(scene);
-			EndTurn(scene);
+			scene.EndTurn();
+			scene.EndTurn();
 			scene.Click("Image Button Stats");
 			scene.Frames(30);
 			string chart = GameObject.Find("Label (Chart)").GetComponent<UILabel>().text;

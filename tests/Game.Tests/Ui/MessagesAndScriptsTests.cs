@@ -28,22 +28,6 @@ namespace Game.Tests.Ui
 			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UIButton>().First(b => b.name == "Image Button PaperTick").gameObject);
 		}
 
-		/// <summary>End Turn, yes to the questions asked first, and frames until the next turn is the player's.</summary>
-		static void EndTurn(GameScene scene)
-		{
-			int turn = GameController.CurrentTurn;
-			scene.Click("Image Button EndTurn");
-			scene.Frames(5);
-			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
-			{
-				scene.Click("Image Button PaperTick");
-				scene.Frames(5);
-			}
-			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
-				scene.Frames(1);
-			scene.Frames(60);
-		}
-
 		[Fact]
 		public void ALeadersStackOnAnEncounterIsToldOfItAndAcceptingPays()
 		{
@@ -55,7 +39,7 @@ namespace Game.Tests.Ui
 			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + me.Capital.Name));
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
 			ClickPaperTick("Panel_CenterNotificationEvent");
-			EndTurn(scene);
+			scene.EndTurn();
 			// the turn's news of the leader comes first; Next steps on to the encounter
 			Assert.Equal(Leader.GetFactionLeader(me).Name, Label("Label NotificationHeader"));
 			UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
@@ -83,15 +67,15 @@ namespace Game.Tests.Ui
 			scene.Click("Image Button PaperTick");
 			Player qin = GameController.CurrentPlayer;
 
-			EndTurn(scene);
+			scene.EndTurn();
 			Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
-			EndTurn(scene);
+			scene.EndTurn();
 			Assert.Equal(3, GameController.CurrentTurn);
 			Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
 			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 			Assert.Equal(qin.Money.ToString(), Label("Label Money"));
 			scene.Click("Image Button PaperTick");
-			EndTurn(scene);
+			scene.EndTurn();
 			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 		}
 
