@@ -200,6 +200,9 @@ public class InputManager : MonoBehaviour {
 			CameraController.Instance.Pinch((starts[0] + starts[1]) / 2f, Vector2.Distance(ends[0], ends[1]) / Vector2.Distance(starts[0], starts[1]));
 	}
 
+	/// <summary>Whether keys typed now are a text field's: an immediate-mode GUI field's or the UI kit's selected input.</summary>
+	static bool TextFieldHasKeys { get { return GUIUtility.keyboardControl != 0 || UICamera.inputHasFocus; } }
+
 	void Update() {
 		if (Input.touchCount > 0)
 			IsTouchControlled = true;
@@ -208,7 +211,7 @@ public class InputManager : MonoBehaviour {
 		foreach (HotKey hk in HotKey.HotKeys) {
 			if (!hk.NotifyOnKeyDown)
 				continue;
-			if (hk.TestKeyDown() && GUIUtility.keyboardControl == 0) {
+			if (hk.TestKeyDown() && !TextFieldHasKeys) {
 				float left;
 				if (repeatTimes.TryGetValue(hk, out left))
 					left -= Time.unscaledDeltaTime;
@@ -231,7 +234,7 @@ public class InputManager : MonoBehaviour {
 
 	void OnGUI() {
 		Event e = Event.current;
-		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None || GUIUtility.keyboardControl != 0 || UICamera.inputHasFocus)
+		if (e == null || e.type != EventType.KeyDown || e.keyCode == KeyCode.None || TextFieldHasKeys)
 			return;
 		EventModifiers mods = e.modifiers & (EventModifiers.Control | EventModifiers.Alt | EventModifiers.Shift);
 		HotKey hk = HotKey.HotKeys.Find(h => !h.NotifyOnKeyDown && h.TestMatches(e.keyCode, mods));
