@@ -15,7 +15,7 @@ static class Program
 	static int Main(string[] args)
 	{
 		EngineLoop.SetDataPath(Path.Combine(AppContext.BaseDirectory, "Assets"));
-		EngineLoop.SetScreenSize(1280, 720);
+		EngineLoop.StartScreen(1280, 720);
 		Time.captureFramerate = 60;
 
 		// The scene: objects that the game's code looks up by name.
@@ -161,7 +161,17 @@ static class Program
 					else if (parts[0] == "fingerup")
 						FingerGestures.ReportFingerUp(target, fingerIndex, finger, 0.1f);
 					else if (parts[0] == "tap")
+					{
+						// A finger on a UI-kit object is the kit's touch too: over the object, and a click on it.
+						GameObject pointer = UICamera.hoveredObject;
+						if (target != null && target.transform.IsChildOf(uiRoot.transform))
+						{
+							UICamera.hoveredObject = target;
+							UICamera.Click(target, fingerIndex);
+						}
 						FingerGestures.ReportTap(target, fingerIndex, finger);
+						UICamera.hoveredObject = pointer;
+					}
 					else
 						FingerGestures.ReportLongPress(target, fingerIndex, finger);
 					Frames(1);

@@ -170,7 +170,8 @@ public class InputManager : MonoBehaviour {
 	}
 
 	void FingerTap(int fingerIndex, Vector2 fingerPos) {
-		SendTap(1, -1, fingerPos);
+		if (!UICamera.isOverUI)
+			SendTap(1, -1, fingerPos);
 	}
 
 	void FingerDown(int fingerIndex, Vector2 fingerPos) {

@@ -208,6 +208,13 @@ public class UIPopupList : MonoBehaviour
 		}
 	}
 
+	/// <summary>With no value set, the first item is taken at start.</summary>
+	void Start()
+	{
+		if (string.IsNullOrEmpty(mValue) && items.Count > 0)
+			value = items[0];
+	}
+
 	public void AddItem(string text)
 	{
 		items.Add(text);

@@ -45,6 +45,9 @@ namespace UnityEngine
 		/// </summary>
 		public static void RunFrame(float deltaTime)
 		{
+			if (s_starting)
+				Screen.Restore();
+			s_starting = false;
 			Time.Advance(deltaTime);
 			List<MonoBehaviour> scripts = new List<MonoBehaviour>();
 			for (int round = 0; round < 10; round++)
@@ -104,7 +107,10 @@ namespace UnityEngine
 		/// <summary>Sets the mouse position in pixels, origin bottom left.</summary>
 		public static void SetMousePosition(Vector3 position) { Input.mousePosition = position; }
 		/// <summary>Sets the screen size in pixels.</summary>
-		public static void SetScreenSize(int width, int height) { Screen.SetResolution(width, height, Screen.fullScreen); }
+		public static void SetScreenSize(int width, int height) { Screen.width = width; Screen.height = height; }
+		static bool s_starting;
+		/// <summary>Starts the screen at this size, or, from the first frame, in the display mode that the player chose in an earlier run in the run folder.</summary>
+		public static void StartScreen(int width, int height) { SetScreenSize(width, height); s_starting = true; }
 		/// <summary>Sets the display's modes (Screen.resolutions); with none set, the current size is the only one.</summary>
 		public static void SetDisplayModes(Resolution[] modes) { Screen.s_modes = modes; }
 		/// <summary>The key that types a character on a US keyboard, and whether Shift is needed; None when no key does.</summary>
@@ -517,11 +523,11 @@ namespace UnityEngine
 		public override string ToString() { return width + " x " + height + " @ " + refreshRate + "Hz"; }
 	}
 
-	/// <summary>The screen, of a size the host sets.</summary>
+	/// <summary>The screen, of a size the host sets; the display mode the game sets is kept in persistentDataPath/Screen.json, as the engine keeps it between runs.</summary>
 	public static class Screen
 	{
-		public static int width { get; private set; } = 1280;
-		public static int height { get; private set; } = 720;
+		public static int width { get; internal set; } = 1280;
+		public static int height { get; internal set; } = 720;
 		public static float dpi { get { return 96f; } }
 		public static bool fullScreen { get; set; }
 		public static Resolution currentResolution { get { return new Resolution { width = width, height = height, refreshRate = 60 }; } }
@@ -529,11 +535,25 @@ namespace UnityEngine
 		/// <summary>The display's modes, as the host set them, else the current size alone.</summary>
 		public static Resolution[] resolutions { get { return s_modes != null && s_modes.Length > 0 ? (Resolution[])s_modes.Clone() : new Resolution[] { currentResolution }; } }
 
+		static string KeptPath { get { return Path.Combine(Application.persistentDataPath, "Screen.json"); } }
+
 		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate = 0)
 		{
 			Screen.width = width;
 			Screen.height = height;
 			fullScreen = fullscreen;
+			File.WriteAllText(KeptPath, JsonSerializer.Serialize(new[] { width, height, fullscreen ? 1 : 0 }));
+		}
+
+		/// <summary>Takes the kept display mode, if there is one.</summary>
+		internal static void Restore()
+		{
+			if (!File.Exists(KeptPath))
+				return;
+			int[] mode = JsonSerializer.Deserialize<int[]>(File.ReadAllText(KeptPath));
+			width = mode[0];
+			height = mode[1];
+			fullScreen = mode[2] == 1;
 		}
 	}
 

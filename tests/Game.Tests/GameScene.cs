@@ -102,7 +102,7 @@ namespace Game.Tests
 			GameScene scene = new GameScene();
 			try
 			{
-				EngineLoop.SetScreenSize(1280, 720);
+				EngineLoop.StartScreen(1280, 720);
 				Time.captureFramerate = 60;
 				AppController.SkipFrontEnd = !frontEnd;
 				AppController.UseDemoFrontEnd = false;

@@ -79,8 +79,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 SetupCustom();
 
             GameData.Current.DifficultyLevel = Difficulty;
-            if (TurnLimit > 0)
-                GameData.Current.TurnLimit = TurnLimit;
+            GameData.Current.TurnLimit = TurnLimit;
 
             for (int i = 0; i < ContactDetails.Count && i < ContactFactionIDs.Count; ++i)
             {

@@ -80,9 +80,12 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             UIManager.ChangeScreen(UIManager.Screen.Game);
         }
 
+        /// <summary>
+        /// A lost game is not autosaved: Continue then loads the autosave its last turn began with.
+        /// </summary>
         private static void MainMenuHandler(GameObject go)
         {
-            HUD.UIActions.ForceQuitToMainMenu(true);
+            HUD.UIActions.ForceQuitToMainMenu(PlayerWon);
         }
     }
 }
