@@ -164,12 +164,12 @@ static class Program
 					{
 						// A finger on a UI-kit object is the kit's touch too: over the object, and a click on it.
 						GameObject pointer = UICamera.hoveredObject;
-						if (target != null && target.transform.IsChildOf(uiRoot.transform))
-						{
+						bool onUI = target != null && target.transform.IsChildOf(uiRoot.transform);
+						if (onUI)
 							UICamera.hoveredObject = target;
-							UICamera.Click(target, fingerIndex);
-						}
 						FingerGestures.ReportTap(target, fingerIndex, finger);
+						if (onUI)
+							UICamera.Click(target, fingerIndex);
 						UICamera.hoveredObject = pointer;
 					}
 					else

@@ -135,5 +135,31 @@ namespace Game.Tests.Gestures
 				Assert.Equal((before.y - sea) / 2f + sea, camera.position.y, 1);
 			}
 		}
+
+		[Fact]
+		public void AFingerTapOnTheEndTurnButtonEndsTheTurnAndSelectsNothingUnderIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				// the finger over the button, where the garrison shows: the gesture kit's tap, and the UI kit's click
+				UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+				GameObject endTurn = GameObject.Find("Image Button EndTurn");
+				UICamera.hoveredObject = endTurn;
+				FingerGestures.ReportTap(endTurn, 0, Camera.main.WorldToScreenPoint(garrison.Avatar.GetBannerWorldPos()));
+				UICamera.Click(endTurn, 0);
+				UICamera.hoveredObject = null;
+				scene.Frames(5);
+
+				Assert.Null(StackUIManager.SelectedStack);
+				for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+				{
+					scene.Click("Image Button PaperTick");
+					scene.Frames(5);
+				}
+				for (int i = 0; i < 8000 && GameController.CurrentTurn == 1; i++)
+					scene.Frames(1);
+				Assert.Equal(2, GameController.CurrentTurn);
+			}
+		}
 	}
 }

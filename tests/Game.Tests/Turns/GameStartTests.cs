@@ -64,6 +64,57 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		[Fact]
+		public void TheFactionScreenShowsTheFirstEraBeforeAPickAndAGameLengthOfZeroShowsNoTurnLimit()
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button3");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(60);
+				Assert.Equal("Ancient Era", GameObject.Find("Drop Down Start").GetComponent<UIPopupList>().value);
+				for (int i = 0; i < 6; i++)
+					scene.Click("Sprite (Decrease)");
+				Assert.Equal("0", Label("NumberField_Misc"));
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+
+				scene.Click("Image Button Summary");
+				scene.Frames(60);
+				scene.Click("Tab Victory");
+				scene.Frames(30);
+				Assert.Equal("", Label("Label (Victory Points Victory Turns)"));
+			}
+		}
+
+		[Fact]
+		public void TwoClimatesGiveTwoMapsFromOneSeed()
+		{
+			Assert.NotEqual(CustomMapTerrain("Northern China"), CustomMapTerrain("Southern China"));
+		}
+
+		/// <summary>The terrain of a custom game's map, made on seed 1 in the climate set chosen on the map screen.</summary>
+		static string CustomMapTerrain(string climates)
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button3");
+				scene.Frames(60);
+				GameObject.Find("Drop Down Climate").GetComponent<UIPopupList>().value = climates;
+				scene.Click("Sprite (Increase)");
+				scene.Click("Image Button PlayGame");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+				return string.Join(",", Enumerable.Range(0, SMap.CurWidth * SMap.CurHeight).Select(i => SMap.Current.GetTerrain(i % SMap.CurWidth, i / SMap.CurWidth).ID));
+			}
+		}
+
 		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
 		static void WaitForTurn(GameScene scene, int turn)
 		{

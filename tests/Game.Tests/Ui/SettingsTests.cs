@@ -113,6 +113,35 @@ namespace Game.Tests.Ui
 			}
 		}
 
+		[Fact]
+		public void AScreenResolutionChosenInTheSettingsShowsAtTheNextStart()
+		{
+			EngineLoop.SetDisplayModes(new[] { new Resolution { width = 1920, height = 1080 }, new Resolution { width = 1600, height = 900 } });
+			try
+			{
+				using (GameScene scene = GameScene.Start(frontEnd: true))
+				{
+					OpenSettings(scene);
+					scene.Click("Tab Video");
+					Choose(scene, "Drop Down Resolution", "1600 x 900");
+					scene.Click("Image Button Back");
+					scene.Frames(30);
+				}
+
+				using (GameScene scene = GameScene.Start(frontEnd: true))
+				{
+					OpenSettings(scene);
+					scene.Click("Tab Video");
+					Assert.Equal("1600 x 900", GameObject.Find("Drop Down Resolution").GetComponent<UIPopupList>().value);
+				}
+			}
+			finally
+			{
+				EngineLoop.SetDisplayModes(null);
+				System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "Screen.json"));
+			}
+		}
+
 		static void OpenSettings(GameScene scene)
 		{
 			scene.Click("Image Button Options");

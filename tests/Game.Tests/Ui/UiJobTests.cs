@@ -73,7 +73,7 @@ namespace Game.Tests.Ui
 		[Fact]
 		public void AnEliminatedPlayerGetsTheDefeatScreenWithoutTheWayToPlayOn()
 		{
-			using GameScene scene = GameScene.Start();
+			using GameScene scene = GameScene.BeginCustomGame();
 			VictoryDefeatScreen.PlayerEliminated();
 			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat);
 
@@ -81,6 +81,26 @@ namespace Game.Tests.Ui
 			Assert.False(VictoryDefeatScreen.PlayerWon);
 			Assert.NotNull(GameObject.Find("Image Button MainMenu"));
 			Assert.Null(GameObject.Find("Image Button Continue"));
+
+			// the lost game is not autosaved: Continue offers what was there before
+			string autosave = Irrelevant.Assets.Scripts.Data_Management.PathConfigManager.AutosaveFilePath;
+			byte[] before = System.IO.File.Exists(autosave) ? System.IO.File.ReadAllBytes(autosave) : null;
+			scene.Click("Image Button MainMenu");
+			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_MainMenu);
+			Assert.Equal(before, System.IO.File.Exists(autosave) ? System.IO.File.ReadAllBytes(autosave) : null);
+		}
+
+		[Fact]
+		public void TheMinimapAndAdviceCheckboxesShowTheirTooltips()
+		{
+			using GameScene scene = GameScene.Start();
+			UICamera.Hover(GameObject.Find("Panel_HudRightCorner").transform.Find("Checkbox Button Map").gameObject);
+			scene.Frames(30);
+			Assert.Equal("Show the minimap", GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>().text);
+			UICamera.Hover(GameObject.Find("Panel_HudLeftCorner").transform.Find("Checkbox Button Map").gameObject);
+			scene.Frames(30);
+			Assert.Equal("Hide the advice", GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>().text);
+			UICamera.Hover(null);
 		}
 	}
 
