@@ -251,12 +251,15 @@ namespace Irrelevant.Assets.Scripts.AI
         }
 
         /// <summary>
-        /// Accepts a proposal that gains this player more than it costs. One that gains something,
+        /// A declaration is the proposer's to make: it is taken, with a reply to it. Accepts a
+        /// proposal that gains this player more than it costs. One that gains something,
         /// but less than it costs, is countered with the same terms and a single payment from the
         /// other side that makes up the difference, when the other can pay it; else declined.
         /// </summary>
         public Response RespondToOffer(Negotiation neg)
         {
+            if (neg.Status == Negotiation.StatusType.Declaration)
+                return new Response(Response.ResponseType.Accept, DipSpeech.RespondToDeclaration(Player, neg));
             Player other = neg.Proposer == Player ? neg.Listener : neg.Proposer;
             bool weGive = neg.Listener == Player;
             float gain = ValueOfItemSet(weGive ? neg.ItemsOffered : neg.ItemsDemanded, false, true);
