@@ -67,15 +67,15 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         }
 
         /// <summary>
-        /// One line per player still in the game: the name, then each statistic as stored at the
-        /// start of each turn, oldest first.
+        /// One line per player still in the game that may win (not the bandits or rebels): the
+        /// name, then each statistic as stored at the start of each turn, oldest first.
         /// </summary>
         public static string GetChartText()
         {
             StringBuilder sb = new StringBuilder();
             foreach (Player p in Player.Players)
             {
-                if (p.Eliminated || p.Stats == null)
+                if (p.Eliminated || p.Stats == null || p.Faction.Rules.NoVictory)
                     continue;
                 sb.Append(p.Faction.FullName);
                 for (int s = 0; s < (int)StatsRecorder.Stat.Num; ++s)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.UI.NGUI;
@@ -8,8 +9,8 @@ using UnityEngine;
 namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 {
     /// <summary>
-    /// The diplomacy screen: one row per faction the player knows, with its standing (war or
-    /// peace); clicking a row opens the negotiation with that faction.
+    /// The diplomacy screen: one row per faction the player can talk to (DipHelper.CanTalkTo),
+    /// with its standing (war or peace); clicking a row opens the negotiation with that faction.
     /// </summary>
     internal static class DiplomacyScreen
     {
@@ -81,7 +82,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             Player me = GameController.CurrentPlayer;
             foreach (Player p in Player.Players)
             {
-                if (p == me || p.Eliminated || !me.Relations.Known(p))
+                if (p == me || p.Eliminated || !DipHelper.CanTalkTo(me, p))
                     continue;
                 GameObject row = NGUITools.AddChild(rowTemplate.transform.parent.gameObject, rowTemplate);
                 NGUITools.SetActive(row, true);
