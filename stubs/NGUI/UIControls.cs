@@ -83,8 +83,11 @@ public class UIToggle : MonoBehaviour
 {
 	/// <summary>The value the toggle starts with; setting value before the toggle starts sets this.</summary>
 	public bool startsActive;
+	/// <summary>Other than 0, the toggles of one group are options: one turned on turns the enabled others off, and it stays on until then.</summary>
+	public int group;
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 
+	static readonly List<UIToggle> s_enabled = new List<UIToggle>();
 	bool mIsActive;
 	bool mStarted;
 
@@ -95,13 +98,23 @@ public class UIToggle : MonoBehaviour
 		{
 			if (!mStarted)
 				startsActive = value;
-			else if (value != mIsActive)
-			{
-				mIsActive = value;
-				EventDelegate.Execute(onChange);
-			}
+			else if (value != mIsActive && (value || group == 0))
+				Set(value);
 		}
 	}
+
+	void Set(bool state)
+	{
+		if (state && group != 0)
+			foreach (UIToggle other in s_enabled.ToArray())
+				if (other != this && other.group == group && other.mIsActive)
+					other.Set(false);
+		mIsActive = state;
+		EventDelegate.Execute(onChange);
+	}
+
+	void OnEnable() { s_enabled.Add(this); }
+	void OnDisable() { s_enabled.Remove(this); }
 
 	void Start()
 	{
