@@ -47,6 +47,8 @@ namespace Game.Tests.Ui
 			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
 			scene.Click("Image Button Diplomacy");
 			scene.Frames(30);
+			// Zhao alone: the bandits and the peasant rebels, known as well, take no part in diplomacy
+			Assert.Null(GameObject.Find("Faction Row 1"));
 			scene.Click("Faction Row 0");
 			scene.Frames(30);
 
@@ -71,11 +73,31 @@ namespace Game.Tests.Ui
 			TypeAmount("D Negotiation Item", 3);
 			scene.Click("Image Button Propose");
 			Assert.True(new[] { TextManager.Translate("DR Counter Offer Neutral01"), TextManager.Translate("DR Counter Offer Neutral02") }.Contains(Speech()), Speech());
+			// the counter-offer's rows show their sums
+			string[] sums = GameObject.Find("Trade Scroll Panel").GetComponentsInChildren<UIInput>().Select(i => i.label.text).ToArray();
+			Assert.Contains("20", sums);
+			Assert.Contains("3", sums);
 			mine = me.Money;
 			theirs = zhao.Money;
 			scene.Click("Image Button Accept");
 			Assert.True(me.Money < mine - 20 && me.Money >= 0 && zhao.Money > theirs + 20, "the counter-offer's payment was made");
 
+		}
+
+		[Fact]
+		public void AWarDeclaredInTheNegotiationBegins()
+		{
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
+			Player me = GameController.CurrentPlayer;
+			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
+			scene.Click("Image Button Diplomacy");
+			scene.Frames(30);
+			scene.Click("Faction Row 0");
+			scene.Frames(30);
+
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Declare War");
+			scene.Click("Image Button Propose");
+			Assert.True(me.Relations.AtWar(zhao));
 		}
 
 		static void Click(GameScene scene, string panel, string text)
@@ -108,6 +130,10 @@ namespace Game.Tests.Ui
 
 			Assert.NotNull(chancellor.OfficeHolder);
 			Assert.Equal(chancellor.OfficeHolder.Player, me);
+			// the holder's virtue makes the office work; no corruption has grown yet, so there is no warning
+			Assert.NotEqual("0%", GameObject.Find("Efficincy Label").GetComponent<UILabel>().text);
+			Assert.NotEqual("0", GameObject.Find("Effect Line 2").GetComponent<UILabel>().text);
+			Assert.Null(GameObject.Find("Warning Template"));
 			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
 			Assert.True(advisor);
 
@@ -135,6 +161,10 @@ namespace Game.Tests.Ui
 			Assert.False(GameData.Current.UseRoyalCourt);
 			Assert.NotNull(GameObject.Find("Image Button Diplomacy"));
 			Assert.Null(GameObject.Find("Image Button Royal Court"));
+			// nor the edicts that create its offices
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Assert.DoesNotContain(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text == "Chancellery");
 		}
 
 		[Fact]
@@ -156,6 +186,7 @@ namespace Game.Tests.Ui
 			string chart = GameObject.Find("Label (Chart)").GetComponent<UILabel>().text;
 			string settlements = TextManager.Translate("UI Stat Settlements");
 			Assert.Contains(GameController.CurrentPlayer.Faction.FullName + "  " + settlements + " 1 1 1 ", chart);
+			Assert.DoesNotContain("Bandits", chart);
 			scene.Click("Image Button Tick");
 			scene.Frames(30);
 
@@ -163,6 +194,14 @@ namespace Game.Tests.Ui
 			scene.Frames(30);
 			scene.Click("Tab Victory");
 			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
+			// one victory at a time: Culture after Conquest turns Conquest off and shows its own text
+			UILabel description = GameObject.Find("Description Scroll Panel").GetComponentInChildren<UILabel>();
+			scene.Click("Toggle Victory Conquest");
+			string conquest = description.text;
+			scene.Click("Toggle Victory Culture");
+			Assert.False(GameObject.Find("Toggle Victory Conquest").GetComponent<UIToggle>().value);
+			Assert.True(GameObject.Find("Toggle Victory Culture").GetComponent<UIToggle>().value);
+			Assert.NotEqual(conquest, description.text);
 			scene.Click("Tab Influence");
 			Assert.NotNull(GameObject.Find("Label (AuthorityFactor01)"));
 			// the festival's culture is listed among the culture factors

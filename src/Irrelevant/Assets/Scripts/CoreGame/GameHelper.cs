@@ -130,12 +130,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 		}
 
 		/// <summary>
-		/// An edict the player may issue now that creates an office spending from this budget.
+		/// An edict the player has not issued and may issue now that creates an office spending from this budget.
 		/// </summary>
 		public static Edict GetEdictForOfficeForBudget(Player p, BudgetSource source)
 		{
 			foreach (Edict ed in GetEdictsCreatingOfficeFor(source))
-				if (ed.StaticRequirements.Met(p) && ed.Requirements.Met(p))
+				if (!p.Edicts.IssuedEdicts.Contains(ed) && ed.StaticRequirements.Met(p) && ed.Requirements.Met(p))
 					return ed;
 			return null;
 		}

@@ -66,6 +66,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
 
         CourtCharacter() { }
 
+        // A new character's energy and virtue are drawn as a new administrator's are
+        // (Leader.SetAttributes), with the nation's bonus.
+        static readonly int[] newEnergyValues = { 0, 0, 1, 1, 2 };
+        static readonly int[] newVirtueValues = { 1, 1, 2, 2 };
+
         /// <summary>
         /// Adds a new character to the player's court.
         /// </summary>
@@ -83,6 +88,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
                 PortraitIndex = portraitIndex,
                 PortraitSet = p.Faction.PortraitSet,
                 playerIdx = p.Index,
+                Energy = Math.Min(Leader.MAX_ENERGY, newEnergyValues[GameController.GameRandom.Range(0, newEnergyValues.Length - 1)] + p.Capabilities.Level(CapabilityType.NewLeaderEnergy)),
+                Virtue = Math.Min(Leader.MAX_VIRTUE, newVirtueValues[GameController.GameRandom.Range(0, newVirtueValues.Length - 1)] + p.Capabilities.Level(CapabilityType.NewLeaderVirtue)),
             };
             all.Add(cc);
             return cc;

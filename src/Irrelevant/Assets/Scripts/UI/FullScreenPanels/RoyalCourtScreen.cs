@@ -97,7 +97,8 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 item.SetCharacter(office.OfficeHolder);
                 OfficeItems.Add(item);
             }
-            foreach (OfficeEffectsManager.Budget budget in player.GovernmentEffects.Budgets)
+            // A warning for each budget where corruption grows, as no office manages it
+            foreach (OfficeEffectsManager.Budget budget in player.GovernmentEffects.Budgets.FindAll(b => b.CorruptionLevel > 0 && b.ManagingOffice == null))
             {
                 OfficeWarningItem item = OfficeWarningItem.Create(warningHolder, new Vector3(WarningItems.Count * ItemSpacing, 0, 0));
                 item.SetEffect(budget);
