@@ -18,10 +18,12 @@ namespace Game.Tests.Ui
 	[Collection("Game world")]
 	public class DiplomacyAndCourtTests
 	{
-		/// <summary>Clicks the row of the negotiation's side list (left: we offer, right: we ask for) that shows the text.</summary>
+		/// <summary>Clicks the row of the negotiation's side list (left: we offer, right: we ask for) that shows the text
+		/// (a regular payment's with the short term, the first one listed).</summary>
 		static void ClickOfferRow(GameScene scene, string side, string textKey)
 		{
-			UILabel label = GameObject.Find(side).GetComponentsInChildren<UILabel>().First(l => l.text == TextManager.Translate(textKey));
+			string text = string.Format(TextManager.Translate(textKey), Irrelevant.Assets.Scripts.CoreGame.Rules.GeneralRules.PaymentTermShort);
+			UILabel label = GameObject.Find(side).GetComponentsInChildren<UILabel>().First(l => l.text == text);
 			UICamera.Click(label.transform.parent.GetComponentsInChildren<UISprite>().First(s => s.name == "SlicedSprite (G_SlicedScrollPosition)").gameObject);
 			scene.Frames(1);
 		}
