@@ -117,6 +117,13 @@ static class Program
 						Frames(1);
 					}
 					break;
+				case "doubleclick":
+					if ((target = Find(arg)) != null)
+					{
+						UICamera.DoubleClick(target);
+						Frames(1);
+					}
+					break;
 				case "hover":
 					if (arg == "" || (target = Find(arg)) != null)
 					{

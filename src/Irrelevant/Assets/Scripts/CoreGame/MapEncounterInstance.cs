@@ -10,6 +10,7 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.Markers;
 
 namespace Irrelevant.Assets.Scripts.CoreGame
@@ -269,6 +270,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         break;
                 }
             }
+            ListDisplay.UpdateSettlement(LargestSettlement(p));
             Remove();
         }
 
@@ -315,10 +317,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         private static bool CmdAddEncounter(string args, out string msg)
         {
+            // The ID may hold spaces ("Hill Tribe"): x and y are the last two words.
             string[] parts = args.Trim().Split(' ');
-            int x, y;
-            MapEncounter type = parts.Length == 3 ? MapEncounter.GetFromID(parts[0]) : null;
-            if (type == null || !int.TryParse(parts[1], out x) || !int.TryParse(parts[2], out y) || !SMap.Current.OnMap(x, y))
+            int x, y, n = parts.Length;
+            MapEncounter type = n >= 3 ? MapEncounter.GetFromID(string.Join(" ", parts, 0, n - 2)) : null;
+            if (type == null || !int.TryParse(parts[n - 2], out x) || !int.TryParse(parts[n - 1], out y) || !SMap.Current.OnMap(x, y))
             {
                 msg = "Usage AddEncounter encounterID x y";
                 return false;

@@ -199,7 +199,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 				return false;
 			}
 			ev.Apply(s);
-			// The turn's messages are cleared when it ends and the HUD lists none: the player sees this one now.
+			// The player sees this one now, as the turn's messages are shown at its start.
 			if (s.Owner == GameController.CurrentPlayer)
 				Irrelevant.Assets.Scripts.UI.HUD.ListDisplay.ShowMessagesIfAny();
 			msg = ev.ID + " happened in " + s.Name;

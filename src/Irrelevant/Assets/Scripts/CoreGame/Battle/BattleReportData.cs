@@ -21,7 +21,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
         public class StackData
         {
+            public int StackID;
             public int PlayerID;
+            /// <summary>The name of the stack's faction, as the report shows it.</summary>
             public string Name;
             public List<UnitData> Units = new List<UnitData>();
         }
@@ -44,9 +46,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
         public void AddStack(UnitStack st, bool attacker)
         {
             List<StackData> list = attacker ? AttackerStacks : DefenderStacks;
-            if (list.Exists(x => x.Name == st.ToString() && x.PlayerID == st.Player.Index))
+            if (list.Exists(x => x.StackID == st.UniqueID && x.PlayerID == st.Player.Index))
                 return;
-            StackData sd = new StackData { PlayerID = st.Player.Index, Name = st.ToString() };
+            StackData sd = new StackData { StackID = st.UniqueID, PlayerID = st.Player.Index, Name = st.Player.Faction.FullName };
             foreach (GameUnit gu in st.Units)
                 sd.Units.Add(new UnitData { UnitID = gu.UniqueID, UnitTypeID = gu.UnitType.ID, StartingSoldiers = gu.NumLiveElements });
             list.Add(sd);

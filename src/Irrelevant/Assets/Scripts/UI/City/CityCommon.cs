@@ -648,6 +648,8 @@ static class CityCommon
 		// hide panels after screen change so we don't need to keep track of whether the screen is currently up or down
 		LeaderDisplay.Close();
 		CreateHUD.ShowStatsDisplay(true);
+		UIHelper.ShowAllFieldStackBanners(!UIManager.BannersHidden);
+		UIHelper.ShowSettlementTabAndBanner(CurrentSettlement, !UIManager.BannersHidden);
 		ListDisplay.SelectSettlement(null);
 		ListDisplay.UpdateStacks();
 		if ( GameController.InGame == false ) {

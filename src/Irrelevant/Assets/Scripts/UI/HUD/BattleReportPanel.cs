@@ -1,13 +1,17 @@
 using System.Text;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Sound;
+using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UnityUtils;
 
 namespace Irrelevant.Assets.Scripts.UI.HUD
 {
     /// <summary>
-    /// Modal window reporting a battle: who won, and each side's stacks with their soldiers lost
-    /// and kills.
+    /// Modal window reporting a battle: who won, and each side's factions with their units'
+    /// soldiers lost and kills. The view button closes it and moves the camera to the battle.
     /// </summary>
     internal class BattleReportPanel : EventMessageBase
     {
@@ -21,7 +25,20 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             eventPanel = CreateHUD.LoadAndAttachPanel("UI/Panels/UI_Notifications/Panel_CenterNotificationEvent", CreateHUD.anchor_CC);
             InitCommonItems();
             descriptionLabel = eventPanel.GetComponentInChild<UILabel>("Label Notification");
+            eventPanel.GetComponentInChild<UIButton>("Image Button PaperView").gameObject.Get().onClick += ViewButtonHandler;
             NGUITools.SetActive(eventPanel, false);
+        }
+
+        void ViewButtonHandler(UnityEngine.GameObject go)
+        {
+            InstanceClose();
+            Sound2D.PlayUI("DefaultClosePanel");
+            if (UIManager.CurrentScreen == UIManager.Screen.Game)
+            {
+                var pos = SMap.SquareCenterToWorld(Report.Square);
+                pos.y = HeightMapManager.GetApparentHeightAtPoint(pos.x, pos.z);
+                UIHelper.LookAt(pos, 300);
+            }
         }
 
         public static void Start()
@@ -50,13 +67,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             sb.AppendLine(TextManager.Translate(heading));
             foreach (var stack in stacks)
             {
-                int losses = 0, kills = 0;
+                sb.AppendLine(stack.Name);
                 foreach (var u in stack.Units)
-                {
-                    losses += u.Losses;
-                    kills += u.Kills;
-                }
-                sb.AppendLine(stack.Name + ": -" + losses + " / " + kills);
+                    sb.AppendFormat(TextManager.Translate("UI Battle Unit Losses"), UnitType.GetFromID(u.UnitTypeID).ScreenName, u.Losses, u.StartingSoldiers, u.Kills).AppendLine();
             }
         }
     }

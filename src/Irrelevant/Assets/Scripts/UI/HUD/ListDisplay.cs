@@ -16,6 +16,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         private static GameObject panel;
         private static GameObject settlementContainer;
         private static List<ListItem> settlementItems = new List<ListItem>();
+        private static GameObject messageContainer;
+        private static readonly List<MessageItem> messageItems = new List<MessageItem>();
         private static readonly List<UnitStack> stacks = new List<UnitStack>();
         private static readonly List<EventMessage> messages = new List<EventMessage>();
         private static readonly HashSet<EventMessage> autoShown = new HashSet<EventMessage>();
@@ -42,6 +44,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             settlementContainer = NGUITools.AddChild(panel);
             settlementContainer.name = "Settlements";
             SettlementItem.Init();
+            messageContainer = NGUITools.AddChild(panel);
+            messageContainer.name = "Messages";
+            MessageItem.Init();
         }
 
         public static void SetActive(bool show)
@@ -136,6 +141,25 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                 else
                     messages.Insert(at, sorted[i]);
             }
+            DrawMessages();
+        }
+
+        /// <summary>
+        /// A row for each message, in the list's order.
+        /// </summary>
+        private static void DrawMessages()
+        {
+            foreach (MessageItem item in messageItems)
+                item.Release();
+            messageItems.Clear();
+            if (messageContainer == null)
+                return;
+            foreach (EventMessage mes in messages)
+            {
+                MessageItem item = new MessageItem(messageContainer, mes);
+                item.Select(mes == SelectedMessage);
+                messageItems.Add(item);
+            }
         }
 
         public static void UpdateMessages()
@@ -168,6 +192,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             autoShown.Remove(mes);
             if (SelectedMessage == mes)
                 SelectedMessage = null;
+            DrawMessages();
         }
 
         public static void ClearMessages()
@@ -175,11 +200,14 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             messages.Clear();
             autoShown.Clear();
             SelectedMessage = null;
+            DrawMessages();
         }
 
         public static void SelectMessage(EventMessage mes)
         {
             SelectedMessage = mes;
+            foreach (MessageItem item in messageItems)
+                item.Select(item.Message == mes);
         }
 
         public static bool IsNextMessageAvailable()
@@ -208,7 +236,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         private static void ShowMessage(EventMessage mes)
         {
-            SelectedMessage = mes;
+            SelectMessage(mes);
             mes.Display();
         }
 
