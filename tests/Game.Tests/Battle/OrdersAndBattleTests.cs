@@ -5,6 +5,8 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;
@@ -88,7 +90,7 @@ namespace Game.Tests.Battle
 			Assert.Equal(UnitBattlePlan.Charge, garrison.Units[0].BattlePlan);
 			UnitStack bandits = OrderAttackOnBandits(garrison);
 
-			EndTurnUntil(() => GameController.CurrentTurn > 1);
+			EndTurnUntil(() => GameController.CurrentTurn > 1 && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn);
 
 			BattleInstance battle = BattleManager.CurrentBattles.Single();
 			Assert.False(battle.IsQuickBattle); // a human's battle is fought in full
@@ -100,6 +102,21 @@ namespace Game.Tests.Battle
 			Assert.True(battle.BattleReport.DefenderStacks.Sum(s => s.Units.Sum(u => u.Losses)) > 0);
 			Assert.Contains(GameController.CurrentPlayer.Messages, m => m is BattleReportMessage);
 			Assert.Contains(bandits.Player.Messages, m => m is BattleReportMessage);
+
+			// The report shown at the turn's start names both sides and their units with their losses; its view
+			// button moves the camera to the battle.
+			scene.Frames(5);
+			string report = GameObject.Find("Label Notification").GetComponent<UILabel>().text;
+			BattleReportData.UnitData spearmen = battle.BattleReport.AttackerStacks[0].Units[0];
+			Assert.Contains(garrison.Player.Faction.FullName, report);
+			Assert.Contains(bandits.Player.Faction.FullName, report);
+			Assert.Contains(string.Format(TextManager.Translate("UI Battle Unit Losses"), UnitType.GetFromID(spearmen.UnitTypeID).ScreenName, spearmen.Losses, spearmen.StartingSoldiers, spearmen.Kills), report);
+			Assert.NotInRange(Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(battle.SeedPoint)).x, 630f, 650f);
+			scene.Click("Image Button PaperView");
+			scene.Frames(60);
+			Vector3 seen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(battle.SeedPoint));
+			Assert.InRange(seen.x, 630f, 650f); // in the middle of the screen
+			Assert.InRange(seen.y, 330f, 390f);
 		}
 
 		[Fact]

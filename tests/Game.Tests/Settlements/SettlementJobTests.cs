@@ -3,6 +3,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
@@ -199,6 +200,20 @@ namespace Game.Tests.Settlements
 				scene.Frames(60);
 				EndTurn(scene);
 				Assert.True(player.GetCulture() > culture);
+			}
+		}
+
+		[Fact]
+		public void AfterTheTownScreenIsClosedThePointerOnTheGarrisonsBannerTellsOfIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(town.GarrisonStack.Avatar.GetBannerWorldPos()));
+				scene.Frames(60);
+				Assert.Contains(TextManager.Translate("TT Your Garrison"), Label("Header").text);
 			}
 		}
 

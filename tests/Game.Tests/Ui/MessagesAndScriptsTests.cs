@@ -1,6 +1,7 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
@@ -51,6 +52,41 @@ namespace Game.Tests.Ui
 			scene.Frames(5);
 			Assert.Equal(money + 100, me.Money);
 			Assert.Equal(me.Money.ToString(), Label("Label Money"));
+		}
+
+		[Fact]
+		public void AHillTribePlacedFromTheConsoleAndAcceptedGrowsTheTownInItsListRowToo()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Settlement town = GameController.CurrentPlayer.Capital;
+			Assert.True(CommandManager.ProcessCommand("AddEncounter Hill Tribe " + town.Square.X + " " + town.Square.Y));
+			scene.EndTurn();
+			UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
+			scene.Frames(5);
+			Assert.Equal(TextManager.Translate("ENC Hill Tribe"), Label("Label NotificationHeader"));
+			int population = town.PopManager.TotalPopulation;
+			ClickPaperTick("Panel_CenterNotificationEncounter");
+			scene.Frames(5);
+			Assert.Equal(population + 3, town.PopManager.TotalPopulation);
+			Assert.Equal(town.PopManager.TotalPopulation.ToString(), Label("Label (Population)"));
+		}
+
+		[Fact]
+		public void ClosedMessagesAreListedAndADoubleClickOnARowShowsItsMessageAgain()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			string town = GameController.CurrentPlayer.Capital.Name;
+			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + town));
+			ClickPaperTick("Panel_CenterNotificationEvent");
+			Assert.True(CommandManager.ProcessCommand("RandomEvent Plague " + town));
+			ClickPaperTick("Panel_CenterNotificationEvent");
+			scene.Frames(5);
+			Assert.Null(GameObject.Find("Label NotificationHeader(Location)"));
+
+			UILabel[] rows = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Where(x => x.name == "Label (Message Name)").ToArray();
+			Assert.Equal(new[] { TextManager.Translate("Event Flood"), TextManager.Translate("Event Plague") }, rows.Select(x => x.text).OrderBy(x => x));
+			UICamera.DoubleClick(rows.First(x => x.text == TextManager.Translate("Event Flood")).transform.parent.Find("ButtonBG").gameObject);
+			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
 		}
 
 		[Fact]
