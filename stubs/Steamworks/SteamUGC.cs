@@ -1,6 +1,7 @@
-// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: workshop items, kept in a local
-// folder: <ContentFolder>/<id>/ holds an item's files and <ContentFolder>/<id>.json its details. Every
-// item there counts as subscribed and installed; the published list is the local user's own items.
+// Stand-in for the Steam store SDK (see SteamTypes.cs). This file: workshop items, kept in the shared
+// Steam folder, which every user on this machine sees: <ContentFolder>/<id>/ holds an item's files and
+// <ContentFolder>/<id>.json its details. Every item there counts as subscribed and installed; the
+// published list is the local user's own items.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,8 +11,9 @@ namespace Steamworks
 {
 	public static class SteamUGC
 	{
-		/// <summary>Where the items are kept; a test may point it elsewhere.</summary>
-		public static string ContentFolder = Path.Combine(Environment.CurrentDirectory, "Workshop");
+		/// <summary>Where the items are kept: Workshop in SteamAPI.SharedFolder, unless a test points it elsewhere.</summary>
+		public static string ContentFolder { get { return contentFolder ?? Path.Combine(SteamAPI.SharedFolder, "Workshop"); } set { contentFolder = value; } }
+		static string contentFolder;
 
 		public class ItemDetails
 		{

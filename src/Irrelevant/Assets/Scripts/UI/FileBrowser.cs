@@ -1,3 +1,5 @@
+using System.IO;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.UI
@@ -13,6 +15,8 @@ namespace Irrelevant.Assets.Scripts.UI
         // null until the open dialog has been drawn once: then the caller's default name fills the field, and only then;
         // while it is open, a click on it is no tap on the map
         private string saveName;
+        // the screen it was opened on: leaving that screen (as Play does) cancels it
+        private UIManager.Screen openedOn;
         private static readonly Rect area = new Rect(20, 20, 400, 440);
 
         void OnGUI()
@@ -28,6 +32,12 @@ namespace Irrelevant.Assets.Scripts.UI
             {
                 saveName = FileSelectionPanel.DefaultName ?? string.Empty;
                 InputManager.RegisterUnityGUIArea(this, area);
+                openedOn = UIManager.NextScreen;
+            }
+            else if (UIManager.NextScreen != openedOn)
+            {
+                FileSelectionPanel.Cancel();
+                return;
             }
 
             float y = 40;
@@ -39,7 +49,8 @@ namespace Irrelevant.Assets.Scripts.UI
                 y += 22;
                 foreach (string name in section.FileNames)
                 {
-                    if (GUI.Button(new Rect(30, y, 380, 20), name))
+                    // a workshop item is listed by its file's name, not the path it is installed under
+                    if (GUI.Button(new Rect(30, y, 380, 20), section.Location == FileLocation.Workshop ? Path.GetFileName(name) : name))
                     {
                         if (FileSelectionPanel.ForSave)
                             saveName = name;

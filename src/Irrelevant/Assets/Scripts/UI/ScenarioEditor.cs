@@ -14,6 +14,7 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.Editors;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
 using Cydato;
 
@@ -47,6 +48,9 @@ namespace Irrelevant.Assets.Scripts.UI
         private static GUIStyle styleOutlinedBox;
         private static GUIStyle styleNoBackgroundIcon;
         private List<Pair<string, Action>> fileMenuItems;
+        // the file of a user's or workshop map that a new scenario is on, copied beside the scenario when it is saved
+        private static string mapFilePath;
+        private static MapResource chosenResource;
 
         public static EditMode Mode { get; private set; }
         public static bool DataChanged { get; private set; }
@@ -106,6 +110,7 @@ namespace Irrelevant.Assets.Scripts.UI
             Scenario scen = new Scenario(Path.GetFileNameWithoutExtension(mapFileName));
             // a built-in map is named as a resource, a user's map by its file (beside the scenario)
             scen.MapFileName = mapFolder.StartsWith("@") ? Path.GetFileNameWithoutExtension(mapFileName) : mapFileName;
+            mapFilePath = mapFolder.StartsWith("@") ? null : Path.Combine(mapFolder, mapFileName);
             Scenario.MakeCurrent(scen, null);
 
             GameController.ResetForEditor();
@@ -126,6 +131,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 return;
             }
             scen.LoadMap();
+            mapFilePath = null;
             GameWorldController.InitOnScenarioAndMapLoaded(SeasonType.Spring, null, DifficultyLevel.Normal, true);
             Open();
         }
@@ -140,6 +146,7 @@ namespace Irrelevant.Assets.Scripts.UI
                     new Pair<string, Action>(TextManager.Translate("Exit Editor"), instance.CloseWithSavedCheck),
                 };
                 instance.uiAreas.Add(new Rect(10, 10, menuButtonWidth + 10, 30 * instance.fileMenuItems.Count + 27));
+                instance.uiAreas.Add(new Rect(10, 30 * instance.fileMenuItems.Count + 47, menuButtonWidth + 10, 30 * MapResource.Resources.Count + 27));
             }
             instance.enabled = true;
             instance.Reset();
@@ -147,10 +154,12 @@ namespace Irrelevant.Assets.Scripts.UI
             InputManager.RegisterForTapEvents(instance, 30);
             EnterEditor();
             CentreCameraToMap();
+            UIHelper.ShowSpriteMarkersForResources();
             Active = true;
             DataChanged = false;
             openDialog = Dialog.None;
-            Mode = EditMode.Settlement;
+            SetMode(EditMode.Settlement);
+            chosenResource = MapResource.Resources.FirstOrDefault();
             // showing it gives each player an icon
             SEFactionSelector.Show(true);
             if (Player.Players.Count > 0)
@@ -168,6 +177,9 @@ namespace Irrelevant.Assets.Scripts.UI
                 instance.enabled = false;
             InputManager.UnregisterAll(instance);
             ExitEditor();
+            // the scenario's stacks, towns and markers, with their banners, go with the editor
+            GameController.ResetForEditor();
+            GameWorldController.ClearForNewGame();
             MainMenu.Open();
         }
 
@@ -191,13 +203,20 @@ namespace Irrelevant.Assets.Scripts.UI
         private void SaveCallback(string fileName, string folderName)
         {
             dialogOpen = false;
-            if (fileName != null && Scenario.Current.Save(Path.Combine(folderName, fileName)))
+            if (fileName == null)
+                return;
+            // Scenario.LoadMap looks for a user's map beside the scenario: one from elsewhere (the workshop) is copied there
+            string besideMap = Path.Combine(folderName, Scenario.Current.MapFileName);
+            if (mapFilePath != null && Path.GetFullPath(mapFilePath) != Path.GetFullPath(besideMap))
+                File.Copy(mapFilePath, besideMap, true);
+            if (Scenario.Current.Save(Path.Combine(folderName, fileName)))
                 DataChanged = false;
         }
 
         /// <summary>
-        /// For the selected faction: a town where it may found one, a unit of its first combat land type (joining
-        /// its army there), or the first resource that the square's terrain may hold.
+        /// A town's screen opens on a tap on the town (its name, recruits and improvements are chosen there).
+        /// Elsewhere, for the selected faction: a town where it may found one, a unit of its first combat land
+        /// type (joining its army there), or the resource chosen in the resource list.
         /// </summary>
         bool InputManager.ITapEventConsumer.OnTap(int numDown, int button, Vector2 fingerPos)
         {
@@ -207,7 +226,9 @@ namespace Irrelevant.Assets.Scripts.UI
             SPos square = UIHelper.FindSelectedSquare(fingerPos);
             if (owner == null || !SMap.Current.OnMap(square))
                 return false;
-            if (Mode == EditMode.Settlement && SettlementHelper.CanFoundSettlement(owner, square))
+            if (Settlement.GetSettlementAt(square) != null)
+                UIActions.AttemptToOpenSettlement(Settlement.GetSettlementAt(square));
+            else if (Mode == EditMode.Settlement && SettlementHelper.CanFoundSettlement(owner, square))
             {
                 Settlement set = new Faction.FacSettlement { Hex = square, Population = 20 }.Create(owner);
                 if (owner.Capital == null)
@@ -222,17 +243,12 @@ namespace Irrelevant.Assets.Scripts.UI
                 if (ut != null)
                     AddUnit(owner, null, ut, square);
             }
-            else if (Mode == EditMode.Resource && MapResourceInstance.GetResourceInHex(square) == null)
+            else if (Mode == EditMode.Resource && MapResourceInstance.GetResourceInHex(square) == null && chosenResource != null)
             {
-                string terrain = SMap.Current.GetBaseTerrain(square).ID;
-                MapResource mr = MapResource.Resources.Find(r => r.Placements.Exists(pd => pd.TerrainName == terrain));
-                if (mr != null)
-                {
-                    MapResourceInstance.Add(square, mr);
-                    Scenario.Current.AddMapResource(mr, square);
-                    UIHelper.ShowSpriteMarkersForResources();
-                    NoteDataChanged();
-                }
+                MapResourceInstance.Add(square, chosenResource);
+                Scenario.Current.AddMapResource(chosenResource, square);
+                UIHelper.ShowSpriteMarkersForResources();
+                NoteDataChanged();
             }
             return true;
         }
@@ -242,9 +258,16 @@ namespace Irrelevant.Assets.Scripts.UI
             DataChanged = true;
         }
 
+        /// <summary>
+        /// The resource mode shows the list of resources to choose from.
+        /// </summary>
         public static void SetMode(EditMode mode)
         {
             Mode = mode;
+            if (mode == EditMode.Resource)
+                InputManager.RegisterUnityGUIArea(instance, instance.uiAreas[1]);
+            else
+                InputManager.ReleaseUnityGUIArea(instance, instance.uiAreas[1]);
         }
 
         public static void OnSelectedFactionChanged(Player p)
@@ -256,11 +279,11 @@ namespace Irrelevant.Assets.Scripts.UI
         }
 
         /// <summary>
-        /// Adds the first base faction that is not yet in the scenario and selects it.
+        /// Adds the first base faction that a player may play and that is not yet in the scenario, and selects it.
         /// </summary>
         public static void AddNewFaction()
         {
-            Faction baseFaction = Faction.BaseFactions.Find(f => !Player.Players.Exists(p => p.Faction.ID == f.ID));
+            Faction baseFaction = Faction.BaseFactions.Find(f => f.PlayableByHuman() && !Player.Players.Exists(p => p.Faction.ID == f.ID));
             if (baseFaction == null)
                 return;
             Player player = Scenario.CreatePlayerForFaction(new Faction(baseFaction, baseFaction.ID));
@@ -360,6 +383,19 @@ namespace Irrelevant.Assets.Scripts.UI
             UIManager.ChangeScreen(UIManager.Screen.ScenarioEditor);
         }
 
+        private void DoResourceList()
+        {
+            SetGuiStyles();
+            Rect area = uiAreas[1];
+            GUI.Box(area, TextManager.Translate("UI SE Resources"));
+            for (int i = 0; i < MapResource.Resources.Count; i++)
+            {
+                MapResource mr = MapResource.Resources[i];
+                if (GUI.Button(new Rect(area.x + 5, area.y + 30 + 30 * i, menuButtonWidth, 25), mr.ScreenName, mr == chosenResource ? selectedButtonStyle : normalButtonStyle))
+                    chosenResource = mr;
+            }
+        }
+
         void OnGUI()
         {
             if (!Active || UIManager.CurrentScreen != UIManager.Screen.ScenarioEditor)
@@ -369,6 +405,8 @@ namespace Irrelevant.Assets.Scripts.UI
             {
                 if (!dialogOpen)
                     DoMenu(0, TextManager.Translate("File Actions"), fileMenuItems);
+                if (!dialogOpen && Mode == EditMode.Resource)
+                    DoResourceList();
                 return;
             }
             Rect area = new Rect(Screen.width / 2 - 300, Screen.height / 2 - 250, 600, 500);
