@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
@@ -7,6 +8,7 @@ using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Steamworks;
 using UnityEngine;
 using Xunit;
 using Relationship = Irrelevant.Assets.Scripts.CoreTypes.Faction.DiplomaticRelation.Relationship;
@@ -24,13 +26,19 @@ namespace Game.Tests.Editors
 	{
 		static string SavedPath => Path.Combine(PathConfigManager.DefaultScenarioFolder, "ChinaPro.xml");
 
-		/// <summary>Options, Scenario Editor, New Scenario, the first built-in map; then two factions added.</summary>
-		static void NewScenarioWithTwoFactions(GameScene scene)
+		/// <summary>Options on the main menu, then Scenario Editor (New Scenario, Load Scenario).</summary>
+		static void ToTheScenarioEditorScreen(GameScene scene)
 		{
 			scene.Click("Image Button Options");
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
 			scene.Click("Image Button3");
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+		}
+
+		/// <summary>Options, Scenario Editor, New Scenario, the first built-in map; then two factions added.</summary>
+		static void NewScenarioWithTwoFactions(GameScene scene)
+		{
+			ToTheScenarioEditorScreen(scene);
 			scene.Click("Image Button1");
 			EditorApp.ClickGUI(scene, 100, 72);
 			EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
@@ -71,6 +79,8 @@ namespace Game.Tests.Editors
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 				Assert.False(ScenarioEditor.Active);
+				// nothing of the editor stays on the main menu to be clicked
+				Assert.Null(GameObject.Find("Stack Banner"));
 
 				// Single Player, Load Scenario, the saved one; the first faction, Play
 				scene.Click("Image Button Single Player");
@@ -119,17 +129,12 @@ namespace Game.Tests.Editors
 				Assert.True(ScenarioEditor.DataChanged);
 				EditorApp.ClickGUI(scene, 640, 595);
 				SaveFromTheMenu(scene);
-				ScenarioEditor.Close();
+				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
 				// Options, Scenario Editor, Load Scenario, the saved one
-				scene.Click("Image Button Options");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
-				scene.Click("Image Button3");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
-				scene.Click("Image Button2");
-				EditorApp.ClickGUI(scene, 100, 62 + 10);
-				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				ToTheScenarioEditorScreen(scene);
+				LoadTheSavedScenario(scene);
 				Assert.Equal(2, Player.Players.Count);
 				Player loaded = Player.Players.Find(p => p.Faction.ID == first.Faction.ID);
 				Faction other = Player.Players.Find(p => p.Faction.ID == second.Faction.ID).Faction;
@@ -139,6 +144,140 @@ namespace Game.Tests.Editors
 			{
 				File.Delete(SavedPath);
 			}
+		}
+
+		/// <summary>Load Scenario on the scenario editor's screen, and the first of the user's files.</summary>
+		static void LoadTheSavedScenario(GameScene scene)
+		{
+			scene.Click("Image Button2");
+			EditorApp.ClickGUI(scene, 100, 62 + 10);
+			EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+		}
+
+		[Fact]
+		public void AddPlayerOffersOnlyTheFactionsAPlayerMayPlay()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			NewScenarioWithTwoFactions(scene);
+			scene.Click("Image Button Add Player");
+			Assert.Equal(new[] { "Qin", "Zhao" }, Player.Players.Select(p => p.Faction.ID));
+		}
+
+		[Fact]
+		public void UnitsRecruitedInATownsScreenAndAChosenResourceLoadBack()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				NewScenarioWithTwoFactions(scene);
+				SPos town = new SPos(20, 16), copper = new SPos(15, 12);
+				scene.Click("Dummy FactionSymbol_MP", 1);
+				scene.Click("Tab_Cities");
+				EditorApp.ClickSquare(scene, town);
+				// a tap on the town opens its screen: Recruit, two kinds of unit, then back to the editor
+				EditorApp.ClickSquare(scene, town);
+				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				for (int card = 0; card < 2; card++)
+				{
+					scene.Click("Recruitable Type Card " + card);
+					scene.Frames(30);
+					scene.Click("Image Button BuildUnit");
+					scene.Frames(30);
+				}
+				scene.Click("Image Button Tick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				// the resource tab's list: Copper, then a tap on the map
+				scene.Click("Tab_Events");
+				EditorApp.ClickGUI(scene, 95, 107 + 30 + 30 + 10);
+				EditorApp.ClickSquare(scene, copper);
+				SaveFromTheMenu(scene);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+				ToTheScenarioEditorScreen(scene);
+				LoadTheSavedScenario(scene);
+				Assert.Equal(new[] { "Spearmen", "Archers" }, UnitStack.Stacks.SelectMany(st => st.Units).Select(u => u.UnitType.ID));
+				Assert.Equal("Copper", MapResourceInstance.GetResourceInHex(copper).Resource.ID);
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		[Fact]
+		public void AScenarioOnAWorkshopMapIsReopened()
+		{
+			string items = SteamUGC.ContentFolder;
+			SteamUGC.ContentFolder = Path.Combine(Path.GetTempPath(), "workshop-" + Path.GetRandomFileName());
+			string saved = Path.Combine(PathConfigManager.DefaultScenarioFolder, "isles");
+			try
+			{
+				// the map editor: a square painted; File Actions: Upload to Workshop, named "isles" (a map named Unnamed
+				// counts as one that failed to load), and Upload
+				SPos centre;
+				using (GameScene scene = GameScene.Start(frontEnd: true))
+				{
+					scene.Click("Image Button Options");
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+					scene.Click("Image Button2");
+					EditorApp.FrameUntil(scene, UIManager.Screen.MapEditor);
+					EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+					centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+					EditorApp.ClickSquare(scene, centre);
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 150 + 12);
+					EditorApp.ClickGUI(scene, Screen.width / 2, (Screen.height - 480) / 2 + 30 + 24 + 11);
+					foreach (KeyCode key in new[] { KeyCode.Backspace, KeyCode.Backspace, KeyCode.Backspace, KeyCode.Backspace, KeyCode.Backspace, KeyCode.Backspace, KeyCode.Backspace, KeyCode.I, KeyCode.S, KeyCode.L, KeyCode.E, KeyCode.S })
+						scene.Key(key);
+					EditorApp.ClickGUI(scene, (Screen.width - 420) / 2 + 15 + 65, (Screen.height - 480) / 2 + 480 - 27 + 12);
+					scene.Frames(5);
+				}
+				using (GameScene scene = GameScene.Start(frontEnd: true))
+				{
+					// New Scenario: the workshop's row, named by its file, under the built-in and the user's maps
+					ToTheScenarioEditorScreen(scene);
+					scene.Click("Image Button1");
+					scene.Frames(1);
+					int rows = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.Count;
+					Assert.Contains(GUI.drawn, c => c.kind == "Button" && c.text == "isles.bytes" && c.position.y == 40 + 22 * (rows + 3));
+					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 3) + 10);
+					EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+					scene.Click("Image Button Add Player");
+					SaveFromTheMenu(scene);
+					EditorApp.ClickGUI(scene, 95, 82);
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+					ToTheScenarioEditorScreen(scene);
+					LoadTheSavedScenario(scene);
+					Assert.True(ScenarioEditor.Active);
+					Assert.Equal("Grassland", SMap.Current.GetTerrain(centre).ID);
+				}
+			}
+			finally
+			{
+				File.Delete(saved + ".xml");
+				File.Delete(saved + ".bytes");
+				if (Directory.Exists(SteamUGC.ContentFolder))
+					Directory.Delete(SteamUGC.ContentFolder, true);
+				SteamUGC.ContentFolder = items;
+			}
+		}
+
+		[Fact]
+		public void AFilePanelLeftOpenIsClosedWithItsScreen()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			ToTheScenarioEditorScreen(scene);
+			scene.Click("Image Button1");
+			scene.Frames(1);
+			Assert.True(FileSelectionPanel.IsOpen);
+			scene.Click("Image Button PlayGame");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+			Assert.False(FileSelectionPanel.IsOpen);
 		}
 
 		[Fact]
