@@ -210,6 +210,33 @@ namespace Game.Tests.Editors
 		}
 
 		[Fact]
+		public void AnArmysDisplayRecruitsTheChosenKindIntoIt()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			NewScenarioWithTwoFactions(scene);
+			SPos town = new SPos(20, 16), army = new SPos(21, 16);
+			scene.Click("Dummy FactionSymbol_MP", 1);
+			scene.Click("Tab_Cities");
+			EditorApp.ClickSquare(scene, town);
+			scene.Click("Tab_Units");
+			EditorApp.ClickSquare(scene, army);
+			// a tap on the army selects it: its Command buttons, Recruit, the second kind, Build Unit
+			EditorApp.ClickSquare(scene, army);
+			scene.Click("Image Button Command");
+			scene.Click("Recruit");
+			scene.Frames(30);
+			scene.Click("Recruitable Type Card 1");
+			scene.Click("Image Button BuildUnit");
+			Assert.Equal(new[] { "Spearmen", "Archers" }, UnitStack.GetStackAt(army).Units.Select(u => u.UnitType.ID));
+			// Exit Editor, OK to leave unsaved: the army's display goes with it
+			scene.Click("Button Exit");
+			EditorApp.ClickGUI(scene, 95, 82);
+			EditorApp.ClickGUI(scene, 710, 400);
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+			Assert.Null(GameObject.Find("Image Button Command"));
+		}
+
+		[Fact]
 		public void AScenarioOnAWorkshopMapIsReopened()
 		{
 			string items = SteamUGC.ContentFolder;

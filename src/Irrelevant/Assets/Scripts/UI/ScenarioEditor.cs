@@ -177,7 +177,8 @@ namespace Irrelevant.Assets.Scripts.UI
                 instance.enabled = false;
             InputManager.UnregisterAll(instance);
             ExitEditor();
-            // the scenario's stacks, towns and markers, with their banners, go with the editor
+            // the scenario's stacks, towns and markers, with their banners and the selected army's display, go with the editor
+            StackUIManager.SelectStack(null);
             GameController.ResetForEditor();
             GameWorldController.ClearForNewGame();
             MainMenu.Open();
@@ -214,9 +215,10 @@ namespace Irrelevant.Assets.Scripts.UI
         }
 
         /// <summary>
-        /// A town's screen opens on a tap on the town (its name, recruits and improvements are chosen there).
-        /// Elsewhere, for the selected faction: a town where it may found one, a unit of its first combat land
-        /// type (joining its army there), or the resource chosen in the resource list.
+        /// A town's screen opens on a tap on the town (its name, recruits and improvements are chosen there), and in
+        /// the army mode an army of the selected faction is selected (its display recruits the kinds chosen there).
+        /// Elsewhere, for the selected faction: a town where it may found one, a unit of its first combat land type
+        /// (a new army), or the resource chosen in the resource list.
         /// </summary>
         bool InputManager.ITapEventConsumer.OnTap(int numDown, int button, Vector2 fingerPos)
         {
@@ -237,6 +239,8 @@ namespace Irrelevant.Assets.Scripts.UI
                 Scenario.Current.AddSettlement(owner, square, set);
                 NoteDataChanged();
             }
+            else if (Mode == EditMode.Army && UnitStack.GetStackAt(square) != null && UnitStack.GetStackAt(square).Player == owner)
+                StackUIManager.SelectStack(UnitStack.GetStackAt(square));
             else if (Mode == EditMode.Army)
             {
                 UnitType ut = UnitType.Types.Values.FirstOrDefault(t => !t.NonCombat && !t.IsNaval && GameHelper.EraAndUnitSetSuitable(t, owner));
