@@ -198,12 +198,15 @@ namespace Game.Tests
 			Frames(1);
 		}
 
-		/// <summary>End Turn, yes to the questions asked first (no research set, armies without orders…), and frames until the next turn is the player's.</summary>
-		public void EndTurn()
+		/// <summary>
+		/// End Turn (clicked with the mouse, or a finger of that index), yes to the questions asked first (no research set,
+		/// armies without orders…), and frames until the next turn is the player's.
+		/// </summary>
+		public void EndTurn(int touchId = -1)
 		{
 			int turn = GameController.CurrentTurn;
-			Click("Image Button EndTurn");
-			Frames(5);
+			UICamera.Click(GameObject.Find("Image Button EndTurn"), touchId);
+			Frames(6);
 			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
 			{
 				Click("Image Button PaperTick");

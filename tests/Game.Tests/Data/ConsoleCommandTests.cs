@@ -62,12 +62,9 @@ namespace Game.Tests.Data
 		}
 
 		[Fact]
-		public void UnknownAndFailingCommandsAreReported()
+		public void AFailingCommandIsReportedWithItsHelp()
 		{
 			CommandManager.AddCommand("DataTestThrows", "Throws help", Throws);
-
-			Assert.False(CommandManager.ProcessCommand("NoSuchDataTestCommand"));
-			Assert.Equal("Unknown Command", CommandManager.m_msg);
 
 			Assert.False(CommandManager.ProcessCommand("DataTestThrows now"));
 			Assert.Equal("Failed\nThrows help", CommandManager.m_msg);

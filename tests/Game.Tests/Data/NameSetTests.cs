@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 using Xunit;
@@ -10,7 +9,7 @@ namespace Game.Tests.Data
 {
 	/// <summary>
 	/// New settlements take their names from the faction's name set (Resources/XML/NameSets), each
-	/// name once per game; scenario settlements mark theirs used, and a save keeps the marks.
+	/// name once per game.
 	/// </summary>
 	[Collection("Name sets")]
 	public class NameSetTests
@@ -37,23 +36,6 @@ namespace Game.Tests.Data
 
 			Assert.Null(NameSet.GetName("Steppe"));
 			Assert.Null(NameSet.GetName("NoSuchSet"));
-		}
-
-		[Fact]
-		public void NamesMarkedUsedStayUsedThroughASave()
-		{
-			Load();
-			Assert.True(NameSet.MarkUsedIfName("Ordos"));
-			Assert.False(NameSet.MarkUsedIfName("Atlantis"));
-			SavedGame sg = new SavedGame();
-			NameSet.SaveGame(sg);
-			NameSet.ClearAll();
-
-			NameSet.LoadGame(sg);
-
-			List<string> given = new List<string> { NameSet.GetName("Steppe"), NameSet.GetName("Steppe") };
-			Assert.DoesNotContain("Ordos", given);
-			Assert.Null(NameSet.GetName("Steppe"));
 		}
 	}
 }

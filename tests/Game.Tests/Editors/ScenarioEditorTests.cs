@@ -94,15 +94,7 @@ namespace Game.Tests.Editors
 				Assert.Equal(new[] { towns[0], towns[1] }, System.Array.ConvertAll(Settlement.Settlements.ToArray(), s => s.Square));
 				Assert.Equal(Player.Players[1], UnitStack.GetStackAt(armies[1]).Player);
 
-				// End Turn, and yes to what it asks (no research, armies without orders)
-				scene.Click("Image Button EndTurn");
-				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn
-					|| GameObject.Find("Image Button PaperTick") != null); i++)
-				{
-					if (GameObject.Find("Image Button PaperTick") != null)
-						scene.Click("Image Button PaperTick");
-					scene.Frames(1);
-				}
+				scene.EndTurn();
 				Assert.Equal(2, GameController.CurrentTurn);
 			}
 			finally

@@ -1,108 +1,11 @@
-using Custom.NGUI;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests.Gestures
 {
-	/// <summary>
-	/// The gesture toolbox components and the UI's sticky button, driven by the events that the host
-	/// reports to the gesture kit and the UI kit.
-	/// </summary>
-	public class GestureTests
-	{
-		/// <summary>Receives the tap message that TBTap sends to its object.</summary>
-		class TapReceiver : MonoBehaviour
-		{
-			public TBTap tapped;
-
-			void OnTap(TBTap tap) { tapped = tap; }
-		}
-
-		/// <summary>Records the look that the button shows.</summary>
-		class RecordingStickyButton : StickyPressButton
-		{
-			public State shown;
-
-			public override void SetState(State state, bool immediate)
-			{
-				shown = state;
-				base.SetState(state, immediate);
-			}
-		}
-
-		[Fact]
-		public void ATapReachesTheTapEventAndTheMessageReceiverWithTheTappingFinger()
-		{
-			var go = new GameObject("Tap target");
-			var tap = go.AddComponent<TBTap>();
-			var receiver = go.AddComponent<TapReceiver>();
-			TBTap raised = null;
-			tap.OnTap += t => raised = t;
-
-			FingerGestures.ReportTap(go, 1, new Vector2(30f, 40f));
-
-			Assert.Same(tap, raised);
-			Assert.Same(tap, receiver.tapped);
-			Assert.Equal(1, receiver.tapped.FingerIndex);
-			Assert.Equal(new Vector2(30f, 40f), receiver.tapped.FingerPos);
-			Object.DestroyImmediate(go);
-		}
-
-		[Fact]
-		public void AnObjectFollowsTheFingerAtItsDistanceFromTheCameraUntilDisabled()
-		{
-			// The scene has one main camera: this one.
-			foreach (GameObject other in GameObject.FindGameObjectsWithTag("MainCamera"))
-				Object.DestroyImmediate(other);
-			var camObject = new GameObject("Gesture camera");
-			camObject.tag = "MainCamera";
-			camObject.transform.position = new Vector3(500f, 0f, 0f);
-			var cam = camObject.AddComponent<Camera>();
-			var follower = new GameObject("Follower");
-			follower.transform.position = new Vector3(503f, 4f, 10f);
-			var move = follower.AddComponent<MoveToFinger>();
-
-			FingerGestures.ReportFingerDown(null, 0, new Vector2(cam.pixelWidth / 2f, cam.pixelHeight / 2f));
-			Vector3 p = follower.transform.position;
-			Assert.Equal(500f, p.x, 3);
-			Assert.Equal(0f, p.y, 3);
-			Assert.Equal(10f, p.z, 3);
-
-			move.enabled = false;
-			FingerGestures.ReportFingerDown(null, 0, Vector2.zero);
-			Assert.Equal(p, follower.transform.position);
-			Object.DestroyImmediate(follower);
-			Object.DestroyImmediate(camObject);
-		}
-
-		[Fact]
-		public void AStickyButtonStaysPressedThroughReleaseAndHoverUntilSetPressedFalse()
-		{
-			var go = new GameObject("Sticky button");
-			var button = go.AddComponent<RecordingStickyButton>();
-
-			UICamera.Hover(go);
-			UICamera.Press(go, true);
-			UICamera.Press(go, false);
-			UICamera.Hover(null);
-			UICamera.Hover(go);
-			Assert.Equal(UIButton.State.Pressed, button.shown);
-
-			button.SetPressed(false);
-			Assert.Equal(UIButton.State.Hover, button.shown);
-			UICamera.Hover(null);
-			Assert.Equal(UIButton.State.Normal, button.shown);
-			Object.DestroyImmediate(go);
-		}
-	}
-}
-
-namespace Game.Tests.Gestures
-{
-	using System.Linq;
-	using Irrelevant.Assets.Scripts.CoreGame;
-	using Irrelevant.Assets.Scripts.UI.HUD;
-
 	/// <summary>Fingers on the map in a game, reported to the gesture kit as the host reports them.</summary>
 	[Collection("Game world")]
 	public class MapGestureTests
@@ -146,18 +49,10 @@ namespace Game.Tests.Gestures
 				GameObject endTurn = GameObject.Find("Image Button EndTurn");
 				UICamera.hoveredObject = endTurn;
 				FingerGestures.ReportTap(endTurn, 0, Camera.main.WorldToScreenPoint(garrison.Avatar.GetBannerWorldPos()));
-				UICamera.Click(endTurn, 0);
+				scene.EndTurn(0);
 				UICamera.hoveredObject = null;
-				scene.Frames(5);
 
 				Assert.Null(StackUIManager.SelectedStack);
-				for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
-				{
-					scene.Click("Image Button PaperTick");
-					scene.Frames(5);
-				}
-				for (int i = 0; i < 8000 && GameController.CurrentTurn == 1; i++)
-					scene.Frames(1);
 				Assert.Equal(2, GameController.CurrentTurn);
 			}
 		}

@@ -4,22 +4,21 @@ using Xunit;
 namespace Game.Tests.Map
 {
 	/// <summary>
-	/// A player's explored hexes, kept in a MapMask and written to saved games as bytes.
+	/// A player's explored hexes, kept in a MapMask.
 	/// </summary>
 	[Collection("Map")]
 	public class MapMaskTests
 	{
 		[Fact]
-		public void ExploringAroundAHexMarksTheHexesInRangeAndSurvivesASave()
+		public void ExploringAroundAHexMarksTheHexesInRange()
 		{
 			var mask = new MapMask(new SMap(10, 9));
 			mask.Update(new SPos(4, 4), 1);
-			var loaded = new MapMask(mask.ConvertToBytes());
 			for (int y = 0; y < 9; ++y)
 				for (int x = 0; x < 10; ++x)
-					Assert.Equal(new SPos(4, 4).Distance(new SPos(x, y)) <= 1, loaded.Set(x, y));
-			Assert.False(loaded.Set(-1, 0));
-			Assert.Equal(new Cydato.Rectangle(3, 3, 3, 3), loaded.GetLimits());
+					Assert.Equal(new SPos(4, 4).Distance(new SPos(x, y)) <= 1, mask.Set(x, y));
+			Assert.False(mask.Set(-1, 0));
+			Assert.Equal(new Cydato.Rectangle(3, 3, 3, 3), mask.GetLimits());
 		}
 
 		[Fact]

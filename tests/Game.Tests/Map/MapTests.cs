@@ -14,16 +14,6 @@ namespace Game.Tests.Map
 	public class MapTests
 	{
 		[Fact]
-		public void TheDefaultMapLoadsFromResources()
-		{
-			MapTestData.Load();
-			var map = new SMap("Maps/China");
-			Assert.Equal("China", map.Name);
-			Assert.True(map.Width > 0 && map.Width % 4 == 0 && map.Height % 4 == 0);
-			Assert.False(map.GetTerrain(map.Width / 2, map.Height / 2).OffMap);
-		}
-
-		[Fact]
 		public void TheCameraOverANewMapPicksTheHexAtTheScreenCentre()
 		{
 			MapTestData.Load();

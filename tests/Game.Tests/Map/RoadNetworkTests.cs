@@ -1,4 +1,3 @@
-using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Terrain;
 using Xunit;
 
@@ -42,19 +41,6 @@ namespace Game.Tests.Map
 			Assert.False(RoadNetwork.AdjacentRoadsAllowRoad(new SPos(3, 2), new SPos(2, 2)));
 			Assert.True(RoadNetwork.HexAdjacentToAny(new SPos(3, 3)));
 			Assert.False(RoadNetwork.HexAdjacentToAny(new SPos(8, 8)));
-		}
-
-		[Fact]
-		public void ASavedGameGivesBackTheRoads()
-		{
-			RoadNetwork.AddRoad(new SPos(5, 5));
-			RoadNetwork.AddRoad(new SPos(6, 5));
-			var sg = new SavedGame();
-			RoadNetwork.SaveGame(sg);
-			RoadNetwork.ClearForNewGame();
-			Assert.False(RoadNetwork.Map[new SPos(5, 5)]);
-			RoadNetwork.LoadGame(sg);
-			Assert.Same(RoadNetwork.Map.Get(new SPos(5, 5)), RoadNetwork.Map.Get(new SPos(6, 5)));
 		}
 	}
 }

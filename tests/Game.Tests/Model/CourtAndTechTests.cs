@@ -17,7 +17,7 @@ namespace Game.Tests.Model
 {
 	/// <summary>
 	/// Players made from the game data on a small empty map, as a new game makes them, running the
-	/// court, research and war through their own code.
+	/// court and war through their own code.
 	/// </summary>
 	[Collection("Game world")]
 	public class CourtAndTechTests
@@ -51,25 +51,6 @@ namespace Game.Tests.Model
 		}
 
 		[Fact]
-		public void AnOfficeFilledByAVirtuousCharacterGivesItsFullEffect()
-		{
-			using GameScene scene = NewWorld();
-			Player p = NewPlayer("Qin");
-			OfficeInstance chancellor = OfficeInstance.Create("Chancellor", p);
-			CourtCharacter cc = CourtCharacter.Create(p, "Wang", "Wei", CourtCharacter.CharacterGender.Male,
-				CourtCharacter.CharacterRole.Courtier, 30, PortraitType.General, 0);
-			cc.Virtue = 5;
-			Assert.Equal(0f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
-
-			CharacterHelper.AssignToOffice(cc, chancellor.Office, true);
-
-			Assert.Same(cc, chancellor.OfficeHolder);
-			Assert.Equal(2f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
-			CharacterHelper.RemoveFromOffice(cc, chancellor.Office, true);
-			Assert.Equal(0f, p.GovernmentEffects.Effects[(int)OfficeEffectType.Authority]);
-		}
-
-		[Fact]
 		public void ALeaderCannotHoldAnOfficeNorAChildNorAPrisoner()
 		{
 			using GameScene scene = NewWorld();
@@ -86,28 +67,6 @@ namespace Game.Tests.Model
 			Assert.True(CharacterHelper.CanBeAssignedToOffice(office, child, out why));
 			child.IsPrisoner = true;
 			Assert.False(CharacterHelper.CanBeAssignedToOffice(office, child, out why));
-		}
-
-		[Fact]
-		public void ResearchedTechIsKnownAfterItsTurnsAndGivesItsCapability()
-		{
-			using GameScene scene = NewWorld();
-			Player p = NewPlayer("Qin");
-			Technology writing = Technology.GetItem("Writing");
-			Assert.True(TechManager.CanBeginResearch(writing, p));
-			p.TechManager.MakeActiveResearchItem(writing);
-
-			for (int turn = 1; turn < writing.TurnsNeeded; turn++)
-				p.TechManager.Update();
-			Assert.False(p.TechManager.HasTechnology(writing));
-			Assert.True(p.TechManager.GetAmountCompleted(writing) > 0.5f);
-			p.TechManager.Update();
-
-			Assert.True(p.TechManager.HasTechnology(writing));
-			Assert.Equal(1, p.Capabilities.Level(CapabilityType.Culture));
-			Assert.Null(p.TechManager.GetCurrentItem(Technology.Branch.Thought));
-			Assert.True(TechManager.CanBeginResearch(Technology.GetItem("Philosophy"), p));
-			Assert.False(TechManager.CanBeginResearch(Technology.GetItem("Masonry"), p));
 		}
 
 		[Fact]

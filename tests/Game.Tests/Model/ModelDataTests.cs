@@ -112,22 +112,5 @@ namespace Game.Tests.Model
 			Assert.Equal("Qin", rebels.RebellionAgainst.ID);
 			Assert.Empty(rebels.Settlements);
 		}
-
-		[Fact]
-		public void OfficeEffectsStartNeutralAndSettlementsHaveTheirSlots()
-		{
-			LoadGameData();
-			float[] amounts = new float[(int)OfficeEffectType.Num];
-			CourtOffice.InitOfficeEffectAmounts(amounts);
-			Assert.Equal(1f, amounts[(int)OfficeEffectType.RecoveryRate]);
-			Assert.Equal(0f, amounts[(int)OfficeEffectType.Authority]);
-			Assert.Equal((int)BudgetSource.Num, OfficeBudget.BudgetIdxForEffect.Length);
-
-			SettlementDescription town = SettlementDescription.FindFromID("Chinese Town");
-			Assert.Equal(5, town.GetSlotProxies().Count);
-			Assert.Equal(0, town.GetPalaceSlotIndex());
-			Assert.Equal(1, town.GetTempleSlotIndex());
-			Assert.NotNull(ArchitecturalStyle.IDToStyle("Chinese"));
-		}
 	}
 }

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
@@ -26,7 +28,9 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
+				int farms = town.FarmImprovements.Count;
 				PlaceFarms(scene);
+				Assert.NotEmpty(town.FarmImprovementQueue.Items);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				int lowest = town.PopManager.TotalPopulation;
@@ -38,34 +42,7 @@ namespace Game.Tests.Settlements
 					lowest = Math.Min(lowest, town.PopManager.TotalPopulation);
 				}
 				Assert.True(grew);
-			}
-		}
-
-		[Fact]
-		public void TwoBuildingsAreBuiltAndAThirdIsRefusedForWantOfMoney()
-		{
-			using (GameScene scene = GameScene.BeginCustomGame())
-			{
-				Settlement town = OpenTown(scene);
-				Player player = town.Owner;
-				scene.Key(KeyCode.B);
-				scene.Frames(10);
-				int money = player.Money;
-				scene.Click("Building Market");
-				Assert.Equal(money - 100, player.Money);
-				scene.Click("Building Palace");
-				Assert.True(player.Money < 200);
-				Assert.DoesNotContain(town.InternalBuildQueue.Items, x => x.Building.ID == "Palace");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
-				OpenTown(scene);
-				scene.Key(KeyCode.B);
-				scene.Frames(10);
-				scene.Click("Building Granary");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => HasBuilding(town, "Granary"));
+				EndTurnsUntil(scene, () => town.FarmImprovements.Count > farms);
 			}
 		}
 
@@ -94,35 +71,21 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
-		public void AFarmIsPlaced()
-		{
-			using (GameScene scene = GameScene.BeginCustomGame())
-			{
-				Settlement town = OpenTown(scene);
-				int farms = town.FarmImprovements.Count;
-				scene.Click("Image Button Farms");
-				scene.Frames(10);
-				scene.Click("Improvement Card");
-				scene.Frames(10);
-				Assert.Single(town.FarmImprovementQueue.Items);
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => town.FarmImprovements.Count == farms + 1);
-				Assert.Empty(town.FarmImprovementQueue.Items);
-			}
-		}
-
-		[Fact]
 		public void ATradeRouteFormsBetweenTwoTowns()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Settlement town = OpenTown(scene);
 				Player player = town.Owner;
-				// A market first gives the town its trade distance.
+				// A market first gives the town its trade distance; a palace is refused for want of money.
 				scene.Key(KeyCode.B);
 				scene.Frames(10);
+				int money = player.Money;
 				scene.Click("Building Market");
+				Assert.Equal(money - 100, player.Money);
+				scene.Click("Building Palace");
+				Assert.True(player.Money < 200);
+				Assert.DoesNotContain(town.InternalBuildQueue.Items, x => x.Building.ID == "Palace");
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
@@ -174,6 +137,9 @@ namespace Game.Tests.Settlements
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => Has(player, "Bronze Working") && Has(player, "Writing"));
+				// Writing gives its capability and opens Philosophy
+				Assert.Equal(1, player.Capabilities.Level(CapabilityType.Culture));
+				Assert.True(TechManager.CanBeginResearch(Technology.GetItem("Philosophy"), player));
 				Assert.False(Has(player, "Philosophy"));
 			}
 		}
@@ -247,27 +213,14 @@ namespace Game.Tests.Settlements
 			return Settlement.OfPlayer(GameController.CurrentPlayer).First();
 		}
 
-		/// <summary>
-		/// End Turn, then the next turn's start: the player answers each paper that asks (end the
-		/// turn with nothing researched, the turn's event messages) with its tick.
-		/// </summary>
+		/// <summary>End Turn, then the player closes the papers the next turn opens with (the turn's event messages) with their ticks.</summary>
 		static void EndTurn(GameScene scene)
 		{
 			int turn = GameController.CurrentTurn;
-			scene.Click("Image Button EndTurn");
-			for (int i = 0; i < 30000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
-			{
-				if (GameObject.Find("Image Button PaperTick") != null)
-					scene.Click("Image Button PaperTick");
-				scene.Frames(1);
-			}
+			scene.EndTurn();
 			Assert.Equal(turn + 1, GameController.CurrentTurn);
-			for (int i = 0; i < 60; i++)
-			{
-				if (GameObject.Find("Image Button PaperTick") != null)
-					scene.Click("Image Button PaperTick");
-				scene.Frames(1);
-			}
+			for (int i = 0; i < 10 && GameObject.Find("Image Button PaperTick") != null; i++)
+				scene.Click("Image Button PaperTick");
 		}
 
 		static void EndTurnsUntil(GameScene scene, Func<bool> done)

@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
@@ -38,10 +40,11 @@ namespace Game.Tests.Turns
 				// the generator names its map after the seed it was given
 				Assert.Equal("Random Continent China 2", SMap.Current.Name);
 				AssertHomeOnTheHud("20");
-				EndTurnUntilTurnTwo(scene, 1);
+				EndTurnUntilTurnTwo(scene);
 			}
 		}
 
+		/// <summary>Without the DLC there is no court, nor the edicts that create its offices; the scenario's script welcomes, and pays on turn three once.</summary>
 		[Fact]
 		public void TheGrandCampaignLoadsItsMapAndFactionsAndTheComputerMovesInTheFirstTurn()
 		{
@@ -58,9 +61,26 @@ namespace Game.Tests.Turns
 				Assert.Equal("ChinaPro", SMap.Current.Name);
 				Assert.Equal(new[] { "Qin", "Zhao" }, Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit).Select(p => p.Faction.ID));
 				Assert.Equal("Xianyang", AssertHomeOnTheHud("30"));
-				scene.Click("Image Button PaperTick"); // the script's welcome
-				// the tech warning, then the warning of stacks left without orders
-				EndTurnUntilTurnTwo(scene, 2);
+				Assert.False(GameData.Current.UseRoyalCourt);
+				Assert.NotNull(GameObject.Find("Image Button Diplomacy"));
+				Assert.Null(GameObject.Find("Image Button Royal Court"));
+				Assert.Equal(TextManager.Translate("Script Welcome Text"), Label("Label Notification"));
+				scene.Click("Image Button PaperTick");
+				scene.Click("Image Button Edicts");
+				scene.Frames(60);
+				Assert.DoesNotContain(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text == "Chancellery");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnUntilTurnTwo(scene);
+				Player qin = GameController.CurrentPlayer;
+				Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+				scene.EndTurn();
+				Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
+				Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+				Assert.Equal(qin.Money.ToString(), Label("Label Money"));
+				scene.Click("Image Button PaperTick");
+				scene.EndTurn();
+				Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 			}
 		}
 
@@ -139,16 +159,10 @@ namespace Game.Tests.Turns
 			return home.Name;
 		}
 
-		static void EndTurnUntilTurnTwo(GameScene scene, int warnings)
+		static void EndTurnUntilTurnTwo(GameScene scene)
 		{
 			Dictionary<GameUnit, SPos> computer = UnitStack.Stacks.Where(st => !st.Player.IsHuman).SelectMany(st => st.Units).ToDictionary(gu => gu, gu => gu.Stack.LastMapPos);
-			scene.Click("Image Button EndTurn");
-			for (int i = 0; i < warnings; i++)
-			{
-				scene.Frames(5);
-				scene.Click("Image Button PaperTick");
-			}
-			WaitForTurn(scene, 2);
+			scene.EndTurn();
 
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Equal(GameController.GamePhase.PlayerTurn, GameController.CurrentPhase);

@@ -4,7 +4,9 @@ using System.Linq;
 using Game.Tests.Editors;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 using Xunit;
@@ -18,10 +20,12 @@ namespace Game.Tests.Turns
 	[Collection("Game world")]
 	public class SaveLoadTests
 	{
-		/// <summary>The turn, the money and where every army stands.</summary>
+		/// <summary>The turn, the money, the hexes explored and those with a road, and where every army stands.</summary>
 		static string GameState()
 		{
-			return GameController.CurrentTurn + " " + GameController.CurrentPlayer.Money + " "
+			Player me = GameController.CurrentPlayer;
+			SPos[] hexes = Enumerable.Range(0, SMap.CurWidth * SMap.CurHeight).Select(i => new SPos(i % SMap.CurWidth, i / SMap.CurWidth)).ToArray();
+			return GameController.CurrentTurn + " " + me.Money + " " + hexes.Count(me.Knowledge.Explored) + " " + hexes.Count(p => RoadNetwork.Map[p]) + " "
 				+ string.Join(",", UnitStack.Stacks.Select(st => st.Player.Faction.ID + st.LastMapPos));
 		}
 
@@ -43,15 +47,7 @@ namespace Game.Tests.Turns
 			string saved, file;
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
-				scene.Click("Image Button EndTurn");
-				for (int i = 0; i < 6000 && (GameController.CurrentTurn == 1 || GameController.CurrentPhase != GameController.GamePhase.PlayerTurn
-					|| GameObject.Find("Image Button PaperTick") != null); i++)
-				{
-					if (GameObject.Find("Image Button PaperTick") != null)
-						scene.Click("Image Button PaperTick");
-					scene.Frames(1);
-				}
-				scene.Frames(60);
+				scene.EndTurn();
 				saved = GameState();
 
 				// Escape, Save, OK on the name the file panel offers

@@ -3,6 +3,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
+using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.UI;
 using Steamworks;
 using Irrelevant.Assets.Scripts.Data_Management;
@@ -135,6 +136,7 @@ namespace Game.Tests.Ui
 			// the holder's virtue makes the office work; no corruption has grown yet, so there is no warning
 			Assert.NotEqual("0%", GameObject.Find("Efficincy Label").GetComponent<UILabel>().text);
 			Assert.NotEqual("0", GameObject.Find("Effect Line 2").GetComponent<UILabel>().text);
+			Assert.True(me.GovernmentEffects.Effects[(int)OfficeEffectType.Authority] > 0);
 			Assert.Null(GameObject.Find("Warning Template"));
 			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
 			Assert.True(advisor);
@@ -147,26 +149,6 @@ namespace Game.Tests.Ui
 			scene.EndTurn();
 			scene.EndTurn();
 			Assert.Same(computer, computer.Offices.Single().OfficeHolder.Player);
-		}
-
-		[Fact]
-		public void WithoutTheDlcAScenarioHasNoCourtButton()
-		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			scene.Click("Image Button Single Player");
-			scene.Frames(60);
-			scene.Click("Image Button1");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(300);
-
-			Assert.False(GameData.Current.UseRoyalCourt);
-			Assert.NotNull(GameObject.Find("Image Button Diplomacy"));
-			Assert.Null(GameObject.Find("Image Button Royal Court"));
-			// nor the edicts that create its offices
-			scene.Click("Image Button Edicts");
-			scene.Frames(30);
-			Assert.DoesNotContain(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text == "Chancellery");
 		}
 
 		[Fact]

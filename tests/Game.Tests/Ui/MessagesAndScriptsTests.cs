@@ -12,8 +12,8 @@ using Xunit;
 namespace Game.Tests.Ui
 {
 	/// <summary>
-	/// What the player is told in a game begun through the screens: an event, an encounter of a leader's stack,
-	/// a scenario script's messages and gifts, and the achievements the store is told of.
+	/// What the player is told in a game begun through the screens: an event, an encounter of a leader's stack
+	/// and the achievements the store is told of.
 	/// </summary>
 	[Collection("Game world")]
 	public class MessagesAndScriptsTests
@@ -83,32 +83,6 @@ namespace Game.Tests.Ui
 			Assert.Equal(new[] { TextManager.Translate("Event Flood"), TextManager.Translate("Event Plague") }, rows.Select(x => x.text).OrderBy(x => x));
 			UICamera.DoubleClick(rows.First(x => x.text == TextManager.Translate("Event Flood")).transform.parent.Find("ButtonBG").gameObject);
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
-		}
-
-		[Fact]
-		public void TheGrandCampaignsScriptWelcomesAndPaysOnTurnThreeOnce()
-		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			scene.Click("Image Button Single Player");
-			scene.Frames(60);
-			scene.Click("Image Button1");
-			scene.Frames(60);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(300);
-			Assert.Equal(TextManager.Translate("Script Welcome Text"), Label("Label Notification"));
-			scene.Click("Image Button PaperTick");
-			Player qin = GameController.CurrentPlayer;
-
-			scene.EndTurn();
-			Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
-			scene.EndTurn();
-			Assert.Equal(3, GameController.CurrentTurn);
-			Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
-			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
-			Assert.Equal(qin.Money.ToString(), Label("Label Money"));
-			scene.Click("Image Button PaperTick");
-			scene.EndTurn();
-			Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 		}
 
 		[Fact]

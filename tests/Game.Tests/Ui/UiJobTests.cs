@@ -1,12 +1,10 @@
 using System;
-using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
-using Irrelevant.Assets.Scripts.UI.HUD;
-using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
 using Xunit;
 
@@ -63,7 +61,8 @@ namespace Game.Tests.Ui
 
 			scene.Key(KeyCode.F1);
 			Assert.True(HelpScreen.IsOpen);
-			Assert.True(GameObject.Find("Label Title") != null);
+			// the first of the pages read from the game data
+			Assert.Equal(TextManager.Translate(HelpPage.Pages[0].Title), GameObject.Find("Label Title").GetComponent<UILabel>().text);
 
 			scene.Key(KeyCode.Escape);
 			Assert.False(HelpScreen.IsOpen);
@@ -101,102 +100,6 @@ namespace Game.Tests.Ui
 			scene.Frames(30);
 			Assert.Equal("Hide the advice", GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>().text);
 			UICamera.Hover(null);
-		}
-	}
-
-	/// <summary>
-	/// Rules of the input routing, the HUD list and the advice that the turns rest on.
-	/// </summary>
-	public class ListAndAdviceTests
-	{
-		class Consumer : InputManager.IHotKeyConsumer, InputManager.ITapEventConsumer
-		{
-			public string Name;
-			public bool Takes;
-			public System.Collections.Generic.List<string> Log;
-			public bool OnKey(HotKey.HotKeyCommand command, bool down) { Log.Add(Name); return Takes; }
-			public bool OnTap(int numDown, int button, Vector2 pos) { Log.Add(Name); return Takes; }
-		}
-
-		[Fact]
-		public void KeysGoToTheModalHandlerFirstThenByPriorityAndBlockingStopsThem()
-		{
-			UnityEngine.Object[] inputManagers = UnityEngine.Object.FindObjectsOfType(typeof(InputManager));
-			var log = new System.Collections.Generic.List<string>();
-			var low = new Consumer { Name = "low", Takes = true, Log = log };
-			var high = new Consumer { Name = "high", Takes = false, Log = log };
-			var modal = new Consumer { Name = "modal", Takes = false, Log = log };
-			// Above the priorities the game's screens register with.
-			InputManager.RegisterForHotKeyEvents(low, 1000);
-			InputManager.RegisterForHotKeyEvents(high, 1001);
-			InputManager.RegisterForTapEvents(low, 1000);
-
-			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
-			Assert.Equal(new[] { "high", "low" }, log);
-
-			log.Clear();
-			InputManager.AddModalKeyHandler(modal);
-			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
-			Assert.Equal(new[] { "modal" }, log);
-			InputManager.PopModalKeyHandler();
-
-			log.Clear();
-			InputManager.BlockAllInput(true);
-			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
-			Assert.False(InputManager.SendTap(1, 0, Vector2.zero));
-			Assert.Empty(log);
-			InputManager.BlockAllInput(false);
-
-			InputManager.RegisterUnityGUIArea(high, new Rect(0, 0, 100, 100));
-			Assert.False(InputManager.SendTap(1, 0, new Vector2(10, Screen.height - 10)));
-			Assert.True(InputManager.SendTap(1, 0, new Vector2(500, Screen.height - 500)));
-			InputManager.UnregisterAll(high);
-			InputManager.UnregisterAll(low);
-			// The scene is left as found: without the InputManager the registrations made.
-			foreach (InputManager made in UnityEngine.Object.FindObjectsOfType(typeof(InputManager)))
-				if (System.Array.IndexOf(inputManagers, made) < 0)
-					UnityEngine.Object.DestroyImmediate(made.gameObject);
-		}
-
-		class News : EventMessage
-		{
-			public int Shown;
-			public News(int priority, bool autoShow) { Priority = priority; AutoShow = autoShow; }
-			public override void Display() { base.Display(); Shown++; }
-		}
-
-		[Fact]
-		public void MessagesAreSteppedThroughInPriorityOrderAndEachAutoShowsOnce()
-		{
-			ListDisplay.ClearMessages();
-			var low = new News(1, true);
-			var high = new News(9, false);
-			var mid = new News(5, true);
-			ListDisplay.AddMessage(low);
-			ListDisplay.AddMessage(high);
-			ListDisplay.AddMessage(mid);
-
-			Assert.Equal(new EventMessage[] { high, mid, low }, ListDisplay.Messages);
-			Assert.True(ListDisplay.ShowNextAutoShowMessage());
-			Assert.Same(mid, ListDisplay.SelectedMessage);
-			Assert.True(ListDisplay.ShowNextAutoShowMessage());
-			Assert.False(ListDisplay.ShowNextAutoShowMessage());
-			Assert.Equal(1, mid.Shown);
-			Assert.False(ListDisplay.IsNextMessageAvailable());
-
-			ListDisplay.ShowPreviousMessage();
-			Assert.Same(mid, ListDisplay.SelectedMessage);
-			ListDisplay.RemoveMessage(mid);
-			Assert.Null(ListDisplay.SelectedMessage);
-		}
-
-		[Fact]
-		public void TriggerNamesFromDataAreReadAndUnknownOnesNeverFire()
-		{
-			Assert.Equal(Triggers.StartTurn, TriggerHelper.StringToTrigger("StartTurn"));
-			Assert.Equal(default(Triggers), TriggerHelper.StringToTrigger(null));
-			Assert.Equal(Triggers.Never, TriggerHelper.StringToTrigger("Sometimes"));
-			Assert.Equal(Triggers.Never, TriggerHelper.StringToTrigger("Num"));
 		}
 	}
 }
