@@ -1,6 +1,7 @@
 using System.Linq;
 using Irrelevant.Assets.Scripts.AI;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
@@ -10,7 +11,8 @@ using Xunit;
 namespace Game.Tests.AI
 {
 	/// <summary>
-	/// A custom game begun through the screens, in which a computer player plays its turn.
+	/// A custom game begun through the screens, in which a computer player plays its turn
+	/// and makes up an offer.
 	/// </summary>
 	[Collection("Game world")]
 	public class AIPlayerTests
@@ -40,6 +42,23 @@ namespace Game.Tests.AI
 			for (Technology.Branch b = Technology.Branch.First; b < Technology.Branch.Num; b++)
 				if (Technology.Items.Exists(t => t.TechBranch == b && Irrelevant.Assets.Scripts.TechManager.CanBeginResearch(t, computer)))
 					Assert.NotNull(computer.TechManager.GetCurrentItem(b));
+		}
+
+		[Fact]
+		public void AnOfferThatCostsTheOtherSideIsMadeUpWithARoundSumForAHuman()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Player computer = Player.Players.First(p => p.IsAI && p.Faction.ID != "Barbarians");
+			Player human = Player.Players.First(p => p.IsHuman);
+
+			// the computer asks the human for money and gives nothing: the human would lose by it
+			Negotiation neg = new Negotiation(computer, human);
+			neg.AddDemandItem(new NegotiationSinglePayment(37, human, computer));
+			new Negotiator().BalanceOffer(neg);
+
+			NegotiationSinglePayment made = neg.ItemsOffered.OfType<NegotiationSinglePayment>().Single();
+			Assert.Equal(0, made.EditableAmount % 10);
+			Assert.Equal(computer, made.Giver);
 		}
 	}
 }
