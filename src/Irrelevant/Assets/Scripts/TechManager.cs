@@ -115,7 +115,8 @@ namespace Irrelevant.Assets.Scripts
         }
 
         /// <summary>
-        /// A turn of research on the head of each queue; a finished item becomes known.
+        /// A turn of research on the head of each queue; a finished item becomes known, and the
+        /// player has a message of it.
         /// </summary>
         public void Update()
         {
@@ -124,8 +125,10 @@ namespace Irrelevant.Assets.Scripts
                 if (queue.Count == 0) continue;
                 ResearchInstance ri = queue[0];
                 ri.TurnsDone += 1;
-                if (ri.TurnsDone >= GetCurrentTurnsNeeded(ri.Item))
+                if (ri.TurnsDone >= GetCurrentTurnsNeeded(ri.Item)) {
                     AddTechnology(ri.Item, InventionRecord.InventionMethod.Invented);
+                    Player.AddMessage(new TechnologyMessage(ri.Item));
+                }
             }
         }
 
