@@ -98,7 +98,6 @@ namespace Irrelevant.Assets.Scripts
         public string Description;
         public TechEdictArea Area;
         public int Cost;
-        public int Upkeep;
         public int NumTurns;
         public bool MayBeCancellled = true;
         public bool ExpireSilently;
@@ -120,7 +119,6 @@ namespace Irrelevant.Assets.Scripts
                     case "ID": ID = a.value; break;
                     case "Area": Area = (TechEdictArea)Enum.Parse(typeof(TechEdictArea), a.value); break;
                     case "Cost": Cost = int.Parse(a.value); break;
-                    case "Upkeep": Upkeep = int.Parse(a.value); break;
                     case "Turns": NumTurns = int.Parse(a.value); break;
                     case "MayBeCancelled": MayBeCancellled = bool.Parse(a.value); break;
                     case "ExpireSilently": ExpireSilently = bool.Parse(a.value); break;
@@ -146,6 +144,20 @@ namespace Irrelevant.Assets.Scripts
                 case "StaticRequirements": StaticRequirements.ReadXMLElement(node); return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The money the edict costs each turn: its per-turn Cost effects, which PlayerEdictSet charges.
+        /// </summary>
+        public int Upkeep
+        {
+            get
+            {
+                int upkeep = 0;
+                foreach (Effect e in Effects)
+                    if (e.EffectType == EdictEffectType.Cost && e.PerTurn) upkeep += (int)e.Value;
+                return upkeep;
+            }
         }
 
         public bool AllEffectsImmediate()
