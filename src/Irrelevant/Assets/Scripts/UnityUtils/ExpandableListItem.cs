@@ -48,7 +48,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
 
         /// <summary>
         /// Takes a released row of the template, or clones a new one and adds its script, and
-        /// places it, active, in the table.
+        /// places it, active, last in the table.
         /// </summary>
         public static ExpandableListItem AllocateInternal(GameObject template, UITable table, CreateScriptDelegate createScript)
         {
@@ -56,9 +56,12 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             List<ExpandableListItem> pool;
             if (pools.TryGetValue(template, out pool) && pool.Count > 0)
             {
-                item = pool[pool.Count - 1];
-                pool.RemoveAt(pool.Count - 1);
+                // the first released first, so that refilled rows keep the order they were made in
+                item = pool[0];
+                pool.RemoveAt(0);
                 item.transform.parent = table.transform;
+                // after the rows placed before it, as a new clone stands
+                item.transform.SetAsLastSibling();
             }
             else
             {
