@@ -122,6 +122,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             GameData.CreateForCustom();
             GameData.Current.StartingEra = StartingEra;
             GameWorldController.ClearForNewGame();
+            // the map's resources, drawn as a scenario's random resources are
+            MapResourceInstance.GenerateRandom();
 
             foreach (string id in IncludedFactionIDs)
             {
