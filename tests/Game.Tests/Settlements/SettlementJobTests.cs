@@ -149,7 +149,8 @@ namespace Game.Tests.Settlements
 				Settlement second = Settlement.GetSettlementAt(site);
 				Assert.Equal(player, second.Owner);
 				EndTurn(scene);
-				Assert.Contains(town.TradeManager.OutgoingRoutes, x => x.Destination.Settlement == second);
+				// The first town's goods go to the second along it.
+				Assert.Contains(town.TradeManager.OutgoingRoutes, x => x.Destination.Settlement == second && x.Active && x.TradeVolume > 0);
 			}
 		}
 
@@ -174,6 +175,81 @@ namespace Game.Tests.Settlements
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => Has(player, "Bronze Working") && Has(player, "Writing"));
 				Assert.False(Has(player, "Philosophy"));
+			}
+		}
+
+		[Fact]
+		public void AFinishedTechIsShownInAMessageNamingIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				scene.Key(KeyCode.F6);
+				scene.Frames(90);
+				scene.Click("Tab Thought");
+				scene.Frames(10);
+				UICamera.Click(TechCard("Writing"));
+				scene.Frames(10);
+				scene.Click("Image Button Select tech");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				for (int turn = 0; turn < 8 && !Has(player, "Writing"); turn++)
+					scene.EndTurn();
+				Assert.Equal("Writing", Label("Label NotificationHeader").text);
+			}
+		}
+
+		[Fact]
+		public void TheLateEraLineCountsTheTechsItsEdictNeeds()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Key(KeyCode.F6);
+				scene.Frames(90);
+				// Late Era asks for one tech of the Imperial Era, which the player has not.
+				Assert.Contains(Labels("Label (Era)"), x => x.text == "Late Era  (1 more items needed)");
+			}
+		}
+
+		[Fact]
+		public void HotKeysOpenTheirScreensAfterAnEdictsBoxIsClosedWithItsTick()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Key(KeyCode.F7);
+				scene.Frames(90);
+				ClickEdict(scene, "Conscription");
+				scene.Click("Image Button IssueEdict");
+				scene.Frames(10);
+				scene.Click("Image Button PaperTick");
+				scene.Frames(10);
+				scene.Key(KeyCode.F6);
+				scene.Frames(90);
+				Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+			}
+		}
+
+		[Fact]
+		public void ConscriptionsUpkeepIsChargedAndListedInFinance()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Key(KeyCode.F7);
+				scene.Frames(90);
+				ClickEdict(scene, "Conscription");
+				scene.Click("Image Button IssueEdict");
+				scene.Frames(10);
+				scene.Click("Image Button PaperTick");
+				scene.Frames(10);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurn(scene);
+				scene.Key(KeyCode.F8);
+				scene.Frames(90);
+				scene.Click("Tab NextTurn");
+				scene.Frames(10);
+				// Its cost of 50 when issued, and its upkeep of 10 at the end of the turn.
+				Assert.Equal(60, Amount("Edicts"));
 			}
 		}
 
@@ -212,9 +288,30 @@ namespace Game.Tests.Settlements
 				int after = int.Parse(Label("Label Money").text);
 				scene.Key(KeyCode.F8);
 				scene.Frames(90);
+				// What the ended turn spent, and what the new turn has brought in at its start.
+				scene.Click("Tab NextTurn");
+				scene.Frames(10);
+				int spent = Amount("Expenses");
 				scene.Click("Tab CurrentTurn");
 				scene.Frames(10);
-				Assert.Equal(after - before, Amount("Income") - Amount("Expenses"));
+				Assert.Equal(after - before, Amount("Income") - spent);
+			}
+		}
+
+		[Fact]
+		public void TheFinanceListKeepsIncomeAboveExpensesEachTimeItFills()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Key(KeyCode.F8);
+				scene.Frames(90);
+				foreach (string tab in new[] { "Tab NextTurn", "Tab CurrentTurn", null })
+				{
+					Assert.True(Row("Agriculture").localPosition.y > Row("Army Upkeep").localPosition.y);
+					if (tab != null)
+						scene.Click(tab);
+					scene.Frames(10);
+				}
 			}
 		}
 
@@ -300,6 +397,11 @@ namespace Game.Tests.Settlements
 			return UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == name && x.gameObject.activeInHierarchy);
 		}
 
+		static UILabel[] Labels(string name)
+		{
+			return UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Where(x => x.name == name && x.gameObject.activeInHierarchy).ToArray();
+		}
+
 		static GameObject TechCard(string tech)
 		{
 			UILabel name = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label (Name)" && x.text == tech && x.gameObject.activeInHierarchy);
@@ -316,8 +418,13 @@ namespace Game.Tests.Settlements
 		/// <summary>The amount beside a finance row's label.</summary>
 		static int Amount(string row)
 		{
-			UILabel text = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label Text" && x.text == row && x.gameObject.activeInHierarchy);
-			return int.Parse(text.transform.parent.Find("Label Financial").GetComponent<UILabel>().text);
+			return int.Parse(Row(row).Find("Label Financial").GetComponent<UILabel>().text);
+		}
+
+		/// <summary>The finance row with that label.</summary>
+		static Transform Row(string row)
+		{
+			return Labels("Label Text").First(x => x.text == row).transform.parent;
 		}
 	}
 }
