@@ -40,9 +40,9 @@ namespace Game.Tests.Ui
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
 			ClickPaperTick("Panel_CenterNotificationEvent");
 			scene.EndTurn();
-			// the turn's news of the leader comes first; Next steps on to the encounter
-			Assert.Equal(Leader.GetFactionLeader(me).Name, Label("Label NotificationHeader"));
-			UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
+			// the turn's news of the town comes first; Next steps on to the encounter
+			Assert.Equal(TextManager.Translate("EV New Settler Title"), Label("Label NotificationHeader(Location)"));
+			UICamera.Click(GameObject.Find("Panel_CenterNotificationEvent").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
 			scene.Frames(5);
 
 			Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));

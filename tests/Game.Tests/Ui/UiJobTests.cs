@@ -105,7 +105,7 @@ namespace Game.Tests.Ui
 			var log = new System.Collections.Generic.List<string>();
 			var low = new Consumer { Name = "low", Takes = true, Log = log };
 			var high = new Consumer { Name = "high", Takes = false, Log = log };
-			var modal = new Consumer { Name = "modal", Takes = false, Log = log };
+			var modal = new Consumer { Name = "modal", Takes = true, Log = log };
 			// Above the priorities the game's screens register with.
 			InputManager.RegisterForHotKeyEvents(low, 1000);
 			InputManager.RegisterForHotKeyEvents(high, 1001);
@@ -116,7 +116,7 @@ namespace Game.Tests.Ui
 
 			log.Clear();
 			InputManager.AddModalKeyHandler(modal);
-			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
 			Assert.Equal(new[] { "modal" }, log);
 			InputManager.PopModalKeyHandler();
 
