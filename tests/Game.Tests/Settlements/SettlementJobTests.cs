@@ -322,7 +322,8 @@ namespace Game.Tests.Settlements
 				scene.Frames(90);
 				foreach (string tab in new[] { "Tab NextTurn", "Tab CurrentTurn", null })
 				{
-					Assert.True(Row("Agriculture").localPosition.y > Row("Army Upkeep").localPosition.y);
+					Assert.True(Row("Other Income").localPosition.y > Row("Expenses").localPosition.y);
+					Assert.True(Row("Expenses").localPosition.y > Row("Army Upkeep").localPosition.y);
 					if (tab != null)
 						scene.Click(tab);
 					scene.Frames(10);

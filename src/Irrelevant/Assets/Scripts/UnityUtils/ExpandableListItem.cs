@@ -104,8 +104,13 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             expanded = true;
         }
 
+        /// <summary>
+        /// Places the row under this header, after the rows added to it before.
+        /// </summary>
         public void AddItem(ExpandableListItem child)
         {
+            Transform after = children.Count > 0 ? children[children.Count - 1].transform : transform;
+            child.transform.SetSiblingIndex(after.GetSiblingIndex() + 1);
             children.Add(child);
             NGUITools.SetActive(child.gameObject, expanded);
         }
