@@ -193,6 +193,9 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                     BaseFactionSet.Add(fac);
                 }
             }
+            SetData("Era", sg.GameData.StartingEra.ToString(CultureInfo.InvariantCulture));
+            SetData("Turns", sg.GameData.TurnLimit.ToString(CultureInfo.InvariantCulture));
+            SetData("Factions", string.Join(",", BaseFactionSet.ConvertAll(x => x.ID).ToArray()));
         }
 
         public static void RequestFactionIndex(int index)
@@ -274,19 +277,32 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
 
         /// <summary>
         /// A joiner's factions to choose from: those of the lobby's scenario (made current, as the
-        /// faction screen shows it), or for a custom game the base factions of the host's era and DLC.
+        /// faction screen shows it), or for a custom game the base factions of the host's era and DLC;
+        /// for a resumed game, of the saved game's scenario, only those the host listed.
         /// </summary>
         static List<Faction> FactionsOffered()
         {
-            if (string.IsNullOrEmpty(ScenarioName) || ScenarioName == GameSetupData.CustomMap)
+            bool saved = Lobbies.GetLobbyData(CurrentLobbyID, "SavedGame") == "true";
+            string scenario = saved ? Lobbies.GetLobbyData(CurrentLobbyID, "Scenario") : ScenarioName;
+            List<Faction> offered;
+            if (string.IsNullOrEmpty(scenario) || scenario == GameSetupData.CustomMap)
             {
-                return Faction.GetBaseFactionsAvailableFoEra(Era, HostDLC);
+                offered = Faction.GetBaseFactionsAvailableFoEra(Era, HostDLC);
             }
-            if (Scenario.Current == null || Scenario.Current.ID != ScenarioName)
+            else
             {
-                Scenario.Current = Scenario.LoadFromSimpleName(ScenarioName);
+                if (Scenario.Current == null || Scenario.Current.ID != scenario)
+                {
+                    Scenario.Current = Scenario.LoadFromSimpleName(scenario);
+                }
+                offered = Scenario.Current == null ? new List<Faction>() : new List<Faction>(Scenario.Current.Factions);
             }
-            return Scenario.Current == null ? new List<Faction>() : new List<Faction>(Scenario.Current.Factions);
+            if (saved)
+            {
+                List<string> ids = new List<string>(Lobbies.GetLobbyData(CurrentLobbyID, "Factions").Split(','));
+                offered = offered.FindAll(x => ids.Contains(x.ID));
+            }
+            return offered;
         }
 
         /// <summary>
