@@ -101,7 +101,17 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             if (scen == null || scen.Name != ScenarioName)
                 scen = Scenario.LoadFromSimpleName(ScenarioName);
             scen.LoadMap();
-            GameWorldController.InitOnScenarioAndMapLoaded(SeasonType.Spring, PlayerFactionID, Difficulty);
+            GameWorldController.InitOnScenarioAndMapLoaded(SeasonType.Spring, LocalFactionID(), Difficulty);
+        }
+
+        /// <summary>
+        /// The faction of this machine's player: in a multiplayer game the one its member chose, as
+        /// PlayerFactionID is the host's.
+        /// </summary>
+        private string LocalFactionID()
+        {
+            int i = PlayerContactInfo.FindLocalPlayerIdx(ContactDetails);
+            return i >= 0 && i < ContactFactionIDs.Count ? ContactFactionIDs[i] : PlayerFactionID;
         }
 
         private void SetupCustom()
@@ -135,6 +145,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 f.StartingEra = StartingEra;
                 Scenario.CreatePlayerForFaction(f).SetActive();
             }
+            // With none of the factions known no players are made, and no game begins.
+            if (Player.Players.Count == 0)
+                return;
             Scenario.EnsurePeasantRebelAndBanditFactions(StartingEra);
             foreach (Player p in Player.Players)
                 p.InitAferAllPlayersCreated();
@@ -144,7 +157,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                     p.Relations.MakeAllPlayersKnown();
             PlaceStarts();
 
-            Player human = Player.Players.Find(x => x.Faction.ID == PlayerFactionID) ?? Player.Players[0];
+            Player human = Player.Players.Find(x => x.Faction.ID == LocalFactionID()) ?? Player.Players.Find(x => IncludedFactionIDs.Contains(x.Faction.ID));
             human.IsHuman = true;
 
             GameWorldController.InitForNewGame();
