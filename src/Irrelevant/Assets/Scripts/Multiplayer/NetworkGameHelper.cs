@@ -593,6 +593,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         }
         static void HandlePlayerQuitOrDroppedGame(int senderIdx, bool dropped) {
             RemotePlayers[senderIdx].QuitOrDropped = true;
+            MPHUD.Show(MPHUD.Visible);
             if (IsHost) {
                 HandleWaitingIfPlayerDropsQuitsOrKicked(senderIdx);
             }

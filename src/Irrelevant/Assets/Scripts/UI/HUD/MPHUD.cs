@@ -52,7 +52,8 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         }
 
         /// <summary>
-        /// Shows the view (loaded on first use) with the players of the game in the drop-down.
+        /// Shows the view (loaded on first use) with the players of the game in the drop-down; shown
+        /// again when a player has left.
         /// </summary>
         public static void Show(bool show)
         {
@@ -67,7 +68,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             recipientList.Clear();
             recipientList.AddItem(TextManager.Translate("UI MP Chat All"));
             foreach (Player p in Player.Players)
-                if (p.ContactDetails != null && p.Index != NetworkGameHelper.LocalPlayerIndex)
+                if (p.ContactDetails != null && !p.ContactDetails.QuitOrDropped && p.Index != NetworkGameHelper.LocalPlayerIndex)
                     recipientList.AddItem(PlayerName(p));
             recipientList.value = recipientList.items[0];
             Refresh();
@@ -174,7 +175,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         }
 
         /// <summary>
-        /// One line per human player, finished or still playing, the time left and the last lines of chat.
+        /// One line per human player still in the game, finished or still playing, the time left and the last lines of chat.
         /// </summary>
         private static void Refresh()
         {
@@ -182,7 +183,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                 return;
             StringBuilder sb = new StringBuilder();
             foreach (Player p in Player.Players)
-                if (p.ContactDetails != null)
+                if (p.ContactDetails != null && !p.ContactDetails.QuitOrDropped)
                     sb.AppendLine(PlayerName(p) + ": " + TextManager.Translate(finishedPlayers.Contains(p.Index) ? "UI MP Turn Finished" : "UI MP Turn Playing"));
             playersLabel.text = sb.ToString();
             shownSeconds = (int)TurnTimeLeft;
