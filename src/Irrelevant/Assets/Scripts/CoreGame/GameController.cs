@@ -234,8 +234,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         public static void Update()
         {
             CreateHUD.UpdateCompass();
-            if (MultiplayerType == GameType.LAN)
-                MPHUD.Update();
             float deltaTime = Time.deltaTime;
             // Graphics time scales with the speed-up. At modifier 2 with a 0.1 s frame, up to 0.2
             // s of graphic time is asked for, capped by what the logic has produced.
