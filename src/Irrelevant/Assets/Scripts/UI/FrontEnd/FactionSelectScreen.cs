@@ -613,6 +613,14 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 
         private static void SetGameValues()
         {
+            // Picking a faction in a lobby shows the host's game length and difficulty, which stay.
+            if (factionSelectOnly)
+            {
+                int lobbyTurns = MPLobbyScreen.LobbyTurns();
+                maxTurnsSpinner.SetParameters(lobbyTurns, lobbyTurns, 0, lobbyTurns);
+                difficultyPopup.value = difficultyPopup.items[(int)MPLobbyScreen.LobbyDifficulty()];
+                return;
+            }
             // A game length of 300 turns applies unless a preference is saved. The spinner runs
             // from 0 to 9950 in steps of 50.
             int turns = 300;

@@ -115,13 +115,13 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             return sb.ToString();
         }
 
-        private static DifficultyLevel LobbyDifficulty()
+        internal static DifficultyLevel LobbyDifficulty()
         {
             DifficultyLevel difficulty;
             return Enum.TryParse(BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Difficulty"), out difficulty) ? difficulty : DifficultyLevel.Normal;
         }
 
-        private static int LobbyTurns()
+        internal static int LobbyTurns()
         {
             int turns;
             return int.TryParse(BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Turns"), NumberStyles.Integer, CultureInfo.InvariantCulture, out turns) ? turns : 0;
