@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
 using Xunit;
@@ -94,9 +95,10 @@ namespace Game.Tests
 
 		/// <summary>
 		/// Builds the host's scene and runs frames until the front end's main menu is up (<paramref name="frontEnd"/>)
-		/// or the default start, the shipped map, is running.
+		/// or the default start, the shipped map, is running: with <paramref name="testFactions"/>, as the host's
+		/// testfactions puts them on ScenarioTest, a game of those factions.
 		/// </summary>
-		public static GameScene Start(bool frontEnd = false)
+		public static GameScene Start(bool frontEnd = false, string[] testFactions = null)
 		{
 			EngineLoop.SetDataPath(ShippedData.AssetsPath);
 			GameScene scene = new GameScene();
@@ -123,7 +125,9 @@ namespace Game.Tests
 				uiCamera.transform.parent = uiRoot.transform;
 				uiCamera.AddComponent<Camera>();
 				uiCamera.AddComponent<UICamera>();
-				new GameObject("Test Scripts");
+				GameObject testScripts = new GameObject("Test Scripts");
+				if (testFactions != null)
+					testScripts.AddComponent<ScenarioTest>().FactionIDs = testFactions.ToList();
 				GameObject uiObjects = new GameObject("UIObjects");
 				uiObjects.AddComponent<PlayerSettings>().LanguageCode = "";
 				uiObjects.AddComponent<GUIManager>();

@@ -2,10 +2,13 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using Game.Tests.Editors;
 using Steamworks;
 using UnityEngine;
@@ -87,31 +90,56 @@ namespace Game.Tests.Lobby
 			}
 		}
 
+		/// <summary>Multiplayer, Host, Custom Game, Play on the map screen, then (after <paramref name="onFactionScreen"/>) Play on the faction screen.</summary>
+		static void HostCustomGame(GameScene scene, Action onFactionScreen)
+		{
+			scene.Click("Image Button Muliplayer");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+			scene.Click("Image Button Host");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			onFactionScreen();
+			scene.Click("Image Button PlayGame");
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+		}
+
+		/// <summary>The camera as the host prints it.</summary>
+		static string Camera(string screen)
+		{
+			return screen.Split('\n').Single(line => line.StartsWith("camera at"));
+		}
+
+		/// <summary>Both run frames, a few at a time as each waits for the other's messages, till the turn has begun for both; returns Bob's screen.</summary>
+		static string PlayUntilTheTurnBegins(GameScene scene, OtherPlayer bob)
+		{
+			string screen = "";
+			for (int i = 0; i < 40 && (MPHUD.TurnTimeLeft == 0 || !screen.Contains("Label TurnNumber")); i++)
+			{
+				screen = bob.Do("frames 30");
+				scene.Frames(30);
+			}
+			return bob.Do("frames 30");
+		}
+
 		[Fact]
 		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGame()
 		{
 			InSharedFolder(folder =>
 			{
 				using GameScene scene = GameScene.Start(frontEnd: true);
-				// Multiplayer, Host, Custom Game, Play on the map screen, Hard on the faction screen, Play
-				scene.Click("Image Button Muliplayer");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
-				scene.Click("Image Button Host");
-				scene.Frames(90);
-				scene.Click("Image Button3");
-				scene.Frames(90);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(90);
-				GameObject.Find("Drop Down Difficulty").GetComponent<UIPopupList>().value = "Hard";
-				scene.Click("Image Button PlayGame");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+				HostCustomGame(scene, () => GameObject.Find("Drop Down Difficulty").GetComponent<UIPopupList>().value = "Hard");
 
 				using (OtherPlayer bob = new OtherPlayer(folder))
 				{
 					string list = bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5");
 					Assert.Contains("Label (Game): Custom (1/2)", list);
-					string lobby = bob.Do("click Grid Games/Button Game; click Image Button Join; frames 60; click Input Chat; type Hello; key Return; "
-						+ "click Image Button Faction; frames 90; click Image Button PlayGame; frames 90");
+					string factions = bob.Do("click Grid Games/Button Game; click Image Button Join; frames 60; click Input Chat; type Hello; key Return; "
+						+ "click Image Button Faction; frames 90");
+					Assert.Contains("Drop Down Difficulty = Hard", factions);
+					string lobby = bob.Do("click Image Button PlayGame; frames 90");
 					Assert.Contains("Difficulty: Hard", lobby);
 					scene.Frames(2);
 					Assert.Contains("Bob: Zhao", Label("Label (Players)"));
@@ -120,11 +148,73 @@ namespace Game.Tests.Lobby
 					scene.Click("Image Button Start");
 					string game = bob.Do("frames 300");
 					Assert.Contains("Label (Settlement Name): Town 2", game);
+					// Bob's view starts on his town: picking it in the list moves the camera nowhere
+					Assert.Equal(Camera(game), Camera(bob.Do("click Dummy_ListViewTemplateCities/ButtonBG; frames 60")));
 					scene.Frames(60);
 					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 					Assert.Equal(DifficultyLevel.Hard, GameData.Current.DifficultyLevel);
 					Assert.Equal("Bob", Assert.Single(NetworkGameHelper.RemotePlayers).ScreenName);
 					Assert.Empty(Directory.GetFiles(Path.Combine(folder, "Steam", "lobbies"), "*.json"));
+					// the turn begins with both games alike (no sync error); ten seconds of play take ten seconds off its time
+					Assert.DoesNotContain("Network error", PlayUntilTheTurnBegins(scene, bob));
+					float left = MPHUD.TurnTimeLeft;
+					scene.Frames(600);
+					Assert.Equal(left - 10, MPHUD.TurnTimeLeft, 1);
+				}
+			});
+		}
+
+		[Fact]
+		public void AfterBothRestartBobPicksHisSavedFactionAndBothResumeTheSavedGame()
+		{
+			InSharedFolder(folder =>
+			{
+				const string Join = "click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; click Image Button Join; frames 60; "
+					+ "click Image Button Faction; frames 60";
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				HostCustomGame(scene, () => { });
+				string money;
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					bob.Do("user Bob; " + FrontEnd + "; " + Join + "; click Image Button PlayGame; frames 60");
+					scene.Frames(2);
+					scene.Click("Image Button Start");
+					money = PlayUntilTheTurnBegins(scene, bob).Split('\n').Single(line => line.StartsWith("Label Money"));
+					// Bob leaves the game (Escape, Quit, yes): Alice's HUD no longer lists him
+					bob.Do("key Escape; frames 2; click Image Button Quit; frames 5; click Panel_ConfirmationOption/Image Button PaperTick; frames 30");
+					scene.Frames(30);
+					Assert.DoesNotContain("Bob", Label("Label (MP Players)"));
+					Assert.Equal(new[] { "All players" }, GameObject.Find("Drop Down MP Chat To").GetComponent<UIPopupList>().items);
+				}
+				// Alice, told that Bob has left, saves and quits to the main menu, then hosts the save
+				scene.Click("Image Button PaperTick");
+				scene.Click("Image Button Pause");
+				scene.Click("Image Button Save");
+				string file = FileSelectionPanel.DefaultName + ".oesave";
+				EditorApp.ClickGUI(scene, 365, 410);
+				scene.Click("Image Button Pause");
+				scene.Click("Image Button Quit");
+				scene.Click("Image Button PaperTick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				scene.Click("Image Button Muliplayer");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+				scene.Click("Image Button Host");
+				scene.Frames(90);
+				scene.Click("Image Button4");
+				scene.Frames(30);
+				EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf(file) + 10);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					Assert.Contains("Label (Faction Name): Kingdom of Zhao", bob.Do("user Bob; " + FrontEnd + "; " + Join));
+					bob.Do("click Image Button PlayGame; frames 60");
+					scene.Frames(2);
+					scene.Click("Image Button Start");
+					string game = PlayUntilTheTurnBegins(scene, bob);
+					Assert.Contains(money, game);
+					Assert.Contains("Label (Settlement Name): Town 2", game);
+					Assert.Equal("Bob", Assert.Single(NetworkGameHelper.RemotePlayers).ScreenName);
 				}
 			});
 		}

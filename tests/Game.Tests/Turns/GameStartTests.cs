@@ -64,6 +64,13 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		[Fact]
+		public void TestFactionsOfIDsThatNoFactionHasBeginNoGame()
+		{
+			using (GameScene.Start(testFactions: new[] { "qin", "zhao" }))
+				Assert.Empty(Player.Players);
+		}
+
 		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
 		static void WaitForTurn(GameScene scene, int turn)
 		{
