@@ -6,6 +6,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
@@ -204,6 +205,7 @@ namespace Game.Tests.Lobby
 				scene.Frames(30);
 				EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf(file) + 10);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+				File.Delete(Path.Combine(PathConfigManager.LANSaveGameFolder, file));
 
 				using (OtherPlayer bob = new OtherPlayer(folder))
 				{
