@@ -213,7 +213,10 @@ namespace Game.Tests.Lobby
 					bob.Do("click Image Button PlayGame; frames 60");
 					scene.Frames(2);
 					scene.Click("Image Button Start");
+					// play waits until Bob has the game too
+					Assert.Equal("Waiting for the other players", Label("Label ConfirmationHeader"));
 					string game = PlayUntilTheTurnBegins(scene, bob);
+					Assert.DoesNotContain("Waiting for the other players", game);
 					Assert.Contains(money, game);
 					Assert.Contains("Label (Settlement Name): Town 2", game);
 					Assert.Equal("Bob", Assert.Single(NetworkGameHelper.RemotePlayers).ScreenName);

@@ -10,6 +10,7 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI.NGUI;
+using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.UI.FrontEnd
@@ -241,6 +242,9 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             GameWorldController.PointCameraAtHomePositionForPlayer(GameController.CurrentPlayer, true);
             GameController.MultiplayerType = GameController.GameType.LAN;
             UIManager.MapDisplayEnabled = true;
+            // Play waits until every player has the game (AllPlayersReadyToBegin closes the box).
+            string wait = TextManager.Translate("UI MP Waiting For Players");
+            ConfirmationBox.OpenTempMessageBox(wait, wait);
             NetworkGameHelper.PlayerReadyToBeginLoadedGame();
             GameLobby.OnGameBegun();
             UIManager.ChangeScreen(UIManager.Screen.Game);
