@@ -39,13 +39,13 @@ namespace Galaxy.Api
 		}
 	}
 
-	public enum LobbyType { LOBBY_TYPE_PRIVATE, LOBBY_TYPE_FRIENDS_ONLY, LOBBY_TYPE_PUBLIC, LOBBY_TYPE_INVISIBLE_TO_FRIENDS }
-	public enum LobbyTopologyType { LOBBY_TOPOLOGY_TYPE_FCM, LOBBY_TOPOLOGY_TYPE_STAR, LOBBY_TOPOLOGY_TYPE_CONNECTIONLESS }
-	public enum LobbyComparisonType { LOBBY_COMPARISON_TYPE_EQUAL, LOBBY_COMPARISON_TYPE_NOT_EQUAL }
-	public enum LobbyCreateResult { LOBBY_CREATE_RESULT_SUCCESS, LOBBY_CREATE_RESULT_ERROR }
-	public enum LobbyEnterResult { LOBBY_ENTER_RESULT_SUCCESS, LOBBY_ENTER_RESULT_LOBBY_DOES_NOT_EXIST, LOBBY_ENTER_RESULT_LOBBY_IS_FULL, LOBBY_ENTER_RESULT_ERROR }
+	public enum LobbyType { LOBBY_TYPE_PUBLIC }
+	public enum LobbyTopologyType { LOBBY_TOPOLOGY_TYPE_FCM }
+	public enum LobbyComparisonType { LOBBY_COMPARISON_TYPE_EQUAL }
+	public enum LobbyCreateResult { LOBBY_CREATE_RESULT_SUCCESS }
+	public enum LobbyEnterResult { LOBBY_ENTER_RESULT_SUCCESS, LOBBY_ENTER_RESULT_LOBBY_DOES_NOT_EXIST, LOBBY_ENTER_RESULT_LOBBY_IS_FULL }
 	public enum LobbyMemberStateChange { LOBBY_MEMBER_STATE_CHANGE_ENTERED = 1, LOBBY_MEMBER_STATE_CHANGE_LEFT = 2, LOBBY_MEMBER_STATE_CHANGE_DISCONNECTED = 4, LOBBY_MEMBER_STATE_CHANGE_KICKED = 8, LOBBY_MEMBER_STATE_CHANGE_BANNED = 16 }
-	public enum P2PSendType { P2P_SEND_UNRELIABLE, P2P_SEND_RELIABLE }
+	public enum P2PSendType { P2P_SEND_RELIABLE }
 
 	public enum ListenerType
 	{
@@ -57,7 +57,7 @@ namespace Galaxy.Api
 
 	public abstract class IAuthListener : IGalaxyListener
 	{
-		public enum FailureReason { FAILURE_REASON_UNDEFINED, FAILURE_REASON_NO_CONNECTION }
+		public enum FailureReason { }
 		public abstract void OnAuthSuccess();
 		public abstract void OnAuthFailure(FailureReason failureReason);
 		public abstract void OnAuthLost();
@@ -70,14 +70,14 @@ namespace Galaxy.Api
 
 	public abstract class IUserStatsAndAchievementsRetrieveListener : IGalaxyListener
 	{
-		public enum FailureReason { FAILURE_REASON_UNDEFINED, FAILURE_REASON_CONNECTION_FAILURE }
+		public enum FailureReason { }
 		public abstract void OnUserStatsAndAchievementsRetrieveSuccess(GalaxyID userID);
 		public abstract void OnUserStatsAndAchievementsRetrieveFailure(GalaxyID userID, FailureReason failureReason);
 	}
 
 	public abstract class IStatsAndAchievementsStoreListener : IGalaxyListener
 	{
-		public enum FailureReason { FAILURE_REASON_UNDEFINED, FAILURE_REASON_CONNECTION_FAILURE }
+		public enum FailureReason { }
 		public abstract void OnUserStatsAndAchievementsStoreSuccess();
 		public abstract void OnUserStatsAndAchievementsStoreFailure(FailureReason failureReason);
 	}
@@ -104,7 +104,7 @@ namespace Galaxy.Api
 
 	public abstract class ILobbyDataRetrieveListener : IGalaxyListener
 	{
-		public enum FailureReason { FAILURE_REASON_UNDEFINED, FAILURE_REASON_LOBBY_DOES_NOT_EXIST }
+		public enum FailureReason { FAILURE_REASON_LOBBY_DOES_NOT_EXIST }
 		public abstract void OnLobbyDataRetrieveSuccess(GalaxyID lobbyID);
 		public abstract void OnLobbyDataRetrieveFailure(GalaxyID lobbyID, FailureReason failureReason);
 	}

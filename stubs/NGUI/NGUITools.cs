@@ -158,7 +158,7 @@ public static class NGUIMath
 /// <summary>Text settings of the label being measured, and the wrapping and measuring that use them.</summary>
 public static class NGUIText
 {
-	public enum SymbolStyle { None, Normal, Colored }
+	public enum SymbolStyle { None }
 
 	public static int fontSize = 16;
 	public static int regionWidth = 1000000;

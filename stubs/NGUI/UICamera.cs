@@ -1,5 +1,5 @@
 // Stand-in for the NGUI UI kit's event system: UICamera (the current touch and hovered object,
-// and the host calls that deliver a hover, press, click, double click, drag or selection to an
+// and the host calls that deliver a hover, press, click, double click or selection to an
 // object, as the kit does after its raycast), UIEventListener and EventDelegate. An event reaches
 // the object's components through the engine's SendMessage (OnClick, OnHover, OnPress…), which is
 // also how UIEventListener's delegates and the controls' handlers run.
@@ -116,25 +116,6 @@ public class UICamera : MonoBehaviour
 		if (!CanHit(go)) return;
 		Begin(touchId);
 		Notify(go, "OnDoubleClick", null);
-	}
-
-	/// <summary>
-	/// Host call: go is pressed, dragged by delta and released over surface (null: over nothing):
-	/// OnPress(true), OnDragStart, OnDrag(delta), OnDragOver(go) to surface, OnDragEnd,
-	/// OnDrop(go) to surface, OnPress(false). The surface is the hovered object at the release.
-	/// </summary>
-	public static void Drag(GameObject go, Vector2 delta, GameObject surface, int touchId = -1)
-	{
-		if (!CanHit(go)) return;
-		Begin(touchId);
-		Notify(go, "OnPress", true);
-		Notify(go, "OnDragStart", null);
-		Notify(go, "OnDrag", delta);
-		hoveredObject = surface;
-		if (surface != null) Notify(surface, "OnDragOver", go);
-		Notify(go, "OnDragEnd", null);
-		if (surface != null) Notify(surface, "OnDrop", go);
-		Notify(go, "OnPress", false);
 	}
 
 	/// <summary>Host call: the selection (keyboard focus) moves to go; OnSelect(false) to the old object, OnSelect(true) to go.</summary>

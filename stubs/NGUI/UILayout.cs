@@ -73,23 +73,17 @@ public class UIScrollView : MonoBehaviour
 	}
 }
 
-/// <summary>Passes drags on its object to a scroll view.</summary>
+/// <summary>Names the scroll view that drags on its object would move; no drag reaches it here.</summary>
 public class UIDragScrollView : MonoBehaviour
 {
 	public UIScrollView scrollView;
-
-	void OnDrag(Vector2 delta)
-	{
-		if (scrollView != null && enabled)
-			scrollView.MoveRelative(delta);
-	}
 }
 
 /// <summary>Lays its active children out in rows and columns.</summary>
 public class UITable : MonoBehaviour
 {
-	public enum Direction { Down, Up }
-	public enum Sorting { None, Alphabetic, Horizontal, Vertical, Custom }
+	public enum Direction { Down }
+	public enum Sorting { None, Alphabetic }
 
 	/// <summary>Children per row; 0 puts them all in one row.</summary>
 	public int columns;

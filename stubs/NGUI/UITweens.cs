@@ -5,9 +5,9 @@ using UnityEngine;
 
 namespace AnimationOrTween
 {
-	public enum Direction { Reverse = -1, Toggle = 0, Forward = 1 }
-	public enum EnableCondition { DoNothing, EnableThenPlay, IgnoreDisabledState }
-	public enum DisableCondition { DisableAfterReverse = -1, DoNotDisable = 0, DisableAfterForward = 1 }
+	public enum Direction { Forward = 1 }
+	public enum EnableCondition { DoNothing, EnableThenPlay }
+	public enum DisableCondition { DoNotDisable = 0 }
 }
 
 /// <summary>Base of the tweens: a factor from 0 (start) to 1 (end) that runs while the tween is enabled, then disables it.</summary>

@@ -12,10 +12,7 @@ public class UIWidget : MonoBehaviour
 
 	/// <summary>What an edge of the widget is anchored to.</summary>
 	[System.Serializable]
-	public class AnchorPoint
-	{
-		public Transform target;
-	}
+	public class AnchorPoint { }
 
 	public AnchorPoint leftAnchor = new AnchorPoint();
 	public AnchorPoint rightAnchor = new AnchorPoint();
@@ -136,8 +133,8 @@ public class UIWidget : MonoBehaviour
 /// <summary>A text widget.</summary>
 public class UILabel : UIWidget
 {
-	public enum Effect { None, Shadow, Outline, Outline8 }
-	public enum Overflow { ShrinkContent, ClampContent, ResizeFreely, ResizeHeight }
+	public enum Effect { None }
+	public enum Overflow { ShrinkContent, ResizeFreely, ResizeHeight }
 
 	[SerializeField] string mText = "";
 
@@ -199,8 +196,8 @@ public class UILabel : UIWidget
 /// <summary>A widget that shows one sprite of an atlas.</summary>
 public class UISprite : UIWidget
 {
-	public enum Type { Simple, Sliced, Tiled, Filled, Advanced }
-	public enum FillDirection { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+	public enum Type { Simple, Sliced, Tiled }
+	public enum FillDirection { Horizontal }
 
 	[SerializeField] float mFillAmount = 1f;
 

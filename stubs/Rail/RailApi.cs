@@ -32,12 +32,6 @@ namespace rail
 			list.Add(handler);
 		}
 
-		public static void UnregisterCallback(RAILEventID event_id, RailEventCallBackHandler handler)
-		{
-			List<RailEventCallBackHandler> list;
-			if (handlers.TryGetValue(event_id, out list)) list.Remove(handler);
-		}
-
 		/// <summary>Hands every event queued so far to its handlers, in the order queued.</summary>
 		public static void RailFireEvents()
 		{

@@ -86,9 +86,9 @@ namespace rail
 
 	public class NotifyMetadataChange : EventBase { public ulong room_id; public ulong changer_id; }
 
-	public class NotifyRoomMemberChange : EventBase { public ulong room_id; public ulong changer_id; public EnumRoomMemberActionStatus state_change; }
+	public class NotifyRoomMemberChange : EventBase { public ulong changer_id; public EnumRoomMemberActionStatus state_change; }
 
-	public class NotifyRoomMemberKicked : EventBase { public ulong room_id; public ulong kicked_id; }
+	public class NotifyRoomMemberKicked : EventBase { public ulong kicked_id; }
 
 	public class RoomDataReceived : EventBase { public RailID remote_peer; public string data_buf; }
 

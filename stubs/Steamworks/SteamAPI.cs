@@ -99,8 +99,6 @@ namespace Steamworks
 			return c;
 		}
 
-		public void Unregister() { registered.Remove(this); }
-
 		internal static void Dispatch(T data)
 		{
 			foreach (Callback<T> c in registered.ToArray())

@@ -8,35 +8,35 @@ using System;
 
 namespace Steamworks
 {
-	public enum EResult { k_EResultNone = 0, k_EResultOK = 1, k_EResultFail = 2, k_EResultInvalidParam = 8, k_EResultFileNotFound = 9, k_EResultAccessDenied = 15 }
+	public enum EResult { k_EResultOK = 1, k_EResultInvalidParam = 8, k_EResultFileNotFound = 9, k_EResultAccessDenied = 15 }
 
-	public enum ELobbyType { k_ELobbyTypePrivate = 0, k_ELobbyTypeFriendsOnly = 1, k_ELobbyTypePublic = 2, k_ELobbyTypeInvisible = 3 }
+	public enum ELobbyType { k_ELobbyTypePublic = 2 }
 
-	public enum ELobbyComparison { k_ELobbyComparisonEqualToOrLessThan = -2, k_ELobbyComparisonLessThan = -1, k_ELobbyComparisonEqual = 0, k_ELobbyComparisonGreaterThan = 1, k_ELobbyComparisonEqualToOrGreaterThan = 2, k_ELobbyComparisonNotEqual = 3 }
+	public enum ELobbyComparison { k_ELobbyComparisonEqual = 0 }
 
 	public enum EChatEntryType { k_EChatEntryTypeInvalid = 0, k_EChatEntryTypeChatMsg = 1 }
 
 	[Flags]
 	public enum EChatMemberStateChange { k_EChatMemberStateChangeEntered = 1, k_EChatMemberStateChangeLeft = 2, k_EChatMemberStateChangeDisconnected = 4, k_EChatMemberStateChangeKicked = 8, k_EChatMemberStateChangeBanned = 16 }
 
-	public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2, k_EChatRoomEnterResponseNotAllowed = 3, k_EChatRoomEnterResponseFull = 4 }
+	public enum EChatRoomEnterResponse { k_EChatRoomEnterResponseSuccess = 1, k_EChatRoomEnterResponseDoesntExist = 2, k_EChatRoomEnterResponseFull = 4 }
 
-	public enum EFriendFlags { k_EFriendFlagNone = 0, k_EFriendFlagImmediate = 4 }
+	public enum EFriendFlags { k_EFriendFlagImmediate = 4 }
 
-	public enum EP2PSend { k_EP2PSendUnreliable = 0, k_EP2PSendReliable = 2 }
+	public enum EP2PSend { k_EP2PSendReliable = 2 }
 
 	[Flags]
-	public enum EItemState { k_EItemStateNone = 0, k_EItemStateSubscribed = 1, k_EItemStateInstalled = 4, k_EItemStateNeedsUpdate = 8 }
+	public enum EItemState { k_EItemStateSubscribed = 1, k_EItemStateInstalled = 4, k_EItemStateNeedsUpdate = 8 }
 
 	public enum EWorkshopFileType { k_EWorkshopFileTypeCommunity = 0 }
 
-	public enum ERemoteStoragePublishedFileVisibility { k_ERemoteStoragePublishedFileVisibilityPublic = 0, k_ERemoteStoragePublishedFileVisibilityFriendsOnly = 1, k_ERemoteStoragePublishedFileVisibilityPrivate = 2 }
+	public enum ERemoteStoragePublishedFileVisibility { k_ERemoteStoragePublishedFileVisibilityPublic = 0 }
 
 	public enum EUserUGCList { k_EUserUGCList_Published = 0, k_EUserUGCList_Subscribed = 6 }
 
-	public enum EUGCMatchingUGCType { k_EUGCMatchingUGCType_Items = 0, k_EUGCMatchingUGCType_Items_ReadyToUse = 2 }
+	public enum EUGCMatchingUGCType { k_EUGCMatchingUGCType_Items_ReadyToUse = 2 }
 
-	public enum EUserUGCListSortOrder { k_EUserUGCListSortOrder_CreationOrderDesc = 0, k_EUserUGCListSortOrder_SubscriptionDateDesc = 6 }
+	public enum EUserUGCListSortOrder { k_EUserUGCListSortOrder_SubscriptionDateDesc = 6 }
 
 	/// <summary>A 64-bit user or lobby id; 0 is invalid.</summary>
 	[Serializable]
@@ -57,7 +57,6 @@ namespace Steamworks
 		public override string ToString() { return m_SteamID.ToString(); }
 		public static bool operator ==(CSteamID x, CSteamID y) { return x.m_SteamID == y.m_SteamID; }
 		public static bool operator !=(CSteamID x, CSteamID y) { return x.m_SteamID != y.m_SteamID; }
-		public static explicit operator ulong(CSteamID id) { return id.m_SteamID; }
 	}
 
 	public struct AccountID_t
@@ -129,13 +128,13 @@ namespace Steamworks
 
 	public struct LobbyChatMsg_t { public ulong m_ulSteamIDLobby; public ulong m_ulSteamIDUser; public byte m_eChatEntryType; public uint m_iChatID; }
 
-	public struct PersonaStateChange_t { public ulong m_ulSteamID; public int m_nChangeFlags; }
+	public struct PersonaStateChange_t { }
 
-	public struct FriendGameInfo_t { public CGameID m_gameID; public CSteamID m_steamIDLobby; }
+	public struct FriendGameInfo_t { public CSteamID m_steamIDLobby; }
 
 	public struct P2PSessionRequest_t { public CSteamID m_steamIDRemote; }
 
-	public struct P2PSessionConnectFail_t { public CSteamID m_steamIDRemote; public byte m_eP2PSessionError; }
+	public struct P2PSessionConnectFail_t { public CSteamID m_steamIDRemote; }
 
 	public struct P2PSessionState_t { public byte m_bConnectionActive; public byte m_bConnecting; public byte m_eP2PSessionError; public int m_nBytesQueuedForSend; }
 
@@ -143,11 +142,11 @@ namespace Steamworks
 
 	public struct UserStatsStored_t { public ulong m_nGameID; public EResult m_eResult; }
 
-	public struct UserAchievementStored_t { public ulong m_nGameID; public string m_rgchAchievementName; public uint m_nCurProgress; public uint m_nMaxProgress; }
+	public struct UserAchievementStored_t { public ulong m_nGameID; public string m_rgchAchievementName; public uint m_nMaxProgress; }
 
 	public struct CreateItemResult_t { public EResult m_eResult; public PublishedFileId_t m_nPublishedFileId; public bool m_bUserNeedsToAcceptWorkshopLegalAgreement; }
 
-	public struct SubmitItemUpdateResult_t { public EResult m_eResult; public bool m_bUserNeedsToAcceptWorkshopLegalAgreement; public PublishedFileId_t m_nPublishedFileId; }
+	public struct SubmitItemUpdateResult_t { public EResult m_eResult; public PublishedFileId_t m_nPublishedFileId; }
 
 	public struct SteamUGCQueryCompleted_t { public UGCQueryHandle_t m_handle; public EResult m_eResult; public uint m_unNumResultsReturned; public uint m_unTotalMatchingResults; }
 

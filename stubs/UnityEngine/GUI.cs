@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout, Used }
+	public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, Repaint, Used }
 
 	[Flags]
 	public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
@@ -26,16 +26,15 @@ namespace UnityEngine
 		public char character { get; set; }
 		public EventModifiers modifiers { get; set; }
 		public bool isMouse { get { return type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag; } }
-		public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
 		public EventType GetTypeForControl(int controlID) { return type; }
 		/// <summary>Marks the event as handled: later controls ignore it.</summary>
 		public void Use() { type = EventType.Used; }
 	}
 
-	public enum FocusType { Passive, Keyboard }
+	public enum FocusType { Passive }
 
 	/// <summary>Style of a font: read and copied by UI labels.</summary>
-	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+	public enum FontStyle { Normal }
 
 	public static class GUIUtility
 	{
@@ -99,9 +98,7 @@ namespace UnityEngine
 
 		public GUIStyle box { get { return GetStyle("box"); } }
 		public GUIStyle button { get { return GetStyle("button"); } }
-		public GUIStyle label { get { return GetStyle("label"); } }
 		public GUIStyle textField { get { return GetStyle("textfield"); } }
-		public GUIStyle window { get { return GetStyle("window"); } }
 		public GUIStyle FindStyle(string styleName) { return GetStyle(styleName); }
 		public GUIStyle GetStyle(string styleName)
 		{
@@ -112,18 +109,13 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>Text, image and tooltip of a control.</summary>
+	/// <summary>Text of a control.</summary>
 	public class GUIContent
 	{
-		public GUIContent() { }
 		public GUIContent(string text) { this.text = text; }
-		public GUIContent(Texture image) { this.image = image; }
-		public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
 
 		public static GUIContent none { get { return new GUIContent(""); } }
 		public string text { get; set; } = "";
-		public Texture image { get; set; }
-		public string tooltip { get; set; } = "";
 	}
 
 	/// <summary>A control drawn in the last repaint pass: its kind, text, place on the screen (origin top left) and colour (GUI.color, or its style's text colour where that is not black).</summary>
@@ -264,9 +256,6 @@ namespace UnityEngine
 
 		public static void Label(Rect position, string text) { Draw("Label", position, text, 0); }
 		public static void Label(Rect position, string text, GUIStyle style) { Label(position, text); }
-		public static void Label(Rect position, GUIContent content) { Label(position, content.text); }
-		public static void Label(Rect position, GUIContent content, GUIStyle style) { Label(position, content.text); }
-		public static void Label(Rect position, Texture image) { }
 		public static void Box(Rect position, string text) { Draw("Box", position, text, 0); }
 		public static void Box(Rect position, string text, GUIStyle style) { Box(position, text); }
 		public static void Box(Rect position, GUIContent content, GUIStyle style) { Box(position, content.text); }
@@ -276,16 +265,11 @@ namespace UnityEngine
 		public static bool Button(Rect position, string text) { return Draw("Button", position, text, Clicked(position)); }
 		public static bool Button(Rect position, string text, GUIStyle style) { return Draw("Button", position, text, Clicked(position), style); }
 		public static bool Button(Rect position, Texture image) { return Button(position, ""); }
-		public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, ""); }
-		public static bool Button(Rect position, GUIContent content) { return Button(position, content.text); }
 		public static bool Button(Rect position, GUIContent content, GUIStyle style) { return Button(position, content.text); }
 		/// <summary>Flips the value when clicked.</summary>
 		public static bool Toggle(Rect position, bool value, string text) { return Draw(value ? "Toggle on" : "Toggle off", position, text, Clicked(position) ? !value : value); }
-		public static bool Toggle(Rect position, bool value, string text, GUIStyle style) { return Toggle(position, value, text); }
 		public static string TextField(Rect position, string text) { return Draw("TextField", position, text, Edit(position, text, 0)); }
 		public static string TextField(Rect position, string text, int maxLength) { return Draw("TextField", position, text, Edit(position, text, maxLength)); }
-		public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text); }
-		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return TextField(position, text, maxLength); }
 		public static string TextArea(Rect position, string text) { return Draw("TextArea", position, text, Edit(position, text, 0)); }
 		/// <summary>A press on the slider sets the value at that height: topValue at the top, bottomValue at the bottom.</summary>
 		public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue)
@@ -310,22 +294,13 @@ namespace UnityEngine
 			}
 			return selected;
 		}
-		public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount)
-		{
-			return SelectionGrid(position, selected, Array.ConvertAll(texts, t => new GUIContent(t)), xCount, null);
-		}
 
 		public static void BeginGroup(Rect position) { Push(position, position.position); }
-		public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position); }
 		public static void EndGroup() { Pop(); }
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
 		{
 			Push(position, position.position - scrollPosition - viewRect.position);
 			return scrollPosition;
-		}
-		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
-		{
-			return BeginScrollView(position, scrollPosition, viewRect);
 		}
 		public static void EndScrollView() { Pop(); }
 
@@ -344,9 +319,7 @@ namespace UnityEngine
 			}
 			return clientRect;
 		}
-		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, text, null); }
 		public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) { return Window(id, clientRect, func, text, null); }
-		public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) { return Window(id, clientRect, func, text, style); }
 		public static void DragWindow() { }
 
 		internal static void BeginArea(Rect r) { Push(r, r.position); }

@@ -1,5 +1,5 @@
 // Stand-in for the game engine's UnityEngine assembly: the frame loop that the host drives (EngineLoop),
-// coroutines and Invoke, Time, Input, Screen, Application, PlayerPrefs (kept in a file) and settings.
+// coroutines, Time, Input, Screen, Application, PlayerPrefs (kept in a file) and settings.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,13 +16,6 @@ namespace UnityEngine
 	/// </summary>
 	public static class EngineLoop
 	{
-		class InvokeEntry
-		{
-			public MonoBehaviour owner;
-			public string method;
-			public float at, repeat;
-		}
-
 		class PendingDestroy
 		{
 			public Object obj;
@@ -31,7 +24,6 @@ namespace UnityEngine
 
 		static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_methods = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 		static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-		static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
 		static readonly List<PendingDestroy> s_destroys = new List<PendingDestroy>();
 
 		/// <summary>Set when the game calls Application.Quit; the host then stops and calls <see cref="Quit"/>.</summary>
@@ -39,7 +31,7 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Runs one frame: advances Time by <paramref name="deltaTime"/> (scaled by Time.timeScale), calls Start once on
-		/// newly enabled scripts, then Update, due Invokes, coroutines, LateUpdate and OnGUI on the enabled scripts of
+		/// newly enabled scripts, then Update, coroutines, LateUpdate and OnGUI on the enabled scripts of
 		/// active objects, end-of-frame coroutines, and the destroys that are due; then clears this frame's key and
 		/// button presses.
 		/// </summary>
@@ -71,7 +63,6 @@ namespace UnityEngine
 					scripts.Add(mb);
 
 			CallAll(scripts, "Update");
-			RunInvokes();
 			ResumeCoroutines(false);
 			CallAll(scripts, "LateUpdate");
 			foreach (Event e in Input.MakeEvents())
@@ -96,7 +87,6 @@ namespace UnityEngine
 				if (live[i].transform.parent == null)
 					live[i].DestroyNow();
 			s_coroutines.Clear();
-			s_invokes.Clear();
 			s_destroys.Clear();
 		}
 
@@ -351,42 +341,11 @@ namespace UnityEngine
 			s_coroutines.RemoveAll(co => co.m_done || co.m_owner.m_destroyed);
 		}
 
-		internal static void StopCoroutines(Component owner, IEnumerator routine = null)
+		internal static void StopCoroutines(Component owner)
 		{
 			foreach (Coroutine co in s_coroutines)
-				if (co.m_owner == owner && (routine == null || co.m_routine == routine))
+				if (co.m_owner == owner)
 					co.m_done = true;
-		}
-
-		internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-		{
-			s_invokes.Add(new InvokeEntry { owner = owner, method = method, at = Time.time + time, repeat = repeat });
-		}
-
-		internal static void CancelInvoke(MonoBehaviour owner, string method)
-		{
-			s_invokes.RemoveAll(i => i.owner == owner && (method == null || i.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method) { return s_invokes.Exists(i => i.owner == owner && i.method == method); }
-
-		static void RunInvokes()
-		{
-			foreach (InvokeEntry i in s_invokes.ToArray())
-			{
-				if (i.owner.m_destroyed)
-				{
-					s_invokes.Remove(i);
-					continue;
-				}
-				if (i.at > Time.time || !s_invokes.Contains(i))
-					continue;
-				if (i.repeat > 0f)
-					i.at += i.repeat;
-				else
-					s_invokes.Remove(i);
-				Call(i.owner, i.method);
-			}
 		}
 	}
 
@@ -559,9 +518,9 @@ namespace UnityEngine
 
 	public enum RuntimePlatform { WindowsPlayer, OSXPlayer, LinuxPlayer }
 
-	public enum SystemLanguage { ChineseSimplified, English, French, German, Polish, Russian, Unknown }
+	public enum SystemLanguage { ChineseSimplified, English, French, German, Polish, Russian }
 
-	public enum LogType { Error, Assert, Warning, Log, Exception }
+	public enum LogType { Error, Warning, Log, Exception }
 
 	/// <summary>The running program: its folders, platform and language.</summary>
 	public static class Application
@@ -591,7 +550,6 @@ namespace UnityEngine
 		}
 		public static SystemLanguage systemLanguage { get { return SystemLanguage.English; } }
 		public static int targetFrameRate { get; set; }
-		public static bool isPlaying { get { return true; } }
 
 		/// <summary>Asks the host to stop (see EngineLoop.quitRequested).</summary>
 		public static void Quit() { EngineLoop.quitRequested = true; }

@@ -109,28 +109,14 @@ namespace UnityEngine
 		public GameObject gameObject { get { return m_gameObject; } }
 		public Transform transform { get { return m_gameObject.transform; } }
 		public override string name { get { return m_gameObject.name; } set { m_gameObject.name = value; } }
-		public string tag { get { return m_gameObject.tag; } set { m_gameObject.tag = value; } }
-		public bool CompareTag(string tag) { return m_gameObject.tag == tag; }
 
 		public Camera camera { get { return GetComponent<Camera>(); } }
 		public Renderer renderer { get { return GetComponent<Renderer>(); } }
 		public Collider collider { get { return GetComponent<Collider>(); } }
-		public Light light { get { return GetComponent<Light>(); } }
 		public AudioSource audio { get { return GetComponent<AudioSource>(); } }
 
-		public Component GetComponent(Type type) { return m_gameObject.GetComponent(type); }
-		public Component GetComponent(string type) { return m_gameObject.GetComponent(type); }
 		public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
-		public T[] GetComponents<T>() { return m_gameObject.GetComponents<T>(); }
-		public Component[] GetComponents(Type type) { return m_gameObject.GetComponents(type); }
-		public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
-		public Component GetComponentInChildren(Type type) { return m_gameObject.GetComponentInChildren(type); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) { return m_gameObject.GetComponentsInChildren(type, includeInactive); }
-		public T GetComponentInParent<T>() { return m_gameObject.GetComponentInParent<T>(); }
-		public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.SendMessage(methodName, value, options); }
-		public void SendMessage(string methodName, SendMessageOptions options) { m_gameObject.SendMessage(methodName, null, options); }
-		public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { m_gameObject.BroadcastMessage(methodName, value, options); }
 
 		internal override void DestroyNow()
 		{
@@ -195,27 +181,16 @@ namespace UnityEngine
 	/// <summary>Resumes a coroutine at the end of the frame, after LateUpdate.</summary>
 	public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-	/// <summary>Base of game scripts: gets the engine's messages, runs coroutines and Invoke.</summary>
+	/// <summary>Base of game scripts: gets the engine's messages and runs coroutines.</summary>
 	public class MonoBehaviour : Behaviour
 	{
-		public bool useGUILayout = true;
 
 		public static void print(object message) { Debug.Log(message); }
 
 		/// <summary>Runs the routine at once up to its first yield; the frame loop resumes it.</summary>
 		public Coroutine StartCoroutine(IEnumerator routine) { return EngineLoop.StartCoroutine(this, routine); }
-		public Coroutine StartCoroutine(string methodName) { return StartCoroutine((IEnumerator)EngineLoop.Call(this, methodName)); }
-		public Coroutine StartCoroutine(string methodName, object value) { return StartCoroutine((IEnumerator)EngineLoop.Call(this, methodName, value)); }
 		public void StopCoroutine(Coroutine routine) { if (routine != null) routine.m_done = true; }
-		public void StopCoroutine(IEnumerator routine) { EngineLoop.StopCoroutines(this, routine); }
-		public void StopAllCoroutines() { EngineLoop.StopCoroutines(this); }
 
-		/// <summary>Calls the named method of this script after <paramref name="time"/> seconds.</summary>
-		public void Invoke(string methodName, float time) { EngineLoop.AddInvoke(this, methodName, time, -1f); }
-		public void InvokeRepeating(string methodName, float time, float repeatRate) { EngineLoop.AddInvoke(this, methodName, time, repeatRate); }
-		public void CancelInvoke() { EngineLoop.CancelInvoke(this, null); }
-		public void CancelInvoke(string methodName) { EngineLoop.CancelInvoke(this, methodName); }
-		public bool IsInvoking(string methodName) { return EngineLoop.IsInvoking(this, methodName); }
 	}
 
 	/// <summary>An object of the scene: a name, a transform, components, an active flag, a layer and a tag.</summary>
@@ -252,13 +227,10 @@ namespace UnityEngine
 		public bool activeSelf { get { return m_activeSelf; } }
 		/// <summary>Active itself and all its parents are.</summary>
 		public bool activeInHierarchy { get { return m_activeSelf && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
-		public bool CompareTag(string tag) { return this.tag == tag; }
 
 		public Camera camera { get { return GetComponent<Camera>(); } }
-		public Renderer renderer { get { return GetComponent<Renderer>(); } }
 		public Collider collider { get { return GetComponent<Collider>(); } }
 		public Light light { get { return GetComponent<Light>(); } }
-		public AudioSource audio { get { return GetComponent<AudioSource>(); } }
 
 		/// <summary>Switches the object; scripts below it get Awake (the first time) and OnEnable, or OnDisable.</summary>
 		public void SetActive(bool value)
@@ -320,16 +292,6 @@ namespace UnityEngine
 			return found.ToArray();
 		}
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return Collect<T>(true, includeInactive).ToArray(); }
-		public T GetComponentInParent<T>()
-		{
-			for (Transform t = m_transform; t != null; t = t.parent)
-			{
-				T c = t.gameObject.GetComponent<T>();
-				if (c != null)
-					return c;
-			}
-			return default(T);
-		}
 
 		List<T> Collect<T>(bool children, bool includeInactive)
 		{
@@ -359,7 +321,6 @@ namespace UnityEngine
 			if (!received && options == SendMessageOptions.RequireReceiver)
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
 		}
-		public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 		/// <summary>SendMessage to this object and every active object below it.</summary>
 		public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
 		{
@@ -384,12 +345,6 @@ namespace UnityEngine
 				}
 			return null;
 		}
-		public static GameObject FindWithTag(string tag)
-		{
-			GameObject[] all = FindGameObjectsWithTag(tag);
-			return all.Length > 0 ? all[0] : null;
-		}
-		public static GameObject FindGameObjectWithTag(string tag) { return FindWithTag(tag); }
 		public static GameObject[] FindGameObjectsWithTag(string tag) { return s_live.FindAll(go => go.tag == tag && go.activeInHierarchy).ToArray(); }
 
 		/// <summary>A new object with a mesh, a renderer and a collider.</summary>
@@ -482,7 +437,6 @@ namespace UnityEngine
 		public Vector3 localPosition { get { return m_localPosition; } set { m_localPosition = value; } }
 		public Quaternion localRotation { get { return m_localRotation; } set { m_localRotation = value; } }
 		public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
-		public Vector3 localEulerAngles { get { return m_localRotation.eulerAngles; } set { m_localRotation = Quaternion.Euler(value); } }
 
 		public Matrix4x4 localToWorldMatrix
 		{
@@ -512,13 +466,6 @@ namespace UnityEngine
 
 		public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
 		public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-		public void Translate(Vector3 translation) { m_localPosition += translation; }
-		public void Rotate(Vector3 eulerAngles) { m_localRotation = m_localRotation * Quaternion.Euler(eulerAngles); }
-		public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z)); }
-		public void LookAt(Vector3 worldPosition) { rotation = Quaternion.LookRotation(worldPosition - position); }
-		public void LookAt(Transform target) { LookAt(target.position); }
 
 		/// <summary>Setting the parent keeps the world position, rotation and scale.</summary>
 		public Transform parent { get { return m_parent; } set { SetParent(value, true); } }
@@ -526,12 +473,8 @@ namespace UnityEngine
 		public int childCount { get { return m_children.Count; } }
 		public Transform GetChild(int index) { return m_children[index]; }
 		public IEnumerator GetEnumerator() { return m_children.ToArray().GetEnumerator(); }
-		public int GetSiblingIndex() { return m_parent == null ? 0 : m_parent.m_children.IndexOf(this); }
-		public void SetAsLastSibling() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent.m_children.Add(this); } }
 		public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.m_parent) if (t == other) return true; return false; }
-		public void DetachChildren() { foreach (Transform child in m_children.ToArray()) child.parent = null; }
 
-		public void SetParent(Transform newParent) { SetParent(newParent, true); }
 		public void SetParent(Transform newParent, bool worldPositionStays)
 		{
 			if (m_parent == newParent)
@@ -578,7 +521,6 @@ namespace UnityEngine
 			}
 			return t;
 		}
-		public Transform FindChild(string name) { return Find(name); }
 	}
 
 	/// <summary>Marks a private field as saved with the object (and copied by Instantiate).</summary>

@@ -10,7 +10,6 @@ namespace UnityEngine
 		public Collider collider { get; set; }
 		public Vector3 point { get; set; }
 		public float distance { get; set; }
-		public Transform transform { get { return collider != null ? collider.transform : null; } }
 	}
 
 	/// <summary>A shape that rays can hit; the base shape has no volume.</summary>

@@ -16,9 +16,6 @@ namespace UnityEngine
 		public float fieldOfView { get; set; } = 60f;
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
-		public float depth { get; set; }
-		public int cullingMask { get; set; } = -1;
-		public Color backgroundColor { get; set; }
 		public RenderTexture targetTexture { get; set; }
 		public int pixelWidth { get { return Screen.width; } }
 		public int pixelHeight { get { return Screen.height; } }
@@ -66,7 +63,6 @@ namespace UnityEngine
 			return transform.position + transform.rotation * local;
 		}
 		public Vector3 ViewportToWorldPoint(Vector3 position) { return ScreenToWorldPoint(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z)); }
-		public Vector3 ScreenToViewportPoint(Vector3 position) { return new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z); }
 		/// <summary>The ray from the near plane through the screen point.</summary>
 		public Ray ScreenPointToRay(Vector3 position)
 		{
@@ -147,13 +143,9 @@ namespace UnityEngine
 
 		T Get<T>(string name, T fallback) { object v; return m_values.TryGetValue(name, out v) && v is T t ? t : fallback; }
 
-		public bool HasProperty(string propertyName) { return m_values.ContainsKey(propertyName); }
 		public void SetColor(string propertyName, Color color) { m_values[propertyName] = color; }
 		public Color GetColor(string propertyName) { return Get(propertyName, Color.white); }
 		public void SetFloat(string propertyName, float value) { m_values[propertyName] = value; }
-		public float GetFloat(string propertyName) { return Get(propertyName, 0f); }
-		public void SetVector(string propertyName, Vector4 vector) { m_values[propertyName] = vector; }
-		public Vector4 GetVector(string propertyName) { return Get(propertyName, Vector4.zero); }
 		public void SetTexture(string propertyName, Texture texture) { m_values[propertyName] = texture; }
 		public Texture GetTexture(string propertyName) { return Get<Texture>(propertyName, null); }
 	}
@@ -167,11 +159,9 @@ namespace UnityEngine
 		public Vector4[] tangents { get; set; } = new Vector4[0];
 		public Vector2[] uv { get; set; } = new Vector2[0];
 		public Vector2[] uv2 { get; set; } = new Vector2[0];
-		public Color[] colors { get; set; } = new Color[0];
 		public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
 		public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
 		public Bounds bounds { get; set; }
-		public int vertexCount { get { return vertices.Length; } }
 
 		/// <summary>Sets bounds to the box around the vertices.</summary>
 		public void RecalculateBounds()
@@ -186,7 +176,6 @@ namespace UnityEngine
 				b.Encapsulate(v);
 			bounds = b;
 		}
-		public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; normals = new Vector3[0]; tangents = new Vector4[0]; uv = uv2 = new Vector2[0]; colors = new Color[0]; }
 	}
 
 	/// <summary>Up to four bones that move a vertex, with their weights.</summary>
@@ -196,17 +185,12 @@ namespace UnityEngine
 		public int boneIndex1 { get; set; }
 		public int boneIndex2 { get; set; }
 		public int boneIndex3 { get; set; }
-		public float weight0 { get; set; }
-		public float weight1 { get; set; }
-		public float weight2 { get; set; }
-		public float weight3 { get; set; }
 	}
 
 	/// <summary>Holds the mesh of an object.</summary>
 	public class MeshFilter : Component
 	{
 		public Mesh sharedMesh { get; set; }
-		public Mesh mesh { get { return sharedMesh ?? (sharedMesh = new Mesh()); } set { sharedMesh = value; } }
 	}
 
 	/// <summary>Draws an object (here: holds its materials).</summary>
@@ -248,7 +232,6 @@ namespace UnityEngine
 	{
 		public Mesh sharedMesh { get; set; }
 		public Transform[] bones { get; set; } = new Transform[0];
-		public Transform rootBone { get; set; }
 	}
 
 	/// <summary>Switches detail levels by distance; nothing here.</summary>
@@ -258,8 +241,6 @@ namespace UnityEngine
 	public class TextMesh : Component
 	{
 		public string text { get; set; }
-		public Color color { get; set; } = Color.white;
-		public int fontSize { get; set; }
 	}
 
 	/// <summary>A light.</summary>
@@ -269,19 +250,11 @@ namespace UnityEngine
 		public float intensity { get; set; } = 1f;
 	}
 
-	/// <summary>Plays animation clips; nothing moves here, but the clip asked for counts as playing.</summary>
-	public class Animation : Behaviour
-	{
-		public bool playAutomatically { get; set; } = true;
-		public bool isPlaying { get { return false; } }
-		public bool Play() { return true; }
-		public bool Play(string animation) { return true; }
-		public void Stop() { }
-	}
+	/// <summary>Plays animation clips; nothing moves here.</summary>
+	public class Animation : Behaviour { }
 
 	public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4, BGRA32 = 14, DXT1 = 10, DXT5 = 12, ATF_RGB_DXT1 = 38 }
 	public enum TextureWrapMode { Repeat, Clamp }
-	public enum FilterMode { Point, Bilinear, Trilinear }
 
 	/// <summary>Base of textures: a size.</summary>
 	public class Texture : Object
@@ -289,7 +262,6 @@ namespace UnityEngine
 		public virtual int width { get; protected set; }
 		public virtual int height { get; protected set; }
 		public TextureWrapMode wrapMode { get; set; }
-		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 	}
 
 	/// <summary>A texture that keeps its pixels, row 0 at the bottom.</summary>
@@ -319,11 +291,7 @@ namespace UnityEngine
 		public Color GetPixel(int x, int y) { return m_pixels[Index(x, y)]; }
 		public void SetPixel(int x, int y, Color color) { m_pixels[Index(x, y)] = Stored(color); }
 		public Color[] GetPixels() { return (Color[])m_pixels.Clone(); }
-		public Color32[] GetPixels32() { return Array.ConvertAll(m_pixels, c => (Color32)c); }
-		public void SetPixels(Color[] colors) { for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = Stored(colors[i]); }
-		public Color GetPixelBilinear(float u, float v) { return GetPixel(Mathf.FloorToInt(u * width), Mathf.FloorToInt(v * height)); }
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
 		public void Resize(int width, int height) { this.width = width; this.height = height; m_pixels = new Color[width * height]; }
 
 		int Index(int x, int y)
@@ -549,14 +517,12 @@ namespace UnityEngine
 		static uint ReadBigEndian(byte[] b, int offset) { return (uint)(b[offset] << 24 | b[offset + 1] << 16 | b[offset + 2] << 8 | b[offset + 3]); }
 	}
 
-	public enum RenderTextureFormat { ARGB32, Depth, Default }
+	public enum RenderTextureFormat { ARGB32 }
 
 	/// <summary>A texture a camera renders into; holds nothing here.</summary>
 	public class RenderTexture : Texture
 	{
 		public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; }
-		public bool Create() { return true; }
-		public void Release() { }
 	}
 
 	/// <summary>A movie with no frames: ready at once, and over as soon as it is played.</summary>
@@ -575,5 +541,5 @@ namespace UnityEngine
 		public static void Blit(Texture source, RenderTexture dest) { }
 	}
 
-	public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+	public enum PrimitiveType { Cylinder, Cube }
 }
