@@ -10,11 +10,6 @@ namespace Irrelevant.Assets.Scripts.UI
     {
         private static BattleDebugWindow instance;
 
-        public static bool Visible
-        {
-            get { return instance != null && instance.enabled; }
-        }
-
         public static void Toggle()
         {
             if (instance == null)

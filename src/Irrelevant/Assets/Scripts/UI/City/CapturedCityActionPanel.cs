@@ -17,11 +17,6 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
         public static Settlement CurrentSettlement { get; private set; }
 
-        public static bool IsOpen
-        {
-            get { return panel != null && panel.activeSelf; }
-        }
-
         public static void Start()
         {
             panel = CityPanelParts.CreatePanel("Captured City Panel", CreateHUD.anchor_CC);

@@ -21,11 +21,6 @@ namespace Irrelevant.Assets.Scripts.UI.City
         private static UILabel queueLabel;
         private static readonly List<BuildingType> shown = new List<BuildingType>();
 
-        public static IList<BuildingType> Shown
-        {
-            get { return shown; }
-        }
-
         public static void Start()
         {
             panel = CityPanelParts.CreatePanel("Internal Buildings Panel", CreateHUD.anchor_CC);

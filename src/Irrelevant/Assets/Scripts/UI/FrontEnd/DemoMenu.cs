@@ -18,11 +18,6 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         private string mapPath;
         private SeasonType startSeason;
 
-        public static bool IsOpen
-        {
-            get { return instance != null && instance.enabled; }
-        }
-
         public static void Open(ScenarioTest scenarioTest, string mapPath, SeasonType startSeason)
         {
             if (instance == null)

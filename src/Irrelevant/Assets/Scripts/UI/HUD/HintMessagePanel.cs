@@ -21,11 +21,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             Instance = new HintMessagePanel();
         }
 
-        public static bool IsOpen()
-        {
-            return Instance != null && Instance.isOpen;
-        }
-
         public static void Open(string title, string text)
         {
             Instance.descriptionLabel.text = text;

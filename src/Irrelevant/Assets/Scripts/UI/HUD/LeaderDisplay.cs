@@ -13,11 +13,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         public static Leader CurrentLeader { get; private set; }
 
-        public static bool IsOpen
-        {
-            get { return CurrentLeader != null; }
-        }
-
         public static void Start()
         {
             panel = NGUITools.AddChild(CreateHUD.anchor_BL);

@@ -32,11 +32,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             get { return messages; }
         }
 
-        public static IList<UnitStack> Stacks
-        {
-            get { return stacks; }
-        }
-
         public static void Start()
         {
             panel = NGUITools.AddChild(CreateHUD.anchor_ML);

@@ -41,16 +41,6 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
         private static readonly Dictionary<int, PathMarker> paths = new Dictionary<int, PathMarker>();
         private static readonly List<HexMarker> hexMarkers = new List<HexMarker>();
 
-        public static IDictionary<int, PathMarker> Paths
-        {
-            get { return paths; }
-        }
-
-        public static IList<HexMarker> HexMarkers
-        {
-            get { return hexMarkers; }
-        }
-
         public static bool SelectionMarkerVisible { get; private set; }
         public static SPos SelectionPos { get; private set; }
         public static int SelectionRadius { get; private set; }
@@ -140,11 +130,6 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
     internal static class SpriteMarkerManager
     {
         private static readonly List<SpriteMarker> markers = new List<SpriteMarker>();
-
-        public static IList<SpriteMarker> Markers
-        {
-            get { return markers; }
-        }
 
         public static SpriteMarker AddSpriteHexMarker(UIAtlas atlas, string spriteName, SPos hex, Color color, int tag, int renderQueue = 0)
         {
