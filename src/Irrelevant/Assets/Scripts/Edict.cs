@@ -12,6 +12,12 @@ namespace Irrelevant.Assets.Scripts
     /// </summary>
     public class Edict : SerializeByID
     {
+        /// <summary>The type of an effect whose XML names none: no type at all (Num is past the last), which the edict screen skips.</summary>
+        public static class EffectType
+        {
+            public const EdictEffectType NONE = EdictEffectType.Num;
+        }
+
         /// <summary>
         /// One effect of an edict. Turns 0 means it lasts while the edict stands; PerTurn effects
         /// grow each turn.
@@ -29,7 +35,7 @@ namespace Irrelevant.Assets.Scripts
                 EdictEffectType.DestroySettlement, EdictEffectType.CreateUnit, EdictEffectType.KillPuppetEmperor, EdictEffectType.AdvanceEra,
             };
 
-            public EdictEffectType EffectType;
+            public EdictEffectType EffectType = Edict.EffectType.NONE;
             public float Value;
             public int Turns;
             public bool PerTurn;

@@ -809,7 +809,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     continue;
                 }
 
-                if (effect.EffectType == EdictEffectType.Num)
+                if (effect.EffectType == Edict.EffectType.NONE)
                 {
                     continue;
                 }
@@ -870,7 +870,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     continue;
                 }
 
-                if (effect.EffectType == EdictEffectType.Num)
+                if (effect.EffectType == Edict.EffectType.NONE)
                 {
                     continue;
                 }
