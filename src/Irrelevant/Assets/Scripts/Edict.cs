@@ -12,7 +12,7 @@ namespace Irrelevant.Assets.Scripts
     /// </summary>
     public class Edict : SerializeByID
     {
-        /// <summary>The type of an effect whose XML names none: no type at all (Num is past the last), which the edict screen skips.</summary>
+        /// <summary>The type of an effect whose XML names none (past the last type); the edict screen skips it.</summary>
         public static class EffectType
         {
             public const EdictEffectType NONE = EdictEffectType.Num;
