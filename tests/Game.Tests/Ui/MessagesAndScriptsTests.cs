@@ -29,6 +29,16 @@ namespace Game.Tests.Ui
 			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UIButton>().First(b => b.name == "Image Button PaperTick").gameObject);
 		}
 
+		/// <summary>Next on the turn's news shown before the encounter, whatever the turn brought.</summary>
+		static void NextToTheEncounter(GameScene scene)
+		{
+			for (int i = 0; i < 10 && GameObject.Find("Panel_CenterNotificationEncounter") == null; i++)
+			{
+				UICamera.Click(Object.FindObjectsOfType(typeof(UIButton)).Cast<UIButton>().First(b => b.name == "Button Message Next" && b.gameObject.activeInHierarchy).gameObject);
+				scene.Frames(5);
+			}
+		}
+
 		[Fact]
 		public void ALeadersStackOnAnEncounterIsToldOfItAndAcceptingPays()
 		{
@@ -41,6 +51,7 @@ namespace Game.Tests.Ui
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
 			ClickPaperTick("Panel_CenterNotificationEvent");
 			scene.EndTurn();
+			NextToTheEncounter(scene);
 
 			Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));
 			int money = me.Money;
@@ -57,8 +68,7 @@ namespace Game.Tests.Ui
 			Settlement town = GameController.CurrentPlayer.Capital;
 			Assert.True(CommandManager.ProcessCommand("AddEncounter Hill Tribe " + town.Square.X + " " + town.Square.Y));
 			scene.EndTurn();
-			UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Button Message Next").gameObject);
-			scene.Frames(5);
+			NextToTheEncounter(scene);
 			Assert.Equal(TextManager.Translate("ENC Hill Tribe"), Label("Label NotificationHeader"));
 			int population = town.PopManager.TotalPopulation;
 			ClickPaperTick("Panel_CenterNotificationEncounter");

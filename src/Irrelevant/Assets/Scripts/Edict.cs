@@ -12,6 +12,12 @@ namespace Irrelevant.Assets.Scripts
     /// </summary>
     public class Edict : SerializeByID
     {
+        /// <summary>The type of an effect whose XML names none (past the last type); the edict screen skips it.</summary>
+        public static class EffectType
+        {
+            public const EdictEffectType NONE = EdictEffectType.Num;
+        }
+
         /// <summary>
         /// One effect of an edict. Turns 0 means it lasts while the edict stands; PerTurn effects
         /// grow each turn.
@@ -29,7 +35,7 @@ namespace Irrelevant.Assets.Scripts
                 EdictEffectType.DestroySettlement, EdictEffectType.CreateUnit, EdictEffectType.KillPuppetEmperor, EdictEffectType.AdvanceEra,
             };
 
-            public EdictEffectType EffectType;
+            public EdictEffectType EffectType = Edict.EffectType.NONE;
             public float Value;
             public int Turns;
             public bool PerTurn;
@@ -98,7 +104,6 @@ namespace Irrelevant.Assets.Scripts
         public string Description;
         public TechEdictArea Area;
         public int Cost;
-        public int Upkeep;
         public int NumTurns;
         public bool MayBeCancellled = true;
         public bool ExpireSilently;
@@ -120,7 +125,6 @@ namespace Irrelevant.Assets.Scripts
                     case "ID": ID = a.value; break;
                     case "Area": Area = (TechEdictArea)Enum.Parse(typeof(TechEdictArea), a.value); break;
                     case "Cost": Cost = int.Parse(a.value); break;
-                    case "Upkeep": Upkeep = int.Parse(a.value); break;
                     case "Turns": NumTurns = int.Parse(a.value); break;
                     case "MayBeCancelled": MayBeCancellled = bool.Parse(a.value); break;
                     case "ExpireSilently": ExpireSilently = bool.Parse(a.value); break;
@@ -146,6 +150,20 @@ namespace Irrelevant.Assets.Scripts
                 case "StaticRequirements": StaticRequirements.ReadXMLElement(node); return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The money the edict costs each turn: its per-turn Cost effects, which PlayerEdictSet charges.
+        /// </summary>
+        public int Upkeep
+        {
+            get
+            {
+                int upkeep = 0;
+                foreach (Effect e in Effects)
+                    if (e.EffectType == EdictEffectType.Cost && e.PerTurn) upkeep += (int)e.Value;
+                return upkeep;
+            }
         }
 
         public bool AllEffectsImmediate()
