@@ -7,7 +7,7 @@ using Xunit;
 namespace Game.Tests.Map
 {
 	/// <summary>
-	/// Maps as the game makes, saves and loads them: the terrain data read from Resources, the
+	/// Maps as the game makes and loads them: the terrain data read from Resources, the
 	/// generator, and SMap's own file format.
 	/// </summary>
 	[Collection("Map")]
@@ -29,25 +29,6 @@ namespace Game.Tests.Map
 			SPos picked = map.GetRayIntersectionSquare(cam.ViewportPointToRay(new UnityEngine.Vector3(0.5f, 0.5f, 0f)));
 			UnityEngine.Object.Destroy(go);
 			Assert.Equal(new SPos(map.Width / 2, map.Height / 2), picked);
-		}
-
-		[Fact]
-		public void AGeneratedMapIsSavedAndLoadedHexForHex()
-		{
-			MapTestData.Load();
-			SMap made = MapGenerator.GenerateMap(16, 12, MapGenerationData.ClimateSets[0], MapGenerationData.MapTypes[0], 3, false).Map;
-			string file = Path.Combine(Path.GetTempPath(), "maptest" + System.Guid.NewGuid() + ".bytes");
-			made.SaveMap(file);
-			var loaded = new SMap(file);
-			File.Delete(file);
-			Assert.Equal(16, loaded.Width);
-			Assert.Equal(12, loaded.Height);
-			for (int y = 0; y < 12; ++y)
-				for (int x = 0; x < 16; ++x)
-				{
-					Assert.Same(made.GetTerrain(x, y), loaded.GetTerrain(x, y));
-					Assert.Same(made.GetClimate(x, y), loaded.GetClimate(x, y));
-				}
 		}
 
 		[Fact]

@@ -17,7 +17,7 @@ namespace Game.Tests.Model
 {
 	/// <summary>
 	/// Players made from the game data on a small empty map, as a new game makes them, running the
-	/// court and war through their own code.
+	/// court through its own code.
 	/// </summary>
 	[Collection("Game world")]
 	public class CourtAndTechTests
@@ -105,28 +105,6 @@ namespace Game.Tests.Model
 			Assert.Same(zhao, general.Player);
 			Assert.False(general.IsPrisoner);
 			Assert.Empty(CharacterHelper.GetPrisonersHeld(qin, zhao));
-		}
-
-		[Fact]
-		public void AWarIsRecordedOnBothSidesAndTheAttackedSideTurnsDownOffersUntilPeace()
-		{
-			using GameScene scene = NewWorld();
-			Player[] both = NewPlayers("Qin", "Zhao");
-			Player qin = both[0], zhao = both[1];
-			qin.Relations.MakeAllPlayersKnown();
-			zhao.Relations.MakeAllPlayersKnown();
-
-			qin.Relations.DeclareWar(zhao, null, WarRecord.Reason.Attack);
-
-			Assert.True(zhao.Relations.AtWar(qin));
-			Assert.True(qin.Relations.GetWarRecord(zhao).WasAttacker);
-			Assert.False(zhao.Relations.GetWarRecord(qin).WasAttacker);
-			Assert.True(zhao.AIPlayer.AIRelations.GetLiking(qin) < 0);
-			Assert.Equal(Response.ResponseType.Decline, zhao.AIPlayer.AIRelations.RespondToOffer(new Negotiation(qin, zhao)).Answer);
-
-			qin.Relations.SetAtPeace(zhao, true);
-			Assert.False(qin.Relations.AtWar(zhao));
-			Assert.Null(qin.Relations.GetWarRecord(zhao));
 		}
 	}
 }

@@ -26,6 +26,7 @@ namespace Game.Tests.Turns
 			using (GameScene scene = GameScene.Start(frontEnd: true))
 			{
 				scene.Click("Image Button Single Player");
+				Assert.Equal("DefaultButton", Irrelevant.Assets.Scripts.Sound.Sound2D.LastPlayed);
 				scene.Frames(60);
 				scene.Click("Image Button3");
 				scene.Frames(60);

@@ -4,6 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using Steamworks;
 using Irrelevant.Assets.Scripts.Data_Management;
@@ -101,6 +102,13 @@ namespace Game.Tests.Ui
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Declare War");
 			scene.Click("Image Button Propose");
 			Assert.True(me.Relations.AtWar(zhao));
+			// recorded on both sides; the attacked side dislikes the attacker; peace ends the record
+			Assert.True(me.Relations.GetWarRecord(zhao).WasAttacker);
+			Assert.False(zhao.Relations.GetWarRecord(me).WasAttacker);
+			Assert.True(zhao.AIPlayer.AIRelations.GetLiking(me) < 0);
+			Assert.True(CommandManager.ProcessCommand("MakePeace " + me.Faction.ShortName + " " + zhao.Faction.ShortName));
+			Assert.False(me.Relations.AtWar(zhao));
+			Assert.Null(me.Relations.GetWarRecord(zhao));
 		}
 
 		static void Click(GameScene scene, string panel, string text)

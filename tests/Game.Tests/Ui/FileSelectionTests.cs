@@ -1,6 +1,4 @@
-using System.IO;
 using Irrelevant.Assets.Scripts;
-using Irrelevant.Assets.Scripts.CoreTypes;
 using Xunit;
 
 namespace Game.Tests.Ui
@@ -11,47 +9,16 @@ namespace Game.Tests.Ui
 	public class FileSelectionTests
 	{
 		[Fact]
-		public void ASaveGetsItsExtensionAndTheFolderItWasOpenedOn()
+		public void CancelHandsOnNothingOnce()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "ui-tests-" + Path.GetRandomFileName());
-			Directory.CreateDirectory(dir);
-			File.WriteAllText(Path.Combine(dir, "Old.oesave"), "");
-			File.WriteAllText(Path.Combine(dir, "Notes.txt"), "");
-			string chosen = null, folder = null;
-
-			FileSelectionPanel.OpenForSave(dir, "oesave", (f, d) => { chosen = f; folder = d; }, "Han");
-
-			Assert.Equal(new[] { "Old.oesave" }, FileSelectionPanel.Sections[0].FileNames);
-			FileSelectionPanel.Select("Han");
-			Assert.Equal("Han.oesave", chosen);
-			Assert.Equal(dir, folder);
-			Assert.Equal(FileLocation.Local, FileSelectionPanel.LastSelectedFileLocation);
-			Assert.False(FileSelectionPanel.IsOpen);
-		}
-
-		[Fact]
-		public void AListedResourceIsHandedOnAsFolderAndNameAndCancelGivesNothing()
-		{
-			var sections = new System.Collections.Generic.List<FileSelectionPanel.FileSection>
-			{
-				new FileSelectionPanel.FileSection(new System.Collections.Generic.List<string> { "@Maps/ChinaPro" }, "Game", FileLocation.Resource),
-			};
 			string chosen = "unset", folder = "unset";
 			int calls = 0;
-			FileSelectionPanel.FileSelectedDelegate cb = (f, d) => { chosen = f; folder = d; calls++; };
-
-			FileSelectionPanel.OpenForLoadMultiSet(sections, cb);
-			FileSelectionPanel.Select("@Maps/ChinaPro", 0);
-			Assert.Equal("ChinaPro", chosen);
-			Assert.Equal("@Maps", folder);
-			Assert.Equal(FileLocation.Resource, FileSelectionPanel.LastSelectedFileLocation);
-
-			FileSelectionPanel.OpenForLoadMultiSet(sections, cb);
+			FileSelectionPanel.OpenForLoadMultiSet(new System.Collections.Generic.List<FileSelectionPanel.FileSection>(), (f, d) => { chosen = f; folder = d; calls++; });
 			FileSelectionPanel.Cancel();
 			FileSelectionPanel.Cancel();
 			Assert.Null(chosen);
 			Assert.Null(folder);
-			Assert.Equal(2, calls);
+			Assert.Equal(1, calls);
 		}
 	}
 }

@@ -40,6 +40,8 @@ namespace Game.Tests.Ui
 					scene.Click("Tab Audio");
 					Slide(scene, "Slider MasterVolume", 0.5f);
 					Slide(scene, "Slider Music Volume", 0.4f);
+					Assert.Equal(0.5f, PlayerPrefs.GetFloat("SoundMasterVolume"));
+					Assert.Equal(0.5f * 0.4f, SoundManager.MusicVolume, 3);
 					scene.Click("Image Button Back");
 					scene.Frames(30);
 				}

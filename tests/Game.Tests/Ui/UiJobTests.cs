@@ -1,9 +1,7 @@
 using System;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
-using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.UI;
-using Irrelevant.Assets.Scripts.UI.FrontEnd;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using UnityEngine;
 using Xunit;
@@ -21,37 +19,6 @@ namespace Game.Tests.Ui
 		{
 			for (int i = 0; i < 300 && !done(); ++i)
 				scene.Frames(1);
-		}
-
-		[Fact]
-		public void ThePublisherVideoHandsOnToTheMainMenuWhoseSinglePlayerButtonLeadsToTheGameTypeScreen()
-		{
-			// the front end starts with the publisher video, which hands on to the main menu
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
-
-			scene.Click("Image Button Single Player");
-			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_GameTypeSelect);
-			Assert.Equal(UIManager.Screen.FE_GameTypeSelect, UIManager.CurrentScreen);
-			Assert.Equal("DefaultButton", Sound2D.LastPlayed);
-		}
-
-		[Fact]
-		public void MovingTheMasterVolumeSliderSavesTheSettingAndSetsTheMusicVolume()
-		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			// Options on the main menu: Settings, Map Editor, Scenario Editor
-			scene.Click("Image Button Options");
-			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_Options);
-			scene.Click("Image Button1");
-			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_Settings);
-
-			scene.Click("Tab Audio");
-			UISlider slider = GameObject.Find("Slider MasterVolume").GetComponent<UISlider>();
-			slider.value = 0.5f;
-
-			Assert.Equal(0.5f, PlayerPrefs.GetFloat("SoundMasterVolume"));
-			Assert.Equal(0.5f * PlayerSettings.Instance.MusicVolume, SoundManager.MusicVolume);
 		}
 
 		[Fact]
