@@ -49,10 +49,9 @@ namespace Game.Tests.Gestures
 				GameObject endTurn = GameObject.Find("Image Button EndTurn");
 				UICamera.hoveredObject = endTurn;
 				FingerGestures.ReportTap(endTurn, 0, Camera.main.WorldToScreenPoint(garrison.Avatar.GetBannerWorldPos()));
-				scene.EndTurn(0);
 				UICamera.hoveredObject = null;
-
 				Assert.Null(StackUIManager.SelectedStack);
+				scene.EndTurn(0);
 				Assert.Equal(2, GameController.CurrentTurn);
 			}
 		}
