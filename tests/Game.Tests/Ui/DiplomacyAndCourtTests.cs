@@ -149,14 +149,30 @@ namespace Game.Tests.Ui
 			SteamUserStats.GetAchievement("ACH_Advisor", out bool advisor);
 			Assert.True(advisor);
 
-			// a computer player whose edict has made an office fills it in its next turn (this turn's is planned already)
-			Player computer = Player.Players.First(p => p.Faction.ID == "Zhao");
-			computer.Edicts.IssueEdict(Edict.GetFromID("Treasury"));
+			// handed to the computer (the console's AIControl), a faction whose edict has made an office fills it in its turn
 			UICamera.Click(GameObject.Find("Panel_RightBacktoGame").GetComponentInChildren<UIButton>().gameObject);
 			scene.Frames(120);
 			scene.EndTurn();
-			scene.EndTurn();
-			Assert.Same(computer, computer.Offices.Single().OfficeHolder.Player);
+			for (int i = 0; i < 5 && GameObject.Find("Image Button PaperTick") != null; i++)
+				scene.Click("Image Button PaperTick");
+			scene.Click("Image Button Edicts");
+			scene.Frames(30);
+			Click(scene, "Available Scroll Panel", "Treasury");
+			scene.Click("Image Button IssueEdict");
+			scene.Frames(30);
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			OfficeInstance treasurer = me.Offices.Single(o => o != chancellor);
+			Assert.Null(treasurer.OfficeHolder);
+			Assert.True(CommandManager.ProcessCommand("AIControl " + me.Faction.ShortName));
+			scene.Click("Image Button EndTurn");
+			for (int i = 0; i < 40000 && treasurer.OfficeHolder == null; i++)
+			{
+				if (GameObject.Find("Image Button PaperTick") != null)
+					scene.Click("Image Button PaperTick");
+				scene.Frames(1);
+			}
+			Assert.Same(me, treasurer.OfficeHolder.Player);
 		}
 
 		[Fact]
