@@ -69,4 +69,59 @@ namespace Game.Tests.Ui
 			UICamera.Hover(null);
 		}
 	}
+
+	/// <summary>
+	/// The rules of the input routing that every screen's keys and taps rest on.
+	/// </summary>
+	public class InputRoutingTests
+	{
+		class Consumer : InputManager.IHotKeyConsumer, InputManager.ITapEventConsumer
+		{
+			public string Name;
+			public bool Takes;
+			public System.Collections.Generic.List<string> Log;
+			public bool OnKey(HotKey.HotKeyCommand command, bool down) { Log.Add(Name); return Takes; }
+			public bool OnTap(int numDown, int button, Vector2 pos) { Log.Add(Name); return Takes; }
+		}
+
+		[Fact]
+		public void KeysGoToTheModalHandlerFirstThenByPriorityAndBlockingStopsThem()
+		{
+			UnityEngine.Object[] inputManagers = UnityEngine.Object.FindObjectsOfType(typeof(InputManager));
+			var log = new System.Collections.Generic.List<string>();
+			var low = new Consumer { Name = "low", Takes = true, Log = log };
+			var high = new Consumer { Name = "high", Takes = false, Log = log };
+			var modal = new Consumer { Name = "modal", Takes = true, Log = log };
+			// Above the priorities the game's screens register with.
+			InputManager.RegisterForHotKeyEvents(low, 1000);
+			InputManager.RegisterForHotKeyEvents(high, 1001);
+			InputManager.RegisterForTapEvents(low, 1000);
+
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.Equal(new[] { "high", "low" }, log);
+
+			log.Clear();
+			InputManager.AddModalKeyHandler(modal);
+			Assert.True(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.Equal(new[] { "modal" }, log);
+			InputManager.PopModalKeyHandler();
+
+			log.Clear();
+			InputManager.BlockAllInput(true);
+			Assert.False(InputManager.SendHotKey(HotKey.HotKeyCommand.EndTurn, true));
+			Assert.False(InputManager.SendTap(1, 0, Vector2.zero));
+			Assert.Empty(log);
+			InputManager.BlockAllInput(false);
+
+			InputManager.RegisterUnityGUIArea(high, new Rect(0, 0, 100, 100));
+			Assert.False(InputManager.SendTap(1, 0, new Vector2(10, Screen.height - 10)));
+			Assert.True(InputManager.SendTap(1, 0, new Vector2(500, Screen.height - 500)));
+			InputManager.UnregisterAll(high);
+			InputManager.UnregisterAll(low);
+			// The scene is left as found: without the InputManager the registrations made.
+			foreach (InputManager made in UnityEngine.Object.FindObjectsOfType(typeof(InputManager)))
+				if (System.Array.IndexOf(inputManagers, made) < 0)
+					UnityEngine.Object.DestroyImmediate(made.gameObject);
+		}
+	}
 }
