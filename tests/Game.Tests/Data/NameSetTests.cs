@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using UnityEngine;
 using Xunit;
@@ -16,10 +14,7 @@ namespace Game.Tests.Data
 	{
 		static void Load()
 		{
-			string dir = AppContext.BaseDirectory;
-			while (!Directory.Exists(Path.Combine(dir, "src", "Irrelevant", "Assets", "Resources")))
-				dir = Path.GetDirectoryName(dir);
-			EngineLoop.SetDataPath(Path.Combine(dir, "src", "Irrelevant", "Assets"));
+			EngineLoop.SetDataPath(ShippedData.AssetsPath);
 			NameSet.LoadData();
 			NameSet.ClearAll();
 		}

@@ -27,7 +27,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void FarmersGoOneToEachFarmBeforeAnyGetsASecond()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			List<FoodSupplyHex> farms = Hexes("Farmland", 3);
 			TerrainType farmland = TerrainType.GetTerrainTypeFromID("Farmland");
 
@@ -41,7 +41,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void TheFewestFarmersToFeedCountFirstFarmersFirst()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			List<FoodSupplyHex> farms = Hexes("Farmland", 2);
 			TerrainType farmland = TerrainType.GetTerrainTypeFromID("Farmland");
 			Assert.Equal(0, FoodSupplyHex.GetMinFarmLabourToFeedPopulation(farms, 0f));
@@ -53,7 +53,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void FlocksFillTheTendedPasturesInTurn()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			List<FoodSupplyHex> pastures = Hexes("Grassland", 3);
 			int perHex = TerrainType.GetTerrainTypeFromID("Grassland").Grazing;
 			Assert.Equal(2, FoodSupplyHex.CalcGrazingHexesNeeded(pastures, perHex + 1));

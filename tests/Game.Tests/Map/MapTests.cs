@@ -16,7 +16,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void TheCameraOverANewMapPicksTheHexAtTheScreenCentre()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			if (PlayerSettings.Instance == null)
 				PlayerSettings.Instance = new UnityEngine.GameObject("Map test settings").AddComponent<PlayerSettings>();
 			var map = new SMap("Maps/China");
@@ -34,7 +34,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void ClimatesRunInBandsFromNorthToSouthAndTakeTheirOwnVariants()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			MapGenerationData.ClimateSet set = MapGenerationData.ClimateSets[0];
 			SMap map = MapGenerator.GenerateMap(16, 12, set, MapGenerationData.MapTypes[0], 5, false).Map;
 			Assert.Same(set.Climates[0], map.GetClimate(0, 11));
@@ -50,7 +50,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void SeaNextToLandIsCoastAndAMapWithoutSeaHasNone()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			MapGenerationData.MapType type = MapGenerationData.MapTypes[0];
 			SMap map = MapGenerator.GenerateMap(24, 20, MapGenerationData.ClimateSets[0], type, 7, false).Map;
 			for (int y = 0; y < 20; ++y)
@@ -72,7 +72,7 @@ namespace Game.Tests.Map
 		[Fact]
 		public void ASavedMapWithTerrainsInAnotherOrderIsTranslatedByID()
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			// A map saved when the terrain table was ordered differently is remapped through the
 			// IDs its save holds.
 			var ids = new System.Collections.Generic.List<string>();

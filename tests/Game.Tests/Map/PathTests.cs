@@ -14,7 +14,7 @@ namespace Game.Tests.Map
 	{
 		static SMap MapWithSeaWall(int gapY)
 		{
-			MapTestData.Load();
+			ShippedData.Load();
 			var map = new SMap(12, 12);
 			map.Fill(TerrainType.GetTerrainTypeFromID("Grassland"), ClimateType.Types[0]);
 			for (int y = 0; y < 12; ++y)

@@ -17,14 +17,6 @@ namespace Game.Tests.Model
 	[Collection("Model")]
 	public class ModelDataTests
 	{
-		/// <summary>
-		/// The game's data read as it reads it.
-		/// </summary>
-		static void LoadGameData()
-		{
-			ShippedData.Load();
-		}
-
 		static Requirements Read(string xml)
 		{
 			Requirements reqs = new Requirements();
@@ -37,7 +29,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void ABuildingRequirementIsMetByTheBuildingOrAnUpgradeOfItOnly()
 		{
-			LoadGameData();
+			ShippedData.Load();
 			BuildingType granary = BuildingType.IDToType("Granary");
 			Assert.True(granary.Requirements.RequiresBuilding(BuildingType.IDToType("Market")));
 			Assert.True(granary.Requirements.RequiresBuilding(BuildingType.IDToType("Great Market")));
@@ -71,7 +63,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void TheEraEdictNeedsItsTechsAndStartingEdictsFollowTheEra()
 		{
-			LoadGameData();
+			ShippedData.Load();
 			Assert.Contains(Edict.GetFromID("Tax Collection"), Edict.GetDefaultEdictsForStartingEra(0));
 			Assert.DoesNotContain(Edict.GetFromID("Festival"), Edict.GetDefaultEdictsForStartingEra(2));
 			Edict era = Edict.GetFromID("Imperial Era");
@@ -83,7 +75,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void ACustomFactionIsWrittenAsTheScenarioReadsItBack()
 		{
-			LoadGameData();
+			ShippedData.Load();
 			Faction qin = Faction.GetFromID("Qin");
 			Faction custom = new Faction(qin, "Qin 2");
 			custom.AddDiplomaticRelations(Faction.GetFromID("Zhao")).Relations = Faction.DiplomaticRelation.Relationship.AtWar;
@@ -104,7 +96,7 @@ namespace Game.Tests.Model
 		[Fact]
 		public void BanditsAndRebelsAreNotOfferedToPlayersAndRebelsCopyTheirFaction()
 		{
-			LoadGameData();
+			ShippedData.Load();
 			Assert.True(Faction.GetFromID("Qin").PlayableByHuman());
 			Assert.False(Faction.BaseFactions.Find(x => x.IsBandit).PlayableByHuman());
 			Faction rebels = Faction.CreateNobleRebelFaction(Faction.GetFromID("Qin"));

@@ -1,7 +1,9 @@
 using System;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using Irrelevant.Assets.Scripts.UI.FullScreenPanels;
 using UnityEngine;
 using Xunit;
@@ -71,9 +73,9 @@ namespace Game.Tests.Ui
 	}
 
 	/// <summary>
-	/// The rules of the input routing that every screen's keys and taps rest on.
+	/// Rules of the input routing and the HUD's message list that the turns rest on.
 	/// </summary>
-	public class InputRoutingTests
+	public class ListAndAdviceTests
 	{
 		class Consumer : InputManager.IHotKeyConsumer, InputManager.ITapEventConsumer
 		{
@@ -122,6 +124,38 @@ namespace Game.Tests.Ui
 			foreach (InputManager made in UnityEngine.Object.FindObjectsOfType(typeof(InputManager)))
 				if (System.Array.IndexOf(inputManagers, made) < 0)
 					UnityEngine.Object.DestroyImmediate(made.gameObject);
+		}
+
+		class News : EventMessage
+		{
+			public int Shown;
+			public News(int priority, bool autoShow) { Priority = priority; AutoShow = autoShow; }
+			public override void Display() { base.Display(); Shown++; }
+		}
+
+		[Fact]
+		public void MessagesAreSteppedThroughInPriorityOrderAndEachAutoShowsOnce()
+		{
+			ListDisplay.ClearMessages();
+			var low = new News(1, true);
+			var high = new News(9, false);
+			var mid = new News(5, true);
+			ListDisplay.AddMessage(low);
+			ListDisplay.AddMessage(high);
+			ListDisplay.AddMessage(mid);
+
+			Assert.Equal(new EventMessage[] { high, mid, low }, ListDisplay.Messages);
+			Assert.True(ListDisplay.ShowNextAutoShowMessage());
+			Assert.Same(mid, ListDisplay.SelectedMessage);
+			Assert.True(ListDisplay.ShowNextAutoShowMessage());
+			Assert.False(ListDisplay.ShowNextAutoShowMessage());
+			Assert.Equal(1, mid.Shown);
+			Assert.False(ListDisplay.IsNextMessageAvailable());
+
+			ListDisplay.ShowPreviousMessage();
+			Assert.Same(mid, ListDisplay.SelectedMessage);
+			ListDisplay.RemoveMessage(mid);
+			Assert.Null(ListDisplay.SelectedMessage);
 		}
 	}
 }
