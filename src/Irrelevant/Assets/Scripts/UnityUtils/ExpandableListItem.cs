@@ -10,7 +10,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
 
     /// <summary>
     /// A pooled row of a UITable, cloned from a template. A header row holds child rows that are
-    /// shown while it is expanded and released with it.
+    /// released with it.
     /// </summary>
     public class ExpandableListItem : MonoBehaviour
     {
@@ -23,22 +23,10 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
 
         private readonly List<ExpandableListItem> children = new List<ExpandableListItem>();
         private GameObject template;
-        private bool expanded = true;
 
         public GameObject GameObject
         {
             get { return gameObject; }
-        }
-
-        public bool Expanded
-        {
-            get { return expanded; }
-            set
-            {
-                expanded = value;
-                foreach (ExpandableListItem child in children)
-                    NGUITools.SetActive(child.gameObject, value);
-            }
         }
 
         public static ExpandableListItem Allocate(GameObject template, UITable table)
@@ -101,7 +89,6 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
         protected virtual void InitComponents()
         {
             children.Clear();
-            expanded = true;
         }
 
         /// <summary>
@@ -112,7 +99,7 @@ namespace Irrelevant.Assets.Scripts.UnityUtils
             Transform after = children.Count > 0 ? children[children.Count - 1].transform : transform;
             child.transform.SetSiblingIndex(after.GetSiblingIndex() + 1);
             children.Add(child);
-            NGUITools.SetActive(child.gameObject, expanded);
+            NGUITools.SetActive(child.gameObject, true);
         }
 
         public void ReleaseChildren()

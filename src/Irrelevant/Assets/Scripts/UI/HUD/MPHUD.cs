@@ -19,7 +19,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         private const string ViewPath = "UI/Panels/UI_GameHud/Panel_MPHud";
 
         private static readonly HashSet<int> finishedPlayers = new HashSet<int>();
-        private static readonly List<ChatMessage> chat = new List<ChatMessage>();
         private static readonly List<string> lines = new List<string>();
 
         private static GameObject panel;
@@ -33,20 +32,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         public static bool Visible { get; private set; }
         public static float TurnTimeLeft { get; private set; }
 
-        public static IList<ChatMessage> Chat
-        {
-            get { return chat; }
-        }
-
-        public static bool HasFinishedTurn(int playerIndex)
-        {
-            return finishedPlayers.Contains(playerIndex);
-        }
-
         public static void CLearForNewGame()
         {
             finishedPlayers.Clear();
-            chat.Clear();
             lines.Clear();
             Show(false);
         }
@@ -103,7 +91,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         public static void ChatMessageReceived(ChatMessage message)
         {
-            chat.Add(message);
             Player sender = message.SenderIdx >= 0 && message.SenderIdx < Player.Players.Count ? Player.Players[message.SenderIdx] : null;
             string from = sender != null ? PlayerName(sender) : "";
             if (!message.IsPublic)
