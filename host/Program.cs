@@ -270,10 +270,18 @@ static class Program
 	/// The screen as text: each active label that is not faded out, under the name of its object; the objects that take
 	/// clicks (as PARENT/NAME#N), with the value of a toggle, drop-down or slider; where the main camera stands; the GUI drawn last frame.
 	/// </summary>
+	static string TreeOrder(Transform t, List<Transform> roots)
+	{
+		return t.parent == null ? roots.IndexOf(t).ToString("D4") : TreeOrder(t.parent, roots) + "." + t.GetSiblingIndex().ToString("D4");
+	}
+
 	static void PrintScreen()
 	{
 		Console.WriteLine("--- screen ---");
-		foreach (UILabel label in UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>())
+		List<UILabel> labels = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().ToList();
+		List<Transform> roots = labels.Select(l => l.transform.root).Distinct().ToList();
+		// in the order of the object tree, as a table or grid lays out its rows
+		foreach (UILabel label in labels.OrderBy(l => TreeOrder(l.transform, roots), StringComparer.Ordinal))
 		{
 			if (!string.IsNullOrEmpty(label.text) && label.alpha > 0f)
 				Console.WriteLine(label.gameObject.name + ": " + label.text);
