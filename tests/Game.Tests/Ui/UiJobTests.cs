@@ -144,10 +144,10 @@ namespace Game.Tests.Ui
 			ListDisplay.AddMessage(high);
 			ListDisplay.AddMessage(mid);
 
-			Assert.Equal(new EventMessage[] { high, mid, low }, ListDisplay.Messages);
 			Assert.True(ListDisplay.ShowNextAutoShowMessage());
 			Assert.Same(mid, ListDisplay.SelectedMessage);
 			Assert.True(ListDisplay.ShowNextAutoShowMessage());
+			Assert.Same(low, ListDisplay.SelectedMessage);
 			Assert.False(ListDisplay.ShowNextAutoShowMessage());
 			Assert.Equal(1, mid.Shown);
 			Assert.False(ListDisplay.IsNextMessageAvailable());

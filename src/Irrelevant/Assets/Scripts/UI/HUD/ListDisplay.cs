@@ -27,11 +27,6 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         public static Settlement SelectedSettlement { get; private set; }
         public static UnitStack SelectedStack { get; private set; }
 
-        public static IList<EventMessage> Messages
-        {
-            get { return messages; }
-        }
-
         public static void Start()
         {
             panel = NGUITools.AddChild(CreateHUD.anchor_ML);
