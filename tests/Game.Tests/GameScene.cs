@@ -221,6 +221,18 @@ namespace Game.Tests
 			Frames(60);
 		}
 
+		/// <summary>On the town's Recruit tab: the first two kinds of unit, one each.</summary>
+		public void RecruitTwoKinds()
+		{
+			for (int card = 0; card < 2; card++)
+			{
+				Click("Recruitable Type Card " + card);
+				Frames(30);
+				Click("Image Button BuildUnit");
+				Frames(30);
+			}
+		}
+
 		/// <summary>Presses the key for one frame and releases it over the next.</summary>
 		public void Key(KeyCode key)
 		{

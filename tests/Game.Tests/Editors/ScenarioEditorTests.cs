@@ -173,13 +173,7 @@ namespace Game.Tests.Editors
 					scene.Click("Image Button Close");
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
-				for (int card = 0; card < 2; card++)
-				{
-					scene.Click("Recruitable Type Card " + card);
-					scene.Frames(30);
-					scene.Click("Image Button BuildUnit");
-					scene.Frames(30);
-				}
+				scene.RecruitTwoKinds();
 				scene.Click("Image Button Tick");
 				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
 				// the resource tab's list: Copper, then a tap on the map

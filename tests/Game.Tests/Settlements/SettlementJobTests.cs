@@ -55,13 +55,7 @@ namespace Game.Tests.Settlements
 				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
-				for (int card = 0; card < 2; card++)
-				{
-					scene.Click("Recruitable Type Card " + card);
-					scene.Frames(30);
-					scene.Click("Image Button BuildUnit");
-					scene.Frames(30);
-				}
+				scene.RecruitTwoKinds();
 				// The recruits stand together in one stack of the town's owner.
 				var recruited = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).ToList();
 				Assert.Equal(new[] { "Spearmen", "Archers" }, recruited.Select(x => x.UnitType.ID));
@@ -185,11 +179,7 @@ namespace Game.Tests.Settlements
 			{
 				scene.Key(KeyCode.F7);
 				scene.Frames(90);
-				ClickEdict(scene, "Conscription");
-				scene.Click("Image Button IssueEdict");
-				scene.Frames(10);
-				scene.Click("Image Button PaperTick");
-				scene.Frames(10);
+				IssueEdict(scene, "Conscription");
 				scene.Key(KeyCode.F6);
 				scene.Frames(90);
 				Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
@@ -203,11 +193,7 @@ namespace Game.Tests.Settlements
 			{
 				scene.Key(KeyCode.F7);
 				scene.Frames(90);
-				ClickEdict(scene, "Conscription");
-				scene.Click("Image Button IssueEdict");
-				scene.Frames(10);
-				scene.Click("Image Button PaperTick");
-				scene.Frames(10);
+				IssueEdict(scene, "Conscription");
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				EndTurn(scene);
@@ -229,11 +215,7 @@ namespace Game.Tests.Settlements
 				int culture = player.GetCulture();
 				scene.Key(KeyCode.F7);
 				scene.Frames(90);
-				ClickEdict(scene, "Festival");
-				scene.Click("Image Button IssueEdict");
-				scene.Frames(10);
-				scene.Click("Image Button PaperTick");
-				scene.Frames(10);
+				IssueEdict(scene, "Festival");
 				ClickEdict(scene, "Conscription");
 				scene.Click("Image Button IssueEdict");
 				scene.Frames(10);
@@ -381,6 +363,16 @@ namespace Game.Tests.Settlements
 		{
 			UILabel item = UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Edict Item Template" && x.text == edict && x.gameObject.activeInHierarchy);
 			UICamera.Click(item.gameObject);
+			scene.Frames(10);
+		}
+
+		/// <summary>On the Edicts screen: the edict picked, issued, and its box closed with the tick.</summary>
+		static void IssueEdict(GameScene scene, string edict)
+		{
+			ClickEdict(scene, edict);
+			scene.Click("Image Button IssueEdict");
+			scene.Frames(10);
+			scene.Click("Image Button PaperTick");
 			scene.Frames(10);
 		}
 
