@@ -126,7 +126,7 @@ namespace Game.Tests.Lobby
 		}
 
 		[Fact]
-		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGame()
+		public void TwoPlayersMeetInTheLobbyAndBeginTheHostsGameOnceEachHasAFaction()
 		{
 			InSharedFolder(folder =>
 			{
@@ -137,8 +137,13 @@ namespace Game.Tests.Lobby
 				{
 					string list = bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5");
 					Assert.Contains("Label (Game): Custom (1/2)", list);
-					string factions = bob.Do("click Grid Games/Button Game; click Image Button Join; frames 60; click Input Chat; type Hello; key Return; "
-						+ "click Image Button Faction; frames 90");
+					bob.Do("click Grid Games/Button Game; click Image Button Join; frames 60; click Input Chat; type Hello; key Return");
+					// Start does nothing while Bob has no faction
+					scene.Frames(2);
+					scene.Click("Image Button Start");
+					Assert.Contains("Bob: no faction", bob.Do("frames 60"));
+					Assert.Equal(UIManager.Screen.FE_MPLobbyScreen, UIManager.CurrentScreen);
+					string factions = bob.Do("click Image Button Faction; frames 90");
 					Assert.Contains("Drop Down Difficulty = Hard", factions);
 					string lobby = bob.Do("click Image Button PlayGame; frames 90");
 					Assert.Contains("Difficulty: Hard", lobby);

@@ -157,12 +157,12 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         }
 
         /// <summary>
-        /// The host starts: everyone in the lobby becomes a human player of the faction chosen;
-        /// the setup (or the saved game) goes to the others and the host begins.
+        /// The host starts once everyone in the lobby has chosen a faction: each becomes a human
+        /// player of it; the setup (or the saved game) goes to the others and the host begins.
         /// </summary>
         public static void HostStartGame()
         {
-            if (!IsHost)
+            if (!IsHost || GameLobby.JoinedPlayers.Exists(p => p.FactionID == null))
                 return;
             Sound2D.PlayUI("DefaultButton");
             GameController.MultiplayerType = GameController.GameType.LAN;
@@ -201,8 +201,6 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
                 gsd.IncludedFactionIDs.Add(id);
             foreach (GameLobby.LobbyPlayer p in GameLobby.JoinedPlayers)
             {
-                if (p.FactionID == null)
-                    continue;
                 gsd.ContactDetails.Add(new PlayerContactInfo(p.Name, p.ID));
                 gsd.ContactFactionIDs.Add(p.FactionID);
                 if (!gsd.IncludedFactionIDs.Contains(p.FactionID))
