@@ -51,6 +51,16 @@ namespace Game.Tests.Model
 		}
 
 		[Fact]
+		public void TheDefaultSetHoldsAPortraitOfEachKindAndAgeThatACharactersMessageShows()
+		{
+			using GameScene scene = NewWorld();
+			// The start catalogued the set's folders; the message panel asks for the portrait by index, age, set and kind.
+			foreach (PortraitType pt in new[] { PortraitType.LeaderMale, PortraitType.FemaleNoble, PortraitType.MaleCivilian, PortraitType.Hero })
+				foreach (Leader.Age age in Enum.GetValues(typeof(Leader.Age)))
+					Assert.Equal(Color.white, PortraitCache.GetPortrait(1, age, PortraitSet.Default, pt).GetPixel(0, 0));
+		}
+
+		[Fact]
 		public void ALeaderCannotHoldAnOfficeNorAChildNorAPrisoner()
 		{
 			using GameScene scene = NewWorld();

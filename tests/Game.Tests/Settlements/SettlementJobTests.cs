@@ -242,6 +242,23 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void TheLabourTooltipCountsTheTownsPeopleInWords()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				UICamera.Hover(GameObject.Find("Dummy_Farming_Collider"));
+				scene.Frames(30);
+				string text = GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>().text;
+				UICamera.Hover(null);
+				// One line a kind of work, e.g. "20 people without work", that together count the town's people.
+				string[] lines = text.Split('\n');
+				Assert.All(lines, x => Assert.Matches(@"^\d+ people \w", x));
+				Assert.Equal(town.PopManager.TotalPopulation, lines.Sum(x => int.Parse(x.Split(' ')[0])));
+			}
+		}
+
+		[Fact]
 		public void FinanceIncomeLessExpensesIsTheMoneyChange()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
