@@ -4,6 +4,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Steamworks;
 using UnityEngine;
@@ -93,6 +94,46 @@ namespace Game.Tests.Ui
 			Assert.Equal(new[] { TextManager.Translate("Event Flood"), TextManager.Translate("Event Plague") }, rows.Select(x => x.text).OrderBy(x => x));
 			UICamera.DoubleClick(rows.First(x => x.text == TextManager.Translate("Event Flood")).transform.parent.Find("ButtonBG").gameObject);
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
+		}
+
+		/// <summary>The title in the advisor's bubble, or null with no bubble up.</summary>
+		static string Advice()
+		{
+			GameObject bubble = GameObject.Find("Advisor Speech");
+			return bubble == null ? null : bubble.GetComponentInChildren<UILabel>().text;
+		}
+
+		[Fact]
+		public void TheHudsAdviceCheckboxOffTakesTheAdviceAwayAndOnBringsItAgain()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+			SPos sea = Enumerable.Range(0, SMap.CurWidth * SMap.CurHeight).Select(i => new SPos(i % SMap.CurWidth, i / SMap.CurWidth))
+				.Where(p => SMap.Current.GetTerrain(p).IsWater).OrderBy(p => (UnitStack.GetWorldPos(p) - garrison.WorldPos).magnitude).First();
+			GameObject adviceCheckbox = GameObject.Find("Panel_HudLeftCorner").transform.Find("Checkbox Button Map").gameObject;
+			void OrderOntoTheSea()
+			{
+				foreach (Vector3 world in new[] { garrison.Avatar.GetBannerWorldPos(), UnitStack.GetWorldPos(sea) })
+				{
+					EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(world));
+					scene.Frames(1);
+					EngineLoop.SetMouseButton(0, true);
+					scene.Frames(1);
+					EngineLoop.SetMouseButton(0, false);
+					scene.Frames(1);
+				}
+				scene.Frames(300);
+			}
+			Assert.Equal(TextManager.Translate("Advice FirstTurn Title"), Advice());
+
+			UICamera.Click(adviceCheckbox);
+			Assert.Null(Advice());
+			OrderOntoTheSea();
+			Assert.Null(Advice());
+
+			UICamera.Click(adviceCheckbox);
+			OrderOntoTheSea();
+			Assert.Equal(TextManager.Translate("Advice MoveFailed Title"), Advice());
 		}
 
 		[Fact]

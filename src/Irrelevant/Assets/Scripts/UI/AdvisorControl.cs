@@ -6,8 +6,8 @@ namespace Irrelevant.Assets.Scripts.UI
 {
     /// <summary>
     /// The advisor in the top-left HUD corner and his speech bubble. The advisor is there while
-    /// the HUD corner shows and no modal window dims the screen; the bubble shows one advice item
-    /// with the environment it was raised for.
+    /// the HUD corner shows, its advice checkbox is on and no modal window dims the screen; the
+    /// bubble shows one advice item with the environment it was raised for.
     /// </summary>
     internal static class AdvisorControl
     {
@@ -16,6 +16,7 @@ namespace Irrelevant.Assets.Scripts.UI
         private static GameObject speechPanel;
         private static UILabel speechTitle;
         private static UILabel speechText;
+        private static UIToggle adviceToggle;
 
         public static AdviceItem CurrentItem { get; private set; }
         public static TriggerEnvironment CurrentEnvironment { get; private set; }
@@ -23,13 +24,15 @@ namespace Irrelevant.Assets.Scripts.UI
 
         public static bool ControlVisible
         {
-            get { return advisorPanel != null && advisorPanel.activeInHierarchy && !ModalDimmer.Dimmed; }
+            get { return advisorPanel != null && advisorPanel.activeInHierarchy && adviceToggle.value && !ModalDimmer.Dimmed; }
         }
 
         public static void Start(GameObject panel, TweenPosition panelSlider)
         {
             advisorPanel = panel;
             slider = panelSlider;
+            adviceToggle = ObjectHelper.GetComponentInChild<UIToggle>(panel, "Checkbox Button Map");
+            adviceToggle.onChange.Add(new EventDelegate(AdviceToggleChanged));
             speechPanel = NGUITools.AddChild(panel);
             speechPanel.name = "Advisor Speech";
             speechTitle = NGUITools.AddChild<UILabel>(speechPanel);
@@ -55,6 +58,15 @@ namespace Irrelevant.Assets.Scripts.UI
             if (speechPanel != null)
                 NGUITools.SetActive(speechPanel, false);
             Advisor.SpeechWindowHidden();
+        }
+
+        /// <summary>
+        /// The advice checkbox switched off takes the bubble away.
+        /// </summary>
+        private static void AdviceToggleChanged()
+        {
+            if (!adviceToggle.value)
+                HideSpeechWindow();
         }
 
         /// <summary>
