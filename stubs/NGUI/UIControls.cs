@@ -209,23 +209,16 @@ public class UIPopupList : MonoBehaviour
 
 	[SerializeField] string mValue;
 
-	/// <summary>The chosen item.</summary>
+	/// <summary>The chosen item; with none chosen, the list shows its first item (choosing that runs onChange).</summary>
 	public string value
 	{
-		get { return mValue; }
+		get { return string.IsNullOrEmpty(mValue) && items.Count > 0 ? items[0] : mValue; }
 		set
 		{
 			if (value == mValue) return;
 			mValue = value;
 			EventDelegate.Execute(onChange);
 		}
-	}
-
-	/// <summary>With no value set, the first item is taken at start.</summary>
-	void Start()
-	{
-		if (string.IsNullOrEmpty(mValue) && items.Count > 0)
-			value = items[0];
 	}
 
 	public void AddItem(string text)

@@ -144,6 +144,27 @@ namespace Game.Tests.Ui
 			}
 		}
 
+		[Fact]
+		public void OpeningTheVideoSettingsOnADisplayModeNotOfferedChangesNoMode()
+		{
+			EngineLoop.SetDisplayModes(new[] { new Resolution { width = 1920, height = 1080 }, new Resolution { width = 1280, height = 720 } });
+			string kept = System.IO.Path.Combine(Application.persistentDataPath, "Screen.json");
+			try
+			{
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				OpenSettings(scene);
+				scene.Click("Tab Video");
+				scene.Frames(30);
+				Assert.Equal(new[] { 1280, 720 }, new[] { Screen.width, Screen.height });
+				Assert.False(System.IO.File.Exists(kept));
+			}
+			finally
+			{
+				EngineLoop.SetDisplayModes(null);
+				System.IO.File.Delete(kept);
+			}
+		}
+
 		static void OpenSettings(GameScene scene)
 		{
 			scene.Click("Image Button Options");
