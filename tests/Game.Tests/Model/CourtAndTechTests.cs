@@ -51,13 +51,13 @@ namespace Game.Tests.Model
 		}
 
 		[Fact]
-		public void TheDefaultSetHoldsAPortraitOfEachKindAndAgeThatACharactersMessageShows()
+		public void EachCharacterOfANewGameHasItsPortraitInTheDefaultSet()
 		{
-			using GameScene scene = NewWorld();
-			// The start catalogued the set's folders; the message panel asks for the portrait by index, age, set and kind.
-			foreach (PortraitType pt in new[] { PortraitType.LeaderMale, PortraitType.FemaleNoble, PortraitType.MaleCivilian, PortraitType.Hero })
-				foreach (Leader.Age age in Enum.GetValues(typeof(Leader.Age)))
-					Assert.Equal(Color.white, PortraitCache.GetPortrait(1, age, PortraitSet.Default, pt).GetPixel(0, 0));
+			using GameScene scene = GameScene.BeginCustomGame();
+			// A character's message shows the portrait of its index, age, set and kind; indices run from 1.
+			Assert.NotEmpty(CourtCharacter.All);
+			foreach (CourtCharacter cc in CourtCharacter.All)
+				Assert.Equal(Color.white, PortraitCache.GetPortrait(cc.PortraitIndex, Leader.GetPortraitAge(cc.AgeInYears), cc.PortraitSet, cc.PortraitType).GetPixel(0, 0));
 		}
 
 		[Fact]

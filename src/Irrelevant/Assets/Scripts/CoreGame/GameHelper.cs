@@ -55,7 +55,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 					if (gu == null) break;
 					string family, given;
 					CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
-					Leader.CreateLeader(gu, given, family, 0, false, false, Leader.NewLeaderAbilities.General);
+					Leader.CreateLeader(gu, given, family, 1, false, false, Leader.NewLeaderAbilities.General);
 					gu.HasLeader = true;
 				}
 			}

@@ -225,7 +225,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 {
                     CharacterHelper.GetUnusedRandomName(p, out family, out given, false);
                     p.Faction.CourtCharacters.Add(new Faction.FacCourtCharacter { FirstName = family, LastName = given, Role = CourtCharacter.CharacterRole.Courtier,
-                        AgeInYears = 30 + 5 * i, PortraitType = GraphicsHelpers.PortraitType.General, PortraitIndex = i });
+                        AgeInYears = 30 + 5 * i, PortraitType = GraphicsHelpers.PortraitType.General, PortraitIndex = i + 1 });
                 }
                 Scenario.CreateItemsForPlayer(p);
             }

@@ -850,7 +850,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                     Leader = new LeaderData {
                         FirstName = first,
                         LastName = node.GetAttributeValue("LeaderLastName"),
-                        PortraitIndex = int.Parse(node.GetAttributeValue("Portrait") ?? "0"),
+                        PortraitIndex = int.Parse(node.GetAttributeValue("Portrait") ?? "1"),
                         FactionLeader = bool.Parse(node.GetAttributeValue("FactionLeader") ?? "false"),
                         Heir = bool.Parse(node.GetAttributeValue("Heir") ?? "false"),
                     };
@@ -876,7 +876,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         {
             public string FirstName;
             public string LastName;
-            public int PortraitIndex;
+            public int PortraitIndex = 1;
             public bool FactionLeader;
             public bool Heir;
 

@@ -255,7 +255,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
         /// </summary>
         public static int GetNextFreePortraitIndex(PortraitSet set, PortraitType type)
         {
-            int idx = 0;
+            int idx = 1;
             while (true) {
                 int i = idx;
                 bool used = false;
