@@ -89,6 +89,33 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void AVassalWonInTheNegotiationCountsForItsOverlordsConquest()
+		{
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
+			scene.Click("Image Button Diplomacy");
+			scene.Frames(30);
+			scene.Click("Faction Row 0");
+			scene.Frames(30);
+			// a regular payment for their vassalage: they counter, we accept
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Regular Payment");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Become Vassal");
+			TypeAmount("B Negotiation Item", 20);
+			scene.Click("Image Button Propose");
+			scene.Click("Image Button Accept");
+			Assert.Same(GameController.CurrentPlayer, Player.Players.First(p => p.Faction.ID == "Zhao").Relations.GetOverlord());
+			scene.Frames(30);
+			scene.Click("Image Button Tick");
+			scene.Frames(90);
+			scene.Click("Image Button Tick");
+			scene.Frames(90);
+
+			scene.Click("Image Button Summary");
+			scene.Frames(30);
+			scene.Click("Tab Victory");
+			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
+		}
+
+		[Fact]
 		public void AWarDeclaredInTheNegotiationBegins()
 		{
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);

@@ -1134,10 +1134,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
         /// <returns></returns>
         public bool IsDirectOrIndirectVassalOf(Player testOverlord)
         {
-            // The Vassal bit in relations[x] means we are x's vassal, set on every overlord up the
+            // The Overlord bit in relations[x] means x is our overlord, set on every overlord up the
             // chain, so one bit test covers both direct and indirect vassalage.
             ushort rel = relations[testOverlord.Index];
-            if ((rel & (ushort)DipRelations.Vassal) != 0)
+            if ((rel & (ushort)DipRelations.Overlord) != 0)
                 return true;
             return false;
         }
