@@ -130,16 +130,11 @@ public class InputManager : MonoBehaviour {
 
 	/// <summary>
 	/// Hands a hot key to the modal handler on top, else to the consumers in order until one
-	/// takes it; a key that the modal handler turns down goes on while no modal window dims the
-	/// screen (an OK box closed with its tick leaves its handler). Returns whether it was taken.
+	/// takes it. Returns whether it was taken.
 	/// </summary>
 	public static bool SendHotKey(HotKey.HotKeyCommand command, bool down) {
-		if (modalKeyHandlers.Count > 0) {
-			if (modalKeyHandlers[modalKeyHandlers.Count - 1].OnKey(command, down))
-				return true;
-			if (Irrelevant.Assets.Scripts.UI.HUD.ModalDimmer.Dimmed)
-				return false;
-		}
+		if (modalKeyHandlers.Count > 0)
+			return modalKeyHandlers[modalKeyHandlers.Count - 1].OnKey(command, down);
 		if (InputBlocked)
 			return false;
 		foreach (var r in hotKeyConsumers.ToArray()) {

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
@@ -56,6 +58,38 @@ namespace Game.Tests.Ui
 			scene.Click("Image Button MainMenu");
 			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.FE_MainMenu);
 			Assert.Equal(before, System.IO.File.Exists(autosave) ? System.IO.File.ReadAllBytes(autosave) : null);
+		}
+
+		[Fact]
+		public void AnOkBoxClosedWithEscapeOrItsTickGivesTheKeysBack()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			scene.Key(KeyCode.F7);
+			scene.Frames(90);
+			UICamera.Click(Array.Find(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text == "Festival").gameObject);
+			scene.Click("Image Button IssueEdict");
+			scene.Frames(30);
+			// "Edict Issued" closed with Escape: the next Escape closes the Edicts screen, F6 opens Technology
+			scene.Key(KeyCode.Escape);
+			scene.Key(KeyCode.Escape);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+			scene.Key(KeyCode.Escape);
+			scene.Frames(90);
+
+			// "A leader cannot be disbanded" (Delete on the garrison) closed with the tick: F6 opens Technology
+			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+			FingerGestures.ReportTap(null, 0, Camera.main.WorldToScreenPoint(garrison.Avatar.GetBannerWorldPos()));
+			scene.Key(KeyCode.Delete);
+			scene.Frames(10);
+			Assert.Equal(TextManager.Translate("UI Cant Disband Leader"), GameObject.Find("Label Confirm").GetComponent<UILabel>().text);
+			scene.Click("Image Button PaperTick");
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
 		}
 
 		[Fact]

@@ -76,9 +76,8 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			if (!open)
 			{
 				OpenPanel(okPanel, translatedTitle, translatedMessage);
-				// Only the OK box pushes an Escape handler. CloseOkPanel pops it, but the button
-				// path through ClosePanel does not.
-				InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(CloseOkPanel));
+				// Only the OK box pushes an Escape handler, which ClosePanel pops.
+				InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(ClosePanel));
 			}
 		}
 		
@@ -148,6 +147,8 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 		{
 			if (open)
 			{
+				if (currentActivePanel == okPanel)
+					InputManager.PopModalKeyHandler();
 				InputManager.BlockAllInput(false);
 				ModalDimmer.UnDim();
 				NGUITools.SetActive(currentActivePanel, false);
@@ -339,23 +340,13 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			// Guarded so that the dimmer and a button both firing do not UnDim twice.
 			if (open)
 			{
+				if (currentActivePanel == okPanel)
+					InputManager.PopModalKeyHandler();
 				InputManager.BlockAllInput(false);
 				ModalDimmer.UnDim();
 				NGUITools.SetActive(currentActivePanel, false);
 				open = false;
 			}
-		}
-		
-		/// <summary>
-		/// Not guarded by open, and it also pops the modal key handler, which the other close paths
-		/// do not.
-		/// </summary>
-		static void CloseOkPanel()
-		{
-			InputManager.PopModalKeyHandler();
-			ModalDimmer.UnDim();
-			NGUITools.SetActive(currentActivePanel, false);
-			open = false;
 		}
 	}
 }
