@@ -163,24 +163,24 @@ static class Program
 				case "longpress":
 					target = arg == "" ? null : Find(arg);
 					Vector2 finger = Input.mousePosition;
+					// A finger on a UI-kit object is the kit's touch too: over the object, and a tap clicks it.
+					GameObject pointer = UICamera.hoveredObject;
+					bool onUI = target != null && target.transform.IsChildOf(uiRoot.transform);
+					if (onUI)
+						UICamera.hoveredObject = target;
 					if (parts[0] == "fingerdown")
 						FingerGestures.ReportFingerDown(target, fingerIndex, finger);
 					else if (parts[0] == "fingerup")
 						FingerGestures.ReportFingerUp(target, fingerIndex, finger, 0.1f);
 					else if (parts[0] == "tap")
 					{
-						// A finger on a UI-kit object is the kit's touch too: over the object, and a click on it.
-						GameObject pointer = UICamera.hoveredObject;
-						bool onUI = target != null && target.transform.IsChildOf(uiRoot.transform);
-						if (onUI)
-							UICamera.hoveredObject = target;
 						FingerGestures.ReportTap(target, fingerIndex, finger);
 						if (onUI)
 							UICamera.Click(target, fingerIndex);
-						UICamera.hoveredObject = pointer;
 					}
 					else
 						FingerGestures.ReportLongPress(target, fingerIndex, finger);
+					UICamera.hoveredObject = pointer;
 					Frames(1);
 					break;
 				case "print":

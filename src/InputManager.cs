@@ -175,12 +175,13 @@ public class InputManager : MonoBehaviour {
 	}
 
 	void FingerDown(int fingerIndex, Vector2 fingerPos) {
-		fingerStarts[fingerIndex] = fingerPos;
+		if (!UICamera.isOverUI)
+			fingerStarts[fingerIndex] = fingerPos;
 	}
 
 	/// <summary>
-	/// Once every finger that went down has lifted: one that moved drags the ground under it along,
-	/// two zoom the view by the change of their distance (apart: nearer).
+	/// Once every finger that went down off the UI kit's objects has lifted: one that moved drags
+	/// the ground under it along, two zoom the view by the change of their distance (apart: nearer).
 	/// </summary>
 	void FingerUp(int fingerIndex, Vector2 fingerPos, float timeHeldDown) {
 		if (!fingerStarts.ContainsKey(fingerIndex))

@@ -26,6 +26,14 @@ namespace Game.Tests.Gestures
 				FingerGestures.ReportFingerUp(null, 0, new Vector2(540f, 360f), 0.2f);
 				Assert.True(camera.position.x > before.x);
 				Assert.Equal(before.y, camera.position.y, 3);
+				// one that begins on a HUD button is the button's: the view stays
+				before = camera.position;
+				GameObject tech = GameObject.Find("Image Button Tech");
+				UICamera.hoveredObject = tech;
+				FingerGestures.ReportFingerDown(tech, 0, new Vector2(1200f, 70f));
+				FingerGestures.ReportFingerUp(tech, 0, new Vector2(1000f, 70f), 0.2f);
+				UICamera.hoveredObject = null;
+				Assert.Equal(before, camera.position);
 
 				// Two fingers twice as far apart halve the view's distance to the ground between them.
 				before = camera.position;
