@@ -286,8 +286,13 @@ static class Program
 			if (!string.IsNullOrEmpty(label.text) && label.alpha > 0f)
 				Console.WriteLine(label.gameObject.name + ": " + label.text);
 		}
-		Console.WriteLine("--- clickable ---");
 		List<GameObject> active = Active();
+		foreach (GameObject go in active.Where(o => o.GetComponent<UITexture>() != null && o.GetComponent<UITexture>().mainTexture != null))
+		{
+			Texture picture = go.GetComponent<UITexture>().mainTexture;
+			Console.WriteLine(go.name + ": picture " + picture.name + " " + picture.width + "x" + picture.height);
+		}
+		Console.WriteLine("--- clickable ---");
 		foreach (GameObject go in active.Where(o => (o.GetComponent<Collider>() != null && o.GetComponent<Collider>().enabled) || o.GetComponent<UIPopupList>() != null || o.GetComponent<UISlider>() != null))
 		{
 			List<GameObject> same = active.FindAll(o => o.name == go.name && ParentName(o) == ParentName(go));

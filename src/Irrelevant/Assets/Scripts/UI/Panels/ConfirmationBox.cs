@@ -76,8 +76,9 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			if (!open)
 			{
 				OpenPanel(okPanel, translatedTitle, translatedMessage);
-				// Only the OK box pushes an Escape handler, which ClosePanel pops.
-				InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(ClosePanel));
+				// Only the OK box pushes an Escape handler: CloseOkPanel pops it, and so does ClosePanel
+				// for the OK box.
+				InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(CloseOkPanel));
 			}
 		}
 		
@@ -347,6 +348,18 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 				NGUITools.SetActive(currentActivePanel, false);
 				open = false;
 			}
+		}
+		
+		/// <summary>
+		/// Not guarded by open: its handler is on the stack only while the OK box is.
+		/// </summary>
+		static void CloseOkPanel()
+		{
+			InputManager.PopModalKeyHandler();
+			InputManager.BlockAllInput(false);
+			ModalDimmer.UnDim();
+			NGUITools.SetActive(currentActivePanel, false);
+			open = false;
 		}
 	}
 }
