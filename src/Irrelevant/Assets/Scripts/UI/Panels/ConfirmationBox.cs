@@ -76,8 +76,7 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			if (!open)
 			{
 				OpenPanel(okPanel, translatedTitle, translatedMessage);
-				// Only the OK box pushes an Escape handler: CloseOkPanel pops it, and so does ClosePanel
-				// for the OK box.
+				// Only the OK box pushes an Escape handler; ClosePanel pops it however the box closes.
 				InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(CloseOkPanel));
 			}
 		}
@@ -142,19 +141,11 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 		}
 		
 		/// <summary>
-		/// Same steps as ClosePanel, and it closes whichever box is currently active.
+		/// Closes whichever box is currently active, as ClosePanel does.
 		/// </summary>
 		public static void CloseCancelBox()
 		{
-			if (open)
-			{
-				if (currentActivePanel == okPanel)
-					InputManager.PopModalKeyHandler();
-				InputManager.BlockAllInput(false);
-				ModalDimmer.UnDim();
-				NGUITools.SetActive(currentActivePanel, false);
-				open = false;
-			}
+			ClosePanel();
 		}
 		
 		public static void CloseTempMessageBox()
@@ -351,15 +342,11 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 		}
 		
 		/// <summary>
-		/// Not guarded by open: its handler is on the stack only while the OK box is.
+		/// Escape on the OK box: the same steps as its tick.
 		/// </summary>
 		static void CloseOkPanel()
 		{
-			InputManager.PopModalKeyHandler();
-			InputManager.BlockAllInput(false);
-			ModalDimmer.UnDim();
-			NGUITools.SetActive(currentActivePanel, false);
-			open = false;
+			ClosePanel();
 		}
 	}
 }
