@@ -1,4 +1,5 @@
 using System.Linq;
+using Game.Tests.Editors;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
@@ -113,15 +114,8 @@ namespace Game.Tests.Ui
 			GameObject adviceCheckbox = GameObject.Find("Panel_HudLeftCorner").transform.Find("Checkbox Button Map").gameObject;
 			void OrderOntoTheSea()
 			{
-				foreach (Vector3 world in new[] { garrison.Avatar.GetBannerWorldPos(), UnitStack.GetWorldPos(sea) })
-				{
-					EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(world));
-					scene.Frames(1);
-					EngineLoop.SetMouseButton(0, true);
-					scene.Frames(1);
-					EngineLoop.SetMouseButton(0, false);
-					scene.Frames(1);
-				}
+				EditorApp.ClickSquare(scene, garrison.LastMapPos);
+				EditorApp.ClickSquare(scene, sea);
 				scene.Frames(300);
 			}
 			Assert.Equal(TextManager.Translate("Advice FirstTurn Title"), Advice());
