@@ -209,11 +209,11 @@ public class InputManager : MonoBehaviour {
 		if (Input.touchCount > 0)
 			IsTouchControlled = true;
 
-		// Held keys (camera moves) repeat at their own rate, in frame time; keys typed into a GUI text field are its own.
+		// Held keys (camera moves) repeat at their own rate, in frame time; keys typed into a GUI text field, or held with Ctrl or Alt (Ctrl+S), are another's.
 		foreach (HotKey hk in HotKey.HotKeys) {
 			if (!hk.NotifyOnKeyDown)
 				continue;
-			if (hk.TestKeyDown() && !TextFieldHasKeys) {
+			if (hk.TestKeyDown() && !TextFieldHasKeys && !CtrlKeyPressed() && !Input.GetKey(KeyCode.LeftAlt) && !Input.GetKey(KeyCode.RightAlt)) {
 				float left;
 				if (repeatTimes.TryGetValue(hk, out left))
 					left -= Time.unscaledDeltaTime;

@@ -8,8 +8,8 @@ using Xunit;
 namespace Game.Tests.Ui
 {
 	/// <summary>
-	/// The debug console (backquote), the camera keys and the pause key in a game, played with the keys and the
-	/// mouse as the host plays them.
+	/// The debug console (backquote), the camera keys, a town row's view and the pause key in a game, played with the
+	/// keys and the mouse as the host plays them.
 	/// </summary>
 	[Collection("Game world")]
 	public class ConsoleAndCameraTests
@@ -109,6 +109,42 @@ namespace Game.Tests.Ui
 				before = camera.position;
 				scene.Key(KeyCode.X);
 				Assert.True(camera.position.y > before.y);
+			}
+		}
+
+		[Fact]
+		public void CtrlSOpensTheSaveDialogAndLeavesTheCamera()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				CloseMessages(scene);
+				Vector3 start = Camera.main.transform.position;
+
+				EngineLoop.SetKey(KeyCode.LeftControl, true);
+				scene.Key(KeyCode.S);
+				EngineLoop.SetKey(KeyCode.LeftControl, false);
+
+				Assert.Contains(GUI.drawn, c => c.kind == "TextField");
+				Assert.Equal(start, Camera.main.transform.position);
+			}
+		}
+
+		[Fact]
+		public void AClickOnATownsRowWithKeepHeightOffKeepsTheCamerasFacing()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				CloseMessages(scene);
+				PlayerSettings.Instance.KeepHeightOnZoon = false;
+				Transform camera = Camera.main.transform;
+				Quaternion facing = camera.rotation;
+				Vector3 start = camera.position;
+				scene.Key(KeyCode.LeftArrow);
+
+				UICamera.Click(GameObject.Find("Dummy_ListViewTemplateCities").transform.Find("ButtonBG").gameObject);
+				scene.Frames(60);
+				Assert.True(Quaternion.Angle(facing, camera.rotation) < 0.1f);
+				Assert.True((camera.position - start).magnitude < 0.1f);
 			}
 		}
 

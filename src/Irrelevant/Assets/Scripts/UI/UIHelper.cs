@@ -382,7 +382,7 @@ namespace Irrelevant.Assets.Scripts.UI
 			// distance.
 			if(!PlayerSettings.Instance.KeepHeightOnZoon)
 			{
-				Vector3 angles = CameraController.Instance.gameObject.transform.eulerAngles;
+				Vector3 angles = CameraController.Instance.gameObject.transform.forward;
 				CameraController.Instance.LookAt(pos, angles, defaultDistance, false);
 			}
 			else

@@ -606,7 +606,7 @@ static class CityCommon
 					oldHeight -= HeightMapManager.DefaultLandLevel;
 				CameraController.Instance.LookAtFromHeight(CurrentSettlement.WorldPos, Vector3.forward, oldHeight, true);
 			} else {
-				CameraController.Instance.LookAt(CurrentSettlement.WorldPos, CameraController.Instance.gameObject.transform.eulerAngles, 400.0f, false);
+				CameraController.Instance.LookAt(CurrentSettlement.WorldPos, CameraController.Instance.gameObject.transform.forward, 400.0f, false);
 			}
 		}
 	}
