@@ -57,6 +57,23 @@ namespace Game.Tests.Editors
 			Assert.False(ScenarioEditor.DataChanged);
 		}
 
+		static readonly SPos[] towns = { new SPos(20, 16), new SPos(14, 20) }, armies = { new SPos(21, 16), new SPos(15, 12) };
+
+		/// <summary>For each faction: its icon, then a town by a click in the towns tab and an army in the units tab.</summary>
+		static void PlaceATownAndAnArmyForEachFaction(GameScene scene)
+		{
+			for (int i = 0; i < 2; i++)
+			{
+				scene.Click("Dummy FactionSymbol_MP", i + 1);
+				scene.Click("Tab_Cities");
+				EditorApp.ClickSquare(scene, towns[i]);
+				scene.Click("Tab_Units");
+				EditorApp.ClickSquare(scene, armies[i]);
+				Assert.Equal(Player.Players[i], Settlement.GetSettlementAt(towns[i]).Owner);
+				Assert.Equal(Player.Players[i], UnitStack.GetStackAt(armies[i]).Player);
+			}
+		}
+
 		[Fact]
 		public void TownsAndArmiesPlacedByClicksAreSavedAndTheScenarioIsPlayed()
 		{
@@ -64,17 +81,7 @@ namespace Game.Tests.Editors
 			try
 			{
 				NewScenarioWithTwoFactions(scene);
-				SPos[] towns = { new SPos(20, 16), new SPos(14, 20) }, armies = { new SPos(21, 16), new SPos(15, 12) };
-				for (int i = 0; i < 2; i++)
-				{
-					scene.Click("Dummy FactionSymbol_MP", i + 1);
-					scene.Click("Tab_Cities");
-					EditorApp.ClickSquare(scene, towns[i]);
-					scene.Click("Tab_Units");
-					EditorApp.ClickSquare(scene, armies[i]);
-					Assert.Equal(Player.Players[i], Settlement.GetSettlementAt(towns[i]).Owner);
-					Assert.Equal(Player.Players[i], UnitStack.GetStackAt(armies[i]).Player);
-				}
+				PlaceATownAndAnArmyForEachFaction(scene);
 				SaveFromTheMenu(scene);
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
@@ -101,6 +108,34 @@ namespace Game.Tests.Editors
 			{
 				File.Delete(SavedPath);
 			}
+		}
+
+		[Fact]
+		public void ADeletedFactionLeavesWithItsIconTownAndArmy()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			NewScenarioWithTwoFactions(scene);
+			PlaceATownAndAnArmyForEachFaction(scene);
+			// a right click on the second faction's icon, and yes to the question
+			EngineLoop.SetMouseButton(1, true);
+			EngineLoop.SetMouseButton(1, false);
+			scene.Click("Dummy FactionSymbol_MP", 2);
+			scene.Frames(10);
+			scene.Click("Image Button PaperTick");
+			Assert.Equal(new[] { "Qin" }, Object.FindObjectsOfType(typeof(UITexture)).Cast<UITexture>()
+				.Where(t => t.name == "Texture_FactionSymbol" && t.mainTexture != null).Select(t => t.mainTexture.name));
+			Assert.Equal(new[] { towns[0] }, Settlement.Settlements.Select(s => s.Square));
+			Assert.Null(UnitStack.GetStackAt(armies[1]));
+
+			// the faction added again founds a town on the old square; Leave the editor, OK to leave unsaved
+			scene.Click("Image Button Add Player");
+			scene.Click("Tab_Cities");
+			EditorApp.ClickSquare(scene, towns[1]);
+			Assert.Equal(Player.Players[1], Settlement.GetSettlementAt(towns[1]).Owner);
+			EditorApp.ClickGUI(scene, 95, 82);
+			EditorApp.ClickGUI(scene, 710, 400);
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+			Assert.Equal(UIManager.Screen.FE_MainMenu, UIManager.CurrentScreen);
 		}
 
 		[Fact]

@@ -302,21 +302,28 @@ namespace Irrelevant.Assets.Scripts.UI
         }
 
         /// <summary>
-        /// Removes the faction, with its stacks, from the scenario.
+        /// Removes the faction, with its towns (destroyed as the game destroys one), its stacks and its icon, from the
+        /// scenario.
         /// </summary>
         public static void DeleteFaction(Faction faction)
         {
             Player player = Player.Players.Find(p => p.Faction == faction);
-            Scenario.Current.Factions.Remove(faction);
+            Scenario.Current.RemoveFaction(faction);
             if (player != null)
             {
+                foreach (Settlement set in Settlement.Settlements.FindAll(s => s.Owner == player))
+                    SettlementHelper.DestroySettlement(set);
                 foreach (UnitStack st in UnitStack.Stacks.FindAll(s => s.Player == player))
                     st.Destroy();
                 Player.Players.Remove(player);
             }
             SEFactionSelector.ClearModeIcons();
+            // the row is rebuilt from the players left, none of its icons selected
+            SEFactionSelector.Show(true);
             if (GameController.CurrentPlayer == player)
                 OnSelectedFactionChanged(Player.Players.Count > 0 ? Player.Players[0] : null);
+            else
+                SEFactionSelector.SelectPlayer(GameController.CurrentPlayer);
             NoteDataChanged();
         }
 
