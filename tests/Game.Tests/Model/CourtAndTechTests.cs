@@ -61,6 +61,31 @@ namespace Game.Tests.Model
 		}
 
 		[Fact]
+		public void AtTwiceTheResearchRateATechTakesHalfItsTurns()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Player player = GameController.CurrentPlayer;
+			// 200%, as the research spinner of the settings opened in a game sets it
+			GameData.Current.ResearchRate = 2f;
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			scene.Click("Tab Power");
+			scene.Frames(10);
+			UICamera.Click(GameObject.Find("Tech Card").transform.Find("Sprite (Background)").gameObject);
+			scene.Frames(10);
+			scene.Click("Image Button Select tech");
+			// Bronze Working takes 6 turns at 100%
+			Assert.Contains(UnityEngine.Object.FindObjectsOfType(typeof(UILabel)), x => x.name == "Label (Turns)" && ((UILabel)x).text == "3");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			scene.EndTurn();
+			scene.EndTurn();
+			Assert.False(player.TechManager.HasTechnology(Technology.GetItem("Bronze Working")));
+			scene.EndTurn();
+			Assert.True(player.TechManager.HasTechnology(Technology.GetItem("Bronze Working")));
+		}
+
+		[Fact]
 		public void ALeaderCannotHoldAnOfficeNorAChildNorAPrisoner()
 		{
 			using GameScene scene = NewWorld();

@@ -91,7 +91,8 @@ namespace Irrelevant.Assets.Scripts
 
         /// <summary>
         /// The tech's turns, shortened 10% per level of the player's boost to its branch and area
-        /// and lengthened 10% per level of reduction; never below one turn.
+        /// and lengthened 10% per level of reduction, then divided by the game's research rate
+        /// (200% halves them, 50% doubles them); never below one turn.
         /// </summary>
         public int GetCurrentTurnsNeeded(Technology t)
         {
@@ -100,7 +101,7 @@ namespace Irrelevant.Assets.Scripts
             CapabilityType areaBoost = Technology.GetCapabilityToBoostArea(t.Area);
             if (areaBoost != null)
                 boost += caps.Level(areaBoost) - caps.Level(Technology.GetCapabilityToReduceArea(t.Area));
-            return Math.Max(1, (int)Math.Ceiling(t.TurnsNeeded * (1 - 0.1f * boost)));
+            return Math.Max(1, (int)Math.Ceiling(t.TurnsNeeded * (1 - 0.1f * boost) / GameData.Current.ResearchRate));
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.IO;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.UI
@@ -63,10 +64,10 @@ namespace Irrelevant.Assets.Scripts.UI
             if (FileSelectionPanel.ForSave)
             {
                 saveName = GUI.TextField(new Rect(30, 400, 280, 20), saveName);
-                if (GUI.Button(new Rect(320, 400, 90, 20), "OK"))
+                if (GUI.Button(new Rect(320, 400, 90, 20), TextManager.Translate("UI GUIHelper OK")))
                     FileSelectionPanel.Select(saveName);
             }
-            if (GUI.Button(new Rect(320, 428, 90, 20), "Cancel"))
+            if (GUI.Button(new Rect(320, 428, 90, 20), TextManager.Translate("UI GUIHelper Cancel")))
                 FileSelectionPanel.Cancel();
         }
     }
