@@ -110,28 +110,44 @@ namespace Game.Tests.Editors
 			}
 		}
 
+		/// <summary>A right click on the faction's icon (the n-th of the row), and yes to the question.</summary>
+		static void DeleteTheFactionOfIcon(GameScene scene, int n)
+		{
+			EngineLoop.SetMouseButton(1, true);
+			EngineLoop.SetMouseButton(1, false);
+			scene.Click("Dummy FactionSymbol_MP", n);
+			scene.Frames(10);
+			scene.Click("Image Button PaperTick");
+		}
+
+		/// <summary>Add Player, and a town for the faction added by a click in the towns tab.</summary>
+		static void AddAFactionAndATownAt(GameScene scene, SPos square)
+		{
+			scene.Click("Image Button Add Player");
+			scene.Click("Tab_Cities");
+			EditorApp.ClickSquare(scene, square);
+			Assert.Equal(Player.Players[1], Settlement.GetSettlementAt(square).Owner);
+		}
+
 		[Fact]
 		public void ADeletedFactionLeavesWithItsIconTownAndArmy()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
 			NewScenarioWithTwoFactions(scene);
 			PlaceATownAndAnArmyForEachFaction(scene);
-			// a right click on the second faction's icon, and yes to the question
-			EngineLoop.SetMouseButton(1, true);
-			EngineLoop.SetMouseButton(1, false);
-			scene.Click("Dummy FactionSymbol_MP", 2);
-			scene.Frames(10);
-			scene.Click("Image Button PaperTick");
+			DeleteTheFactionOfIcon(scene, 2);
 			Assert.Equal(new[] { "Qin" }, Object.FindObjectsOfType(typeof(UITexture)).Cast<UITexture>()
 				.Where(t => t.name == "Texture_FactionSymbol" && t.mainTexture != null).Select(t => t.mainTexture.name));
 			Assert.Equal(new[] { towns[0] }, Settlement.Settlements.Select(s => s.Square));
 			Assert.Null(UnitStack.GetStackAt(armies[1]));
+			// the faction added again founds a town on the old square
+			AddAFactionAndATownAt(scene, towns[1]);
 
-			// the faction added again founds a town on the old square; Leave the editor, OK to leave unsaved
-			scene.Click("Image Button Add Player");
-			scene.Click("Tab_Cities");
-			EditorApp.ClickSquare(scene, towns[1]);
-			Assert.Equal(Player.Players[1], Settlement.GetSettlementAt(towns[1]).Owner);
+			// the first faction deleted, the one left ahead of it in the list: Qin added again founds a town on its old square
+			DeleteTheFactionOfIcon(scene, 1);
+			Assert.Equal(new[] { towns[1] }, Settlement.Settlements.Select(s => s.Square));
+			AddAFactionAndATownAt(scene, towns[0]);
+			// Leave the editor, OK to leave unsaved
 			EditorApp.ClickGUI(scene, 95, 82);
 			EditorApp.ClickGUI(scene, 710, 400);
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);

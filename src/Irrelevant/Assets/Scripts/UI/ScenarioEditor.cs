@@ -302,28 +302,28 @@ namespace Irrelevant.Assets.Scripts.UI
         }
 
         /// <summary>
-        /// Removes the faction, with its towns (destroyed as the game destroys one), its stacks and its icon, from the
-        /// scenario.
+        /// Removes the faction, with its towns, its stacks and its icon, from the scenario. A player's Index is its place
+        /// in Player.Players, so the players left are built again from the scenario, as opening it builds them, on a
+        /// world cleared as leaving the editor clears it; those that had an icon keep it.
         /// </summary>
         public static void DeleteFaction(Faction faction)
         {
-            Player player = Player.Players.Find(p => p.Faction == faction);
+            List<string> shown = Player.Players.FindAll(p => !p.Eliminated).ConvertAll(p => p.Faction.ID);
+            string currentID = GameController.CurrentPlayer != null ? GameController.CurrentPlayer.Faction.ID : null;
             Scenario.Current.RemoveFaction(faction);
-            if (player != null)
-            {
-                foreach (Settlement set in Settlement.Settlements.FindAll(s => s.Owner == player))
-                    SettlementHelper.DestroySettlement(set);
-                foreach (UnitStack st in UnitStack.Stacks.FindAll(s => s.Player == player))
-                    st.Destroy();
-                Player.Players.Remove(player);
-            }
+            StackUIManager.SelectStack(null);
+            GameController.ResetForEditor();
+            GameWorldController.ClearForNewGame();
+            Scenario.CreateAllFactions(Scenario.Current, false);
+            foreach (Player p in Player.Players.FindAll(x => shown.Contains(x.Faction.ID)))
+                p.SetActive();
+            GameWorldController.FogOfWarChanged();
+            UIHelper.ShowSpriteMarkersForResources();
             SEFactionSelector.ClearModeIcons();
-            // the row is rebuilt from the players left, none of its icons selected
+            // the row is rebuilt from the players, none of its icons selected
             SEFactionSelector.Show(true);
-            if (GameController.CurrentPlayer == player)
-                OnSelectedFactionChanged(Player.Players.Count > 0 ? Player.Players[0] : null);
-            else
-                SEFactionSelector.SelectPlayer(GameController.CurrentPlayer);
+            Player current = Player.Players.Find(p => p.Faction.ID == currentID && !p.Eliminated);
+            OnSelectedFactionChanged(current ?? Player.Players.Find(p => !p.Eliminated));
             NoteDataChanged();
         }
 
