@@ -171,6 +171,43 @@ namespace Game.Tests.Lobby
 		}
 
 		[Fact]
+		public void PicksThatCrossOnOneFactionLeaveStartWaitingAndAFactionAnotherHoldsIsRefused()
+		{
+			InSharedFolder(folder =>
+			{
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				HostCustomGame(scene, () => { });
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; click Image Button Join; frames 60");
+					// the host selects Zhao; Bob takes it before the host hears of it, so the two picks cross
+					scene.Frames(2);
+					scene.Click("Image Button Faction");
+					scene.Frames(90);
+					scene.Click("Sprite_TemplateBG", 3);
+					Assert.Equal("Kingdom of Zhao", Label("Label (SelectedFactionName)"));
+					bob.Do("click Image Button Faction; frames 90; click Image Button PlayGame; frames 30");
+					scene.Click("Image Button PlayGame");
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+					Assert.Contains(SteamAPI.UserName + ": Zhao", Label("Label (Players)"));
+					Assert.Contains("Bob: Zhao", Label("Label (Players)"));
+					// Start does nothing while both hold Zhao: the host stays in the lobby
+					scene.Click("Image Button Start");
+					Assert.Contains(SteamAPI.UserName + ": Zhao", bob.Do("frames 60"));
+					// Bob's screen offers Qin; the host takes it first, and Bob's pick of it is refused
+					bob.Do("click Image Button Faction; frames 90");
+					scene.Click("Image Button Faction");
+					scene.Frames(90);
+					scene.Click("Image Button PlayGame");
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+					string lobby = bob.Do("frames 30; click Image Button PlayGame; frames 30");
+					Assert.Contains(SteamAPI.UserName + ": Qin", lobby);
+					Assert.Contains("Bob: Zhao", lobby);
+				}
+			});
+		}
+
+		[Fact]
 		public void AfterBothRestartBobPicksHisSavedFactionAndBothResumeTheSavedGame()
 		{
 			InSharedFolder(folder =>

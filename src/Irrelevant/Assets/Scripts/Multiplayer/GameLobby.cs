@@ -204,11 +204,11 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
         }
 
         /// <summary>
-        /// Asks for a faction through the local player's member data.
+        /// Asks for a faction through the local player's member data, unless another member holds it.
         /// </summary>
         public static void RequestFactionID(string factionID)
         {
-            if (!InLobby)
+            if (!InLobby || JoinedPlayers.Exists(x => x.FactionID == factionID && !BackEndManager.IsLocalPlayer(x.ID)))
             {
                 return;
             }

@@ -157,12 +157,13 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         }
 
         /// <summary>
-        /// The host starts once everyone in the lobby has chosen a faction: each becomes a human
-        /// player of it; the setup (or the saved game) goes to the others and the host begins.
+        /// The host starts once everyone in the lobby has chosen a faction that no other member holds
+        /// (two picks can cross between machines): each becomes a human player of it; the setup (or
+        /// the saved game) goes to the others and the host begins.
         /// </summary>
         public static void HostStartGame()
         {
-            if (!IsHost || GameLobby.JoinedPlayers.Exists(p => p.FactionID == null))
+            if (!IsHost || GameLobby.JoinedPlayers.Exists(p => p.FactionID == null || GameLobby.JoinedPlayers.FindAll(q => q.FactionID == p.FactionID).Count > 1))
                 return;
             Sound2D.PlayUI("DefaultButton");
             GameController.MultiplayerType = GameController.GameType.LAN;
