@@ -99,16 +99,16 @@ static class Program
 							Press(key, shift);
 					}
 					break;
-				// The mouse: a screen point (origin top left, as 'print' shows the GUI) lies on no UI-kit object.
+				// The mouse: a screen point (origin top left, as 'print' shows the GUI) is over the UI-kit collider on top there (a modal window's dimmer covers the screen), else off the UI.
 				case "mouse":
 					EngineLoop.SetMousePosition(new Vector3(float.Parse(words[0]), Screen.height - float.Parse(words[1])));
-					UICamera.Hover(null);
+					UICamera.Hover(UICamera.Raycast((Vector2)Input.mousePosition));
 					break;
 				case "click":
 					if (words.Length == 2 && words.All(w => w.All(char.IsDigit)))
 					{
 						EngineLoop.SetMousePosition(new Vector3(float.Parse(words[0]), Screen.height - float.Parse(words[1])));
-						UICamera.Hover(null);
+						UICamera.Hover(UICamera.Raycast((Vector2)Input.mousePosition));
 						Press(KeyCode.Mouse0, false);
 					}
 					else if ((target = Find(arg)) != null)
@@ -163,11 +163,10 @@ static class Program
 				case "longpress":
 					target = arg == "" ? null : Find(arg);
 					Vector2 finger = Input.mousePosition;
-					// A finger on a UI-kit object is the kit's touch too: over the object, and a tap clicks it.
+					// A finger on a UI-kit object, or elsewhere where a UI-kit collider covers its point, is the kit's touch too: over what the kit's raycast hits, and a tap on the object clicks that.
 					GameObject pointer = UICamera.hoveredObject;
 					bool onUI = target != null && target.transform.IsChildOf(uiRoot.transform);
-					if (onUI)
-						UICamera.hoveredObject = target;
+					UICamera.hoveredObject = onUI ? UICamera.Raycast(target) : UICamera.Raycast(finger);
 					if (parts[0] == "fingerdown")
 						FingerGestures.ReportFingerDown(target, fingerIndex, finger);
 					else if (parts[0] == "fingerup")

@@ -1,6 +1,7 @@
 // Stand-in for the NGUI UI kit's event system: UICamera (the current touch and hovered object,
-// and the host calls that deliver a hover, press, click, double click or selection to an
-// object, as the kit does after its raycast), UIEventListener and EventDelegate. An event reaches
+// the raycast that finds which UI collider takes a point or an object's place, and the host calls
+// that deliver a hover, press, click, double click or selection to an object, as the kit does after
+// its raycast), UIEventListener and EventDelegate. An event reaches
 // the object's components through the engine's SendMessage (OnClick, OnHover, OnPress…), which is
 // also how UIEventListener's delegates and the controls' handlers run.
 using System.Collections.Generic;
@@ -52,6 +53,13 @@ public class UICamera : MonoBehaviour
 			currentCamera = null;
 	}
 
+	/// <summary>The hovered object is found anew each frame: once it is hidden or covered, the hover ends or moves to what covers it.</summary>
+	void Update()
+	{
+		if (hoveredObject != null)
+			Hover(hoveredObject);
+	}
+
 	/// <summary>Whether the kit's raycast could hit go: active, with its collider (if any) and button (if any) enabled.</summary>
 	static bool CanHit(GameObject go)
 	{
@@ -60,6 +68,46 @@ public class UICamera : MonoBehaviour
 		if (col != null && !col.enabled) return false;
 		UIButton button = go.GetComponent<UIButton>();
 		return button == null || button.isEnabled;
+	}
+
+	/// <summary>The depth of the panel that go is drawn in (its nearest panel's; 0 with none).</summary>
+	static int PanelDepth(GameObject go)
+	{
+		for (Transform t = go.transform; t != null; t = t.parent)
+			if (t.GetComponent<UIPanel>() != null)
+				return t.GetComponent<UIPanel>().depth;
+		return 0;
+	}
+
+	/// <summary>The object of the enabled UI collider that covers the world point and is drawn on top (highest panel depth, then widget depth), or null.</summary>
+	static GameObject TopAt(Vector3 point)
+	{
+		GameObject top = null;
+		foreach (Object o in Object.FindObjectsOfType(typeof(BoxCollider)))
+		{
+			BoxCollider box = (BoxCollider)o;
+			Vector3 p = box.transform.InverseTransformPoint(point) - box.center;
+			if (!box.enabled || !list.Exists(c => box.transform.IsChildOf(c.transform.root)) || Mathf.Abs(p.x) > box.size.x * 0.5f || Mathf.Abs(p.y) > box.size.y * 0.5f)
+				continue;
+			UIWidget w = box.GetComponent<UIWidget>(), topWidget = top == null ? null : top.GetComponent<UIWidget>();
+			if (top == null || (PanelDepth(box.gameObject), w == null ? 0 : w.depth).CompareTo((PanelDepth(top), topWidget == null ? 0 : topWidget.depth)) > 0)
+				top = box.gameObject;
+		}
+		return top;
+	}
+
+	/// <summary>What the raycast hits at a screen point (pixels from the bottom left): the top UI collider there, or null for none (the point is off the UI).</summary>
+	public static GameObject Raycast(Vector2 screenPos)
+	{
+		return list.Count == 0 ? null : TopAt(list[0].transform.TransformPoint(new Vector3(screenPos.x - Screen.width * 0.5f, screenPos.y - Screen.height * 0.5f, 0f)));
+	}
+
+	/// <summary>What the raycast hits where go lies: a collider of a higher panel depth that covers it, else go; null if go can't be hit.</summary>
+	public static GameObject Raycast(GameObject go)
+	{
+		if (!CanHit(go)) return null;
+		GameObject top = TopAt(go.transform.position);
+		return top != null && PanelDepth(top) > PanelDepth(go) ? top : go;
 	}
 
 	static void Notify(GameObject go, string message, object arg)
@@ -76,10 +124,10 @@ public class UICamera : MonoBehaviour
 			currentCamera = list[0].GetComponent<Camera>();
 	}
 
-	/// <summary>Host call: the pointer moved onto go (null: onto nothing). The object it left gets OnHover(false) and OnTooltip(false); go gets OnHover(true) and OnTooltip(true).</summary>
+	/// <summary>Host call: the pointer moved onto go (null: onto nothing), or onto what covers it. The object it left gets OnHover(false) and OnTooltip(false); the new one gets OnHover(true) and OnTooltip(true).</summary>
 	public static void Hover(GameObject go)
 	{
-		if (go != null && !CanHit(go)) go = null;
+		go = Raycast(go);
 		if (go == hoveredObject) return;
 		GameObject old = hoveredObject;
 		hoveredObject = go;
@@ -89,18 +137,18 @@ public class UICamera : MonoBehaviour
 		Notify(go, "OnTooltip", true);
 	}
 
-	/// <summary>Host call: a button or finger went down (pressed) or up over go; sends OnPress.</summary>
+	/// <summary>Host call: a button or finger went down (pressed) or up over go; sends OnPress to it, or to what covers it.</summary>
 	public static void Press(GameObject go, bool pressed, int touchId = -1)
 	{
-		if (!CanHit(go)) return;
+		if ((go = Raycast(go)) == null) return;
 		Begin(touchId);
 		Notify(go, "OnPress", pressed);
 	}
 
-	/// <summary>Host call: a click on go, after holding it heldFor seconds: OnPress(true), the selection moves to go, OnPress(false), OnClick.</summary>
+	/// <summary>Host call: a click on go (or on what covers it), after holding it heldFor seconds: OnPress(true), the selection moves to it, OnPress(false), OnClick.</summary>
 	public static void Click(GameObject go, int touchId = -1, float heldFor = 0f)
 	{
-		if (!CanHit(go)) return;
+		if ((go = Raycast(go)) == null) return;
 		Begin(touchId);
 		currentTouch.clickTime = heldFor;
 		Notify(go, "OnPress", true);
@@ -110,10 +158,10 @@ public class UICamera : MonoBehaviour
 		Notify(go, "OnClick", null);
 	}
 
-	/// <summary>Host call: a second click on go soon after a first; sends OnDoubleClick (the host sends the clicks themselves).</summary>
+	/// <summary>Host call: a second click on go (or on what covers it) soon after a first; sends OnDoubleClick (the host sends the clicks themselves).</summary>
 	public static void DoubleClick(GameObject go, int touchId = -1)
 	{
-		if (!CanHit(go)) return;
+		if ((go = Raycast(go)) == null) return;
 		Begin(touchId);
 		Notify(go, "OnDoubleClick", null);
 	}

@@ -62,6 +62,7 @@ namespace Game.Tests.Battle
 			UnitStack bandits = UnitStack.Stacks.Single(x => x.Player.Faction.IsBandit);
 			ClickAt(bandits.WorldPos, 1);
 			scene.Click("Image Button PaperTick"); // war on the bandits
+			scene.Frames(20); // the box's dimmer fades out
 			Assert.Equal(UnitStack.StackOrder.Attack, attacker.Order);
 			return bandits;
 		}

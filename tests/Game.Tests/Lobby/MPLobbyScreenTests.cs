@@ -194,10 +194,12 @@ namespace Game.Tests.Lobby
 				}
 				// Alice, told that Bob has left, saves and quits to the main menu, then hosts the save
 				scene.Click("Image Button PaperTick");
+				scene.Frames(20); // the message's dimmer fades out
 				scene.Click("Image Button Pause");
 				scene.Click("Image Button Save");
 				string file = FileSelectionPanel.DefaultName + ".oesave";
 				EditorApp.ClickGUI(scene, 365, 410);
+				scene.Frames(20); // the pause menu's dimmer fades out
 				scene.Click("Image Button Pause");
 				scene.Click("Image Button Quit");
 				scene.Click("Image Button PaperTick");

@@ -318,6 +318,7 @@ namespace Game.Tests.Settlements
 			Assert.Equal(turn + 1, GameController.CurrentTurn);
 			for (int i = 0; i < 10 && GameObject.Find("Image Button PaperTick") != null; i++)
 				scene.Click("Image Button PaperTick");
+			scene.Frames(20); // the last paper's dimmer fades out
 		}
 
 		static void EndTurnsUntil(GameScene scene, Func<bool> done)
@@ -390,7 +391,7 @@ namespace Game.Tests.Settlements
 			scene.Click("Image Button IssueEdict");
 			scene.Frames(10);
 			scene.Click("Image Button PaperTick");
-			scene.Frames(10);
+			scene.Frames(20); // the box's dimmer fades out
 		}
 
 		/// <summary>The amount beside a finance row's label.</summary>

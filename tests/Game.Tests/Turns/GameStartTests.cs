@@ -67,6 +67,7 @@ namespace Game.Tests.Turns
 				Assert.Null(GameObject.Find("Image Button Royal Court"));
 				Assert.Equal(TextManager.Translate("Script Welcome Text"), Label("Label Notification"));
 				scene.Click("Image Button PaperTick");
+				scene.Frames(20); // the message's dimmer fades out
 				scene.Click("Image Button Edicts");
 				scene.Frames(60);
 				Assert.DoesNotContain(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>(), l => l.text == "Chancellery");

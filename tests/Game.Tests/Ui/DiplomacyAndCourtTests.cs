@@ -50,11 +50,11 @@ namespace Game.Tests.Ui
 			Player me = GameController.CurrentPlayer;
 			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
 			scene.Click("Image Button Diplomacy");
-			scene.Frames(30);
+			scene.Frames(60);
 			// Zhao alone: the bandits and the peasant rebels, known as well, take no part in diplomacy
 			Assert.Null(GameObject.Find("Faction Row 1"));
 			scene.Click("Faction Row 0");
-			scene.Frames(30);
+			scene.Frames(60);
 
 			int mine = me.Money, theirs = zhao.Money;
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
@@ -93,9 +93,9 @@ namespace Game.Tests.Ui
 		{
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
 			scene.Click("Image Button Diplomacy");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Faction Row 0");
-			scene.Frames(30);
+			scene.Frames(60);
 			// a regular payment for their vassalage: they counter, we accept
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Regular Payment");
 			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Become Vassal");
@@ -110,7 +110,7 @@ namespace Game.Tests.Ui
 			scene.Frames(90);
 
 			scene.Click("Image Button Summary");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Tab Victory");
 			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
 		}
@@ -122,9 +122,9 @@ namespace Game.Tests.Ui
 			Player me = GameController.CurrentPlayer;
 			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
 			scene.Click("Image Button Diplomacy");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Faction Row 0");
-			scene.Frames(30);
+			scene.Frames(60);
 
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Declare War");
 			scene.Click("Image Button Propose");
@@ -151,13 +151,13 @@ namespace Game.Tests.Ui
 			using GameScene scene = GameScene.BeginCustomGame();
 			Player me = GameController.CurrentPlayer;
 			scene.Click("Image Button Edicts");
-			scene.Frames(30);
+			scene.Frames(60);
 			Click(scene, "Available Scroll Panel", "Chancellery");
 			scene.Click("Image Button IssueEdict");
 			scene.Click("Image Button Tick");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Image Button Royal Court");
-			scene.Frames(30);
+			scene.Frames(60);
 			OfficeInstance chancellor = me.Offices.Single();
 			Assert.Null(chancellor.OfficeHolder);
 
@@ -183,7 +183,7 @@ namespace Game.Tests.Ui
 			for (int i = 0; i < 5 && GameObject.Find("Image Button PaperTick") != null; i++)
 				scene.Click("Image Button PaperTick");
 			scene.Click("Image Button Edicts");
-			scene.Frames(30);
+			scene.Frames(60);
 			Click(scene, "Available Scroll Panel", "Treasury");
 			scene.Click("Image Button IssueEdict");
 			scene.Frames(30);
@@ -207,26 +207,27 @@ namespace Game.Tests.Ui
 		{
 			using GameScene scene = GameScene.BeginCustomGame();
 			scene.Click("Image Button Edicts");
-			scene.Frames(30);
+			scene.Frames(60);
 			Click(scene, "Available Scroll Panel", "Festival");
 			scene.Click("Image Button IssueEdict");
 			scene.Frames(30);
 			scene.Click("Image Button PaperTick"); // it takes effect next turn
+			scene.Frames(20); // the box's dimmer fades out
 			scene.Click("Image Button Tick");
 			scene.Frames(60);
 			scene.EndTurn();
 			scene.EndTurn();
 			scene.Click("Image Button Stats");
-			scene.Frames(30);
+			scene.Frames(60);
 			string chart = GameObject.Find("Label (Chart)").GetComponent<UILabel>().text;
 			string settlements = TextManager.Translate("UI Stat Settlements");
 			Assert.Contains(GameController.CurrentPlayer.Faction.FullName + "  " + settlements + " 1 1 1 ", chart);
 			Assert.DoesNotContain("Bandits", chart);
 			scene.Click("Image Button Tick");
-			scene.Frames(30);
+			scene.Frames(60);
 
 			scene.Click("Image Button Summary");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Tab Victory");
 			Assert.Equal("1st", GameObject.Find("Label (Victory Conquest Rank)").GetComponent<UILabel>().text);
 			// one victory at a time: Culture after Conquest turns Conquest off and shows its own text

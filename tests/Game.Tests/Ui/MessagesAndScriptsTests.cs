@@ -52,6 +52,7 @@ namespace Game.Tests.Ui
 			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + me.Capital.Name));
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
 			ClickPaperTick("Panel_CenterNotificationEvent");
+			scene.Frames(20); // the message's dimmer fades out
 			scene.EndTurn();
 			NextToTheEncounter(scene);
 
@@ -88,7 +89,7 @@ namespace Game.Tests.Ui
 			ClickPaperTick("Panel_CenterNotificationEvent");
 			Assert.True(CommandManager.ProcessCommand("RandomEvent Plague " + town));
 			ClickPaperTick("Panel_CenterNotificationEvent");
-			scene.Frames(5);
+			scene.Frames(20);
 			Assert.Null(GameObject.Find("Label NotificationHeader(Location)"));
 
 			UILabel[] rows = Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Where(x => x.name == "Label (Message Name)").ToArray();

@@ -52,9 +52,9 @@ namespace Game.Tests.Ui
 					Assert.Equal(QualityManager.QualityLevel.Fast, QualityManager.CurrentLevel);
 
 					scene.Click("Image Button Single Player");
-					scene.Frames(30);
+					scene.Frames(60);
 					scene.Click("Image Button3");
-					scene.Frames(30);
+					scene.Frames(60);
 					scene.Click("Image Button PlayGame");
 					scene.Frames(60);
 					scene.Click("Image Button PlayGame");
@@ -168,9 +168,9 @@ namespace Game.Tests.Ui
 		static void OpenSettings(GameScene scene)
 		{
 			scene.Click("Image Button Options");
-			scene.Frames(30);
+			scene.Frames(60);
 			scene.Click("Image Button1");
-			scene.Frames(30);
+			scene.Frames(60);
 		}
 
 		static string Label(string name)

@@ -3,6 +3,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.HelpAndAdvice;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
@@ -103,6 +104,43 @@ namespace Game.Tests.Ui
 			scene.Frames(30);
 			Assert.Equal("Hide the advice", GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>().text);
 			UICamera.Hover(null);
+		}
+
+		[Fact]
+		public void AMessagesDimmerTakesTheTownRowsClicksUntilItsTickThenTheTownOpens()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + GameController.CurrentPlayer.Capital.Name));
+			GameObject row = GameObject.Find("Dummy_ListViewTemplateCities").transform.Find("ButtonBG").gameObject;
+			void OpenFromTheRow()
+			{
+				UICamera.Click(row);
+				UICamera.DoubleClick(row);
+				scene.Frames(60);
+			}
+			OpenFromTheRow();
+			Assert.Equal(UIManager.Screen.Game, UIManager.NextScreen);
+			scene.Click("Image Button PaperTick");
+			scene.Frames(20);
+			OpenFromTheRow();
+			Assert.Equal(UIManager.Screen.Settlement, UIManager.NextScreen);
+		}
+
+		[Fact]
+		public void ATooltipGoesWhenItsButtonIsHiddenWithItsScreen()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			scene.Key(KeyCode.F7);
+			scene.Frames(90);
+			UICamera.Hover(GameObject.Find("Image Button Tick"));
+			scene.Frames(30);
+			UILabel tip = GameObject.Find("Simple Tooltip").transform.Find("Body").GetComponent<UILabel>();
+			string text = tip.text;
+			Assert.True(tip.alpha > 0f);
+			scene.Click("Image Button Tick");
+			scene.Frames(90);
+			// gone, though the map's own tooltip may show under the pointer now
+			Assert.False(tip.gameObject.activeInHierarchy && tip.alpha > 0f && tip.text == text);
 		}
 	}
 
