@@ -118,6 +118,7 @@ namespace Game.Tests.Editors
 			scene.Click("Dummy FactionSymbol_MP", n);
 			scene.Frames(10);
 			scene.Click("Image Button PaperTick");
+			scene.Frames(20);
 		}
 
 		/// <summary>Add Player, and a town for the faction added by a click in the towns tab.</summary>
