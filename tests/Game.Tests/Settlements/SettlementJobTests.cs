@@ -55,6 +55,13 @@ namespace Game.Tests.Settlements
 				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
+				// The advanced details, opened before any were attached, list the chosen kind's description.
+				scene.Click("Recruitable Type Card 1");
+				scene.Frames(30);
+				scene.Click("Image Button AdvancedDetails");
+				scene.Frames(30);
+				Assert.Contains(UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>(),
+					l => l.gameObject.activeInHierarchy && l.transform.parent.name == "Unit Details Panel" && l.text.EndsWith(UnitType.GetFromID("Archers").Description));
 				scene.RecruitTwoKinds();
 				// The recruits stand together in one stack of the town's owner.
 				var recruited = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).ToList();

@@ -61,9 +61,13 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
                 panel.transform.localPosition = pos;
         }
 
+        /// <summary>
+        /// Recruitment sizes the panel for a pool before it first attaches it; Attach then takes the height.
+        /// </summary>
         public static void SetHeight(int height)
         {
-            label.height = height;
+            if (label != null)
+                label.height = height;
         }
 
         public static bool IsAttachedTo(GameObject parent)
