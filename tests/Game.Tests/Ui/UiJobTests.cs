@@ -107,10 +107,11 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
-		public void AMessagesDimmerTakesTheTownRowsClicksUntilItsTickThenTheTownOpens()
+		public void AClickOnAMessagesDimmerClosesItWithoutOpeningTheTown()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();
 			Assert.True(CommandManager.ProcessCommand("RandomEvent Flood " + GameController.CurrentPlayer.Capital.Name));
+			Assert.NotNull(GameObject.Find("Panel_CenterNotificationEvent"));
 			GameObject row = GameObject.Find("Dummy_ListViewTemplateCities").transform.Find("ButtonBG").gameObject;
 			void OpenFromTheRow()
 			{
@@ -120,8 +121,7 @@ namespace Game.Tests.Ui
 			}
 			OpenFromTheRow();
 			Assert.Equal(UIManager.Screen.Game, UIManager.NextScreen);
-			scene.Click("Image Button PaperTick");
-			scene.Frames(20);
+			Assert.Null(GameObject.Find("Panel_CenterNotificationEvent"));
 			OpenFromTheRow();
 			Assert.Equal(UIManager.Screen.Settlement, UIManager.NextScreen);
 		}

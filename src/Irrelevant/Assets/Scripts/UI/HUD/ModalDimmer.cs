@@ -129,6 +129,15 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             }
         }
 
+        /// <summary>
+        /// A click on the dimmer force-closes the modal windows through their close actions; while
+        /// it fades out after the last one closed, the stack is empty and nothing happens.
+        /// </summary>
+        static void DimmerForceClose(GameObject go)
+        {
+            ForceCloseAllModalWindows();
+        }
+
         private void Start()
         {
         }
@@ -161,6 +170,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             go.AddComponent<ModalDimmer>();
 
             dimCollider = dimmer.gameObject.AddComponent<BoxCollider>();
+            UIEventListener.Get(dimmer.gameObject).onClick += DimmerForceClose;
 
             initialized = true;
         }
