@@ -79,15 +79,23 @@ public class UICamera : MonoBehaviour
 		return 0;
 	}
 
-	/// <summary>The object of the enabled UI collider that covers the world point and is drawn on top (highest panel depth, then widget depth), or null.</summary>
-	static GameObject TopAt(Vector3 point)
+	/// <summary>The world width and height of a box collider.</summary>
+	static Vector2 Extent(BoxCollider box)
+	{
+		Vector3 size = Vector3.Scale(box.size, box.transform.lossyScale);
+		return new Vector2(Mathf.Abs(size.x), Mathf.Abs(size.y));
+	}
+
+	/// <summary>The object of the enabled UI collider, at least least wide and high, that covers the world point and is drawn on top (highest panel depth, then widget depth), or null.</summary>
+	static GameObject TopAt(Vector3 point, Vector2 least = default)
 	{
 		GameObject top = null;
 		foreach (Object o in Object.FindObjectsOfType(typeof(BoxCollider)))
 		{
 			BoxCollider box = (BoxCollider)o;
 			Vector3 p = box.transform.InverseTransformPoint(point) - box.center;
-			if (!box.enabled || !list.Exists(c => box.transform.IsChildOf(c.transform.root)) || Mathf.Abs(p.x) > box.size.x * 0.5f || Mathf.Abs(p.y) > box.size.y * 0.5f)
+			if (!box.enabled || !list.Exists(c => box.transform.IsChildOf(c.transform.root)) || Mathf.Abs(p.x) > box.size.x * 0.5f || Mathf.Abs(p.y) > box.size.y * 0.5f
+				|| Extent(box).x < least.x || Extent(box).y < least.y)
 				continue;
 			UIWidget w = box.GetComponent<UIWidget>(), topWidget = top == null ? null : top.GetComponent<UIWidget>();
 			if (top == null || (PanelDepth(box.gameObject), w == null ? 0 : w.depth).CompareTo((PanelDepth(top), topWidget == null ? 0 : topWidget.depth)) > 0)
@@ -102,11 +110,12 @@ public class UICamera : MonoBehaviour
 		return list.Count == 0 ? null : TopAt(list[0].transform.TransformPoint(new Vector3(screenPos.x - Screen.width * 0.5f, screenPos.y - Screen.height * 0.5f, 0f)));
 	}
 
-	/// <summary>What the raycast hits where go lies: a collider of a higher panel depth that covers it, else go; null if go can't be hit.</summary>
+	/// <summary>What the raycast hits where go lies: a collider of a higher panel depth, no smaller than go's own, that covers its place (so no window's button covers the dimmer under it), else go; null if go can't be hit.</summary>
 	public static GameObject Raycast(GameObject go)
 	{
 		if (!CanHit(go)) return null;
-		GameObject top = TopAt(go.transform.position);
+		BoxCollider own = go.GetComponent<BoxCollider>();
+		GameObject top = TopAt(go.transform.position, own == null ? Vector2.zero : Extent(own));
 		return top != null && PanelDepth(top) > PanelDepth(go) ? top : go;
 	}
 
