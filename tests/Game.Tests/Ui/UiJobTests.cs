@@ -94,6 +94,23 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void TheGrandCampaignsWelcomeClosedWithItsTickGivesTheKeysBack()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button1");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(200);
+			Assert.Equal(TextManager.Translate("Script Welcome Title"), GameObject.Find("Label NotificationHeader").GetComponent<UILabel>().text);
+			scene.Click("Image Button PaperTick");
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+		}
+
+		[Fact]
 		public void TheMinimapAndAdviceCheckboxesShowTheirTooltips()
 		{
 			using GameScene scene = GameScene.Start();

@@ -226,19 +226,21 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         private static void ShowMessage(EventMessage mes)
         {
+            autoShown.Add(mes);
             SelectMessage(mes);
             mes.Display();
         }
 
         /// <summary>
-        /// Shows the first auto-show message not yet shown this turn; returns whether one was.
+        /// Shows the first auto-show message not yet shown this turn, unless a modal window (such
+        /// as the message shown at the turn's start) is open: its close asks again. Returns whether
+        /// one was shown.
         /// </summary>
         public static bool ShowNextAutoShowMessage()
         {
             EventMessage mes = messages.Find(m => m.AutoShow && !autoShown.Contains(m));
-            if (mes == null)
+            if (mes == null || ModalDimmer.Dimmed)
                 return false;
-            autoShown.Add(mes);
             ShowMessage(mes);
             return true;
         }
