@@ -108,8 +108,14 @@ static class Program
 					if (words.Length == 2 && words.All(w => w.All(char.IsDigit)))
 					{
 						EngineLoop.SetMousePosition(new Vector3(float.Parse(words[0]), Screen.height - float.Parse(words[1])));
-						UICamera.Hover(UICamera.Raycast((Vector2)Input.mousePosition));
-						Press(KeyCode.Mouse0, false);
+						UICamera.Hover(target = UICamera.Raycast((Vector2)Input.mousePosition));
+						EngineLoop.SetKey(KeyCode.Mouse0, true);
+						Frames(1);
+						EngineLoop.SetKey(KeyCode.Mouse0, false);
+						// at the release the UI kit clicks its collider on top there, as its raycast finds it
+						if (target != null)
+							UICamera.Click(target);
+						Frames(1);
 					}
 					else if ((target = Find(arg)) != null)
 					{
