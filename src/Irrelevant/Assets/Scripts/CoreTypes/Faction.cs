@@ -355,10 +355,12 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
 
         public void AddSettlement(SPos pos, Settlement set)
         {
-            Settlements.RemoveAll(x => x.Hex == pos);
-            FacSettlement fs = new FacSettlement { Hex = pos };
+            FacSettlement fs = Settlements.Find(x => x.Hex == pos);
+            if (fs == null) {
+                fs = new FacSettlement { Hex = pos };
+                Settlements.Add(fs);
+            }
             fs.UpdateFromGame(set);
-            Settlements.Add(fs);
         }
 
         public void AddUnit(SPos pos, GameUnit gu)

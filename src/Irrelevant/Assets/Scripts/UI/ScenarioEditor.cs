@@ -277,6 +277,8 @@ namespace Irrelevant.Assets.Scripts.UI
         public static void OnSelectedFactionChanged(Player p)
         {
             GameController.SetUIPlayer(p);
+            // the HUD shows the selected faction's money and symbol: with none (the last one deleted), it goes
+            CreateHUD.ShowUI(p != null);
             SEFactionSelector.SelectPlayer(p);
             if (openDialog == Dialog.Diplomacy)
                 SEDiplomacyPanel.Open(p);
@@ -310,11 +312,14 @@ namespace Irrelevant.Assets.Scripts.UI
         {
             List<string> shown = Player.Players.FindAll(p => !p.Eliminated).ConvertAll(p => p.Faction.ID);
             string currentID = GameController.CurrentPlayer != null ? GameController.CurrentPlayer.Faction.ID : null;
+            // the towns placed later keep on counting from it, so that none takes a default name a town has had
+            int settlementsCreated = Settlement.totalSettlementsCreated;
             Scenario.Current.RemoveFaction(faction);
             StackUIManager.SelectStack(null);
             GameController.ResetForEditor();
             GameWorldController.ClearForNewGame();
             Scenario.CreateAllFactions(Scenario.Current, false);
+            Settlement.totalSettlementsCreated = settlementsCreated;
             foreach (Player p in Player.Players.FindAll(x => shown.Contains(x.Faction.ID)))
                 p.SetActive();
             GameWorldController.FogOfWarChanged();

@@ -109,7 +109,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		private static List<int> settlementCounts;
 
-		private static int totalSettlementsCreated = 0;
+		internal static int totalSettlementsCreated = 0;
 
 		public string Name
 		{

@@ -283,6 +283,7 @@ static class CityCommon
 				Orders.OrderRenameCity(CurrentSettlement, newName);
 			} else {
 				CurrentSettlement.Name = newName;
+				Scenario.Current.AddSettlement(CurrentSettlement.Owner, CurrentSettlement.Square, CurrentSettlement);
 				ScenarioEditor.NoteDataChanged();
 			}
 			ListDisplay.UpdateSettlement(CurrentSettlement);
