@@ -15,6 +15,7 @@ static class Program
 	static int Main(string[] args)
 	{
 		EngineLoop.SetDataPath(Path.Combine(AppContext.BaseDirectory, "Assets"));
+		Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Environment.CurrentDirectory); // the player's documents folder, where the game keeps My Games/: the run folder
 		EngineLoop.StartScreen(1280, 720);
 		Time.captureFramerate = 60;
 
@@ -72,6 +73,7 @@ static class Program
 					Steamworks.SteamAPI.SharedFolder = Path.GetFullPath("Steam");
 					Steamworks.SteamAPI.UserName = arg;
 					Environment.CurrentDirectory = Directory.CreateDirectory(arg).FullName;
+					Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Environment.CurrentDirectory);
 					break;
 				case "modes":
 					EngineLoop.SetDisplayModes(words.Select(w => w.Split('x')).Select(m => new Resolution { width = int.Parse(m[0]), height = int.Parse(m[1]), refreshRate = 60 }).ToArray());
