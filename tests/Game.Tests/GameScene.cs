@@ -89,7 +89,12 @@ namespace Game.Tests
 		{
 			Found found;
 
-			public override void Before(MethodInfo methodUnderTest) { found = new Found(); }
+			public override void Before(MethodInfo methodUnderTest)
+			{
+				// as the host, the run folder is the player's documents folder (where My Games/ is), before the game's statics read it
+				Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Environment.CurrentDirectory);
+				found = new Found();
+			}
 			public override void After(MethodInfo methodUnderTest) { found.Restore(); }
 		}
 

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
@@ -103,6 +104,35 @@ namespace Game.Tests.Editors
 				if (Directory.Exists(SteamUGC.ContentFolder))
 					Directory.Delete(SteamUGC.ContentFolder, true);
 				SteamUGC.ContentFolder = items;
+			}
+		}
+
+		[Fact]
+		public void AnImageImportedAsANewMapGivesAMapOfItsSizeWithTheTerrainsOfItsColours()
+		{
+			using GameScene scene = OpenFromTheOptions();
+			string path = Path.Combine(PathConfigManager.DefaultScenarioFolder, "imported.png");
+			try
+			{
+				// an image 4 wide and 12 high, a column in each colour of the import's plains, hills and river
+				Color32[] colours = { new Color32(0x8E, 0xDE, 0x8E, 255), new Color32(0xCC, 0xDE, 0x8B, 255), new Color32(0xB4, 0xA7, 0x5C, 255), new Color32(0x5C, 0xCF, 0xB2, 255) };
+				Texture2D image = new Texture2D(4, 12);
+				for (int x = 0; x < 4; x++)
+					for (int y = 0; y < 12; y++)
+						image.SetPixel(x, y, colours[x]);
+				File.WriteAllBytes(path, image.EncodeToPNG());
+
+				// File Actions: New Map, Import from image, the image's row among the user's files
+				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 90 + 12);
+				EditorApp.ClickGUI(scene, 190 + 5 + 80, 10 + 90 + 12);
+				int row = FileSelectionPanel.Sections[0].FileNames.IndexOf("imported.png");
+				EditorApp.ClickGUI(scene, 100, 40 + 22 * (row + 1) + 10);
+				Assert.Equal((4, 12), (SMap.Current.Width, SMap.Current.Height));
+				Assert.Equal(new[] { "Fertile Plain", "Dry Plain", "Steep Hills", "Unnavigable River" }, new[] { 0, 1, 2, 3 }.Select(x => SMap.Current.GetTerrain(new SPos(x, 6)).ID));
+			}
+			finally
+			{
+				File.Delete(path);
 			}
 		}
 

@@ -156,6 +156,40 @@ namespace Game.Tests.Editors
 		}
 
 		[Fact]
+		public void ATownRenamedInItsScreenKeepsItsNameAfterADeletionAndInTheSavedFile()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				NewScenarioWithTwoFactions(scene);
+				PlaceATownAndAnArmyForEachFaction(scene);
+				// a tap on the first town opens its screen: its name field emptied, a name typed and Enter, then back to the editor
+				EditorApp.ClickSquare(scene, towns[0]);
+				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				scene.Click("Label SettlementName");
+				foreach (char c in Settlement.GetSettlementAt(towns[0]).Name)
+					scene.Key(KeyCode.Backspace);
+				foreach (char c in "xianyang")
+					scene.Key((KeyCode)c);
+				scene.Key(KeyCode.Return);
+				scene.Click("Image Button Tick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+
+				// the other faction deleted: the town is built again from the scenario
+				DeleteTheFactionOfIcon(scene, 2);
+				Assert.Equal("xianyang", Settlement.GetSettlementAt(towns[0]).Name);
+				SaveFromTheMenu(scene);
+				Assert.Contains("Name=\"xianyang\"", File.ReadAllText(SavedPath));
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		[Fact]
 		public void RelationsSetInTheDiplomacyDialogAreSavedAndLoadBack()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
