@@ -37,14 +37,14 @@ static class ExecutionPhaseHUD {
 
 	public static void ShowLetterBox(bool show) {
 		letterboxShown = show;
-		letterboxStart = Time.realtimeSinceStartup;
+		letterboxStart = Time.time;
 	}
 
 	/// <summary>
 	/// True once the bars have finished closing in.
 	/// </summary>
 	public static bool LetterboxFinished {
-		get { return letterboxShown && Time.realtimeSinceStartup - letterboxStart >= LetterboxTime; }
+		get { return letterboxShown && Time.time - letterboxStart >= LetterboxTime; }
 	}
 
 	/// <summary>

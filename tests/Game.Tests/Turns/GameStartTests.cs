@@ -137,6 +137,25 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		/// <summary>The letterbox closes in over half a second of the game's frames, however fast they come, and then the orders run.</summary>
+		[Fact]
+		public void AfterEndTurnTheOrdersRunOnceTheLetterboxHasClosedInItsHalfSecondOfFrames()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				scene.Click("Image Button EndTurn");
+				scene.Frames(5);
+				for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+				{
+					scene.Click("Image Button PaperTick");
+					scene.Frames(5);
+				}
+				Assert.Equal(GameController.GamePhase.WaitForOtherPlayers, GameController.CurrentPhase);
+				scene.Frames(90);
+				Assert.Equal(GameController.GamePhase.OrderExecution, GameController.CurrentPhase);
+			}
+		}
+
 		[Fact]
 		public void TestFactionsOfIDsThatNoFactionHasBeginNoGame()
 		{
