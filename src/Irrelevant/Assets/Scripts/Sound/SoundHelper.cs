@@ -15,14 +15,16 @@ namespace Irrelevant.Assets.Scripts.Sound
             DynamicSoundSource.Active.Clear();
         }
 
-        /// <summary>Loudness falls off linearly with distance from the camera, to nothing at MaxAudibleDistance.</summary>
+        /// <summary>Loudness falls off linearly with distance from the camera, to nothing at MaxAudibleDistance, times the master and effects volumes.</summary>
         public static void UpdateDynamicSounds()
         {
             Transform cam = CameraController.Instance != null ? CameraController.CameraTransform : null;
+            PlayerSettings settings = PlayerSettings.Instance;
+            float volume = settings == null ? 1f : settings.MasterVolume * settings.SFXVolume;
             foreach (DynamicSoundSource s in DynamicSoundSource.Active)
             {
                 float dist = cam == null ? 0f : (s.Pos - cam.position).magnitude;
-                s.Volume = SoundManager.Muted ? 0f : Mathf.Clamp01(1f - dist / DynamicSoundSource.MaxAudibleDistance);
+                s.Volume = SoundManager.Muted ? 0f : Mathf.Clamp01(1f - dist / DynamicSoundSource.MaxAudibleDistance) * volume;
             }
         }
 

@@ -18,6 +18,9 @@ namespace Irrelevant.Assets.Scripts.Terrain.MapGeneration
 
         public static GeneratedMapData GenerateMap(int width, int height, MapGenerationData.ClimateSet climateSet, MapGenerationData.MapType mapType, int seed, bool fastCoast)
         {
+            // A seed of 0 means no seed was chosen, so one is drawn from the game's random source.
+            if (seed == 0)
+                seed = (int) CoreGame.GameController.GameRandom.Next();
             Random rand = new Random(seed);
             float[,] heights = Noise(width, height, rand);
             float[,] woods = Noise(width, height, rand);
