@@ -81,6 +81,35 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void AClickOnAnEncounterMarkerOnAHillOrdersTheArmyThereAndTheEncounterComesOnArrival()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+			// a hill far up the view (its centre in the top tenth of the screen), where a hex's height moves it most on the screen
+			SPos hill = Enumerable.Range(0, SMap.CurWidth * SMap.CurHeight).Select(i => new SPos(i % SMap.CurWidth, i / SMap.CurWidth))
+				.Where(p => SMap.Current.GetBaseTerrain(p).ID == "Gentle Hills" && !Settlement.Map[p]).Where(p =>
+				{
+					Vector3 seen = Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(p));
+					return seen.x > 0 && seen.x < Screen.width && seen.y > 0.9f * Screen.height && seen.y < Screen.height;
+				}).OrderBy(p => p.Distance(garrison.LastMapPos)).First();
+			Assert.True(CommandManager.ProcessCommand("AddEncounter Ruins " + hill.X + " " + hill.Y));
+			scene.EndTurn(); // the turn's start shows the markers of the encounters
+
+			// the marker stands where the player sees it: a click there orders the army to its hex
+			EditorApp.ClickSquare(scene, garrison.LastMapPos);
+			Vector3 centre = SMap.SquareCenterToWorld(hill);
+			GameObject icon = Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Select(t => t.gameObject)
+				.Single(go => go.name == "SpriteMarker Marker_Ruins" && go.transform.position.x == centre.x && go.transform.position.z == centre.z);
+			Vector3 marker = Camera.main.WorldToScreenPoint(icon.transform.position);
+			EditorApp.ClickGUI(scene, marker.x, Screen.height - marker.y);
+			Assert.Equal(hill, garrison.DestinationSquare);
+			for (int turn = 0; turn < 5 && !UnitStack.OfPlayer(GameController.CurrentPlayer).Any(st => st.LastMapPos == hill); turn++)
+				scene.EndTurn();
+			NextToTheEncounter(scene);
+			Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));
+		}
+
+		[Fact]
 		public void ClosedMessagesAreListedAndADoubleClickOnARowShowsItsMessageAgain()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();

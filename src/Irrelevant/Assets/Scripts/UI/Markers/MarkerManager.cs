@@ -135,7 +135,10 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
         {
             SpriteMarker m = new SpriteMarker { hex = hex, tag = tag, spriteName = spriteName, color = color, renderQueue = renderQueue };
             m.gameObject = new GameObject("SpriteMarker " + spriteName);
-            m.gameObject.transform.position = SMap.SquareCenterToWorld(hex);
+            // on the hex as drawn, as the map's hex picking (SMap.GetRayIntersection) finds it
+            Vector3 pos = SMap.SquareCenterToWorld(hex);
+            pos.y = HeightMapManager.GetApparentLimitedHeightAtPoint(pos.x, pos.z);
+            m.gameObject.transform.position = pos;
             m.gameObject.AddComponent<BoxCollider>();
             markers.Add(m);
             return m;
