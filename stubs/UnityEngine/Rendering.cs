@@ -96,7 +96,7 @@ namespace UnityEngine
 			};
 		}
 
-		static Plane Through(Vector3 a, Vector3 b, Vector3 c) { return new Plane(Vector3.Cross(b - a, c - a), a); }
+		static Plane Through(Vector3 a, Vector3 b, Vector3 c) { return new Plane(Vector3.Cross(c - a, b - a), a); }
 
 		/// <summary>True unless the box lies wholly behind one of the planes.</summary>
 		public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
