@@ -8,6 +8,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
@@ -21,7 +22,8 @@ namespace Game.Tests.Battle
 	/// click on them orders the attack (after the declaration of war), and the end of the turn moves
 	/// the army out of town into a battle that is fought to a result, reported in the next turn.
 	/// A human's battle is fought in full; one of a faction handed to the computer with the
-	/// console's AIControl, out of any human's sight, is a quick battle.
+	/// console's AIControl, out of any human's sight, is a quick battle. The sounds of a battle in
+	/// view are as loud as the master and effects volumes of the settings make them.
 	/// </summary>
 	[Collection("Game world")]
 	public class OrdersAndBattleTests : IDisposable
@@ -140,6 +142,36 @@ namespace Game.Tests.Battle
 				scene.Frames(1);
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Contains(player.Messages, m => m is BattleReportMessage);
+		}
+
+		[Fact]
+		public void TheMasterAndEffectsVolumesSetInTheGameReachTheBattlesSounds()
+		{
+			try
+			{
+				OrderAttackOnBandits(SelectGarrison());
+				scene.Key(KeyCode.Escape); // the pause menu, its Settings, which open on the Audio tab
+				scene.Frames(30);
+				scene.Click("Image Button Settings");
+				scene.Frames(30);
+				GameObject.Find("Slider MasterVolume").GetComponent<UISlider>().value = 0.5f;
+				GameObject.Find("Slider SFX Volume").GetComponent<UISlider>().value = 0.4f;
+				scene.Key(KeyCode.Escape);
+				scene.Frames(30);
+				for (int i = 0; i < 20; i++)
+					scene.Key(KeyCode.PageUp); // the view nears the ground before the town, where the army will fight
+
+				EndTurnUntil(() => DynamicSoundSource.Active.Exists(s => s.Volume > 0)); // the army's march, as loud as the camera hears it
+				DynamicSoundSource sound = DynamicSoundSource.Active.First(s => s.Volume > 0);
+				float byDistance = 1f - (sound.Pos - Camera.main.transform.position).magnitude / DynamicSoundSource.MaxAudibleDistance;
+				Assert.Equal(0.5f * 0.4f, sound.Volume / byDistance, 2);
+			}
+			finally
+			{
+				PlayerPrefs.DeleteKey("SoundMasterVolume");
+				PlayerPrefs.DeleteKey("SoundFXVolume");
+				PlayerPrefs.Save();
+			}
 		}
 	}
 }
