@@ -120,6 +120,42 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void AMineCardShowsItsCostAndTheMineIsRefusedWithoutTheMoneyAndBuiltWithIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				// A market and two units leave less than a mine's 60: the card's Build takes no click.
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Market");
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				scene.RecruitTwoKinds();
+				scene.Click("Button Exit");
+				scene.Frames(30);
+				Action build = () =>
+				{
+					scene.Click("Image Button Buildings");
+					scene.Frames(30);
+					scene.Click("Improvement Card");
+					scene.Frames(10);
+					Assert.Equal(new[] { "Mine", "60", "3", "1" }, new[] { "Label Building Type", "Label Cost", "Label Turns", "Label Upkeep" }.Select(x => Label(x).text));
+					scene.Click("Image Button BuildBuilding");
+					scene.Click("Image Button Tick");
+					scene.Frames(60);
+				};
+				build();
+				Assert.Empty(town.ExternalBuildQueue.Items);
+				EndTurnsUntil(scene, () => town.Owner.Money >= 60);
+				OpenTown(scene);
+				build();
+				Assert.Single(town.ExternalBuildQueue.Items);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Mine"));
+			}
+		}
+
+		[Fact]
 		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
