@@ -183,6 +183,33 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void AfterMasonryARoadIsQueuedFromTheTownAndBuilt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				scene.Key(KeyCode.F6);
+				scene.Frames(90);
+				scene.Click("Tab Craft");
+				scene.Frames(10);
+				UICamera.Click(TechCard("Masonry"));
+				scene.Frames(10);
+				scene.Click("Image Button Select tech");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => Has(player, "Masonry"));
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Roads");
+				scene.Frames(10);
+				scene.Click("Improvement Card");
+				SPos road = Assert.Single(town.RoadImprovementQueue.Items).Pos;
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => town.RoadImprovements.Contains(road));
+			}
+		}
+
+		[Fact]
 		public void AFinishedTechIsShownInAMessageNamingIt()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
