@@ -171,6 +171,41 @@ namespace Game.Tests.Lobby
 		}
 
 		[Fact]
+		public void AJoinerPlaysAtTheHostsResearchRateAndCulturalVictorySetting()
+		{
+			InSharedFolder(folder =>
+			{
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					// Bob hosts at 200% research with cultural victory off; this player keeps the defaults (100%, on)
+					string faster = string.Concat(Enumerable.Repeat("click Spinner Research/Sprite (Increase); frames 2; ", 10));
+					bob.Do("user Bob; " + FrontEnd + "; click Image Button Options; frames 60; click Image Button1; frames 60; click Tab Game; frames 10; " + faster
+						+ "click Toggle Cultural Victory; click Image Button Back; frames 60; click Image Button Muliplayer; frames 60; click Image Button Host; frames 90; "
+						+ "click Image Button3; frames 90; click Image Button PlayGame; frames 90; click Image Button PlayGame; frames 90");
+					scene.Click("Image Button Muliplayer");
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+					scene.Click("Button Game");
+					scene.Click("Image Button Join");
+					scene.Frames(60);
+					scene.Click("Image Button Faction");
+					scene.Frames(90);
+					scene.Click("Image Button PlayGame");
+					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+					bob.Do("frames 30; click Image Button Start");
+					for (int i = 0; i < 40 && UIManager.CurrentScreen != UIManager.Screen.Game; i++)
+					{
+						bob.Do("frames 30");
+						scene.Frames(30);
+					}
+					Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+					Assert.Equal(2f, GameData.Current.ResearchRate);
+					Assert.False(GameData.Current.CanWinByCulturalVictory);
+				}
+			});
+		}
+
+		[Fact]
 		public void PicksThatCrossOnOneFactionLeaveStartWaitingAndAFactionAnotherHoldsIsRefused()
 		{
 			InSharedFolder(folder =>

@@ -222,6 +222,16 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
         private static void Begin(GameSetupData gsd)
         {
             gsd.SetupGame();
+            // Every machine plays at the host's research rate and cultural victory setting, which the lobby holds,
+            // as far as a scenario leaves them to the settings (GameData.SetCurrentFromScenario).
+            ILobbyInterface lobbies = BackEndManager.GetLobbyInterface();
+            CoreTypes.Scenario scen = GameData.Current.IsCustomGame ? null : CoreTypes.Scenario.Current;
+            float rate;
+            if ((scen == null || scen.ResearchRate == 1f) && float.TryParse(lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "ResearchRate"), NumberStyles.Float, CultureInfo.InvariantCulture, out rate))
+                GameData.Current.ResearchRate = rate;
+            bool cultural;
+            if (bool.TryParse(lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "CulturalVictory"), out cultural))
+                GameData.Current.CanWinByCulturalVictory = cultural && (scen == null || scen.CanWinByCulturalVictory);
             // Setting up a game resets it to single player.
             GameController.MultiplayerType = GameController.GameType.LAN;
             NetworkGameHelper.InitForGame();
