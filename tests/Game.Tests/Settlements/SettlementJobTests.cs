@@ -188,15 +188,7 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Player player = GameController.CurrentPlayer;
-				scene.Key(KeyCode.F6);
-				scene.Frames(90);
-				scene.Click("Tab Craft");
-				scene.Frames(10);
-				UICamera.Click(TechCard("Masonry"));
-				scene.Frames(10);
-				scene.Click("Image Button Select tech");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
+				ChooseTech(scene, "Tab Craft", "Masonry");
 				EndTurnsUntil(scene, () => Has(player, "Masonry"));
 				Settlement town = OpenTown(scene);
 				scene.Click("Image Button Roads");
@@ -215,15 +207,7 @@ namespace Game.Tests.Settlements
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Player player = GameController.CurrentPlayer;
-				scene.Key(KeyCode.F6);
-				scene.Frames(90);
-				scene.Click("Tab Thought");
-				scene.Frames(10);
-				UICamera.Click(TechCard("Writing"));
-				scene.Frames(10);
-				scene.Click("Image Button Select tech");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
+				ChooseTech(scene, "Tab Thought", "Writing");
 				for (int turn = 0; turn < 8 && !Has(player, "Writing"); turn++)
 					scene.EndTurn();
 				Assert.Equal("Writing", Label("Label NotificationHeader").text);
@@ -439,6 +423,20 @@ namespace Game.Tests.Settlements
 		static UILabel[] Labels(string name)
 		{
 			return UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Where(x => x.name == name && x.gameObject.activeInHierarchy).ToArray();
+		}
+
+		/// <summary>On the tech screen (F6): the tech picked on its tab and chosen for research, and the screen closed with its tick.</summary>
+		static void ChooseTech(GameScene scene, string tab, string tech)
+		{
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			scene.Click(tab);
+			scene.Frames(10);
+			UICamera.Click(TechCard(tech));
+			scene.Frames(10);
+			scene.Click("Image Button Select tech");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
 		}
 
 		static GameObject TechCard(string tech)
