@@ -120,6 +120,42 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void AMineCardShowsItsCostAndTheMineIsRefusedWithoutTheMoneyAndBuiltWithIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				// A market and two units leave less than a mine's 60: the card's Build takes no click.
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				scene.Click("Building Market");
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				scene.RecruitTwoKinds();
+				scene.Click("Button Exit");
+				scene.Frames(30);
+				Action build = () =>
+				{
+					scene.Click("Image Button Buildings");
+					scene.Frames(30);
+					scene.Click("Improvement Card");
+					scene.Frames(10);
+					Assert.Equal(new[] { "Mine", "60", "3", "1" }, new[] { "Label Building Type", "Label Cost", "Label Turns", "Label Upkeep" }.Select(x => Label(x).text));
+					scene.Click("Image Button BuildBuilding");
+					scene.Click("Image Button Tick");
+					scene.Frames(60);
+				};
+				build();
+				Assert.Empty(town.ExternalBuildQueue.Items);
+				EndTurnsUntil(scene, () => town.Owner.Money >= 60);
+				OpenTown(scene);
+				build();
+				Assert.Single(town.ExternalBuildQueue.Items);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Mine"));
+			}
+		}
+
+		[Fact]
 		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
@@ -147,20 +183,31 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void AfterMasonryARoadIsQueuedFromTheTownAndBuilt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				ChooseTech(scene, "Tab Craft", "Masonry");
+				EndTurnsUntil(scene, () => Has(player, "Masonry"));
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Roads");
+				scene.Frames(10);
+				scene.Click("Improvement Card");
+				SPos road = Assert.Single(town.RoadImprovementQueue.Items).Pos;
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => town.RoadImprovements.Contains(road));
+			}
+		}
+
+		[Fact]
 		public void AFinishedTechIsShownInAMessageNamingIt()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
 				Player player = GameController.CurrentPlayer;
-				scene.Key(KeyCode.F6);
-				scene.Frames(90);
-				scene.Click("Tab Thought");
-				scene.Frames(10);
-				UICamera.Click(TechCard("Writing"));
-				scene.Frames(10);
-				scene.Click("Image Button Select tech");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
+				ChooseTech(scene, "Tab Thought", "Writing");
 				for (int turn = 0; turn < 8 && !Has(player, "Writing"); turn++)
 					scene.EndTurn();
 				Assert.Equal("Writing", Label("Label NotificationHeader").text);
@@ -376,6 +423,20 @@ namespace Game.Tests.Settlements
 		static UILabel[] Labels(string name)
 		{
 			return UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Where(x => x.name == name && x.gameObject.activeInHierarchy).ToArray();
+		}
+
+		/// <summary>On the tech screen (F6): the tech picked on its tab and chosen for research, and the screen closed with its tick.</summary>
+		static void ChooseTech(GameScene scene, string tab, string tech)
+		{
+			scene.Key(KeyCode.F6);
+			scene.Frames(90);
+			scene.Click(tab);
+			scene.Frames(10);
+			UICamera.Click(TechCard(tech));
+			scene.Frames(10);
+			scene.Click("Image Button Select tech");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
 		}
 
 		static GameObject TechCard(string tech)
