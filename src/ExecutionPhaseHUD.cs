@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.BattleHUD;
 using UnityEngine;
 
@@ -29,6 +31,15 @@ static class ExecutionPhaseHUD {
 		UIVisible = true;
 		letterboxShown = false;
 		battles.Clear();
+		// UIManager (50) passes MaxSpeed (Space) on only while the orders run: each press turns full speed on or off.
+		InputManager.RegisterForHotKeyEvents(new UIHelper.HotKeyAdaptor(OnKey), 40);
+	}
+
+	static bool OnKey(HotKey.HotKeyCommand command, bool down) {
+		if (command != HotKey.HotKeyCommand.MaxSpeed)
+			return false;
+		GameController.SetSpeed(GameController.GameSpeed < 1.0f ? 1.0f : 0.0f);
+		return true;
 	}
 
 	public static void ShowUI(bool show) {

@@ -143,16 +143,38 @@ namespace Game.Tests.Turns
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
-				scene.Click("Image Button EndTurn");
-				scene.Frames(5);
-				for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
-				{
-					scene.Click("Image Button PaperTick");
-					scene.Frames(5);
-				}
+				ClickEndTurn(scene);
 				Assert.Equal(GameController.GamePhase.WaitForOtherPlayers, GameController.CurrentPhase);
 				scene.Frames(90);
 				Assert.Equal(GameController.GamePhase.OrderExecution, GameController.CurrentPhase);
+			}
+		}
+
+		/// <summary>Space while the orders run (the MaxSpeed hot key) turns full speed on: they end in about a tenth of their 1,700-odd frames.</summary>
+		[Fact]
+		public void SpaceWhileTheOrdersRunTurnsFullSpeedOn()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				ClickEndTurn(scene);
+				scene.Frames(90);
+				scene.Key(KeyCode.Space);
+				int frames = 0;
+				for (; frames < 2000 && GameController.CurrentPhase == GameController.GamePhase.OrderExecution; frames++)
+					scene.Frames(1);
+				Assert.InRange(frames, 1, 400);
+			}
+		}
+
+		/// <summary>End Turn, and yes to the questions asked first (no research set…).</summary>
+		static void ClickEndTurn(GameScene scene)
+		{
+			scene.Click("Image Button EndTurn");
+			scene.Frames(5);
+			for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+			{
+				scene.Click("Image Button PaperTick");
+				scene.Frames(5);
 			}
 		}
 
