@@ -269,6 +269,46 @@ namespace Game.Tests.Lobby
 		}
 
 		[Fact]
+		public void BobWhoBeginsTheNextTurnFirstIsCheckedAgainstTheHostsNextTurn()
+		{
+			InSharedFolder(folder =>
+			{
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				HostCustomGame(scene, () => { });
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
+						+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
+					scene.Frames(2);
+					scene.Click("Image Button Start");
+					PlayUntilTheTurnBegins(scene, bob);
+					// Bob chooses Bronze Working and ends his turn; the host ends its turn last and pauses (P) at once
+					bob.Do("click Image Button Tech; frames 90; click Tab Power; frames 10; click Tech Card/Sprite (Background)#1; frames 10; "
+						+ "click Image Button Select tech; frames 10; click Image Button Tick; frames 60; click Image Button EndTurn; frames 6; click Image Button PaperTick; frames 60");
+					UICamera.Click(GameObject.Find("Image Button EndTurn"));
+					scene.Frames(6);
+					scene.Click("Image Button PaperTick");
+					for (int i = 0; i < 120 && GameController.CurrentPhase != GameController.GamePhase.WaitForOtherPlayers; i++)
+						scene.Frames(1);
+					scene.Key(KeyCode.P);
+					// Bob runs his turn and begins the next while the host has not run it yet
+					bob.Do("frames 300");
+					scene.Frames(30);
+					scene.Key(KeyCode.P);
+					string screen = "";
+					for (int i = 0; i < 40 && !(GameController.CurrentTurn == 2 && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && screen.Contains("Label TurnNumber: 2")); i++)
+					{
+						screen = bob.Do("frames 30");
+						scene.Frames(30);
+					}
+					Assert.Contains("Label TurnNumber: 2", screen);
+					Assert.DoesNotContain("differed", screen);
+					Assert.False(NetworkGameHelper.DesyncDetected);
+				}
+			});
+		}
+
+		[Fact]
 		public void AGameGoneBeforeTheJoinIsToldAndTheListStays()
 		{
 			InSharedFolder(folder =>

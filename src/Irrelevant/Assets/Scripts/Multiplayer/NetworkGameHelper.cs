@@ -230,6 +230,8 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         static bool[] ordersReceived;
         static List<Orders>[] playerOrders;
         static readonly List<int> playersToResync = new List<int>();
+        /// <summary>Players whose ReadyToSync came while the host had ended its turn but not yet run it</summary>
+        static readonly List<int> readyBeforeHostRanTurn = new List<int>();
 
         static bool ordersReceivedFromHost;
 
@@ -404,9 +406,10 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         #region Orders
         public static void ClearOrdersReceived() {
             for (int i = 0; i < ordersReceived.Length; i++) {
-                ordersReceived[i] = RemotePlayers[i].QuitOrDropped; //For players that have dropped, obviously we no longer need to wait, so we can mark it as an executable turn
+                ordersReceived[i] = RemotePlayers[i].QuitOrDropped || readyBeforeHostRanTurn.Contains(i); //For players that have dropped, obviously we no longer need to wait, so we can mark it as an executable turn
                 playerOrders[i] = null;
             }
+            readyBeforeHostRanTurn.Clear();
             ordersReceivedFromHost = false;
             hostReady = false;
         }
@@ -557,6 +560,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
             P2PManager.InitForGame(P2PManager.CurrentGameID, RemotePlayers.ConvertAll(x => x.ServiceID));
             ordersReceived = new bool[RemotePlayers.Count];
             playerOrders = new List<Orders>[RemotePlayers.Count];
+            readyBeforeHostRanTurn.Clear();
             if (!IsHost) {
                 HostContactDetails.SendMessage(MsgType.PlayerJoinedGame);
             }
@@ -722,6 +726,13 @@ namespace Irrelevant.Assets.Scripts.Multiplayer {
         #endregion
         #region Sync Check
         static void HostReceivesReadyToSync(int senderIdx) {
+            // hostReady also stands from the host's end of turn until it runs the turn, and a quick
+            // player can begin the next turn by then: it is counted once the host runs the turn,
+            // so that the host's game is checked at the host's own turn start, not before it.
+            if (hostReady && GameController.CurrentPhase != GameController.GamePhase.MPSync) {
+                readyBeforeHostRanTurn.Add(senderIdx);
+                return;
+            }
             ordersReceived[senderIdx] = true;
             if (hostReady &&
                 !WaitingForOrders()) {
