@@ -1939,9 +1939,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
             var fac = set.Facilities.Find(x => x.Type.Has(navalRecruitmentPool.Capability));
             if (fac != null)
             {
-                // The naval facility is taken to sit outside the town, in an external building.
-                // Its square is where new ships appear.
-                return fac.ExtBuilding.Square;
+                // The naval facility is taken to sit outside the town, in an external building
+                // beside a port's water. New ships appear on that water.
+                return fac.ExtBuilding.Square.Neighbours(SMap.CurWidth, SMap.CurHeight).Find(n => SMap.Current.GetTerrain(n).AllowAdjacentPort);
             }
             return new SPos(-1, -1);
         }

@@ -622,7 +622,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
             if (fac == null)
                 return;
 
-            SPos navalHex = fac.ExtBuilding.Square;
+            SPos navalHex = SettlementHelper.FindNavalRecruitmentPosition(set);
             navalRecruitmentHex = navalHex;
         }
 
