@@ -69,10 +69,11 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             }
 
             // A field stack under the tap: one's own is selected, another player's is attacked
-            // when one's own stack is selected, else selected to be looked at.
+            // when one's own stack is selected, else selected to be looked at; one's own ship
+            // beside the selected army takes it aboard.
             if (stack != null)
             {
-                if (canOrder && stack.Player != selected.Player)
+                if (canOrder && (stack.Player != selected.Player || stack.IsNaval && !selected.IsNaval && selected.LastMapPos.IsAdjacent(square)))
                     StackUIManager.AttemptToSelectTarget(square);
                 else if (stack != selected)
                     StackUIManager.SelectStack(stack);
