@@ -9,6 +9,7 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
+using Irrelevant.Assets.Scripts.UI.HUD;
 using UnityEngine;
 using Xunit;
 
@@ -303,6 +304,64 @@ namespace Game.Tests.Settlements
 			}
 		}
 
+		[Fact]
+		public void AHarboursShipCarriesAnArmyAlongTheCoast()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				// Harbour cards stand only on land beside the coast; the town has no naval pool yet.
+				scene.Click("Image Button Buildings");
+				scene.Frames(10);
+				var cards = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).ToList();
+				SPos Square(ImprovementCard c) => SMap.WorldToSquare(c.WorldPos.x, c.WorldPos.z);
+				Assert.All(cards.Where(c => c.Building.ID == "Harbour"), c => Assert.Contains(Square(c).Neighbours(SMap.CurWidth, SMap.CurHeight), n => SMap.Current.GetTerrain(n).ID == "Coastal"));
+				Assert.Equal(new SPos(-1, -1), SettlementHelper.FindNavalRecruitmentPosition(town));
+				UICamera.Click(cards.First(c => c.Building.ID == "Harbour").gameObject);
+				scene.Frames(5);
+				scene.Click("Image Button BuildBuilding");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => HasBuilding(town, "Harbour"));
+				// A ship from the Ships pool, and spearmen at the recruitment ground.
+				OpenTown(scene);
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+				scene.Click("Recruitable Type Card 0", 3);
+				scene.Frames(30);
+				scene.Click("Image Button BuildUnit");
+				scene.Frames(30);
+				scene.Click("Recruitable Type Card 0", 1);
+				scene.Frames(30);
+				scene.Click("Image Button BuildUnit");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				UnitStack ship = UnitStack.Stacks.Single(x => x.IsNaval);
+				Assert.Equal("Coastal", SMap.Current.GetTerrain(ship.LastMapPos).ID);
+				UnitStack army = UnitStack.Stacks.Single(x => !x.IsNaval && x.Units.Except(before).Any());
+				// The army marches to the shore beside the ship and boards it by a click on the ship.
+				SPos shore = ship.LastMapPos.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater);
+				ClickMap(scene, army.LastMapPos);
+				ClickMap(scene, shore);
+				EndTurnsUntil(scene, () => army.LastMapPos == shore);
+				ClickMap(scene, shore);
+				ClickStack(scene, ship);
+				Assert.DoesNotContain(army, UnitStack.Stacks);
+				Assert.Equal(1, ship.Units[0].NumEmbarkedUnits);
+				// The ship sails along the coast; the army lands on the shore beside it.
+				SPos bay = Enumerable.Range(0, SMap.CurWidth * SMap.CurHeight).Select(i => new SPos(i % SMap.CurWidth, i / SMap.CurWidth))
+					.First(x => SMap.Current.GetTerrain(x).ID == "Coastal" && x.Distance(ship.LastMapPos) == 5 && x.Neighbours(SMap.CurWidth, SMap.CurHeight).Any(n => !SMap.Current.GetTerrain(n).IsWater));
+				ClickMap(scene, bay);
+				EndTurnsUntil(scene, () => ship.LastMapPos == bay);
+				SPos landing = bay.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater && UnitStack.GetStackAt(x) == null);
+				ClickStack(scene, ship);
+				ClickMap(scene, landing);
+				Assert.Equal("Spearmen", UnitStack.GetStackAt(landing).Units.Single().UnitType.ID);
+				Assert.Equal(0, ship.Units[0].NumEmbarkedUnits);
+			}
+		}
+
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>
 		static Settlement OpenTown(GameScene scene)
 		{
@@ -351,11 +410,40 @@ namespace Game.Tests.Settlements
 		/// <summary>A left click on the map at the square (the mouse down one frame, up the next).</summary>
 		static void ClickMap(GameScene scene, SPos square)
 		{
+			ScrollTo(scene, () => SMap.SquareCenterToWorld(square));
 			EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(square)));
 			EngineLoop.SetMouseButton(0, true);
 			scene.Frames(1);
 			EngineLoop.SetMouseButton(0, false);
 			scene.Frames(2);
+		}
+
+		/// <summary>A left click on the stack's banner, where no other banner covers it.</summary>
+		static void ClickStack(GameScene scene, UnitStack stack)
+		{
+			ScrollTo(scene, () => stack.Avatar.GetBannerWorldPos());
+			Vector3 banner = Camera.main.WorldToScreenPoint(stack.Avatar.GetBannerWorldPos());
+			EngineLoop.SetMousePosition(Enumerable.Range(0, 400).Select(i => banner + new Vector3((i % 20 - 10) * 20, (i / 20 - 10) * 20, 0))
+				.First(x => UIHelper.GetObjectAt(new Vector2(x.x, x.y)) == stack));
+			EngineLoop.SetMouseButton(0, true);
+			scene.Frames(1);
+			EngineLoop.SetMouseButton(0, false);
+			scene.Frames(2);
+		}
+
+		/// <summary>The camera keys held until the point is well inside the screen.</summary>
+		static void ScrollTo(GameScene scene, Func<Vector3> point)
+		{
+			for (int i = 0; i < 600; i++)
+			{
+				Vector3 p = Camera.main.WorldToScreenPoint(point());
+				KeyCode key = p.z < 0 || p.y > Screen.height - 100 ? KeyCode.UpArrow : p.y < 100 ? KeyCode.DownArrow : p.x < 100 ? KeyCode.LeftArrow : p.x > Screen.width - 100 ? KeyCode.RightArrow : KeyCode.None;
+				if (key == KeyCode.None)
+					return;
+				EngineLoop.SetKey(key, true);
+				scene.Frames(1);
+				EngineLoop.SetKey(key, false);
+			}
 		}
 
 		static bool HasBuilding(Settlement town, string id)
