@@ -203,8 +203,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules {
 				}
 
 				// This runs after the loop, so the ID is known whatever order the attributes come
-				// in. With no ID attribute, the capability is named "Recruit " alone.
-				Capability = new CapabilityType("Recruit " + ID, CapabilityType.SuitableFor.Building, 99);
+				// in. With no ID attribute, the capability is named "Recruit " alone. A capability
+				// of that name already registered (the rules read again in one process) is the one
+				// that buildings name, so it is kept.
+				Capability = CapabilityType.StringToType("Recruit " + ID) ?? new CapabilityType("Recruit " + ID, CapabilityType.SuitableFor.Building, 99);
 			}
 
 			/// <summary>
