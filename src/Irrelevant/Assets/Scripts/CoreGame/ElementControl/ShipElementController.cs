@@ -22,5 +22,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.ElementControl
 			InBattle = false;
 			StillMovingGraphically = Avatar != null;
 		}
+
+		/// <summary>Arrows kill the crew, not the hull that they stand on.</summary>
+		internal override bool HitByMissile(ElementController firingElement, ProjectileType ammo, UnityEngine.Vector3 hitPosition)
+		{
+			return false;
+		}
 	}
 }

@@ -126,12 +126,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
             {
                 ElementController cec = Elements[i];
                 // Crew do not move; they only loop the rowing animation while the ship moves.
-                cec.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
+                // The crew killed since the lists were made have no element.
+                cec?.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
             }
             foreach (int i in rightCrewIndices)
             {
                 ElementController cec = Elements[i];
-                cec.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
+                cec?.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
             }
         }
         #endregion
@@ -185,6 +186,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
         void PositionCrewOnShip(int crewIndex)
         {
             CrewElementController cec = Elements[crewIndex] as CrewElementController;
+            if (cec == null) return; // killed since the crew lists were made
             cec.SetPosition();
             cec.ClearAction(false);
             cec.StillMovingGraphically = true;
