@@ -315,7 +315,7 @@ namespace Game.Tests.Settlements
 				scene.Frames(10);
 				var cards = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).ToList();
 				SPos Square(ImprovementCard c) => SMap.WorldToSquare(c.WorldPos.x, c.WorldPos.z);
-				Assert.All(cards.Where(c => c.Building.ID == "Harbour"), c => Assert.Contains(Square(c).Neighbours(SMap.CurWidth, SMap.CurHeight), n => SMap.Current.GetTerrain(n).ID == "Coastal"));
+				Assert.All(cards.Where(c => c.Building.ID == "Harbour"), c => Assert.Contains(Square(c).Neighbours(SMap.CurWidth, SMap.CurHeight), n => SMap.Current.GetTerrain(n).AllowAdjacentPort));
 				Assert.Equal(new SPos(-1, -1), SettlementHelper.FindNavalRecruitmentPosition(town));
 				UICamera.Click(cards.First(c => c.Building.ID == "Harbour").gameObject);
 				scene.Frames(5);
