@@ -354,9 +354,9 @@ namespace Game.Tests.Settlements
 					.First(x => SMap.Current.GetTerrain(x).ID == "Coastal" && x.Distance(ship.LastMapPos) == 5 && x.Neighbours(SMap.CurWidth, SMap.CurHeight).Any(n => !SMap.Current.GetTerrain(n).IsWater));
 				ClickMap(scene, bay);
 				EndTurnsUntil(scene, () => ship.LastMapPos == bay);
-				SPos landing = bay.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater && UnitStack.GetStackAt(x) == null);
-				ClickStack(scene, ship);
-				ClickMap(scene, landing);
+				// (a square whose centre another banner covers takes no click: the next one is tried)
+				SPos landing = bay.Neighbours(SMap.CurWidth, SMap.CurHeight).Where(x => !SMap.Current.GetTerrain(x).IsWater && UnitStack.GetStackAt(x) == null)
+					.First(x => { ClickStack(scene, ship); ClickMap(scene, x); return UnitStack.GetStackAt(x) != null; });
 				Assert.Equal("Spearmen", UnitStack.GetStackAt(landing).Units.Single().UnitType.ID);
 				Assert.Equal(0, ship.Units[0].NumEmbarkedUnits);
 			}
