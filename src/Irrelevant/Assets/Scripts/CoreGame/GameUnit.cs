@@ -2768,6 +2768,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                     }
                     break;
                 case UnitAction.Shoot:
+                    // The shooters are busy from now on, or the next update drops the order before
+                    // it has told them when the unit is ready to fire.
+                    StillMovingLogically = true;
                     if (specialController != null)
                     {
                         specialController.BeginFiring(target, soldierGrid);
