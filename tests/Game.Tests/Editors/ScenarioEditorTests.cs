@@ -2,12 +2,15 @@ using System.IO;
 using System.Linq;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Battle;
+using Irrelevant.Assets.Scripts.CoreGame.ElementControl;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.City;
 using Steamworks;
 using UnityEngine;
 using Xunit;
@@ -274,6 +277,86 @@ namespace Game.Tests.Editors
 				LoadTheSavedScenario(scene);
 				Assert.Equal(new[] { "Spearmen", "Archers" }, UnitStack.Stacks.SelectMany(st => st.Units).Select(u => u.UnitType.ID));
 				Assert.Equal("Copper", MapResourceInstance.GetResourceInHex(copper).Resource.ID);
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		/// <summary>A faction's town on the square, with a harbour built at once on the site nearest the bay and a warship recruited there (the n-th card named as the ships' first).</summary>
+		static void ATownWithAHarbourAndAWarship(GameScene scene, int faction, SPos square, SPos bay, int shipCard)
+		{
+			scene.Click("Dummy FactionSymbol_MP", faction);
+			scene.Click("Tab_Cities");
+			EditorApp.ClickSquare(scene, square);
+			EditorApp.ClickSquare(scene, square);
+			EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+			if (GameObject.Find("Image Button Close") != null)
+				scene.Click("Image Button Close");
+			scene.Click("Image Button Buildings");
+			scene.Frames(10);
+			UICamera.Click(Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(c => c.gameObject.activeInHierarchy && c.Building.ID == "Harbour")
+				.OrderBy(c => SMap.WorldToSquare(c.WorldPos.x, c.WorldPos.z).Distance(bay)).First().gameObject);
+			scene.Click("Image Button BuildBuilding");
+			scene.Key(KeyCode.R);
+			scene.Frames(30);
+			scene.Click("Recruitable Type Card 0", shipCard);
+			scene.Frames(30);
+			scene.Click("Image Button BuildUnit");
+			scene.Click("Image Button Tick");
+			EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+		}
+
+		[Fact]
+		public void AWarshipSentOntoAnEnemyShipShootsAtItTillTheBattleIsOver()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				NewScenarioWithTwoFactions(scene);
+				ATownWithAHarbourAndAWarship(scene, 1, new SPos(21, 24), new SPos(24, 25), 3);
+				ATownWithAHarbourAndAWarship(scene, 2, new SPos(27, 24), new SPos(23, 26), 1);
+				scene.Click("Dummy FactionSymbol_MP", 1);
+				scene.Click("Image Button Diplomacy");
+				EditorApp.ClickGUI(scene, 778, 178);
+				EditorApp.ClickGUI(scene, 620, 332);
+				EditorApp.ClickGUI(scene, 640, 595);
+				SaveFromTheMenu(scene);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				scene.Click("Image Button Single Player");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
+				scene.Click("Image Button4");
+				EditorApp.ClickGUI(scene, 100, 72);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+
+				// Qin's ship, selected by a click on its banner, is sent onto Zhao's by a click on it; the battle is fought in view.
+				UnitStack[] ships = Player.Players.Take(2).Select(p => UnitStack.OfPlayer(p).Single(x => x.IsNaval)).ToArray();
+				Vector3 banner = Camera.main.WorldToScreenPoint(ships[0].Avatar.GetBannerWorldPos()), enemy = Camera.main.WorldToScreenPoint(ships[1].WorldPos);
+				EditorApp.ClickGUI(scene, banner.x, Screen.height - banner.y);
+				EditorApp.ClickGUI(scene, enemy.x, Screen.height - enemy.y);
+				Assert.Equal(UnitStack.StackOrder.Attack, ships[0].Order);
+				scene.Frames(60);
+
+				// End Turn: Qin's crew shoot at Zhao's ship until the battle is over (they waited all the battle for a volley
+				// that the unit's dropped order never called, where the crew had stood ready before the order came again).
+				bool shot = false;
+				scene.Click("Image Button EndTurn");
+				scene.Frames(6);
+				for (int i = 0; i < 3 && GameObject.Find("Image Button PaperTick") != null; i++)
+				{
+					scene.Click("Image Button PaperTick");
+					scene.Frames(5);
+				}
+				for (int i = 0; i < 8000 && !BattleManager.CurrentBattles.Exists(b => b.Over); i++)
+				{
+					scene.Frames(1);
+					shot |= ships[0].Units[0].Elements.Any(e => e != null && e.Action == ElementAction.Firing);
+				}
+				Assert.True(shot, "Qin's crew never shot");
 			}
 			finally
 			{
