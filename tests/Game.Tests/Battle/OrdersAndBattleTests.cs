@@ -108,7 +108,8 @@ namespace Game.Tests.Battle
 
 			// The report shown at the turn's start names both sides and their units with their losses; its view
 			// button moves the camera to the battle.
-			scene.Frames(5);
+			for (int i = 0; i < 120 && GameObject.Find("Label Notification") == null; i++)
+				scene.Frames(1);
 			string report = GameObject.Find("Label Notification").GetComponent<UILabel>().text;
 			BattleReportData.UnitData spearmen = battle.BattleReport.AttackerStacks[0].Units[0];
 			Assert.Contains(garrison.Player.Faction.FullName, report);

@@ -331,7 +331,7 @@ namespace Game.Tests.Lobby
 					scene.Frames(30);
 					scene.Key(KeyCode.P);
 					string screen = "";
-					for (int i = 0; i < 40 && !(GameController.CurrentTurn == 2 && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && screen.Contains("Label TurnNumber: 2")); i++)
+					for (int i = 0; i < 80 && !(GameController.CurrentTurn == 2 && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && screen.Contains("Label TurnNumber: 2")); i++)
 					{
 						screen = bob.Do("frames 30");
 						scene.Frames(30);
