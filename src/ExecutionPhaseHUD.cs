@@ -14,9 +14,14 @@ using UnityEngine;
 static class ExecutionPhaseHUD {
 	/// <summary>Seconds the letterbox bars take to close in.</summary>
 	public const float LetterboxTime = 0.5f;
+	const string ViewPath = "UI/Panels/UI_GameHud/Panel_ExecutionPhase";
 
 	static float letterboxStart = -1;
 	static bool letterboxShown;
+	static bool running;
+	static GameObject panel;
+	static UILabel turnLabel;
+	static UILabel announcementLabel;
 	static readonly List<BattleInstance> battles = new List<BattleInstance>();
 
 	public static bool UIVisible { get; private set; }
@@ -31,6 +36,12 @@ static class ExecutionPhaseHUD {
 		UIVisible = true;
 		letterboxShown = false;
 		battles.Clear();
+		running = false;
+		TurnPlayer = null;
+		LastAnnouncement = null;
+		panel = CreateHUD.LoadAndAttachPanel(ViewPath, CreateHUD.anchor_TC);
+		turnLabel = ObjectHelper.GetComponentInChild<UILabel>(panel, "Label (Turn Player)");
+		announcementLabel = ObjectHelper.GetComponentInChild<UILabel>(panel, "Label (Announcement)");
 		// UIManager (50) passes MaxSpeed (Space) on only while the orders run: each press turns full speed on or off.
 		InputManager.RegisterForHotKeyEvents(new UIHelper.HotKeyAdaptor(OnKey), 40);
 	}
@@ -44,11 +55,26 @@ static class ExecutionPhaseHUD {
 
 	public static void ShowUI(bool show) {
 		UIVisible = show;
+		Refresh();
+	}
+
+	/// <summary>
+	/// The view is up from the end of the player's turn until the turn is back, unless the UI is hidden.
+	/// </summary>
+	static void Refresh() {
+		if (panel == null)
+			return;
+		turnLabel.text = TurnPlayer != null ? TurnPlayer.Faction.ShortName : "";
+		announcementLabel.text = LastAnnouncement ?? "";
+		NGUITools.SetActive(panel, running && UIVisible);
 	}
 
 	public static void ShowLetterBox(bool show) {
 		letterboxShown = show;
 		letterboxStart = Time.time;
+		running = show;
+		LastAnnouncement = null;
+		Refresh();
 	}
 
 	/// <summary>
@@ -59,10 +85,13 @@ static class ExecutionPhaseHUD {
 	}
 
 	/// <summary>
-	/// Shows whose turn runs; null hides the name.
+	/// Shows whose turn runs; null (the computer's turns are over) ends the phase and hides the view.
 	/// </summary>
 	public static void ShowPlayerTurn(Player p) {
 		TurnPlayer = p;
+		if (p == null)
+			running = false;
+		Refresh();
 	}
 
 	public static void NotifyBattleStrengthChanged(BattleInstance battle) {
@@ -76,5 +105,6 @@ static class ExecutionPhaseHUD {
 
 	public static void BrushStrokeAnnouncement(string text) {
 		LastAnnouncement = text;
+		Refresh();
 	}
 }
