@@ -166,6 +166,25 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		/// <summary>After End Turn the execution phase's view names the player whose turn runs, a computer among them, and is gone once the turn is back.</summary>
+		[Fact]
+		public void TheExecutionPhaseNamesTheComputerWhileItsTurnRunsAndIsGoneOnceTheTurnIsBack()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				HashSet<string> named = new HashSet<string>();
+				ClickEndTurn(scene);
+				for (int i = 0; i < 12000 && !(GameController.CurrentTurn == 2 && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn); i++)
+				{
+					scene.Frames(1);
+					if (GameObject.Find("Label (Turn Player)") != null)
+						named.Add(Label("Label (Turn Player)"));
+				}
+				Assert.Contains(named, n => Player.Players.Exists(p => p.IsAI && p.Faction.ShortName == n));
+				Assert.Null(GameObject.Find("Label (Turn Player)"));
+			}
+		}
+
 		/// <summary>End Turn, and yes to the questions asked first (no research set…).</summary>
 		static void ClickEndTurn(GameScene scene)
 		{
