@@ -65,6 +65,8 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             textLabel.text = text;
             NGUITools.SetActive(continueButton, won);
             Sound.Sound2D.PlayUI(won ? "Victory" : "Defeat");
+            // A window open at the turn's start (a message) would stay under the screen, dimming it.
+            UIHelper.CloseAllModalWindows();
             UIManager.ChangeScreen(UIManager.Screen.VictoryDefeat);
         }
 

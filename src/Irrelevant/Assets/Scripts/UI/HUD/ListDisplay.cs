@@ -246,11 +246,13 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         }
 
         /// <summary>
-        /// Opens the list and shows the first message, if there is one.
+        /// Opens the list and shows the first message, if there is one and the game screen is
+        /// the one shown or coming: no window opens under another screen, as a loaded game's
+        /// loading screen.
         /// </summary>
         public static void ShowMessagesIfAny()
         {
-            if (messages.Count == 0)
+            if (messages.Count == 0 || UIManager.NextScreen != UIManager.Screen.Game)
                 return;
             SetActive(true);
             ShowMessage(messages[0]);
