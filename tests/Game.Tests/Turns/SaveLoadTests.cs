@@ -8,6 +8,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
 using Xunit;
 
@@ -15,7 +16,7 @@ namespace Game.Tests.Turns
 {
 	/// <summary>
 	/// A custom game begun through the screens, saved from the pause menu, and loaded after a restart from the main
-	/// menu's Load Game and Continue; a file that is not a save is refused.
+	/// menu's Load Game and Continue; a turn saved with a message loads with the keys free; a file that is not a save is refused.
 	/// </summary>
 	[Collection("Game world")]
 	public class SaveLoadTests
@@ -75,6 +76,38 @@ namespace Game.Tests.Turns
 			finally
 			{
 				File.Delete(path);
+			}
+		}
+
+		/// <summary>The Grand Campaign's welcome, shown at the first turn's start, is closed and the turn saved: loaded, no window is left open under the game screen.</summary>
+		[Fact]
+		public void AGameSavedOnATurnWithAMessageLoadsWithTheKeysFree()
+		{
+			string file;
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button1");
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20);
+				scene.Key(KeyCode.Escape);
+				scene.Click("Image Button Save");
+				file = FileSelectionPanel.DefaultName + ".oesave";
+				EditorApp.ClickGUI(scene, 365, 410);
+			}
+			try
+			{
+				using GameScene scene = LoadAfterRestart(file);
+				scene.Key(KeyCode.Escape);
+				Assert.True(PauseMenu.IsOpen);
+			}
+			finally
+			{
+				File.Delete(Path.Combine(PathConfigManager.SaveGameFolder, file));
 			}
 		}
 
