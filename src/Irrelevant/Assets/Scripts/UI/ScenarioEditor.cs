@@ -233,6 +233,9 @@ namespace Irrelevant.Assets.Scripts.UI
             else if (Mode == EditMode.Settlement && SettlementHelper.CanFoundSettlement(owner, square))
             {
                 Settlement set = new Faction.FacSettlement { Hex = square, Population = 20 }.Create(owner);
+                // the counter restarts at the number of towns loaded: the default name is one that no town has
+                while (Settlement.Settlements.Exists(x => x != set && x.Name == set.Name))
+                    set.Name = set.SettlementDescription.ScreenName + " " + ++Settlement.totalSettlementsCreated;
                 if (owner.Capital == null)
                     owner.ChangeCapital(set);
                 SettlementHelper.CreateAvatarIfVisible(set);
