@@ -435,9 +435,9 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         #region Load-Post
 
         /// <summary>
-        /// Map files ending in .bytes or .oemap are first looked up beside the scenario file; an
-        /// SMap named "Unnamed" is taken to mean that load failed, and the bare filename is tried
-        /// next. Other names load from Resources under "Maps/".
+        /// Map files ending in .bytes or .oemap are first looked up beside the scenario file; when
+        /// none is there (the SMap is left "Unnamed"), the bare filename is tried next. A map saved
+        /// as "Unnamed" loads under that name. Other names load from Resources under "Maps/".
         /// </summary>
         internal void LoadMap(string defaultMapName="")
         {
@@ -454,7 +454,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                     string dir = Path.GetDirectoryName(CurrentPath);
                     string folderPath = Path.Combine(dir, filename);
                     m = new SMap(folderPath);
-                    if (m.Name == "Unnamed")
+                    if (m.Name == "Unnamed" && !File.Exists(folderPath))
                     {
                         m = new SMap(filename);
                     }
