@@ -12,6 +12,7 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.GraphicsHelpers;
 using Irrelevant.Assets.Scripts.Models;
 using Irrelevant.Assets.Scripts.Terrain;
+using Cydato;
 
 namespace Irrelevant.Assets.Scripts.CoreTypes
 {
@@ -556,7 +557,10 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 WritePos(sw, fs.Hex);
                 XmlHelper.WriteAttribute(sw, "Type", fs.DescriptionID);
                 XmlHelper.WriteAttribute(sw, "Population", fs.Population);
-                XmlHelper.CloseElement(sw);
+                XmlHelper.EndOpenElement(sw);
+                WritePlaced(sw, "Building", fs.Buildings);
+                WritePlaced(sw, "Improvement", fs.Improvements);
+                XmlHelper.CloseElement(sw, "Settlement");
             }
             foreach (Force f in Forces) {
                 XmlHelper.OpenElement(sw, "Force");
@@ -610,6 +614,16 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             foreach (string s in items) {
                 XmlHelper.OpenElement(sw, name);
                 XmlHelper.WriteAttribute(sw, "Item", s);
+                XmlHelper.CloseElement(sw);
+            }
+        }
+
+        static void WritePlaced(TextWriter sw, string name, List<Pair<string, SPos>> items)
+        {
+            foreach (Pair<string, SPos> p in items) {
+                XmlHelper.OpenElement(sw, name);
+                XmlHelper.WriteAttribute(sw, "Type", p.first);
+                WritePos(sw, p.second);
                 XmlHelper.CloseElement(sw);
             }
         }
@@ -732,6 +746,9 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             public SPos Hex;
             public string DescriptionID;
             public int Population;
+            // the external buildings (their type's ID) and the improvements (Clearing, Farm, Road) on the town's land
+            public List<Pair<string, SPos>> Buildings = new List<Pair<string, SPos>>();
+            public List<Pair<string, SPos>> Improvements = new List<Pair<string, SPos>>();
 
             public FacSettlement() { }
 
@@ -741,6 +758,9 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Name = node.GetAttributeValue("Name");
                 DescriptionID = node.GetAttributeValue("Type");
                 Population = int.Parse(node.GetAttributeValue("Population") ?? "0");
+                foreach (IXMLNode child in node.Children)
+                    if (child.type == XMLNodeType.Element && (child.value == "Building" || child.value == "Improvement"))
+                        (child.value == "Building" ? Buildings : Improvements).Add(new Pair<string, SPos>(child.GetAttributeValue("Type"), ReadPos(child)));
             }
 
             public Settlement Create(Player p)
@@ -750,6 +770,15 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Settlement set = SettlementHelper.PlaceSettlementAt(sd, Hex, p);
                 if (!string.IsNullOrEmpty(Name)) set.Name = Name;
                 if (Population > 0) set.PopManager.SetPopulation(Population);
+                foreach (Pair<string, SPos> b in Buildings)
+                    if (BuildingType.IDToType(b.first) != null) set.AddExternalBuilding(BuildingType.IDToType(b.first), b.second);
+                foreach (Pair<string, SPos> i in Improvements) {
+                    var type = (TerrainImprovement.Type)Enum.Parse(typeof(TerrainImprovement.Type), i.first);
+                    var ip = SMap.Current.GetTerrain(i.second).AllowedImprovements.Find(x => x.ImprovementType == type);
+                    // those that placing the town made again (its clearings, its gates' roads) are there already
+                    if (ip != null && !GameWorldController.TerrainImprovements.Exists(x => x.Pos == i.second && x.ImprovementType == type))
+                        set.AddExternalImprovement(i.second, ip);
+                }
                 FeedPeople(set);
                 return set;
             }
@@ -757,7 +786,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             /// <summary>
             /// A town begins fed, as a town placed in the editor: a herding owner's people bring
             /// their flocks, as settlers do, and a farming owner's fields stand on the nearest
-            /// sites, as the editor's finished farms, until they grow more than the people eat.
+            /// sites, as the editor's finished farms, until they grow more than the people eat; a
+            /// town whose farms the scenario keeps has those.
             /// </summary>
             static void FeedPeople(Settlement set)
             {
@@ -765,7 +795,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 pop.AddFlocks(SettlementHelper.FlocksPerSettlerPop(set.Owner, pop.TotalPopulation));
                 pop.ExpandTerritoryToAccomodateAllFlocks();
                 pop.UpdateFoodProductionHexes();
-                if (!set.Owner.Capabilities.Has(CapabilityType.Agriculture))
+                if (!set.Owner.Capabilities.Has(CapabilityType.Agriculture) || set.FarmImprovements.Count > 0)
                     return;
                 var sites = TerrainImprovement.GetImprovableHexes(TerrainImprovement.Type.Farm, set.Owner, set, set.Square, set.Capabilities.Level(CapabilityType.CityMinRange), set.FarmImprovements);
                 sites.Sort((a, b) => a.first.Distance(set.Square).CompareTo(b.first.Distance(set.Square)));
@@ -788,6 +818,10 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Name = set.Name;
                 DescriptionID = set.SettlementDescription.ID;
                 Population = set.PopManager.TotalPopulation;
+                Buildings = set.Facilities.FindAll(f => f.ExtBuilding != null).ConvertAll(f => new Pair<string, SPos>(f.Type.ID, f.ExtBuilding.Square));
+                Improvements = set.ClearanceImprovements.ConvertAll(x => new Pair<string, SPos>("Clearing", x));
+                Improvements.AddRange(set.FarmImprovements.ConvertAll(x => new Pair<string, SPos>("Farm", x)));
+                Improvements.AddRange(set.RoadImprovements.ConvertAll(x => new Pair<string, SPos>("Road", x)));
             }
         }
 

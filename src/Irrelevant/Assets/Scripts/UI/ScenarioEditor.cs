@@ -263,6 +263,9 @@ namespace Irrelevant.Assets.Scripts.UI
         public static void NoteDataChanged()
         {
             DataChanged = true;
+            // a town's screen changes the town at once (its buildings, its improvements): the scenario keeps it as it is
+            foreach (Settlement set in Settlement.Settlements)
+                Scenario.Current.AddSettlement(set.Owner, set.Square, set);
         }
 
         /// <summary>
