@@ -136,6 +136,56 @@ namespace Game.Tests.Editors
 			}
 		}
 
+		[Fact]
+		public void AScenarioOnAMapSavedUnderTheOfferedNameIsPlayedOnIt()
+		{
+			using GameScene scene = OpenFromTheOptions();
+			try
+			{
+				// Grassland; File Actions: New Map, Empty map, Create (100 x 100); Save Map, OK on the name offered; Leave
+				EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 90 + 12);
+				EditorApp.ClickGUI(scene, 190 + 5 + 80, 10 + 30 + 12);
+				EditorApp.ClickGUI(scene, 545, 495);
+				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 30 + 12);
+				EditorApp.ClickGUI(scene, 365, 410);
+				EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 180 + 12);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+				// Options, Scenario Editor, New Scenario on the map, a faction, Save Scenario, OK, Leave
+				scene.Click("Image Button Options");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+				scene.Click("Image Button3");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+				scene.Click("Image Button1");
+				scene.Frames(1);
+				int row = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("Unnamed.bytes");
+				EditorApp.ClickGUI(scene, 100, 40 + 22 * (row + 2) + 10);
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				scene.Click("Image Button Add Player");
+				EditorApp.ClickGUI(scene, 95, 52);
+				EditorApp.ClickGUI(scene, 365, 410);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+				// Single Player, Load Scenario, the saved one, Play
+				scene.Click("Image Button Single Player");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
+				scene.Click("Image Button4");
+				EditorApp.ClickGUI(scene, 100, 72);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+				Assert.Equal((100, 100), (SMap.Current.Width, SMap.Current.Height));
+			}
+			finally
+			{
+				File.Delete(Path.Combine(PathConfigManager.DefaultMapFolder, "Unnamed.bytes"));
+				File.Delete(Path.Combine(PathConfigManager.DefaultScenarioFolder, "Unnamed.xml"));
+			}
+		}
+
 		/// <summary>Options on the main menu (Settings, Map Editor, Scenario Editor), then Map Editor.</summary>
 		static GameScene OpenFromTheOptions()
 		{

@@ -159,6 +159,30 @@ namespace Game.Tests.Editors
 		}
 
 		[Fact]
+		public void ATownAddedToAReopenedScenarioTakesANameNoTownHas()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				// Town 1 and Town 2; the first one's faction deleted, saved and reopened: a town added takes a name of its own
+				NewScenarioWithTwoFactions(scene);
+				PlaceATownAndAnArmyForEachFaction(scene);
+				DeleteTheFactionOfIcon(scene, 1);
+				SaveFromTheMenu(scene);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				ToTheScenarioEditorScreen(scene);
+				LoadTheSavedScenario(scene);
+				AddAFactionAndATownAt(scene, towns[0]);
+				Assert.Equal(2, Settlement.Settlements.Select(s => s.Name).Distinct().Count());
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		[Fact]
 		public void ATownRenamedInItsScreenKeepsItsNameAfterADeletionAndInTheSavedFile()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
@@ -357,6 +381,62 @@ namespace Game.Tests.Editors
 					shot |= ships[0].Units[0].Elements.Any(e => e != null && e.Action == ElementAction.Firing);
 				}
 				Assert.True(shot, "Qin's crew never shot");
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		static ImprovementCard[] Cards() => Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(c => c.gameObject.activeInHierarchy).ToArray();
+
+		[Fact]
+		public void AHarbourAndFarmsPlacedInATownsScreenAreInThePlayedGameAndADeletedFarmIsNot()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				NewScenarioWithTwoFactions(scene);
+				SPos square = new SPos(21, 24);
+				scene.Click("Dummy FactionSymbol_MP", 1);
+				scene.Click("Tab_Cities");
+				EditorApp.ClickSquare(scene, square);
+				EditorApp.ClickSquare(scene, square);
+				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				// Buildings: a Harbour's card, Build; Farms: two cards (a farm each), then the mouse over the first farm and Delete
+				scene.Click("Image Button Buildings");
+				scene.Frames(10);
+				UICamera.Click(Cards().First(c => c.Building != null && c.Building.ID == "Harbour").gameObject);
+				scene.Click("Image Button BuildBuilding");
+				scene.Click("Image Button Farms");
+				scene.Frames(10);
+				SPos[] farms = new SPos[2];
+				for (int i = 0; i < 2; i++)
+				{
+					farms[i] = SMap.WorldToSquare(Cards()[0].WorldPos.x, Cards()[0].WorldPos.z);
+					UICamera.Click(Cards()[0].gameObject);
+				}
+				EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(farms[0])));
+				scene.Key(KeyCode.Delete);
+				scene.Click("Image Button Tick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				SaveFromTheMenu(scene);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+				scene.Click("Image Button Single Player");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
+				scene.Click("Image Button4");
+				EditorApp.ClickGUI(scene, 100, 72);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				Settlement town = Settlement.GetSettlementAt(square);
+				Assert.Contains(town.Facilities, f => f.Type.ID == "Harbour");
+				Assert.Contains(farms[1], town.FarmImprovements);
+				Assert.DoesNotContain(farms[0], town.FarmImprovements);
 			}
 			finally
 			{
