@@ -233,6 +233,9 @@ namespace Irrelevant.Assets.Scripts.UI
             else if (Mode == EditMode.Settlement && SettlementHelper.CanFoundSettlement(owner, square))
             {
                 Settlement set = new Faction.FacSettlement { Hex = square, Population = 20 }.Create(owner);
+                // the counter restarts at the number of towns loaded: the default name is one that no town has
+                while (Settlement.Settlements.Exists(x => x != set && x.Name == set.Name))
+                    set.Name = set.SettlementDescription.ScreenName + " " + ++Settlement.totalSettlementsCreated;
                 if (owner.Capital == null)
                     owner.ChangeCapital(set);
                 SettlementHelper.CreateAvatarIfVisible(set);
@@ -260,6 +263,9 @@ namespace Irrelevant.Assets.Scripts.UI
         public static void NoteDataChanged()
         {
             DataChanged = true;
+            // a town's screen changes the town at once (its buildings, its improvements): the scenario keeps it as it is
+            foreach (Settlement set in Settlement.Settlements)
+                Scenario.Current.AddSettlement(set.Owner, set.Square, set);
         }
 
         /// <summary>
