@@ -110,6 +110,28 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void TheWholeOfAnEncounterMarkerShowsItsTooltipAndTakesTheClick()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+			// a bare land hex beside the town: no town, army or resource there
+			SPos hex = garrison.LastMapPos.GetHexesWithin(2, SMap.CurWidth, SMap.CurHeight).First(p => !SMap.Current.GetTerrain(p).IsWater && !Settlement.Map[p]
+				&& UnitStack.GetStackAt(p) == null && !MapResourceInstance.Resources.Any(r => r.Hex == p));
+			Assert.True(CommandManager.ProcessCommand("AddEncounter Ruins " + hex.X + " " + hex.Y));
+			scene.EndTurn();
+
+			// the pointer on the marker, away from its centre
+			Vector3 centre = Object.FindObjectsOfType(typeof(Transform)).Cast<Transform>().Single(t => t.name == "SpriteMarker Marker_Ruins" && SMap.WorldToSquare(t.position.x, t.position.z) == hex).position;
+			Vector3 point = Camera.main.WorldToScreenPoint(centre + new Vector3(20f, 0f, 15f));
+			EngineLoop.SetMousePosition(point);
+			scene.Frames(60);
+			Assert.Equal(TextManager.Translate("TT Encounter Site"), Label("Header"));
+			EditorApp.ClickSquare(scene, garrison.LastMapPos);
+			EditorApp.ClickGUI(scene, point.x, Screen.height - point.y);
+			Assert.Equal(hex, garrison.DestinationSquare);
+		}
+
+		[Fact]
 		public void ClosedMessagesAreListedAndADoubleClickOnARowShowsItsMessageAgain()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();

@@ -139,7 +139,8 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
             Vector3 pos = SMap.SquareCenterToWorld(hex);
             pos.y = HeightMapManager.GetApparentLimitedHeightAtPoint(pos.x, pos.z);
             m.gameObject.transform.position = pos;
-            m.gameObject.AddComponent<BoxCollider>();
+            // the icon lies on its hex, a hex wide and a row deep (the square SMap.WorldToSquare gives the hex): all of it takes the pointer
+            m.gameObject.AddComponent<BoxCollider>().size = new Vector3(64f, 0f, 55.425625f);
             markers.Add(m);
             return m;
         }
