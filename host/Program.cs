@@ -31,7 +31,7 @@ static class Program
 		GameObject uiRoot = new GameObject("UI Root (2D)");
 		GameObject uiCamera = new GameObject("UICamera");
 		uiCamera.transform.parent = uiRoot.transform;
-		uiCamera.AddComponent<Camera>();
+		uiCamera.AddComponent<Camera>().orthographic = true; // the UI kit's camera: orthographic, a unit a screen pixel (UICamera keeps its size to the screen's)
 		uiCamera.AddComponent<UICamera>();
 		GameObject testScripts = new GameObject("Test Scripts");
 		GameObject uiObjects = new GameObject("UIObjects");

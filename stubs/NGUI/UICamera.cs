@@ -53,11 +53,14 @@ public class UICamera : MonoBehaviour
 			currentCamera = null;
 	}
 
-	/// <summary>The hovered object is found anew each frame: once it is hidden or covered, the hover ends or moves to what covers it.</summary>
+	/// <summary>The hovered object is found anew each frame: once it is covered, the hover moves to what covers it; once it is hidden, to the collider on top at its place (as a closed window's button leaves the pointer over the dimmer under it), or it ends.</summary>
 	void Update()
 	{
+		Camera cam = GetComponent<Camera>();
+		if (cam != null && cam.orthographic) // the kit lays the UI out a unit a pixel around the screen's centre (UIRoot's pixel-perfect scale): its orthographic camera sees that
+			cam.orthographicSize = Screen.height * 0.5f;
 		if (hoveredObject != null)
-			Hover(hoveredObject);
+			Hover(CanHit(hoveredObject) ? hoveredObject : TopAt(hoveredObject.transform.position));
 	}
 
 	/// <summary>Whether the kit's raycast could hit go: active, with its collider (if any) and button (if any) enabled.</summary>
