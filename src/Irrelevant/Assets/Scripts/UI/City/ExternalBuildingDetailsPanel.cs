@@ -31,8 +31,9 @@ namespace Irrelevant.Assets.Scripts.UI.City
             sb.AppendLine(bt.ConstructionCost + " / " + bt.Upkeep);
             foreach (Capability cap in bt.Capabilities)
                 sb.AppendLine(cap.Description);
-            foreach (string reason in ConstructionHelper.GetResaonsExternalBuildingCantBeConstructed(bt, set, true))
-                sb.AppendLine(reason);
+            if (!ConstructionHelper.CanExternalBeConstructed(bt, set, true))
+                foreach (string reason in ConstructionHelper.GetResaonsExternalBuildingCantBeConstructed(bt, set, true))
+                    sb.AppendLine(reason);
             textLabel.text = sb.ToString();
             NGUITools.SetActive(panel, true);
         }
