@@ -86,6 +86,35 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		/// <summary>Each kingdom's first force is led by its faction leader, so that an army of the player's that stands on an encounter is told of it.</summary>
+		[Fact]
+		public void InTheGrandCampaignTheFirstForcesHaveTheirLeadersAndAnEncounterComesToOne()
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button1");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+
+				foreach (Player p in Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit))
+					Assert.Equal(p.Faction.Forces[0].Hex, Leader.GetFactionLeader(p).BodyguardUnit.Stack.LastMapPos);
+				SPos hex = Leader.GetFactionLeader(GameController.CurrentPlayer).BodyguardUnit.Stack.LastMapPos;
+				Assert.True(Irrelevant.Assets.Scripts.Debugging.CommandManager.ProcessCommand("AddEncounter Ruins " + hex.X + " " + hex.Y));
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20); // the message's dimmer fades out
+				scene.EndTurn();
+				for (int i = 0; i < 10 && GameObject.Find("Panel_CenterNotificationEncounter") == null; i++)
+				{
+					scene.Click("Button Message Next");
+					scene.Frames(5);
+				}
+				Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));
+			}
+		}
+
 		[Fact]
 		public void TheFactionScreenShowsTheFirstEraBeforeAPickAndAGameLengthOfZeroShowsNoTurnLimit()
 		{
