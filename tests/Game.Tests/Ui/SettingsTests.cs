@@ -1,5 +1,7 @@
+using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Settings;
 using Irrelevant.Assets.Scripts.Sound;
 using UnityEngine;
@@ -163,6 +165,66 @@ namespace Game.Tests.Ui
 				EngineLoop.SetDisplayModes(null);
 				System.IO.File.Delete(kept);
 			}
+		}
+
+		/// <summary>A battle by the town at the view's centre, at the game's own zoom: each one-shot sound of it is heard at the master volume times what its distance gives, and lasting ones are heard too.</summary>
+		[Fact]
+		public void TheMasterAndEffectsVolumesReachEveryWorldSoundOfABattleInTheViewsCentre()
+		{
+			try
+			{
+				using GameScene scene = GameScene.BeginCustomGame();
+				// the garrison, selected by a click on its banner, is ordered by a right click on bandits by the town (war declared)
+				UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+				ClickAt(scene, garrison.Avatar.GetBannerWorldPos(), 0);
+				Assert.True(CommandManager.ProcessCommand("CreateBandits"));
+				ClickAt(scene, UnitStack.Stacks.Single(x => x.Player.Faction.IsBandit).WorldPos, 1);
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20);
+				scene.Key(KeyCode.Escape); // the pause menu, its Settings, which open on the Audio tab
+				scene.Frames(30);
+				scene.Click("Image Button Settings");
+				scene.Frames(30);
+				Slide(scene, "Slider MasterVolume", 0.5f);
+				Slide(scene, "Slider SFX Volume", 1f);
+				scene.Key(KeyCode.Escape);
+				scene.Frames(30);
+				scene.Click("Image Button EndTurn");
+				scene.Frames(5);
+				scene.Click("Image Button PaperTick");
+
+				int heard = 0;
+				bool lasting = false;
+				for (int i = 0, played = SoundSet.PlayCount; i < 12000 && GameController.CurrentTurn == 1; i++)
+				{
+					scene.Frames(1);
+					lasting |= DynamicSoundSource.Active.Exists(s => s.Volume > 0);
+					if (SoundSet.PlayCount == played)
+						continue;
+					played = SoundSet.PlayCount;
+					float byDistance = Mathf.Clamp01(1f - (SoundSet.LastPosition - Camera.main.transform.position).magnitude / DynamicSoundSource.MaxAudibleDistance);
+					Assert.Equal(0.5f * byDistance, SoundSet.LastVolume, 3);
+					heard += SoundSet.LastVolume > 0 ? 1 : 0;
+				}
+				Assert.True(heard > 0 && lasting);
+			}
+			finally
+			{
+				PlayerPrefs.DeleteKey("SoundMasterVolume");
+				PlayerPrefs.DeleteKey("SoundFXVolume");
+				PlayerPrefs.Save();
+			}
+		}
+
+		/// <summary>Moves the mouse to the world point's place on the screen and clicks it with the button.</summary>
+		static void ClickAt(GameScene scene, Vector3 world, int button)
+		{
+			EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(world));
+			scene.Frames(1);
+			EngineLoop.SetMouseButton(button, true);
+			scene.Frames(1);
+			EngineLoop.SetMouseButton(button, false);
+			scene.Frames(1);
 		}
 
 		static void OpenSettings(GameScene scene)

@@ -11,7 +11,7 @@ namespace Irrelevant.Assets.Scripts.Sound
     public class DynamicSoundSource
     {
         /// <summary>Beyond this distance from the camera a source is silent.</summary>
-        public const float MaxAudibleDistance = 300f;
+        public const float MaxAudibleDistance = 600f;
 
         public static readonly List<DynamicSoundSource> Active = new List<DynamicSoundSource>();
 

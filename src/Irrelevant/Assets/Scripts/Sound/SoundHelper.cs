@@ -15,17 +15,20 @@ namespace Irrelevant.Assets.Scripts.Sound
             DynamicSoundSource.Active.Clear();
         }
 
-        /// <summary>Loudness falls off linearly with distance from the camera, to nothing at MaxAudibleDistance, times the master and effects volumes.</summary>
         public static void UpdateDynamicSounds()
+        {
+            foreach (DynamicSoundSource s in DynamicSoundSource.Active)
+                s.Volume = WorldVolume(s.Pos);
+        }
+
+        /// <summary>Loudness of a world sound: it falls off linearly with distance from the camera, to nothing at MaxAudibleDistance, times the master and effects volumes.</summary>
+        public static float WorldVolume(Vector3 pos)
         {
             Transform cam = CameraController.Instance != null ? CameraController.CameraTransform : null;
             PlayerSettings settings = PlayerSettings.Instance;
             float volume = settings == null ? 1f : settings.MasterVolume * settings.SFXVolume;
-            foreach (DynamicSoundSource s in DynamicSoundSource.Active)
-            {
-                float dist = cam == null ? 0f : (s.Pos - cam.position).magnitude;
-                s.Volume = SoundManager.Muted ? 0f : Mathf.Clamp01(1f - dist / DynamicSoundSource.MaxAudibleDistance) * volume;
-            }
+            float dist = cam == null ? 0f : (pos - cam.position).magnitude;
+            return SoundManager.Muted ? 0f : Mathf.Clamp01(1f - dist / DynamicSoundSource.MaxAudibleDistance) * volume;
         }
 
         /// <summary>Small under 20 soldiers, Medium under 60, else Large.</summary>
