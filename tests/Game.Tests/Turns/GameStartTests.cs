@@ -77,12 +77,49 @@ namespace Game.Tests.Turns
 				Player qin = GameController.CurrentPlayer;
 				Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 				scene.EndTurn();
+				// the faction leader's news may be shown first; the treasury's hint is opened from its row of the list then
+				if (GameObject.Find("Panel_CenterNotificationLeader") != null)
+				{
+					UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Image Button PaperTick").gameObject);
+					scene.Frames(20);
+					UICamera.Click(Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label (Message Name)" && x.text == TextManager.Translate("Script Treasury Title")).transform.parent.Find("ButtonBG").gameObject);
+					scene.Frames(5);
+				}
 				Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
 				Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 				Assert.Equal(qin.Money.ToString(), Label("Label Money"));
 				scene.Click("Image Button PaperTick");
 				scene.EndTurn();
 				Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
+			}
+		}
+
+		/// <summary>Each kingdom's first force is led by its faction leader, so that an army of the player's that stands on an encounter is told of it.</summary>
+		[Fact]
+		public void InTheGrandCampaignTheFirstForcesHaveTheirLeadersAndAnEncounterComesToOne()
+		{
+			using (GameScene scene = GameScene.Start(frontEnd: true))
+			{
+				scene.Click("Image Button Single Player");
+				scene.Frames(60);
+				scene.Click("Image Button1");
+				scene.Frames(60);
+				scene.Click("Image Button PlayGame");
+				WaitForTurn(scene, 1);
+
+				foreach (Player p in Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit))
+					Assert.Equal(p.Faction.Forces[0].Hex, Leader.GetFactionLeader(p).BodyguardUnit.Stack.LastMapPos);
+				SPos hex = Leader.GetFactionLeader(GameController.CurrentPlayer).BodyguardUnit.Stack.LastMapPos;
+				Assert.True(Irrelevant.Assets.Scripts.Debugging.CommandManager.ProcessCommand("AddEncounter Ruins " + hex.X + " " + hex.Y));
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20); // the message's dimmer fades out
+				scene.EndTurn();
+				for (int i = 0; i < 10 && GameObject.Find("Panel_CenterNotificationEncounter") == null; i++)
+				{
+					scene.Click("Button Message Next");
+					scene.Frames(5);
+				}
+				Assert.Equal(TextManager.Translate("ENC Ruins"), Label("Label NotificationHeader"));
 			}
 		}
 
