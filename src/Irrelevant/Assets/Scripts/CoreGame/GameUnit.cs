@@ -2811,6 +2811,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             switch (newAction)
             {
                 case UnitAction.Shoot:
+                    // Busy from the order on, as a Shoot at a unit is.
+                    StillMovingLogically = true;
                     if (specialController != null)
                     {
                         specialController.BeginFiringAtBuilding(target, soldierGrid);
