@@ -71,6 +71,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             }
             if (numPieces == 0 && bi.IsQuickBattle)
                 bi.QuickBattle.AddBreach(set.WorldPos, OpenSettlementBreachWidth);
+            else if (numPieces == 0)
+                breaches.Add(new BuildingCollisionObject(bi, -1, set.WorldPos, Quaternion.identity, new Bounds(Vector3.zero, new Vector3(OpenSettlementBreachWidth, 0f, OpenSettlementBreachWidth))));
             OuterBoundingArea = new Rect(area.x - AreaMargin, area.y - AreaMargin, area.width + AreaMargin * 2f, area.height + AreaMargin * 2f);
             GarrisonUnitsChanged();
         }
