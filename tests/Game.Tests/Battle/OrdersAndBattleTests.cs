@@ -10,7 +10,9 @@ using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
+using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
+using Game.Tests.Editors;
 using UnityEngine;
 using Xunit;
 
@@ -143,6 +145,97 @@ namespace Game.Tests.Battle
 				scene.Frames(1);
 			Assert.Equal(2, GameController.CurrentTurn);
 			Assert.Contains(player.Messages, m => m is BattleReportMessage);
+		}
+
+		[Fact]
+		public void AnArmySentOntoARebelTownWithoutWallsFightsItsGarrisonAndTakesIt()
+		{
+			// A scenario made in the editor: two towns of Qin six squares apart (an army recruited beside the first)
+			// and one of Zhao; saved and played as Qin.
+			scene = GameScene.Start(frontEnd: true);
+			string saved = System.IO.Path.Combine(PathConfigManager.DefaultScenarioFolder, "ChinaPro.xml");
+			try
+			{
+				scene.Click("Image Button Options");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
+				scene.Click("Image Button3");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+				scene.Click("Image Button1");
+				EditorApp.ClickGUI(scene, 100, 72);
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				scene.Click("Image Button Add Player");
+				scene.Click("Image Button Add Player");
+				SPos[] towns = { new SPos(20, 16), new SPos(8, 16), new SPos(14, 16) };
+				for (int i = 0; i < 3; i++)
+				{
+					scene.Click("Dummy FactionSymbol_MP", i == 1 ? 2 : 1);
+					scene.Click("Tab_Cities");
+					EditorApp.ClickSquare(scene, towns[i]);
+				}
+				EditorApp.ClickSquare(scene, towns[0]);
+				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				for (int k = 0; k < 3; k++)
+					scene.RecruitTwoKinds();
+				scene.Click("Image Button Tick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				EditorApp.ClickGUI(scene, 95, 52);
+				EditorApp.ClickGUI(scene, 365, 410);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				scene.Click("Image Button Single Player");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
+				scene.Click("Image Button4");
+				EditorApp.ClickGUI(scene, 100, 72);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
+				scene.Click("Image Button PlayGame");
+				scene.Frames(200);
+				scene.Click("Image Button Continue"); // two towns of three: won by conquest, played on
+				scene.Frames(60);
+
+				// The second town recruits archers into its garrison and is made to rebel by the console.
+				Settlement town = Settlement.GetSettlementAt(towns[2]);
+				EngineLoop.SetMouseButton(1, true);
+				EngineLoop.SetMouseButton(1, false);
+				scene.Click("ButtonBG");
+				scene.Frames(60);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				scene.RecruitTwoKinds();
+				Assert.True(CommandManager.ProcessCommand("ForcePeasantRebellion"));
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				UnitStack army = UnitStack.OfPlayer(Player.Players[0]).Single(x => !x.InGarrison);
+
+				// The army, sent onto the town by a right click (war on the rebels), storms it; the town was one
+				// wide breach only in a quick battle, so the full battle ran out its time undecided with no losses.
+				for (int turn = 0; turn < 4 && town.Owner != army.Player; turn++)
+				{
+					EngineLoop.SetKey(KeyCode.LeftArrow, true);
+					for (int i = 0; i < 600 && Camera.main.WorldToScreenPoint(town.WorldPos).x < 300; i++)
+						scene.Frames(1);
+					EngineLoop.SetKey(KeyCode.LeftArrow, false);
+					scene.Frames(2);
+					ClickAt(army.Avatar.GetBannerWorldPos(), 0);
+					ClickAt(town.WorldPos, 1);
+					if (GameObject.Find("Image Button PaperTick") != null)
+						scene.Click("Image Button PaperTick");
+					scene.Frames(20);
+					scene.EndTurn();
+				}
+				BattleInstance battle = BattleManager.CurrentBattles.Single(x => x.Settlement == town);
+				Assert.True(battle.SettlementFell);
+				Assert.Equal(army.Player, town.Owner);
+			}
+			finally
+			{
+				System.IO.File.Delete(saved);
+			}
 		}
 
 		[Fact]
