@@ -77,14 +77,9 @@ namespace Game.Tests.Turns
 				Player qin = GameController.CurrentPlayer;
 				Assert.Equal(0, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 				scene.EndTurn();
-				// the faction leader's news may be shown first; the treasury's hint is opened from its row of the list then
-				if (GameObject.Find("Panel_CenterNotificationLeader") != null)
-				{
-					UICamera.Click(GameObject.Find("Panel_CenterNotificationLeader").GetComponentsInChildren<UIButton>().First(b => b.name == "Image Button PaperTick").gameObject);
-					scene.Frames(20);
-					UICamera.Click(Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().First(x => x.name == "Label (Message Name)" && x.text == TextManager.Translate("Script Treasury Title")).transform.parent.Find("ButtonBG").gameObject);
-					scene.Frames(5);
-				}
+				Assert.NotNull(GameObject.Find("Panel_CenterNotificationLeader")); // the faction leader's news first; the hint comes at its tick
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20);
 				Assert.Equal(TextManager.Translate("Script Treasury Title"), Label("Label NotificationHeader"));
 				Assert.Equal(100, qin.IncomeInWholeGame.GetTotal(IncomeSummary.Source.Unknown));
 				Assert.Equal(qin.Money.ToString(), Label("Label Money"));

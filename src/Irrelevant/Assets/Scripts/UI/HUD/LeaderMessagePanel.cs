@@ -350,6 +350,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 		{
 			Close();
 			Sound2D.PlayUI("DefaultClosePanel");
+			ListDisplay.ShowNextAutoShowMessage();
 		}
 
 		static void ViewButtonHandler(GameObject go)
@@ -439,6 +440,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 				Sound2D.PlayUI("DefaultClosePanel");
 				
 				Close();
+				ListDisplay.ShowNextAutoShowMessage();
 				return true;			
 			}
 			
