@@ -147,8 +147,10 @@ namespace Game.Tests.Battle
 			Assert.Contains(player.Messages, m => m is BattleReportMessage);
 		}
 
-		[Fact]
-		public void AnArmySentOntoARebelTownWithoutWallsFightsItsGarrisonAndTakesIt()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void AnArmySentOntoARebelTownFightsItsGarrisonAndTakesIt(bool walled)
 		{
 			// A scenario made in the editor: two towns of Qin six squares apart (an army recruited beside the first)
 			// and one of Zhao; saved and played as Qin.
@@ -196,7 +198,7 @@ namespace Game.Tests.Battle
 				scene.Click("Image Button Continue"); // two towns of three: won by conquest, played on
 				scene.Frames(60);
 
-				// The second town recruits archers into its garrison and is made to rebel by the console.
+				// The second town recruits archers into its garrison, is walled if asked and is made to rebel by the console.
 				Settlement town = Settlement.GetSettlementAt(towns[2]);
 				EngineLoop.SetMouseButton(1, true);
 				EngineLoop.SetMouseButton(1, false);
@@ -207,13 +209,16 @@ namespace Game.Tests.Battle
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
 				scene.RecruitTwoKinds();
+				if (walled)
+					Assert.True(CommandManager.ProcessCommand("AddBuilding Wooden Walls"));
 				Assert.True(CommandManager.ProcessCommand("ForcePeasantRebellion"));
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				UnitStack army = UnitStack.OfPlayer(Player.Players[0]).Single(x => !x.InGarrison);
 
 				// The army, sent onto the town by a right click (war on the rebels), storms it; the town was one
-				// wide breach only in a quick battle, so the full battle ran out its time undecided with no losses.
+				// wide breach only in a quick battle, so the full battle ran out its time undecided with no losses; walled,
+				// its archers shoot a breach, which the attackers could not step into.
 				for (int turn = 0; turn < 4 && town.Owner != army.Player; turn++)
 				{
 					EngineLoop.SetKey(KeyCode.LeftArrow, true);

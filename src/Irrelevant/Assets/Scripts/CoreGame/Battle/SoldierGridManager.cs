@@ -108,7 +108,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             buildings[item] = p;
         }
 
-        /// <summary>Opens a passable part (a breach) in a building: points inside it no longer collide.</summary>
+        /// <summary>Opens a passable part (a breach) in a building: a circle that touches it no longer collides, so soldiers can step into it.</summary>
         public void RemoveLargeRectangularItemPart(Vector2 centre, CollidableItem item, float length, float width, float facing)
         {
             Proxy b;
@@ -130,7 +130,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             {
                 foreach (Proxy h in p.Holes)
                 {
-                    if (InRect(h, pos, 0f))
+                    if (InRect(h, pos, radius))
                         return false;
                 }
             }
