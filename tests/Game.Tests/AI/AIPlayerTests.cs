@@ -1,11 +1,15 @@
+using System.Collections.Generic;
 using System.Linq;
 using Irrelevant.Assets.Scripts.AI;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Models;
+using UnityEngine;
 using Xunit;
 
 namespace Game.Tests.AI
@@ -42,6 +46,42 @@ namespace Game.Tests.AI
 			for (Technology.Branch b = Technology.Branch.First; b < Technology.Branch.Num; b++)
 				if (Technology.Items.Exists(t => t.TechBranch == b && Irrelevant.Assets.Scripts.TechManager.CanBeginResearch(t, computer)))
 					Assert.NotNull(computer.TechManager.GetCurrentItem(b));
+		}
+
+		/// <summary>
+		/// A custom game on the smallest map, the computer given money at the console: twice as strong as the
+		/// player, it prepares an attack, then makes it, declaring war as its army enters the player's land.
+		/// </summary>
+		[Fact]
+		public void AComputerTwiceAsStrongPreparesAnAttackAndDeclaresWarByMarchingOnThePlayer()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			PlayerSettings.Instance.fogOfWar = false;
+			scene.Click("Image Button Single Player");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(200);
+			Player computer = Player.Players.First(p => p.IsAI && !p.Faction.IsRebelOrBandit);
+			Player human = Player.Players.First(p => p.IsHuman);
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + computer.Faction.ShortName + " 20000"));
+
+			List<DiplomaticStance> stances = new List<DiplomaticStance>();
+			for (int i = 0; i < 20 && !computer.Relations.AtWar(human); i++)
+			{
+				scene.EndTurn();
+				stances.Add(computer.AIPlayer.AIRelations.GetStance(human));
+			}
+			int prepared = stances.IndexOf(DiplomaticStance.PrepareToAttack);
+			Assert.InRange(prepared, 0, stances.IndexOf(DiplomaticStance.Attack) - 1);
+			WarRecord war = computer.Relations.GetWarRecord(human);
+			Assert.True(war.WasAttacker);
+			Assert.Equal(WarRecord.Reason.Attack, war.Cause);
+			Assert.Contains(BattleManager.CurrentBattles, b => b.Stacks.Exists(s => s.Player == computer) && b.Stacks.Exists(s => s.Player == human));
 		}
 
 		[Fact]

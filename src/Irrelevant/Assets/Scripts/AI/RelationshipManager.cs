@@ -154,7 +154,10 @@ namespace Irrelevant.Assets.Scripts.AI
             }
             if (me.Relations.IsAlliedDefensively(p)) return DiplomaticStance.Support;
             if (p.Faction.IsRebelOrBandit && ours > theirs) return DiplomaticStance.Attack;
-            if (like < -0.5f && ours > theirs * 2 && !me.Relations.ShouldKeepPeaceWith(p)) return DiplomaticStance.PrepareToAttack;
+            // A player not liked (below 0.1) and less than half as strong is prepared against; from the
+            // next turn on the attack is made: AIPlayer.MakeWarDeclarations declares war as a stack enters its land.
+            if (like < 0.1f && ours > theirs * 2 && !me.Relations.ShouldKeepPeaceWith(p))
+                return stances[p.Index] == DiplomaticStance.PrepareToAttack || stances[p.Index] == DiplomaticStance.Attack ? DiplomaticStance.Attack : DiplomaticStance.PrepareToAttack;
             if (like < -0.2f || (CareAboutOtherWinning(p) && ours > theirs)) return DiplomaticStance.Weaken;
             if (like > 0.3f) return DiplomaticStance.ImproveRelations;
             return DiplomaticStance.Neutral;
