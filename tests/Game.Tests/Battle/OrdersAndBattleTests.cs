@@ -109,8 +109,8 @@ namespace Game.Tests.Battle
 			Assert.Contains(bandits.Player.Messages, m => m is BattleReportMessage);
 
 			// The report shown at the turn's start names both sides and their units with their losses; its view
-			// button moves the camera to the battle.
-			for (int i = 0; i < 120 && GameObject.Find("Label Notification") == null; i++)
+			// button moves the camera to the battle, once the screen is the game's again (the fader takes the click before).
+			for (int i = 0; i < 300 && (GameObject.Find("Label Notification") == null || UIManager.CurrentScreen != UIManager.Screen.Game || UIManager.FadeActive); i++)
 				scene.Frames(1);
 			string report = GameObject.Find("Label Notification").GetComponent<UILabel>().text;
 			BattleReportData.UnitData spearmen = battle.BattleReport.AttackerStacks[0].Units[0];
