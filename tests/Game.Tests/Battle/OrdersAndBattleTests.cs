@@ -158,10 +158,7 @@ namespace Game.Tests.Battle
 			string saved = System.IO.Path.Combine(PathConfigManager.DefaultScenarioFolder, "ChinaPro.xml");
 			try
 			{
-				scene.Click("Image Button Options");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
-				scene.Click("Image Button3");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+				EditorApp.ToTheScenarioEditorScreen(scene);
 				scene.Click("Image Button1");
 				EditorApp.ClickGUI(scene, 100, 72);
 				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
@@ -188,13 +185,7 @@ namespace Game.Tests.Battle
 				EditorApp.ClickGUI(scene, 365, 410);
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
-				scene.Click("Image Button Single Player");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
-				scene.Click("Image Button4");
-				EditorApp.ClickGUI(scene, 100, 72);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
+				EditorApp.PlayTheSavedScenario(scene);
 				scene.Click("Image Button Continue"); // two towns of three: won by conquest, played on
 				scene.Frames(60);
 

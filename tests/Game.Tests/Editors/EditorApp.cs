@@ -17,6 +17,27 @@ namespace Game.Tests.Editors
 				scene.Frames(1);
 		}
 
+		/// <summary>Options on the main menu, then Scenario Editor (New Scenario, Load Scenario).</summary>
+		public static void ToTheScenarioEditorScreen(GameScene scene)
+		{
+			scene.Click("Image Button Options");
+			FrameUntil(scene, UIManager.Screen.FE_Options);
+			scene.Click("Image Button3");
+			FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+		}
+
+		/// <summary>Single Player, Load Scenario, the first of the user's scenarios; the first faction, Play.</summary>
+		public static void PlayTheSavedScenario(GameScene scene)
+		{
+			scene.Click("Image Button Single Player");
+			FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
+			scene.Click("Image Button4");
+			ClickGUI(scene, 100, 62 + 10);
+			FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(200);
+		}
+
 		/// <summary>Clicks the GUI at a point given in GUI coordinates (origin top left).</summary>
 		public static void ClickGUI(GameScene scene, float x, float y)
 		{

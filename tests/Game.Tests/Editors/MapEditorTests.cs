@@ -153,10 +153,7 @@ namespace Game.Tests.Editors
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
 				// Options, Scenario Editor, New Scenario on the map, a faction, Save Scenario, OK, Leave
-				scene.Click("Image Button Options");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
-				scene.Click("Image Button3");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
+				EditorApp.ToTheScenarioEditorScreen(scene);
 				scene.Click("Image Button1");
 				scene.Frames(1);
 				int row = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("Unnamed.bytes");
@@ -169,13 +166,7 @@ namespace Game.Tests.Editors
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
 				// Single Player, Load Scenario, the saved one, Play
-				scene.Click("Image Button Single Player");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
-				scene.Click("Image Button4");
-				EditorApp.ClickGUI(scene, 100, 72);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
+				EditorApp.PlayTheSavedScenario(scene);
 				Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 				Assert.Equal((100, 100), (SMap.Current.Width, SMap.Current.Height));
 			}

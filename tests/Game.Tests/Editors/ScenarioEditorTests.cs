@@ -29,19 +29,10 @@ namespace Game.Tests.Editors
 	{
 		static string SavedPath => Path.Combine(PathConfigManager.DefaultScenarioFolder, "ChinaPro.xml");
 
-		/// <summary>Options on the main menu, then Scenario Editor (New Scenario, Load Scenario).</summary>
-		static void ToTheScenarioEditorScreen(GameScene scene)
-		{
-			scene.Click("Image Button Options");
-			EditorApp.FrameUntil(scene, UIManager.Screen.FE_Options);
-			scene.Click("Image Button3");
-			EditorApp.FrameUntil(scene, UIManager.Screen.FE_ScenarioEntry);
-		}
-
 		/// <summary>Options, Scenario Editor, New Scenario, the first built-in map; then two factions added.</summary>
 		static void NewScenarioWithTwoFactions(GameScene scene)
 		{
-			ToTheScenarioEditorScreen(scene);
+			EditorApp.ToTheScenarioEditorScreen(scene);
 			scene.Click("Image Button1");
 			EditorApp.ClickGUI(scene, 100, 72);
 			EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
@@ -92,14 +83,7 @@ namespace Game.Tests.Editors
 				// nothing of the editor stays on the main menu to be clicked
 				Assert.Null(GameObject.Find("Stack Banner"));
 
-				// Single Player, Load Scenario, the saved one; the first faction, Play
-				scene.Click("Image Button Single Player");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
-				scene.Click("Image Button4");
-				EditorApp.ClickGUI(scene, 100, 62 + 10);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
+				EditorApp.PlayTheSavedScenario(scene);
 				Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
 				Assert.Equal(new[] { towns[0], towns[1] }, System.Array.ConvertAll(Settlement.Settlements.ToArray(), s => s.Square));
 				Assert.Equal(Player.Players[1], UnitStack.GetStackAt(armies[1]).Player);
@@ -171,7 +155,7 @@ namespace Game.Tests.Editors
 				SaveFromTheMenu(scene);
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
-				ToTheScenarioEditorScreen(scene);
+				EditorApp.ToTheScenarioEditorScreen(scene);
 				LoadTheSavedScenario(scene);
 				AddAFactionAndATownAt(scene, towns[0]);
 				Assert.Equal(2, Settlement.Settlements.Select(s => s.Name).Distinct().Count());
@@ -238,7 +222,7 @@ namespace Game.Tests.Editors
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
 				// Options, Scenario Editor, Load Scenario, the saved one
-				ToTheScenarioEditorScreen(scene);
+				EditorApp.ToTheScenarioEditorScreen(scene);
 				LoadTheSavedScenario(scene);
 				Assert.Equal(2, Player.Players.Count);
 				Player loaded = Player.Players.Find(p => p.Faction.ID == first.Faction.ID);
@@ -297,7 +281,7 @@ namespace Game.Tests.Editors
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
-				ToTheScenarioEditorScreen(scene);
+				EditorApp.ToTheScenarioEditorScreen(scene);
 				LoadTheSavedScenario(scene);
 				Assert.Equal(new[] { "Spearmen", "Archers" }, UnitStack.Stacks.SelectMany(st => st.Units).Select(u => u.UnitType.ID));
 				Assert.Equal("Copper", MapResourceInstance.GetResourceInHex(copper).Resource.ID);
@@ -349,13 +333,7 @@ namespace Game.Tests.Editors
 				SaveFromTheMenu(scene);
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
-				scene.Click("Image Button Single Player");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
-				scene.Click("Image Button4");
-				EditorApp.ClickGUI(scene, 100, 72);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
+				EditorApp.PlayTheSavedScenario(scene);
 
 				// Qin's ship, selected by a click on its banner, is sent onto Zhao's by a click on it; the battle is fought in view.
 				UnitStack[] ships = Player.Players.Take(2).Select(p => UnitStack.OfPlayer(p).Single(x => x.IsNaval)).ToArray();
@@ -426,13 +404,7 @@ namespace Game.Tests.Editors
 				EditorApp.ClickGUI(scene, 95, 82);
 				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
-				scene.Click("Image Button Single Player");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_GameTypeSelect);
-				scene.Click("Image Button4");
-				EditorApp.ClickGUI(scene, 100, 72);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_FactionSelect);
-				scene.Click("Image Button PlayGame");
-				scene.Frames(200);
+				EditorApp.PlayTheSavedScenario(scene);
 				Settlement town = Settlement.GetSettlementAt(square);
 				Assert.Contains(town.Facilities, f => f.Type.ID == "Harbour");
 				Assert.Contains(farms[1], town.FarmImprovements);
@@ -501,7 +473,7 @@ namespace Game.Tests.Editors
 				using (GameScene scene = GameScene.Start(frontEnd: true))
 				{
 					// New Scenario: the workshop's row, named by its file, under the built-in and the user's maps
-					ToTheScenarioEditorScreen(scene);
+					EditorApp.ToTheScenarioEditorScreen(scene);
 					scene.Click("Image Button1");
 					scene.Frames(1);
 					int rows = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.Count;
@@ -513,7 +485,7 @@ namespace Game.Tests.Editors
 					EditorApp.ClickGUI(scene, 95, 82);
 					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
 
-					ToTheScenarioEditorScreen(scene);
+					EditorApp.ToTheScenarioEditorScreen(scene);
 					LoadTheSavedScenario(scene);
 					Assert.True(ScenarioEditor.Active);
 					Assert.Equal("Grassland", SMap.Current.GetTerrain(centre).ID);
@@ -533,7 +505,7 @@ namespace Game.Tests.Editors
 		public void AFilePanelLeftOpenIsClosedWithItsScreen()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
-			ToTheScenarioEditorScreen(scene);
+			EditorApp.ToTheScenarioEditorScreen(scene);
 			scene.Click("Image Button1");
 			scene.Frames(1);
 			Assert.True(FileSelectionPanel.IsOpen);

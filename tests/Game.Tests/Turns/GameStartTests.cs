@@ -51,12 +51,7 @@ namespace Game.Tests.Turns
 		{
 			using (GameScene scene = GameScene.Start(frontEnd: true))
 			{
-				scene.Click("Image Button Single Player");
-				scene.Frames(60);
-				scene.Click("Image Button1");
-				scene.Frames(60);
-				scene.Click("Image Button PlayGame");
-				WaitForTurn(scene, 1);
+				BeginTheGrandCampaign(scene);
 
 				Assert.Equal("Grand Campaign", Scenario.Current.ID);
 				Assert.Equal("ChinaPro", SMap.Current.Name);
@@ -95,12 +90,7 @@ namespace Game.Tests.Turns
 		{
 			using (GameScene scene = GameScene.Start(frontEnd: true))
 			{
-				scene.Click("Image Button Single Player");
-				scene.Frames(60);
-				scene.Click("Image Button1");
-				scene.Frames(60);
-				scene.Click("Image Button PlayGame");
-				WaitForTurn(scene, 1);
+				BeginTheGrandCampaign(scene);
 
 				foreach (Player p in Player.Players.Where(p => p.Active && !p.Faction.IsRebelOrBandit))
 					Assert.Equal(p.Faction.Forces[0].Hex, Leader.GetFactionLeader(p).BodyguardUnit.Stack.LastMapPos);
@@ -237,6 +227,17 @@ namespace Game.Tests.Turns
 		}
 
 		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
+		/// <summary>Single Player, the Grand Campaign (the first scenario), Play; frames until its first turn is the player's.</summary>
+		static void BeginTheGrandCampaign(GameScene scene)
+		{
+			scene.Click("Image Button Single Player");
+			scene.Frames(60);
+			scene.Click("Image Button1");
+			scene.Frames(60);
+			scene.Click("Image Button PlayGame");
+			WaitForTurn(scene, 1);
+		}
+
 		static void WaitForTurn(GameScene scene, int turn)
 		{
 			for (int i = 0; i < 200 && !(GameController.CurrentTurn == turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
