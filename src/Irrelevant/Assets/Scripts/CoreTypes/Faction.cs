@@ -770,8 +770,10 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Settlement set = SettlementHelper.PlaceSettlementAt(sd, Hex, p);
                 if (!string.IsNullOrEmpty(Name)) set.Name = Name;
                 if (Population > 0) set.PopManager.SetPopulation(Population);
-                foreach (Pair<string, SPos> b in Buildings)
-                    if (BuildingType.IDToType(b.first) != null) set.AddExternalBuilding(BuildingType.IDToType(b.first), b.second);
+                foreach (Pair<string, SPos> b in Buildings) {
+                    BuildingType bt = BuildingType.IDToType(b.first);
+                    if (bt != null) set.AddExternalBuilding(bt, b.second);
+                }
                 foreach (Pair<string, SPos> i in Improvements) {
                     var type = (TerrainImprovement.Type)Enum.Parse(typeof(TerrainImprovement.Type), i.first);
                     var ip = SMap.Current.GetTerrain(i.second).AllowedImprovements.Find(x => x.ImprovementType == type);
