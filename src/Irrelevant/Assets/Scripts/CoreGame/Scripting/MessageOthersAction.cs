@@ -24,7 +24,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 				if (p == scriptPlayer || !p.IsHuman) {
 					continue;
 				}
-				PlayerEventMessage m = new PlayerEventMessage(Event.ID, TextManager.Translate(title), TextManager.Translate(text), picture, goodNews);
+				PlayerEventMessage m = new PlayerEventMessage(TextManager.Translate(title), TextManager.Translate(title), TextManager.Translate(text), picture, goodNews);
 				m.ID = Event.ID;
 				p.AddMessage(m);
 				m.AutoShow = true;

@@ -21,7 +21,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			if (player == null) {
 				return;
 			}
-			PlayerEventMessage m = new PlayerEventMessage(Event.ID, TextManager.Translate(title), TextManager.Translate(text), picture, false);
+			PlayerEventMessage m = new PlayerEventMessage(TextManager.Translate(title), TextManager.Translate(title), TextManager.Translate(text), picture, false);
 			m.ID = Event.ID;
 			player.AddMessage(m);
 			m.AutoShow = true;

@@ -22,7 +22,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			if (player == null) {
 				return;
 			}
-			PlayerEventMessage m = new PlayerEventMessage(Event.ID, TextManager.Translate(title), TextManager.Translate(text), picture, true);
+			PlayerEventMessage m = new PlayerEventMessage(TextManager.Translate(title), TextManager.Translate(title), TextManager.Translate(text), picture, true);
 			m.ID = Event.ID;
 			player.AddMessage(m);
 			m.AutoShow = true;
