@@ -334,6 +334,21 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void TheHudShowsTheMoneyLeftAfterAManagedTownBuysAtTheTurnsStart()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button ManageRight");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurn(scene);
+				Assert.Contains(town.InternalBuildQueue.Items, x => x.Building.ID == "Wooden Walls");
+				Assert.Equal(town.Owner.Money.ToString(), Label("Label Money").text);
+			}
+		}
+
+		[Fact]
 		public void TheFinanceListKeepsIncomeAboveExpensesEachTimeItFills()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())

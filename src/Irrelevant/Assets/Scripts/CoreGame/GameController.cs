@@ -805,6 +805,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             {
                 SetUIPlayer(Player.Players[firstLocalHuman]);
             }
+            CreateHUD.UpdateMoneyDisplay(CurrentPlayer);
 
             Orders.SetImmediateOrderMode();
             UpdateDisplayForPlayer();
