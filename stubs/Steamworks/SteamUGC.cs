@@ -115,7 +115,7 @@ namespace Steamworks
 			return true;
 		}
 
-		/// <summary>Writes the details and copies the content folder's files into the item's folder.</summary>
+		/// <summary>Writes the details and makes the content folder's files the item's files.</summary>
 		public static SteamAPICall_t SubmitItemUpdate(UGCUpdateHandle_t handle, string pchChangeNote)
 		{
 			Update update;
@@ -135,6 +135,7 @@ namespace Steamworks
 				if (update.ContentPath != null)
 				{
 					string folder = ItemFolder(update.Item);
+					if (Directory.Exists(folder)) Directory.Delete(folder, true);
 					Directory.CreateDirectory(folder);
 					foreach (string file in Directory.GetFiles(update.ContentPath))
 					{

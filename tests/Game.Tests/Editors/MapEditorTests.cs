@@ -67,7 +67,7 @@ namespace Game.Tests.Editors
 		}
 
 		[Fact]
-		public void AMapUploadedToTheWorkshopIsListedAndLoadsAfterARestart()
+		public void AMapUploadedToTheWorkshopIsListedAndLoadsAfterARestartAsDoesItsUpdateUnderANewName()
 		{
 			string items = SteamUGC.ContentFolder;
 			SteamUGC.ContentFolder = Path.Combine(Path.GetTempPath(), "workshop-" + Path.GetRandomFileName());
@@ -97,6 +97,30 @@ namespace Game.Tests.Editors
 					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 3) + 10);
 					Assert.Equal(painted, SMap.Current.GetTerrain(centre).ID);
 					Assert.NotEqual(0ul, SMap.Current.WorkshopID);
+
+					// the second terrain painted there; Upload to Workshop under a new name, and Update in the question that follows
+					EditorApp.ClickGUI(scene, 264 + 5 + 121 + 60, Screen.height - 100 + 10 + 17);
+					EditorApp.ClickSquare(scene, centre);
+					painted = SMap.Current.GetTerrain(centre).ID;
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 150 + 12);
+					EditorApp.ClickGUI(scene, Screen.width / 2, (Screen.height - 480) / 2 + 54 + 11);
+					for (int i = 0; i < 20; i++)
+						scene.Key(KeyCode.Backspace);
+					foreach (char c in "renamed")
+						scene.Key((KeyCode)c);
+					EditorApp.ClickGUI(scene, (Screen.width - 420) / 2 + 15 + 65, (Screen.height - 480) / 2 + 480 - 27 + 12);
+					EditorApp.ClickGUI(scene, (Screen.width - 290) / 2 + 15 + 65, (Screen.height - 150) / 2 + 150 - 27 + 12);
+					scene.Frames(5);
+					Assert.Equal(new[] { "renamed.bytes" }, Directory.GetFiles(Path.Combine(SteamUGC.ContentFolder, SMap.Current.WorkshopID.ToString())).Select(Path.GetFileName));
+				}
+
+				// after a restart, the item loads as updated
+				using (GameScene scene = OpenFromTheOptions())
+				{
+					EditorApp.ClickGUI(scene, 10 + 5 + 80, 10 + 60 + 12);
+					int rows = FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.Count;
+					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 3) + 10);
+					Assert.Equal(painted, SMap.Current.GetTerrain(centre).ID);
 				}
 			}
 			finally
