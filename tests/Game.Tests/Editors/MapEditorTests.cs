@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Irrelevant.Assets.Scripts;
+using Irrelevant.Assets.Scripts.BackendService;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
@@ -112,6 +113,7 @@ namespace Game.Tests.Editors
 					EditorApp.ClickGUI(scene, (Screen.width - 290) / 2 + 15 + 65, (Screen.height - 150) / 2 + 150 - 27 + 12);
 					scene.Frames(5);
 					Assert.Equal(new[] { "renamed.bytes" }, Directory.GetFiles(Path.Combine(SteamUGC.ContentFolder, SMap.Current.WorkshopID.ToString())).Select(Path.GetFileName));
+					Assert.Equal("renamed", BackEndManager.GetWorkshopInterface().GetItemName(SMap.Current.WorkshopID));
 				}
 
 				// after a restart, the item loads as updated

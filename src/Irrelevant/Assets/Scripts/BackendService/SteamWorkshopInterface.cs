@@ -134,6 +134,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (pendingItem == null)
 			{
 				pendingItem = new WorkshopItem();
+				pendingItem.PublishedFileId = new PublishedFileId_t(itemID);
 			}
 		}
 
