@@ -56,19 +56,7 @@ namespace Game.Tests.AI
 		public void AComputerTwiceAsStrongPreparesAnAttackAndDeclaresWarByMarchingOnThePlayer()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);
-			PlayerSettings.Instance.fogOfWar = false;
-			scene.Click("Image Button Single Player");
-			scene.Frames(90);
-			scene.Click("Image Button3");
-			scene.Frames(90);
-			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
-			scene.Click("Image Button PlayGame");
-			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(200);
-			Player computer = Player.Players.First(p => p.IsAI && !p.Faction.IsRebelOrBandit);
-			Player human = Player.Players.First(p => p.IsHuman);
-			Assert.True(CommandManager.ProcessCommand("AddMoney " + computer.Faction.ShortName + " 20000"));
+			BeginTinyGameWithARichComputer(scene, out Player computer, out Player human);
 
 			List<DiplomaticStance> stances = new List<DiplomaticStance>();
 			for (int i = 0; i < 20 && !computer.Relations.AtWar(human); i++)
@@ -82,6 +70,41 @@ namespace Game.Tests.AI
 			Assert.True(war.WasAttacker);
 			Assert.Equal(WarRecord.Reason.Attack, war.Cause);
 			Assert.Contains(BattleManager.CurrentBattles, b => b.Stacks.Exists(s => s.Player == computer) && b.Stacks.Exists(s => s.Player == human));
+		}
+
+		/// <summary>
+		/// The same game played on until the computer's army attacks the player's town: the kills and losses of the
+		/// player's stacks, the defenders, count in the player's Stats.
+		/// </summary>
+		[Fact]
+		public void TheKillsAndLossesOfABattleThePlayerDefendsCountInThePlayersStats()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			BeginTinyGameWithARichComputer(scene, out _, out Player human);
+			for (int i = 0; i < 30 && !BattleManager.CurrentBattles.Exists(b => b.Finalized && b.Defenders.Primary == human); i++)
+				scene.EndTurn();
+			List<BattleReportData.StackData> defended = BattleManager.CurrentBattles.Where(b => b.Finalized).SelectMany(b => b.BattleReport.DefenderStacks).Where(s => s.PlayerID == human.Index).ToList();
+			Assert.NotEqual(0, defended.Sum(s => s.Units.Sum(u => u.Losses)));
+			Assert.Equal(defended.Sum(s => s.Units.Sum(u => u.Kills)), human.Stats.GetValue(StatsRecorder.Stat.EnemySoldiersKilled));
+			Assert.Equal(defended.Sum(s => s.Units.Sum(u => u.Losses)), human.Stats.GetValue(StatsRecorder.Stat.OwnSoldiersKilled));
+		}
+
+		/// <summary>A custom game on the smallest map, fog of war off, the computer given money at the console.</summary>
+		static void BeginTinyGameWithARichComputer(GameScene scene, out Player computer, out Player human)
+		{
+			PlayerSettings.Instance.fogOfWar = false;
+			scene.Click("Image Button Single Player");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(200);
+			computer = Player.Players.First(p => p.IsAI && !p.Faction.IsRebelOrBandit);
+			human = Player.Players.First(p => p.IsHuman);
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + computer.Faction.ShortName + " 20000"));
 		}
 
 		[Fact]

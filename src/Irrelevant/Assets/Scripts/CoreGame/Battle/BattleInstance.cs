@@ -591,9 +591,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
             if (BattleReport != null)
             {
-                // Kill and loss counts are credited only from the attacker stacks in the report,
-                // each stack to its own player.
-                foreach (BattleReportData.StackData sd in BattleReport.AttackerStacks)
+                // Kill and loss counts are credited from the attacker and defender stacks in the
+                // report, each stack to its own player.
+                foreach (BattleReportData.StackData sd in BattleReport.AttackerStacks.Concat(BattleReport.DefenderStacks))
                 {
                     StatsRecorder stats = Player.Players[sd.PlayerID].Stats;
 
