@@ -138,6 +138,29 @@ namespace Game.Tests.Ui
 			Assert.Null(me.Relations.GetWarRecord(zhao));
 		}
 
+		[Fact]
+		public void AWarDeclaredInTheOrdersShowsOnceTheGameScreenIsBackAndItsTickReturnsThere()
+		{
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
+			Player me = GameController.CurrentPlayer;
+			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
+			// no computer's turn: the next turn begins while the change back from the orders still fades
+			PlayerSettings.Instance.DisableAI = true;
+			scene.Click("Image Button EndTurn");
+			scene.Frames(6);
+			scene.Click("Image Button PaperTick");
+			for (int i = 0; i < 3000 && UIManager.CurrentScreen != UIManager.Screen.OrderExecution; i++)
+				scene.Frames(1);
+			Assert.True(CommandManager.ProcessCommand("DeclareWar " + zhao.Faction.ShortName + " " + me.Faction.ShortName));
+
+			for (int i = 0; i < 3000 && (UIManager.CurrentScreen != UIManager.Screen.Negotiation || UIManager.FadeActive); i++)
+				scene.Frames(1);
+			scene.Click("Image Button Tick");
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.NotNull(GameObject.Find("Image Button EndTurn"));
+		}
+
 		static void Click(GameScene scene, string panel, string text)
 		{
 			UICamera.Click(GameObject.Find(panel).GetComponentsInChildren<UILabel>().First(l => l.text == text).gameObject);

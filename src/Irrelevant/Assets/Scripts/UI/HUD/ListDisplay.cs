@@ -233,13 +233,14 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         /// <summary>
         /// Shows the first auto-show message not yet shown this turn, unless a modal window (such
-        /// as the message shown at the turn's start) is open: its close asks again. Returns whether
-        /// one was shown.
+        /// as the message shown at the turn's start) is open, or a screen change still runs (the
+        /// turn's first message waits for its end): its close asks again. Returns whether one was
+        /// shown.
         /// </summary>
         public static bool ShowNextAutoShowMessage()
         {
             EventMessage mes = messages.Find(m => m.AutoShow && !autoShown.Contains(m));
-            if (mes == null || ModalDimmer.Dimmed)
+            if (mes == null || ModalDimmer.Dimmed || UIManager.CurrentScreen == UIManager.Screen.Transition)
                 return false;
             ShowMessage(mes);
             return true;
@@ -247,15 +248,28 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         /// <summary>
         /// Opens the list and shows the first message, if there is one and the game screen is
-        /// the one shown or coming: no window opens under another screen, as a loaded game's
-        /// loading screen.
+        /// the one shown: no window opens under another screen, as a loaded game's loading screen.
+        /// While the change to the game screen still runs, the message waits for its end (a
+        /// message's screen opened meanwhile would return to the change, not to the game).
         /// </summary>
         public static void ShowMessagesIfAny()
         {
             if (messages.Count == 0 || UIManager.NextScreen != UIManager.Screen.Game)
                 return;
+            if (UIManager.CurrentScreen != UIManager.Screen.Game)
+            {
+                UIManager.ScreenOpened -= ShowMessagesOnceOpened;
+                UIManager.ScreenOpened += ShowMessagesOnceOpened;
+                return;
+            }
             SetActive(true);
             ShowMessage(messages[0]);
+        }
+
+        private static void ShowMessagesOnceOpened(UIManager.Screen screen)
+        {
+            UIManager.ScreenOpened -= ShowMessagesOnceOpened;
+            ShowMessagesIfAny();
         }
         #endregion
     }
