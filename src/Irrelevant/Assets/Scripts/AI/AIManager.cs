@@ -239,6 +239,9 @@ namespace Irrelevant.Assets.Scripts.AI
             while (true)
             {
                 _Gate.WaitOne();
+                // Closes the gate as soon as the worker wakes, so a signal from BeginProcessingPlayer
+                // that comes before this turn's code has finished is kept for the next wait.
+                _Gate.Reset();
 
                 // Skips a spurious wake where processing is already finished, so a player never
                 // takes a second turn.
@@ -256,9 +259,6 @@ namespace Irrelevant.Assets.Scripts.AI
                     playerProcessingFinished = true;
                 }
 
-              // Closes the gate before the next wait, so the worker blocks until
-              // BeginProcessingPlayer signals again.
-              _Gate.Reset();
               Thread.Sleep(0);
             }
         }
