@@ -84,9 +84,10 @@ namespace Game.Tests.AI
 			for (int i = 0; i < 30 && !BattleManager.CurrentBattles.Exists(b => b.Finalized && b.Defenders.Primary == human); i++)
 				scene.EndTurn();
 			List<BattleReportData.StackData> defended = BattleManager.CurrentBattles.Where(b => b.Finalized).SelectMany(b => b.BattleReport.DefenderStacks).Where(s => s.PlayerID == human.Index).ToList();
-			Assert.NotEqual(0, defended.Sum(s => s.Units.Sum(u => u.Losses)));
+			int losses = defended.Sum(s => s.Units.Sum(u => u.Losses));
+			Assert.NotEqual(0, losses);
 			Assert.Equal(defended.Sum(s => s.Units.Sum(u => u.Kills)), human.Stats.GetValue(StatsRecorder.Stat.EnemySoldiersKilled));
-			Assert.Equal(defended.Sum(s => s.Units.Sum(u => u.Losses)), human.Stats.GetValue(StatsRecorder.Stat.OwnSoldiersKilled));
+			Assert.Equal(losses, human.Stats.GetValue(StatsRecorder.Stat.OwnSoldiersKilled));
 		}
 
 		/// <summary>A custom game on the smallest map, fog of war off, the computer given money at the console.</summary>

@@ -226,7 +226,6 @@ namespace Game.Tests.Turns
 				Assert.Empty(Player.Players);
 		}
 
-		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
 		/// <summary>Single Player, the Grand Campaign (the first scenario), Play; frames until its first turn is the player's.</summary>
 		static void BeginTheGrandCampaign(GameScene scene)
 		{
@@ -238,6 +237,7 @@ namespace Game.Tests.Turns
 			WaitForTurn(scene, 1);
 		}
 
+		/// <summary>Frames run, as a player waits, until the turn has begun and the game screen is up.</summary>
 		static void WaitForTurn(GameScene scene, int turn)
 		{
 			for (int i = 0; i < 200 && !(GameController.CurrentTurn == turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)

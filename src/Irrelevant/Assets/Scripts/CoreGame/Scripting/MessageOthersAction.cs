@@ -24,7 +24,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 				if (p == scriptPlayer || !p.IsHuman) {
 					continue;
 				}
-				PlayerEventMessage m = new PlayerEventMessage(TextManager.Translate(title), TextManager.Translate(title), TextManager.Translate(text), picture, goodNews);
+				string translatedTitle = TextManager.Translate(title);
+				PlayerEventMessage m = new PlayerEventMessage(translatedTitle, translatedTitle, TextManager.Translate(text), picture, goodNews);
 				m.ID = Event.ID;
 				p.AddMessage(m);
 				m.AutoShow = true;

@@ -21,7 +21,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting {
 			if (player == null) {
 				return;
 			}
-			PlayerEventMessage m = new PlayerEventMessage(TextManager.Translate(title), TextManager.Translate(title), TextManager.Translate(text), picture, false);
+			string translatedTitle = TextManager.Translate(title);
+			PlayerEventMessage m = new PlayerEventMessage(translatedTitle, translatedTitle, TextManager.Translate(text), picture, false);
 			m.ID = Event.ID;
 			player.AddMessage(m);
 			m.AutoShow = true;
