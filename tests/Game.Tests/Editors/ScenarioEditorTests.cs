@@ -417,6 +417,43 @@ namespace Game.Tests.Editors
 		}
 
 		[Fact]
+		public void WallsAndAMarketChosenOnATownsConstructionPageStandInItAtOnceAndInThePlayedGame()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			try
+			{
+				NewScenarioWithTwoFactions(scene);
+				SPos square = new SPos(20, 16);
+				scene.Click("Dummy FactionSymbol_MP", 1);
+				scene.Click("Tab_Cities");
+				EditorApp.ClickSquare(scene, square);
+				EditorApp.ClickSquare(scene, square);
+				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close");
+				scene.Click("Button Construction");
+				scene.Frames(10);
+				scene.Click("Building Wooden Walls");
+				scene.Click("Building Market");
+				Assert.Equal(1, Settlement.GetSettlementAt(square).WallLevel);
+				scene.Click("Image Button Tick");
+				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
+				SaveFromTheMenu(scene);
+				EditorApp.ClickGUI(scene, 95, 82);
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+
+				EditorApp.PlayTheSavedScenario(scene);
+				Settlement town = Settlement.GetSettlementAt(square);
+				Assert.Equal(1, town.WallLevel);
+				Assert.Contains(town.Facilities, f => f.Type.ID == "Market");
+			}
+			finally
+			{
+				File.Delete(SavedPath);
+			}
+		}
+
+		[Fact]
 		public void AnArmysDisplayRecruitsTheChosenKindIntoIt()
 		{
 			using GameScene scene = GameScene.Start(frontEnd: true);

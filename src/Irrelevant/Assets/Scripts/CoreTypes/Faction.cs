@@ -746,7 +746,7 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             public SPos Hex;
             public string DescriptionID;
             public int Population;
-            // the external buildings (their type's ID) and the improvements (Clearing, Farm, Road) on the town's land
+            // the buildings (their type's ID; one inside the town stands on the town's square) and the improvements (Clearing, Farm, Road) on the town's land
             public List<Pair<string, SPos>> Buildings = new List<Pair<string, SPos>>();
             public List<Pair<string, SPos>> Improvements = new List<Pair<string, SPos>>();
 
@@ -772,7 +772,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 if (Population > 0) set.PopManager.SetPopulation(Population);
                 foreach (Pair<string, SPos> b in Buildings) {
                     BuildingType bt = BuildingType.IDToType(b.first);
-                    if (bt != null) set.AddExternalBuilding(bt, b.second);
+                    if (bt != null && b.second == Hex) set.AddBuilding(bt);
+                    else if (bt != null) set.AddExternalBuilding(bt, b.second);
                 }
                 foreach (Pair<string, SPos> i in Improvements) {
                     var type = (TerrainImprovement.Type)Enum.Parse(typeof(TerrainImprovement.Type), i.first);
@@ -820,7 +821,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
                 Name = set.Name;
                 DescriptionID = set.SettlementDescription.ID;
                 Population = set.PopManager.TotalPopulation;
-                Buildings = set.Facilities.FindAll(f => f.ExtBuilding != null).ConvertAll(f => new Pair<string, SPos>(f.Type.ID, f.ExtBuilding.Square));
+                // the town's level is given by its description
+                Buildings = set.Facilities.FindAll(f => f.Type.VirtualBuilding != BuildingType.VirtualBuildingType.CityLevel).ConvertAll(f => new Pair<string, SPos>(f.Type.ID, f.ExtBuilding != null ? f.ExtBuilding.Square : set.Square));
                 Improvements = set.ClearanceImprovements.ConvertAll(x => new Pair<string, SPos>("Clearing", x));
                 Improvements.AddRange(set.FarmImprovements.ConvertAll(x => new Pair<string, SPos>("Farm", x)));
                 Improvements.AddRange(set.RoadImprovements.ConvertAll(x => new Pair<string, SPos>("Road", x)));

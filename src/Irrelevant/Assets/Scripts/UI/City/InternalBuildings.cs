@@ -11,14 +11,15 @@ namespace Irrelevant.Assets.Scripts.UI.City
     /// <summary>
     /// The building mode of the settlement screen: the buildings the settlement may put in its
     /// construction queue, each with its cost, and the queue itself. Choosing a building queues
-    /// it (when it can be built now) and refreshes the lists and the settlement's details (the
-    /// HUD's money among them).
+    /// it (when it can be built now; in the editor it stands at once) and refreshes the lists and
+    /// the settlement's details (the HUD's money among them), or shows why it cannot be built.
     /// </summary>
     internal static class InternalBuildings
     {
         private static GameObject panel;
         private static GameObject buttonHolder;
         private static UILabel queueLabel;
+        private static UILabel reasonsLabel;
         private static readonly List<BuildingType> shown = new List<BuildingType>();
 
         public static void Start()
@@ -27,6 +28,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
             buttonHolder = NGUITools.AddChild(panel);
             buttonHolder.name = "Buildings";
             queueLabel = CityPanelParts.AddLabel(panel, "Label (Queue)");
+            reasonsLabel = CityPanelParts.AddLabel(panel, "Label (Reasons)");
         }
 
         public static void Open(bool freshOpen)
@@ -56,22 +58,34 @@ namespace Irrelevant.Assets.Scripts.UI.City
             foreach (BuildingQueue.QueueItem item in set.InternalBuildQueue.Items)
                 queued.Add(item.ToString());
             queueLabel.text = string.Join("\n", queued.ToArray());
+            reasonsLabel.text = string.Empty;
         }
 
         /// <summary>
-        /// Queues the shown building at the index, when the settlement can build it now.
+        /// Queues the shown building at the index (the editor adds it), when the settlement can build it now; else shows the reasons.
         /// </summary>
         public static void Build(int index)
         {
             Settlement set = CityCommon.CurrentSettlement;
             BuildingType bt = shown[index];
-            if (!ConstructionHelper.CanBeConstructed(bt, set, true))
+            // the editor pays nothing and queues nothing
+            if (!ConstructionHelper.CanBeConstructed(bt, set, GameController.InGame))
             {
                 Sound2D.PlayUI("DefaultButtonFail");
+                reasonsLabel.text = string.Join("\n", ConstructionHelper.GetResaonsBuildingCantBeConstructed(bt, set, GameController.InGame).ToArray());
                 return;
             }
             Sound2D.PlayUI("DefaultButton");
-            Orders.QueueBuilding(GameController.CurrentPlayer, set, bt);
+            if (GameController.InEditor)
+            {
+                if (bt.UpgradeTo == null)
+                    set.AddBuilding(bt);
+                else
+                    set.UpgradeBuilding(bt);
+                ScenarioEditor.NoteDataChanged();
+            }
+            else
+                Orders.QueueBuilding(GameController.CurrentPlayer, set, bt);
             Refresh();
             CityCommon.UpdateDetails();
         }
