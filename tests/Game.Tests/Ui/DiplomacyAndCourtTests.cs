@@ -89,6 +89,26 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void ACounterOfferAsksNoMoreThanTheTreasuryHoldsBesideTheDealsPayment()
+		{
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
+			Player me = GameController.CurrentPlayer;
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + (180 - me.Money)));
+			scene.Click("Image Button Diplomacy");
+			scene.Frames(60);
+			scene.Click("Faction Row 0");
+			scene.Frames(60);
+			// 150 of our 180 for their recognition, worth far more to them: the difference is more than we have left
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Recognize Emperor");
+			TypeAmount("B Negotiation Item", 150);
+			scene.Click("Image Button Propose");
+			if (GameObject.Find("Image Button Accept") != null)
+				scene.Click("Image Button Accept");
+			Assert.True(me.Money >= 0, "the treasury holds " + me.Money);
+		}
+
+		[Fact]
 		public void AVassalWonInTheNegotiationCountsForItsOverlordsConquest()
 		{
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Irrelevant.Assets.Scripts.CoreGame.Diplomacy;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
@@ -257,7 +258,8 @@ namespace Irrelevant.Assets.Scripts.AI
         /// A declaration is the proposer's to make: it is taken, with a reply to it. Accepts a
         /// proposal that gains this player more than it costs. One that gains something,
         /// but less than it costs, is countered with the same terms and a single payment from the
-        /// other side that makes up the difference, when the other can pay it; else declined.
+        /// other side that makes up the difference, when the other can pay it with the deal's single
+        /// payments; else declined.
         /// </summary>
         public Response RespondToOffer(Negotiation neg)
         {
@@ -270,7 +272,7 @@ namespace Irrelevant.Assets.Scripts.AI
             if (gain > cost || (gain == cost && GetLiking(other) > 0))
                 return new Response(Response.ResponseType.Accept, DipSpeech.AcceptOffer(Player, neg));
             int shortfall = (int)Math.Ceiling(cost - gain) + 1;
-            if (gain > 0 && neg.Listener == Player && shortfall <= other.Money)
+            if (gain > 0 && neg.Listener == Player && shortfall + neg.ItemsOffered.OfType<NegotiationSinglePayment>().Sum(p => p.EditableAmount) <= other.Money)
             {
                 Negotiation counter = new Negotiation(neg);
                 counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
