@@ -73,9 +73,10 @@ namespace Irrelevant.Assets.Scripts.UI.City
             {
                 case DetailSet.Money:
                     sb.AppendLine(TextManager.Translate("UI Finance Agriculture") + " " + s.GetFarmingIncome());
-                    sb.AppendLine(TextManager.Translate("UI Finance Other Tax") + " " + s.GetTaxIncome());
+                    sb.AppendLine(TextManager.Translate("UI Finance Other Tax") + " " + (s.GetTaxIncome() + s.GetSpecialTaxes()));
                     sb.AppendLine(TextManager.Translate("UI Finance Mining") + " " + s.GetMineIncome());
                     sb.AppendLine(TextManager.Translate("UI Finance Resources") + " " + s.GetResourceIncome());
+                    sb.AppendLine(TextManager.Translate("UI Finance Trade") + " " + (s.TradeManager.GetTotalExportValue() + s.TradeManager.GetInternalTradeValue()));
                     sb.Append(TextManager.Translate("UI Finance Income") + " " + s.GetTotalIncome());
                     break;
                 case DetailSet.Food:

@@ -813,7 +813,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
     {
       int validCount = 0;
 
-      List<SPos> potential = RoadNetwork.GetPossibleRoadHexes(set,null);
+      List<SPos> potential = RoadNetwork.GetPossibleRoadHexes(set, disallowedHexes);
 
       foreach (SPos sq in potential)
       {
