@@ -203,6 +203,24 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
+		public void AQueuedRoadsSquareIsNotOfferedAgain()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Player player = GameController.CurrentPlayer;
+				ChooseTech(scene, "Tab Craft", "Masonry");
+				EndTurnsUntil(scene, () => Has(player, "Masonry"));
+				OpenTown(scene);
+				scene.Click("Image Button Roads");
+				scene.Frames(10);
+				scene.Click("Improvement Card");
+				// The queued road's card is the only card on its square.
+				var squares = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).Select(x => x.WorldPos).ToList();
+				Assert.Equal(squares.Count, squares.Distinct().Count());
+			}
+		}
+
+		[Fact]
 		public void AFinishedTechIsShownInAMessageNamingIt()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
