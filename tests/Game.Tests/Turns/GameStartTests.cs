@@ -227,7 +227,7 @@ namespace Game.Tests.Turns
 		}
 
 		/// <summary>Single Player, the Grand Campaign (the first scenario), Play; frames until its first turn is the player's.</summary>
-		static void BeginTheGrandCampaign(GameScene scene)
+		internal static void BeginTheGrandCampaign(GameScene scene)
 		{
 			scene.Click("Image Button Single Player");
 			scene.Frames(60);

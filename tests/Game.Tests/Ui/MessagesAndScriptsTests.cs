@@ -2,6 +2,7 @@ using System.Linq;
 using Game.Tests.Editors;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Debugging;
@@ -147,6 +148,23 @@ namespace Game.Tests.Ui
 			Assert.Equal(new[] { TextManager.Translate("Event Flood"), TextManager.Translate("Event Plague") }, rows.Select(x => x.text).OrderBy(x => x));
 			UICamera.DoubleClick(rows.First(x => x.text == TextManager.Translate("Event Flood")).transform.parent.Find("ButtonBG").gameObject);
 			Assert.Equal(TextManager.Translate("Event Flood"), Label("Label NotificationHeader(Location)"));
+		}
+
+		/// <summary>The Grand Campaign's gift of turn three, the turn's only message, opens by itself once the change back to the game screen is over.</summary>
+		[Fact]
+		public void TheGrandCampaignsGiftOpensByItselfWhenItIsTheTurnsOnlyMessage()
+		{
+			using GameScene scene = GameScene.Start(frontEnd: true);
+			GeneralRules.LeaderYouthfulEnergyChance = 0; // no leader's news comes with it
+			PlayerSettings.Instance.DisableAI = true; // no computer's turn: the turn begins while the change still fades
+			Game.Tests.Turns.GameStartTests.BeginTheGrandCampaign(scene);
+			scene.Click("Image Button PaperTick");
+			scene.Frames(20);
+			scene.EndTurn();
+			scene.EndTurn();
+
+			Assert.Equal(3, GameController.CurrentTurn);
+			Assert.Equal(TextManager.Translate("Script Treasury Title"), GameObject.Find("Label NotificationHeader")?.GetComponent<UILabel>().text);
 		}
 
 		/// <summary>The title in the advisor's bubble, or null with no bubble up.</summary>

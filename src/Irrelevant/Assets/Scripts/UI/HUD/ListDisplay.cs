@@ -233,17 +233,30 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         /// <summary>
         /// Shows the first auto-show message not yet shown this turn, unless a modal window (such
-        /// as the message shown at the turn's start) is open, or a screen change still runs (the
-        /// turn's first message waits for its end): its close asks again. Returns whether one was
-        /// shown.
+        /// as the message shown at the turn's start) is open: its close asks again. While a screen
+        /// change still runs, the message waits for the game screen's opening (as the turn's first
+        /// message does). Returns whether one was shown.
         /// </summary>
         public static bool ShowNextAutoShowMessage()
         {
             EventMessage mes = messages.Find(m => m.AutoShow && !autoShown.Contains(m));
-            if (mes == null || ModalDimmer.Dimmed || UIManager.CurrentScreen == UIManager.Screen.Transition)
+            if (mes == null || ModalDimmer.Dimmed)
                 return false;
+            if (UIManager.CurrentScreen == UIManager.Screen.Transition)
+            {
+                UIManager.ScreenOpened -= ShowNextAutoShowMessageOnceOpened;
+                UIManager.ScreenOpened += ShowNextAutoShowMessageOnceOpened;
+                return false;
+            }
             ShowMessage(mes);
             return true;
+        }
+
+        private static void ShowNextAutoShowMessageOnceOpened(UIManager.Screen screen)
+        {
+            UIManager.ScreenOpened -= ShowNextAutoShowMessageOnceOpened;
+            if (screen == UIManager.Screen.Game)
+                ShowNextAutoShowMessage();
         }
 
         /// <summary>
