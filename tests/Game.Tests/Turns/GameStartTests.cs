@@ -188,6 +188,26 @@ namespace Game.Tests.Turns
 			}
 		}
 
+		/// <summary>P as the change to the orders' screen begins, and P again once it has opened: the orders play and the turn comes back.</summary>
+		[Fact]
+		public void APauseWhileTheOrdersScreenOpensHoldsTheOrdersUntilUnpaused()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				ClickEndTurn(scene);
+				for (int i = 0; i < 300 && UIManager.NextScreen != UIManager.Screen.OrderExecution; i++)
+					scene.Frames(1);
+				scene.Key(KeyCode.P);
+				scene.Frames(120);
+				Assert.Equal(UIManager.Screen.OrderExecution, UIManager.CurrentScreen);
+				scene.Key(KeyCode.P);
+				WaitForTurn(scene, 2);
+
+				Assert.Equal(2, GameController.CurrentTurn);
+				Assert.NotNull(GameObject.Find("Image Button EndTurn"));
+			}
+		}
+
 		/// <summary>After End Turn the execution phase's view names the player whose turn runs, a computer among them, and is gone once the turn is back.</summary>
 		[Fact]
 		public void TheExecutionPhaseNamesTheComputerWhileItsTurnRunsAndIsGoneOnceTheTurnIsBack()

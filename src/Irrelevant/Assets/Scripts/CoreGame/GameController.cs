@@ -538,6 +538,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                             doneCount = 0;
                         }
                         break;
+                    case GamePhase.PreExecution:
+                        // The execution screen opened before pre-execution began (the logic was
+                        // paused meanwhile), so its opening asked nothing: order execution follows.
+                        if (UIManager.CurrentScreen == UIManager.Screen.OrderExecution)
+                        {
+                            phaseToTransitionTo = GamePhase.OrderExecution;
+                        }
+                        break;
                     case GamePhase.PostExecution:
                         SetNewPhase(GamePhase.StartRound);
                         break;
