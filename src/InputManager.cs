@@ -92,6 +92,10 @@ public class InputManager : MonoBehaviour {
 			modalKeyHandlers.RemoveAt(modalKeyHandlers.Count - 1);
 	}
 
+	public static void RemoveModalKeyHandler(IHotKeyConsumer handler) {
+		modalKeyHandlers.Remove(handler);
+	}
+
 	public static void ClearAllModalKeyHandlers() {
 		modalKeyHandlers.Clear();
 	}

@@ -16,6 +16,7 @@ namespace Irrelevant.Assets.Scripts.UI
         private static GameObject panel;
         private static UILabel titleLabel;
         private static UILabel textLabel;
+        private static InputManager.IHotKeyConsumer keyHandler;
 
         public static bool IsOpen { get; private set; }
         public static HelpPage CurrentPage { get; private set; }
@@ -58,7 +59,7 @@ namespace Irrelevant.Assets.Scripts.UI
             titleLabel.text = page == null ? string.Empty : TextManager.Translate(page.Title);
             textLabel.text = page == null ? string.Empty : TextManager.Translate(page.Text);
             if (!IsOpen)
-                InputManager.AddModalKeyHandler(new UIHelper.EscapeKeyHandler(Close));
+                InputManager.AddModalKeyHandler(keyHandler = new UIHelper.EscapeKeyHandler(Close));
             NGUITools.SetActive(panel, true);
             IsOpen = true;
         }
@@ -69,7 +70,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 return;
             IsOpen = false;
             NGUITools.SetActive(panel, false);
-            InputManager.PopModalKeyHandler();
+            InputManager.RemoveModalKeyHandler(keyHandler);
         }
     }
 }
