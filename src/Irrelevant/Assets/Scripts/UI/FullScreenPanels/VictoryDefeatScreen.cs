@@ -20,7 +20,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         private static UILabel textLabel;
         private static GameObject continueButton;
 
-        /// <summary>True while the screen shows.</summary>
+        /// <summary>True from the screen's showing until Continue or Main Menu.</summary>
         public static bool Active { get; private set; }
         public static bool PlayerWon { get; private set; }
 
@@ -67,18 +67,19 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             Sound.Sound2D.PlayUI(won ? "Victory" : "Defeat");
             // A window open at the turn's start (a message) would stay under the screen, dimming it.
             UIHelper.CloseAllModalWindows();
+            Active = true;
             UIManager.ChangeScreen(UIManager.Screen.VictoryDefeat);
         }
 
         private static void UIManager_ScreenOpening(UIManager.Screen next)
         {
-            Active = next == UIManager.Screen.VictoryDefeat;
             if (initialized)
-                NGUITools.SetActive(centerPanel, Active);
+                NGUITools.SetActive(centerPanel, next == UIManager.Screen.VictoryDefeat);
         }
 
         private static void ContinueHandler(GameObject go)
         {
+            Active = false;
             UIManager.ChangeScreen(UIManager.Screen.Game);
         }
 
@@ -87,6 +88,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         /// </summary>
         private static void MainMenuHandler(GameObject go)
         {
+            Active = false;
             HUD.UIActions.ForceQuitToMainMenu(PlayerWon);
         }
     }
