@@ -297,8 +297,21 @@ namespace UnityEngine
 
 		public static void BeginGroup(Rect position) { Push(position, position.position); }
 		public static void EndGroup() { Pop(); }
+		/// <summary>Where the contents are taller than the view, a vertical scrollbar on its right edge takes the presses and releases there: a press scrolls to that height.</summary>
 		public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
 		{
+			if (viewRect.height > position.height)
+			{
+				Rect bar = new Rect(position.xMax - 15f, position.y, 15f, position.height);
+				Event e = Event.current;
+				if (e != null && (e.type == EventType.MouseDown || e.type == EventType.MouseUp) && enabled && Inside(bar, e))
+				{
+					if (e.type == EventType.MouseDown)
+						scrollPosition.y = (viewRect.height - position.height) * (e.mousePosition.y - position.y) / position.height;
+					e.Use();
+				}
+				Draw("VerticalScrollbar", bar, scrollPosition.y.ToString(), 0);
+			}
 			Push(position, position.position - scrollPosition - viewRect.position);
 			return scrollPosition;
 		}

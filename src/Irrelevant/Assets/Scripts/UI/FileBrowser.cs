@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
 using UnityEngine;
@@ -19,6 +20,8 @@ namespace Irrelevant.Assets.Scripts.UI
         // the screen it was opened on: leaving that screen (as Play does) cancels it
         private UIManager.Screen openedOn;
         private static readonly Rect area = new Rect(20, 20, 400, 440);
+        // the rows scroll in the box above the name field
+        private Vector2 scrollPosition;
 
         void OnGUI()
         {
@@ -34,6 +37,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 saveName = FileSelectionPanel.DefaultName ?? string.Empty;
                 InputManager.RegisterUnityGUIArea(this, area);
                 openedOn = UIManager.NextScreen;
+                scrollPosition = Vector2.zero;
             }
             else if (UIManager.NextScreen != openedOn)
             {
@@ -43,6 +47,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
             float y = 40;
             GUI.Box(area, string.Empty);
+            float rowsHeight = FileSelectionPanel.Sections.Sum(section => 22 * (1 + section.FileNames.Count));
+            scrollPosition = GUI.BeginScrollView(new Rect(30, 40, 380, 352), scrollPosition, new Rect(30, 40, 365, rowsHeight));
             for (int s = 0; s < FileSelectionPanel.Sections.Count; ++s)
             {
                 var section = FileSelectionPanel.Sections[s];
@@ -61,6 +67,7 @@ namespace Irrelevant.Assets.Scripts.UI
                     y += 22;
                 }
             }
+            GUI.EndScrollView();
             if (FileSelectionPanel.ForSave)
             {
                 saveName = GUI.TextField(new Rect(30, 400, 280, 20), saveName);
