@@ -42,6 +42,19 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void ThePauseButtonClosesTheHelpAndEscapeThenClosesThePauseMenu()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			scene.Click("Image Button Info");
+			scene.Click("Image Button Pause");
+			Assert.False(HelpScreen.IsOpen);
+
+			scene.Key(KeyCode.Escape);
+			Assert.False(Irrelevant.Assets.Scripts.UI.Panels.PauseMenu.IsOpen);
+		}
+
+		[Fact]
 		public void AnEliminatedPlayerGetsTheDefeatScreenWithoutTheWayToPlayOn()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();
@@ -49,6 +62,8 @@ namespace Game.Tests.Ui
 			RunUntil(scene, () => UIManager.CurrentScreen == UIManager.Screen.VictoryDefeat);
 
 			Assert.True(VictoryDefeatScreen.Active);
+			// the HUD's screen buttons open nothing over it
+			Assert.False(CreateHUD.ScreenButtonsActive());
 			Assert.False(VictoryDefeatScreen.PlayerWon);
 			Assert.NotNull(GameObject.Find("Image Button MainMenu"));
 			Assert.Null(GameObject.Find("Image Button Continue"));
