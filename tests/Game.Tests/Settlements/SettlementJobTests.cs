@@ -371,42 +371,8 @@ namespace Game.Tests.Settlements
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
-				Settlement town = OpenTown(scene);
-				// Harbour cards stand only on land beside the coast; the town has no naval pool yet.
-				scene.Click("Image Button Buildings");
-				scene.Frames(10);
-				var cards = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).ToList();
-				SPos Square(ImprovementCard c) => SMap.WorldToSquare(c.WorldPos.x, c.WorldPos.z);
-				Assert.All(cards.Where(c => c.Building.ID == "Harbour"), c => Assert.Contains(Square(c).Neighbours(SMap.CurWidth, SMap.CurHeight), n => SMap.Current.GetTerrain(n).AllowAdjacentPort));
-				Assert.Equal(new SPos(-1, -1), SettlementHelper.FindNavalRecruitmentPosition(town));
-				UICamera.Click(cards.First(c => c.Building.ID == "Harbour").gameObject);
-				scene.Frames(5);
-				scene.Click("Image Button BuildBuilding");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => HasBuilding(town, "Harbour"));
-				// A ship from the Ships pool, and spearmen at the recruitment ground.
-				OpenTown(scene);
-				scene.Key(KeyCode.R);
-				scene.Frames(30);
-				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
-				scene.Click("Recruitable Type Card 0", 3);
-				scene.Frames(30);
-				scene.Click("Image Button BuildUnit");
-				scene.Frames(30);
-				scene.Click("Recruitable Type Card 0", 1);
-				scene.Frames(30);
-				scene.Click("Image Button BuildUnit");
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				UnitStack ship = UnitStack.Stacks.Single(x => x.IsNaval);
-				Assert.Equal("Coastal", SMap.Current.GetTerrain(ship.LastMapPos).ID);
-				UnitStack army = UnitStack.Stacks.Single(x => !x.IsNaval && x.Units.Except(before).Any());
-				// The army marches to the shore beside the ship and boards it by a click on the ship.
-				SPos shore = ship.LastMapPos.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater);
-				ClickMap(scene, army.LastMapPos);
-				ClickMap(scene, shore);
-				EndTurnsUntil(scene, () => army.LastMapPos == shore);
+				(UnitStack ship, UnitStack army, SPos shore) = ShipAndArmyOnTheShore(scene, 1);
+				// The army boards the ship by a click on it.
 				ClickMap(scene, shore);
 				ClickStack(scene, ship);
 				Assert.DoesNotContain(army, UnitStack.Stacks);
@@ -422,6 +388,85 @@ namespace Game.Tests.Settlements
 				Assert.Equal("Spearmen", UnitStack.GetStackAt(landing).Units.Single().UnitType.ID);
 				Assert.Equal(0, ship.Units[0].NumEmbarkedUnits);
 			}
+		}
+
+		/// <summary>
+		/// Two of three Spearmen picked on their cards board the ship; the one ashore shows one card and takes a move
+		/// order. The ship lands the two onto him by a right click on his square: three cards, and End Turn passes
+		/// twice with his order kept.
+		/// </summary>
+		[Fact]
+		public void PartOfAnArmyBoardsTheShipAndLandsOntoTheRestAgain()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				(UnitStack ship, UnitStack army, SPos shore) = ShipAndArmyOnTheShore(scene, 3);
+				ClickMap(scene, shore);
+				scene.Click("Unit Card 0");
+				EngineLoop.SetKey(KeyCode.LeftControl, true);
+				scene.Click("Unit Card 1");
+				EngineLoop.SetKey(KeyCode.LeftControl, false);
+				ClickStack(scene, ship);
+				Assert.Equal(2, ship.Units[0].NumEmbarkedUnits);
+				Assert.Equal(1, UnitCards());
+				SPos inland = shore.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater && UnitStack.GetStackAt(x) == null && !Settlement.Map[x]);
+				ClickMap(scene, inland);
+				Assert.Equal(inland, army.HexPath.End);
+				// (a click on the ship would take him aboard: the town's garrison is selected first)
+				ClickStack(scene, UnitStack.Stacks.Single(x => x.InGarrison && x.Player == army.Player));
+				ClickStack(scene, ship);
+				ClickMap(scene, shore, 1);
+				Assert.Equal(3, army.NumUnits);
+				ClickStack(scene, army);
+				Assert.Equal(3, UnitCards());
+				Assert.Equal(inland, army.HexPath.End);
+				EndTurn(scene);
+				EndTurn(scene);
+				Assert.Equal(inland, army.LastMapPos);
+			}
+		}
+
+		/// <summary>A town's new Harbour, a ship from its Ships pool and that many Spearmen, who march to the shore beside the ship.</summary>
+		static (UnitStack ship, UnitStack army, SPos shore) ShipAndArmyOnTheShore(GameScene scene, int spearmen)
+		{
+			Settlement town = OpenTown(scene);
+			// Harbour cards stand only on land beside the coast; the town has no naval pool yet.
+			scene.Click("Image Button Buildings");
+			scene.Frames(10);
+			var cards = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).ToList();
+			SPos Square(ImprovementCard c) => SMap.WorldToSquare(c.WorldPos.x, c.WorldPos.z);
+			Assert.All(cards.Where(c => c.Building.ID == "Harbour"), c => Assert.Contains(Square(c).Neighbours(SMap.CurWidth, SMap.CurHeight), n => SMap.Current.GetTerrain(n).AllowAdjacentPort));
+			Assert.Equal(new SPos(-1, -1), SettlementHelper.FindNavalRecruitmentPosition(town));
+			UICamera.Click(cards.First(c => c.Building.ID == "Harbour").gameObject);
+			scene.Frames(5);
+			scene.Click("Image Button BuildBuilding");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			EndTurnsUntil(scene, () => HasBuilding(town, "Harbour"));
+			// A ship from the Ships pool, and spearmen at the recruitment ground.
+			OpenTown(scene);
+			scene.Key(KeyCode.R);
+			scene.Frames(30);
+			var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+			scene.Click("Recruitable Type Card 0", 3);
+			scene.Frames(30);
+			scene.Click("Image Button BuildUnit");
+			scene.Frames(30);
+			scene.Click("Recruitable Type Card 0", 1);
+			scene.Frames(30);
+			for (int i = 0; i < spearmen; i++)
+				scene.Click("Image Button BuildUnit");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			UnitStack ship = UnitStack.Stacks.Single(x => x.IsNaval);
+			Assert.Equal("Coastal", SMap.Current.GetTerrain(ship.LastMapPos).ID);
+			UnitStack army = UnitStack.Stacks.Single(x => !x.IsNaval && x.Units.Except(before).Any());
+			// The army marches to the shore beside the ship.
+			SPos shore = ship.LastMapPos.Neighbours(SMap.CurWidth, SMap.CurHeight).First(x => !SMap.Current.GetTerrain(x).IsWater);
+			ClickMap(scene, army.LastMapPos);
+			ClickMap(scene, shore);
+			EndTurnsUntil(scene, () => army.LastMapPos == shore);
+			return (ship, army, shore);
 		}
 
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>
@@ -469,15 +514,21 @@ namespace Game.Tests.Settlements
 			}
 		}
 
-		/// <summary>A left click on the map at the square (the mouse down one frame, up the next).</summary>
-		static void ClickMap(GameScene scene, SPos square)
+		/// <summary>A left (or other button's) click on the map at the square (the mouse down one frame, up the next).</summary>
+		static void ClickMap(GameScene scene, SPos square, int button = 0)
 		{
 			ScrollTo(scene, () => SMap.SquareCenterToWorld(square));
 			EngineLoop.SetMousePosition(Camera.main.WorldToScreenPoint(SMap.SquareCenterToWorld(square)));
-			EngineLoop.SetMouseButton(0, true);
+			EngineLoop.SetMouseButton(button, true);
 			scene.Frames(1);
-			EngineLoop.SetMouseButton(0, false);
+			EngineLoop.SetMouseButton(button, false);
 			scene.Frames(2);
+		}
+
+		/// <summary>The unit cards the stack display shows.</summary>
+		static int UnitCards()
+		{
+			return UnityEngine.Object.FindObjectsOfType(typeof(UnitCard)).Cast<UnitCard>().Count(x => x.gameObject.activeInHierarchy);
 		}
 
 		/// <summary>A left click on the stack's banner, where no other banner covers it.</summary>

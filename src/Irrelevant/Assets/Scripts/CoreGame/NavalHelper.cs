@@ -55,7 +55,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             if (landStack.NumUnits == 0)
                 StackHelper.RemoveUnitsAndDestroyStack(landStack);
             else
-                landStack.UpdateAvatar();
+                StackHelper.AdjustStackAfterUnitsRemoved(landStack);
             navalStack.UpdateAvatar();
         }
 
@@ -100,6 +100,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             {
                 foreach (GameUnit gu in units)
                     there.AddUnit(gu);
+                there.ArrangeUnits();
                 there.UpdateAvatar();
             }
             else
