@@ -9,6 +9,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.Sound;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
@@ -215,6 +216,16 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 
         public static void JoinerCloseAndBegin(GameSetupData gsd)
         {
+            // A custom game on the map the host loaded: the joiner loads the map that the lobby names (FactionSelectScreen
+            // puts it there), as the host did: a built-in map from the resources, else his own file of that name.
+            string map = BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Map");
+            if (gsd.MapSizeID == GameSetupData.CustomMap && !string.IsNullOrEmpty(map))
+            {
+                if (SMap.Current != null)
+                    SMap.Current.Dispose();
+                SMap.SetCurrent(DataHelper.GetBuiltInMapNames().Contains("@Maps/" + map) ? SMap.LoadFromBinaryResource("Maps/" + map)
+                    : new SMap(System.IO.Path.Combine(PathConfigManager.DefaultMapFolder, map + ".bytes")));
+            }
             GameController.MultiplayerType = GameController.GameType.LAN;
             Begin(gsd);
         }
