@@ -206,6 +206,37 @@ namespace Game.Tests.Lobby
 		}
 
 		[Fact]
+		public void AJoinerWithNoMapLoadedPlaysTheMapTheHostLoaded()
+		{
+			InSharedFolder(folder =>
+			{
+				using GameScene scene = GameScene.Start(frontEnd: true);
+				scene.Click("Image Button Muliplayer");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
+				scene.Click("Image Button Host");
+				scene.Frames(90);
+				scene.Click("Image Button3");
+				scene.Frames(90);
+				scene.Click("Image Button LoadMap");
+				scene.Frames(30);
+				EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf("@Maps/Warring States") + 10);
+				scene.Frames(90);
+				scene.Click("Image Button PlayGame");
+				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+				using (OtherPlayer bob = new OtherPlayer(folder))
+				{
+					bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
+						+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
+					scene.Frames(2);
+					scene.Click("Image Button Start");
+					string game = PlayUntilTheTurnBegins(scene, bob);
+					Assert.Contains("Label TurnNumber: 1", game);
+					Assert.DoesNotContain("Network error", game);
+				}
+			});
+		}
+
+		[Fact]
 		public void PicksThatCrossOnOneFactionLeaveStartWaitingAndAFactionAnotherHoldsIsRefused()
 		{
 			InSharedFolder(folder =>
