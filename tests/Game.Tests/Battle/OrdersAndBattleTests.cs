@@ -148,9 +148,10 @@ namespace Game.Tests.Battle
 		}
 
 		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void AnArmySentOntoARebelTownFightsItsGarrisonAndTakesIt(bool walled)
+		[InlineData(null)]
+		[InlineData("Wooden Walls")]
+		[InlineData("Stone Walls")]
+		public void AnArmySentOntoARebelTownFightsItsGarrisonAndTakesIt(string walls)
 		{
 			// A scenario made in the editor: two towns of Qin six squares apart (an army recruited beside the first)
 			// and one of Zhao; saved and played as Qin.
@@ -189,7 +190,7 @@ namespace Game.Tests.Battle
 				scene.Click("Image Button Continue"); // two towns of three: won by conquest, played on
 				scene.Frames(60);
 
-				// The second town recruits archers into its garrison, is walled if asked and is made to rebel by the console.
+				// The second town recruits archers into its garrison, is given the walls asked for and is made to rebel by the console.
 				Settlement town = Settlement.GetSettlementAt(towns[2]);
 				EngineLoop.SetMouseButton(1, true);
 				EngineLoop.SetMouseButton(1, false);
@@ -200,8 +201,8 @@ namespace Game.Tests.Battle
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
 				scene.RecruitTwoKinds();
-				if (walled)
-					Assert.True(CommandManager.ProcessCommand("AddBuilding Wooden Walls"));
+				if (walls != null)
+					Assert.True(CommandManager.ProcessCommand("AddBuilding " + walls));
 				Assert.True(CommandManager.ProcessCommand("ForcePeasantRebellion"));
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
@@ -209,7 +210,8 @@ namespace Game.Tests.Battle
 
 				// The army, sent onto the town by a right click (war on the rebels), storms it; the town was one
 				// wide breach only in a quick battle, so the full battle ran out its time undecided with no losses; walled,
-				// its archers shoot a breach, which the attackers could not step into.
+				// its archers shoot a breach, which the attackers could not step into; behind stone walls, which no arrow
+				// breaches, it could not be attacked at all: its archers burn the gate with fire arrows.
 				for (int turn = 0; turn < 4 && town.Owner != army.Player; turn++)
 				{
 					EngineLoop.SetKey(KeyCode.LeftArrow, true);
