@@ -274,6 +274,19 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 			// An empty name means the file dialog was cancelled.
 			if (string.IsNullOrEmpty(selectedFileName)) return;
 
+			LoadMap(selectedFileName, selectedFileFolder);
+
+			// This must run after SetCurrent, because the estimate reads SMap.Current.
+			int maxPlayersForMap = GetMaxPlayersForLoadedMap();
+			customMapSizeData = new MapGenerationData.MapSize("Custom", SMap.CurWidth, SMap.CurHeight, maxPlayersForMap);
+			UsingCustomMap = true;
+			FactionSelectScreen.OpenForCustom(openedForMP);
+		}
+
+		/// <summary>
+		/// Makes the map file (or, in a folder starting with "@", the embedded resource) the current map.
+		/// </summary>
+		public static void LoadMap(string selectedFileName, string selectedFileFolder) {
 			//typically, map files are .smap files in a full path
 			//some test maps are embedded as resources, and have a folder prefix of @, and have no extensions
 			SMap selectedMap;
@@ -294,12 +307,6 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 			if (SMap.Current != null) SMap.Current.Dispose();
 
 			SMap.SetCurrent(selectedMap);
-
-			// This must run after SetCurrent, because the estimate reads SMap.Current.
-			int maxPlayersForMap = GetMaxPlayersForLoadedMap();
-			customMapSizeData = new MapGenerationData.MapSize("Custom", SMap.CurWidth, SMap.CurHeight, maxPlayersForMap);
-			UsingCustomMap = true;
-			FactionSelectScreen.OpenForCustom(openedForMP);
 		}
 
 		/// <summary>

@@ -9,7 +9,6 @@ using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.Sound;
-using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
@@ -220,12 +219,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             // puts it there), as the host did: a built-in map from the resources, else his own file of that name.
             string map = BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Map");
             if (gsd.MapSizeID == GameSetupData.CustomMap && !string.IsNullOrEmpty(map))
-            {
-                if (SMap.Current != null)
-                    SMap.Current.Dispose();
-                SMap.SetCurrent(DataHelper.GetBuiltInMapNames().Contains("@Maps/" + map) ? SMap.LoadFromBinaryResource("Maps/" + map)
-                    : new SMap(System.IO.Path.Combine(PathConfigManager.DefaultMapFolder, map + ".bytes")));
-            }
+                CustomMapScreen.LoadMap(map + ".bytes", DataHelper.GetBuiltInMapNames().Contains("@Maps/" + map) ? "@Maps" : PathConfigManager.DefaultMapFolder);
             GameController.MultiplayerType = GameController.GameType.LAN;
             Begin(gsd);
         }
