@@ -51,6 +51,26 @@ namespace Game.Tests.Editors
 			Assert.False(ScenarioEditor.DataChanged);
 		}
 
+		/// <summary>Saves from the editor's menu, then leaves the editor for the main menu.</summary>
+		static void SaveAndGoToTheMainMenu(GameScene scene)
+		{
+			SaveFromTheMenu(scene);
+			EditorApp.ClickGUI(scene, 95, 82);
+			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+		}
+
+		/// <summary>The faction's icon, a town by a click on the square in the towns tab, and a second click there: the town's screen (its first page's window closed).</summary>
+		static void OpenANewTownsScreen(GameScene scene, int faction, SPos square)
+		{
+			scene.Click("Dummy FactionSymbol_MP", faction);
+			scene.Click("Tab_Cities");
+			EditorApp.ClickSquare(scene, square);
+			EditorApp.ClickSquare(scene, square);
+			EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
+			if (GameObject.Find("Image Button Close") != null)
+				scene.Click("Image Button Close");
+		}
+
 		static readonly SPos[] towns = { new SPos(20, 16), new SPos(14, 20) }, armies = { new SPos(21, 16), new SPos(15, 12) };
 
 		/// <summary>For each faction: its icon, then a town by a click in the towns tab and an army in the units tab.</summary>
@@ -76,9 +96,7 @@ namespace Game.Tests.Editors
 			{
 				NewScenarioWithTwoFactions(scene);
 				PlaceATownAndAnArmyForEachFaction(scene);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 				Assert.False(ScenarioEditor.Active);
 				// nothing of the editor stays on the main menu to be clicked
 				Assert.Null(GameObject.Find("Stack Banner"));
@@ -152,9 +170,7 @@ namespace Game.Tests.Editors
 				NewScenarioWithTwoFactions(scene);
 				PlaceATownAndAnArmyForEachFaction(scene);
 				DeleteTheFactionOfIcon(scene, 1);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 				EditorApp.ToTheScenarioEditorScreen(scene);
 				LoadTheSavedScenario(scene);
 				AddAFactionAndATownAt(scene, towns[0]);
@@ -217,9 +233,7 @@ namespace Game.Tests.Editors
 				Assert.Equal(Relationship.AtWar, first.Faction.GetRelations(second.Faction).Relations);
 				Assert.True(ScenarioEditor.DataChanged);
 				EditorApp.ClickGUI(scene, 640, 595);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 
 				// Options, Scenario Editor, Load Scenario, the saved one
 				EditorApp.ToTheScenarioEditorScreen(scene);
@@ -260,14 +274,8 @@ namespace Game.Tests.Editors
 			{
 				NewScenarioWithTwoFactions(scene);
 				SPos town = new SPos(20, 16), copper = new SPos(15, 12);
-				scene.Click("Dummy FactionSymbol_MP", 1);
-				scene.Click("Tab_Cities");
-				EditorApp.ClickSquare(scene, town);
 				// a tap on the town opens its screen: Recruit, two kinds of unit, then back to the editor
-				EditorApp.ClickSquare(scene, town);
-				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
-				if (GameObject.Find("Image Button Close") != null)
-					scene.Click("Image Button Close");
+				OpenANewTownsScreen(scene, 1, town);
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
 				scene.RecruitTwoKinds();
@@ -277,9 +285,7 @@ namespace Game.Tests.Editors
 				scene.Click("Tab_Events");
 				EditorApp.ClickGUI(scene, 95, 107 + 30 + 30 + 10);
 				EditorApp.ClickSquare(scene, copper);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 
 				EditorApp.ToTheScenarioEditorScreen(scene);
 				LoadTheSavedScenario(scene);
@@ -295,13 +301,7 @@ namespace Game.Tests.Editors
 		/// <summary>A faction's town on the square, with a harbour built at once on the site nearest the bay and a warship recruited there (the n-th card named as the ships' first).</summary>
 		static void ATownWithAHarbourAndAWarship(GameScene scene, int faction, SPos square, SPos bay, int shipCard)
 		{
-			scene.Click("Dummy FactionSymbol_MP", faction);
-			scene.Click("Tab_Cities");
-			EditorApp.ClickSquare(scene, square);
-			EditorApp.ClickSquare(scene, square);
-			EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
-			if (GameObject.Find("Image Button Close") != null)
-				scene.Click("Image Button Close");
+			OpenANewTownsScreen(scene, faction, square);
 			scene.Click("Image Button Buildings");
 			scene.Frames(10);
 			UICamera.Click(Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(c => c.gameObject.activeInHierarchy && c.Building.ID == "Harbour")
@@ -330,9 +330,7 @@ namespace Game.Tests.Editors
 				EditorApp.ClickGUI(scene, 778, 178);
 				EditorApp.ClickGUI(scene, 620, 332);
 				EditorApp.ClickGUI(scene, 640, 595);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 				EditorApp.PlayTheSavedScenario(scene);
 
 				// Qin's ship, selected by a click on its banner, is sent onto Zhao's by a click on it; the battle is fought in view.
@@ -376,13 +374,7 @@ namespace Game.Tests.Editors
 			{
 				NewScenarioWithTwoFactions(scene);
 				SPos square = new SPos(21, 24);
-				scene.Click("Dummy FactionSymbol_MP", 1);
-				scene.Click("Tab_Cities");
-				EditorApp.ClickSquare(scene, square);
-				EditorApp.ClickSquare(scene, square);
-				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
-				if (GameObject.Find("Image Button Close") != null)
-					scene.Click("Image Button Close");
+				OpenANewTownsScreen(scene, 1, square);
 				// Buildings: a Harbour's card, Build; Farms: two cards (a farm each), then the mouse over the first farm and Delete
 				scene.Click("Image Button Buildings");
 				scene.Frames(10);
@@ -400,9 +392,7 @@ namespace Game.Tests.Editors
 				scene.Key(KeyCode.Delete);
 				scene.Click("Image Button Tick");
 				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 
 				EditorApp.PlayTheSavedScenario(scene);
 				Settlement town = Settlement.GetSettlementAt(square);
@@ -424,13 +414,7 @@ namespace Game.Tests.Editors
 			{
 				NewScenarioWithTwoFactions(scene);
 				SPos square = new SPos(20, 16);
-				scene.Click("Dummy FactionSymbol_MP", 1);
-				scene.Click("Tab_Cities");
-				EditorApp.ClickSquare(scene, square);
-				EditorApp.ClickSquare(scene, square);
-				EditorApp.FrameUntil(scene, UIManager.Screen.Settlement);
-				if (GameObject.Find("Image Button Close") != null)
-					scene.Click("Image Button Close");
+				OpenANewTownsScreen(scene, 1, square);
 				scene.Click("Button Construction");
 				scene.Frames(10);
 				scene.Click("Building Wooden Walls");
@@ -438,9 +422,7 @@ namespace Game.Tests.Editors
 				Assert.Equal(1, Settlement.GetSettlementAt(square).WallLevel);
 				scene.Click("Image Button Tick");
 				EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
-				SaveFromTheMenu(scene);
-				EditorApp.ClickGUI(scene, 95, 82);
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+				SaveAndGoToTheMainMenu(scene);
 
 				EditorApp.PlayTheSavedScenario(scene);
 				Settlement town = Settlement.GetSettlementAt(square);
@@ -518,9 +500,7 @@ namespace Game.Tests.Editors
 					EditorApp.ClickGUI(scene, 100, 40 + 22 * (rows + 3) + 10);
 					EditorApp.FrameUntil(scene, UIManager.Screen.ScenarioEditor);
 					scene.Click("Image Button Add Player");
-					SaveFromTheMenu(scene);
-					EditorApp.ClickGUI(scene, 95, 82);
-					EditorApp.FrameUntil(scene, UIManager.Screen.FE_MainMenu);
+					SaveAndGoToTheMainMenu(scene);
 
 					EditorApp.ToTheScenarioEditorScreen(scene);
 					LoadTheSavedScenario(scene);

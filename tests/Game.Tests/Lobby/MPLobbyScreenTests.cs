@@ -91,8 +91,8 @@ namespace Game.Tests.Lobby
 			}
 		}
 
-		/// <summary>Multiplayer, Host, Custom Game, Play on the map screen, then (after <paramref name="onFactionScreen"/>) Play on the faction screen.</summary>
-		static void HostCustomGame(GameScene scene, Action onFactionScreen)
+		/// <summary>Multiplayer, Host, Custom Game, Play on the map screen (or <paramref name="toFactionScreen"/> there), then (after <paramref name="onFactionScreen"/>) Play on the faction screen.</summary>
+		static void HostCustomGame(GameScene scene, Action onFactionScreen, Action toFactionScreen = null)
 		{
 			scene.Click("Image Button Muliplayer");
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
@@ -100,7 +100,10 @@ namespace Game.Tests.Lobby
 			scene.Frames(90);
 			scene.Click("Image Button3");
 			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
+			if (toFactionScreen == null)
+				scene.Click("Image Button PlayGame");
+			else
+				toFactionScreen();
 			scene.Frames(90);
 			onFactionScreen();
 			scene.Click("Image Button PlayGame");
@@ -211,18 +214,12 @@ namespace Game.Tests.Lobby
 			InSharedFolder(folder =>
 			{
 				using GameScene scene = GameScene.Start(frontEnd: true);
-				scene.Click("Image Button Muliplayer");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPGameList);
-				scene.Click("Image Button Host");
-				scene.Frames(90);
-				scene.Click("Image Button3");
-				scene.Frames(90);
-				scene.Click("Image Button LoadMap");
-				scene.Frames(30);
-				EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf("@Maps/Warring States") + 10);
-				scene.Frames(90);
-				scene.Click("Image Button PlayGame");
-				EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
+				HostCustomGame(scene, () => { }, () =>
+				{
+					scene.Click("Image Button LoadMap");
+					scene.Frames(30);
+					EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf("@Maps/Warring States") + 10);
+				});
 				using (OtherPlayer bob = new OtherPlayer(folder))
 				{
 					bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "

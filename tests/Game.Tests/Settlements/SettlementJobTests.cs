@@ -184,7 +184,7 @@ namespace Game.Tests.Settlements
 		}
 
 		[Fact]
-		public void AfterMasonryARoadIsQueuedFromTheTownAndBuilt()
+		public void AfterMasonryARoadIsQueuedFromTheTownItsSquareIsNotOfferedAgainAndTheRoadIsBuilt()
 		{
 			using (GameScene scene = GameScene.BeginCustomGame())
 			{
@@ -196,27 +196,12 @@ namespace Game.Tests.Settlements
 				scene.Frames(10);
 				scene.Click("Improvement Card");
 				SPos road = Assert.Single(town.RoadImprovementQueue.Items).Pos;
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				EndTurnsUntil(scene, () => town.RoadImprovements.Contains(road));
-			}
-		}
-
-		[Fact]
-		public void AQueuedRoadsSquareIsNotOfferedAgain()
-		{
-			using (GameScene scene = GameScene.BeginCustomGame())
-			{
-				Player player = GameController.CurrentPlayer;
-				ChooseTech(scene, "Tab Craft", "Masonry");
-				EndTurnsUntil(scene, () => Has(player, "Masonry"));
-				OpenTown(scene);
-				scene.Click("Image Button Roads");
-				scene.Frames(10);
-				scene.Click("Improvement Card");
 				// The queued road's card is the only card on its square.
 				var squares = UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().Where(x => x.gameObject.activeInHierarchy).Select(x => x.WorldPos).ToList();
 				Assert.Equal(squares.Count, squares.Distinct().Count());
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => town.RoadImprovements.Contains(road));
 			}
 		}
 
