@@ -88,6 +88,7 @@ namespace Game.Tests.Settlements
 				scene.Click("Building Palace");
 				Assert.True(player.Money < 200);
 				Assert.DoesNotContain(town.InternalBuildQueue.Items, x => x.Building.ID == "Palace");
+				Assert.Equal(BuildingType.IDToType("Market").ScreenName, Label("Label (Queue)").text);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));

@@ -56,7 +56,7 @@ namespace Irrelevant.Assets.Scripts.UI.City
             }
             List<string> queued = new List<string>();
             foreach (BuildingQueue.QueueItem item in set.InternalBuildQueue.Items)
-                queued.Add(item.ToString());
+                queued.Add(item.Building.ScreenName);
             queueLabel.text = string.Join("\n", queued.ToArray());
             reasonsLabel.text = string.Empty;
         }
