@@ -79,7 +79,7 @@ namespace Game.Tests.Ui
 			Assert.True(new[] { TextManager.Translate("DR Counter Offer Neutral01"), TextManager.Translate("DR Counter Offer Neutral02") }.Contains(Speech()), Speech());
 			// the counter-offer's rows show their sums
 			string[] sums = GameObject.Find("Trade Scroll Panel").GetComponentsInChildren<UIInput>().Select(i => i.label.text).ToArray();
-			Assert.Contains("20", sums);
+			Assert.Contains(sums, sum => int.Parse(sum) > 20);
 			Assert.Contains("3", sums);
 			mine = me.Money;
 			theirs = zhao.Money;
@@ -102,6 +102,20 @@ namespace Game.Tests.Ui
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
 			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Recognize Emperor");
 			TypeAmount("B Negotiation Item", 150);
+			scene.Click("Image Button Propose");
+			if (GameObject.Find("Image Button Accept") != null)
+				scene.Click("Image Button Accept");
+			Assert.True(me.Money >= 0, "the treasury holds " + me.Money);
+
+			// 50 for a tribute of 10 a turn: their counter raises our payment, so our counter of more than we hold is cut to the treasury
+			scene.Click("Image Button NewOffer");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Regular Payment");
+			TypeAmount("B Negotiation Item", 50);
+			TypeAmount("D Negotiation Item", 10);
+			scene.Click("Image Button Propose");
+			scene.Click("Image Button Counter");
+			TypeAmount("B Negotiation Item", 999);
 			scene.Click("Image Button Propose");
 			if (GameObject.Find("Image Button Accept") != null)
 				scene.Click("Image Button Accept");

@@ -257,9 +257,9 @@ namespace Irrelevant.Assets.Scripts.AI
         /// <summary>
         /// A declaration is the proposer's to make: it is taken, with a reply to it. Accepts a
         /// proposal that gains this player more than it costs. One that gains something,
-        /// but less than it costs, is countered with the same terms and a single payment from the
-        /// other side that makes up the difference, when the other can pay it with the deal's single
-        /// payments; else declined.
+        /// but less than it costs, is countered with the same terms and the other side's single
+        /// payment raised by the difference (or one of that much added, when the deal has none), when
+        /// the other can pay it with the deal's single payments; else declined.
         /// </summary>
         public Response RespondToOffer(Negotiation neg)
         {
@@ -275,7 +275,11 @@ namespace Irrelevant.Assets.Scripts.AI
             if (gain > 0 && neg.Listener == Player && shortfall + neg.ItemsOffered.OfType<NegotiationSinglePayment>().Sum(p => p.EditableAmount) <= other.Money)
             {
                 Negotiation counter = new Negotiation(neg);
-                counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
+                NegotiationSinglePayment payment = counter.ItemsDemanded.OfType<NegotiationSinglePayment>().FirstOrDefault();
+                if (payment != null)
+                    payment.EditableAmount += shortfall;
+                else
+                    counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
                 return new Response(Response.ResponseType.Counter, DipSpeech.CounterOffer(Player, counter)) { CounterOffer = counter };
             }
             return new Response(Response.ResponseType.Decline, DipSpeech.DeclineOffer(Player, neg));
