@@ -8,6 +8,7 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
+using Irrelevant.Assets.Scripts.Terrain.MapGeneration;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Game.Tests.Editors;
@@ -229,6 +230,40 @@ namespace Game.Tests.Lobby
 					string game = PlayUntilTheTurnBegins(scene, bob);
 					Assert.Contains("Label TurnNumber: 1", game);
 					Assert.DoesNotContain("Network error", game);
+				}
+			});
+		}
+
+		[Fact]
+		public void AJoinerWithoutTheMapFileTheHostSavedPlaysThatMap()
+		{
+			string path = Path.Combine(PathConfigManager.DefaultMapFolder, "hostsown.bytes");
+			InSharedFolder(folder =>
+			{
+				try
+				{
+					using GameScene scene = GameScene.Start(frontEnd: true);
+					MapGenerator.GenerateMap(32, 24, MapGenerationData.ClimateSets[0], MapGenerationData.MapTypes[0], 7, false).Map.SaveMap(path);
+					HostCustomGame(scene, () => { }, () =>
+					{
+						scene.Click("Image Button LoadMap");
+						scene.Frames(30);
+						EditorApp.ClickGUI(scene, 100, 40 + 22 * (FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("hostsown.bytes") + 2) + 10);
+					});
+					using (OtherPlayer bob = new OtherPlayer(folder))
+					{
+						bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
+							+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
+						scene.Frames(2);
+						scene.Click("Image Button Start");
+						string game = PlayUntilTheTurnBegins(scene, bob);
+						Assert.Contains("Label (Settlement Name): Town", game);
+						Assert.DoesNotContain("Network error", game);
+					}
+				}
+				finally
+				{
+					File.Delete(path);
 				}
 			});
 		}

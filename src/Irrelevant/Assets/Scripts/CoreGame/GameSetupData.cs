@@ -40,6 +40,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         public List<string> ContactFactionIDs = new List<string>();
         /// <summary>The seed of GameController.GameRandom in a multiplayer game, drawn by the host, so every player draws the same.</summary>
         public int GameRandomSeed;
+        /// <summary>In a multiplayer custom game on a map of the host's own (a file or a workshop item), the map (SMap.CompressMap), which the others may not have.</summary>
+        public byte[] CompressedMap;
 
         private GameSetupData(DifficultyLevel difficulty, int turns)
         {

@@ -9,6 +9,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Serialization;
 using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Irrelevant.Assets.Scripts.Sound;
+using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI.NGUI;
 using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
@@ -196,7 +197,12 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
                 gsd.SetMapConstructionData(mapSize, lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "ClimateSet"),
                     lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapStyle"), int.Parse(lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "MapSeed")));
             else if (custom)
+            {
                 gsd.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
+                // A map of the host's own goes with the setup; a built-in one each player loads from the resources.
+                if (!DataHelper.GetBuiltInMapNames().Contains("@Maps/" + SMap.Current.Name))
+                    gsd.CompressedMap = SMap.CompressMap(SMap.Current);
+            }
             // The factions the host marked present take part, the computer playing those unclaimed.
             foreach (string id in lobbies.GetLobbyData(GameLobby.CurrentLobbyID, "Factions").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                 gsd.IncludedFactionIDs.Add(id);
@@ -215,10 +221,17 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 
         public static void JoinerCloseAndBegin(GameSetupData gsd)
         {
-            // A custom game on the map the host loaded: the joiner loads the map that the lobby names (FactionSelectScreen
-            // puts it there), as the host did: a built-in map from the resources, else his own file of that name.
+            // A custom game on the map the host loaded: the joiner plays the host's own map that came with the setup (made
+            // current as the host's Load Map does), else loads the map that the lobby names (FactionSelectScreen puts it
+            // there), as the host did: a built-in map from the resources, else his own file of that name.
             string map = BackEndManager.GetLobbyInterface().GetLobbyData(GameLobby.CurrentLobbyID, "Map");
-            if (gsd.MapSizeID == GameSetupData.CustomMap && !string.IsNullOrEmpty(map))
+            if (gsd.CompressedMap != null)
+            {
+                if (SMap.Current != null)
+                    SMap.Current.Dispose();
+                SMap.SetCurrent(SMap.DecompressMap(gsd.CompressedMap));
+            }
+            else if (gsd.MapSizeID == GameSetupData.CustomMap && !string.IsNullOrEmpty(map))
                 CustomMapScreen.LoadMap(map + ".bytes", DataHelper.GetBuiltInMapNames().Contains("@Maps/" + map) ? "@Maps" : PathConfigManager.DefaultMapFolder);
             GameController.MultiplayerType = GameController.GameType.LAN;
             Begin(gsd);
