@@ -199,8 +199,9 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             else if (custom)
             {
                 gsd.SetMapConstructionData(GameSetupData.CustomMap, null, null, 0);
-                // A map of the host's own goes with the setup; a built-in one each player loads from the resources.
-                if (!DataHelper.GetBuiltInMapNames().Contains("@Maps/" + SMap.Current.Name))
+                // A map of the host's own (his file or a workshop item) goes with the setup; a built-in one (Load Map's
+                // game items) each player loads from the resources.
+                if (FileSelectionPanel.LastSelectedFileLocation != CoreTypes.FileLocation.Resource)
                     gsd.CompressedMap = SMap.CompressMap(SMap.Current);
             }
             // The factions the host marked present take part, the computer playing those unclaimed.
