@@ -111,6 +111,25 @@ namespace Game.Tests.Lobby
 			EditorApp.FrameUntil(scene, UIManager.Screen.FE_MPLobbyScreen);
 		}
 
+		/// <summary>Hosts a custom game on the map that Load Map's row at the height <paramref name="rowY"/> gives (asked once the panel is open); Bob, with no map of his own, joins, and the host starts: returns Bob's screen once the turn has begun.</summary>
+		static string HostOnALoadedMapAndPlayWithBob(GameScene scene, string folder, Func<float> rowY)
+		{
+			HostCustomGame(scene, () => { }, () =>
+			{
+				scene.Click("Image Button LoadMap");
+				scene.Frames(30);
+				EditorApp.ClickGUI(scene, 100, rowY());
+			});
+			using (OtherPlayer bob = new OtherPlayer(folder))
+			{
+				bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
+					+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
+				scene.Frames(2);
+				scene.Click("Image Button Start");
+				return PlayUntilTheTurnBegins(scene, bob);
+			}
+		}
+
 		/// <summary>The camera as the host prints it.</summary>
 		static string Camera(string screen)
 		{
@@ -215,22 +234,9 @@ namespace Game.Tests.Lobby
 			InSharedFolder(folder =>
 			{
 				using GameScene scene = GameScene.Start(frontEnd: true);
-				HostCustomGame(scene, () => { }, () =>
-				{
-					scene.Click("Image Button LoadMap");
-					scene.Frames(30);
-					EditorApp.ClickGUI(scene, 100, 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf("@Maps/Warring States") + 10);
-				});
-				using (OtherPlayer bob = new OtherPlayer(folder))
-				{
-					bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
-						+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
-					scene.Frames(2);
-					scene.Click("Image Button Start");
-					string game = PlayUntilTheTurnBegins(scene, bob);
-					Assert.Contains("Label TurnNumber: 1", game);
-					Assert.DoesNotContain("Network error", game);
-				}
+				string game = HostOnALoadedMapAndPlayWithBob(scene, folder, () => 62 + 22 * FileSelectionPanel.Sections[0].FileNames.IndexOf("@Maps/Warring States") + 10);
+				Assert.Contains("Label TurnNumber: 1", game);
+				Assert.DoesNotContain("Network error", game);
 			});
 		}
 
@@ -244,22 +250,10 @@ namespace Game.Tests.Lobby
 				{
 					using GameScene scene = GameScene.Start(frontEnd: true);
 					MapGenerator.GenerateMap(32, 24, MapGenerationData.ClimateSets[0], MapGenerationData.MapTypes[0], 7, false).Map.SaveMap(path);
-					HostCustomGame(scene, () => { }, () =>
-					{
-						scene.Click("Image Button LoadMap");
-						scene.Frames(30);
-						EditorApp.ClickGUI(scene, 100, 40 + 22 * (FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("hostsown.bytes") + 2) + 10);
-					});
-					using (OtherPlayer bob = new OtherPlayer(folder))
-					{
-						bob.Do("user Bob; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Refresh; frames 5; click Grid Games/Button Game; "
-							+ "click Image Button Join; frames 60; click Image Button Faction; frames 60; click Image Button PlayGame; frames 60");
-						scene.Frames(2);
-						scene.Click("Image Button Start");
-						string game = PlayUntilTheTurnBegins(scene, bob);
-						Assert.Contains("Label (Settlement Name): Town", game);
-						Assert.DoesNotContain("Network error", game);
-					}
+					string game = HostOnALoadedMapAndPlayWithBob(scene, folder,
+						() => 40 + 22 * (FileSelectionPanel.Sections[0].FileNames.Count + FileSelectionPanel.Sections[1].FileNames.IndexOf("hostsown.bytes") + 2) + 10);
+					Assert.Contains("Label (Settlement Name): Town", game);
+					Assert.DoesNotContain("Network error", game);
 				}
 				finally
 				{

@@ -30,6 +30,15 @@ namespace Game.Tests.Ui
 			scene.Frames(1);
 		}
 
+		/// <summary>Diplomacy, then the first faction's row (Zhao, the only other in a custom game): the negotiation with it.</summary>
+		static void OpenTalksWithZhao(GameScene scene)
+		{
+			scene.Click("Image Button Diplomacy");
+			scene.Frames(60);
+			scene.Click("Faction Row 0");
+			scene.Frames(60);
+		}
+
 		/// <summary>Types the amount into the number field of the deal's row and presses Enter.</summary>
 		static void TypeAmount(string row, int amount)
 		{
@@ -94,10 +103,7 @@ namespace Game.Tests.Ui
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
 			Player me = GameController.CurrentPlayer;
 			Assert.True(CommandManager.ProcessCommand("AddMoney " + (180 - me.Money)));
-			scene.Click("Image Button Diplomacy");
-			scene.Frames(60);
-			scene.Click("Faction Row 0");
-			scene.Frames(60);
+			OpenTalksWithZhao(scene);
 			// 150 of our 180 for their recognition, worth far more to them: the difference is more than we have left
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
 			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Recognize Emperor");
@@ -126,10 +132,7 @@ namespace Game.Tests.Ui
 		public void AVassalWonInTheNegotiationCountsForItsOverlordsConquest()
 		{
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
-			scene.Click("Image Button Diplomacy");
-			scene.Frames(60);
-			scene.Click("Faction Row 0");
-			scene.Frames(60);
+			OpenTalksWithZhao(scene);
 			// a regular payment for their vassalage: they counter, we accept
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Regular Payment");
 			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Become Vassal");
@@ -155,10 +158,7 @@ namespace Game.Tests.Ui
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
 			Player me = GameController.CurrentPlayer;
 			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
-			scene.Click("Image Button Diplomacy");
-			scene.Frames(60);
-			scene.Click("Faction Row 0");
-			scene.Frames(60);
+			OpenTalksWithZhao(scene);
 
 			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Declare War");
 			scene.Click("Image Button Propose");
