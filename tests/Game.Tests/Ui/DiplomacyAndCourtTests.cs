@@ -21,10 +21,10 @@ namespace Game.Tests.Ui
 	public class DiplomacyAndCourtTests
 	{
 		/// <summary>Clicks the row of the negotiation's side list (left: we offer, right: we ask for) that shows the text
-		/// (a regular payment's with the short term, the first one listed).</summary>
-		static void ClickOfferRow(GameScene scene, string side, string textKey)
+		/// (a regular payment's with the short term, the first one listed, or with the term given).</summary>
+		static void ClickOfferRow(GameScene scene, string side, string textKey, int? term = null)
 		{
-			string text = string.Format(TextManager.Translate(textKey), Irrelevant.Assets.Scripts.CoreGame.Rules.GeneralRules.PaymentTermShort);
+			string text = string.Format(TextManager.Translate(textKey), term ?? Irrelevant.Assets.Scripts.CoreGame.Rules.GeneralRules.PaymentTermShort);
 			UILabel label = GameObject.Find(side).GetComponentsInChildren<UILabel>().First(l => l.text == text);
 			UICamera.Click(label.transform.parent.GetComponentsInChildren<UISprite>().First(s => s.name == "SlicedSprite (G_SlicedScrollPosition)").gameObject);
 			scene.Frames(1);
@@ -129,6 +129,31 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void ADealWhoseSinglePaymentIsMoreThanThePayerHoldsIsDeclined()
+		{
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
+			Player me = GameController.CurrentPlayer;
+			Player zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + (50 - me.Money)));
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + zhao.Faction.ShortName + " " + (500 - zhao.Money)));
+			OpenTalksWithZhao(scene);
+			// the row's 100 out of our 50
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Single Payment");
+			scene.Click("Image Button Propose");
+			Assert.Equal(TextManager.Translate("DR Decline Offer Neutral01"), Speech());
+			Assert.Equal(50, me.Money);
+
+			// our vassalage for 600 of their 500
+			scene.Click("Image Button NewOffer");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Become Vassal");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Single Payment");
+			TypeAmount("D Negotiation Item", 600);
+			scene.Click("Image Button Propose");
+			Assert.Equal(TextManager.Translate("DR Decline Offer Neutral01"), Speech());
+			Assert.Equal(500, zhao.Money);
+		}
+
+		[Fact]
 		public void AVassalWonInTheNegotiationCountsForItsOverlordsConquest()
 		{
 			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false);
@@ -167,6 +192,13 @@ namespace Game.Tests.Ui
 			Assert.True(me.Relations.GetWarRecord(zhao).WasAttacker);
 			Assert.False(zhao.Relations.GetWarRecord(me).WasAttacker);
 			Assert.True(zhao.AIPlayer.AIRelations.GetLiking(me) < 0);
+			// peace for their 100, more than peace is worth to them: the counter lowers their payment, adding none of ours beside it
+			scene.Click("Image Button NewOffer");
+			ClickOfferRow(scene, "Trade Scroll SidePanel Left", "DIP Offer Peace Short", Irrelevant.Assets.Scripts.CoreGame.Rules.GeneralRules.AgreementTermShort);
+			ClickOfferRow(scene, "Trade Scroll SidePanel Right", "DIP Single Payment");
+			scene.Click("Image Button Propose");
+			Assert.True(new[] { TextManager.Translate("DR Counter Offer Neutral01"), TextManager.Translate("DR Counter Offer Neutral02") }.Contains(Speech()), Speech());
+			Assert.Single(GameObject.Find("Trade Scroll Panel").GetComponentsInChildren<UIInput>());
 			Assert.True(CommandManager.ProcessCommand("MakePeace " + me.Faction.ShortName + " " + zhao.Faction.ShortName));
 			Assert.False(me.Relations.AtWar(zhao));
 			Assert.Null(me.Relations.GetWarRecord(zhao));

@@ -255,31 +255,46 @@ namespace Irrelevant.Assets.Scripts.AI
         }
 
         /// <summary>
-        /// A declaration is the proposer's to make: it is taken, with a reply to it. Accepts a
-        /// proposal that gains this player more than it costs. One that gains something,
-        /// but less than it costs, is countered with the same terms and the other side's single
-        /// payment raised by the difference (or one of that much added, when the deal has none), when
-        /// the other can pay it with the deal's single payments; else declined.
+        /// A declaration is the proposer's to make: it is taken, with a reply to it. A proposal whose
+        /// single payments come to more than the paying side holds, on either side, is declined.
+        /// Accepts a proposal that gains this player more than it costs. One that gains something,
+        /// but less than it costs, is countered with the same terms and this player's own single
+        /// payment lowered by the difference, the rest (all of it, when the deal has none of ours)
+        /// asked of the other side by raising its single payment (or adding one of that much, when
+        /// the deal has none), when the other can pay it with the deal's single payments; else declined.
         /// </summary>
         public Response RespondToOffer(Negotiation neg)
         {
             if (neg.Status == Negotiation.StatusType.Declaration)
                 return new Response(Response.ResponseType.Accept, DipSpeech.RespondToDeclaration(Player, neg));
             Player other = neg.Proposer == Player ? neg.Listener : neg.Proposer;
+            if (new[] { Player, other }.Any(p => neg.ItemsOffered.Concat(neg.ItemsDemanded).OfType<NegotiationSinglePayment>().Where(x => x.Giver == p).Sum(x => x.EditableAmount) > p.Money))
+                return new Response(Response.ResponseType.Decline, DipSpeech.DeclineOffer(Player, neg));
             bool weGive = neg.Listener == Player;
             float gain = ValueOfItemSet(weGive ? neg.ItemsOffered : neg.ItemsDemanded, false, true);
             float cost = ValueOfItemSet(weGive ? neg.ItemsDemanded : neg.ItemsOffered, true, true);
             if (gain > cost || (gain == cost && GetLiking(other) > 0))
                 return new Response(Response.ResponseType.Accept, DipSpeech.AcceptOffer(Player, neg));
             int shortfall = (int)Math.Ceiling(cost - gain) + 1;
-            if (gain > 0 && neg.Listener == Player && shortfall + neg.ItemsOffered.OfType<NegotiationSinglePayment>().Sum(p => p.EditableAmount) <= other.Money)
+            if (gain > 0 && neg.Listener == Player && shortfall - neg.ItemsDemanded.OfType<NegotiationSinglePayment>().Sum(p => p.EditableAmount) + neg.ItemsOffered.OfType<NegotiationSinglePayment>().Sum(p => p.EditableAmount) <= other.Money)
             {
                 Negotiation counter = new Negotiation(neg);
-                NegotiationSinglePayment payment = counter.ItemsDemanded.OfType<NegotiationSinglePayment>().FirstOrDefault();
-                if (payment != null)
-                    payment.EditableAmount += shortfall;
+                NegotiationSinglePayment ours = counter.ItemsOffered.OfType<NegotiationSinglePayment>().FirstOrDefault();
+                if (ours != null && ours.EditableAmount > shortfall)
+                    ours.EditableAmount -= shortfall;
                 else
-                    counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
+                {
+                    if (ours != null)
+                    {
+                        shortfall -= ours.EditableAmount;
+                        counter.DeleteItem(ours);
+                    }
+                    NegotiationSinglePayment payment = counter.ItemsDemanded.OfType<NegotiationSinglePayment>().FirstOrDefault();
+                    if (payment != null)
+                        payment.EditableAmount += shortfall;
+                    else if (shortfall > 0)
+                        counter.AddDemandItem(new NegotiationSinglePayment(shortfall, other, Player));
+                }
                 return new Response(Response.ResponseType.Counter, DipSpeech.CounterOffer(Player, counter)) { CounterOffer = counter };
             }
             return new Response(Response.ResponseType.Decline, DipSpeech.DeclineOffer(Player, neg));
