@@ -6,6 +6,7 @@ using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
+using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
@@ -88,7 +89,7 @@ namespace Game.Tests.Settlements
 				scene.Click("Building Palace");
 				Assert.True(player.Money < 200);
 				Assert.DoesNotContain(town.InternalBuildQueue.Items, x => x.Building.ID == "Palace");
-				Assert.Equal(BuildingType.IDToType("Market").ScreenName, Label("Label (Queue)").text);
+				Assert.Equal(BuildingType.IDToType("Market").ScreenName, Label("Queued Market").text);
 				scene.Click("Image Button Tick");
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
@@ -118,6 +119,47 @@ namespace Game.Tests.Settlements
 				EndTurn(scene);
 				// The first town's goods go to the second along it.
 				Assert.Contains(town.TradeManager.OutgoingRoutes, x => x.Destination.Settlement == second && x.Active && x.TradeVolume > 0);
+			}
+		}
+
+		[Fact]
+		public void AQueuedBuildingIsCancelledFromItsRowAskingFirstOnceLabourIsSpentOnIt()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Assert.True(CommandManager.ProcessCommand("AddMoney 2000"));
+				Settlement town = OpenTown(scene);
+				Player player = town.Owner;
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				foreach (string id in new[] { "Market", "Wooden Walls", "Palace" })
+					scene.Click("Building " + id);
+				// Only the head, the Market, is paid for: the walls go with nothing to give back.
+				int money = player.Money;
+				scene.Click("Queued Wooden Walls");
+				Assert.Equal(new[] { "Market", "Palace" }, town.InternalBuildQueue.Items.Select(x => x.Building.ID));
+				Assert.Equal(money, player.Money);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurn(scene);
+				OpenTown(scene);
+				scene.Key(KeyCode.B);
+				scene.Frames(10);
+				// The Market, worked on, asks first: No keeps it, Yes takes it out with no refund.
+				money = player.Money;
+				scene.Click("Queued Market");
+				scene.Click("Image Button PaperCross");
+				scene.Frames(20);
+				Assert.Equal(2, town.InternalBuildQueue.Items.Count);
+				scene.Click("Queued Market");
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20);
+				// The Palace, the new head, is paid for, and cancelled before any labour its cost comes back.
+				Assert.Equal(money - 200, player.Money);
+				scene.Click("Queued Palace");
+				Assert.Empty(town.InternalBuildQueue.Items);
+				Assert.Equal(money, player.Money);
+				Assert.Contains(money.ToString(), Labels("Label Money").Select(x => x.text));
 			}
 		}
 

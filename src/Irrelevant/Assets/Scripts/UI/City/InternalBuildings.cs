@@ -3,7 +3,9 @@ using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
+using Irrelevant.Assets.Scripts.Data_Management;
 using Irrelevant.Assets.Scripts.Sound;
+using Irrelevant.Assets.Scripts.UI.Panels;
 using UnityEngine;
 
 namespace Irrelevant.Assets.Scripts.UI.City
@@ -13,12 +15,13 @@ namespace Irrelevant.Assets.Scripts.UI.City
     /// construction queue, each with its cost, and the queue itself. Choosing a building queues
     /// it (when it can be built now; in the editor it stands at once) and refreshes the lists and
     /// the settlement's details (the HUD's money among them), or shows why it cannot be built.
+    /// Choosing a queued building cancels it.
     /// </summary>
     internal static class InternalBuildings
     {
         private static GameObject panel;
         private static GameObject buttonHolder;
-        private static UILabel queueLabel;
+        private static GameObject queueHolder;
         private static UILabel reasonsLabel;
         private static readonly List<BuildingType> shown = new List<BuildingType>();
 
@@ -27,7 +30,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
             panel = CityPanelParts.CreatePanel("Internal Buildings Panel", CreateHUD.anchor_CC);
             buttonHolder = NGUITools.AddChild(panel);
             buttonHolder.name = "Buildings";
-            queueLabel = CityPanelParts.AddLabel(panel, "Label (Queue)");
+            queueHolder = NGUITools.AddChild(panel);
+            queueHolder.name = "Queue";
             reasonsLabel = CityPanelParts.AddLabel(panel, "Label (Reasons)");
         }
 
@@ -54,10 +58,9 @@ namespace Irrelevant.Assets.Scripts.UI.City
                 shown.Add(bt);
                 CityPanelParts.AddButton(buttonHolder, "Building " + bt.ID, bt.ScreenName + " (" + bt.ConstructionCost + ")", go => Build(index));
             }
-            List<string> queued = new List<string>();
+            ObjectHelper.DestroyAllChildren(queueHolder);
             foreach (BuildingQueue.QueueItem item in set.InternalBuildQueue.Items)
-                queued.Add(item.Building.ScreenName);
-            queueLabel.text = string.Join("\n", queued.ToArray());
+                CityPanelParts.AddButton(queueHolder, "Queued " + item.Building.ID, item.Building.ScreenName, go => Cancel(item));
             reasonsLabel.text = string.Empty;
         }
 
@@ -86,6 +89,26 @@ namespace Irrelevant.Assets.Scripts.UI.City
             }
             else
                 Orders.QueueBuilding(GameController.CurrentPlayer, set, bt);
+            Refresh();
+            CityCommon.UpdateDetails();
+        }
+
+        /// <summary>
+        /// Cancels the queued building, asking first, as the external cards do, when it was paid for and labour spent on it (no refund then).
+        /// </summary>
+        public static void Cancel(BuildingQueue.QueueItem item)
+        {
+            Sound2D.PlayUI("DefaultButton");
+            if (item.PaidFor && item.LabourSpent > 0)
+                ConfirmationBox.OpenSmallYesNo(item.Building.ScreenName, TextManager.Translate("UI Confirm Cancel Construction No Refund"), ok => { if (ok) CancelConfirmed(item); });
+            else
+                CancelConfirmed(item);
+        }
+
+        private static void CancelConfirmed(BuildingQueue.QueueItem item)
+        {
+            Settlement set = CityCommon.CurrentSettlement;
+            Orders.CancelQueuedItem(set.Owner, set, item);
             Refresh();
             CityCommon.UpdateDetails();
         }
