@@ -4,6 +4,7 @@ using Cydato;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.Rules;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
@@ -234,6 +235,125 @@ namespace Game.Tests.Battle
 			{
 				System.IO.File.Delete(saved);
 			}
+		}
+
+		/// <summary>
+		/// Diplomacy, Zhao's row: proposes a deal of the rows that show those texts (on the left, what we offer; on the
+		/// right, what we ask for), accepts the counter-offer if one is made, and returns to the map.
+		/// </summary>
+		void Negotiate(params (string side, string text)[] rows)
+		{
+			scene.Click("Image Button Diplomacy");
+			scene.Frames(60);
+			scene.Click("Faction Row 0");
+			scene.Frames(60);
+			foreach ((string side, string text) in rows)
+			{
+				UILabel label = GameObject.Find("Trade Scroll SidePanel " + side).GetComponentsInChildren<UILabel>().First(l => l.text == text);
+				UICamera.Click(label.transform.parent.GetComponentsInChildren<UISprite>().First(s => s.name == "SlicedSprite (G_SlicedScrollPosition)").gameObject);
+				scene.Frames(1);
+			}
+			scene.Click("Image Button Propose");
+			if (GameObject.Find("Image Button Accept") != null)
+				scene.Click("Image Button Accept");
+			Assert.Contains(GameObject.Find("Panel_TradeSpeechBox").GetComponentInChildren<UILabel>().text, new[] { TextManager.Translate("DR Accept Offer Neutral01"), TextManager.Translate("DO Offer Accepted01") });
+			for (int i = 0; i < 2; i++)
+			{
+				scene.Click("Image Button Tick");
+				scene.Frames(90);
+			}
+		}
+
+		/// <summary>Scrolls the view with the arrow keys until the world point is in the middle of the screen.</summary>
+		void ScrollTo(Vector3 world)
+		{
+			for (int i = 0; i < 1200; i++)
+			{
+				Vector3 at = Camera.main.WorldToScreenPoint(world);
+				bool left = at.x < 440, right = at.x > 840, down = at.y < 300, up = at.y > 460;
+				EngineLoop.SetKey(KeyCode.LeftArrow, left);
+				EngineLoop.SetKey(KeyCode.RightArrow, right);
+				EngineLoop.SetKey(KeyCode.DownArrow, down);
+				EngineLoop.SetKey(KeyCode.UpArrow, up);
+				if (!(left || right || down || up))
+					break;
+				scene.Frames(1);
+			}
+		}
+
+		/// <summary>
+		/// End Turn, yes to the question about research, and the view button of the question about the army without
+		/// orders, which selects it; then its Recruit command: whether the recruitment panel opened.
+		/// </summary>
+		bool Recruit(UnitStack army)
+		{
+			scene.Click("Image Button EndTurn");
+			scene.Frames(6);
+			while (GameObject.Find("Image Button PaperView") == null)
+			{
+				scene.Click("Image Button PaperTick");
+				scene.Frames(20);
+			}
+			scene.Click("Image Button PaperView");
+			scene.Frames(30);
+			Assert.Same(army, StackUIManager.SelectedStack);
+			scene.Click("Image Button Command");
+			scene.Frames(20);
+			scene.Click("Recruit");
+			scene.Frames(30);
+			return GameObject.Find("Recruitable Type Card 0") != null;
+		}
+
+		[Fact]
+		public void AnArmyRecruitsOnTheGroundOfATownWhoseOwnerGrantedItRecruitmentRightsAndPaysHim()
+		{
+			// the smallest map, where Zhao's town is a few turns' march from ours
+			scene = GameScene.Start(frontEnd: true);
+			PlayerSettings.Instance.fogOfWar = false;
+			scene.Click("Image Button Single Player");
+			scene.Frames(90);
+			scene.Click("Image Button3");
+			scene.Frames(90);
+			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
+			scene.Click("Image Button PlayGame");
+			scene.Frames(90);
+			scene.Click("Image Button PlayGame");
+			scene.Frames(200);
+			Player qin = GameController.CurrentPlayer, zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
+			Settlement town = Settlement.OfPlayer(zhao).Single();
+			SPos ground = new SPos(5, 1);
+			Assert.Same(town, ControlMap.ControllingSettlement(ground));
+
+			// the town grows (the console's AddPop, its garrison selected till the turn's end), so that its pools outlast Zhao's
+			// own recruiting; then our garrison marches onto the town's ground
+			ScrollTo(town.WorldPos);
+			ClickAt(town.GarrisonStack.Avatar.GetBannerWorldPos(), 0);
+			Assert.True(CommandManager.ProcessCommand("AddPop 10"));
+			scene.EndTurn();
+			UnitStack garrison = UnitStack.OfPlayer(qin).Single();
+			ScrollTo(garrison.WorldPos);
+			ClickAt(garrison.Avatar.GetBannerWorldPos(), 0);
+			ScrollTo(town.WorldPos);
+			ClickAt(UnitStack.GetWorldPos(ground), 0);
+			for (int turn = 0; turn < 8 && !UnitStack.OfPlayer(qin).Any(x => x.LastMapPos == ground); turn++)
+				scene.EndTurn();
+			UnitStack army = UnitStack.OfPlayer(qin).Single(x => x.LastMapPos == ground);
+			Assert.False(Recruit(army)); // no rights: no recruitment panel
+
+			// recruitment rights at the town, with a non-aggression treaty that keeps them: the army recruits from the town's
+			// pools, we pay and Zhao is paid
+			Negotiate(("Left", string.Format(TextManager.Translate("DIP Single Payment"), GeneralRules.PaymentTermShort)),
+				("Left", string.Format(TextManager.Translate("DIP Non Aggression Treaty"), GeneralRules.AgreementTermMedium)), ("Right", town.Name));
+			int mine = qin.Money, theirs = zhao.Money;
+			Assert.True(Recruit(army));
+			scene.Click("Recruitable Type Card 0");
+			scene.Frames(30);
+			scene.Click("Image Button BuildUnit");
+			scene.Frames(30);
+			Assert.Equal(2, army.NumUnits);
+			int cost = SettlementHelper.GetRecruitmentCost(town, qin, army.Units[1].UnitType);
+			Assert.Equal(mine - cost, qin.Money);
+			Assert.Equal(theirs + cost, zhao.Money);
 		}
 
 		[Fact]
