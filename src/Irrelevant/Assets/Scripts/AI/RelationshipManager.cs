@@ -268,7 +268,7 @@ namespace Irrelevant.Assets.Scripts.AI
             if (neg.Status == Negotiation.StatusType.Declaration)
                 return new Response(Response.ResponseType.Accept, DipSpeech.RespondToDeclaration(Player, neg));
             Player other = neg.Proposer == Player ? neg.Listener : neg.Proposer;
-            if (new[] { Player, other }.Any(p => neg.ItemsOffered.Concat(neg.ItemsDemanded).OfType<NegotiationSinglePayment>().Where(x => x.Giver == p).Sum(x => x.EditableAmount) > p.Money))
+            if (new[] { Player, other }.Any(p => neg.ItemsOffered.Concat(neg.ItemsDemanded).OfType<NegotiationSinglePayment>().Where(x => x.Giver == p).Sum(x => x.EditableAmount) > Math.Max(p.Money, 0)))
                 return new Response(Response.ResponseType.Decline, DipSpeech.DeclineOffer(Player, neg));
             bool weGive = neg.Listener == Player;
             float gain = ValueOfItemSet(weGive ? neg.ItemsOffered : neg.ItemsDemanded, false, true);
