@@ -158,9 +158,10 @@ namespace Game.Tests
 		/// <summary>
 		/// A custom game begun as a player begins it: Single Player, Custom Game, Play on the map screen,
 		/// Play on the faction screen (GameController.BeginGame); with the fog of war set off (as the
-		/// console's FogOfWar Off does) every faction knows every other from the start.
+		/// console's FogOfWar Off does) every faction knows every other from the start; the map size, when given, chosen
+		/// on the map screen.
 		/// </summary>
-		public static GameScene BeginCustomGame(bool fogOfWar = true)
+		public static GameScene BeginCustomGame(bool fogOfWar = true, string mapSize = null)
 		{
 			GameScene scene = GameScene.Start(frontEnd: true);
 			try
@@ -170,6 +171,8 @@ namespace Game.Tests
 				scene.Frames(90);
 				scene.Click("Image Button3");
 				scene.Frames(90);
+				if (mapSize != null)
+					GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = mapSize;
 				scene.Click("Image Button PlayGame");
 				scene.Frames(90);
 				scene.Click("Image Button PlayGame");

@@ -55,8 +55,8 @@ namespace Game.Tests.AI
 		[Fact]
 		public void AComputerTwiceAsStrongPreparesAnAttackAndDeclaresWarByMarchingOnThePlayer()
 		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			BeginTinyGameWithARichComputer(scene, out Player computer, out Player human);
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false, mapSize: "Tiny (24 x 20)");
+			GiveTheComputerMoney(out Player computer, out Player human);
 
 			List<DiplomaticStance> stances = new List<DiplomaticStance>();
 			for (int i = 0; i < 20 && !computer.Relations.AtWar(human); i++)
@@ -79,8 +79,8 @@ namespace Game.Tests.AI
 		[Fact]
 		public void TheKillsAndLossesOfABattleThePlayerDefendsCountInThePlayersStats()
 		{
-			using GameScene scene = GameScene.Start(frontEnd: true);
-			BeginTinyGameWithARichComputer(scene, out _, out Player human);
+			using GameScene scene = GameScene.BeginCustomGame(fogOfWar: false, mapSize: "Tiny (24 x 20)");
+			GiveTheComputerMoney(out _, out Player human);
 			for (int i = 0; i < 30 && !BattleManager.CurrentBattles.Exists(b => b.Finalized && b.Defenders.Primary == human); i++)
 				scene.EndTurn();
 			List<BattleReportData.StackData> defended = BattleManager.CurrentBattles.Where(b => b.Finalized).SelectMany(b => b.BattleReport.DefenderStacks).Where(s => s.PlayerID == human.Index).ToList();
@@ -90,19 +90,9 @@ namespace Game.Tests.AI
 			Assert.Equal(losses, human.Stats.GetValue(StatsRecorder.Stat.OwnSoldiersKilled));
 		}
 
-		/// <summary>A custom game on the smallest map, fog of war off, the computer given money at the console.</summary>
-		static void BeginTinyGameWithARichComputer(GameScene scene, out Player computer, out Player human)
+		/// <summary>In the custom game begun, the computer given money at the console.</summary>
+		static void GiveTheComputerMoney(out Player computer, out Player human)
 		{
-			PlayerSettings.Instance.fogOfWar = false;
-			scene.Click("Image Button Single Player");
-			scene.Frames(90);
-			scene.Click("Image Button3");
-			scene.Frames(90);
-			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
-			scene.Click("Image Button PlayGame");
-			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(200);
 			computer = Player.Players.First(p => p.IsAI && !p.Faction.IsRebelOrBandit);
 			human = Player.Players.First(p => p.IsHuman);
 			Assert.True(CommandManager.ProcessCommand("AddMoney " + computer.Faction.ShortName + " 20000"));

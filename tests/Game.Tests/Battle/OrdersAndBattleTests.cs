@@ -308,17 +308,7 @@ namespace Game.Tests.Battle
 		public void AnArmyRecruitsOnTheGroundOfATownWhoseOwnerGrantedItRecruitmentRightsAndPaysHim()
 		{
 			// the smallest map, where Zhao's town is a few turns' march from ours
-			scene = GameScene.Start(frontEnd: true);
-			PlayerSettings.Instance.fogOfWar = false;
-			scene.Click("Image Button Single Player");
-			scene.Frames(90);
-			scene.Click("Image Button3");
-			scene.Frames(90);
-			GameObject.Find("Drop Down MapSize").GetComponent<UIPopupList>().value = "Tiny (24 x 20)";
-			scene.Click("Image Button PlayGame");
-			scene.Frames(90);
-			scene.Click("Image Button PlayGame");
-			scene.Frames(200);
+			scene = GameScene.BeginCustomGame(fogOfWar: false, mapSize: "Tiny (24 x 20)");
 			Player qin = GameController.CurrentPlayer, zhao = Player.Players.First(p => p.Faction.ID == "Zhao");
 			Settlement town = Settlement.OfPlayer(zhao).Single();
 			SPos ground = new SPos(5, 1);
