@@ -12,6 +12,7 @@ using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.Sound;
 using Irrelevant.Assets.Scripts.Terrain;
 using Irrelevant.Assets.Scripts.UI;
+using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Game.Tests.Editors;
 using UnityEngine;
@@ -344,6 +345,75 @@ namespace Game.Tests.Battle
 			int cost = SettlementHelper.GetRecruitmentCost(town, qin, army.Units[1].UnitType);
 			Assert.Equal(mine - cost, qin.Money);
 			Assert.Equal(theirs + cost, zhao.Money);
+		}
+
+		/// <summary>
+		/// A Harbour built through the town screen and a Warship from its Ships pool, on water beside it that no town holds,
+		/// where its Recruit opens nothing; sent onto the town's water, its Recruit: a second Warship joins the fleet, paid
+		/// from the treasury that the HUD shows.
+		/// </summary>
+		[Fact]
+		public void AFleetOnItsTownsWaterRecruitsAShipIntoItself()
+		{
+			// the smallest map, where our town holds two squares of coastal water
+			scene = GameScene.BeginCustomGame(mapSize: "Tiny (24 x 20)");
+			Player qin = GameController.CurrentPlayer;
+			Settlement town = Settlement.OfPlayer(qin).Single();
+			void OpenTown()
+			{
+				EngineLoop.SetMouseButton(1, true);
+				EngineLoop.SetMouseButton(1, false);
+				scene.Click("ButtonBG");
+				scene.Frames(60);
+				if (GameObject.Find("Image Button Close") != null)
+					scene.Click("Image Button Close"); // the help page shown the first time
+			}
+			void BuyAWarship()
+			{
+				// the card under the Ships pool's name (the recruitment reuses its pools' widgets in any order)
+				string ships = SettlementRules.RecruitmentPools.Single(x => x.IsNaval).ScreenName;
+				UICamera.Click(UnityEngine.Object.FindObjectsOfType(typeof(UILabel)).Cast<UILabel>().Single(x => x.name == "Label RecruitmentOn" && x.text == ships && x.gameObject.activeInHierarchy)
+					.transform.parent.GetComponentsInChildren<UnitCard>().First().gameObject);
+				scene.Frames(30);
+				scene.Click("Image Button BuildUnit");
+				scene.Frames(30);
+			}
+			OpenTown();
+			scene.Click("Image Button Buildings");
+			scene.Frames(10);
+			UICamera.Click(UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().First(c => c.gameObject.activeInHierarchy && c.Building.ID == "Harbour").gameObject);
+			scene.Frames(5);
+			scene.Click("Image Button BuildBuilding");
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			for (int turn = 0; turn < 12 && !town.Facilities.Exists(f => f.Type.ID == "Harbour"); turn++)
+			{
+				scene.EndTurn();
+				while (GameObject.Find("Image Button PaperTick") != null)
+					scene.Click("Image Button PaperTick"); // the turn's news
+				scene.Frames(20);
+			}
+			OpenTown();
+			scene.Key(KeyCode.R);
+			scene.Frames(30);
+			BuyAWarship();
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			UnitStack fleet = UnitStack.Stacks.Single(x => x.IsNaval);
+			Assert.Null(ControlMap.ControllingSettlement(fleet.LastMapPos));
+			Assert.False(Recruit(fleet));
+			SPos water = new SPos(16, 8);
+			ScrollTo(fleet.WorldPos);
+			ClickAt(UnitStack.GetWorldPos(water), 0);
+			Assert.Same(town, ControlMap.ControllingSettlement(water));
+			scene.EndTurn();
+			Assert.Equal(water, fleet.LastMapPos);
+			Assert.True(Recruit(fleet));
+			int money = qin.Money;
+			BuyAWarship();
+			Assert.Equal(new[] { "Warship", "Warship" }, fleet.Units.Select(x => x.UnitType.ID));
+			Assert.Equal(money - SettlementHelper.GetRecruitmentCost(town, qin, fleet.Units[1].UnitType), qin.Money);
+			Assert.Equal(qin.Money.ToString(), GameObject.Find("Label Money").GetComponent<UILabel>().text);
 		}
 
 		[Fact]

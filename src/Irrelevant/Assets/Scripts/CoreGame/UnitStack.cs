@@ -966,12 +966,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame
             }
         }
 
-        // Units can be recruited straight into a land stack standing on ground that one of its
-        // own settlements controls, or a settlement whose owner has granted it recruitment rights,
-        // while that settlement may recruit.
+        // Units can be recruited straight into a stack, land or naval, standing on a square that
+        // one of its own settlements controls, or a settlement whose owner has granted it
+        // recruitment rights, while that settlement may recruit.
         public bool CanRecruitAtCurrentLocation() {
             Settlement set = ControlMap.ControllingSettlement(LastMapPos);
-            return !IsNaval && set != null && (set.Owner == Player || set.Owner.Relations.HasGrantedRecruitmentRights(Player, set)) && set.CanRecruit(Player);
+            return set != null && (set.Owner == Player || set.Owner.Relations.HasGrantedRecruitmentRights(Player, set)) && set.CanRecruit(Player);
         }
 
         public bool CanAddUnit(GameUnit gu) {
