@@ -159,6 +159,23 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void AStacksRecruitmentClosedByAClickOutsideItGivesBackItsCommands()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			UnitStack garrison = UnitStack.OfPlayer(GameController.CurrentPlayer).First();
+			FingerGestures.ReportTap(null, 0, Camera.main.WorldToScreenPoint(garrison.Avatar.GetBannerWorldPos()));
+			scene.Click("Image Button Command");
+			scene.Click("Recruit");
+			scene.Frames(30);
+			Assert.NotNull(GameObject.Find("Recruitable Type Card 0"));
+			UICamera.Click(GameObject.Find("Dimmer").transform.Find("UISprite").gameObject);
+			scene.Frames(30);
+			Assert.Same(garrison, StackUIManager.SelectedStack);
+			Assert.NotNull(GameObject.Find("Image Button Command"));
+		}
+
+		[Fact]
 		public void ATooltipGoesWhenItsButtonIsHiddenWithItsScreen()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();

@@ -426,9 +426,8 @@ namespace Irrelevant.Assets.Scripts.UI.City
 
             OpenRecruitmentLocation(0);
 
-            // The dimmer's callback is Close, so clicking outside the panel closes the recruitment
-            // panel.
-            ModalDimmer.Dim(Close);
+            // Clicking outside the panel closes the recruitment panel as the Exit button does.
+            ModalDimmer.Dim(CloseStackRecruitment);
             PromotePanelDepthToModel(true);
 
             advancedDetailsOpen = false;
@@ -995,15 +994,20 @@ namespace Irrelevant.Assets.Scripts.UI.City
             {
                 Sound2D.PlayUI("DefaultButton");
 
-                Close();
-
-                UnitStack st = UnitStack.GetStackAt(currentRecruitmentHex);
-
-                if (st != null)
-                    StackDisplay.OpenForStack(st);
-                else
-                    StackUIManager.DeselectStack(true); 
+                CloseStackRecruitment();
             }
+        }
+
+        private static void CloseStackRecruitment()
+        {
+            Close();
+
+            UnitStack st = UnitStack.GetStackAt(currentRecruitmentHex);
+
+            if (st != null)
+                StackDisplay.OpenForStack(st);
+            else
+                StackUIManager.DeselectStack(true); 
         }
 
         #endregion
