@@ -105,8 +105,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				DiplomaticOfferMessage dom = mes as DiplomaticOfferMessage;
 				if (dom == null) continue;
 				Negotiation neg = dom.negotiation;
-				bool valid = !neg.Proposer.Eliminated &&
-					neg.ItemsOffered.All(x => x.StillValid()) && neg.ItemsDemanded.All(x => x.StillValid());
+				bool valid = !neg.Proposer.Eliminated && DipHelper.OfferStillValid(neg);
 				if (!valid)
 					p.RemoveMessage(mes);
 			}
