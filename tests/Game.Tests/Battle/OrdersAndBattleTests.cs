@@ -15,6 +15,7 @@ using Irrelevant.Assets.Scripts.UI;
 using Irrelevant.Assets.Scripts.UI.City;
 using Irrelevant.Assets.Scripts.UI.HUD;
 using Game.Tests.Editors;
+using Game.Tests.Settlements;
 using UnityEngine;
 using Xunit;
 
@@ -194,12 +195,7 @@ namespace Game.Tests.Battle
 
 				// The second town recruits archers into its garrison, is given the walls asked for and is made to rebel by the console.
 				Settlement town = Settlement.GetSettlementAt(towns[2]);
-				EngineLoop.SetMouseButton(1, true);
-				EngineLoop.SetMouseButton(1, false);
-				scene.Click("ButtonBG");
-				scene.Frames(60);
-				if (GameObject.Find("Image Button Close") != null)
-					scene.Click("Image Button Close");
+				SettlementJobTests.OpenTown(scene);
 				scene.Key(KeyCode.R);
 				scene.Frames(30);
 				scene.RecruitTwoKinds();
@@ -359,15 +355,6 @@ namespace Game.Tests.Battle
 			scene = GameScene.BeginCustomGame(mapSize: "Tiny (24 x 20)");
 			Player qin = GameController.CurrentPlayer;
 			Settlement town = Settlement.OfPlayer(qin).Single();
-			void OpenTown()
-			{
-				EngineLoop.SetMouseButton(1, true);
-				EngineLoop.SetMouseButton(1, false);
-				scene.Click("ButtonBG");
-				scene.Frames(60);
-				if (GameObject.Find("Image Button Close") != null)
-					scene.Click("Image Button Close"); // the help page shown the first time
-			}
 			void BuyAWarship()
 			{
 				// the card under the Ships pool's name (the recruitment reuses its pools' widgets in any order)
@@ -378,7 +365,7 @@ namespace Game.Tests.Battle
 				scene.Click("Image Button BuildUnit");
 				scene.Frames(30);
 			}
-			OpenTown();
+			SettlementJobTests.OpenTown(scene);
 			scene.Click("Image Button Buildings");
 			scene.Frames(10);
 			UICamera.Click(UnityEngine.Object.FindObjectsOfType(typeof(ImprovementCard)).Cast<ImprovementCard>().First(c => c.gameObject.activeInHierarchy && c.Building.ID == "Harbour").gameObject);
@@ -386,14 +373,8 @@ namespace Game.Tests.Battle
 			scene.Click("Image Button BuildBuilding");
 			scene.Click("Image Button Tick");
 			scene.Frames(60);
-			for (int turn = 0; turn < 12 && !town.Facilities.Exists(f => f.Type.ID == "Harbour"); turn++)
-			{
-				scene.EndTurn();
-				while (GameObject.Find("Image Button PaperTick") != null)
-					scene.Click("Image Button PaperTick"); // the turn's news
-				scene.Frames(20);
-			}
-			OpenTown();
+			SettlementJobTests.EndTurnsUntil(scene, () => town.Facilities.Exists(f => f.Type.ID == "Harbour"));
+			SettlementJobTests.OpenTown(scene);
 			scene.Key(KeyCode.R);
 			scene.Frames(30);
 			BuyAWarship();

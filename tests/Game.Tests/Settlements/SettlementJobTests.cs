@@ -516,7 +516,7 @@ namespace Game.Tests.Settlements
 		}
 
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>
-		static Settlement OpenTown(GameScene scene)
+		internal static Settlement OpenTown(GameScene scene)
 		{
 			EngineLoop.SetMouseButton(1, true);
 			EngineLoop.SetMouseButton(1, false);
@@ -540,7 +540,7 @@ namespace Game.Tests.Settlements
 			scene.Frames(20); // the last paper's dimmer fades out
 		}
 
-		static void EndTurnsUntil(GameScene scene, Func<bool> done)
+		internal static void EndTurnsUntil(GameScene scene, Func<bool> done)
 		{
 			for (int turn = 0; turn < 12 && !done(); turn++)
 				EndTurn(scene);
