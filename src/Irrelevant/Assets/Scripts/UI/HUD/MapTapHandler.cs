@@ -8,7 +8,8 @@ using Irrelevant.Assets.Scripts.Terrain;
 namespace Irrelevant.Assets.Scripts.UI.HUD
 {
     /// <summary>
-    /// Turns taps and clicks on the world map into selections and orders during the player's turn.
+    /// Turns taps and clicks on the world map into selections and orders during the player's turn,
+    /// while no modal window is open.
     /// A left click or a touch selects the stack (or the garrison of the settlement) under it; with
     /// one of the current player's stacks selected, it orders a move onto empty ground or an
     /// attack on an enemy. A right click orders the move or attack, or opens the settlement when
@@ -26,7 +27,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             if (UIManager.CurrentScreen != UIManager.Screen.Game || UIManager.NextScreen != UIManager.Screen.Game)
                 return false;
 
-            if (GameController.CurrentPhase != GameController.GamePhase.PlayerTurn)
+            if (GameController.CurrentPhase != GameController.GamePhase.PlayerTurn || ModalDimmer.Dimmed)
                 return false;
 
             SPos square = UIHelper.FindSelectedSquare(fingerPos);
