@@ -815,7 +815,7 @@ class CreateHUD
         }
         topLeftPanelBG.SetActive(enable);
         topRightPanel.SetActive(enable);
-        compassPanel.SetActive(enable);
+        compassPanel.SetActive(enable && !MiniMapOpen);
         factionStatsPanel.SetActive(enable);
         // The side menu stays off while the minimap is open.
         ToggleSreenButtonMenu(enable && !MiniMapOpen);
