@@ -71,6 +71,9 @@ namespace Cydato
             int r = (int)((max - min) * 100);
             uint randUInt = Next();
 
+            if (r == 0)
+                return min;
+
             float result = ((randUInt % r) / 100.0f) + min;
 
             return result;
@@ -139,6 +142,9 @@ namespace Cydato
             int r = (int)((max - min) * 100);
 
             seed = Hash(seed);
+
+            if (r == 0)
+                return min;
 
             float result = ((seed % r) / 100.0f) + min;
 
