@@ -27,12 +27,15 @@ namespace Cydato
 
 			var p = obj as Pair<T1, T2>;
 
-			return first.Equals(p.first) && second.Equals(p.second);
+			return object.Equals(first, p.first) && object.Equals(second, p.second);
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				return (first == null ? 0 : first.GetHashCode()) * 31 + (second == null ? 0 : second.GetHashCode());
+			}
 		}
 
 		public override string ToString()
