@@ -32,6 +32,8 @@ namespace Cydato
 		private volatile int mainlock; // CAS spin lock variable
 		private volatile int writewaitwaiters; // the number of writers blocking on the writewait monitor
 		private readonly object writewait = new object();
+		private int writerthread; // managed thread id of the write lock holder, 0 if none
+		private int writerecursion; // extra WriteLock() calls made by the holder
 
 		public ReaderWriterLockFast()
 		{
@@ -89,8 +91,8 @@ namespace Cydato
 			}
 			// writepending, go load up the writewait lock with our monitor
 			Monitor.Enter(writewait);
-			mainlock=0;
 			writewaitwaiters++;
+			mainlock=0;
 			// After waking, the whole acquisition is retried, because another writer may already
 			// have set writepending again.
 			Monitor.Wait(writewait);
@@ -123,6 +125,12 @@ namespace Cydato
 		public void WriteLock()
 		{
 			EnterMainLock();
+			if (writerthread == Thread.CurrentThread.ManagedThreadId)
+			{
+				writerecursion++;
+				mainlock = 0;
+				return;
+			}
 			WriteLockHoldingMainLock();
 		}
 
@@ -132,6 +140,13 @@ namespace Cydato
 		public void WriteUnlock()
 		{
 			EnterMainLock();
+			if (writerecursion > 0)
+			{
+				writerecursion--;
+				mainlock = 0;
+				return;
+			}
+			writerthread = 0;
 			writepending = false;
 			if (writewaitwaiters > 0)
 			{
@@ -232,6 +247,7 @@ namespace Cydato
 				}
 			}
 			// Leaves writepending true with no readers, which is the write-locked state.
+			writerthread = Thread.CurrentThread.ManagedThreadId;
 			mainlock = 0;
 		}
 	}
