@@ -39,6 +39,16 @@ namespace Irrelevant.Assets.Scripts.AI
 			militaryStrengths = new int[Player.Players.Count];
 			economicStrengths = new int[Player.Players.Count];
 
+			foreach (UnitStack arm in UnitStack.Stacks)
+			{
+				if (arm.NumUnits == 0)
+				{
+					continue; //skip this one, they're just waiting to die
+				}
+
+				militaryStrengths[arm.Player.Index] += AIValuer.GetCombatValue(arm);
+			}
+
 			foreach (Settlement set in Settlement.Settlements)
 			{
 				PlayerData pd = PerPlayerData[set.Owner.Index];
@@ -56,8 +66,6 @@ namespace Irrelevant.Assets.Scripts.AI
 					{
 						continue; //skip this one, they're just waiting to die
 					}
-
-					militaryStrengths[arm.Player.Index] += AIValuer.GetCombatValue(arm);
 
 					// At distance 8 or less a stack counts as close, from 9 to 19 as distant, and
 					// at 20 or more it is ignored.
