@@ -170,6 +170,7 @@ public class AIPlayer {
 			return;
 		
 		foreach (UnitStack stack in UnitStack.Stacks) {
+			if (stack.Player != Player)  continue;   // only our own stacks' moves can make us declare war
 			// Only hexes entered this turn can cause a declaration, so stacks that stay put are
 			// skipped.
 			if (stack.NumHexesToMoveThisTurn() == 0)  continue;   // no point in declaring war if we're not moving there this turn
