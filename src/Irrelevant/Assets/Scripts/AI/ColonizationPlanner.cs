@@ -397,7 +397,7 @@ namespace Irrelevant.Assets.Scripts.AI
             foreach (var tp in this.targetAreas)
             {
                 // Did we recently plan a city near that spot?
-                if (this.currentPlans.Exists(x => x.TargetArea.Distance(tp) < 8)) continue;
+                if (this.currentPlans.Exists(x => !x.Random && x.TargetArea.Distance(tp) < 8)) continue;
 
                 SPos tpPatch = MapPatch.SquareToPatchTopLeft(tp);
                 if (!CanFoundSettlementInPatch(tpPatch)) continue;
@@ -431,7 +431,7 @@ namespace Irrelevant.Assets.Scripts.AI
                     if (!CanFoundSettlementInPatch(patchPos)) continue;
 
                     // Do I already want to settle here?
-                    if (this.currentPlans.Exists(cp => cp.TargetArea.Distance(patchPos) < 8)) continue;
+                    if (this.currentPlans.Exists(cp => !cp.Random && cp.TargetArea.Distance(patchPos) < 8)) continue;
 
                     float patchPriority = GetBasePotentialForPatch(patchPos);
                     if (bestPatchPriorities.Count < numberToGenerate)
@@ -611,20 +611,20 @@ namespace Irrelevant.Assets.Scripts.AI
                                 }
                             }
                         }
-                        int index = x + y * MapPatch.Dimensions;
+                    }
+                    int index = x + y * MapPatch.Dimensions;
 
-                        if (isContested)
-                        {
-                            priorities[index] *= 0.25f;
-                        }
-                        if (tooClose)
-                        {
-                            priorities[index] *= 0.75f;
-                        }
-                        else if (!probablyTooClose)
-                        {
-                            priorities[index] *= 0.75f;
-                        }
+                    if (isContested)
+                    {
+                        priorities[index] *= 0.25f;
+                    }
+                    if (tooClose)
+                    {
+                        priorities[index] *= 0.75f;
+                    }
+                    else if (!probablyTooClose)
+                    {
+                        priorities[index] *= 0.75f;
                     }
                 }
             }
@@ -637,13 +637,13 @@ namespace Irrelevant.Assets.Scripts.AI
 
             // The scanned window reaches beyond the patch by the territory size and is clamped to
             // the map, so squares near the edges stay in range.
-            int firstSquareX = tp.X - SettlementRules.NewSettlementTerriotirySize + 1;
+            int firstSquareX = tp.X - SettlementRules.NewSettlementTerriotirySize - 1;
             if (firstSquareX < 0) firstSquareX = 0;
 
             int lastSquareX = tp.X + MapPatch.Dimensions + SettlementRules.NewSettlementTerriotirySize + 1;
             if (lastSquareX > SMap.CurWidth - 1) lastSquareX = SMap.CurWidth - 1;
 
-            int firstSquareY = tp.Y - SettlementRules.NewSettlementTerriotirySize + 1;
+            int firstSquareY = tp.Y - SettlementRules.NewSettlementTerriotirySize - 1;
             if (firstSquareY < 0) firstSquareY = 0;
 
             int lastSquareY = tp.Y + MapPatch.Dimensions + SettlementRules.NewSettlementTerriotirySize + 1;
@@ -888,6 +888,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 : base(aiPlayer)
             {
                 TargetPos = target;
+                TargetArea = target;
                 Priority = priority;
             }
 
