@@ -334,6 +334,11 @@ namespace Irrelevant.Assets.Scripts.AI
                 size += st.NumUnits;
             }
 
+            if (currentPlans.Exists((x) => x is NavalAttackPlanner && x.TargetPos.Distance(targ[0].LastMapPos) <= 2))
+            {
+                return;
+            }
+
             NavalAttackPlanner nap = new NavalAttackPlanner(aiPlayer, targ[0].LastMapPos, size);
             currentPlans.Add(nap);
             nap.MinUnitsNeeded = size;
@@ -342,7 +347,7 @@ namespace Irrelevant.Assets.Scripts.AI
 
         private void RemoveUneededPlans()
         {
-            currentPlans.RemoveAll((x) => x.IsStillValid());
+            currentPlans.RemoveAll((x) => !x.IsStillValid());
         }
 
         /// <summary>
