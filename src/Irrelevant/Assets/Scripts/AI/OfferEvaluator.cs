@@ -993,7 +993,7 @@ namespace Irrelevant.Assets.Scripts.AI
 
             // Mod by relation
             if (valuingPlayer == ni.Receiver)
-                val /= 0;
+                val = 0;
             else
             {
                 // These two checks are independent, so each applies its own divisor.
