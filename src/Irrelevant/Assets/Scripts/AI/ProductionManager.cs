@@ -50,10 +50,10 @@ namespace Irrelevant.Assets.Scripts.AI
 							willProduce = true;
 						}
 					}
-					// An item that is too costly but affordable within MaxTurnsToSaveForItem turns
+					// An item that is too costly, not produced now, but affordable within MaxTurnsToSaveForItem turns
 					// of the starting budget has money set aside for it. This uses the cost after
 					// any trimming above.
-					if (budget > 0 && r.Upkeep <= intUpkeepBudget && r.Cost < initialBudget * aiPlayer.FinanceManager.MaxTurnsToSaveForItem)
+					if (!willProduce && budget > 0 && r.Upkeep <= intUpkeepBudget && r.Cost < initialBudget * aiPlayer.FinanceManager.MaxTurnsToSaveForItem)
 					{
 						int cost = aiPlayer.FinanceManager.OffsetForFuture(r.Cost);
 						budget -= cost;
