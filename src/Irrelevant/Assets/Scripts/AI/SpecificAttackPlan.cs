@@ -134,8 +134,10 @@ namespace Irrelevant.Assets.Scripts.AI {
                 // Linear ramp from 0 at minStrengthNeeded to 1 at maxUsefulStrengthNeeded, then
                 // inverted. Example: min 1000, max 2000, allocated 1500 gives 0.5, so balanced
                 // units count at half value. The early return above guarantees allocated < max
-                // here, but if max equals min this divides by zero.
-                lessBalanced = (strengthAllocated - minStrengthNeeded) / (maxUsefulStrengthNeeded - minStrengthNeeded);
+                // here. If max equals min, the need counts as fully met.
+                lessBalanced = maxUsefulStrengthNeeded > minStrengthNeeded
+                    ? (strengthAllocated - minStrengthNeeded) / (maxUsefulStrengthNeeded - minStrengthNeeded)
+                    : 1.0f;
                 lessBalanced = 1.0f - lessBalanced;
                 // always want at least 20% of value in non missile units, in case that they get blocked
                 if(lessBalanced < 0.2f)
@@ -265,9 +267,9 @@ namespace Irrelevant.Assets.Scripts.AI {
                     gateBurningUnitsAllocated += gateUnitsAdded;
 
                 // This reuses unitsAdded to hold the wall-breacher surplus over the requirement,
-                // and that surplus is credited to gate burning. Note it uses the running total, so
-                // the same surplus is added again on every later AllocateSet call in the round.
-                unitsAdded = wallBreachingUnitsAllocated - wallBreachUnitsRequired;
+                // and that surplus is credited to gate burning. Only the part of the surplus that
+                // comes from this stack is added, so each surplus unit is credited once per round.
+                unitsAdded = Math.Min(unitsAdded, wallBreachingUnitsAllocated - wallBreachUnitsRequired);
                 // make wall breaching units useful as gate burners afterwards; so a unit will stop breaching walls ASAP if
                 // not needed
                 if(unitsAdded > 0)
@@ -993,13 +995,13 @@ namespace Irrelevant.Assets.Scripts.AI {
 			// ensure at least some troops are sent
 			int tSetLevel = TargetSettlement.SettlementDescription.Level;
 			// Floors for low-level settlements. If the threat is below 10000 (level 1) or 20000
-			// (level 2), the need becomes 1000 or 2000. This can lower a threat of, say, 5000 down
-			// to 1000.
+			// (level 2), the need is raised to at least 1000 or 2000. A threat of, say, 5000 is kept
+			// as it is.
 			if(tSetLevel == 1 && minStrengthNeeded < 10000.0f) {
-				minStrengthNeeded = 1000.0f;
+				minStrengthNeeded = Math.Max(minStrengthNeeded, 1000.0f);
 			}
 			if(tSetLevel == 2 && minStrengthNeeded < 20000.0f) {
-				minStrengthNeeded = 2000.0f;
+				minStrengthNeeded = Math.Max(minStrengthNeeded, 2000.0f);
 			}
 
             maxUsefulStrengthNeeded = minStrengthNeeded * 2.0f;
@@ -1061,6 +1063,7 @@ namespace Irrelevant.Assets.Scripts.AI {
                         numGateAttackers = numGates - gatesInNeedOfBreaching;
                     }
 
+                    wallBreachUnitsRequired = gateBurningUnitsRequired = 0;
                     // need at least two gate burners if we can gain access to any of the rest
                     if(numGates > 1) {
                         gateBurningUnitsRequired = numGates + 1;
