@@ -413,7 +413,7 @@ namespace Irrelevant.Assets.Scripts.Animation
 
 					// Once a finished animation has been written to the palette, there is no need
 					// to redo the work.
-					if (skinningPaletteCurrent && runningOAnim.IsFinished())
+					if (skinningPaletteCurrent && runningOAnim.IsFinished() && ProceduralAnim == null)
 					{
 						// Nothing to do! This animation is finished and we already
 						// set the output matrices so no need to waste time setting them again
@@ -837,9 +837,9 @@ namespace Irrelevant.Assets.Scripts.Animation
 	                    ++trackNo)
 					{
 						int targetBoneIdx = RunningAnimation.RotationTracks[trackNo].TargetBoneIndex;
-						// Checked against this skeleton's bone count before indexing boneMap in
-						// the source skeleton's numbering.
-						if (targetBoneIdx < 0 || targetBoneIdx >= numBones)
+						// Checked against the length of boneMap, which uses the source skeleton's
+						// numbering.
+						if (targetBoneIdx < 0 || targetBoneIdx >= boneMap.Length)
 						{
 							continue;
 						}
@@ -854,7 +854,7 @@ namespace Irrelevant.Assets.Scripts.Animation
 						++trackNo)
 					{
 						int targetBoneIdx = RunningAnimation.TranslationTracks[trackNo].TargetBoneIndex;
-						if (targetBoneIdx < 0 || targetBoneIdx >= numBones)
+						if (targetBoneIdx < 0 || targetBoneIdx >= boneMap.Length)
 						{
 							continue;
 						}
