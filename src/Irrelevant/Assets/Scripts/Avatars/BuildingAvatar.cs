@@ -90,7 +90,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // The child's local offset is rotated by the parent rotation and then moved by the
                 // parent offset and the settlement's world position.
                 Vector3 tfPos = parentRot * b.transform.localPosition + parentPos + set.WorldPos;
-                var tfRot = b.transform.localRotation * parentRot;
+                var tfRot = parentRot * b.transform.localRotation;
                 ProxyDescription pd = ProxyDescription.GetProxyDescription(b.name);
 
                 /* simple object without proxy, just add it as sub object */

@@ -1101,7 +1101,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // Local proxy positions are rotated by worldRot and then offset by worldPos.
                 var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
 
-                var finalRotation = tm2.localRotation * worldRot;
+                var finalRotation = worldRot * tm2.localRotation;
                 var eienv = new ItemPlacement(item, finalEnvItemPos, finalRotation);
                 list.Add(eienv);
             }
@@ -1120,7 +1120,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
                 var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
 
-                var finalRotation = tm2.localRotation * worldRot;
+                var finalRotation = worldRot * tm2.localRotation;
                 // Only the yaw of the combined rotation is kept, converted to a facing.
                 float d = GameUtils.AngleToFacing(finalRotation.eulerAngles.y);
                 var eienv = new AmbientManager.AmbientPlacement { Item = item, Pos = finalEnvItemPos, Facing = d };
