@@ -383,7 +383,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
         /// <summary>
         /// Every wall part is rebuilt from the settlement's current wall state, not from newLevel.
-        /// Level 0 just clears the walls and returns.
+        /// Level 0 clears the walls, rebuilds the item lists and returns.
         /// </summary>
         internal void ChangeWall(int newLevel)
         {          
@@ -397,6 +397,8 @@ namespace Irrelevant.Assets.Scripts.Avatars
             }
             wallParts = null;
             if (newLevel == 0) {             
+                RebuildAmbientItemList();
+                RebuildEnviromentItemsList();
                 return;
             }
                 var set = Settlement;
