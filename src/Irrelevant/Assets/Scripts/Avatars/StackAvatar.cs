@@ -179,8 +179,8 @@ namespace Irrelevant.Assets.Scripts.Avatars {
 
         internal void SetBannerStrength() {
             float amount = StackHelper.GetProportionFull (UnitStack);
-            // This divides a proportion by the unit limit to get the fill for the banner.
-            float fill = amount / UnitStack.GetMaxUnitsAllowed();
+            // The proportion is used directly as the fill for the banner.
+            float fill = amount;
             Banners.SetBannerStrength (banner, fill);
         }
 
