@@ -106,7 +106,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
                     GalaxyStatsAndAchievementsRetrievalListener.RetrievalInProgress = true;
                     GalaxyInstance.Stats().RequestUserStatsAndAchievements();
                 }
-                else if(SignedIn && needToSaveStats)
+                else if(SignedIn && needToSaveStats && (StatsRetrieved || !LoggedOn))
                 {
                     // The flag is cleared before the store call. A store failure is only logged
                     // and is not retried unless StoreStatsAndAchievements is called again.
