@@ -75,11 +75,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
         {
             if (obj is CSteamID)
             {
-                return this.SteamID.Equals(obj);
+                return nullableSteamID.HasValue && this.SteamID.Equals(obj);
             }
             if (obj is GalaxyID)
             {
-                return this.GalaxyID.Equals(obj);
+                return (object)this.GalaxyID != null && this.GalaxyID.Equals(obj);
             }
             if (obj is ulong)
             {
