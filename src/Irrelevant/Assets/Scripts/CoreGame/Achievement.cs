@@ -310,7 +310,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			}
 			
 			// Lu Bu achievement
-			if(GameData.Current.ScenarioName == "Three Kingdoms 189")
+			if(ScenarioIs("Three Kingdoms 189"))
 			{
 				// This block runs whether the battle was won or lost. Only the first of the
 				// player's stacks that holds Lu Bu is used.
