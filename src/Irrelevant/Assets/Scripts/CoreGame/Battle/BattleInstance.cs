@@ -1315,8 +1315,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
             Settlement.TerrorTracker.Surrendered = true;
 
-            // capturingPlayer is set only by TestSettlementFallen, so a surrender can record
-            // whatever value it held before, including null.
+            // A surrender is credited to the primary attacker, or to an overlord present who
+            // claims the capture.
+            capturingPlayer = Attackers.Primary;
+            CheckIfOverlordClaimsCapture();
             Settlement.CapturedBy = capturingPlayer;
 
             InformHumanPlayer("UI Settlement Surrenders");
