@@ -253,9 +253,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
 
         IEnumerator DelayedDestruction()
         {
-            // The coroutine yields at most once, so Destroy runs at the end of the next frame
-            // whether or not the target frame has been reached.
-            if (GameController.PhaseLogicFrame != willBeDestroyedOnFrame)
+            // The coroutine yields every frame until the target logic frame has been reached.
+            while (GameController.PhaseLogicFrame < willBeDestroyedOnFrame)
             {
                 yield return new WaitForEndOfFrame();
             }
