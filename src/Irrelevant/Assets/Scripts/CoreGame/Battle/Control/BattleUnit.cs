@@ -125,9 +125,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle.Control {
             // Strength scales linearly with live elements. Example: 100 live elements, killAdjust
             // 1, average attack sum 18 gives 100 * 18 / 9 = 200.
             CombatValue = Unit.NumLiveElements * killAdjust * combatAttack / 9f;
-            // DefenseValue uses combatAttack, not combatDefense; combatDefense is computed but not
-            // read here. With the same numbers, 100 * 18 / 7 is about 257.
-            DefenseValue = Unit.NumLiveElements * killAdjust * combatAttack / 7f;
+            // DefenseValue uses combatDefense, the average defence sum. With 100 live elements,
+            // killAdjust 1 and an average defence sum of 14, 100 * 14 / 7 = 200.
+            DefenseValue = Unit.NumLiveElements * killAdjust * combatDefense / 7f;
             // Density grows with the square root of the live count, so 100 elements give 10 * 18 /
             // 1.2 = 150 and 400 elements only 300.
             CombatDensity = (float)Math.Sqrt(Unit.NumLiveElements) * killAdjust * combatAttack / 1.2f;
