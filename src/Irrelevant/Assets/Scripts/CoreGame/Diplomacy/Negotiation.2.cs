@@ -400,7 +400,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 			if (giverChar.Gender == CourtCharacter.CharacterGender.Female)
 				giverChar.ChangePlayer(this.Receiver);
 			else
-				giverChar.ChangePlayer(this.Giver);
+				receiverChar.ChangePlayer(this.Giver);
 			// Assumes both characters still exist; StillValid checks this, so Execute should only
 			// run after StillValid passes.
 			CharacterHelper.Marry(giverChar, receiverChar, true);
@@ -773,7 +773,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
 			{
 				/// if at war, give a minimum one turn peace (player can't immediately attack at the 
 				/// start of their own turn)
-				Giver.Relations.SetAtPeace(Receiver, true);
+				Giver.Relations.SetAtPeace(target, true);
 				/// add a short peace lasting as long as it takes to get to war again
 				ObligationKeepPeace obkp = new ObligationKeepPeace(Giver, target,
 					GeneralRules.AgreementTermShort, neg);
