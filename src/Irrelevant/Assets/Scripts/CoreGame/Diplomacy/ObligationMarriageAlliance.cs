@@ -48,11 +48,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
                 {
                     string message = TextManager.Translate("EV Marriage Alliance Over Title");
                     string text;
-                    if (!char1.IsAlive)
+                    if ((char1 != null) && !char1.IsAlive)
                     {
                         text = TextManager.TranslateFormatted("EV Marriage Alliance Over Msg", char1.Name);
                     }
-                    else if (!char2.IsAlive)
+                    else if ((char2 != null) && !char2.IsAlive)
                     {
                         text = TextManager.TranslateFormatted("EV Marriage Alliance Over Msg", char2.Name);
                     }
@@ -65,12 +65,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
                 }
 
 
-                if (char1.IsAlive && (char1.Gender == CourtCharacter.CharacterGender.Female))
+                if ((char1 != null) && char1.IsAlive && (char1.Gender == CourtCharacter.CharacterGender.Female))
                 {
                     // Sends female character back to its original player
                     char1.ReturnToPreviousPlayer();
                 }
-                if (char2.IsAlive && (char2.Gender == CourtCharacter.CharacterGender.Female))
+                if ((char2 != null) && char2.IsAlive && (char2.Gender == CourtCharacter.CharacterGender.Female))
                 {
                     // Sends female character back to its original player
                     char2.ReturnToPreviousPlayer();
