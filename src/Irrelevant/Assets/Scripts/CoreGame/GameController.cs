@@ -217,7 +217,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
         public static void EndPlayerTurn()
         {
-            CurrentPlayer.AIPlayer.ResearchManager.SetResearchForPlayerEndTurn();
+            CurrentPlayer?.AIPlayer.ResearchManager.SetResearchForPlayerEndTurn();
             StackUIManager.SelectStack(null);
             LeaderDisplay.Close();
             UIHelper.ClearPlayerMessageMarkers();
@@ -429,8 +429,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                     break;
                 case GamePhase.PlayerTurn:
                     NewPlayerTurn();
-                    SoundManager.StartSetIfNotPlaying(
-                        "Ambient", CurrentPlayer.Faction.MusicSet, true, false);
+                    if (CurrentPlayer != null)
+                    {
+                        SoundManager.StartSetIfNotPlaying(
+                            "Ambient", CurrentPlayer.Faction.MusicSet, true, false);
+                    }
                     break;
                 case GamePhase.MPSync:
                     Player.MPDebugAll();
