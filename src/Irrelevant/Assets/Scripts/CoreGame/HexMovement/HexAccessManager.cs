@@ -756,10 +756,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
             foreach(WaitingStack w in waitList)
             {
                 // Stacks in targetPos that want to come here swap with us only if they fit the
-                // free room. Each fitting stack adds its size to the room we gain in targetPos.
+                // free room still left. Each fitting stack adds its size to the room we gain in targetPos.
                 if (w.CurrentPos == targetPos)
                 {
-                    if (w.Stack.NumUnits <= availableInCurrentHex)
+                    if (w.Stack.NumUnits <= availableInCurrentHex - totalCapacity)
                         totalCapacity += w.Stack.NumUnits;
                 }
                 else if(!otherSourcesList.Contains(w.CurrentPos))
