@@ -333,7 +333,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
             // Every passable terrain costs 1, so times here count steps instead of turn fractions.
             caps.GoodGoingTime = 1;
             caps.RoadTime = 1;
-            caps.roadSpeedModifier = 1;
+            caps.roadSpeedModifier = 60;
             // for land
             MovementClass mc = MoveClasses.Find((MovementClass x) => { return x.Name == "BaseLand"; });
             int count = TerrainClasses.Count;
@@ -359,7 +359,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
             caps.crossings = new bool[count];
             for (int i = 0; i < caps.terrainCosts.Length; i++)
             {
-                caps.terrainCosts[i] = (short)(mc.TerrainCosts[i] != int.MaxValue ? 1 : -1);
+                caps.terrainCosts[i] = (short)(mc.TerrainCosts[i] != int.MaxValue ? 60 : -1);
                 if (TerrainClasses[i].IsWater)
                     caps.terrainCosts[i] = 120;
                 caps.crossings[i] = mc.CrossingOnly[i];
