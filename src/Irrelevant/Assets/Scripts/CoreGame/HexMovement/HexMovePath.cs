@@ -258,13 +258,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
 
         public static HexMovePath GetReversePath(HexMovePath forwardPath)
         {
-            // Each step direction is swapped for its opposite, but the order of steps is kept.
+            // Each step direction is swapped for its opposite, and the order of steps is reversed.
             HexMovePath reversePath = new HexMovePath(forwardPath);
             reversePath._end = forwardPath._start;
             reversePath._start = forwardPath._end;
             for (int i = 0; i < reversePath.Steps.Count; ++i) {
                 reversePath.Steps[i] = GetReverseDirection(reversePath.Steps[i]);
             }
+            reversePath.Steps.Reverse();
             return reversePath;
         }
 
@@ -289,9 +290,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
                     return null;
                 }
                 // GetSimplePath builds its path with no player and no restrictions, so both are
-                // filled in here. p must be non-null here, and also for the explored check inside
-                // GetSimplePath.
-                ret.PlayerIndex = p.Index;
+                // filled in here. A null p gives PlayerIndex -1; p must be non-null for the explored
+                // check inside GetSimplePath.
+                ret.PlayerIndex = p != null ? p.Index : -1;
                 ret._restrictions = mre;
             }
             return ret;
@@ -399,10 +400,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement {
                 if (move == Dir8.None) {
                     return null;
                 }
-                // Unexplored and settlement hexes are checked on the current hex, not the next
-                // one, and end is never checked. The earlier settlement test in GetPath already
-                // rules out end.
-                if ((mre & MovementRestriction.AllowUnexplored) == 0 && !player.Knowledge.Explored(p)) {
+                // Unexplored hexes are checked on the next hex; settlement hexes only on the current
+                // hex, so end is never checked for a settlement. The earlier settlement test in
+                // GetPath already rules out end.
+                if ((mre & MovementRestriction.AllowUnexplored) == 0 && !player.Knowledge.Explored(StepFromPosition(p, move))) {
                     return null;
                 }
                 if (Settlement.Map[p]) {
