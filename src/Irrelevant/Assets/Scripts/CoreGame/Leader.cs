@@ -851,11 +851,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			if (current != null && current != newHeir)
 			{
 				current.IsFactionHeir = false;
-				current.BodyguardUnit.Stack.UpdateAvatar();
+				current.UpdateStackAvatar();
 			}
 
 			newHeir.IsFactionHeir = true;
-			newHeir.BodyguardUnit.Stack.UpdateAvatar();
+			newHeir.UpdateStackAvatar();
 		}
 
 		/// <summary>
@@ -867,11 +867,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			if (current != null && current != newLeader)
 			{
 				current.IsFactionLeader = false;
-				current.BodyguardUnit.Stack.UpdateAvatar();
+				current.UpdateStackAvatar();
 			}
 
 			newLeader.IsFactionLeader = true;
-			newLeader.BodyguardUnit.Stack.UpdateAvatar();
+			newLeader.UpdateStackAvatar();
 		}
 
 		public static void SetNoHeir(Player p)
@@ -880,7 +880,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			if (current != null)
 			{
 				current.IsFactionHeir = false;
-				current.BodyguardUnit.Stack.UpdateAvatar();
+				current.UpdateStackAvatar();
 			}
 		}
 
@@ -890,7 +890,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 			if (current != null)
 			{
 				current.IsFactionLeader = false;
-				current.BodyguardUnit.Stack.UpdateAvatar();
+				current.UpdateStackAvatar();
 			}
 		}
 
