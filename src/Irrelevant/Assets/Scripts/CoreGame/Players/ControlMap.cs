@@ -84,9 +84,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
                 }
                 else
                 {
-                    // Sets the hex itself, not the neighbour; the neighbour owned by the other
-                    // player keeps its old flag.
-                    borderMap[index] = true;
+                    // Marks the neighbour owned by the other player as a border too.
+                    borderMap[nindex] = true;
                     border = true;
                 }
             }
@@ -144,7 +143,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
                     }
                     else
                     {
-                        borderMap[index] = true;
+                        borderMap[nindex] = true;
                         border = true;
                     }
                 }
