@@ -455,7 +455,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
         internal static void SetAutoExplore(Player p, SPos stackPos, List<int> unitIDs, bool state)
         {
             HandleNewOrder( new Orders(Type.SetAutoExplore, p) {
-                unitIDsOrTypeHashes = new List<int>( unitIDs ), stackHex = stackPos, intParam = state ? 1 : 0
+                unitIDsOrTypeHashes = unitIDs == null ? null : new List<int>( unitIDs ), stackHex = stackPos, intParam = state ? 1 : 0
             } );
         }
 
