@@ -620,7 +620,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
                     break;
 
                 case EdictEffectType.MilitiaSkill:
-                    MilitiaSkill += effectiveValue;
+                    MilitiaSkill *= effectiveValue;
                     break;
 
                 case EdictEffectType.NobleUnrest:
