@@ -441,8 +441,8 @@ else
         {
             string property = null;
             string fac = null;
-            // Splits at the first colon; text before it is passed as the property and text after
-            // it as the faction.
+            // Splits at the first colon; text before it is the faction and text after it the
+            // name, looked up among that faction's leaders.
             int sep = nameStr.IndexOf(":");
             if (sep == -1)
             {
@@ -450,8 +450,10 @@ else
             }
             else
             {
-                property = nameStr.Substring(0, sep);
-                fac = nameStr.Substring(sep + 1);
+                fac = nameStr.Substring(0, sep);
+                property = nameStr.Substring(sep + 1);
+                Player player = Player.GetFromFactionID(fac);
+                return player != null ? Leader.FindLeaderWithName(player, property, null) : null;
             }
 
             return Leader.FindLeaderWithName(property, fac);
