@@ -275,8 +275,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
                 {
                     if (CorruptionLevel > targetCorruptionLevel - defaultIncrease)
                     {
-                        // This is negative here, while the step above is positive.
-                        return CorruptionLevel - targetCorruptionLevel;
+                        // This is positive here, matching the direction of the step below.
+                        return targetCorruptionLevel - CorruptionLevel;
                     }
                     
                     return defaultIncrease;
