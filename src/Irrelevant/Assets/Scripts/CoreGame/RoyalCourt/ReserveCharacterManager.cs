@@ -147,7 +147,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
 
                         if (rel.Reciprical)
                         {
-                            thisChar.ChangeRelationship(cc, rel.Value);
+                            cc.ChangeRelationship(thisChar, rel.Value);
                         }
                     }
                 }
