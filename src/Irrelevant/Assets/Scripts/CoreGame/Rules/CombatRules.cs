@@ -549,7 +549,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules {
                || defender.Action == ElementAction.Moving
                || defender.Action == ElementAction.FallingBack
                ) {
-                killChance *= MovingTargetShootingModifier;
+                killChance /= MovingTargetShootingModifier;
             }
 
             // battleplan defense multiplier - not applicable to artillery out in field (target is always in settlement if it has a battle plan)
