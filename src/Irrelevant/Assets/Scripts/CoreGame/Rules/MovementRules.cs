@@ -287,9 +287,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules
             string theName = null;
             string baseName = null;
             bool navaled = false;
-            // A missing MovePoints attribute leaves -1, which passes the check below; only an
-            // explicit 0 is rejected.
-            int pts = -1;
+            // A missing MovePoints attribute leaves 0, which the check below rejects, as it
+            // does an explicit 0.
+            int pts = 0;
             float road = 1;
 
             foreach (XMLAttribute a in node.Attributes)
