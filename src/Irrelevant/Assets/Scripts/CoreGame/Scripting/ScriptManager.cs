@@ -58,7 +58,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Scripting
             }
             foreach (FactionScript fs in factionScripts) {
                 Player p = Player.Players.Find (x => x.Faction.ID == fs.FactionID);
-                if (!p.IsHuman) {
+                if (p == null || !p.IsHuman) {
                     continue;
                 }
 
