@@ -135,6 +135,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
                 ReferenceLoopHandling = ReferenceLoopHandling.Error,
                 TypeNameHandling = TypeNameHandling.Auto,
                 TypeNameAssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple,
+                Binder = new SaveGameBinder (),
                 ObjectCreationHandling = ObjectCreationHandling.Replace,
                 ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
                 ContractResolver = new SaveGameContractProvider (),
@@ -143,6 +144,38 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Serialization
                     new SystemRandomCounstructor(),
                 }
             };
+        }
+
+        class SaveGameBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType (string assemblyName, string typeName)
+            {
+                Type t = base.BindToType (assemblyName, typeName);
+                if (!IsAllowed (t)) {
+                    throw new JsonSerializationException ("Type not permitted in save game: " + typeName);
+                }
+                return t;
+            }
+
+            static bool IsAllowed (Type t)
+            {
+                if (t.IsArray) {
+                    return IsAllowed (t.GetElementType ());
+                }
+                if (t.IsGenericType && !t.IsGenericTypeDefinition) {
+                    foreach (Type arg in t.GetGenericArguments ()) {
+                        if (!IsAllowed (arg)) {
+                            return false;
+                        }
+                    }
+                    t = t.GetGenericTypeDefinition ();
+                }
+                if (t.Assembly == typeof(SavedGame).Assembly || (t.Namespace != null && t.Namespace.StartsWith ("Irrelevant."))) {
+                    return true;
+                }
+                // System.Random keeps its state in a nested type, saved with its type name.
+                return t.Assembly == typeof(object).Assembly && (t.IsPrimitive || t.IsEnum || t == typeof(string) || t.DeclaringType == typeof(System.Random) || t.Namespace == "System.Collections.Generic");
+            }
         }
 
         public static void ConvertMPGameToSP (SavedGame sg)
