@@ -214,6 +214,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				else if (ImprovementType == TerrainImprovement.Type.Building)
 				{
 					// complete external building
+					GameWorldController.MarkHexUnderImprovement(Pos, false);
 					if( Building.UpgradeTo != null ) {
 						Settlement.UpgradeBuilding( Building, Pos );
 
@@ -464,6 +465,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				// moved to queue item to pos 0, the previous item in pos 1 is still paid for, refund that
 				QueueItem qi2 = Items[1];
+				if (qi2.ImprovementType != TerrainImprovement.Type.Num)
+					GameWorldController.MarkHexUnderImprovement(qi2.Pos, false);
 				if (qi2.PaidFor && qi2.LabourSpent == 0 && refundAllowed)
 				{
 					Settlement.Owner.SpendMoney(ExpenseSummary.Category.Construction, -qi2.Cost);
