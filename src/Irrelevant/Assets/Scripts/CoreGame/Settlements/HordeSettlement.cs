@@ -138,9 +138,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
                 MyDebug.Error("Units", "Changing ownership of horde settlement that isn't packed up");
             }
 
+            record.OwnerIndex = newOwner.Index;
             // Logs when unpacked but carries on, so an unpacked town still changes owner along
             // with the unit.
-            record.Settlement.ChangeOwner(newOwner, false);
+            if (record.Settlement != null)
+                record.Settlement.ChangeOwner(newOwner, false);
         }
 
         public static void RemoveAllMovingHordeSettlements()
