@@ -709,7 +709,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			else
 			{
-				if (this.GetNumFreeSlots(true) <= 0)
+				if (this.GetNumFreeSlots(checkBuildQueue) <= 0)
 				{
 					return false;
 				}
