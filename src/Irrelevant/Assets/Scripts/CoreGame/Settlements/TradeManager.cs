@@ -280,6 +280,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			if (demandChanged)
 			{
+				CheckSupplyForDemand();
 				foreach (TradeRoute tr in IncomingRoutes)
 				{
 					if (tr.IsDomestic)
@@ -489,8 +490,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 			foreach (TradeRoute tradeRoute in OutgoingRoutes)
 			{
-				tradeRoute.TradeVolume = 0;
-
 				if (tradeRoute.CanTrade() && tradeRoute.ItemsRequired.Contains(newItem))
 				{
 					int itemExportValue = GetValueOfExportingItem(efficiency, prodLevel, additionalModifiers[newItem.Index], tradeRoute, newItem);
@@ -1225,11 +1224,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		}
 
 		/// <summary>
-		/// ItemsCurrentlySupplied is never cleared in PrepareForUpdate, so this AddRange may add
-		/// the same item again on every update; Contains checks elsewhere still treat it as a set.
+		/// ItemsCurrentlySupplied is never cleared in PrepareForUpdate; it is rebuilt here from
+		/// ItemsSupplied, so it holds each item once after every update.
 		/// </summary>
 		void PostUpdate()
 		{
+			ItemsCurrentlySupplied.Clear();
 			ItemsCurrentlySupplied.AddRange(ItemsSupplied);
 			IsUpToDate = InternalUpToDate = true;
 		}
@@ -1466,6 +1466,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 			if (ItemsSupplied.Count == 0)
 			{
+				foreach (TradeRoute tr in OutgoingRoutes)
+				{
+					tr.TradeVolume = 0;
+					tr.Active = false;
+				}
 				return;
 			}
 			float efficiency = GetGlobalTradeEfficiency();
