@@ -410,25 +410,25 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		}
 
 		/// <summary>
-		/// The army and leader factors are negative, so adding them leaves the unrest minus
+		/// The army and leader factors are negative, so subtracting them removes the
 		/// suppression. The result is the level before suppression, but it can be above 100 because
 		/// the total was clamped.
 		/// </summary>
 		public float UnsuppressedNobleUnrest()
 		{
 			float unsuppressedLevel = NobleUnrest;
-			// Add negative factors to get what unrest would be without suppression.
-			unsuppressedLevel += NobleFactors[(int)NobleUnrestFactors.Armies];
-			unsuppressedLevel += NobleFactors[(int)NobleUnrestFactors.Leaders];
+			// Subtract negative factors to get what unrest would be without suppression.
+			unsuppressedLevel -= NobleFactors[(int)NobleUnrestFactors.Armies];
+			unsuppressedLevel -= NobleFactors[(int)NobleUnrestFactors.Leaders];
 			return unsuppressedLevel;
 		}
 
 		public float UnsuppressedPeasantUnrest()
 		{
 			float unsuppressedLevel = PeasantUnrest;
-			// Add negative factors to get what unrest would be without suppression.
-			unsuppressedLevel += PeasantFactors[(int)PeasantUnrestFactors.Armies];
-			unsuppressedLevel += PeasantFactors[(int)PeasantUnrestFactors.Leaders];
+			// Subtract negative factors to get what unrest would be without suppression.
+			unsuppressedLevel -= PeasantFactors[(int)PeasantUnrestFactors.Armies];
+			unsuppressedLevel -= PeasantFactors[(int)PeasantUnrestFactors.Leaders];
 			return unsuppressedLevel;
 		}
 
