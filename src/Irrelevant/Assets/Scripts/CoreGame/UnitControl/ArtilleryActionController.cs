@@ -873,6 +873,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
         public override void BeginFiringAtBuilding(BuildingCollisionObject target, SoldierGridManager grid)
         {
             soldierGrid = grid;
+            TargetUnit = null;
             TargetObject = target;
             foreach (Engine eng in engines)
             {
