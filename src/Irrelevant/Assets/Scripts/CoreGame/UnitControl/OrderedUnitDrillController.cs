@@ -123,9 +123,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
                     {
                         float distanceFromOffset = -Formation.GetOffset(el.FormationRow, el.FormationColumn).y;
                         // Elements further back start further along the path, clamped at the
-                        // start, so that all rows finish together. stpDist of zero would divide by
-                        // zero here.
-                        float start2 = 1 - (distanceFromOffset / stpDist);
+                        // start, so that all rows finish together. A stpDist of zero starts every
+                        // element at the beginning of the path.
+                        float start2 = stpDist > 0 ? 1 - (distanceFromOffset / stpDist) : 0;
                         if (start2 < 0) start2 = 0;
                         el.BeginActionPath(paths[el.FormationColumn], paths[el.FormationColumn].NumSegments - 1, start2);
                     }
