@@ -1683,7 +1683,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                         }
 
                         keep.Merge(merged);
-                        mergedAway.Add(merged);
+                        if (merged.NumUnits == 0) {
+                            mergedAway.Add(merged);
+                        }
                         if (keep != existing) {
                             byHex[key] = keep;
                         }
