@@ -75,9 +75,9 @@ public static class CDotImgManager
         int width = tex.height;
 
         bool[,] validDots = new bool[height, width];
-        for (int row = 0; row < width; ++row)
+        for (int row = 0; row < height; ++row)
         {
-            for (int col = 0; col < height; ++col)
+            for (int col = 0; col < width; ++col)
             {
                 // GetPixel takes x then y, so row is the x coordinate and col the y coordinate.
                 Color c = tex.GetPixel(row, col);
