@@ -180,7 +180,7 @@ namespace Irrelevant.Assets.Scripts.HelpAndAdvice
 
 			// On reload the old dictionary is kept so ReadTopLevelElement can carry each item's
 			// record over by ID; items no longer in the data lose their record.
-			oldAdviceItems = reload ? AdviceItems : null;
+			oldAdviceItems = reload ? new Dictionary<string, AdviceItem>(AdviceItems) : null;
 			AdviceItems.Clear();
 			AdviceRecords.Clear();
 			// One list per trigger value; ReadTopLevelElement indexes this by (int)Trigger, so a
