@@ -85,8 +85,8 @@ namespace Irrelevant.Assets.Scripts.Terrain
 
         public bool OnMap(Vector3 worldPos)
         {
-            if (worldPos.x < 0 || worldPos.y < 0) return false;
-            if (worldPos.x >= WO * Width || worldPos.y >= HO * Height)
+            if (worldPos.x < 0 || worldPos.z < 0) return false;
+            if (worldPos.x >= WO * Width || worldPos.z >= HO * Height)
                 return false;
             return true;
         }
@@ -525,6 +525,9 @@ namespace Irrelevant.Assets.Scripts.Terrain
             terrainData = newTerrainData;
             Height = CurHeight = newHeight;
             Width = CurWidth = newWidth;
+            SetPatchDimensions();
+            CurPatchWidth = PatchWidth;
+            CurPatchHeight = PatchHeight;
         }
 
         internal void Expand(Dir8 side, int amount)
@@ -583,6 +586,9 @@ namespace Irrelevant.Assets.Scripts.Terrain
             terrainData = newTerrainData;
             Height = CurHeight=newHeight;
             Width = CurWidth=newWidth;
+            SetPatchDimensions();
+            CurPatchWidth = PatchWidth;
+            CurPatchHeight = PatchHeight;
         }
 
         public void SaveMap(string filepath)
