@@ -288,6 +288,7 @@ namespace Irrelevant.Assets.Scripts.UI.Editors
                 if (dr != null)
                 {
                     dr.RecognizeThemAsEmperor = false;
+                    ScenarioEditor.NoteDataChanged();
                 }
                 return;
             }
@@ -336,6 +337,7 @@ namespace Irrelevant.Assets.Scripts.UI.Editors
             {
                 dr = currentPlayer.Faction.AddDiplomaticRelations(f);
                 dr.KnowsCapital = true;
+                ScenarioEditor.NoteDataChanged();
                 return;
             }
             else
