@@ -117,6 +117,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
             for (int i = 0; i < menuButtons.Length; i++)
             {
                 EventListenerEx.Get(menuButtons[i].gameObject).onClick +=  MenuButtonHandler;
+                EventListenerEx.Get(menuButtons[i].gameObject).onHover +=  MenuButtonTTHandler;
                 menuLabels[i].gameObject.AddComponent<ButtonColorHelper>();
             }
 
