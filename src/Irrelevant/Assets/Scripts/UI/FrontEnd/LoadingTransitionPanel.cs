@@ -122,9 +122,8 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd {
                         GameController.ResumeGame();
 
                         UIManager.ChangeScreen(UIManager.Screen.Game);
-                        // Set after ChangeScreen, whose opening handler above had just turned the
-                        // map on.
-                        UIManager.MapDisplayEnabled = false;
+                        // Single-player play starts with the map shown.
+                        UIManager.MapDisplayEnabled = true;
 
 
                         SoundManager.StartSetIfNotPlaying("Ambient", GameController.CurrentPlayer.Faction.MusicSet, true, false);
