@@ -5,7 +5,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 
     /// <summary>
     /// Stacks headers and items downward from firstItemPos, tracking the next free slot in
-    /// currentPos. Items move the slot by their own height, while headers never move it.
+    /// currentPos. Items move the slot by their own height, while a later header moves it by secondHeaderOffset.
     /// </summary>
     internal class EffectsListPanel
     {
@@ -78,9 +78,10 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             if (this.currentItems.Count != 0)
             {
                 boxPos.y += this.secondHeaderOffset;
+                this.currentPos = boxPos;
             }
 
-            // currentPos is left unchanged here, so the following item is placed at the same y
+            // currentPos now holds the header's y, so the following item is placed at that y
             // plus headerToItemOffset. That offset has to cover the header's height.
             newHeaderItem.transform.localPosition = boxPos;
             this.lastItemWasHeader = true;
