@@ -507,6 +507,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
 		{
 			NGUITools.SetActive(bottomBorderPanel, toggle);
 			NGUITools.SetActive(topBorderPanel, toggle);
+			NGUITools.SetActive(topLeftPanel, toggle);
 			NGUITools.SetActive(topRightPanel, toggle);
 
 			NGUITools.SetActive(backToGamePanel, toggle);
