@@ -809,7 +809,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 if (categories[i] == OfferCategories.None)
                 {
                     // directly add it
-                    PotentialOfferItem poi = AddOfferItemToTable(items[i], null, offerItemsTable);
+                    PotentialOfferItem poi = AddOfferItemToTable(items[i], null, demandItemsTable);
                     demandItems.Add(poi);
                 }
             }
