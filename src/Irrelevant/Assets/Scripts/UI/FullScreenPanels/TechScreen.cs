@@ -47,6 +47,11 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         private static List<TechItemCard> activeCards = new List<TechItemCard>();
 
         /// <summary>
+        /// The link sprites currently in the item panel.
+        /// </summary>
+        private static List<GameObject> linkSprites = new List<GameObject>();
+
+        /// <summary>
         /// Currently selected card.
         /// </summary>
         private static TechItemCard selectedItem = null;
@@ -867,8 +872,8 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         /// </summary>
         private static void SetVisibleItems(TechDisplayFormatter tdf)
         {
-            // Passing false deactivates and detaches old children (links and era labels) instead
-            // of destroying them. Cards then go back to the pool through ClearActiveCards.
+            // Passing false destroys old links and deactivates and detaches the other old children
+            // (era labels) instead of destroying them. Cards then go back to the pool through ClearActiveCards.
             ClearItemPanel(false);
             ClearActiveCards();
             TechManager tm = GameController.CurrentPlayer.TechManager;
@@ -1013,6 +1018,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
             // Links are drawn one depth below the cards, so they run under the card sprites.
             sprite.depth = TechItemCard.CardDepth - 1;
             sprite.color = new Color(.4f, .4f, .4f);
+            linkSprites.Add(sprite.gameObject);
         }
 
         /// <summary>
@@ -1124,6 +1130,10 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 // happens at the end of the frame.
                 go.transform.parent = null;
                 if (destroyClearedItems)
+                {
+                    UnityEngine.Object.Destroy(go);
+                }
+                else if (linkSprites.Remove(go))
                 {
                     UnityEngine.Object.Destroy(go);
                 }
