@@ -71,9 +71,9 @@ namespace Irrelevant.Assets.Scripts.UI
                         Irrelevant.Assets.Scripts.Debugging.MyDebug.Error("Resources", "Unable to find object to load GUISkin from"
                         );
                     }
-                    boxStyle = skin.FindStyle("popupBox");
-                    listStyle = new GUIStyle(skin.FindStyle("popupList"));
-                    buttonStyle = new GUIStyle(skin.FindStyle("popupButton"));
+                    boxStyle = skin != null ? skin.FindStyle("popupBox") : new GUIStyle(GUI.skin.box);
+                    listStyle = new GUIStyle(skin != null ? skin.FindStyle("popupList") : GUI.skin.button);
+                    buttonStyle = new GUIStyle(skin != null ? skin.FindStyle("popupButton") : GUI.skin.button);
 
                     boxStyle.border = new RectOffset(4, 4, 4, 4);
                     buttonStyle = GUI.skin.FindStyle("Button");
@@ -431,6 +431,7 @@ namespace Irrelevant.Assets.Scripts.UI
                     result.SetPixel(x, y, c);
                 }
             }
+            result.Apply();
 
             return (result);
         }
