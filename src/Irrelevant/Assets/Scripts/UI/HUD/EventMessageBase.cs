@@ -115,11 +115,12 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
         }
 
         /// <summary>
-        /// isOpen is never reset here, so IsOpen stays true after the first open.
+        /// isOpen is reset here, so IsOpen reports the panel as closed afterwards.
         /// </summary>
         protected virtual void InstanceClose()
         {
             NGUITools.SetActive(eventPanel, false);
+            isOpen = false;
             ModalDimmer.UnDim();
             InputManager.PopModalKeyHandler();
         }
