@@ -66,7 +66,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             previousMessageButton.gameObject.Get().onClick += PreviousMessageButtonHandler;
             previousMessageButton.gameObject.AddSimpleToolTipToObjectWithHK("TT Previous Message", "HPText Keyname Comma and Period");
 
-            // Each instance subscribes once and is never unsubscribed, so the panel is hidden
+            // Each instance subscribes once and is never unsubscribed, so the panel is closed
             // whenever another screen opens.
             UIManager.ScreenOpening += UIManager_ScreenOpening;
         }
@@ -177,7 +177,10 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
         void UIManager_ScreenOpening(UIManager.Screen next)
         {
-            NGUITools.SetActive(eventPanel, false);
+            if (isOpen)
+                InstanceClose();
+            else
+                NGUITools.SetActive(eventPanel, false);
         }
 
         private void NextMessageButtonHandler(UnityEngine.GameObject go)

@@ -158,7 +158,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 			energy = ldr.Energy;
 			authority = ldr.Authority;
 			battlesFought = ldr.BattlesFought;
-			battlesWon = ldr.BattlesFought;
+			battlesWon = ldr.BattlesWon;
 			portraitIndex = ldr.PortraitIndex;
 			portraitType = ldr.PortraitType;
 			portraitSet = ldr.PortraitSet;
@@ -206,7 +206,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 			authority = cc.Authority;
 			if (CurrentLeader!=null){
 				battlesFought = CurrentLeader.BattlesFought;
-				battlesWon = CurrentLeader.BattlesFought;
+				battlesWon = CurrentLeader.BattlesWon;
 			}else{battlesFought = battlesWon = 0;}
 			
 			portraitIndex = cc.PortraitIndex;
@@ -374,11 +374,14 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 		}
 
 		/// <summary>
-		/// Switching screens hides the panel directly, without going through Close.
+		/// Switching screens closes the panel if it is open, releasing the dimmer and key handler.
 		/// </summary>
 		static void UIManager_ScreenOpening(UIManager.Screen next)
 		{
-			NGUITools.SetActive(eventPanel, false);
+			if (eventPanel.activeSelf)
+				Close();
+			else
+				NGUITools.SetActive(eventPanel, false);
 		}
 
 		static void NextMessageButtonHandler(GameObject go)

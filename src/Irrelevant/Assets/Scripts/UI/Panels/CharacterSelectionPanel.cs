@@ -125,8 +125,8 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			closeButton.gameObject.AddSimpleToolTipToObject("TT Close Without Choosing");
 			selectButtons[0].gameObject.AddSimpleToolTipToObject("TT Select Character");
 
-			// Hides the panel when another screen opens. Only visibility changes here, so the
-			// dimmer and the modal key handler are left as they are.
+			// Closes the panel when another screen opens, releasing the dimmer and the modal key
+			// handler.
 			UIManager.ScreenOpening += UIManager_ScreenOpening;
 
 			NGUITools.SetActive(centerPanel, false);
@@ -244,7 +244,10 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 		}
 		static void UIManager_ScreenOpening(UIManager.Screen next)
 		{
-			NGUITools.SetActive(centerPanel, false);
+			if (centerPanel.activeSelf)
+				CloseWithoutSelecting();
+			else
+				NGUITools.SetActive(centerPanel, false);
 		}
 	}
 }
