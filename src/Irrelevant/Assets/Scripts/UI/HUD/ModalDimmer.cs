@@ -78,8 +78,14 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                 Initialize();
             }
 
-            // Starts the fade back to transparent on every call, even while other windows remain
-            // on the stack.
+            // While other windows remain on the stack only the newest entry is removed; the fade
+            // back to transparent starts when the last one closes.
+            if (modalWindowStack.Count > 1)
+            {
+                modalWindowStack.RemoveAt(modalWindowStack.Count - 1);
+                return;
+            }
+
             FadeActive = true;
             fadeDeltaTime = 0f;
             fadeOut = false;
@@ -121,9 +127,9 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             }
 
             modalWindowStack.Clear();
-            // UnDim runs only when no fade is in progress; once the stack is cleared it resets
+            // UnDim runs whenever the screen is still dimmed; once the stack is cleared it resets
             // Dimmed and notifies the advisor.
-            if(Dimmed && !FadeActive)
+            if(Dimmed)
             {
                 UnDim();
             }
