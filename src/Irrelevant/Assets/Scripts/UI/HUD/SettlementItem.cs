@@ -345,6 +345,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             else if (warning)
             {
                 statusGradient.color = UISettings.Instance.ListSettlementWarning;
+                statusGradient.enabled = true;
             }
             else
             {
