@@ -2221,7 +2221,7 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
             // When every unit has the same value, one summary line is shown instead of a list
             // broken down by type.
-            if (Array.TrueForAll(reuseTimes, x => x == reuseTimes[0]))
+            if (reuseTimes.Length > 0 && Array.TrueForAll(reuseTimes, x => x == reuseTimes[0]))
             {
                 // They're all the same
                 if (reuseTimes[0] == -1)
