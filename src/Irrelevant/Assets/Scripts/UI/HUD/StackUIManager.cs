@@ -142,7 +142,10 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
                 
 
                 // Unit visual
-                newStack.Avatar.ShowSelected(true);
+                if (newStack.Avatar != null)
+                {
+                    newStack.Avatar.ShowSelected(true);
+                }
 
                 // Stack display
                 StackDisplay.OpenForStack(newStack);
