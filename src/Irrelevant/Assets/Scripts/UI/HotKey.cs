@@ -262,7 +262,7 @@ namespace Irrelevant.Assets.Scripts.UI
                 return true;
             }
 
-            if (AltKeyCode == kc && altModifierBits == modifiers)
+            if (AltKeyCode != KeyCode.None && AltKeyCode == kc && altModifierBits == modifiers)
             {
                 return true;
             }
