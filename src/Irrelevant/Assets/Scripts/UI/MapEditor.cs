@@ -184,19 +184,25 @@ namespace Irrelevant.Assets.Scripts.UI
                     if (climateMode)
                     {
                         // Only edits that actually changed squares are pushed, so undo never steps
-                        // through no-op clicks. This click does not clear redoStack, so redo still
-                        // holds the entries it had before.
+                        // through no-op clicks. A new edit clears redoStack, since its entries no
+                        // longer apply.
                         EditorTools.UndoAction edit = editTools.SetClimate(currentClimateType, targetSq, brushRadius);
 
                         if (edit.Count > 0)
+                        {
                             undoStack.Push(edit);
+                            redoStack.Clear();
+                        }
                     }
                     else
                     {
                         EditorTools.UndoAction edit = editTools.SetTerrain(currentTerrainType, targetSq, brushRadius, true);
 
                         if (edit.Count > 0)
+                        {
                             undoStack.Push(edit);
+                            redoStack.Clear();
+                        }
                     }
                 }
             }
@@ -865,8 +871,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
             // The size must divide by 4 on both sides or Create Map is ignored. The TextFields
             // hold at most 3 characters, so sizes stop at 999; clearing a field fails TryParse,
-            // which sets the size to 0, and 0 passes the % 4 test.
-            bool badMapSize = (newMapHeight%4 != 0 || newMapWidth%4 != 0);
+            // which sets the size to 0, and a size of 0 or less is rejected.
+            bool badMapSize = (newMapHeight <= 0 || newMapWidth <= 0 || newMapHeight%4 != 0 || newMapWidth%4 != 0);
 
             curY += itemSpacing*3;
             Rect hintRect = new Rect(10, curY, wholeArea.width - 20, 80);
@@ -938,7 +944,7 @@ namespace Irrelevant.Assets.Scripts.UI
             int.TryParse(newHeightString, out newMapHeight);
             #pragma warning restore 168
 
-            bool badMapSize = (newMapHeight%4 != 0 || newMapWidth%4 != 0);
+            bool badMapSize = (newMapHeight <= 0 || newMapWidth <= 0 || newMapHeight%4 != 0 || newMapWidth%4 != 0);
 
             curY += itemSpacing*3;
             Rect hintRect = new Rect(10, curY, wholeArea.width - 20, 80);
@@ -1149,6 +1155,9 @@ namespace Irrelevant.Assets.Scripts.UI
         /// </summary>
         private bool CheckAdjustedSizeOk(int adjustSize, SizeChangeType mode)
         {
+            if (adjustSize < 0)
+                return false;
+
             int w = CurrentMap.Width;
             int h = CurrentMap.Height;
 
@@ -1185,6 +1194,9 @@ namespace Irrelevant.Assets.Scripts.UI
         /// </summary>
         private bool CheckMapDimensions(int w, int h)
         {
+            if (w <= 0 || h <= 0)
+                return false;
+
             if (w%4 != 0)
                 return false;
 
