@@ -71,9 +71,8 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
                     curTerrainHeight = end.y - minAboveTerrain;
                 }
 
-                // i starts at 1, so this branch never runs. The window opens from the initial
-                // zeros and is set on the first bend.
-                if (i == 0)
+                // The first probe opens the window from the start point.
+                if (i == 1)
                 {
                     minAngle = ((curTerrainHeight + minAboveTerrain) - prevHeight) / curLineLength;
                     maxAngle = ((curTerrainHeight + maxAboveTerrain) - prevHeight) / curLineLength;
