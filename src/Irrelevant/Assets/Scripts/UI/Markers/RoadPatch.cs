@@ -954,8 +954,9 @@ namespace Irrelevant.Assets.Scripts.UI.Markers
 				{
 					var insideDir = hex.GetDirection(insideHex);
 					
+					if(!adjacentRoads[(int)insideDir])
+						numRoads++;
 					adjacentRoads[(int)insideDir] = true;
-					numRoads++;
 				}
 			}
 			
