@@ -51,7 +51,7 @@ namespace Irrelevant.Assets.Scripts.UI.NGUI
         {
             // The search starts at go itself, so go is returned when it already has a component of
             // type t.
-            for (GameObject g = go; g != null; g = g.transform.parent.gameObject)
+            for (GameObject g = go; g != null; g = g.transform.parent != null ? g.transform.parent.gameObject : null)
                 if (g.GetComponent(t) != null)
                     return g;
 
