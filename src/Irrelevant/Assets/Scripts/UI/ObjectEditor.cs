@@ -426,7 +426,7 @@ namespace Irrelevant.Assets.Scripts.UI
         private static void CreatePickList()
         {
             // build up a list of things we can place
-            pickList = GameObject.FindGameObjectsWithTag("ObjectEditor");
+            pickList = GameObject.FindGameObjectsWithTag("ObjectEditor").Where(x => !x.name.EndsWith("(Clone)")).ToArray();
         }
 
         #region UI: File Options / Scenario
@@ -857,7 +857,9 @@ namespace Irrelevant.Assets.Scripts.UI
                 }
                 index++;
             }
-            // This uses currentPlayer without a null check, unlike PlaceUnit.
+            // need to bail if no player, as PlaceUnit does
+            if (currentPlayer == null)
+                return null;
             Settlement set = Settlement.PlaceTestSettlement(modelName, currentPlayer, square, TiledRoof, WallLevel, WallTechLevel, TowerUpgradeLevel, currentPlayer.Faction.Architecture);
 
             if (set == null)
