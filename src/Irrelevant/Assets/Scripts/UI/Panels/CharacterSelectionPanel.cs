@@ -14,8 +14,8 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 {
 	/// <summary>
 	/// Static modal that shows up to three candidate portraits with optional sponsors and reports
-	/// the picked slot index (0-2), or -1 when closed through the dimmer or the pause key. The UI
-	/// is built once on first Open and reused afterwards.
+	/// the picked slot index (0-2), or -1 when closed through the close button, the dimmer or the
+	/// pause key. The UI is built once on first Open and reused afterwards.
 	/// </summary>
 	static class CharacterSelectionPanel
 	{
@@ -213,12 +213,12 @@ namespace Irrelevant.Assets.Scripts.UI.Panels
 			InputManager.PopModalKeyHandler();
 		}
 		/// <summary>
-		/// The close button does not call CloseHandler, so the caller gets no -1 here. This differs
-		/// from the dimmer and pause-key paths.
+		/// The close button reports -1 to CloseHandler, the same as the dimmer and pause-key
+		/// paths.
 		/// </summary>
 		static void CloseButtonHandler(GameObject go)
 		{
-			Close();
+			CloseWithoutSelecting();
 			Sound2D.PlayUI("DefaultClosePanel");
 		}
 		/// <summary>
