@@ -82,8 +82,10 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 
 		void OnGUI()
 		{
-			// Unlike Update, this does not check Active, so the menus keep drawing after Close
-			// while the component exists.
+			// Like Update, this checks Active, so the menus stop drawing after Close.
+			if (!Active)
+				return;
+
 			if (dialogOpen)
 				return;
 
