@@ -139,6 +139,27 @@ namespace Game.Tests.Ui
 		}
 
 		[Fact]
+		public void TheCompassStaysHiddenUnderTheOpenMinimapWhenAFullScreenCloses()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			GameObject compass = GameObject.Find("Panel_HudCompass");
+			Assert.NotNull(compass);
+			UICamera.Click(GameObject.Find("Panel_HudRightCorner").transform.Find("Checkbox Button Map").gameObject);
+			scene.Frames(30);
+			Assert.False(compass.activeSelf);
+
+			// Edicts (F7) opened and closed: the game screen comes back with the minimap still open
+			scene.Key(KeyCode.F7);
+			scene.Frames(90);
+			scene.Key(KeyCode.Escape);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.True(CreateHUD.MiniMapOpen);
+			Assert.False(compass.activeSelf);
+		}
+
+		[Fact]
 		public void AClickOnAMessagesDimmerClosesItWithoutOpeningTheTown()
 		{
 			using GameScene scene = GameScene.BeginCustomGame();
