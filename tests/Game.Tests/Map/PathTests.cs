@@ -51,5 +51,17 @@ namespace Game.Tests.Map
 			Assert.Null(HexMovePath.GetPath(new SPos(2, 3), new SPos(10, 3), null, HexMoveCaps.SimpleLandCaps,
 				HexMovePath.MovementRestriction.AllowUnexplored, int.MaxValue));
 		}
+
+		/// <summary>A settlement's route from a trade resource is its route to it reversed, so it runs back over the same hexes.</summary>
+		[Fact]
+		public void AReversedPathRunsBackOverTheSameHexes()
+		{
+			MapWithSeaWall(9);
+			HexMovePath path = HexMovePath.GetPath(new SPos(2, 3), new SPos(10, 3), null, HexMoveCaps.SimpleLandCaps,
+				HexMovePath.MovementRestriction.AllowUnexplored, int.MaxValue);
+			var there = path.GetPathIncludingStart();
+			there.Reverse();
+			Assert.Equal(there, HexMovePath.GetReversePath(path).GetPathIncludingStart());
+		}
 	}
 }
