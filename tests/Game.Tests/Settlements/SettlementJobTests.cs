@@ -199,6 +199,31 @@ namespace Game.Tests.Settlements
 			}
 		}
 
+		/// <summary>Two mines queued: the second, begun when the first is done, leaves its square free for improvements once built.</summary>
+		[Fact]
+		public void TheSquareOfAMineBuiltAfterAnotherIsNoLongerUnderImprovement()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				scene.Click("Image Button Buildings");
+				scene.Frames(30);
+				for (int i = 1; i <= 2; i++)
+				{
+					scene.Click("Improvement Card", i);
+					scene.Frames(10);
+					scene.Click("Image Button BuildBuilding");
+					scene.Frames(10);
+				}
+				SPos[] mines = town.ExternalBuildQueue.Items.Select(x => x.Pos).ToArray();
+				Assert.Equal(2, mines.Length);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				EndTurnsUntil(scene, () => mines.All(x => Settlement.ExternalBuildingMap[x]));
+				Assert.DoesNotContain(mines, GameWorldController.IsUnderImprovement);
+			}
+		}
+
 		[Fact]
 		public void BronzeWorkingAndWritingAreResearchedAndAnUnavailableTechIsRefused()
 		{
