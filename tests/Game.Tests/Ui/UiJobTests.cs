@@ -138,6 +138,18 @@ namespace Game.Tests.Ui
 			UICamera.Hover(null);
 		}
 
+		/// <summary>The tech screen shows, beside the map's corner, the full screens' own top-left corner with its advice checkbox.</summary>
+		[Fact]
+		public void AFullScreenShowsItsAdviceCheckbox()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			scene.Click("Image Button Tech");
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+			Assert.Equal(2, UnityEngine.Object.FindObjectsOfType(typeof(UIToggle)).Count(t => t.name == "Checkbox Button Map" && ((UIToggle)t).transform.parent.name == "Panel_HudLeftCorner"));
+		}
+
 		[Fact]
 		public void TheCompassStaysHiddenUnderTheOpenMinimapWhenAFullScreenCloses()
 		{
