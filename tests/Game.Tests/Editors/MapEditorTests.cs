@@ -231,5 +231,23 @@ namespace Game.Tests.Editors
 			EditorApp.ClickGUI(scene, x, y + 30);
 			Assert.Equal(painted, SMap.Current.GetTerrain(centre));
 		}
+
+		[Fact]
+		public void APaintAfterAnUndoIsNotOverwrittenByRedo()
+		{
+			using GameScene scene = OpenFromTheOptions();
+			EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
+			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+			EditorApp.ClickSquare(scene, centre);
+			float x = Screen.width - 240 - 10 + 7 + 60, y = Screen.height - 100 + 7.5f + 12;
+			EditorApp.ClickGUI(scene, x, y);
+
+			// the second terrain painted there after the undo; Redo has nothing left to put back
+			EditorApp.ClickGUI(scene, 264 + 5 + 121 + 60, Screen.height - 100 + 10 + 17);
+			EditorApp.ClickSquare(scene, centre);
+			TerrainType painted = SMap.Current.GetTerrain(centre);
+			EditorApp.ClickGUI(scene, x, y + 30);
+			Assert.Equal(painted, SMap.Current.GetTerrain(centre));
+		}
 	}
 }
