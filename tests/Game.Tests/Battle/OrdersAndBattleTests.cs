@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Cydato;
+using Irrelevant.Assets.Scripts.Avatars;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Battle;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
@@ -110,6 +111,10 @@ namespace Game.Tests.Battle
 			Assert.True(battle.BattleReport.DefenderStacks.Sum(s => s.Units.Sum(u => u.Losses)) > 0);
 			Assert.Contains(GameController.CurrentPlayer.Messages, m => m is BattleReportMessage);
 			Assert.Contains(bandits.Player.Messages, m => m is BattleReportMessage);
+			// the bandits' banner flies as full as the share of their men still standing
+			float share = bandits.Units.Sum(u => u.NumLiveElements) / (float)bandits.Units.Sum(u => u.NumElementsFullStrength);
+			Assert.InRange(share, 0.1f, 0.99f);
+			Assert.Equal(share, Banners.States.Single(x => x.Key.name == "Stack Banner" && x.Value.Player == bandits.Player).Value.Strength, 3);
 
 			// The report shown at the turn's start names both sides and their units with their losses; its view
 			// button moves the camera to the battle, once the screen is the game's again (the fader takes the click before).
