@@ -138,6 +138,39 @@ namespace Game.Tests.Ui
 			UICamera.Hover(null);
 		}
 
+		/// <summary>The tech screen shows, beside the map's corner, the full screens' own top-left corner with its advice checkbox.</summary>
+		[Fact]
+		public void AFullScreenShowsItsAdviceCheckbox()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			scene.Click("Image Button Tech");
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Tech, UIManager.CurrentScreen);
+			Assert.Equal(2, UnityEngine.Object.FindObjectsOfType(typeof(UIToggle)).Count(t => t.name == "Checkbox Button Map" && ((UIToggle)t).transform.parent.name == "Panel_HudLeftCorner"));
+		}
+
+		[Fact]
+		public void TheCompassStaysHiddenUnderTheOpenMinimapWhenAFullScreenCloses()
+		{
+			using GameScene scene = GameScene.Start(testFactions: new[] { "Qin", "Zhao" });
+			scene.Frames(200);
+			GameObject compass = GameObject.Find("Panel_HudCompass");
+			Assert.NotNull(compass);
+			UICamera.Click(GameObject.Find("Panel_HudRightCorner").transform.Find("Checkbox Button Map").gameObject);
+			scene.Frames(30);
+			Assert.False(compass.activeSelf);
+
+			// Edicts (F7) opened and closed: the game screen comes back with the minimap still open
+			scene.Key(KeyCode.F7);
+			scene.Frames(90);
+			scene.Key(KeyCode.Escape);
+			scene.Frames(90);
+			Assert.Equal(UIManager.Screen.Game, UIManager.CurrentScreen);
+			Assert.True(CreateHUD.MiniMapOpen);
+			Assert.False(compass.activeSelf);
+		}
+
 		[Fact]
 		public void AClickOnAMessagesDimmerClosesItWithoutOpeningTheTown()
 		{

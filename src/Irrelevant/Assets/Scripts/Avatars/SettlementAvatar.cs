@@ -383,7 +383,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
         /// <summary>
         /// Every wall part is rebuilt from the settlement's current wall state, not from newLevel.
-        /// Level 0 just clears the walls and returns.
+        /// Level 0 clears the walls, rebuilds the item lists and returns.
         /// </summary>
         internal void ChangeWall(int newLevel)
         {          
@@ -397,6 +397,8 @@ namespace Irrelevant.Assets.Scripts.Avatars
             }
             wallParts = null;
             if (newLevel == 0) {             
+                RebuildAmbientItemList();
+                RebuildEnviromentItemsList();
                 return;
             }
                 var set = Settlement;
@@ -1101,7 +1103,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
                 // Local proxy positions are rotated by worldRot and then offset by worldPos.
                 var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
 
-                var finalRotation = tm2.localRotation * worldRot;
+                var finalRotation = worldRot * tm2.localRotation;
                 var eienv = new ItemPlacement(item, finalEnvItemPos, finalRotation);
                 list.Add(eienv);
             }
@@ -1120,7 +1122,7 @@ namespace Irrelevant.Assets.Scripts.Avatars
 
                 var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
 
-                var finalRotation = tm2.localRotation * worldRot;
+                var finalRotation = worldRot * tm2.localRotation;
                 // Only the yaw of the combined rotation is kept, converted to a facing.
                 float d = GameUtils.AngleToFacing(finalRotation.eulerAngles.y);
                 var eienv = new AmbientManager.AmbientPlacement { Item = item, Pos = finalEnvItemPos, Facing = d };
