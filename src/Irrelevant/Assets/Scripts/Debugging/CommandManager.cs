@@ -140,24 +140,24 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		{
 			try
 			{
-				int num = int.Parse(cmd);
-				GameObject gameObject = GameObject.Find("Main Camera");
-				if (gameObject == null)
+				int playerNumber = int.Parse(cmd);
+				GameObject mainCamera = GameObject.Find("Main Camera");
+				if (mainCamera == null)
 				{
 					MyDebug.Error("Resources", "Can't find gameObject");
 					return false;
 				}
-				SettlementAtMouse settlementAtMouse = gameObject.GetComponent("SettlementAtMouse") as SettlementAtMouse;
+				SettlementAtMouse settlementAtMouse = mainCamera.GetComponent("SettlementAtMouse") as SettlementAtMouse;
 				if (settlementAtMouse == null)
 				{
 					MyDebug.Error("Resources", "Can't find Script");
 					return false;
 				}
-				if (num >= Irrelevant.Assets.Scripts.CoreGame.Players.Player.Players.Count)
+				if (playerNumber >= Irrelevant.Assets.Scripts.CoreGame.Players.Player.Players.Count)
 				{
 					return false;
 				}
-				settlementAtMouse.PlayerNumber = num;
+				settlementAtMouse.PlayerNumber = playerNumber;
 				return true;
 			}
 			catch
@@ -168,21 +168,21 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComSeasonType(string cmd, out string msg)
 		{
-			int num = 4;
-			bool flag = false;
+			int seasonCount = 4;
+			bool known = false;
 			// Only the first four SeasonType values, 0 to 3, are accepted.
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < seasonCount; i++)
 			{
-				string text = ((SeasonType)(0 + i)).ToString();
+				string seasonName = ((SeasonType)(0 + i)).ToString();
 				// This comparison is case sensitive, so "winter" is rejected here even though the
 				// Enum.Parse below ignores case.
-				if (cmd == text)
+				if (cmd == seasonName)
 				{
-					flag = true;
+					known = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!known)
 			{
 				msg = "Unknown season. Use one of:";
 				for (int j = 0; j < 4; j++)
@@ -204,11 +204,11 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComClearPlayerPref(string args, out string msg)
 		{
-			string text = args.Trim();
-			if (PlayerPrefs.HasKey(text))
+			string key = args.Trim();
+			if (PlayerPrefs.HasKey(key))
 			{
-				PlayerPrefs.DeleteKey(text);
-				msg = text + " cleared";
+				PlayerPrefs.DeleteKey(key);
+				msg = key + " cleared";
 				return true;
 			}
 			msg = "No such setting exists";
@@ -224,25 +224,25 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComCountWords(string cmd, out string msg)
 		{
-			int num = StringDB.CountWords();
-			msg = "Total Word Count = " + num;
+			int wordCount = StringDB.CountWords();
+			msg = "Total Word Count = " + wordCount;
 			return true;
 		}
 
 		private static bool ComEnableVideoCapture(string args, out string msg)
 		{
-			bool flag = true;
+			bool enable = true;
 			// "off" in any letter case disables capture; any other argument, including an empty
 			// one, enables it.
 			if (args.Trim().ToLower() == "off")
 			{
-				flag = false;
+				enable = false;
 			}
 			// Needs a FrameCapture object in the scene. If none exists the next line throws, and
 			// ProcessCommand reports the failure.
 			global::Irrelevant.Assets.Scripts.ArtTest.FrameCapture frameCapture = UnityEngine.Object.FindObjectOfType<global::Irrelevant.Assets.Scripts.ArtTest.FrameCapture>();
-			frameCapture.enabled = flag;
-			if (flag)
+			frameCapture.enabled = enable;
+			if (enable)
 			{
 				// args already arrives trimmed from ProcessCommand, so an empty string here means
 				// no sequence name was given and the current name is kept.
@@ -266,8 +266,8 @@ namespace Irrelevant.Assets.Scripts.Debugging
 				msg = "No map currently loaded";
 				return false;
 			}
-			string text = global::Irrelevant.Assets.Scripts.UI.MapEditor.ExportMapToPNG();
-			msg = "Saved as " + text;
+			string fileName = global::Irrelevant.Assets.Scripts.UI.MapEditor.ExportMapToPNG();
+			msg = "Saved as " + fileName;
 			return true;
 		}
 
@@ -277,9 +277,9 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		private static bool ComExportNamesAsCSV(string args, out string msg)
 		{
-			string path = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, "Place Names.csv");
-			string path2 = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, "Personal Names.csv");
-			FileStream fileStream = File.Create(path);
+			string placeNamesPath = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, "Place Names.csv");
+			string personalNamesPath = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, "Personal Names.csv");
+			FileStream fileStream = File.Create(placeNamesPath);
 			if (fileStream == null)
 			{
 				msg = "Unable to open file";
@@ -296,30 +296,30 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			}
 			streamWriter.Close();
 			fileStream.Close();
-			FileStream fileStream2 = File.Create(path2);
-			if (fileStream2 == null)
+			FileStream personalNamesStream = File.Create(personalNamesPath);
+			if (personalNamesStream == null)
 			{
 				msg = "Unable to open file";
 				return false;
 			}
-			StreamWriter streamWriter2 = new StreamWriter(fileStream2);
-			foreach (PersonalNameSet set2 in PersonalNameSet.Sets)
+			StreamWriter personalNamesWriter = new StreamWriter(personalNamesStream);
+			foreach (PersonalNameSet personalSet in PersonalNameSet.Sets)
 			{
-				if (set2.Type == PersonalNameSet.NameType.Family)
+				if (personalSet.Type == PersonalNameSet.NameType.Family)
 				{
-					streamWriter2.WriteLine(set2.Culture + " : Family Names");
+					personalNamesWriter.WriteLine(personalSet.Culture + " : Family Names");
 				}
 				else
 				{
-					streamWriter2.WriteLine(set2.Culture + " : Given Names");
+					personalNamesWriter.WriteLine(personalSet.Culture + " : Given Names");
 				}
-				foreach (string name in set2.names)
+				foreach (string name in personalSet.names)
 				{
-					streamWriter2.WriteLine(name + ",");
+					personalNamesWriter.WriteLine(name + ",");
 				}
 			}
-			streamWriter2.Close();
-			fileStream2.Close();
+			personalNamesWriter.Close();
+			personalNamesStream.Close();
 			msg = "Saved in save game folder as Personal Names.csv and Place Names.csv";
 			return true;
 		}
@@ -336,23 +336,23 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			StreamWriter streamWriter = new StreamWriter(fileStream);
 			// Grouping is by UnitSetName. A group whose set name is null is written under the
 			// common heading.
-			List<List<UnitType>> list = Utils.Group(UnitType.Types.Values, (UnitType x, UnitType y) => x.UnitSetName == y.UnitSetName);
-			foreach (List<UnitType> item2 in list)
+			List<List<UnitType>> groups = Utils.Group(UnitType.Types.Values, (UnitType x, UnitType y) => x.UnitSetName == y.UnitSetName);
+			foreach (List<UnitType> group in groups)
 			{
 				// Each group holds at least one element, so reading the first one always gives the
 				// group's set name.
-				string text = item2[0].UnitSetName;
-				if (text != null)
+				string setName = group[0].UnitSetName;
+				if (setName != null)
 				{
-					streamWriter.WriteLine("Unit Set " + text);
+					streamWriter.WriteLine("Unit Set " + setName);
 				}
 				else
 				{
 					streamWriter.WriteLine("Common Unit Set");
 				}
-				foreach (UnitType item3 in item2)
+				foreach (UnitType unitType in group)
 				{
-					streamWriter.WriteLine(item3.ID + "  Screen name " + item3.ScreenName + " Era " + item3.MinEra + " - " + item3.MaxEra);
+					streamWriter.WriteLine(unitType.ID + "  Screen name " + unitType.ScreenName + " Era " + unitType.MinEra + " - " + unitType.MaxEra);
 				}
 				streamWriter.WriteLine();
 			}
@@ -366,7 +366,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		{
 			// The "u" argument lists only the settlement names for which MarkUsedIfName returns
 			// false. Without it, every name is written next to its "PN_" translation.
-			bool flag = args.Trim() == "u";
+			bool onlyUnused = args.Trim() == "u";
 			string path = System.IO.Path.Combine(PathConfigManager.SaveGameFolder, "Scenario Settlement Names.txt");
 			FileStream fileStream = File.Create(path);
 			if (fileStream == null)
@@ -380,7 +380,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 				streamWriter.WriteLine(faction.ID);
 				foreach (Irrelevant.Assets.Scripts.CoreTypes.Faction.FacSettlement settlement in faction.Settlements)
 				{
-					if (flag)
+					if (onlyUnused)
 					{
 						if (!NameSet.MarkUsedIfName(settlement.Name))
 						{
@@ -390,12 +390,12 @@ namespace Irrelevant.Assets.Scripts.Debugging
 					}
 					// When there is no translation this yields null, which is then written as "NO
 					// TRANSLATION".
-					string text = TextManager.TranslateName("PN_" + settlement.Name);
-					if (text == null)
+					string translated = TextManager.TranslateName("PN_" + settlement.Name);
+					if (translated == null)
 					{
-						text = "NO TRANSLATION";
+						translated = "NO TRANSLATION";
 					}
-					streamWriter.WriteLine(settlement.Name + ", " + text);
+					streamWriter.WriteLine(settlement.Name + ", " + translated);
 				}
 				streamWriter.WriteLine();
 			}
@@ -473,31 +473,31 @@ namespace Irrelevant.Assets.Scripts.Debugging
 							string first;
 							string last;
 							Irrelevant.Assets.Scripts.CoreTypes.Faction.FacRelationship.GetTranslatedName(unit.Leader.FirstName, unit.Leader.LastName, false, out first, out last);
-							string text = "General";
+							string role = "General";
 							if (string.IsNullOrEmpty(unit.Leader.LastName))
 							{
-								streamWriter.WriteLine(unit.Leader.FirstName + ", " + first + ", " + text);
+								streamWriter.WriteLine(unit.Leader.FirstName + ", " + first + ", " + role);
 							}
 							else
 							{
-								streamWriter.WriteLine(unit.Leader.FirstName + " " + unit.Leader.LastName + ", " + first + last + ", " + text);
+								streamWriter.WriteLine(unit.Leader.FirstName + " " + unit.Leader.LastName + ", " + first + last + ", " + role);
 							}
 						}
 					}
 				}
 				foreach (Irrelevant.Assets.Scripts.CoreTypes.Faction.FacCourtCharacter courtCharacter in faction.CourtCharacters)
 				{
-					string first2;
-					string last2;
-					Irrelevant.Assets.Scripts.CoreTypes.Faction.FacRelationship.GetTranslatedName(courtCharacter.FirstName, courtCharacter.LastName, courtCharacter.PortraitType == Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.FemaleNoble, out first2, out last2);
-					string text2 = ((courtCharacter.PortraitType == Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.FemaleNoble) ? "Female" : ((courtCharacter.PortraitType != Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.MaleCivilian) ? "General" : "Civilian"));
+					string first;
+					string last;
+					Irrelevant.Assets.Scripts.CoreTypes.Faction.FacRelationship.GetTranslatedName(courtCharacter.FirstName, courtCharacter.LastName, courtCharacter.PortraitType == Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.FemaleNoble, out first, out last);
+					string role = ((courtCharacter.PortraitType == Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.FemaleNoble) ? "Female" : ((courtCharacter.PortraitType != Irrelevant.Assets.Scripts.GraphicsHelpers.PortraitType.MaleCivilian) ? "General" : "Civilian"));
 					if (string.IsNullOrEmpty(courtCharacter.LastName))
 					{
-						streamWriter.WriteLine(courtCharacter.FirstName + ", " + first2 + ", " + text2);
+						streamWriter.WriteLine(courtCharacter.FirstName + ", " + first + ", " + role);
 					}
 					else
 					{
-						streamWriter.WriteLine(courtCharacter.FirstName + " " + courtCharacter.LastName + ", " + first2 + last2 + ", " + text2);
+						streamWriter.WriteLine(courtCharacter.FirstName + " " + courtCharacter.LastName + ", " + first + last + ", " + role);
 					}
 				}
 				streamWriter.WriteLine();
@@ -556,26 +556,26 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool TryReadBool(ref string args, out bool value)
 		{
 			value = false;
-			string text = args;
-			int num = args.IndexOf(' ');
-			if (num != -1)
+			string word = args;
+			int spaceIndex = args.IndexOf(' ');
+			if (spaceIndex != -1)
 			{
-				text = args.Substring(0, num);
+				word = args.Substring(0, spaceIndex);
 			}
-			text = text.ToLower();
-			if (text == "true")
+			word = word.ToLower();
+			if (word == "true")
 			{
 				value = true;
 			}
-			else if (text == "false")
+			else if (word == "false")
 			{
 				value = false;
 			}
-			else if (text == "on")
+			else if (word == "on")
 			{
 				value = true;
 			}
-			else if (text == "off")
+			else if (word == "off")
 			{
 				value = false;
 			}
@@ -583,9 +583,9 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			{
 				return false;
 			}
-			// text.Length equals the length of the word removed, because ToLower keeps the length
+			// word.Length equals the length of the word removed, because ToLower keeps the length
 			// of these ASCII words.
-			args = args.Substring(text.Length).Trim();
+			args = args.Substring(word.Length).Trim();
 			return true;
 		}
 
@@ -596,22 +596,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		public static bool TryReadBuildingName(ref string args, out BuildingType bt)
 		{
-			int num = 0;
+			int start = 0;
 			bt = null;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string b = ((num2 == -1) ? args : args.Substring(0, num2));
-				BuildingType buildingType = BuildingType.IDToType(b);
+				int spaceIndex = args.IndexOf(' ', start);
+				string id = ((spaceIndex == -1) ? args : args.Substring(0, spaceIndex));
+				BuildingType buildingType = BuildingType.IDToType(id);
 				if (buildingType != null)
 				{
 					bt = buildingType;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (bt == null)
 			{
@@ -628,22 +628,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		public static bool TryReadTechName(ref string args, out Technology tech)
 		{
-			int num = 0;
+			int start = 0;
 			tech = null;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string id = ((num2 == -1) ? args : args.Substring(0, num2));
+				int spaceIndex = args.IndexOf(' ', start);
+				string id = ((spaceIndex == -1) ? args : args.Substring(0, spaceIndex));
 				Technology item = Technology.GetItem(id);
 				if (item != null)
 				{
 					tech = item;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (tech == null)
 			{
@@ -658,22 +658,22 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		/// </summary>
 		public static bool TryReadUnitType(ref string args, out UnitType outType)
 		{
-			int num = 0;
+			int start = 0;
 			outType = null;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string id = ((num2 == -1) ? args : args.Substring(0, num2));
+				int spaceIndex = args.IndexOf(' ', start);
+				string id = ((spaceIndex == -1) ? args : args.Substring(0, spaceIndex));
 				UnitType fromID = UnitType.GetFromID(id);
 				if (fromID != null)
 				{
 					outType = fromID;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (outType == null)
 			{
@@ -685,48 +685,48 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		/// <summary>
 		/// Longest-prefix scan over faction names. At each prefix the full name is tried first and
-		/// the short name second. The flag records which kind matched last, so the right name
+		/// the short name second. matchedShortName records which kind matched last, so the right name
 		/// length is cut from args.
 		/// </summary>
 		public static bool TryReadPlayerName(ref string args, out Irrelevant.Assets.Scripts.CoreGame.Players.Player player)
 		{
-			int num = 0;
+			int start = 0;
 			player = null;
-			bool flag = false;
+			bool matchedShortName = false;
 			while (true)
 			{
-				int num2 = args.IndexOf(' ', num);
-				string name = ((num2 == -1) ? args : args.Substring(0, num2));
+				int spaceIndex = args.IndexOf(' ', start);
+				string name = ((spaceIndex == -1) ? args : args.Substring(0, spaceIndex));
 				Irrelevant.Assets.Scripts.CoreGame.Players.Player playerFromFullName = GetPlayerFromFullName(name);
 				if (playerFromFullName == null)
 				{
 					playerFromFullName = GetPlayerFromShortName(name);
 					if (playerFromFullName != null)
 					{
-						flag = true;
+						matchedShortName = true;
 					}
 				}
 				else
 				{
-					flag = false;
+					matchedShortName = false;
 				}
 				if (playerFromFullName != null)
 				{
 					player = playerFromFullName;
 				}
-				if (num2 == -1)
+				if (spaceIndex == -1)
 				{
 					break;
 				}
-				num = num2 + 1;
+				start = spaceIndex + 1;
 			}
 			if (player == null)
 			{
 				return false;
 			}
-			// The flag only changes when a name matches, so it belongs to the same prefix as
+			// matchedShortName only changes when a name matches, so it belongs to the same prefix as
 			// player.
-			if (flag)
+			if (matchedShortName)
 			{
 				args = args.Substring(player.Faction.ShortName.Length).Trim();
 			}
@@ -755,26 +755,26 @@ namespace Irrelevant.Assets.Scripts.Debugging
 		public static bool TryReadInt(ref string args, out int value)
 		{
 			value = 0;
-			string text = args.Trim();
+			string trimmed = args.Trim();
 			int i = 0;
-			List<char> list = new List<char>();
-			for (; i < text.Length; i++)
+			List<char> digits = new List<char>();
+			for (; i < trimmed.Length; i++)
 			{
-				char item = text[i];
-				if (!char.IsDigit(item) && (i != 0 || item != '-'))
+				char c = trimmed[i];
+				if (!char.IsDigit(c) && (i != 0 || c != '-'))
 				{
 					break;
 				}
-				list.Add(item);
+				digits.Add(c);
 			}
-			string text2 = new string(list.ToArray());
-			if (!int.TryParse(text2, out value))
+			string digitText = new string(digits.ToArray());
+			if (!int.TryParse(digitText, out value))
 			{
 				return false;
 			}
 			// The count is taken from the trimmed text but applied to args, so the amount cut only
 			// lines up when args has no leading blanks.
-			args = args.Substring(list.Count).Trim();
+			args = args.Substring(digits.Count).Trim();
 			return true;
 		}
 	}
