@@ -31,9 +31,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 	    public static void Update()
 		{
 			int[] popCount = CountPopulation();
-			foreach (Player current in Player.Players)
+			foreach (Player player in Player.Players)
 			{
-				current.VPCounter.UpdateVPs(current, popCount);
+				player.VPCounter.UpdateVPs(player, popCount);
 			}
             List<Player> copyOfPlayers = new List<Player>(Player.Players);
 			// popCount is indexed by Player.Index, so it must be taken before this sort reorders
@@ -113,19 +113,19 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
                 player = Player.Players.Find((Player x) => x.VPCounter.CultureRank == 1);
 				if (player != null && AllowedToWin(player) && player.VPCounter.CultureVPS >= GeneralRules.CultureVPSRequired)
 				{
-					bool flag = true;
-                    Player player2 = Player.Players.Find((Player x) => x.VPCounter.CultureRank == 2);
+					bool marginMet = true;
+                    Player runnerUp = Player.Players.Find((Player x) => x.VPCounter.CultureRank == 2);
 					// If the runner-up has zero culture, the margin test is skipped so it cannot
 					// divide by zero. The leader then needs only the fixed culture threshold.
-					if (player2 != null && player2.VPCounter.CultureVPS != 0)
+					if (runnerUp != null && runnerUp.VPCounter.CultureVPS != 0)
 					{
-						float num = player.VPCounter.CultureVPS / (float)player2.VPCounter.CultureVPS;
-						if (num < GeneralRules.CultureVictoryMargin)
+						float ratio = player.VPCounter.CultureVPS / (float)runnerUp.VPCounter.CultureVPS;
+						if (ratio < GeneralRules.CultureVictoryMargin)
 						{
-							flag = false;
+							marginMet = false;
 						}
 					}
-					if (flag)
+					if (marginMet)
 					{
 						winner = player;
 						vicType = VictoryType.Culture;
@@ -164,29 +164,29 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 			CultureVPS = GetCultureVPS(p);
 			GloryVPs = GetGloryVPS(p, popCount);
-			int num = popCount[p.Index];
-			int num2 = popCount[p.Index];
-			// num counts the population of p and its vassals, num2 also adds emperor recognizers,
-			// and num3 is the population of all players.
-			int num3 = 0;
+			int realmPop = popCount[p.Index];
+			int sohPop = popCount[p.Index];
+			// realmPop counts the population of p and its vassals, sohPop also adds emperor recognizers,
+			// and totalPop is the population of all players.
+			int totalPop = 0;
 
 			for (int i = 0; i < Player.Players.Count; i++)
 			{
                 Player player = Player.Players[i];
 				if (player.Relations.IsDirectOrIndirectVassalOf(p))
 				{
-					num += popCount[i];
-					num2 += popCount[i];
+					realmPop += popCount[i];
+					sohPop += popCount[i];
 				}
 				else if (player.Relations.RecognizedEmperorIndex == p.Index)
 				{
-					num2 += popCount[i];
+					sohPop += popCount[i];
 				}
-				num3 += popCount[i];
+				totalPop += popCount[i];
 			}
 
 			// This guard prevents division by zero when nobody has any population.
-			if (num3 == 0)
+			if (totalPop == 0)
 			{
 				ConquestVictoryPercent = (SOHVictoryPercent = 0);
 				return;
@@ -194,8 +194,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 
 			// Integer division truncates the result. For example, 200 own plus 100 vassal
 			// population out of a total of 1000 gives 30.
-			ConquestVictoryPercent = num * 100 / num3;
-			SOHVictoryPercent = num2 * 100 / num3;
+			ConquestVictoryPercent = realmPop * 100 / totalPop;
+			SOHVictoryPercent = sohPop * 100 / totalPop;
 		}
 
 		/// <summary>
@@ -204,62 +204,62 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players
 		/// </summary>
 		private int GetGloryVPS(Player p, int[] population)
 		{
-			int num = GetCultureVPS(p);
-			num += p.GetAuthority();
+			int glory = GetCultureVPS(p);
+			glory += p.GetAuthority();
 
-            int num2 = population[p.Index];
+            int realmPop = population[p.Index];
             List<Player> directAndIndirectVassalList = p.Relations.GetDirectAndIndirectVassalList();
-            foreach (Player current in directAndIndirectVassalList)
+            foreach (Player vassal in directAndIndirectVassalList)
             {
-                num2 += population[current.Index];
+                realmPop += population[vassal.Index];
             }
             List<Player> nonVassalRecognizers = p.Relations.GetNonVassalRecognizers();
-            foreach (Player current2 in nonVassalRecognizers)
+            foreach (Player recognizer in nonVassalRecognizers)
             {
                 // Recognizers that are not vassals count at half their population. For example,
                 // 300 own, 200 vassal and 100 recognizer population give 550, so 550 / 50 adds 11
                 // points.
-                num2 += population[current2.Index] / 2;
+                realmPop += population[recognizer.Index] / 2;
             }
-            num += num2 / 50;
+            glory += realmPop / 50;
 
-            foreach (Settlement current3 in Settlement.OfPlayer(p))
+            foreach (Settlement settlement in Settlement.OfPlayer(p))
             {
-                foreach (Facility facility in current3.Facilities)
+                foreach (Facility facility in settlement.Facilities)
                 {
                     BuildingType type = facility.Type;
                     // City-level virtual buildings and buildings that already give culture are
                     // left out, so the same building is not counted twice.
                     if (type.VirtualBuilding != BuildingType.VirtualBuildingType.CityLevel && !type.Has(CapabilityType.CultureVP))
                     {
-                        num += type.BuildingLevel + 1;
+                        glory += type.BuildingLevel + 1;
                     }
                 }
             }
-			return num;
+			return glory;
 		}
 
 		private int GetCultureVPS(Player p)
 		{
-			int num = p.GetCulture();
-			num += p.Capabilities.Level(CapabilityType.CultureVP);
+			int culture = p.GetCulture();
+			culture += p.Capabilities.Level(CapabilityType.CultureVP);
 
-			foreach (Settlement current in Settlement.OfPlayer(p))
+			foreach (Settlement settlement in Settlement.OfPlayer(p))
 			{
-                num += current.Capabilities.Level(CapabilityType.CultureVP);
+                culture += settlement.Capabilities.Level(CapabilityType.CultureVP);
             }
-			return num;
+			return culture;
 		}
 
 		private static int[] CountPopulation()
 		{
-            int[] array = new int[Player.Players.Count];
-			foreach (Settlement current in Settlement.Settlements)
+            int[] popCount = new int[Player.Players.Count];
+			foreach (Settlement settlement in Settlement.Settlements)
 			{
                 // This assumes every owner's Index lies within 0 to Players.Count - 1.
-                array[current.Owner.Index] += current.PopManager.TotalPopulation;
+                popCount[settlement.Owner.Index] += settlement.PopManager.TotalPopulation;
             }
-			return array;
+			return popCount;
 		}
 
 		private static int AIRankingFunction(VPCounter x, VPCounter y, int xPop, int yPop)
