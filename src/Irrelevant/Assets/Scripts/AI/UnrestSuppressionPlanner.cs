@@ -90,27 +90,27 @@ namespace Irrelevant.Assets.Scripts.AI
 				{
 					return 0f;
 				}
-				int num = 0;
-				int num2 = 0;
+				int nobleValue = 0;
+				int peasantValue = 0;
 				if (suppressNobles)
 				{
-					num = SettlementRules.GetNobleSuppressionValue(ut);
+					nobleValue = SettlementRules.GetNobleSuppressionValue(ut);
 				}
 				if (suppressPeasants)
 				{
-					num2 = SettlementRules.GetPeasantSuppressionValue(ut);
+					peasantValue = SettlementRules.GetPeasantSuppressionValue(ut);
 				}
 				// Takes the larger of the noble and peasant values, so one unit counts toward only
 				// one kind of unrest.
-				int num3 = ((num <= num2) ? num2 : num);
-				num3 *= 10;
+				int interest = ((nobleValue <= peasantValue) ? peasantValue : nobleValue);
+				interest *= 10;
 				if (ut.UpkeepCost > 0)
 				{
 					// Scales by 20 per upkeep point: value 3 gives 30, and with upkeep 40 gives 30
 					// * 20 / 40 = 15, truncated by integer division.
-					num3 = num3 * 20 / ut.UpkeepCost;
+					interest = interest * 20 / ut.UpkeepCost;
 				}
-				return num3;
+				return interest;
 			}
 
 			protected override bool IsDone()
@@ -127,15 +127,15 @@ namespace Irrelevant.Assets.Scripts.AI
 			{
 				// Must match the max rule in GetInterestForUnit so that reserved amounts line up
 				// with the interest given.
-				int num = (suppressNobles ? SettlementRules.GetNobleSuppressionValue(ut) : 0);
-				int num2 = (suppressPeasants ? SettlementRules.GetPeasantSuppressionValue(ut) : 0);
-				if (num > num2)
+				int nobleValue = (suppressNobles ? SettlementRules.GetNobleSuppressionValue(ut) : 0);
+				int peasantValue = (suppressPeasants ? SettlementRules.GetPeasantSuppressionValue(ut) : 0);
+				if (nobleValue > peasantValue)
 				{
-					suppressionAdded += num;
+					suppressionAdded += nobleValue;
 				}
 				else
 				{
-					suppressionAdded += num2;
+					suppressionAdded += peasantValue;
 				}
 			}
 		}
@@ -177,25 +177,25 @@ namespace Irrelevant.Assets.Scripts.AI
 			{
 				// Stacks holding unwanted units are split to keep the wanted ones; a fully wanted
 				// stack still gives up its leader units.
-				bool flag = unitSet.Units.Exists((GameUnit x) => !WantUnit(x));
-				bool flag2 = unitSet.Units.Exists((GameUnit x) => x.HasLeader);
-				if (!flag && !flag2)
+				bool hasUnwanted = unitSet.Units.Exists((GameUnit x) => !WantUnit(x));
+				bool hasLeader = unitSet.Units.Exists((GameUnit x) => x.HasLeader);
+				if (!hasUnwanted && !hasLeader)
 				{
 					return null;
 				}
-				if (!flag && flag2)
+				if (!hasUnwanted && hasLeader)
 				{
 					return unitSet.Units.FindAll((GameUnit x) => x.HasLeader);
 				}
-				List<GameUnit> list = new List<GameUnit>();
+				List<GameUnit> wanted = new List<GameUnit>();
 				foreach (GameUnit unit in unitSet.Units)
 				{
 					if (WantUnit(unit))
 					{
-						list.Add(unit);
+						wanted.Add(unit);
 					}
 				}
-				return list;
+				return wanted;
 			}
 
 			public override float CalcDemandForStack(AIUnitList unitList)
@@ -208,27 +208,27 @@ namespace Irrelevant.Assets.Scripts.AI
 				{
 					return 0f;
 				}
-				float num = 0f;
+				float demand = 0f;
 				foreach (GameUnit unit in unitList.Units)
 				{
 					if (!WantUnit(unit))
 					{
 						continue;
 					}
-					num += SuppressionValue(unit);
+					demand += SuppressionValue(unit);
 					if (unit.HasLeader)
 					{
 						Leader leader = Leader.GetLeader(unit);
 						if (leader != null)
 						{
-							num += SuppressionValue(leader);
+							demand += SuppressionValue(leader);
 						}
 					}
 				}
 				// Demand is reduced with distance through AdjustValueForDistance, using 8 and 0.5.
-				int num2 = targetPos.Distance(unitList.Hex);
-				num = StackPlannerBase.AdjustValueForDistance(num, num2, 8, 0.5f);
-				return num *= (float)targetModifer;
+				int distance = targetPos.Distance(unitList.Hex);
+				demand = StackPlannerBase.AdjustValueForDistance(demand, distance, 8, 0.5f);
+				return demand *= (float)targetModifer;
 			}
 
 			public override void AllocateSet(AIUnitList unitList)
@@ -264,10 +264,10 @@ namespace Irrelevant.Assets.Scripts.AI
 				}
 				if (suppressPeasants)
 				{
-					float num = targetSettlement.Unrest.UnsuppressedPeasantUnrest() - 40f;
-					if (num > suppressionNeeded)
+					float peasantNeed = targetSettlement.Unrest.UnsuppressedPeasantUnrest() - 40f;
+					if (peasantNeed > suppressionNeeded)
 					{
-						suppressionNeeded = num;
+						suppressionNeeded = peasantNeed;
 					}
 				}
 			}
@@ -276,14 +276,14 @@ namespace Irrelevant.Assets.Scripts.AI
 			{
 				foreach (AIUnitList allocatedUnitSet in allocatedUnitSets)
 				{
-					bool flag = allocatedUnitSet.Hex == targetPos;
+					bool arrived = allocatedUnitSet.Hex == targetPos;
 					// A stack one hex away that cannot fit into the garrison is treated as arrived
 					// and holds position.
-					if (!flag && !targetSettlement.GarrisonStack.CanAddUnits(allocatedUnitSet.Units) && SettlementHelper.DistanceToSettlement(targetSettlement, allocatedUnitSet.Hex) == 1)
+					if (!arrived && !targetSettlement.GarrisonStack.CanAddUnits(allocatedUnitSet.Units) && SettlementHelper.DistanceToSettlement(targetSettlement, allocatedUnitSet.Hex) == 1)
 					{
-						flag = true;
+						arrived = true;
 					}
-					if (!flag)
+					if (!arrived)
 					{
 						float cost;
 						HexMovePath movementPath = allocatedUnitSet.GetMovementPath(player, targetPos, out cost);
@@ -341,41 +341,41 @@ namespace Irrelevant.Assets.Scripts.AI
 
 			private float SuppressionValue(Leader ldr)
 			{
-				float num = 0f;
-				float num2 = 0f;
+				float peasantValue = 0f;
+				float nobleValue = 0f;
 				if (suppressNobles)
 				{
-					num2 = SettlementRules.GetNobleSuppressionValue(ldr);
+					nobleValue = SettlementRules.GetNobleSuppressionValue(ldr);
 				}
 				if (suppressPeasants)
 				{
-					num = SettlementRules.GetPeasantSuppressionValue(ldr);
+					peasantValue = SettlementRules.GetPeasantSuppressionValue(ldr);
 				}
-				if (num2 > num)
+				if (nobleValue > peasantValue)
 				{
-					return num2;
+					return nobleValue;
 				}
-				return num;
+				return peasantValue;
 			}
 
 			private float SuppressionValue(GameUnit gu)
 			{
-				float num = 0f;
-				float num2 = 0f;
+				float peasantValue = 0f;
+				float nobleValue = 0f;
 				if (suppressNobles)
 				{
-					num2 = SettlementRules.GetNobleSuppressionValue(gu);
+					nobleValue = SettlementRules.GetNobleSuppressionValue(gu);
 				}
 				if (suppressPeasants)
 				{
-					num = SettlementRules.GetPeasantSuppressionValue(gu);
+					peasantValue = SettlementRules.GetPeasantSuppressionValue(gu);
 				}
-				if (num2 > num)
+				if (nobleValue > peasantValue)
 				{
 					// Unit values are weighted by 60 while leader values are not.
-					return num2 * 60f;
+					return nobleValue * 60f;
 				}
-				return num * 60f;
+				return peasantValue * 60f;
 			}
 		}
 
@@ -399,8 +399,8 @@ namespace Irrelevant.Assets.Scripts.AI
 				if (!currentPlan.HasSufficientResources())
 				{
 					float priority = AIValuer.ValueOfSettlement(currentPlan.targetSettlement);
-					float num = currentPlan.suppressionNeeded - currentPlan.suppressionAllocated;
-					new UnrestRecruiter(aiPlayer, currentPlan.targetSettlement, priority, (int)num, currentPlan.suppressPeasants, currentPlan.suppressNobles).PlanRecruitment();
+					float shortfall = currentPlan.suppressionNeeded - currentPlan.suppressionAllocated;
+					new UnrestRecruiter(aiPlayer, currentPlan.targetSettlement, priority, (int)shortfall, currentPlan.suppressPeasants, currentPlan.suppressNobles).PlanRecruitment();
 				}
 			}
 		}
@@ -451,17 +451,17 @@ namespace Irrelevant.Assets.Scripts.AI
 			base.PrepareForResourceAllocation();
 			// Plans are rebuilt from scratch each cycle, so none carries allocations across turns.
 			currentPlans.Clear();
-			foreach (Settlement item in Settlement.OfPlayer(player))
+			foreach (Settlement settlement in Settlement.OfPlayer(player))
 			{
-				bool flag = HasNobleUnrest(item);
-				bool flag2 = HasPeasantUnrest(item);
-				if (!flag && !flag2)
+				bool nobleTrouble = HasNobleUnrest(settlement);
+				bool peasantTrouble = HasPeasantUnrest(settlement);
+				if (!nobleTrouble && !peasantTrouble)
 				{
 					continue;
 				}
 				// numUnits is passed, but the plan constructor does not store it.
 				int numUnits = 2;
-				UnrestSuppressionPlan unrestSuppressionPlan = new UnrestSuppressionPlan(aiPlayer, item, numUnits, flag, flag2);
+				UnrestSuppressionPlan unrestSuppressionPlan = new UnrestSuppressionPlan(aiPlayer, settlement, numUnits, nobleTrouble, peasantTrouble);
 				currentPlans.Add(unrestSuppressionPlan);
 			}
 			foreach (UnrestSuppressionPlan currentPlan in currentPlans)
