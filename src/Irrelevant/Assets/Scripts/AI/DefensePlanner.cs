@@ -138,18 +138,18 @@ namespace Irrelevant.Assets.Scripts.AI
 				}
 			}
 			// Sub-plans are prepared only after all of them exist.
-			foreach (StackPlannerBase current in this.currentPlans)
+			foreach (StackPlannerBase plan in this.currentPlans)
 			{
-				current.PrepareForResourceAllocation();
+				plan.PrepareForResourceAllocation();
 			}
 		}
 
 		internal override void OnDeserialized(AIPlayer ap)
 		{
 			base.OnDeserialized(ap);
-			foreach (StackPlannerBase current in this.currentPlans)
+			foreach (StackPlannerBase plan in this.currentPlans)
 			{
-				current.OnDeserialized(ap);
+				plan.OnDeserialized(ap);
 			}
 		}
 
@@ -168,45 +168,45 @@ namespace Irrelevant.Assets.Scripts.AI
 
 		private List<ThreatGroup> FindThreatGroups(Settlement set)
 		{
-			List<ThreatGroup> list = new List<ThreatGroup>();
-			List<UnitStack> list2 = new List<UnitStack>();
+			List<ThreatGroup> groups = new List<ThreatGroup>();
+			List<UnitStack> threats = new List<UnitStack>();
 
 			AICommonAnalysis.ThreatData threatToSettlementDOR = AICommonAnalysis.GetThreatToSettlement(set.UniqueID); 
 			if (threatToSettlementDOR != null)
 			{
-				list2.AddRange(threatToSettlementDOR.CloseThreats);
+				threats.AddRange(threatToSettlementDOR.CloseThreats);
 				foreach(UnitStack uStack in threatToSettlementDOR.DistantThreats)
 				{
 					// add only those UnitStacks which belong to players the owner is at war with
 					if (set.Owner.Relations.AtWar(uStack.Player))
-						list2.Add(uStack);
+						threats.Add(uStack);
 				}
 			}
 
 			// Stacks are taken largest first, so each group is seeded by its biggest stack and the
 			// group's first stack is its primary target.
-			list2.Sort(new System.Comparison<UnitStack>(StackThreatSorter));
-			while (list2.Count > 0)
+			threats.Sort(new System.Comparison<UnitStack>(StackThreatSorter));
+			while (threats.Count > 0)
 			{
-				UnitStack unitStack = list2[0];
-				list2.Remove(unitStack);
+				UnitStack unitStack = threats[0];
+				threats.Remove(unitStack);
 				ThreatGroup threatGroup = new ThreatGroup(unitStack);
-				list.Add(threatGroup);
+				groups.Add(threatGroup);
 				// Stacks within 4 squares that can fight alongside the seed join its group and are
 				// removed from the queue, so no stack seeds a second group.
-				foreach (UnitStack unitStack2 in UnitStack.Map.EnumerateAllInRange(unitStack.LastMapPos, 4))
+				foreach (UnitStack nearby in UnitStack.Map.EnumerateAllInRange(unitStack.LastMapPos, 4))
 				{
-					if (unitStack2 != unitStack)
+					if (nearby != unitStack)
 					{
-						if (Assets.Scripts.CoreGame.Diplomacy.DipHelper.CanFightTogether(unitStack.Player, unitStack2.Player))
+						if (Assets.Scripts.CoreGame.Diplomacy.DipHelper.CanFightTogether(unitStack.Player, nearby.Player))
 						{
-							threatGroup.AddStack(unitStack2);
-							list2.Remove(unitStack2);
+							threatGroup.AddStack(nearby);
+							threats.Remove(nearby);
 						}
 					}
 				}
 			}
-			return list;
+			return groups;
 		}
 
 		private static int StackThreatSorter(UnitStack x, UnitStack y)
@@ -244,45 +244,45 @@ namespace Irrelevant.Assets.Scripts.AI
 		/// </summary>
 		private int DetermineGarrisonNeeded(Settlement set, List<ThreatGroup> threatGroups, bool haveAttackPlan)
 		{
-			int num = 0;
-			bool flag = false;
+			int enemyCount = 0;
+			bool breached = false;
 			if (set.WallLevel == 0)
 			{
-				flag = true;
+				breached = true;
 			}
 			using (List<ThreatGroup>.Enumerator enumerator = threatGroups.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					foreach (UnitStack current in enumerator.Current.stacks)
+					foreach (UnitStack stack in enumerator.Current.stacks)
 					{
-						bool flag2 = SettlementHelper.DistanceToSettlement(set, current.LastMapPos) <= 2;
-						using (List<GameUnit>.Enumerator enumerator3 = current.Units.GetEnumerator())
+						bool nearSettlement = SettlementHelper.DistanceToSettlement(set, stack.LastMapPos) <= 2;
+						using (List<GameUnit>.Enumerator unitEnumerator = stack.Units.GetEnumerator())
 						{
-							while (enumerator3.MoveNext())
+							while (unitEnumerator.MoveNext())
 							{
-								GameUnit current2 = enumerator3.Current;
-								if (current2.UnitType.NonCombat)
+								GameUnit unit = unitEnumerator.Current;
+								if (unit.UnitType.NonCombat)
 								{
 									continue;
 								}
 								// Once an attack plan exists, units with a movement unit type that
 								// are more than 2 squares away are left to that plan and not
 								// counted.
-								if (haveAttackPlan && current2.UnitType.MovementUnitType != null && SettlementHelper.DistanceToSettlement(set, current.LastMapPos) > 2)
+								if (haveAttackPlan && unit.UnitType.MovementUnitType != null && SettlementHelper.DistanceToSettlement(set, stack.LastMapPos) > 2)
 								{
 									continue;
 								}
-								num++;
-								if (!flag && current2.UnitType.HasMissiles)
+								enemyCount++;
+								if (!breached && unit.UnitType.HasMissiles)
 								{
-									if (this.CanBreachWall(set, current2, current2.UnitType))
+									if (this.CanBreachWall(set, unit, unit.UnitType))
 									{
-										flag = true;
+										breached = true;
 									}
-									else if (flag2 && current2.UnitType.DismountedUnitType != null && this.CanBreachWall(set, current2, current2.UnitType.DismountedUnitType))
+									else if (nearSettlement && unit.UnitType.DismountedUnitType != null && this.CanBreachWall(set, unit, unit.UnitType.DismountedUnitType))
 									{
-										flag = true;
+										breached = true;
 									}
 								}
 							}
@@ -291,27 +291,27 @@ namespace Irrelevant.Assets.Scripts.AI
 				}
 			}
 			// With no counted combat units, no garrison is needed even if the walls are damaged.
-			if (num == 0)
+			if (enemyCount == 0)
 			{
 				return 0;
 			}
-			if (!flag)
+			if (!breached)
 			{
 				if (set.DamagedWallSections.Count == 0)
 				{
 					return 0;
 				}
-				int num2 = set.DamagedWallSections.Count + 1;
-				Cydato.Utils.ClampMax(ref num2, 8);
-				return num2;
+				int needed = set.DamagedWallSections.Count + 1;
+				Cydato.Utils.ClampMax(ref needed, 8);
+				return needed;
 			}
 			else
 			{
-				if (num >= 8)
+				if (enemyCount >= 8)
 				{
 					return 8;
 				}
-				return num;
+				return enemyCount;
 			}
 		}
 
@@ -324,10 +324,10 @@ namespace Irrelevant.Assets.Scripts.AI
 			{
 				while (enumerator.MoveNext())
 				{
-					UnitType.Element current = enumerator.Current;
-					if (current.Projectile != null)
+					UnitType.Element element = enumerator.Current;
+					if (element.Projectile != null)
 					{
-						ProjectileType projectileType = ProjectileManager.ChooseAmmo(gu.OwningPlayer, current.Projectile, set.WallHitPoints, highest);
+						ProjectileType projectileType = ProjectileManager.ChooseAmmo(gu.OwningPlayer, element.Projectile, set.WallHitPoints, highest);
 						if (projectileType != null)
 						{
 							return true;
@@ -340,8 +340,8 @@ namespace Irrelevant.Assets.Scripts.AI
 
 		private void AddGarrisionPlan(Settlement set, int garrisonNeeded)
 		{
-			GarrisonPlan item = new GarrisonPlan(this.aiPlayer, set, garrisonNeeded);
-			this.currentPlans.Add(item);
+			GarrisonPlan plan = new GarrisonPlan(this.aiPlayer, set, garrisonNeeded);
+			this.currentPlans.Add(plan);
 		}
 	}
 }
