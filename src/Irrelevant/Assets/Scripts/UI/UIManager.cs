@@ -391,16 +391,16 @@ namespace Irrelevant.Assets.Scripts.UI
         {
             if (FadeActive)
             {
-                float num;
+                float alpha;
                 fadeDeltaTime += Time.deltaTime;
                 // Alpha is the elapsed share of fadeTime, clamped to 1. For a 0.5 s fade, 0.2 s in
                 // gives 0.4 when fading to black and 0.6 when fading back in.
-                num = fadeDeltaTime / fadeTime;
-                if (num > 1f)
+                alpha = fadeDeltaTime / fadeTime;
+                if (alpha > 1f)
                 {
-                    num = 1f;
+                    alpha = 1f;
                 }
-                if (num == 1f)
+                if (alpha == 1f)
                 {
                     FadeActive = false;
                     // After fading to black, the fader stays active and opaque until the fade-in
@@ -412,9 +412,9 @@ namespace Irrelevant.Assets.Scripts.UI
                 }
                 if (!fadeOut)
                 {
-                    num = 1f - num;
+                    alpha = 1f - alpha;
                 }
-                fader.alpha = num;
+                fader.alpha = alpha;
             }
         }
 
@@ -424,10 +424,10 @@ namespace Irrelevant.Assets.Scripts.UI
         /// </summary>
         private bool AttemptHotKeyScreenChange(Screen changeTo)
         {
-            bool flag = false;
+            bool buttonsUsable = false;
             if ((UIHelper.CanOpenFullScreenMenu() && !VictoryDefeatScreen.Active) && CreateHUD.ScreenButtonsActive())
             {
-                flag = true;
+                buttonsUsable = true;
                 if ((CurrentScreen == NextScreen) && (CurrentScreen != changeTo))
                 {
                     Sound2D.PlayUI("DefaultOpenPanel");
@@ -450,7 +450,7 @@ namespace Irrelevant.Assets.Scripts.UI
                         RoyalCourtScreen.Open();
                 }
             }
-            return flag;
+            return buttonsUsable;
         }
 
         private static void EnableMapDisplay(bool toggle)
@@ -490,7 +490,7 @@ namespace Irrelevant.Assets.Scripts.UI
             else if (!InputManager.IsTouchControlled)
             {
                 Vector3 mousePosition = Input.mousePosition;
-                bool flag = Input.GetMouseButton(0) || (Input.GetMouseButton(1) || Input.GetMouseButton(2));
+                bool buttonHeld = Input.GetMouseButton(0) || (Input.GetMouseButton(1) || Input.GetMouseButton(2));
                 float magnitude = (mousePosition - this.oldMousePosition).magnitude;
                 this.oldMousePosition = mousePosition;
                 if (this.toolTipActive)
@@ -498,14 +498,14 @@ namespace Irrelevant.Assets.Scripts.UI
                     // The tooltip is hidden once the pointer moves more than a twentieth... more
                     // precisely, more than 1/30 of the screen height away from where it opened. On
                     // a 1080 px screen that is 36 px, compared as a squared value of 1296.
-                    int num3 = UnityEngine.Screen.height / 30;
+                    int hideDistance = UnityEngine.Screen.height / 30;
                     float sqrMagnitude = (this.toolTipPos - mousePosition).sqrMagnitude;
-                    if (flag || (sqrMagnitude > (num3 * num3)))
+                    if (buttonHeld || (sqrMagnitude > (hideDistance * hideDistance)))
                     {
                         this.HideMapItemToolTip();
                     }
                 }
-                else if (!flag && (!UICamera.isOverUI && (magnitude == 0f)))
+                else if (!buttonHeld && (!UICamera.isOverUI && (magnitude == 0f)))
                 {
                     // A countdown of zero means not started. The first still frame arms it at 0.3
                     // s, and later still frames count it down.

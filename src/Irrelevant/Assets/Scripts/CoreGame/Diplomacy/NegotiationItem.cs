@@ -97,7 +97,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Diplomacy
         public Player OtherPlayer(Player p) { return (p==Giver) ? Receiver : Giver; }
 
         // Returns if these items are mutually exclusive.
-        internal virtual bool ConflictsWith(IEnumerable<NegotiationItem> list2) { return false; }
+        internal virtual bool ConflictsWith(IEnumerable<NegotiationItem> otherItems) { return false; }
         
         // Returns if this item is still valid.  Eg - Capital is no longer in range.
         internal virtual bool StillValid()                                  { return true; }

@@ -343,17 +343,17 @@ namespace Irrelevant.Assets.Scripts.CoreGame.HexMovement
         public bool Contains(T item, SPos pos)
         {
             int hashKey = pos.GetHashCode();
-            T item2;
-            if (map.TryGetValue(hashKey, out item2))
+            T current;
+            if (map.TryGetValue(hashKey, out current))
             {
-                if (item2 == null)
+                if (current == null)
                 {
                     //overflow
                     List<T> itemList = multimap[hashKey];
                     return itemList.Contains(item);
                 }
                 else
-                    return item2 == item;
+                    return current == item;
             }
             return false;
         }

@@ -163,9 +163,9 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			int y = 140;
 			int h1 = 20;
 			int size1 = 130;
-			int num1 = 1;
+			int buttonCount = 1;
 			// With one button: 32 header + 25 button + 0 gaps = 57.
-			int height1 = 32 + (25 * num1) + 5 * (num1 - 1);
+			int height1 = 32 + (25 * buttonCount) + 5 * (buttonCount - 1);
 			Rect r1 = new Rect(x, y, size1, height1);
 			uiAreas.Add(r1);
 			y += height1 + 10;
@@ -219,10 +219,10 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			if (s != variationText)
 			{
 				variationText = s;
-				int num;
-				if (int.TryParse(variationText, out num))
+				int parsed;
+				if (int.TryParse(variationText, out parsed))
 				{
-					variation = num;
+					variation = parsed;
 					// Changing the variation replays the currently selected action straight away.
 					OrderAction(selectedAction, variation);
 				}
