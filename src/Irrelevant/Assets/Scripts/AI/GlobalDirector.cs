@@ -136,7 +136,7 @@ namespace Irrelevant.Assets.Scripts.AI
             ArmyBelowMinimumStrength = false;
             // For example, income 100 and army upkeep 20 give 0.2, which is compared with
             // MinArmyUpkeep. Zero or negative income leaves the flag false.
-            if (income > 0 && ((float)(armyExp) / (float)(income)) < Strategy.MinArmyUpkeep)
+            if (income > 0 && ((float)armyExp / income) < Strategy.MinArmyUpkeep)
             {
                 ArmyBelowMinimumStrength = true;
             }

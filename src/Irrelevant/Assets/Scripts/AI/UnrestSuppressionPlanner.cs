@@ -228,7 +228,7 @@ namespace Irrelevant.Assets.Scripts.AI
 				// Demand is reduced with distance through AdjustValueForDistance, using 8 and 0.5.
 				int distance = targetPos.Distance(unitList.Hex);
 				demand = StackPlannerBase.AdjustValueForDistance(demand, distance, 8, 0.5f);
-				return demand *= (float)targetModifer;
+				return demand *= targetModifer;
 			}
 
 			public override void AllocateSet(AIUnitList unitList)

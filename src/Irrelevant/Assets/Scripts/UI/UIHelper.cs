@@ -732,7 +732,7 @@ namespace Irrelevant.Assets.Scripts.UI
 				Settlement settlement = Settlement.Settlements.Find(delegate(Settlement x) { return x.CaptureAction == SettlementCaptureAction.Undecided && x.Owner == GameController.CurrentPlayer; });
 				Vector3 wpos = settlement.WorldPos;
 				// Facing 0 gives the direction the camera looks along when it centres on the city.
-				Vector2 angle = GameUtils.FacingToVec2((float)0);
+				Vector2 angle = GameUtils.FacingToVec2(0f);
 				CameraController.Instance.LookAt(wpos, new Vector3(angle.x, 0, angle.y), 300);
 			}
 		}

@@ -817,7 +817,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 
 			// Stored as a fraction: 150% is passed on as 1.5.
 			label.text = rate.ToString() + "%";
-			ResearchRateChanged(((float)rate) / 100f);
+			ResearchRateChanged(rate / 100f);
 		}
 
 		static void DecreaseResearchRateHandler(GameObject go)
@@ -850,7 +850,7 @@ namespace Irrelevant.Assets.Scripts.UI.FrontEnd
 				rate = 100;
 			}
 			label.text = rate.ToString() + "%";
-			ResearchRateChanged(((float)rate) / 100f);
+			ResearchRateChanged(rate / 100f);
 		}
 
 		static void ResearchRateChanged(float newRate)
