@@ -168,12 +168,11 @@ namespace Irrelevant.Assets.Scripts.Debugging
 
 		private static bool ComSeasonType(string cmd, out string msg)
 		{
-			int seasonCount = 4;
 			bool known = false;
 			// Only the first four SeasonType values, 0 to 3, are accepted.
-			for (int i = 0; i < seasonCount; i++)
+			for (int i = 0; i < (int)SeasonType.NumSeasons; i++)
 			{
-				string seasonName = ((SeasonType)(0 + i)).ToString();
+				string seasonName = ((SeasonType)i).ToString();
 				// This comparison is case sensitive, so "winter" is rejected here even though the
 				// Enum.Parse below ignores case.
 				if (cmd == seasonName)
@@ -185,9 +184,9 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			if (!known)
 			{
 				msg = "Unknown season. Use one of:";
-				for (int j = 0; j < 4; j++)
+				for (int j = 0; j < (int)SeasonType.NumSeasons; j++)
 				{
-					if (j != 4)
+					if (j != (int)SeasonType.NumSeasons)
 					{
 						msg = msg + " " + (SeasonType)j;
 					}
@@ -196,7 +195,7 @@ namespace Irrelevant.Assets.Scripts.Debugging
 			}
 			// Enum.Parse runs only after the loop above has found an exact name match, so it
 			// cannot fail on unknown input.
-			SeasonType newSeason = (SeasonType)(int)Enum.Parse(typeof(SeasonType), cmd, true);
+			SeasonType newSeason = (SeasonType)Enum.Parse(typeof(SeasonType), cmd, true);
 			GameWorldController.ChangeSeason(newSeason);
 			msg = "Success";
 			return true;
