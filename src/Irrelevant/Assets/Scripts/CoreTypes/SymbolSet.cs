@@ -171,7 +171,7 @@ public class SymbolSet
 	/// <summary>
 	/// Shared across all instances; one flag per colour set, sized to match numColorSets.
 	/// </summary>
-	private static bool[] indicesInUse = new bool[128]; // Hard Coded!!
+	private static bool[] indicesInUse = new bool[numColorSets];
 	private static int numInUse = 0;
     private static Dictionary<string, Texture2D> bannerSymbols = new Dictionary<string, Texture2D>();
 	/// <summary>

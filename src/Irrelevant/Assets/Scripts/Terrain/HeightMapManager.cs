@@ -255,9 +255,9 @@ namespace Irrelevant.Assets.Scripts.Terrain
                 // Height difference per world unit between neighbouring points, where one point is
                 // SquareDepth/16 units apart. The diagonal divisor 5068.5435 is taken from the
                 // code and is not derived here.
-                float slope1 = (h2 - h1) * 16 / SquareDepth;
-                float slope2 = (h3 - h1) * 16 / SquareDepth;
-                float slope3 = (h4 - h1) * 16 / 5068.5435f;
+                float slope1 = (h2 - h1) * PointsPerSquare / SquareDepth;
+                float slope2 = (h3 - h1) * PointsPerSquare / SquareDepth;
+                float slope3 = (h4 - h1) * PointsPerSquare / 5068.5435f;
 
                 slope1 = Mathf.Abs(slope1);
                 slope2 = Mathf.Abs(slope2);
