@@ -133,8 +133,7 @@ namespace Irrelevant.Assets.Scripts.AI {
 			if(strengthAllocated >= minStrengthNeeded) {
                 // Linear ramp from 0 at minStrengthNeeded to 1 at maxUsefulStrengthNeeded, then
                 // inverted. Example: min 1000, max 2000, allocated 1500 gives 0.5, so balanced
-                // units count at half value. The early return above guarantees allocated < max
-                // here. If max equals min, the need counts as fully met.
+                // units count at half value. If max equals min, the need counts as fully met.
                 lessBalanced = maxUsefulStrengthNeeded > minStrengthNeeded
                     ? (strengthAllocated - minStrengthNeeded) / (maxUsefulStrengthNeeded - minStrengthNeeded)
                     : 1.0f;

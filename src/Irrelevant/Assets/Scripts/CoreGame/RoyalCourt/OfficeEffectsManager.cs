@@ -285,7 +285,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
                 {
                     if (CorruptionLevel < targetCorruptionLevel + defaultIncrease)
                     {
-                        // This is positive here, while the step below is negative.
+                        // This is negative here, matching the direction of the step below.
                         return targetCorruptionLevel - CorruptionLevel;
                     }
                     
