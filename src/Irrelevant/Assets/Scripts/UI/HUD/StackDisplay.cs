@@ -247,15 +247,15 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 	    /// </summary>
 	    private static int CountUnitCardsToDisplay()
 	    {
-	        int num = 0;
+	        int cardCount = 0;
 
             foreach (var unit in CurrentStack.Units)
             {
-                ++num;
-                num += unit.NumEmbarkedUnits;
+                ++cardCount;
+                cardCount += unit.NumEmbarkedUnits;
             }
 
-            return num;
+            return cardCount;
 	    }
 
         /// <summary>
@@ -555,15 +555,15 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
             DragDropContainer cardHolderContainer = cardHolder.GetComponentInChildren<DragDropContainer>();
             BoxCollider boxColliderCards = cardHolderContainer.GetComponent<BoxCollider>();
             Vector3 size = boxColliderCards.size;
-            var num = CountUnitCardsToDisplay();
+            var cardCount = CountUnitCardsToDisplay();
 
-            if (num < 2)
+            if (cardCount < 2)
             {
                 size.x = 0;
             }
             else
             {
-                size.x = (num + 1)* UnitCardHelper.CardWidth;
+                size.x = (cardCount + 1)* UnitCardHelper.CardWidth;
             }
 
             boxColliderCards.size = size;
