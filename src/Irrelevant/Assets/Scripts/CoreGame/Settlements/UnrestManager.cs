@@ -771,18 +771,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		/// </summary>
 		private void SetUnrestFromRecruitment()
 		{
-			int num = nobleUnitsRecruitedThisTurn + nobleUnitsRecruitedPreviously;
-			NobleFactors[(int)NobleUnrestFactors.MilitaryService] = Mathf.RoundToInt(num * SettlementRules.NobleUnrestMilitaryServiceFactor);
-			int num2 = peasantUnitsRecruitedThisTurn + peasantUnitsRecruitedPreviously;
-			PeasantFactors[(int)PeasantUnrestFactors.MilitaryService] = Mathf.RoundToInt(num2 * SettlementRules.PeasantUnrestMilitaryServiceFactor);
+			int nobleRecruits = nobleUnitsRecruitedThisTurn + nobleUnitsRecruitedPreviously;
+			NobleFactors[(int)NobleUnrestFactors.MilitaryService] = Mathf.RoundToInt(nobleRecruits * SettlementRules.NobleUnrestMilitaryServiceFactor);
+			int peasantRecruits = peasantUnitsRecruitedThisTurn + peasantUnitsRecruitedPreviously;
+			PeasantFactors[(int)PeasantUnrestFactors.MilitaryService] = Mathf.RoundToInt(peasantRecruits * SettlementRules.PeasantUnrestMilitaryServiceFactor);
 		} // SetUnrestFromRecruitment
 
 		private void SetUnrestFromLabour()
 		{
 			GetLabourThisTurn();
-			int num = peasantLabourThisTurn + previousPeasantLabour;
+			int totalLabour = peasantLabourThisTurn + previousPeasantLabour;
 			// Integer division, so labour below the divisor adds no unrest.
-			int unrest = num / Difficulty.PeasantUnrestDivisor(Settlement.Owner.IsHuman);
+			int unrest = totalLabour / Difficulty.PeasantUnrestDivisor(Settlement.Owner.IsHuman);
 			PeasantFactors[(int)PeasantUnrestFactors.LaborService] = unrest;
 		} // SetUnrestFromLabour
 
@@ -885,10 +885,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					if (dist > SettlementRules.DistanceToCapitalUAuthorityFactor) // no effect within some distance of the capital
 						ratio = (float)SettlementRules.DistanceToCapitalUAuthorityFactor / dist;
 				}
-				int val = Mathf.RoundToInt(excessAuthority * ratio * SettlementRules.NobleUnrestAuthorityFactor);
-				int val2 =  Mathf.RoundToInt(excessAuthority * ratio * SettlementRules.PeasantUnrestAuthorityFactor);
-				NobleFactors[(int)NobleUnrestFactors.Authority] = -val;
-				PeasantFactors[(int)PeasantUnrestFactors.Authority] = -val2;
+				int nobleReduction = Mathf.RoundToInt(excessAuthority * ratio * SettlementRules.NobleUnrestAuthorityFactor);
+				int peasantReduction =  Mathf.RoundToInt(excessAuthority * ratio * SettlementRules.PeasantUnrestAuthorityFactor);
+				NobleFactors[(int)NobleUnrestFactors.Authority] = -nobleReduction;
+				PeasantFactors[(int)PeasantUnrestFactors.Authority] = -peasantReduction;
 			}
 		} // SetAuthorityEffect
 
