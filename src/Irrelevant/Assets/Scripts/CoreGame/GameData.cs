@@ -87,8 +87,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 }
             }
 
-            string str = TextManager.Translate("UI Turn");
-            int index = FileName.LastIndexOf(str);
+            string turnLabel = TextManager.Translate("UI Turn");
+            int index = FileName.LastIndexOf(turnLabel);
             if (index == -1)
             {
                 return FileName;
@@ -98,7 +98,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
                 // Start scanning just past the last "UI Turn" text; only trailing whitespace and
                 // digits may follow it, so "Rome Turn 12" becomes "Rome Turn 14" on turn 14, but
                 // "Rome Turn 12 backup" is returned unchanged.
-                int pos = index + str.Length;
+                int pos = index + turnLabel.Length;
 
                 //Skip whitespace after turn
                 bool found_num = false;
@@ -127,9 +127,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
                 // Everything before the turn label is kept and the old number and its spacing are
                 // replaced by a single space and the current turn.
-                string str2 = FileName.Substring( 0, index );
-                string str3 = str2 + str + " " + GameController.CurrentTurn.ToString();
-                return str3;
+                string prefix = FileName.Substring( 0, index );
+                return prefix + turnLabel + " " + GameController.CurrentTurn.ToString();
             }
         }
 
