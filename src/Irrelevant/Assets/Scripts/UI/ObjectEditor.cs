@@ -644,10 +644,10 @@ namespace Irrelevant.Assets.Scripts.UI
             GUI.Label(setting, "Search");
             x += width3 + 5;
             setting = new Rect(x, y, width3, height);
-            string val2 = GUI.TextField(setting, unitSearchFilter);
-            if (val2 != unitSearchFilter)
+            string searchText = GUI.TextField(setting, unitSearchFilter);
+            if (searchText != unitSearchFilter)
             {
-                unitSearchFilter = val2;
+                unitSearchFilter = searchText;
                 InitItemList();
             }
 
