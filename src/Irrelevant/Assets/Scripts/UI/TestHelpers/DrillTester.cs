@@ -156,8 +156,8 @@ namespace Irrelevant.Assets.Scripts.UI.TestHelpers
 			int y = 140;
 			int h1 = 20;
 			int size1 = 130;
-			int num1 = 1;
-			int height1 = 32 + (25 * num1) + 5 * (num1 - 1);
+			int buttonCount = 1;
+			int height1 = 32 + (25 * buttonCount) + 5 * (buttonCount - 1);
 			Rect r1 = new Rect(x, y, size1, height1);
 			uiAreas.Add(r1);
 			y += height1 + 10;
