@@ -669,14 +669,14 @@ namespace Irrelevant.Assets.Scripts.Avatars {
                 return;
             }
 
-            int num = UnitStack.NumUnits;
+            int unitCount = UnitStack.NumUnits;
             // There are textures for at most 8 units. Larger stacks are logged and shown with the
             // 8 icon.
-            if (num > 8) {
+            if (unitCount > 8) {
                 MyDebug.Error ("Units", "Stack has too many units " + UnitStack.ToString());
-                num = 8;
+                unitCount = 8;
             }
-            iconMaterial.SetTexture ("_MainTex", iconTextures[num]);
+            iconMaterial.SetTexture ("_MainTex", iconTextures[unitCount]);
         }
 
         static void InitIconPrefabsAndTextures() {
