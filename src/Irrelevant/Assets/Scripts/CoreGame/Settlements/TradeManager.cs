@@ -675,8 +675,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		public float GetDemand(TradeItem item)
 		{
-			int num = ItemsRequired.IndexOf(item);
-			if (num == -1)
+			int itemIndex = ItemsRequired.IndexOf(item);
+			if (itemIndex == -1)
 			{
 				return 0;
 			}
@@ -691,7 +691,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			// NumSources is index-aligned with ItemsRequired and filled in CheckSupplyForDemand;
 			// demand is split evenly among the routes that can supply the item.
-			int numSources = NumSources[num];
+			int numSources = NumSources[itemIndex];
 			if (numSources <= 1)
 			{
 				return effectivePop;
