@@ -1093,17 +1093,17 @@ namespace Irrelevant.Assets.Scripts.Avatars
         public static List<ItemPlacement> CreateEnvironmentItemList(List<ProxyRef> proxyList, Vector3 worldPos, Quaternion worldRot, ClimateType ct, FastRandom rand)
         {
             var list = new List<ItemPlacement>();
-            foreach (ProxyRef r2 in proxyList) {
-                var desc2 = r2.Description as EnvironmentProxy;
+            foreach (ProxyRef r in proxyList) {
+                var desc = r.Description as EnvironmentProxy;
 
-                EnvironmentItemType item = desc2.PickRandom(ct, rand);
+                EnvironmentItemType item = desc.PickRandom(ct, rand);
 
-                var tm2 = r2.Placeholder.transform;
+                var tm = r.Placeholder.transform;
 
                 // Local proxy positions are rotated by worldRot and then offset by worldPos.
-                var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
+                var finalEnvItemPos = (worldRot * tm.localPosition + worldPos);
 
-                var finalRotation = worldRot * tm2.localRotation;
+                var finalRotation = worldRot * tm.localRotation;
                 var eienv = new ItemPlacement(item, finalEnvItemPos, finalRotation);
                 list.Add(eienv);
             }
@@ -1113,16 +1113,16 @@ namespace Irrelevant.Assets.Scripts.Avatars
         internal static List<AmbientManager.AmbientPlacement> CreateAmbientItemList(List<ProxyRef> proxyList, Vector3 worldPos, Quaternion worldRot, FastRandom rand)
         {
             var list = new List<AmbientManager.AmbientPlacement>();
-            foreach (ProxyRef r2 in proxyList) {
-                var desc2 = r2.Description as AmbientProxy;
+            foreach (ProxyRef r in proxyList) {
+                var desc = r.Description as AmbientProxy;
 
-                AmbientItem item = desc2.PickRandom(rand);
+                AmbientItem item = desc.PickRandom(rand);
 
-                var tm2 = r2.Placeholder.transform;
+                var tm = r.Placeholder.transform;
 
-                var finalEnvItemPos = (worldRot * tm2.localPosition + worldPos);
+                var finalEnvItemPos = (worldRot * tm.localPosition + worldPos);
 
-                var finalRotation = worldRot * tm2.localRotation;
+                var finalRotation = worldRot * tm.localRotation;
                 // Only the yaw of the combined rotation is kept, converted to a facing.
                 float d = GameUtils.AngleToFacing(finalRotation.eulerAngles.y);
                 var eienv = new AmbientManager.AmbientPlacement { Item = item, Pos = finalEnvItemPos, Facing = d };
