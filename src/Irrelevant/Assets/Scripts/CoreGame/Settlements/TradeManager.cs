@@ -1387,9 +1387,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			// 3, the route is refused, so goods never flow back down a longer chain.
 			if (OnwardItems.Contains(item) && tr.Source.OnwardItems.Contains(item))
 			{
-				int l1 = OnwardLegs[OnwardItems.IndexOf(item)];
-				int l2 = tr.Source.OnwardLegs[tr.Source.OnwardItems.IndexOf(item)];
-				if (l1 <= l2) //if the path is worst, we should ignore it
+				int ourLegs = OnwardLegs[OnwardItems.IndexOf(item)];
+				int sourceLegs = tr.Source.OnwardLegs[tr.Source.OnwardItems.IndexOf(item)];
+				if (ourLegs <= sourceLegs) //if the path is worst, we should ignore it
 				{
 					return false;
 				}
