@@ -1414,14 +1414,14 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 // and with no gains at all it is an even 0.5. This also avoids dividing by zero.
                 if (sum == 0)
                 {
-                    float v1 = listValGivenDemanded + propValFromOffered;
-                    if (v1 == 0)
+                    float totalGain = listValGivenDemanded + propValFromOffered;
+                    if (totalGain == 0)
                     {
                         val = 0.5f;
                     }
                     else
                     {
-                        val = propValFromOffered / v1;
+                        val = propValFromOffered / totalGain;
                     }
                 }
                 else
