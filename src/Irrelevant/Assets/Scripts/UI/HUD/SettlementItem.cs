@@ -254,22 +254,22 @@ namespace Irrelevant.Assets.Scripts.UI.HUD
 
             // Update population growth 
             var projectedPopulationGrowth = set.PopManager.GetProjectedGrowthRate();
-            string icon2;
+            string growthSprite;
             // There is a dead band of ±0.02 around zero. For example, -0.05 shows decrease, -0.01
             // and 0.019 show steady, and 0.02 shows increase.
             if (projectedPopulationGrowth < -0.02f)
             {
-                icon2 = "G_Icon_List_PopDecrease_01";
+                growthSprite = "G_Icon_List_PopDecrease_01";
             }
             else if (projectedPopulationGrowth < 0.02f)
             {
-                icon2 = "G_Icon_List_PopSteady_01";
+                growthSprite = "G_Icon_List_PopSteady_01";
             }
             else
             {
-                icon2 = "G_Icon_List_PopIncrease_01";
+                growthSprite = "G_Icon_List_PopIncrease_01";
             }
-            popArrowIcon.SetSpritePerfectly(icon2);
+            popArrowIcon.SetSpritePerfectly(growthSprite);
 
             // Update "Building" icon
             var building = set.InternalBuildQueue.Items.Count > 0 || set.ExternalBuildQueue.Items.Count > 0;
