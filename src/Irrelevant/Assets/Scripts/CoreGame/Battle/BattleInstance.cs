@@ -467,7 +467,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             // dividing seconds by 0.06666667 converts them at 15 frames per second. It reaches 1
             // when the time limit is hit and is not clamped, so it can exceed 1 while the battle
             // waits for joiners to settle.
-            ProportionOver = (currentFrame - startTime) / (CombatRules.BattleMaxTime / 0.06666667f);
+            ProportionOver = (currentFrame - startTime) / (CombatRules.BattleMaxTime / GameController.LogicalStepTime);
 
             if (InMoppingUpPhase)
             {
@@ -1257,15 +1257,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Battle
             // The no-kill timeout only starts after the first casualty, since lastKillTime stays 0
             // until NotifyCassualty sets it. A battle with no hits at all ends only on the maximum
             // time.
-            bool noKills = lastKillTime != 0 && curFrame - lastKillTime > CombatRules.BattleNoKillTimeout / 0.06666667f;
+            bool noKills = lastKillTime != 0 && curFrame - lastKillTime > CombatRules.BattleNoKillTimeout / GameController.LogicalStepTime;
 
-            bool maxTime = curFrame - startTime > CombatRules.BattleMaxTime / 0.06666667f;
+            bool maxTime = curFrame - startTime > CombatRules.BattleMaxTime / GameController.LogicalStepTime;
 
             if (maxTime || noKills)
             {
                 // extra check - make sure no more people join - thus avoiding tickering
 
-                if (curFrame - lastJoinerTime >= CombatRules.BattleMinTimeAfterJoiner / 0.06666667f)
+                if (curFrame - lastJoinerTime >= CombatRules.BattleMinTimeAfterJoiner / GameController.LogicalStepTime)
                 {
                     Over = true;
                     AttackerWon = DefenderWon = false;

@@ -333,16 +333,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
 
                 // Trigger times are converted to whole logic frames by dividing by 0.06666667
                 // seconds per frame and truncating. For example, a 0.5 s trigger gives 7 frames.
-                int trigger1 = (int)(el1.Soldier.GetAnimSet(SoldierModel.Configuration.Firing).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / 0.06666667f);
+                int trigger1 = (int)(el1.Soldier.GetAnimSet(SoldierModel.Configuration.Firing).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / GameController.LogicalStepTime);
 
-                int trigger2 = (int)(ut.Elements[3].Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / 0.06666667f);
+                int trigger2 = (int)(ut.Elements[3].Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / GameController.LogicalStepTime);
 
-                int trigger3 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(1) / 0.06666667f);
+                int trigger3 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(1) / GameController.LogicalStepTime);
                 // trigger4 and trigger5 are gaps after the earlier triggers, not absolute times,
                 // because the WaitTime segments run one after another. Triggers at 10, 16 and 20
                 // frames give waits of 10, 6 and 4.
-                int trigger4 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(2) / 0.06666667f) - trigger3;
-                int trigger5 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(3) / 0.06666667f) - trigger3 - trigger4;
+                int trigger4 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(2) / GameController.LogicalStepTime) - trigger3;
+                int trigger5 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(3) / GameController.LogicalStepTime) - trigger3 - trigger4;
 
                 return new List<FiringSegment>()
 				{
@@ -373,10 +373,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
                 UnitType.Element el1 = ut.Elements[0];
                 UnitType.Element el2 = ut.Elements[1];
 
-                int trigger1 = (int)(el1.Soldier.GetAnimSet(SoldierModel.Configuration.Firing).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / 0.06666667f);
+                int trigger1 = (int)(el1.Soldier.GetAnimSet(SoldierModel.Configuration.Firing).Animations[(int)AnimSet.AnimAction.Fire].GetTriggerTime(1) / GameController.LogicalStepTime);
 
-                int trigger3 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(1) / 0.06666667f);
-                int trigger4 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(2) / 0.06666667f) - trigger3;
+                int trigger3 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(1) / GameController.LogicalStepTime);
+                int trigger4 = (int)(el2.Soldier.GetAnimSet(SoldierModel.Configuration.Reloading).Animations[(int)AnimSet.AnimAction.ReloadStepThree].GetTriggerTime(2) / GameController.LogicalStepTime) - trigger3;
 
                 return new List<FiringSegment>()
 				{
