@@ -62,7 +62,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
         /// independent of the render frame rate.
         /// </summary>
         public const int LogicalFramePerSecond = 15;
-        public const float LogicalStepTime = (float)1.0f / LogicalFramePerSecond;
+        public const float LogicalStepTime = 1.0f / LogicalFramePerSecond;
 
         private static float logicTimeSinceGraphicUpdate = 0.0f;
 
