@@ -427,7 +427,7 @@ namespace Irrelevant.Assets.Scripts.AI
 
                 if (numUnitsAllocated > MinUnitsNeeded && MaxUnitsNeeded > MinUnitsNeeded)
                 {
-                    float progress = (float)(numUnitsAllocated - MinUnitsNeeded) / (float)(MaxUnitsNeeded - MinUnitsNeeded);
+                    float progress = (float)(numUnitsAllocated - MinUnitsNeeded) / (MaxUnitsNeeded - MinUnitsNeeded);
                     progress = 1.2f - progress;
                     if (progress < 0.2f)
                     {

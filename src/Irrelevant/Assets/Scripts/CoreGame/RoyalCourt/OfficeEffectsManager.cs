@@ -317,7 +317,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.RoyalCourt
                     {
                         virtueAndAuth = 12;
                     }
-                    mult -= (virtueAndAuth / (float)12);
+                    mult -= (virtueAndAuth / 12f);
                 }
                 
                 // IncludeEffects caps ReduceCorruption at 0.67, so this factor never falls below
