@@ -442,7 +442,7 @@ public class AIPlayer {
 			if (GlobalDirector.ArmyBelowMinimumStrength) {
 				// Standing-army spending is 80% of the base amount, e.g. 200 in AllOutWar gives
 				// 160, with its own upkeep limit taken straight from the military upkeep budget.
-				var recr = new StandingArmyRecruiter(this, (float)baseAmountWeCanSpend * 0.8f, FinanceManager.MilitaryUpkeepIncreaseBudget );
+				var recr = new StandingArmyRecruiter(this, baseAmountWeCanSpend * 0.8f, FinanceManager.MilitaryUpkeepIncreaseBudget );
 				recr.PlanRecruitment();   // internally, we make a production request for standing army units
 			}
 		}

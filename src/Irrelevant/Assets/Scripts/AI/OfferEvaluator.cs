@@ -1498,7 +1498,7 @@ namespace Irrelevant.Assets.Scripts.AI
                 val += unit.UnitType.UpkeepCost;
             }
 
-            float dis = (float)val;
+            float dis = val;
 
             // Sligthly lower value if we can't support them anyway
             FinanceManager fm = valuingPlayer.AIPlayer.FinanceManager;

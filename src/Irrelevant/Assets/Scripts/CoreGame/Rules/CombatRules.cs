@@ -528,7 +528,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Rules {
                     int naval = attacker.Unit.CreatingPlayer.Capabilities.Level(CapabilityType.NavalSkill);
                     if( naval > 0 ) {
                         // Each level of naval skill adds 1%. For example, level 10 gives ×1.1.
-                        killChance *= 1.0f + (((float)naval) / 100.0f);
+                        killChance *= 1.0f + (naval / 100.0f);
                     }
                 }
             } else {
