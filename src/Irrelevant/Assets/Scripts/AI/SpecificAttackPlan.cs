@@ -1023,8 +1023,8 @@ namespace Irrelevant.Assets.Scripts.AI {
                 }
             }
             // Capped at 8 to match the maximum stack size.
-            if(expectedPower > 8)
-                expectedPower = 8; // since stacks can't go bigger
+            if(expectedPower > UnitStack.MaxPossibleUnitsPerStack)
+                expectedPower = UnitStack.MaxPossibleUnitsPerStack; // since stacks can't go bigger
 
             int numGates = TargetSettlement.SettlementDescription.Gates.Count;
             // no walls, so only assault units are needed
