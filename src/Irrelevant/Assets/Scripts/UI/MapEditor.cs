@@ -486,8 +486,8 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void InitUIAreas()
         {
-            Rect area2 = new Rect(0, Screen.height - 100, Screen.width, 100);
-            uiAreas.Add(area2);
+            Rect bottomArea = new Rect(0, Screen.height - 100, Screen.width, 100);
+            uiAreas.Add(bottomArea);
 
             // Menu height is a 32 px title plus 30 px (25 button + 5 gap) per item, less the last
             // gap. Four items give 32 + 120 - 5 = 147.
@@ -516,12 +516,12 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void DoGUIButtons()
         {
-            Rect area2 = uiAreas[0];
+            Rect bottomArea = uiAreas[0];
 
             const float buttonWidth = 120;
             float buttonStartX = 10;
-            float buttonStartY = area2.yMin;
-            buttonStartY += (area2.height - 75 - 10)/2;
+            float buttonStartY = bottomArea.yMin;
+            buttonStartY += (bottomArea.height - 75 - 10)/2;
 
             string text = TextManager.Translate("Terrain");
             if (SelectableButton(new Rect(buttonStartX, buttonStartY, buttonWidth, 25), text, !climateMode))
@@ -561,8 +561,8 @@ namespace Irrelevant.Assets.Scripts.UI
             }
 
             buttonStartX = paletteX + paletteWidth + 2 + 5;
-            buttonStartY = area2.yMin;
-            buttonStartY += (area2.height - 75 - 10) / 2;
+            buttonStartY = bottomArea.yMin;
+            buttonStartY += (bottomArea.height - 75 - 10) / 2;
 
             text = TextManager.Translate("Undo");
             if (UnityEngine.GUI.Button(new Rect(buttonStartX, buttonStartY, buttonWidth, 25), text))
@@ -593,18 +593,18 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void DoGuiBrush()
         {
-            Rect area2 = uiAreas[0];
+            Rect bottomArea = uiAreas[0];
 
             float buttonStartX = paletteX - 7 - 120;
-            float buttonStartY = area2.yMax - 2 - 25;
+            float buttonStartY = bottomArea.yMax - 2 - 25;
 
             UnityEngine.GUI.Label(new Rect(buttonStartX, buttonStartY, 120, 25), TextManager.Translate("Brush Size"));
             buttonStartX += 35 + 19;
             buttonStartX -= 20;
 
-            float height = buttonStartY - area2.yMin - 10;
+            float height = buttonStartY - bottomArea.yMin - 10;
 
-            Rect r = new Rect(buttonStartX, area2.yMin + 5, 12, height);
+            Rect r = new Rect(buttonStartX, bottomArea.yMin + 5, 12, height);
             // The slider's top value is maxBrushSize and its bottom is 1, so dragging up enlarges
             // the brush. The cast to int truncates, which keeps brushRadius within
             // 1..maxBrushSize.
@@ -613,15 +613,15 @@ namespace Irrelevant.Assets.Scripts.UI
 
         private void DoGUIPalette()
         {
-            Rect area2 = uiAreas[0];
+            Rect bottomArea = uiAreas[0];
 
             float y = 90;
-            UnityEngine.GUI.Box(new Rect(paletteX, area2.yMin + ((area2.height - y) / 2), paletteWidth, y), string.Empty);
+            UnityEngine.GUI.Box(new Rect(paletteX, bottomArea.yMin + ((bottomArea.height - y) / 2), paletteWidth, y), string.Empty);
 
             int count = climateMode ? ClimateType.Types.Count : editorTerrainTypes.Count;
             int viewWidth = count * 120 + (count - 1) * 1;
 
-            Rect paletteAreaRect = new Rect(paletteX + 5, area2.yMin + ((area2.height - 80) / 2), paletteWidth - 10, 80);
+            Rect paletteAreaRect = new Rect(paletteX + 5, bottomArea.yMin + ((bottomArea.height - 80) / 2), paletteWidth - 10, 80);
             Rect paletteScrollRect = new Rect(0, 0, viewWidth, 35);
             paletteViewVector = UnityEngine.GUI.BeginScrollView(paletteAreaRect, paletteViewVector, paletteScrollRect);
 
