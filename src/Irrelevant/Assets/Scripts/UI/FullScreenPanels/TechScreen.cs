@@ -944,10 +944,9 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         /// </summary>
         private static void UpdateAllItemAvailabilitys()
         {
-            var cardsList = activeCards;
-            for (int i = 0; i < cardsList.Count; ++i)
+            for (int i = 0; i < activeCards.Count; ++i)
             {
-                TechItemCard tic = cardsList[i];
+                TechItemCard tic = activeCards[i];
                 // The current flag is always reset to false here. This suits only the editor path,
                 // where nothing is being researched.
                 tic.UpdateForItem(tic.Item, tic.ForeignItem, CheckItemAvailable(tic.Item), false);
@@ -1279,7 +1278,6 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         private static void UpdateSelectedItems()
         {
             TechManager tm = GameController.CurrentPlayer.TechManager;
-            int turns;
             for (int i = 0; i < 4; ++i)
             {
                 // Only the head of each branch's research queue is shown. Research is indexed 0 to
@@ -1290,8 +1288,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                     activeItemLabels[i].text = ri.Item.ScreenName;
                     activeItemSprites[i].enabled = true;
                     activeItemSprites[i].spriteName = ri.Item.IconName;
-                    turns = tm.GetCurrentTurnsNeeded(ri.Item);
-                    activeItemsTurns[i].text = turns.ToString();
+                    activeItemsTurns[i].text = tm.GetCurrentTurnsNeeded(ri.Item).ToString();
                     activeFillSprites[i].fillAmount = tm.GetAmountCompleted(ri.Item);
                 }
                 else
@@ -1333,7 +1330,6 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
                 }
                 int era = item.item.Era;
                 int nextEra = era + 1;
-                int row = item.row;
                 // An item on row r ends at half row 2r + 2, so the next era starts below it. The
                 // largest end wins, so row 3 in era 0 gives eraHalfRows[1] = 8.
                 int halfRow = item.row * 2 + 2;
