@@ -59,27 +59,27 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         /// <summary>
         /// The game object containing the current tech research item labels.
         /// </summary>
-        private static UILabel[] activeItemLabels = new UILabel[4];
+        private static UILabel[] activeItemLabels = new UILabel[(int)Technology.Branch.Num];
 
         /// <summary>
         /// The local position for the current active branch tech research element.
         /// </summary>
-        private static Vector3[] activeItemPositions = new Vector3[4];
+        private static Vector3[] activeItemPositions = new Vector3[(int)Technology.Branch.Num];
         
         /// <summary>
         /// The game object containing the current tech research sprites.
         /// </summary>
-        private static UISprite[] activeItemSprites = new UISprite[4];
+        private static UISprite[] activeItemSprites = new UISprite[(int)Technology.Branch.Num];
         
         /// <summary>
         /// The game object containing the current tech research turns labels.
         /// </summary>
-        private static UILabel[] activeItemsTurns = new UILabel[4];
+        private static UILabel[] activeItemsTurns = new UILabel[(int)Technology.Branch.Num];
         
         /// <summary>
         /// The sprites to denote the progress made on current tech.
         /// </summary>
-        private static UISprite[] activeFillSprites = new UISprite[4];
+        private static UISprite[] activeFillSprites = new UISprite[(int)Technology.Branch.Num];
         
         /// <summary>
         /// The branch to open.
@@ -594,7 +594,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         {
             // There are exactly four branches, and index p is cast straight to Tech.Branch to pick
             // the colour. This relies on the enum's first four values being the branches.
-            for (int p = 0; p < 4; ++p)
+            for (int p = 0; p < (int)Tech.Branch.Num; ++p)
             {
                 GameObject obj = NGUITools.AddChild(bottomPanel, activeItemTemplate);
                 activeItemSprites[p] = ObjectHelper.GetComponentInChild<UISprite>(
@@ -1278,7 +1278,7 @@ namespace Irrelevant.Assets.Scripts.UI.FullScreenPanels
         private static void UpdateSelectedItems()
         {
             TechManager tm = GameController.CurrentPlayer.TechManager;
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < (int)Tech.Branch.Num; ++i)
             {
                 // Only the head of each branch's research queue is shown. Research is indexed 0 to
                 // 3 in the same branch order as the summary arrays.
