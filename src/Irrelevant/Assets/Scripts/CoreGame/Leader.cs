@@ -253,8 +253,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				return true;
 
 			//both side must be at least this proportion of total
-			float meProp = (float)numMe / (float)me.Primary.Stats.GetLatestValue(StatsRecorder.Stat.NumberOfUnits);
-			float oppProp = (float)numOpp / (float)opp.Primary.Stats.GetLatestValue(StatsRecorder.Stat.NumberOfUnits);
+			float meProp = (float)numMe / me.Primary.Stats.GetLatestValue(StatsRecorder.Stat.NumberOfUnits);
+			float oppProp = (float)numOpp / opp.Primary.Stats.GetLatestValue(StatsRecorder.Stat.NumberOfUnits);
 
 			if (meProp >= GeneralRules.MinProportionPerSideToCountForAuthority &&
 				oppProp >= GeneralRules.MinProportionPerSideToCountForAuthority)
