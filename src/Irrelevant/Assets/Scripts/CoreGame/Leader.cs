@@ -481,8 +481,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 
 		public Age GetAge()
 		{
-			int ageInYears = GetAgeInYears();
-			return GetPortraitAge(ageInYears);
+			return GetPortraitAge(GetAgeInYears());
 		}
 
 		/// <summary>
@@ -686,8 +685,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame
 				{
 					// A null Stack here means the bodyguard is embarked. It is detached from its
 					// carrier, and the carrier's stack avatar is refreshed instead.
-					int embarkedOnID = BodyguardUnit.EmbarkedOnUnitID;
-					GameUnit embarkedOn = StackHelper.FindUnitByID(Player, embarkedOnID, false);
+					GameUnit embarkedOn = StackHelper.FindUnitByID(Player, BodyguardUnit.EmbarkedOnUnitID, false);
 					embarkedOn.EmbarkedUnits.Remove(BodyguardUnit);
 					BodyguardUnit.EmbarkedOnUnitID = -1;
 					embarkedOn.Stack.UpdateAvatar();
