@@ -503,7 +503,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int num = 0;
+			int damaged = 0;
 			// Damaged section indices refer to the level-0 wall proxy list, both here and in the
 			// repair code.
 			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
@@ -512,10 +512,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				WallProxy wallProxy = (WallProxy)wallProxies[index].Description;
 				if (wallProxy.PieceType == pieceType)
 				{
-					num++;
+					damaged++;
 				}
 			}
-			return num;
+			return damaged;
 		}
 
 		public bool CanConstruct(Player p)
@@ -803,7 +803,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		public int GetNumFreeSlots(bool includeQueue = true)
 		{
-			int num = this.SettlementDescription.NumSlotBuildingsAllowed - this.NumSlotBuildings;
+			int freeSlots = this.SettlementDescription.NumSlotBuildingsAllowed - this.NumSlotBuildings;
 			if (includeQueue)
 			{
 				foreach (BuildingQueue.QueueItem queueItem in this.InternalBuildQueue.Items)
@@ -811,11 +811,11 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					BuildingType building = queueItem.Building;
 					if (building.UpgradeTo == null && !building.TempleSlot && !building.PalaceSlot && !building.IsVirtualBuilding)
 					{
-						num--;
+						freeSlots--;
 					}
 				}
 			}
-			return num;
+			return freeSlots;
 		}
 
 		public int GetFarmingIncome(bool ignoreUnrest = false)
@@ -831,19 +831,19 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				return 0;
 			}
 			float projectedFarmFoodProduction = this.PopManager.GetProjectedFarmFoodProduction(true);
-			int num = (int)(projectedFarmFoodProduction * collectAgricultureTax);
+			int baseIncome = (int)(projectedFarmFoodProduction * collectAgricultureTax);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
 			// IncreaseTax is a percentage bonus; a level of 20 gives a factor of 1.2.
-			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
-			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				num4 *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[4];
 			}
 			// Truncation happens twice, once on the base and once on the result: food 15.9 at 0.5
 			// tax gives 7, and 7 at a factor of 1.3 gives 9.
-			return (int)((float)num * num4);
+			return (int)((float)baseIncome * multiplier);
 		}
 
 		public int GetTaxIncome(bool ignoreUnrest = false)
@@ -853,16 +853,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				return 0;
 			}
 			// Base tax is 2 per head: a population of 10 gives 20 before modifiers.
-			int num = (int)((float)this.PopManager.TotalPopulation * 2f);
+			int baseIncome = (int)((float)this.PopManager.TotalPopulation * 2f);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
-			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				num4 *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[4];
 			}
-			return (int)((float)num * num4);
+			return (int)((float)baseIncome * multiplier);
 		}
 
 		public int GetSpecialTaxes(bool ignoreUnrest = false)
@@ -871,16 +871,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int num = (int)((float)this.PopManager.TotalPopulation * this.Owner.Edicts.SpecialPopulationTax);
+			int baseIncome = (int)((float)this.PopManager.TotalPopulation * this.Owner.Edicts.SpecialPopulationTax);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float num2 = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
-			float num3 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			float num4 = num3 * this.Owner.Edicts.TaxCollectionRate * num2 * incomeModifier;
+			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				num4 *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[4];
 			}
-			return (int)((float)num * num4);
+			return (int)((float)baseIncome * multiplier);
 		}
 
 		public int GetMineIncome(bool ignoreUnrest = false)
@@ -889,20 +889,20 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int num = 0;
+			int income = 0;
 			foreach (Facility facility in this.Facilities)
 			{
 				if (!facility.IsDamaged)
 				{
 					if (facility.Type.Has(CapabilityType.MineIncome))
 					{
-						num += facility.Type.Level(CapabilityType.MineIncome);
+						income += facility.Type.Level(CapabilityType.MineIncome);
 					}
 				}
 			}
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float num2 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			return (int)((float)num * num2 * incomeModifier);
+			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			return (int)((float)income * unrestModifier * incomeModifier);
 		}
 
 		public int GetResourceIncome(bool ignoreUnrest = false)
@@ -911,21 +911,21 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int num = 0;
+			int income = 0;
 			foreach (MapResourceInstance mapResourceInstance in this.Territory.claimedResources)
 			{
 				if (mapResourceInstance.Resource.UseType == MapResource.Use.Money)
 				{
-					num += mapResourceInstance.Resource.Value;
+					income += mapResourceInstance.Resource.Value;
 				}
 				if (mapResourceInstance.Resource.UseType == MapResource.Use.Network)
 				{
-					num += mapResourceInstance.Resource.Value;
+					income += mapResourceInstance.Resource.Value;
 				}
 			}
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float num2 = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			return (int)((float)num * num2 * incomeModifier);
+			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
+			return (int)((float)income * unrestModifier * incomeModifier);
 		}
 
 		public int GetTotalIncome(bool ignoreUnrest = false)
@@ -934,23 +934,23 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int num = this.GetTaxIncome(ignoreUnrest);
-			num += this.GetSpecialTaxes(ignoreUnrest);
-			num += this.GetFarmingIncome(ignoreUnrest);
-			num += this.GetMineIncome(ignoreUnrest);
-			num += this.GetResourceIncome(ignoreUnrest);
-			num += this.TradeManager.GetTotalExportValue();
-			return num + this.TradeManager.GetInternalTradeValue();
+			int total = this.GetTaxIncome(ignoreUnrest);
+			total += this.GetSpecialTaxes(ignoreUnrest);
+			total += this.GetFarmingIncome(ignoreUnrest);
+			total += this.GetMineIncome(ignoreUnrest);
+			total += this.GetResourceIncome(ignoreUnrest);
+			total += this.TradeManager.GetTotalExportValue();
+			return total + this.TradeManager.GetInternalTradeValue();
 		}
 
 		public int GetFacilityUpkeep()
 		{
-			int num = 0;
+			int upkeep = 0;
 			foreach (Facility facility in this.Facilities)
 			{
-				num += facility.Type.Upkeep;
+				upkeep += facility.Type.Upkeep;
 			}
-			return num;
+			return upkeep;
 		}
 
 		public bool CanImproveTerrain(Player p)
