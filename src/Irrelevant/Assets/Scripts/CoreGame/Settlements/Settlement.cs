@@ -538,30 +538,30 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				this.AddVirtualBuilding(bt);
 				return null;
 			}
-			int num = -1;
+			int slotIndex = -1;
 			if (bt.InSettlement)
 			{
-				num = this.GetSlotForBuildingType(bt);
+				slotIndex = this.GetSlotForBuildingType(bt);
 				// Palace and temple buildings use dedicated slots and don't count against
 				// NumSlotBuildings.
 				if (!bt.PalaceSlot && !bt.TempleSlot)
 				{
 					this.NumSlotBuildings++;
 				}
-				MyDebug.Assert(num != -1, "Game", "Attempting to add temple or palace when no available slot at " + this.Name);
-				MyDebug.Assert(this.SlotUsage[num] == null, "Game", "Slot chosen for new building " + bt.ID + " in use at " + this.Name);
+				MyDebug.Assert(slotIndex != -1, "Game", "Attempting to add temple or palace when no available slot at " + this.Name);
+				MyDebug.Assert(this.SlotUsage[slotIndex] == null, "Game", "Slot chosen for new building " + bt.ID + " in use at " + this.Name);
 			}
-			Facility facility = new Facility(bt, this, this.Owner, num);
+			Facility facility = new Facility(bt, this, this.Owner, slotIndex);
 			this.Facilities.Add(facility);
-			if (num != -1)
+			if (slotIndex != -1)
 			{
-				this.SlotUsage[num] = facility;
+				this.SlotUsage[slotIndex] = facility;
 			}
 			this.RebuiltCapabilityList();
 			this.NotifyChangedCapabilities(bt);
-			if (this.Avatar != null && num != -1)
+			if (this.Avatar != null && slotIndex != -1)
 			{
-				this.Avatar.ChangeSlotBuilding(facility, num);
+				this.Avatar.ChangeSlotBuilding(facility, slotIndex);
 			}
 			return facility;
 		}
@@ -626,47 +626,47 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		public void UpgradeBuilding(BuildingType bt)
 		{
-			Facility facility = null;
-			foreach (Facility facility2 in this.Facilities)
+			Facility toUpgrade = null;
+			foreach (Facility facility in this.Facilities)
 			{
-				if (bt.UpgradeTo == facility2.Type)
+				if (bt.UpgradeTo == facility.Type)
 				{
-					facility = facility2;
+					toUpgrade = facility;
 					break;
 				}
 			}
-			MyDebug.Assert(facility != null, "Game", "No building to upgrade. Type " + bt.ID + " at " + this.Name);
+			MyDebug.Assert(toUpgrade != null, "Game", "No building to upgrade. Type " + bt.ID + " at " + this.Name);
 			if (bt.IsVirtualBuilding)
 			{
-				this.UpgradeVirtualBuilding(facility, bt);
+				this.UpgradeVirtualBuilding(toUpgrade, bt);
 				return;
 			}
-			facility.UpgradeToType(bt);
+			toUpgrade.UpgradeToType(bt);
 			this.RebuiltCapabilityList();
 			this.NotifyChangedCapabilities(bt);
-			if (this.Avatar != null && facility.SlotIndex != -1)
+			if (this.Avatar != null && toUpgrade.SlotIndex != -1)
 			{
-				this.Avatar.ChangeSlotBuilding(facility, facility.SlotIndex);
+				this.Avatar.ChangeSlotBuilding(toUpgrade, toUpgrade.SlotIndex);
 			}
 		}
 
 		public void UpgradeBuilding(BuildingType bt, SPos upgradedSquare)
 		{
-			Facility facility = null;
-			foreach (Facility facility2 in this.Facilities)
+			Facility toUpgrade = null;
+			foreach (Facility facility in this.Facilities)
 			{
-				if (bt.UpgradeTo == facility2.Type && facility2.ExtBuilding != null && facility2.ExtBuilding.Square == upgradedSquare)
+				if (bt.UpgradeTo == facility.Type && facility.ExtBuilding != null && facility.ExtBuilding.Square == upgradedSquare)
 				{
-					facility = facility2;
+					toUpgrade = facility;
 					break;
 				}
 			}
-			if (facility == null)
+			if (toUpgrade == null)
 			{
 				MyDebug.Error("Settlements", "No building to upgrade. Type " + bt.ID + " at " + this.Name);
 				return;
 			}
-			facility.UpgradeToType(bt);
+			toUpgrade.UpgradeToType(bt);
 			this.RebuiltCapabilityList();
 			this.NotifyChangedCapabilities(bt);
 		}
@@ -686,12 +686,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				{
 					return false;
 				}
-				bool flag = this.SlotUsage[palaceSlotIndex] == null;
-				if (flag && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.PalaceSlot))
+				bool palaceSlotFree = this.SlotUsage[palaceSlotIndex] == null;
+				if (palaceSlotFree && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.PalaceSlot))
 				{
-					flag = false;
+					palaceSlotFree = false;
 				}
-				return flag;
+				return palaceSlotFree;
 			}
 			else if (bt.TempleSlot)
 			{
@@ -700,12 +700,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				{
 					return false;
 				}
-				bool flag2 = this.SlotUsage[templeSlotIndex] == null;
-				if (flag2 && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.TempleSlot))
+				bool templeSlotFree = this.SlotUsage[templeSlotIndex] == null;
+				if (templeSlotFree && checkBuildQueue && this.InternalBuildQueue.Items.Exists((BuildingQueue.QueueItem x) => x.Building.TempleSlot))
 				{
-					flag2 = false;
+					templeSlotFree = false;
 				}
-				return flag2;
+				return templeSlotFree;
 			}
 			else
 			{
@@ -730,16 +730,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		public bool CanPlaceUpgrade(BuildingType bt)
 		{
-			Facility facility = null;
-			foreach (Facility facility2 in this.Facilities)
+			Facility toUpgrade = null;
+			foreach (Facility facility in this.Facilities)
 			{
-				if (bt.UpgradeTo == facility2.Type)
+				if (bt.UpgradeTo == facility.Type)
 				{
-					facility = facility2;
+					toUpgrade = facility;
 					break;
 				}
 			}
-			if (facility == null)
+			if (toUpgrade == null)
 			{
 				return false;
 			}
@@ -749,7 +749,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			if (bt.InSettlement)
 			{
-				ProxyRef proxyRef = this.SettlementDescription.GetSlotProxies()[facility.SlotIndex];
+				ProxyRef proxyRef = this.SettlementDescription.GetSlotProxies()[toUpgrade.SlotIndex];
 				BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)proxyRef.Description;
 				if (buildingSlotProxy.Level < bt.SlotSize)
 				{
@@ -762,7 +762,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		public int[] GetFreeSlotCounts(bool checkBuildQueue)
 		{
 			List<ProxyRef> slotProxies = this.SettlementDescription.GetSlotProxies();
-			int[] array = new int[3];
+			int[] freeSlotCounts = new int[3];
 			for (int i = 0; i < slotProxies.Count; i++)
 			{
 				if (this.SlotUsage[i] == null)
@@ -770,7 +770,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)slotProxies[i].Description;
 					if (!buildingSlotProxy.SpecialPalace && !buildingSlotProxy.SpecialTemple)
 					{
-						array[buildingSlotProxy.Level]++;
+						freeSlotCounts[buildingSlotProxy.Level]++;
 					}
 				}
 			}
@@ -788,9 +788,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 							int slotSize = building.SlotSize;
 							for (int j = slotSize; j < 3; j++)
 							{
-								if (array[j] > 0)
+								if (freeSlotCounts[j] > 0)
 								{
-									array[j]--;
+									freeSlotCounts[j]--;
 									break;
 								}
 							}
@@ -798,7 +798,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					}
 				}
 			}
-			return array;
+			return freeSlotCounts;
 		}
 
 		public int GetNumFreeSlots(bool includeQueue = true)
@@ -1591,56 +1591,56 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		private void UpgradeSettement(BuildingType bt)
 		{
-			Facility facility = this.Facilities.Find((Facility x) => x.Type.VirtualBuilding == BuildingType.VirtualBuildingType.CityLevel);
-			if (facility == null)
+			Facility cityFacility = this.Facilities.Find((Facility x) => x.Type.VirtualBuilding == BuildingType.VirtualBuildingType.CityLevel);
+			if (cityFacility == null)
 			{
 				MyDebug.Error("Settlements", "No city building to upgrade when adding " + bt.ID);
 				return;
 			}
-			SettlementDescription settlementDescription = this.SettlementDescription;
-			SettlementDescription settlementDescription2 = (settlementDescription.NextLevelName != null) ? SettlementDescription.FindFromID(settlementDescription.NextLevelName) : null;
-			if (settlementDescription2 == null)
+			SettlementDescription oldDescription = this.SettlementDescription;
+			SettlementDescription newDescription = (oldDescription.NextLevelName != null) ? SettlementDescription.FindFromID(oldDescription.NextLevelName) : null;
+			if (newDescription == null)
 			{
-				MyDebug.Error("Settlements", "No upgrade path for settlement " + settlementDescription.ID);
+				MyDebug.Error("Settlements", "No upgrade path for settlement " + oldDescription.ID);
 				return;
 			}
-			BuildingType buildingType = null;
-			foreach (BuildingType buildingType2 in BuildingType.Types.Values)
+			BuildingType newLevelType = null;
+			foreach (BuildingType type in BuildingType.Types.Values)
 			{
-				if (buildingType2.UpgradeTo == facility.Type)
+				if (type.UpgradeTo == cityFacility.Type)
 				{
-					buildingType = buildingType2;
-					facility.UpgradeToType(buildingType2);
+					newLevelType = type;
+					cityFacility.UpgradeToType(type);
 					break;
 				}
 			}
 			// Gate road networks are captured before the description changes, because the new
 			// description can move gates; they are used afterwards to reconnect the new gates.
-			RoadNetwork[] array = new RoadNetwork[this.SettlementDescription.Gates.Count];
-			for (int num = 0; num < this.SettlementDescription.Gates.Count; num++)
+			RoadNetwork[] gateNetworks = new RoadNetwork[this.SettlementDescription.Gates.Count];
+			for (int i = 0; i < this.SettlementDescription.Gates.Count; i++)
 			{
-				array[num] = RoadNetwork.Map.Get(this.SettlementDescription.Gates[num].GetOutsidePosition(this.Square));
+				gateNetworks[i] = RoadNetwork.Map.Get(this.SettlementDescription.Gates[i].GetOutsidePosition(this.Square));
 			}
 			this.DamagedWallSections.Clear();
 			// The old footprint has to leave the map while the old description is still set,
 			// otherwise the wrong hexes would be removed.
 			this.RemoveFromMap();
 			this.RebuiltCapabilityList();
-			this.NotifyChangedCapabilities(buildingType);
-			this.SettlementDescription = settlementDescription2;
+			this.NotifyChangedCapabilities(newLevelType);
+			this.SettlementDescription = newDescription;
 			// Slots are reassigned from scratch for the new layout, so existing buildings can move
 			// to different, randomly chosen slots of enough size.
-			this.SlotUsage = new Facility[settlementDescription2.GetSlotProxies().Count];
-			foreach (Facility facility2 in this.Facilities)
+			this.SlotUsage = new Facility[newDescription.GetSlotProxies().Count];
+			foreach (Facility facility in this.Facilities)
 			{
-				if (facility2.SlotIndex != -1)
+				if (facility.SlotIndex != -1)
 				{
-					int slotForBuildingType = this.GetSlotForBuildingType(facility2.Type);
-					MyDebug.Assert(slotForBuildingType != -1, "Unable to find slot for facility after upgrading settlement " + facility2.Type.ID);
-					facility2.SlotIndex = slotForBuildingType;
+					int slotForBuildingType = this.GetSlotForBuildingType(facility.Type);
+					MyDebug.Assert(slotForBuildingType != -1, "Unable to find slot for facility after upgrading settlement " + facility.Type.ID);
+					facility.SlotIndex = slotForBuildingType;
 					if (slotForBuildingType != -1)
 					{
-						this.SlotUsage[slotForBuildingType] = facility2;
+						this.SlotUsage[slotForBuildingType] = facility;
 					}
 				}
 			}
@@ -1659,34 +1659,34 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			SettlementHelper.AdjustStacksAfterSettlementExpansion(this);
 			SettlementHelper.ClearLandAroundSettlement(this);
 			List<SPos> coveredHexes = this.GetCoveredHexes();
-			List<SPos> list = new List<SPos>();
+			List<SPos> removedRoads = new List<SPos>();
 			foreach (SPos spos in coveredHexes)
 			{
 				if (RoadNetwork.Map[spos])
 				{
 					this.RoadImprovements.Remove(spos);
 					GameWorldController.RemoveRoad(spos);
-					list.Add(spos);
+					removedRoads.Add(spos);
 				}
-				BuildingQueue.QueueItem queueItem = this.RoadImprovementQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Road && x.Pos == spos);
-				if (queueItem != null)
+				BuildingQueue.QueueItem queuedRoad = this.RoadImprovementQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Road && x.Pos == spos);
+				if (queuedRoad != null)
 				{
-					this.RoadImprovementQueue.Remove(queueItem, false);
+					this.RoadImprovementQueue.Remove(queuedRoad, false);
 				}
-				BuildingQueue.QueueItem queueItem2 = this.ExternalBuildQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Building && x.Pos == spos);
-				if (queueItem2 != null)
+				BuildingQueue.QueueItem queuedBuilding = this.ExternalBuildQueue.Items.Find((BuildingQueue.QueueItem x) => x.ImprovementType == TerrainImprovement.Type.Building && x.Pos == spos);
+				if (queuedBuilding != null)
 				{
-					this.ExternalBuildQueue.Remove(queueItem2, true);
+					this.ExternalBuildQueue.Remove(queuedBuilding, true);
 				}
 			}
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < gateNetworks.Length; i++)
 			{
-				if (array[i] != null)
+				if (gateNetworks[i] != null)
 				{
 					SPos outsidePosition = this.SettlementDescription.Gates[i].GetOutsidePosition(this.Square);
 					if (!RoadNetwork.Map[outsidePosition])
 					{
-						this.AttemptToConnectGateToRoadNetwork(outsidePosition, array[i]);
+						this.AttemptToConnectGateToRoadNetwork(outsidePosition, gateNetworks[i]);
 					}
 				}
 			}
@@ -1696,9 +1696,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			// Trade is told about removed roads only after every covered hex is blocked and the
 			// gates are reconnected.
-			foreach (SPos hex2 in list)
+			foreach (SPos roadHex in removedRoads)
 			{
-				this.TradeManager.OnRoadRemoved(hex2);
+				this.TradeManager.OnRoadRemoved(roadHex);
 			}
 		}
 
@@ -1718,14 +1718,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		private int GetSlotForBuildingType(BuildingType bt)
 		{
-			int num = -1;
+			int slot = -1;
 			if (bt.PalaceSlot)
 			{
-				num = this.SettlementDescription.GetPalaceSlotIndex();
+				slot = this.SettlementDescription.GetPalaceSlotIndex();
 			}
 			else if (bt.TempleSlot)
 			{
-				num = this.SettlementDescription.GetTempleSlotIndex();
+				slot = this.SettlementDescription.GetTempleSlotIndex();
 			}
 			else
 			{
@@ -1733,7 +1733,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				// NumSlotBuildingsAllowed.
 				MyDebug.Assert(this.NumSlotBuildings < this.SettlementDescription.NumSlotBuildingsAllowed, "Game", "Adding a building " + bt.ID + " when all slots in use at " + this.Name);
 				List<ProxyRef> slotProxies = this.SettlementDescription.GetSlotProxies();
-				List<int> list = new List<int>();
+				List<int> freeSlots = new List<int>();
 				for (int i = 0; i < slotProxies.Count; i++)
 				{
 					if (this.SlotUsage[i] == null)
@@ -1743,28 +1743,28 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 						{
 							if (buildingSlotProxy.Level >= bt.SlotSize)
 							{
-								list.Add(i);
+								freeSlots.Add(i);
 							}
 						}
 					}
 				}
-				if (list.Count == 0)
+				if (freeSlots.Count == 0)
 				{
 					MyDebug.Error("Game", "Trying to add building type " + bt.ID + " where no available slots in " + this.Name);
 					return -1;
 				}
-				if (list.Count == 1)
+				if (freeSlots.Count == 1)
 				{
-					num = list[0];
+					slot = freeSlots[0];
 				}
 				else
 				{
 					// The slot is picked with the shared game random, so this must run in the same
 					// order on all multiplayer clients.
-					num = list[GameController.GameRandom.RangeEx(0, list.Count - 1)];
+					slot = freeSlots[GameController.GameRandom.RangeEx(0, freeSlots.Count - 1)];
 				}
 			}
-			return num;
+			return slot;
 		}
 
 		/// <summary>
@@ -2128,16 +2128,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			// Description IDs pick the city level: Chinese Town is 0, Chinese City is 1, anything
 			// else is 2.
 			int level = (settlementDescription.ID == "Chinese Town") ? 0 : ((settlementDescription.ID == "Chinese City") ? 1 : 2);
-			BuildingType virtualType = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.CityLevel, level);
-			settlement.AddBuilding(virtualType);
+			BuildingType cityLevelType = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.CityLevel, level);
+			settlement.AddBuilding(cityLevelType);
 			if (wallLevel > 0)
 			{
-				BuildingType virtualType2 = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Wall, wallLevel - 1);
-				settlement.AddBuilding(virtualType2);
+				BuildingType wallType = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Wall, wallLevel - 1);
+				settlement.AddBuilding(wallType);
 				if (towerUpgradeLevel > 0)
 				{
-					BuildingType virtualType3 = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Tower, towerUpgradeLevel - 1);
-					settlement.AddBuilding(virtualType3);
+					BuildingType towerType = BuildingType.GetVirtualType(BuildingType.VirtualBuildingType.Tower, towerUpgradeLevel - 1);
+					settlement.AddBuilding(towerType);
 				}
 			}
 			SettlementHelper.SetInitialTerritory(settlement);
