@@ -381,19 +381,19 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			if (this.Avatar != null)
 			{
-				bool flag = false;
+				bool showGlow = false;
 				if (this.Owner == GameController.CurrentPlayer && (this.Unrest.AnyNobleEffects() || this.Unrest.AnyPeasantEffects()))
 				{
-					flag = true;
+					showGlow = true;
 				}
-				this.Avatar.SetTabGlow(flag);
+				this.Avatar.SetTabGlow(showGlow);
 			}
 		}
 
 		public void SetWallLevel(int lev)
 		{
 			MyDebug.Assert(lev >= 0 && lev < 4, "Attepting to upgrade settlement to invalid wall level");
-			int wallLevel = this.WallLevel;
+			int previousWallLevel = this.WallLevel;
 			this.WallLevel = lev;
 			// Any change of wall level clears recorded damage, because the section indices belong
 			// to the old wall layout.
@@ -402,7 +402,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				SettlementDescription.BaseSpec flatBase = this.SettlementDescription.GetFlatBase(this.WallLevel);
 				// The base mesh is only rebuilt when the new level uses a different flat base.
-				if (flatBase != this.SettlementDescription.GetFlatBase(wallLevel))
+				if (flatBase != this.SettlementDescription.GetFlatBase(previousWallLevel))
 				{
 					this.RemoveBase();
 					this.CreateBase();
@@ -999,8 +999,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
-				if (offsetPosition == outsideGatePos)
+				SPos outsideHex = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (outsideHex == outsideGatePos)
 				{
 					return this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
 				}
@@ -1013,8 +1013,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
-				if (offsetPosition == insideGatePos)
+				SPos insideHex = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (insideHex == insideGatePos)
 				{
 					return this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
 				}
@@ -1026,8 +1026,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
-				if (offsetPosition == toHex)
+				SPos insideHex = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (insideHex == toHex)
 				{
 					return toHex.IsAdjacent(fromHex);
 				}
@@ -1039,8 +1039,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
-				if (offsetPosition == fromHex)
+				SPos insideHex = this.Square.GetOffsetPosition(gate.InsideXOffset, gate.InsideYOffset);
+				if (insideHex == fromHex)
 				{
 					return fromHex.IsAdjacent(toHex);
 				}
@@ -1052,14 +1052,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
-				if (offsetPosition == outsideGatePos)
+				SPos outsideHex = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (outsideHex == outsideGatePos)
 				{
 					// Gate positions depend on the wall level, and the height is sampled from the
 					// terrain so gates sit on the ground.
-					Vector3 vector = gate.WorldPos[this.WallLevel] + this.WorldPos;
-					vector.y = HeightMapManager.GetTrueHeightAtPoint(vector.x, vector.z);
-					return vector;
+					Vector3 gatePos = gate.WorldPos[this.WallLevel] + this.WorldPos;
+					gatePos.y = HeightMapManager.GetTrueHeightAtPoint(gatePos.x, gatePos.z);
+					return gatePos;
 				}
 			}
 			return Vector3.zero;
@@ -1069,8 +1069,8 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
-				if (offsetPosition == outsideGatePos)
+				SPos outsideHex = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				if (outsideHex == outsideGatePos)
 				{
 					return gate.OutwardNormal[this.WallLevel];
 				}
@@ -1105,9 +1105,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		internal List<SPos> GetCoveredHexes()
 		{
 			List<SPos> list = new List<SPos>(this.SettlementDescription.CoveredHexes.Count);
-			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			foreach (SPos offset in this.SettlementDescription.CoveredHexes)
 			{
-				list.Add(this.Square.GetOffsetPosition(item.X, item.Y));
+				list.Add(this.Square.GetOffsetPosition(offset.X, offset.Y));
 			}
 			return list;
 		}
@@ -1135,7 +1135,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			this.PreviousOwnerIndex = this.lastProperOwner.Index;
 			// Keep the outgoing owner so the pastoralism check below compares the new owner with
 			// the old one.
-			Player player = this.Owner;
+			Player oldOwner = this.Owner;
 			this.Owner = newOwner;
 			this.lastProperOwner = newOwner;
 			if (this.Avatar != null)
@@ -1158,7 +1158,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			this.TurnOfferred = 0;
 			// Flocks are only granted when the new owner has pastoralism, the old one lacked it,
 			// and the settlement has no flocks yet, so repeated captures never stack flocks.
-			if (newOwner.Capabilities.Has(CapabilityType.Pastoralism) && !player.Capabilities.Has(CapabilityType.Pastoralism) && this.PopManager.Flocks == 0)
+			if (newOwner.Capabilities.Has(CapabilityType.Pastoralism) && !oldOwner.Capabilities.Has(CapabilityType.Pastoralism) && this.PopManager.Flocks == 0)
 			{
 				this.PopManager.AddFlocks(2);
 			}
@@ -1190,21 +1190,21 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return false;
 			}
-			UnitStack unitStack = this.GarrisonStack;
+			UnitStack garrison = this.GarrisonStack;
 			// Owner unchanged means the capturer never occupied the town, so the empty owner
 			// garrison is discarded and a fresh stack for the capturer stands in for the capturing
 			// force.
 			if (this.Owner == this.lastProperOwner)
 			{
-				MyDebug.Assert(unitStack.NumUnits == 0, "Settlements", "Giving settlement to non occupying player, but owner stack still has units " + this.ToString());
-				unitStack.Destroy();
-				unitStack = new UnitStack(this.CapturedBy, this.Square, null, false);
+				MyDebug.Assert(garrison.NumUnits == 0, "Settlements", "Giving settlement to non occupying player, but owner stack still has units " + this.ToString());
+				garrison.Destroy();
+				garrison = new UnitStack(this.CapturedBy, this.Square, null, false);
 			}
 			this.GarrisonStack = null;
 			// Owner is reset to the proper owner before CaptureSettlement so the helper performs
 			// the full handover from the real previous owner.
 			this.Owner = this.lastProperOwner;
-			SettlementHelper.CaptureSettlement(this, unitStack);
+			SettlementHelper.CaptureSettlement(this, garrison);
 			return true;
 		}
 
@@ -1450,9 +1450,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			// Unrest is updated for all settlements after every settlement has been processed,
 			// then the tab glow is refreshed from the new state.
 			UnrestManager.UpdateAll();
-			foreach (Settlement settlement2 in Settlement.Settlements)
+			foreach (Settlement settlement in Settlement.Settlements)
 			{
-				settlement2.UpdateUnrestDisplay();
+				settlement.UpdateUnrestDisplay();
 			}
 		}
 
@@ -1498,9 +1498,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			Settlement.Settlements.Remove(set);
 			Settlement.IDToSettlement.Remove(set.UniqueID);
 			List<SPos> coveredHexes = set.GetCoveredHexes();
-			foreach (SPos item in coveredHexes)
+			foreach (SPos hex in coveredHexes)
 			{
-				Settlement.Map.RemoveItem(set, item);
+				Settlement.Map.RemoveItem(set, hex);
 			}
 			foreach (SettlementDescription.Gate gate in set.SettlementDescription.Gates)
 			{
@@ -1785,58 +1785,58 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		private void NotifyChangedCapabilities(BuildingType bt)
 		{
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = false;
-			bool flag4 = false;
-			bool flag5 = false;
+			bool tradeChanged = false;
+			bool internalTradeChanged = false;
+			bool productionChanged = false;
+			bool unrestChanged = false;
+			bool maxPopulationChanged = false;
 			foreach (Capability capability in bt.Capabilities)
 			{
 				CapabilityType ability = capability.Ability;
 				if (ability == CapabilityType.TradeDistance || ability == CapabilityType.WaterTradeDistance || ability == CapabilityType.TradeLevel || ability == CapabilityType.OnwardTrade)
 				{
-					flag = true;
+					tradeChanged = true;
 				}
 				if (TradeItem.ProductionCapabilities.Contains(ability))
 				{
-					flag3 = true;
+					productionChanged = true;
 				}
 				if (ability == CapabilityType.IncreaseInternalTrade)
 				{
-					flag2 = true;
+					internalTradeChanged = true;
 				}
 				if (ability == CapabilityType.PeasantHappiness || ability == CapabilityType.PeasantUnrest || ability == CapabilityType.SuppressPeasants || ability == CapabilityType.SuppressNobles || ability == CapabilityType.NobleUnrest || ability == CapabilityType.NobleHappiness)
 				{
-					flag4 = true;
+					unrestChanged = true;
 				}
 				if (ability == CapabilityType.MaxPopulation)
 				{
-					flag5 = true;
+					maxPopulationChanged = true;
 				}
 			}
 			// A change that calls CheckCapabilities skips OnItemsSuppliedChanged, but supplied
 			// goods for unrest are still updated below.
-			if (flag)
+			if (tradeChanged)
 			{
 				this.TradeManager.CheckCapabilities();
 			}
-			else if (flag3)
+			else if (productionChanged)
 			{
 				this.TradeManager.OnItemsSuppliedChanged();
 			}
-			if (flag2)
+			if (internalTradeChanged)
 			{
 				this.TradeManager.InvalidateInternalTrade();
 			}
-			if (flag4)
+			if (unrestChanged)
 			{
 				this.Unrest.UpdateBuildingEffects();
 			}
-			if (flag3)
+			if (productionChanged)
 			{
 				this.Unrest.UpdateSuppliedGoods();
 			}
-			if (flag5)
+			if (maxPopulationChanged)
 			{
 				this.PopManager.NotifyMaxPopulationChanged();
 			}
@@ -1844,29 +1844,29 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		private void AddToMap()
 		{
-			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			foreach (SPos offset in this.SettlementDescription.CoveredHexes)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(item.X, item.Y);
-				Settlement.Map.AddItem(this, offsetPosition);
+				SPos hex = this.Square.GetOffsetPosition(offset.X, offset.Y);
+				Settlement.Map.AddItem(this, hex);
 			}
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition2 = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
-				Settlement.OuterGates.SetItemAt(offsetPosition2);
+				SPos gateHex = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				Settlement.OuterGates.SetItemAt(gateHex);
 			}
 		}
 
 		private void RemoveFromMap()
 		{
-			foreach (SPos item in this.SettlementDescription.CoveredHexes)
+			foreach (SPos offset in this.SettlementDescription.CoveredHexes)
 			{
-				SPos offsetPosition = this.Square.GetOffsetPosition(item.X, item.Y);
-				Settlement.Map.RemoveItem(this, offsetPosition);
+				SPos hex = this.Square.GetOffsetPosition(offset.X, offset.Y);
+				Settlement.Map.RemoveItem(this, hex);
 			}
 			foreach (SettlementDescription.Gate gate in this.SettlementDescription.Gates)
 			{
-				SPos offsetPosition2 = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
-				Settlement.OuterGates.AllItemsRemovedAt(offsetPosition2);
+				SPos gateHex = this.Square.GetOffsetPosition(gate.OutsideXOffset, gate.OutsideYOffset);
+				Settlement.OuterGates.AllItemsRemovedAt(gateHex);
 			}
 		}
 
@@ -1898,18 +1898,18 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
 			// Indices are collected and removed after each pass because removing inside the
 			// foreach would break the enumeration.
-			for (int num = 0; num < 2 && numToRepair > 0; num++)
+			for (int pass = 0; pass < 2 && numToRepair > 0; pass++)
 			{
-				List<int> list = new List<int>();
-				foreach (int item in this.DamagedWallSections)
+				List<int> repaired = new List<int>();
+				foreach (int section in this.DamagedWallSections)
 				{
-					WallProxy wallProxy = (WallProxy)wallProxies[item].Description;
-					if (num != 0 || wallProxy.PieceType == WallProxy.WallPieceType.Wall)
+					WallProxy wallProxy = (WallProxy)wallProxies[section].Description;
+					if (pass != 0 || wallProxy.PieceType == WallProxy.WallPieceType.Wall)
 					{
-						list.Add(item);
+						repaired.Add(section);
 						if (this.Avatar != null)
 						{
-							this.Avatar.SetWallPartDestroyed(item, false);
+							this.Avatar.SetWallPartDestroyed(section, false);
 						}
 						numToRepair--;
 						if (numToRepair == 0)
@@ -1918,9 +1918,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 						}
 					}
 				}
-				foreach (int item2 in list)
+				foreach (int section in repaired)
 				{
-					this.DamagedWallSections.Remove(item2);
+					this.DamagedWallSections.Remove(section);
 				}
 			}
 		}
@@ -1947,14 +1947,14 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		/// </summary>
 		private void RepairDamagedBuildings()
 		{
-			int num = 1;
+			int repairsLeft = 1;
 			foreach (Facility facility in this.Facilities)
 			{
 				if (facility.IsDamaged)
 				{
 					this.RepairBuilding(facility);
-					num--;
-					if (num == 0)
+					repairsLeft--;
+					if (repairsLeft == 0)
 					{
 						break;
 					}
@@ -2038,7 +2038,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				this.WallHitPoints = 0;
 				return;
 			}
-			int num = int.MaxValue;
+			int minHitPoints = int.MaxValue;
 			List<ProxyRef> wallProxies = this.SettlementDescription.GetWallProxies(0);
 			if (wallProxies != null)
 			{
@@ -2048,17 +2048,17 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					WallProxy.ReplacementInfo levelReplacement = wallProxy.GetLevelReplacement(this.WallLevel, this.WallTechLevel, this.TowerUpgradeLevel, this.Architecture);
 					if (levelReplacement != null)
 					{
-						if (levelReplacement.HitPoints < num)
+						if (levelReplacement.HitPoints < minHitPoints)
 						{
 							if (levelReplacement.WallType == WallProxy.WallPieceType.Wall)
 							{
-								num = levelReplacement.HitPoints;
+								minHitPoints = levelReplacement.HitPoints;
 							}
 						}
 					}
 				}
 			}
-			this.WallHitPoints = num;
+			this.WallHitPoints = minHitPoints;
 		}
 
 		/// <summary>
@@ -2107,10 +2107,10 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				MyDebug.Warning("Unable to find settlement description " + descriptionName);
 				return null;
 			}
-			foreach (SPos spos in settlementDescription.CoveredHexes)
+			foreach (SPos offset in settlementDescription.CoveredHexes)
 			{
-				SPos offsetPosition = square.GetOffsetPosition(spos.X, spos.Y);
-				if (Settlement.Map[offsetPosition])
+				SPos hex = square.GetOffsetPosition(offset.X, offset.Y);
+				if (Settlement.Map[hex])
 				{
 					return null;
 				}
