@@ -839,7 +839,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				multiplier *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[(int)OfficeEffectType.IncreaseTax];
 			}
 			// Truncation happens twice, once on the base and once on the result: food 15.9 at 0.5
 			// tax gives 7, and 7 at a factor of 1.3 gives 9.
@@ -860,7 +860,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				multiplier *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[(int)OfficeEffectType.IncreaseTax];
 			}
 			return (int)((float)baseIncome * multiplier);
 		}
@@ -878,7 +878,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
-				multiplier *= this.Owner.GovernmentEffects.Effects[4];
+				multiplier *= this.Owner.GovernmentEffects.Effects[(int)OfficeEffectType.IncreaseTax];
 			}
 			return (int)((float)baseIncome * multiplier);
 		}
@@ -1412,13 +1412,12 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					settlement.Unrest.RememberLabourForTurn();
 					if (settlement.TurmoilTurnsLeft == 0)
 					{
-						// Labor allocation indices used here: 7 internal build, 6 external build,
-						// 3 farms, 5 roads, 4 clearing. Queues advance only outside turmoil.
-						settlement.InternalBuildQueue.Update((int)laborAllocation[7]);
-						settlement.ExternalBuildQueue.Update((int)laborAllocation[6]);
-						settlement.FarmImprovementQueue.Update((int)laborAllocation[3]);
-						settlement.RoadImprovementQueue.Update((int)laborAllocation[5]);
-						settlement.ClearanceImprovementQueue.Update((int)laborAllocation[4]);
+						// Queues advance only outside turmoil.
+						settlement.InternalBuildQueue.Update(laborAllocation[(int)PopulationManager.LabourTask.InternalConstruction]);
+						settlement.ExternalBuildQueue.Update(laborAllocation[(int)PopulationManager.LabourTask.ExternalConstruction]);
+						settlement.FarmImprovementQueue.Update(laborAllocation[(int)PopulationManager.LabourTask.FarmImprovements]);
+						settlement.RoadImprovementQueue.Update(laborAllocation[(int)PopulationManager.LabourTask.RoadConstruction]);
+						settlement.ClearanceImprovementQueue.Update(laborAllocation[(int)PopulationManager.LabourTask.Clearing]);
 					}
 					settlement.PopManager.TurnUpdate();
 					if (settlement.TerrorTracker.Update(settlement) && settlement.GarrisonStack != null && settlement.GarrisonStack.Avatar != null)
