@@ -834,7 +834,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			int baseIncome = (int)(projectedFarmFoodProduction * collectAgricultureTax);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
 			// IncreaseTax is a percentage bonus; a level of 20 gives a factor of 1.2.
-			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float taxBonus = 1f + this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
 			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
@@ -843,7 +843,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			// Truncation happens twice, once on the base and once on the result: food 15.9 at 0.5
 			// tax gives 7, and 7 at a factor of 1.3 gives 9.
-			return (int)((float)baseIncome * multiplier);
+			return (int)(baseIncome * multiplier);
 		}
 
 		public int GetTaxIncome(bool ignoreUnrest = false)
@@ -853,16 +853,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 				return 0;
 			}
 			// Base tax is 2 per head: a population of 10 gives 20 before modifiers.
-			int baseIncome = (int)((float)this.PopManager.TotalPopulation * 2f);
+			int baseIncome = (int)(this.PopManager.TotalPopulation * 2f);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float taxBonus = 1f + this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
 			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
 				multiplier *= this.Owner.GovernmentEffects.Effects[(int)OfficeEffectType.IncreaseTax];
 			}
-			return (int)((float)baseIncome * multiplier);
+			return (int)(baseIncome * multiplier);
 		}
 
 		public int GetSpecialTaxes(bool ignoreUnrest = false)
@@ -871,16 +871,16 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			{
 				return 0;
 			}
-			int baseIncome = (int)((float)this.PopManager.TotalPopulation * this.Owner.Edicts.SpecialPopulationTax);
+			int baseIncome = (int)(this.PopManager.TotalPopulation * this.Owner.Edicts.SpecialPopulationTax);
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
-			float taxBonus = 1f + (float)this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
+			float taxBonus = 1f + this.Capabilities.Level(CapabilityType.IncreaseTax) / 100f;
 			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
 			float multiplier = unrestModifier * this.Owner.Edicts.TaxCollectionRate * taxBonus * incomeModifier;
 			if (this.Owner.GovernmentEffects != null)
 			{
 				multiplier *= this.Owner.GovernmentEffects.Effects[(int)OfficeEffectType.IncreaseTax];
 			}
-			return (int)((float)baseIncome * multiplier);
+			return (int)(baseIncome * multiplier);
 		}
 
 		public int GetMineIncome(bool ignoreUnrest = false)
@@ -902,7 +902,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
 			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			return (int)((float)income * unrestModifier * incomeModifier);
+			return (int)(income * unrestModifier * incomeModifier);
 		}
 
 		public int GetResourceIncome(bool ignoreUnrest = false)
@@ -925,7 +925,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			float incomeModifier = Difficulty.GetIncomeModifier(this.Owner.IsHuman);
 			float unrestModifier = (!ignoreUnrest) ? this.Unrest.GetIncomeModifier() : 1f;
-			return (int)((float)income * unrestModifier * incomeModifier);
+			return (int)(income * unrestModifier * incomeModifier);
 		}
 
 		public int GetTotalIncome(bool ignoreUnrest = false)
