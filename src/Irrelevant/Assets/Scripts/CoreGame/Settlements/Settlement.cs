@@ -714,10 +714,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					return false;
 				}
 				int[] freeSlotCounts = this.GetFreeSlotCounts(checkBuildQueue);
-				int slotSize = bt.SlotSize;
 				// A building fits in any free slot of its own size or larger; slot sizes run from
 				// 0 to 2.
-				for (int i = slotSize; i < 3; i++)
+				for (int i = bt.SlotSize; i < 3; i++)
 				{
 					if (freeSlotCounts[i] > 0)
 					{
@@ -749,8 +748,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			}
 			if (bt.InSettlement)
 			{
-				ProxyRef proxyRef = this.SettlementDescription.GetSlotProxies()[toUpgrade.SlotIndex];
-				BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)proxyRef.Description;
+				BuildingSlotProxy buildingSlotProxy = (BuildingSlotProxy)this.SettlementDescription.GetSlotProxies()[toUpgrade.SlotIndex].Description;
 				if (buildingSlotProxy.Level < bt.SlotSize)
 				{
 					return false;
@@ -785,8 +783,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 						// only new buildings and shrinking upgrades take a free slot.
 						if (building.UpgradeTo == null || building.SlotSize > building.UpgradeTo.SlotSize)
 						{
-							int slotSize = building.SlotSize;
-							for (int j = slotSize; j < 3; j++)
+							for (int j = building.SlotSize; j < 3; j++)
 							{
 								if (freeSlotCounts[j] > 0)
 								{
@@ -1496,8 +1493,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 		{
 			Settlement.Settlements.Remove(set);
 			Settlement.IDToSettlement.Remove(set.UniqueID);
-			List<SPos> coveredHexes = set.GetCoveredHexes();
-			foreach (SPos hex in coveredHexes)
+			foreach (SPos hex in set.GetCoveredHexes())
 			{
 				Settlement.Map.RemoveItem(set, hex);
 			}
@@ -2114,8 +2110,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 					return null;
 				}
 			}
-			Player player = p;
-			Settlement settlement = new Settlement(settlementDescription, square, player, architecture);
+			Settlement settlement = new Settlement(settlementDescription, square, p, architecture);
 			settlement.SetWallTechLevel(wallTechLevel);
 			settlement.SetWallLevel(wallLevel);
 			settlement.SetTowerUpgradeLevel(towerUpgradeLevel);
