@@ -392,7 +392,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 
 		public void SetWallLevel(int lev)
 		{
-			MyDebug.Assert(lev >= 0 && lev < 4, "Attepting to upgrade settlement to invalid wall level");
+			MyDebug.Assert(lev >= 0 && lev < SettlementDescription.MaxWallLevels, "Attepting to upgrade settlement to invalid wall level");
 			int previousWallLevel = this.WallLevel;
 			this.WallLevel = lev;
 			// Any change of wall level clears recorded damage, because the section indices belong
