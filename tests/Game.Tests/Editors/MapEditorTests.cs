@@ -215,20 +215,31 @@ namespace Game.Tests.Editors
 			return scene;
 		}
 
+		/// <summary>Picks the palette's terrain in column SWATCH and paints the map's centre square with it.</summary>
+		static SPos PaintTheCentre(GameScene scene, int swatch)
+		{
+			EditorApp.ClickGUI(scene, 264 + 5 + 121 * swatch + 60, Screen.height - 100 + 10 + 17);
+			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
+			EditorApp.ClickSquare(scene, centre);
+			return centre;
+		}
+
+		/// <summary>Undo, or Redo below it; they stand right of the palette, which ends 240 px before the screen edge.</summary>
+		static void ClickUndo(GameScene scene, bool redo = false)
+		{
+			EditorApp.ClickGUI(scene, Screen.width - 240 - 10 + 7 + 60, Screen.height - 100 + 7.5f + 12 + (redo ? 30 : 0));
+		}
+
 		[Fact]
 		public void UndoTakesBackAPaintAndRedoPutsItAgain()
 		{
 			using GameScene scene = OpenFromTheOptions();
-			EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
-			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
-			EditorApp.ClickSquare(scene, centre);
+			SPos centre = PaintTheCentre(scene, 0);
 			TerrainType painted = SMap.Current.GetTerrain(centre);
 
-			// Undo and Redo stand right of the palette, which ends 240 px before the screen edge
-			float x = Screen.width - 240 - 10 + 7 + 60, y = Screen.height - 100 + 7.5f + 12;
-			EditorApp.ClickGUI(scene, x, y);
+			ClickUndo(scene);
 			Assert.Equal(TerrainType.OffMapTT, SMap.Current.GetTerrain(centre));
-			EditorApp.ClickGUI(scene, x, y + 30);
+			ClickUndo(scene, redo: true);
 			Assert.Equal(painted, SMap.Current.GetTerrain(centre));
 		}
 
@@ -236,17 +247,13 @@ namespace Game.Tests.Editors
 		public void APaintAfterAnUndoIsNotOverwrittenByRedo()
 		{
 			using GameScene scene = OpenFromTheOptions();
-			EditorApp.ClickGUI(scene, 264 + 5 + 60, Screen.height - 100 + 10 + 17);
-			SPos centre = new SPos(SMap.Current.Width / 2, SMap.Current.Height / 2);
-			EditorApp.ClickSquare(scene, centre);
-			float x = Screen.width - 240 - 10 + 7 + 60, y = Screen.height - 100 + 7.5f + 12;
-			EditorApp.ClickGUI(scene, x, y);
+			PaintTheCentre(scene, 0);
+			ClickUndo(scene);
 
 			// the second terrain painted there after the undo; Redo has nothing left to put back
-			EditorApp.ClickGUI(scene, 264 + 5 + 121 + 60, Screen.height - 100 + 10 + 17);
-			EditorApp.ClickSquare(scene, centre);
+			SPos centre = PaintTheCentre(scene, 1);
 			TerrainType painted = SMap.Current.GetTerrain(centre);
-			EditorApp.ClickGUI(scene, x, y + 30);
+			ClickUndo(scene, redo: true);
 			Assert.Equal(painted, SMap.Current.GetTerrain(centre));
 		}
 	}
