@@ -69,14 +69,14 @@ namespace Cydato
                 if (m_counter <= 0)
                 {
                     // The counter is left at or below zero: 0.5 remaining with a 0.7 second frame
-                    // ends at -0.2. Disabling comes after the callback, so a CountDown started
-                    // inside the callback is stopped again.
+                    // ends at -0.2. Disabling comes before the callback, so a CountDown started
+                    // inside the callback keeps running.
+                    this.enabled = false;
+
                     if (onCounterFinishCallback != null)
                     {
                         onCounterFinishCallback();
                     }
-
-                    this.enabled = false;
                 }
             }
             else
