@@ -166,9 +166,9 @@ internal class StringDB
 
                 // Backslash-n and backslash-t written in the file become real newline and tab
                 // characters.
+                ENG = ENG.Replace("\\r\\n", "\r\n");
                 ENG = ENG.Replace("\\n", "\n");
                 ENG = ENG.Replace("\\t", "\t");
-                ENG = ENG.Replace("\\r\\n", "\r\n");
 
                 resultList.Add(ENG);
 
@@ -233,9 +233,9 @@ internal class StringDB
                     throw new Exception(str);
                 }
 
+                text = text.Replace("\\r\\n", "\r\n");
                 text = text.Replace("\\n", "\n");
                 text = text.Replace("\\t", "\t");
-                text = text.Replace("\\r\\n", "\r\n");
 
                 resultList.Add(text);
 
