@@ -289,6 +289,7 @@ internal class StringDB
     {
         using (FileStream fs = File.OpenRead(fileName))
         {
+            ReadBinaryFile(fs, fileName, dic);
         }
         return true;
     }
