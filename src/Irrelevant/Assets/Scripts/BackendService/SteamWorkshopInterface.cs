@@ -406,9 +406,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error getting subscribed workshop items " + data.m_eResult);
+				SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 				return;
 			}
 			GetQueryItemInfo(data, subscribedItems);
+			SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 		}
 
 		private static void OwnedQueryCompletedHandler(SteamUGCQueryCompleted_t data, bool failed)
@@ -501,10 +503,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			SteamUGC.SetReturnMetadata(handle, true);
 
 			SteamAPICall_t apiCall = SteamUGC.SendQueryUGCRequest(handle);
+			// The handle is released in QueryCompletedHandler, after the results are read.
 			queryCompletedCallbackHandler.Set(apiCall);
-			// Releasing straight after sending still leaves the query's result handle valid in the
-			// completed callback, which is where the query results are read.
-			SteamUGC.ReleaseQueryUGCRequest(handle);
 		}
 
 
