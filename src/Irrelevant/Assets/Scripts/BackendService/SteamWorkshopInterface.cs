@@ -418,9 +418,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error getting owned workshop items " + data.m_eResult);
+				SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 				return;
 			}
 			GetQueryItemInfo(data, ownedItems);
+			SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 		}
 
 
@@ -527,8 +529,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			SteamUGC.SetReturnMetadata(handle, true);
 
 			SteamAPICall_t apiCall = SteamUGC.SendQueryUGCRequest(handle);
+			// The handle is released in OwnedQueryCompletedHandler, after the results are read.
 			ownedQueryCompletedCallbackHandler.Set(apiCall);
-			SteamUGC.ReleaseQueryUGCRequest(handle);
 
 		}
 
