@@ -341,6 +341,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error createing workshop item " + data.m_eResult);
+				pendingItem = null;
 				if (createItemCallback != null)
 				{
 					createItemCallback(0, false);
