@@ -46,7 +46,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
         /// </summary>
         private static Dictionary<ulong,List<ChatMessage>> chatRecord = new Dictionary<ulong,List<ChatMessage>>();
         /// <summary>
-        /// Messages that arrived ahead of a gap, held per sender until the missing numbers show up.
+        /// Messages that arrived ahead of a gap, per sender; each is let out at once, as the
+        /// overwritten numbers never show up.
         /// </summary>
         private static Dictionary<ulong,List<ChatMessage>> outOfOrderMessages = new Dictionary<ulong,List<ChatMessage>>();
         private static int NextChatMessageNumber = 0;
@@ -534,8 +535,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
                 string chatMsg;
                 RailID changer = new RailID(change.changer_id);
                 // Only the sender's latest chat value can be read here. Earlier values that were
-                // overwritten before this notification are recovered only through the held-back
-                // queue.
+                // overwritten before this notification are lost.
                 if (currentRoom.GetMemberMetadata(changer, "LastChatMessage", out chatMsg))
                 {
                     int messageNumber = GetMessageNumber(chatMsg);
@@ -553,6 +553,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
                             {
                                 MyDebug.Error("Rail", "Message received out of sequence " + chatMsg);
                                 StoreOutOfOrderMessage(change.changer_id, messageNumber, actualMsgContents);
+                                // The skipped values were overwritten and never arrive, so this one goes out now.
+                                HanledAnyOutOfOrderMessages(change.changer_id, messageNumber - 1);
                             }
                             else
                             {
