@@ -432,11 +432,12 @@ namespace Irrelevant.Assets.Scripts.BackendService
             lobbyHost = currentRoom.GetOwnerId();
             string gameStarted;
             currentRoom.GetRoomMetadata("GameStarted", out gameStarted);
-            // A room already in game counts as a failed join and is not kept as the current room.
+            // A room already in game counts as a failed join and is left; LeaveRoomHandler then
+            // releases it and clears the current room.
             if(gameStarted == "true")
             {
                 GameLobby.ServiceCallbackEnterLobbyFailed();
-                currentRoom = null;
+                currentRoom.Leave();
                 return;
             }
             // Entering the lobby is reported only from GotRoomMembersHandler, once the member list
