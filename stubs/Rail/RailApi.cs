@@ -253,6 +253,8 @@ namespace rail
 			return room.MemberMetadata.TryGetValue(member_id.id_, out data) && data.TryGetValue(key, out value);
 		}
 
+		public ulong GetRoomId() { return room.ID; }
+
 		public uint GetMaxMembers() { return room.MaxMembers; }
 
 		public uint GetNumOfMembers() { return (uint)room.Members.Count; }

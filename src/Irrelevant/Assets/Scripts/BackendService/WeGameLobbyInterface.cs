@@ -154,7 +154,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         {
             // Own room data is read from currentRoom only while we are still listed in it.
             // Otherwise the lobby is opened read-only through the cache.
-            if(currentRoom != null && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
             {
                 string value;
                 bool result = currentRoom.GetRoomMetadata(key, out value);
@@ -204,7 +204,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetLobbyMemberLimit(LobbyID lobby)
         {
-            if(currentRoom != null)
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
             {
                 uint max = currentRoom.GetMaxMembers();
                 return (int)max;
@@ -219,7 +219,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetNumLobbyMembers(LobbyID lobby)
         {
-            if(currentRoom != null)
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
             {
                 return (int)currentRoom.GetNumOfMembers();
             }
