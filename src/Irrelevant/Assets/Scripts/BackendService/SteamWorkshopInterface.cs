@@ -341,6 +341,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error createing workshop item " + data.m_eResult);
+				pendingItem = null;
 				if (createItemCallback != null)
 				{
 					createItemCallback(0, false);
@@ -406,9 +407,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error getting subscribed workshop items " + data.m_eResult);
+				SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 				return;
 			}
 			GetQueryItemInfo(data, subscribedItems);
+			SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 		}
 
 		private static void OwnedQueryCompletedHandler(SteamUGCQueryCompleted_t data, bool failed)
@@ -416,9 +419,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			if (failed || data.m_eResult != EResult.k_EResultOK)
 			{
 				MyDebug.Error("Steam", "Error getting owned workshop items " + data.m_eResult);
+				SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 				return;
 			}
 			GetQueryItemInfo(data, ownedItems);
+			SteamUGC.ReleaseQueryUGCRequest(data.m_handle);
 		}
 
 
@@ -501,10 +506,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			SteamUGC.SetReturnMetadata(handle, true);
 
 			SteamAPICall_t apiCall = SteamUGC.SendQueryUGCRequest(handle);
+			// The handle is released in QueryCompletedHandler, after the results are read.
 			queryCompletedCallbackHandler.Set(apiCall);
-			// Releasing straight after sending still leaves the query's result handle valid in the
-			// completed callback, which is where the query results are read.
-			SteamUGC.ReleaseQueryUGCRequest(handle);
 		}
 
 
@@ -527,8 +530,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
 			SteamUGC.SetReturnMetadata(handle, true);
 
 			SteamAPICall_t apiCall = SteamUGC.SendQueryUGCRequest(handle);
+			// The handle is released in OwnedQueryCompletedHandler, after the results are read.
 			ownedQueryCompletedCallbackHandler.Set(apiCall);
-			SteamUGC.ReleaseQueryUGCRequest(handle);
 
 		}
 

@@ -46,7 +46,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
         /// </summary>
         private static Dictionary<ulong,List<ChatMessage>> chatRecord = new Dictionary<ulong,List<ChatMessage>>();
         /// <summary>
-        /// Messages that arrived ahead of a gap, held per sender until the missing numbers show up.
+        /// Messages that arrived ahead of a gap, per sender; each is let out at once, as the
+        /// overwritten numbers never show up.
         /// </summary>
         private static Dictionary<ulong,List<ChatMessage>> outOfOrderMessages = new Dictionary<ulong,List<ChatMessage>>();
         private static int NextChatMessageNumber = 0;
@@ -153,7 +154,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         {
             // Own room data is read from currentRoom only while we are still listed in it.
             // Otherwise the lobby is opened read-only through the cache.
-            if(currentRoom != null && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
             {
                 string value;
                 bool result = currentRoom.GetRoomMetadata(key, out value);
@@ -203,7 +204,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetLobbyMemberLimit(LobbyID lobby)
         {
-            if(currentRoom != null)
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
             {
                 uint max = currentRoom.GetMaxMembers();
                 return (int)max;
@@ -218,7 +219,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetNumLobbyMembers(LobbyID lobby)
         {
-            if(currentRoom != null)
+            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
             {
                 return (int)currentRoom.GetNumOfMembers();
             }
@@ -431,11 +432,12 @@ namespace Irrelevant.Assets.Scripts.BackendService
             lobbyHost = currentRoom.GetOwnerId();
             string gameStarted;
             currentRoom.GetRoomMetadata("GameStarted", out gameStarted);
-            // A room already in game counts as a failed join and is not kept as the current room.
+            // A room already in game counts as a failed join and is left; LeaveRoomHandler then
+            // releases it and clears the current room.
             if(gameStarted == "true")
             {
                 GameLobby.ServiceCallbackEnterLobbyFailed();
-                currentRoom = null;
+                currentRoom.Leave();
                 return;
             }
             // Entering the lobby is reported only from GotRoomMembersHandler, once the member list
@@ -534,8 +536,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
                 string chatMsg;
                 RailID changer = new RailID(change.changer_id);
                 // Only the sender's latest chat value can be read here. Earlier values that were
-                // overwritten before this notification are recovered only through the held-back
-                // queue.
+                // overwritten before this notification are lost.
                 if (currentRoom.GetMemberMetadata(changer, "LastChatMessage", out chatMsg))
                 {
                     int messageNumber = GetMessageNumber(chatMsg);
@@ -553,6 +554,8 @@ namespace Irrelevant.Assets.Scripts.BackendService
                             {
                                 MyDebug.Error("Rail", "Message received out of sequence " + chatMsg);
                                 StoreOutOfOrderMessage(change.changer_id, messageNumber, actualMsgContents);
+                                // The skipped values were overwritten and never arrive, so this one goes out now.
+                                HanledAnyOutOfOrderMessages(change.changer_id, messageNumber - 1);
                             }
                             else
                             {
