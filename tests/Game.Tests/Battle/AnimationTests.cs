@@ -40,6 +40,25 @@ namespace Game.Tests.Battle
 		}
 
 		[Fact]
+		public void TwoSkeletonsSharingOnePaletteBufferEachFillItWithTheirOwnPose()
+		{
+			ShippedData.Load();
+			CoreSkeleton human = CoreSkeleton.GetSkeleton("Human");
+			int weapon = human.GetBoneIndex("bone_Weapon");
+			var shared = new Matrix4x4[Irrelevant.Assets.Scripts.Animation.Skeleton.MaxBones];
+
+			var firing = new Irrelevant.Assets.Scripts.Animation.Skeleton(human, shared);
+			firing.SetSoleAnimation(AnimSet.GetSet("Missile").Animations[(int)AnimSet.AnimAction.Fire], Irrelevant.Assets.Scripts.Animation.Skeleton.AnimMode.Once);
+			firing.UpdateAndApplyAnimations(0.25f);
+			var resting = new Irrelevant.Assets.Scripts.Animation.Skeleton(human, shared);
+
+			Vector3 aimed = firing.GetSkinningMatrices()[weapon].MultiplyVector(Vector3.up);
+			Assert.NotEqual(aimed, resting.GetSkinningMatrices()[weapon].MultiplyVector(Vector3.up));
+			// The resting skeleton filled the buffer last: asked again, the firing one fills it again.
+			Assert.Equal(aimed, firing.GetSkinningMatrices()[weapon].MultiplyVector(Vector3.up));
+		}
+
+		[Fact]
 		public void SpeedsEventsAndPosesComeFromTheAnimationData()
 		{
 			ShippedData.Load();

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 using Matrix4x4 = UnityEngine.Matrix4x4;
 using Quaternion = UnityEngine.Quaternion;
@@ -106,6 +107,11 @@ namespace Irrelevant.Assets.Scripts.Animation
 		/// false again.
 		/// </summary>
 		bool skinningPaletteCurrent = false;
+
+		/// <summary>
+		/// The skeleton that last filled each palette buffer, since one buffer may be shared.
+		/// </summary>
+		static readonly ConditionalWeakTable<Matrix4x4[], Skeleton> paletteFilledBy = new ConditionalWeakTable<Matrix4x4[], Skeleton>();
 
 		/// <summary>
 		/// Guards the animation state against threads that start animations while another updates
@@ -502,8 +508,8 @@ namespace Irrelevant.Assets.Scripts.Animation
 		/// recalculated palette entries for each bone.</param>
 		public void SetSkinningMatrices(Matrix4x4[] skinningPalette)
 		{
-			// Skip the rebuild when the pose has not changed since the last fill.
-			if (skinningPaletteCurrent)
+			// Skip the rebuild when the pose has not changed since this skeleton last filled this buffer.
+			if (skinningPaletteCurrent && paletteFilledBy.TryGetValue(skinningPalette, out Skeleton filledBy) && filledBy == this)
 			{
 				// nothing to do
 				return;
@@ -579,6 +585,7 @@ namespace Irrelevant.Assets.Scripts.Animation
 
 			// The generation counter moves on only after the full palette has been written.
 			skinningPaletteCurrent = true;
+			paletteFilledBy.AddOrUpdate(skinningPalette, this);
 			++skinningMatrixGeneration;
 		}
 
