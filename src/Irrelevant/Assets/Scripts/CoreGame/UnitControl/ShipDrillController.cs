@@ -126,13 +126,13 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
             {
                 ElementController cec = Elements[i];
                 // Crew do not move; they only loop the rowing animation while the ship moves.
-                // The crew killed since the lists were made have no element.
-                cec?.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
+                // The crew killed since the lists were made have no element; dead or dying crew row no more.
+                if (cec != null && cec.Alive) cec.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
             }
             foreach (int i in rightCrewIndices)
             {
                 ElementController cec = Elements[i];
-                cec?.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
+                if (cec != null && cec.Alive) cec.StartInPlaceAction(AnimSet.AnimAction.RowForwards, AnimMode.Loop, ElementAction.Wait);
             }
         }
         #endregion
@@ -186,7 +186,7 @@ namespace Irrelevant.Assets.Scripts.CoreGame.UnitControl
         void PositionCrewOnShip(int crewIndex)
         {
             CrewElementController cec = Elements[crewIndex] as CrewElementController;
-            if (cec == null) return; // killed since the crew lists were made
+            if (cec == null || cec.Dead) return; // killed since the crew lists were made, or dead or dying
             cec.SetPosition();
             cec.ClearAction(false);
             cec.StillMovingGraphically = true;
