@@ -667,19 +667,20 @@ public class QuickBattle
 						ReloadTimeInSeconds = 1;
 				}
 
+			}
 
-				// ships get their hit points from the armor of their first element
 
-				if (IsNaval)
-				{
-					navalHitPoints = Unit.UnitType.Elements[0].ArmorClass.Defense;
+			// ships get their hit points from the armor of their first element
 
-					// capability: increased ship hit points
-                    if (Unit.CreatingPlayer.Capabilities.Has(CapabilityType.IncreaseShipHP))
-                    {
-                        navalHitPoints += CombatRules.GetIncreaseShipHPForCapability(navalHitPoints, Unit.CreatingPlayer.Capabilities.Level(CapabilityType.IncreaseShipHP));
-                    }
-				}
+			if (IsNaval)
+			{
+				navalHitPoints = Unit.UnitType.Elements[0].ArmorClass.Defense;
+
+				// capability: increased ship hit points
+                if (Unit.CreatingPlayer.Capabilities.Has(CapabilityType.IncreaseShipHP))
+                {
+                    navalHitPoints += CombatRules.GetIncreaseShipHPForCapability(navalHitPoints, Unit.CreatingPlayer.Capabilities.Level(CapabilityType.IncreaseShipHP));
+                }
 			}
 
 
