@@ -1194,8 +1194,8 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
         }
 
         /// <summary>
-        /// When the ID already exists, the error is logged and the dictionary is left unchanged,
-        /// but the type is still appended to ListOfTypes so indexes stay aligned with Types.Count.
+        /// When the ID already exists, the error is logged, Types and ListOfTypes are left
+        /// unchanged so indexes stay aligned with Types.Count, and the existing type is returned.
         /// </summary>
         public static UnitType CreateTestUnit(SoldierModel sm)
         {
@@ -1204,9 +1204,11 @@ namespace Irrelevant.Assets.Scripts.CoreTypes
             if (Types.ContainsKey(t.ID))
                 MyDebug.Error("Resources", "Attempting to add test unit type that already exists " + t.ID);
             else
+            {
                 Types.Add(t.ID, t);
-            ListOfTypes.Add(t);
-            return t;
+                ListOfTypes.Add(t);
+            }
+            return Types[t.ID];
 
         }
 
