@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using Irrelevant.Assets.Scripts.BackendService;
 using Irrelevant.Assets.Scripts.Multiplayer;
 using Steamworks;
@@ -43,6 +45,25 @@ namespace Game.Tests.Multiplayer
 			Frame();
 			Assert.False(sent);
 			P2PManager.ClearGame();
+		}
+
+		[Fact]
+		public void AMessageHoldingATypeOutsideTheGamesIsRefused()
+		{
+			StartSteam();
+			P2PManager.Init();
+			GameLobby.LeaveLobby();
+			UserID self = BackEndManager.GetLocalPlayerID();
+			P2PManager.InitForGame(8, new List<UserID> { self });
+			try
+			{
+				P2PManager.SendMessage(self, NetworkGameHelper.MsgType.Ping, new Version(1, 0));
+				Assert.Throws<SerializationException>(() => Frame());
+			}
+			finally
+			{
+				P2PManager.ClearGame();
+			}
 		}
 
 		[Fact]

@@ -49,6 +49,7 @@ namespace Irrelevant.Assets.Scripts.Multiplayer
                     return; // nothing to do!
 
                 formatter = new BinaryFormatter();
+                formatter.Binder = new GameTypesBinder();
 
                 packetBuffer = new byte[1024 * 1024];
                 memStream = new MemoryStream(packetBuffer);
