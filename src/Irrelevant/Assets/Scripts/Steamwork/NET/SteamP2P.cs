@@ -100,6 +100,7 @@ namespace Irrelevant.Assets.Scripts.Steamwork.NET
             {
                 packetBuffer = new byte[1024 * 1024];
                 formatter = new BinaryFormatter();
+                formatter.Binder = new GameTypesBinder();
                 memStream = new MemoryStream(packetBuffer);
                 binaryReader = new BinaryReader(memStream);
 
