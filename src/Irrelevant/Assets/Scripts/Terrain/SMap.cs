@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Irrelevant.Assets.Scripts.Debugging;
+using Irrelevant.Assets.Scripts.Multiplayer;
 using Cydato;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -333,6 +334,7 @@ namespace Irrelevant.Assets.Scripts.Terrain
             try
             {
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new GameTypesBinder();
 				MapSaveHelper helper=(MapSaveHelper) bf.Deserialize(dataStream);
 	            Width = helper.Width;
 	            Height = helper.Height;
