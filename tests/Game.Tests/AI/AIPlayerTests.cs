@@ -90,6 +90,38 @@ namespace Game.Tests.AI
 			Assert.Equal(losses, human.Stats.GetValue(StatsRecorder.Stat.OwnSoldiersKilled));
 		}
 
+		/// <summary>
+		/// The player recruits at the town, then, deep in debt, hands the faction to the computer (the console's
+		/// AIControl): in its second turn, the money still short, it disbands the units that it has no use for.
+		/// </summary>
+		[Fact]
+		public void AComputerDeepInDebtDisbandsTheUnitsItHasNoUseFor()
+		{
+			using GameScene scene = GameScene.BeginCustomGame();
+			Settlement town = Game.Tests.Settlements.SettlementJobTests.OpenTown(scene);
+			Player me = town.Owner;
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + me.Faction.ShortName + " 5000"));
+			scene.Key(KeyCode.R);
+			scene.Frames(30);
+			scene.RecruitTwoKinds();
+			scene.RecruitTwoKinds();
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			int units = UnitStack.OfPlayer(me).Sum(s => s.NumUnits);
+			Assert.True(CommandManager.ProcessCommand("AddMoney " + me.Faction.ShortName + " -150000"));
+			Assert.True(CommandManager.ProcessCommand("AIControl " + me.Faction.ShortName));
+			scene.Click("Image Button EndTurn");
+			for (int i = 0; i < 40000 && GameController.CurrentTurn < 3; i++)
+			{
+				if (GameObject.Find("Image Button PaperTick") != null)
+					scene.Click("Image Button PaperTick");
+				scene.Frames(1);
+			}
+			Assert.Equal(3, GameController.CurrentTurn);
+			Assert.Empty(BattleManager.CurrentBattles);
+			Assert.InRange(UnitStack.OfPlayer(me).Sum(s => s.NumUnits), 0, units - 1);
+		}
+
 		/// <summary>In the custom game begun, the computer given money at the console.</summary>
 		static void GiveTheComputerMoney(out Player computer, out Player human)
 		{

@@ -59,6 +59,10 @@ namespace Irrelevant.Assets.Scripts.AI
                 }
                 usedSets.Add(set);
             }
+            foreach (AIUnitList set in newSets)
+            {
+                Orders.AddDisbandUnitsOrder(player, set.Hex, set.Units);
+            }
 
             // Only stacks that still exist are counted, so units in fully disbanded stacks lose
             // their entries.
