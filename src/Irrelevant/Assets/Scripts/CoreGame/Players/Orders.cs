@@ -912,6 +912,9 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
                     case Type.MakeFormationPositionPreference:
                         ExecuteMakeFormationPositionPreference();
                         break;
+                    case Type.ConvertToHorde:
+                        ExecuteConvertToHorde();
+                        break;
                     case Type.ConvertToSettlement:
                         ExecuteConvertToSettlement();
                         break;
@@ -1638,6 +1641,15 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Players {
             BuildingQueue q = set.InternalBuildQueue;
             BuildingQueue.QueueItem item = q.Items[indexParam];
             q.MoveItem(item, intParam, true);
+        }
+
+        private void ExecuteConvertToHorde()
+        {
+            Settlement set = GetSettlement();
+            if (set == null || set.Owner.Index != playerIndex)
+                return;
+
+            HordeSettlement.ConvertToHordeSettlement( set );
         }
 
         private void ExecuteConvertToSettlement()
