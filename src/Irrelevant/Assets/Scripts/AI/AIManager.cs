@@ -214,7 +214,7 @@ namespace Irrelevant.Assets.Scripts.AI
         {
             if (processThread == null)
             {
-                processThread = new Thread(AsyncWorkerStart);
+                processThread = new Thread(AsyncWorkerStart) { IsBackground = true };
                 _Gate = new ManualResetEvent(false);
 
                 processThread.Start();
