@@ -3,6 +3,7 @@ using System.Linq;
 using Irrelevant.Assets.Scripts;
 using Irrelevant.Assets.Scripts.CoreGame;
 using Irrelevant.Assets.Scripts.CoreGame.Players;
+using Irrelevant.Assets.Scripts.CoreGame.RoyalCourt;
 using Irrelevant.Assets.Scripts.CoreGame.Settlements;
 using Irrelevant.Assets.Scripts.CoreTypes;
 using Irrelevant.Assets.Scripts.Data_Management;
@@ -538,6 +539,68 @@ namespace Game.Tests.Settlements
 			ClickMap(scene, shore);
 			EndTurnsUntil(scene, () => army.LastMapPos == shore);
 			return (ship, army, shore);
+		}
+
+		/// <summary>
+		/// A chancellor appointed (the Chancellery edict, then the court's appointment) calms the nobles through the
+		/// offices' factor, in the towns of the next turn and in a town founded then, and is not counted again in the
+		/// royal court's factor.
+		/// </summary>
+		[Fact]
+		public void AChancellorsCalmingOfTheNoblesCountsOnceInTheTownsAndInATownFoundedAfter()
+		{
+			using (GameScene scene = GameScene.BeginCustomGame())
+			{
+				Settlement town = OpenTown(scene);
+				Player me = town.Owner;
+				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+				scene.Key(KeyCode.R);
+				scene.Frames(30);
+				// The second pool is the settlers'.
+				scene.Click("Recruitable Type Card 0", 2);
+				scene.Frames(30);
+				scene.Click("Image Button BuildUnit");
+				scene.Frames(30);
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				UnitStack settlers = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
+				scene.Click("Image Button Edicts");
+				scene.Frames(60);
+				UICamera.Click(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>().First(l => l.text == "Chancellery").gameObject);
+				scene.Frames(1);
+				scene.Click("Image Button IssueEdict");
+				scene.Click("Image Button Tick");
+				scene.Frames(60);
+				scene.Click("Image Button Royal Court");
+				scene.Frames(60);
+				scene.Click("Selection Trigger");
+				scene.Frames(5);
+				scene.Click("Image Button PaperTick1");
+				scene.Frames(60);
+				UICamera.Click(GameObject.Find("Panel_RightBacktoGame").GetComponentInChildren<UIButton>().gameObject);
+				scene.Frames(120);
+				float calming = me.GovernmentEffects.Effects[(int)OfficeEffectType.NobleUnrest];
+				Assert.True(calming < 0);
+
+				SPos site = Enumerable.Range(0, SMap.Current.Width * SMap.Current.Height).Select(i => new SPos(i % SMap.Current.Width, i / SMap.Current.Width))
+					.Where(x => SettlementHelper.CanFoundSettlement(me, x))
+					.OrderBy(x => x.Distance(settlers.LastMapPos)).First();
+				ClickMap(scene, settlers.LastMapPos);
+				ClickMap(scene, site);
+				EndTurnsUntil(scene, () => settlers.LastMapPos == site);
+				ClickMap(scene, site);
+				scene.Click("Image Button Settlement");
+				scene.Frames(30);
+				Settlement second = Settlement.GetSettlementAt(site);
+				Assert.Equal(me, second.Owner);
+				// the first town as the turn's start left it, the second as founded
+				foreach (Settlement set in new[] { town, second })
+				{
+					Assert.Equal(calming, set.Unrest.NobleFactors[(int)UnrestManager.NobleUnrestFactors.Offices]);
+					float court = CharacterHelper.GetNobleUnhappinessFromCourt(me) + CharacterHelper.GetUnhappinessFromSettlementNobles(set);
+					Assert.Equal(court, set.Unrest.NobleFactors[(int)UnrestManager.NobleUnrestFactors.RoyalCourt]);
+				}
+			}
 		}
 
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>

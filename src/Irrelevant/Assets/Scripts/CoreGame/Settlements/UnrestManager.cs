@@ -214,7 +214,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			// SetNewOwner and UpdateAfterFounding do.
 			float unhappinessToNobles = CharacterHelper.GetNobleUnhappinessFromCourt(Settlement.Owner);
 			unhappinessToNobles += CharacterHelper.GetUnhappinessFromSettlementNobles(Settlement); //diffused from other settlements
-			unhappinessToNobles += Settlement.Owner.GovernmentEffects.Effects[(int)OfficeEffect.NobleUnhappinessFromCourt];
 			NobleFactors[(int)NobleUnrestFactors.RoyalCourt] = unhappinessToNobles;
 		} // UpdateForCourt
 
@@ -227,7 +226,6 @@ namespace Irrelevant.Assets.Scripts.CoreGame.Settlements
 			if (!GameData.Current.UseRoyalCourt)
 				return;
 			float unhappinessToNobles = CharacterHelper.GetNobleUnhappinessFromCourt(p);
-			unhappinessToNobles += p.GovernmentEffects.Effects[(int)OfficeEffect.NobleUnhappinessFromCourt];
 			foreach (Settlement castle in Settlement.OfPlayer(p))
 			{
 				int unhToSettlementNobles = CharacterHelper.GetUnhappinessFromSettlementNobles(castle);
