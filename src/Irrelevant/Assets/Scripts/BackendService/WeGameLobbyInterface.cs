@@ -305,6 +305,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
                 {
                     MyDebug.Error("Rail", "Error setting meta data for chat " + result);
                 }
+                else
+                {
+                    // Our own change comes back only as a data update, so our line is shown here.
+                    GameLobby.ServiceCallbackChatMessageReceived(new UserID(WeGameManager.PlayerID.id_), msg);
+                }
             }
         }
         public string UserIDToString(UserID id)
