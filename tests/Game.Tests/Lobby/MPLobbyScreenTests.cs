@@ -193,6 +193,21 @@ namespace Game.Tests.Lobby
 			});
 		}
 
+		/// <summary>With the WeGame backend, chat rides on the sender's member data: his own line shows in his lobby too.</summary>
+		[Fact]
+		public void UnderWeGameTheSendersOwnChatLineShowsInTheLobby()
+		{
+			InSharedFolder(folder =>
+			{
+				using (OtherPlayer player = new OtherPlayer(folder))
+				{
+					string lobby = player.Do("wegame on; " + FrontEnd + "; click Image Button Muliplayer; frames 60; click Image Button Host; frames 90; click Image Button3; frames 90; "
+						+ "click Image Button PlayGame; frames 90; click Image Button PlayGame; frames 90; click Input Chat; type Hello; key Return; frames 10");
+					Assert.Contains(": Hello", lobby);
+				}
+			});
+		}
+
 		[Fact]
 		public void AJoinerPlaysAtTheHostsResearchRateAndCulturalVictorySetting()
 		{
