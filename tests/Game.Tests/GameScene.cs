@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Irrelevant.Assets.Scripts.CoreGame;
+using Irrelevant.Assets.Scripts.CoreGame.Players;
 using Irrelevant.Assets.Scripts.Debugging;
 using Irrelevant.Assets.Scripts.UI;
 using UnityEngine;
@@ -227,6 +228,22 @@ namespace Game.Tests
 			for (int i = 0; i < 8000 && !(GameController.CurrentTurn > turn && GameController.CurrentPhase == GameController.GamePhase.PlayerTurn && UIManager.CurrentScreen == UIManager.Screen.Game); i++)
 				Frames(1);
 			Frames(60);
+		}
+
+		/// <summary>
+		/// The console's AIControl hands the player's faction to the computer, End Turn is clicked, and frames run, any
+		/// message ticked, until <paramref name="done"/> (or 40000 frames).
+		/// </summary>
+		public void HandToTheComputerUntil(Player player, Func<bool> done)
+		{
+			Assert.True(CommandManager.ProcessCommand("AIControl " + player.Faction.ShortName));
+			Click("Image Button EndTurn");
+			for (int i = 0; i < 40000 && !done(); i++)
+			{
+				if (GameObject.Find("Image Button PaperTick") != null)
+					Click("Image Button PaperTick");
+				Frames(1);
+			}
 		}
 
 		/// <summary>On the town's Recruit tab: the first two kinds of unit, one each.</summary>

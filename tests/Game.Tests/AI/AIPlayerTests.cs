@@ -109,14 +109,7 @@ namespace Game.Tests.AI
 			scene.Frames(60);
 			int units = UnitStack.OfPlayer(me).Sum(s => s.NumUnits);
 			Assert.True(CommandManager.ProcessCommand("AddMoney " + me.Faction.ShortName + " -150000"));
-			Assert.True(CommandManager.ProcessCommand("AIControl " + me.Faction.ShortName));
-			scene.Click("Image Button EndTurn");
-			for (int i = 0; i < 40000 && GameController.CurrentTurn < 3; i++)
-			{
-				if (GameObject.Find("Image Button PaperTick") != null)
-					scene.Click("Image Button PaperTick");
-				scene.Frames(1);
-			}
+			scene.HandToTheComputerUntil(me, () => GameController.CurrentTurn >= 3);
 			Assert.Equal(3, GameController.CurrentTurn);
 			Assert.Empty(BattleManager.CurrentBattles);
 			Assert.InRange(UnitStack.OfPlayer(me).Sum(s => s.NumUnits), 0, units - 1);

@@ -95,27 +95,11 @@ namespace Game.Tests.Settlements
 				scene.Frames(60);
 				EndTurnsUntil(scene, () => HasBuilding(town, "Market"));
 				OpenTown(scene);
-				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
-				scene.Key(KeyCode.R);
-				scene.Frames(30);
-				// The second pool is the settlers'.
-				scene.Click("Recruitable Type Card 0", 2);
-				scene.Frames(30);
-				scene.Click("Image Button BuildUnit");
-				scene.Frames(30);
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				UnitStack settlers = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
+				UnitStack settlers = RecruitSettlers(scene);
 				SPos site = Enumerable.Range(0, SMap.Current.Width * SMap.Current.Height).Select(i => new SPos(i % SMap.Current.Width, i / SMap.Current.Width))
 					.Where(x => x.Distance(town.Square) >= 5 && x.Distance(town.Square) <= 6 && SettlementHelper.CanFoundSettlement(player, x))
 					.OrderBy(x => x.Distance(settlers.LastMapPos)).First();
-				ClickMap(scene, settlers.LastMapPos);
-				ClickMap(scene, site);
-				EndTurnsUntil(scene, () => settlers.LastMapPos == site);
-				ClickMap(scene, site);
-				scene.Click("Image Button Settlement");
-				scene.Frames(30);
-				Settlement second = Settlement.GetSettlementAt(site);
+				Settlement second = FoundTown(scene, settlers, site);
 				Assert.Equal(player, second.Owner);
 				EndTurn(scene);
 				// The first town's goods go to the second along it.
@@ -553,17 +537,7 @@ namespace Game.Tests.Settlements
 			{
 				Settlement town = OpenTown(scene);
 				Player me = town.Owner;
-				var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
-				scene.Key(KeyCode.R);
-				scene.Frames(30);
-				// The second pool is the settlers'.
-				scene.Click("Recruitable Type Card 0", 2);
-				scene.Frames(30);
-				scene.Click("Image Button BuildUnit");
-				scene.Frames(30);
-				scene.Click("Image Button Tick");
-				scene.Frames(60);
-				UnitStack settlers = UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
+				UnitStack settlers = RecruitSettlers(scene);
 				scene.Click("Image Button Edicts");
 				scene.Frames(60);
 				UICamera.Click(GameObject.Find("Available Scroll Panel").GetComponentsInChildren<UILabel>().First(l => l.text == "Chancellery").gameObject);
@@ -585,13 +559,7 @@ namespace Game.Tests.Settlements
 				SPos site = Enumerable.Range(0, SMap.Current.Width * SMap.Current.Height).Select(i => new SPos(i % SMap.Current.Width, i / SMap.Current.Width))
 					.Where(x => SettlementHelper.CanFoundSettlement(me, x))
 					.OrderBy(x => x.Distance(settlers.LastMapPos)).First();
-				ClickMap(scene, settlers.LastMapPos);
-				ClickMap(scene, site);
-				EndTurnsUntil(scene, () => settlers.LastMapPos == site);
-				ClickMap(scene, site);
-				scene.Click("Image Button Settlement");
-				scene.Frames(30);
-				Settlement second = Settlement.GetSettlementAt(site);
+				Settlement second = FoundTown(scene, settlers, site);
 				Assert.Equal(me, second.Owner);
 				// the first town as the turn's start left it, the second as founded
 				foreach (Settlement set in new[] { town, second })
@@ -601,6 +569,33 @@ namespace Game.Tests.Settlements
 					Assert.Equal(court, set.Unrest.NobleFactors[(int)UnrestManager.NobleUnrestFactors.RoyalCourt]);
 				}
 			}
+		}
+
+		/// <summary>In the open town's recruitment (R), one unit of settlers (the second pool) built and the screen closed.</summary>
+		static UnitStack RecruitSettlers(GameScene scene)
+		{
+			var before = UnitStack.Stacks.SelectMany(x => x.Units).ToList();
+			scene.Key(KeyCode.R);
+			scene.Frames(30);
+			scene.Click("Recruitable Type Card 0", 2);
+			scene.Frames(30);
+			scene.Click("Image Button BuildUnit");
+			scene.Frames(30);
+			scene.Click("Image Button Tick");
+			scene.Frames(60);
+			return UnitStack.Stacks.SelectMany(x => x.Units).Except(before).Single().Stack;
+		}
+
+		/// <summary>The settlers sent to the site by clicks, turns ended till they stand there, and the town founded (Settlement).</summary>
+		static Settlement FoundTown(GameScene scene, UnitStack settlers, SPos site)
+		{
+			ClickMap(scene, settlers.LastMapPos);
+			ClickMap(scene, site);
+			EndTurnsUntil(scene, () => settlers.LastMapPos == site);
+			ClickMap(scene, site);
+			scene.Click("Image Button Settlement");
+			scene.Frames(30);
+			return Settlement.GetSettlementAt(site);
 		}
 
 		/// <summary>A right click on the player's town in the HUD's list opens the settlement screen.</summary>

@@ -280,14 +280,7 @@ namespace Game.Tests.Ui
 			scene.Frames(60);
 			OfficeInstance treasurer = me.Offices.Single(o => o != chancellor);
 			Assert.Null(treasurer.OfficeHolder);
-			Assert.True(CommandManager.ProcessCommand("AIControl " + me.Faction.ShortName));
-			scene.Click("Image Button EndTurn");
-			for (int i = 0; i < 40000 && treasurer.OfficeHolder == null; i++)
-			{
-				if (GameObject.Find("Image Button PaperTick") != null)
-					scene.Click("Image Button PaperTick");
-				scene.Frames(1);
-			}
+			scene.HandToTheComputerUntil(me, () => treasurer.OfficeHolder != null);
 			Assert.Same(me, treasurer.OfficeHolder.Player);
 		}
 
