@@ -154,7 +154,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         {
             // Own room data is read from currentRoom only while we are still listed in it.
             // Otherwise the lobby is opened read-only through the cache.
-            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
+            if(HoldsRoom(lobby) && currentRoom.IsUserInRoom(WeGameManager.PlayerID))
             {
                 string value;
                 bool result = currentRoom.GetRoomMetadata(key, out value);
@@ -204,7 +204,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetLobbyMemberLimit(LobbyID lobby)
         {
-            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
+            if(HoldsRoom(lobby))
             {
                 uint max = currentRoom.GetMaxMembers();
                 return (int)max;
@@ -219,7 +219,7 @@ namespace Irrelevant.Assets.Scripts.BackendService
         }
         public int GetNumLobbyMembers(LobbyID lobby)
         {
-            if(currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID)
+            if(HoldsRoom(lobby))
             {
                 return (int)currentRoom.GetNumOfMembers();
             }
@@ -599,6 +599,13 @@ namespace Irrelevant.Assets.Scripts.BackendService
             // Raw room data packets are handed to the chat callback as-is, without sequence
             // checks.
             GameLobby.ServiceCallbackChatMessageReceived(new UserID(meta.remote_peer.id_), meta.data_buf);
+        }
+        /// <summary>
+        /// Whether the room we hold is this lobby; other lobbies are read through OpenTemporaryRoom.
+        /// </summary>
+        private bool HoldsRoom(LobbyID lobby)
+        {
+            return currentRoom != null && currentRoom.GetRoomId() == lobby.GenericID;
         }
         /// <summary>
         /// Caches one opened room for reading lobbies we are not in. The previous one is released
