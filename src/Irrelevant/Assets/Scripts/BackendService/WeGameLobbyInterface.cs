@@ -497,8 +497,11 @@ namespace Irrelevant.Assets.Scripts.BackendService
             else //This will occur when you are kicked from the game mid metadata update
             {
                 MyDebug.Error("Rail", "Failed to leave room " + info.result);
-                currentRoom.Release();
-                currentRoom = null;
+                if(currentRoom != null)
+                {
+                    currentRoom.Release();
+                    currentRoom = null;
+                }
             }
         }
         private void MemberChangedHandler(RAILEventID event_id, EventBase data)
